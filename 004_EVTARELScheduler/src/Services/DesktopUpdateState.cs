@@ -1,0 +1,15 @@
+/*
+ * Desktop update stages; Idle is zero, the default value.
+ */
+namespace EVTAREL.Scheduler.Services
+{
+    public enum DesktopUpdateState
+    {
+        Idle,
+        Checking,
+        Downloading,
+        ReadyToInstall,
+        UpToDate,
+        Error
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Acoustic cue kinds; Confirm is zero, the default value.
+ */
+namespace EVTAREL.Scheduler.Services
+{
+    public enum EvtarelAcousticCue
+    {
+        Confirm,
+        Export,
+        Attention,
+        Error
+    }
+}
