@@ -15,7 +15,8 @@ public static class DrawingRoutes
     private const long QuotaBytes = 500L * 1024 * 1024;
 
     private static string Size(long bytes) =>
-        bytes < 1024 * 1024 ? (bytes / 1024.0).ToString("0.0") + " KB" : (bytes / (1024.0 * 1024.0)).ToString("0.0") + " MB";
+        bytes < 1024 ? bytes + " B"
+        : bytes < 1024 * 1024 ? (bytes / 1024.0).ToString("0.0") + " KB" : (bytes / (1024.0 * 1024.0)).ToString("0.0") + " MB";
 
     private static object DrawingJson(Store store, Drawing d)
     {

@@ -66,7 +66,7 @@ app.Run();
 static class Http
 {
     /// <summary>Writes property names exactly as the anonymous objects spell them.</summary>
-    public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null };
+    public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static string User(HttpContext http) => (string)http.Items["user"];
 

@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Stand-in for the maker's backend: makes its self-signed certificate (localhost, 127.0.0.1, ::1),
+# Stand-in for the maker's backend: makes its self-signed certificate (localhost, 127.0.0.1 and
+# ::1; 127.0.0.1 is also listed as a DNS name, the form in which mono's TLS checks an IP host),
 # trusts it for dotnet (system CA store) and for mono (cert-sync), then starts the server in the
 # background on https://127.0.0.1:PORT.
 #
@@ -25,7 +26,7 @@ cert="$data/cert.pem"
 key="$data/key.pem"
 if [ ! -f "$cert" ] || ! openssl x509 -checkend 86400 -noout -in "$cert" >/dev/null 2>&1; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost" \
-        -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,IP:::1" \
+        -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,IP:::1,DNS:127.0.0.1" \
         -keyout "$key" -out "$cert" >/dev/null 2>&1
 fi
 
