@@ -49,7 +49,7 @@ nohup dotnet "$here/bin/app/EVTAREL.ServerStandIn.dll" --contentRoot "$here" --p
 echo $! > "$pidfile"
 
 for _ in $(seq 1 60); do
-    if curl -s -o /dev/null "https://127.0.0.1:$port/schedule"; then
+    if curl -s --cacert "$cert" -o /dev/null "https://127.0.0.1:$port/schedule"; then
         echo "https://127.0.0.1:$port"
         exit 0
     fi
