@@ -101,7 +101,7 @@ static class Http
         }
         catch (JsonException)
         {
-            return default;
+            return JsonDocument.Parse("{}").RootElement.Clone();
         }
     }
 
