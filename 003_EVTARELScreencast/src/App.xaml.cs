@@ -890,7 +890,7 @@ namespace EVTAREL.Screencast
                     };
                     // No presenter bar in this mode. The method returns after startup, and the
                     // process stays alive because of the explicit shutdown mode.
-                    await _engine.StartAsync(fps, showBar: false);
+                    await _engine.StartAsync(fps, startScreenCaptureImmediately: false);
 
                     // If started natively as a video webcam call session (--webcam),
                     // start the outgoing camera capture immediately.
@@ -955,7 +955,7 @@ namespace EVTAREL.Screencast
                                 Dispatcher.BeginInvoke(new Action(() => Shutdown(0)));
                             }
                         };
-                        await _engine.StartAsync(fps, showBar: false);
+                        await _engine.StartAsync(fps, startScreenCaptureImmediately: false);
                         return;
                     }
                     // The picker's handle and screen bounds replace the argument values for the
@@ -1009,8 +1009,8 @@ namespace EVTAREL.Screencast
                 _presenterBar.Show();
 
                 EVTAREL.Screencast.Logging.ScreencastLogger.Info($"[App] Presenter bar shown, starting WebRTC engine...");
-                // Unlike the voice paths, this call uses the default bar setting instead of
-                // showBar: false.
+                // Unlike the voice paths, this call starts screen capture at once (the default) instead of
+                // startScreenCaptureImmediately: false.
                 await _engine.StartAsync(fps);
                 EVTAREL.Screencast.Logging.ScreencastLogger.Info($"[App] Engine.StartAsync completed successfully. Live stream running.");
             }

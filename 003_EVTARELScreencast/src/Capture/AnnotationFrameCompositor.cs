@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using EVTAREL.Screencast.Logging;
-using EVTAREL.Screencast.Models;
 
 namespace EVTAREL.Screencast.Capture
 {

@@ -1,25 +1,9 @@
 /*
- * Declares the presenter's annotation tools and the four screen corners for the presenter video.
+ * Declares the four screen corners for the presenter video (AnnotationTool lives in AnnotationModels.cs).
  */
 using System.Collections.Concurrent;
 
 namespace EVTAREL.Screencast.Capture;
-
-/// <summary>
-/// Pen/laser tool selected by the presenter.
-/// </summary>
-public enum AnnotationTool
-{
-    /// <summary>
-    /// Being first, None is the value of default(AnnotationTool).
-    /// </summary>
-    None,
-    Laser,
-    Pen,
-    Arrow,
-    Highlighter,
-    Rectangle
-}
 
 /// <summary>
 /// Which screen corner the screencast presenter video should occupy.

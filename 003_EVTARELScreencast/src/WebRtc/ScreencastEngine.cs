@@ -956,13 +956,13 @@ namespace EVTAREL.Screencast.WebRtc
                 {
                     // Group project calls use a mesh: every joiner offers to each roster
                     // participant and accepts peer offers.
-                    _peerAbr.ResetAll();
+                    _peerAbr.ResetAll(false);
                     OnStatusChanged?.Invoke("Joining project group call...");
                     await _signaling.SendGroupCallJoinAsync();
                 }
                 else
                 {
-                    _peerAbr.ResetAll();
+                    _peerAbr.ResetAll(false);
 
                     // The 1:1 peer is tracked by ABR under the fixed key "__primary__", the same
                     // key HandleRtcpReceiveReport uses for non-group calls.
@@ -1135,7 +1135,7 @@ namespace EVTAREL.Screencast.WebRtc
             _configuredHeight = 0;
             _configuredForWebcam = false;
             // Reset ABR state so the bitrate matches the fresh capture.
-            var startResetResult = _peerAbr.ResetAll();
+            var startResetResult = _peerAbr.ResetAll(false);
             CallNetworkQualitySnapshot startHighSnap = startResetResult.HighTierSnapshot;
             _activeTargetBitrateKbps = startHighSnap.TargetBitrateKbps;
             _activeMaxQuantizer = startHighSnap.MaxQuantizer;
@@ -1245,7 +1245,7 @@ namespace EVTAREL.Screencast.WebRtc
             capturer.OnRawFrameCaptured += HandleWebcamPipFrame;
             capturer.OnLocalPreviewFrame += (bgr, pw, ph, pstride) => OnLocalWebcamPreviewFrame?.Invoke(bgr, pw, ph, pstride);
 
-            (bool Started, string? Status) = await capturer.StartAsync(Math.Clamp(targetFps, 10, 24), ct: default, deviceId: _selectedCameraDeviceId).ConfigureAwait(false);
+            (bool Started, string? Status) = await capturer.StartAsync(Math.Clamp(targetFps, 10, 24), ct: default, preferredDeviceId: _selectedCameraDeviceId).ConfigureAwait(false);
             if (!Started)
             {
                 capturer.Dispose();
@@ -1449,7 +1449,7 @@ namespace EVTAREL.Screencast.WebRtc
             _configuredForWebcam = true;
 
             // Reset ABR state so the bitrate matches the fresh capture.
-            var webcamResetResult = _peerAbr.ResetAll(forWebcam: true);
+            var webcamResetResult = _peerAbr.ResetAll(isWebcam: true);
             CallNetworkQualitySnapshot camSnap = webcamResetResult.HighTierSnapshot;
             _activeTargetBitrateKbps = camSnap.TargetBitrateKbps;
             _activeMaxQuantizer = camSnap.MaxQuantizer;
@@ -1467,7 +1467,7 @@ namespace EVTAREL.Screencast.WebRtc
             cam.OnRawFrameCaptured += HandleRawFrame;
             cam.OnLocalPreviewFrame += (bgr, pw, ph, pstride) => OnLocalWebcamPreviewFrame?.Invoke(bgr, pw, ph, pstride);
 
-            (bool Started, string? Status) = await cam.StartAsync(targetFps, ct: default, deviceId: _selectedCameraDeviceId).ConfigureAwait(false);
+            (bool Started, string? Status) = await cam.StartAsync(targetFps, ct: default, preferredDeviceId: _selectedCameraDeviceId).ConfigureAwait(false);
             if (!Started)
             {
                 cam.Dispose();
@@ -2126,7 +2126,7 @@ namespace EVTAREL.Screencast.WebRtc
                 worstRttMs,
                 evaluationTick,
                 pipActive,
-                clockRate: mediaType == SDPMediaTypesEnum.audio ? 48000 : 90000);
+                rtpClockRateHz: mediaType == SDPMediaTypesEnum.audio ? 48000 : 90000);
 
             CallNetworkQualitySnapshot highSnapshotRtcp = abrUpdate.HighTierSnapshot;
             // A change is detected on bitrate, quantizer or frame timing. A target of 24 fps
@@ -2884,9 +2884,9 @@ namespace EVTAREL.Screencast.WebRtc
                             type = RTCSdpType.offer,
                             sdp = offerSdp
                         };
-                        var setResult = groupPc.setRemoteDescription(remoteSdp);
-                        ScreencastLogger.Info($"[ScreencastEngine] Group setRemoteDescription(offer) from {fromUser}: {setResult}");
-                        if (setResult == SetDescriptionResultEnum.OK)
+                        var groupSetResult = groupPc.setRemoteDescription(remoteSdp);
+                        ScreencastLogger.Info($"[ScreencastEngine] Group setRemoteDescription(offer) from {fromUser}: {groupSetResult}");
+                        if (groupSetResult == SetDescriptionResultEnum.OK)
                         {
                             _peerHasRemoteDesc[fromUser] = true;
                             DrainQueuedPeerCandidates(fromUser, groupPc);
