@@ -40,7 +40,7 @@ namespace EVTAREL.Screencast.Services
 
         public MeetingBriefClient(string serverUrl, string bearerToken, HttpMessageHandler? handler = null)
         {
-            _serverUrl = App.SanitizeTrustedServerUrl(serverUrl, "https://server.example");
+            _serverUrl = App.SanitizeTrustedServerUrl(serverUrl, "https://app.example");
             _bearerToken = (bearerToken ?? string.Empty).Trim();
             _ownsHttp = handler is null;
             // A supplied handler is wrapped with disposeHandler false, so the caller keeps

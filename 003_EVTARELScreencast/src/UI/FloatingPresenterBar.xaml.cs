@@ -143,6 +143,9 @@ public partial class FloatingPresenterBar : Window
                     Hide();
                     return;
                 }
+                // The bar's own stop flow (Stop button or closing) is running: it shows the meeting
+                // brief and then closes and shuts down itself.
+                if (_isStopping) return;
                 // Set before Close runs, so FloatingPresenterBar_Closing lets the close through
                 // instead of cancelling it and starting the stop flow a second time.
                 _allowClose = true;

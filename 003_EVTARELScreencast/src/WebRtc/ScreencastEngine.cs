@@ -443,7 +443,7 @@ namespace EVTAREL.Screencast.WebRtc
         /// </summary>
         public event Action<byte[], int, int, string?>? OnRemoteVideoFrameDecoded;
         public event Action<bool, string?>? OnRemoteVideoStateChanged;
-        public event Action<byte[], int, int, int>? OnLocalWebcamPreviewFrame; // BGR24 bytes, width, height, bgrStride, used for Webcam PiP preview
+        public event Action<byte[], int, int, int>? OnLocalWebcamPreviewFrame; // BGRA bytes, width, height, stride (width * 4), used for Webcam PiP preview
         public event Action<bool, int>? OnLocalWebcamStateChanged;
         public event Action<List<string>>? OnGroupParticipantsChanged;
         public event Action<CallNetworkQualitySnapshot>? OnNetworkQualityChanged;
@@ -2925,7 +2925,7 @@ namespace EVTAREL.Screencast.WebRtc
                         // The initiator ignores the incoming offer when its own lowercase name
                         // sorts at or after the sender's: "zoe" ignores "adam", but "adam"
                         // discards its offer and accepts "zoe". A non-initiator always accepts.
-                        if (_isInitiator && string.CompareOrdinal(_username.ToLowerInvariant(), localPeer.ToLowerInvariant()) >= 0)
+                        if (_isInitiator && string.CompareOrdinal(EffectiveSelfUsername.ToLowerInvariant(), localPeer.ToLowerInvariant()) >= 0)
                         {
                             ScreencastLogger.Info("[ScreencastEngine] Ignoring remote SDP offer while have_local_offer is pending (impolite offerer).");
                             return;
