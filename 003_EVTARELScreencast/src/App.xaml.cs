@@ -390,8 +390,9 @@ namespace EVTAREL.Screencast
                 var buf = new char[1];
                 while (sb.Length < 16384)
                 {
-                    // The console reader ignores the token once a read is blocked, so the wait itself is cancelled.
-                    int read = await Console.In.ReadAsync(buf.AsMemory(0, 1), cts.Token).AsTask().WaitAsync(cts.Token).ConfigureAwait(false);
+                    // The console reader reads synchronously and ignores the token, so the read runs
+                    // on the pool and only the wait for it is cancelled.
+                    int read = await Task.Run(() => Console.In.ReadAsync(buf.AsMemory(0, 1), cts.Token).AsTask()).WaitAsync(cts.Token).ConfigureAwait(false);
                     if (read <= 0) break;
                     char ch = buf[0];
                     if (ch == '\n' || ch == '\r') break;
