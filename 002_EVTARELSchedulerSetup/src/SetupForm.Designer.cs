@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using EVTAREL.Scheduler.UI;
+using EVTAREL.Scheduler.Models;
 
 namespace EVTAREL.Scheduler.Setup
 {
@@ -48,6 +49,15 @@ namespace EVTAREL.Scheduler.Setup
             InitializeComponent();
             LoadBranding();
             CheckInitialState();
+        }
+
+        /// <summary>
+        /// Started with /uninstall (the uninstall entry, or the temp copy the wizard relaunches):
+        /// runs the Uninstall button's flow once the form is shown.
+        /// </summary>
+        public SetupForm(bool startUninstall) : this()
+        {
+            if (startUninstall) Shown += (_, __) => btnUninstall.PerformClick();
         }
 
         private void InitializeComponent()

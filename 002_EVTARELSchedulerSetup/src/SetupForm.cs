@@ -14,6 +14,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using EVTAREL.Scheduler.Models;
 
 namespace EVTAREL.Scheduler.Setup
 {
@@ -59,6 +60,7 @@ namespace EVTAREL.Scheduler.Setup
                 lblStatusDetail.Text = licenseCheck.Message;
                 btnInstall.Enabled = false;
                 btnInstall.BackColor = Color.FromArgb(203, 213, 225);
+                btnRepair.Visible = false;
                 btnUninstall.Visible = _isInstalled;
                 // The accent stripe is painted in the status card's Paint handler from
                 // _statusAccentColor. Changing the field has no visible effect until the card is

@@ -105,6 +105,36 @@ namespace EVTAREL.Scheduler.Services
             return fullId.Substring(0, 8) + "..." + fullId.Substring(fullId.Length - 4);
         }
 
+        /// <summary>SMBIOS system UUID (WMI Win32_ComputerSystemProduct), or a fixed placeholder.</summary>
+        private static string GetSystemUuid()
+        {
+            return ReadFirstWmiValue("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID") ?? "UUID_NOT_AVAILABLE";
+        }
+
+        /// <summary>Processor id (WMI Win32_Processor), or a fixed placeholder.</summary>
+        private static string GetCpuIdentifier()
+        {
+            return ReadFirstWmiValue("SELECT ProcessorId FROM Win32_Processor", "ProcessorId") ?? "CPU_NOT_AVAILABLE";
+        }
+
+        private static string? ReadFirstWmiValue(string query, string property)
+        {
+            try
+            {
+                using (var searcher = new System.Management.ManagementObjectSearcher(query))
+                using (var results = searcher.Get())
+                {
+                    foreach (var obj in results)
+                    {
+                        var value = obj[property]?.ToString()?.Trim();
+                        if (!string.IsNullOrEmpty(value)) return value;
+                    }
+                }
+            }
+            catch { }
+            return null;
+        }
+
         private static string GetWindowsMachineGuid()
         {
             try
