@@ -57,7 +57,7 @@ namespace EVTAREL.Scheduler.Setup
         /// </summary>
         public SetupForm(bool startUninstall) : this()
         {
-            if (startUninstall) Shown += (_, __) => btnUninstall.PerformClick();
+            if (startUninstall) Shown += (_, __) => { if (_isInstalled) BtnUninstall_Click(btnUninstall, EventArgs.Empty); };
         }
 
         private void InitializeComponent()
