@@ -1,0 +1,163 @@
+/*
+ * One test a job of the setup wizard (SET-1 .. SET-7), through SetupForm and InstallerCore as the
+ * program joins them. The form tests need an X display (xvfb-run).
+ */
+using System;
+using System.IO;
+using System.Windows.Forms;
+using EVTAREL.Scheduler.Models;
+using EVTAREL.Scheduler.Setup;
+using Xunit;
+
+namespace EVTAREL.Scheduler.Tests.Setup
+{
+    [Collection("Setup")]
+    public class SetupJobTests
+    {
+        [Fact]
+        public void Set1_FreshMachine_ShowsPackageVersionDefaultFolderAndOptionsOn()
+        {
+            using (new SetupTestBed())
+            using (var form = new SetupForm())
+            {
+                form.Show();
+                Assert.Equal(InstallerCore.DefaultInstallDir, SetupTestBed.Field<TextBox>(form, "txtLocation").Text);
+                Assert.StartsWith($"Package: v{LicenseConstants.CurrentVersion} (Build {LicenseConstants.CurrentBuildId})",
+                    SetupTestBed.Field<Label>(form, "lblVersionDiff").Text);
+                Assert.True(SetupTestBed.Field<CheckBox>(form, "chkAutoStartDiscuss").Checked);
+                Assert.True(SetupTestBed.Field<CheckBox>(form, "chkCreateDesktopShortcut").Checked);
+                Assert.False(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
+            }
+        }
+
+        [Fact]
+        public void Set2_ChosenFolderIsNormalizedAndBecomesTheInstallDir()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                var chosen = InstallerCore.NormalizeAndValidateInstallDir(" " + bed.InstallDir + Path.DirectorySeparatorChar + " ");
+                Assert.Equal(bed.InstallDir, chosen);
+
+                InstallerCore.Install(null, false, false, false, chosen);
+                Assert.Equal(chosen, InstallerCore.InstallDir);
+            }
+        }
+
+        [Fact]
+        public void Set3_InstallPlacesFilesAndEntries_AndSecondStartShowsInstalled()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                int lastPct = -1;
+                InstallerCore.Install((pct, msg) => lastPct = pct, false, true, false, bed.InstallDir);
+
+                Assert.Equal(100, lastPct);
+                foreach (var f in SetupTestBed.PayloadFiles)
+                    Assert.True(File.Exists(Path.Combine(bed.InstallDir, f)), f);
+                Assert.True(File.Exists(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.Setup.exe")));
+                Assert.Equal(3, SetupTestBed.RegValue(InstallerCore.AddInKeyPath, "LoadBehavior"));
+                Assert.Equal(new Uri(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.vsto")).AbsoluteUri + "|vstolocal",
+                    SetupTestBed.RegValue(InstallerCore.AddInKeyPath, "Manifest"));
+                Assert.Equal(bed.InstallDir, SetupTestBed.RegValue(InstallerCore.UninstallKeyPath, "InstallLocation"));
+                Assert.EndsWith("--minimized", (string)SetupTestBed.RegValue(InstallerCore.RunKeyPath, InstallerCore.DiscussRunValueName));
+
+                using (var form = new SetupForm())
+                {
+                    form.Show();
+                    Assert.Equal(bed.InstallDir, SetupTestBed.Field<TextBox>(form, "txtLocation").Text);
+                    Assert.EndsWith("Matches this setup package", SetupTestBed.Field<Label>(form, "lblVersionDiff").Text);
+                    Assert.True(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
+                    Assert.True(SetupTestBed.Field<CheckBox>(form, "chkAutoStartDiscuss").Checked);
+                }
+            }
+        }
+
+        [Fact]
+        public void Set4_RepairRestoresDamagedFilesInTheInstalledFolder()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, true, false, bed.InstallDir);
+                File.WriteAllText(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.dll"), "damaged");
+                File.Delete(Path.Combine(bed.InstallDir, "EVTAREL.Discuss.exe"));
+                InstallerCore.InstallDir = InstallerCore.DefaultInstallDir;
+
+                InstallerCore.Repair(null, false, false);
+
+                Assert.Equal("payload of EVTAREL.Scheduler.dll", File.ReadAllText(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.dll")));
+                Assert.True(File.Exists(Path.Combine(bed.InstallDir, "EVTAREL.Discuss.exe")));
+                Assert.Null(SetupTestBed.RegValue(InstallerCore.RunKeyPath, InstallerCore.DiscussRunValueName));
+            }
+        }
+
+        [Fact]
+        public void Set5_UninstallRemovesFolderEntriesAndShortcut_AndKnowsWhenItRunsFromTheInstallFolder()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, true, false, bed.InstallDir);
+                Directory.CreateDirectory(Path.GetDirectoryName(SetupTestBed.DesktopShortcutPath));
+                File.WriteAllText(SetupTestBed.DesktopShortcutPath, "lnk");
+                Assert.False(InstallerCore.IsRunningFromInstallDir());
+                InstallerCore.SetupExePath = Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.Setup.exe");
+                Assert.True(InstallerCore.IsRunningFromInstallDir());
+                InstallerCore.SetupExePath = Path.Combine(bed.PayloadDir, "EVTAREL.Scheduler.Setup.exe");
+
+                InstallerCore.Uninstall(null);
+
+                Assert.False(Directory.Exists(bed.InstallDir));
+                Assert.False(File.Exists(SetupTestBed.DesktopShortcutPath));
+                Assert.Null(SetupTestBed.RegValue(InstallerCore.AddInKeyPath, "Manifest"));
+                Assert.Null(SetupTestBed.RegValue(InstallerCore.RunKeyPath, InstallerCore.DiscussRunValueName));
+                Assert.False(InstallerCore.GetInstalledVersionInfo().IsInstalled);
+            }
+        }
+
+        [Fact]
+        public void Set6_GatesSeeProjectAndScreencast_AndInstallClosesTheCall()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                Assert.False(InstallerCore.IsProjectRunning());
+                using (var project = bed.StartFakeProcess("WINPROJ"))
+                {
+                    Assert.True(InstallerCore.IsProjectRunning());
+                    project.Kill();
+                    project.WaitForExit();
+                }
+                Assert.False(InstallerCore.IsProjectRunning());
+
+                using (var screencast = bed.StartFakeProcess("EVTAREL.Screencast"))
+                {
+                    Assert.True(InstallerCore.IsDiscussCallOrScreencastActive());
+                    InstallerCore.Install(null, false, false, false, bed.InstallDir);
+                    Assert.True(screencast.HasExited);
+                }
+                Assert.False(InstallerCore.IsDiscussCallOrScreencastActive());
+            }
+        }
+
+        [Fact]
+        public void Set7_LicenceGateFollowsTheBuildDeadline_AndRefusalKeepsOnlyUninstall()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, false, false, bed.InstallDir);
+                var check = LicenseChecker.CheckCanInstall();
+                bool beforeDeadline = DateTime.UtcNow <= LicenseConstants.HardDeadline;
+
+                Assert.False(check.IsDeveloper);
+                Assert.Equal(beforeDeadline, check.Allowed);
+                using (var form = new SetupForm())
+                {
+                    form.Show();
+                    Assert.Equal(beforeDeadline, SetupTestBed.Field<Button>(form, "btnInstall").Enabled);
+                    Assert.Equal(beforeDeadline, SetupTestBed.Field<Button>(form, "btnRepair").Visible);
+                    Assert.True(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
+                    if (!beforeDeadline)
+                        Assert.Equal(LicenseConstants.HardDeadlinePassedMessage, SetupTestBed.Field<Label>(form, "lblStatusDetail").Text);
+                }
+            }
+        }
+    }
+}
