@@ -59,11 +59,12 @@ namespace EVTAREL.Scheduler.Setup
                 {
                     Text = text ?? string.Empty,
                     Location = new Point(76, 24),
-                    AutoSize = true,
-                    MaximumSize = new Size(380, 0),
                     ForeColor = Color.FromArgb(15, 23, 42),
                     UseMnemonic = false
                 };
+                // Sized from the wrapped text: the label's own AutoSize does not wrap under Mono.
+                message.Size = TextRenderer.MeasureText(message.Text, form.Font, new Size(380, 0), TextFormatFlags.WordBreak);
+                message.Width = 380;
                 form.Controls.Add(badge);
                 form.Controls.Add(message);
                 form.Controls.Add(stripe);
@@ -79,7 +80,7 @@ namespace EVTAREL.Scheduler.Setup
                     default: results = new[] { DialogResult.OK }; break;
                 }
 
-                int contentBottom = Math.Max(badge.Bottom, message.Top + message.PreferredSize.Height);
+                int contentBottom = Math.Max(badge.Bottom, message.Bottom);
                 int buttonTop = contentBottom + 22;
                 int x = 476 - 16;
                 for (int i = results.Length - 1; i >= 0; i--)
