@@ -20,9 +20,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using EVTAREL.Scheduler.Models;
-using EVTAREL.Scheduler.Services.Cloud;
 using EVTAREL.Scheduler.Utilities;
-using EVTAREL.Scheduler.Utilities.Json;
 
 namespace EVTAREL.Scheduler.Services
 {

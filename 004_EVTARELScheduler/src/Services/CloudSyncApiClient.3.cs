@@ -18,7 +18,6 @@ using Microsoft.Office.Interop.MSProject;
 using EVTAREL.Scheduler.Utilities;
 using EVTAREL.Scheduler.Models;
 using System.Diagnostics;
-using EVTAREL.Scheduler.Infrastructure.Native;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections;

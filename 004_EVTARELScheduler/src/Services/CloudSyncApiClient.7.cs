@@ -20,7 +20,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Threading.Tasks;
-using EVTAREL.Scheduler.Data;
 using EVTAREL.Scheduler.Utilities;
 
 namespace EVTAREL.Scheduler.Services

@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.MSProject;
 using EVTAREL.Scheduler.Models;
-using EVTAREL.Scheduler.Chat.Data;
 using Task = Microsoft.Office.Interop.MSProject.Task;
 using System.ComponentModel;
 

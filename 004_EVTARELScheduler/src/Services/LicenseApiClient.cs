@@ -14,7 +14,6 @@ using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using EVTAREL.Scheduler.Properties;
 
 namespace EVTAREL.Scheduler.Services
 {

@@ -8,7 +8,6 @@
  * then builds the UI and renders the transcript and suggestions.
  */
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.SubPlanning;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -18,7 +17,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ExcelInterop = Microsoft.Office.Interop.Excel;
 
 namespace EVTAREL.Scheduler.UI
 {

@@ -20,8 +20,6 @@ using Microsoft.Office.Interop.MSProject;
 using EVTAREL.Scheduler.Calculations;
 using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
-using AppTask = EVTAREL.Scheduler.Models.Task;
-using AppCellBounds = EVTAREL.Scheduler.Models.CellBounds;
 
 namespace EVTAREL.Scheduler.UI
 {

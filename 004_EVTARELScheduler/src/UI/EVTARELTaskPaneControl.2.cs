@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.Services.Voice;
 
 namespace EVTAREL.Scheduler.UI
 {

@@ -14,7 +14,6 @@ using System.Drawing.Drawing2D;
 using EVTAREL.Scheduler.Utilities;
 using Microsoft.Office.Interop.MSProject;
 using Microsoft.Office.Core;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.Generic;

@@ -25,7 +25,6 @@ using EVTAREL.Scheduler.Utilities;
 using EVTAREL.Scheduler.Calculations;
 using EVTAREL.Scheduler.Constants;
 using EVTAREL.Scheduler.UI.Theming;
-using EVTAREL.Scheduler.UI.Theming.Icons;
 using System.Globalization;
 using WinFormsTimer = System.Windows.Forms.Timer;
 

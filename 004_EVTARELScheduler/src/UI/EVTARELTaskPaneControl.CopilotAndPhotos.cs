@@ -15,7 +15,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using EVTAREL.Scheduler.UI.Shared;
 using EVTAREL.Scheduler.Utilities;
 using TaskExtensions = EVTAREL.Scheduler.Utilities.TaskExtensions;
 

@@ -15,8 +15,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.MSProject;
 using System.Net.Http;
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.Design;
-using EVTAREL.Scheduler.Utils;
 
 namespace EVTAREL.Scheduler.UI
 {
