@@ -8,7 +8,7 @@ using System;
 
 namespace EVTAREL.Scheduler.Models
 {
-    public static class LicenseConstants
+    public static partial class LicenseConstants
     {
         /// <summary>Hashed machine ids (MachineFingerprintService.GetMachineId) of developer machines.</summary>
         public static readonly string[] DeveloperMachineIds = new string[0];

@@ -32,9 +32,9 @@ namespace EVTAREL.Scheduler.Services
         public static async Task<bool> AcknowledgeFieldProgressAsync(
             string projectFolder,
             List<int> submissionIds,
-            string notes,
-            string serverUrl,
-            string token,
+            string notes = null,
+            string serverUrl = null,
+            string token = null,
             bool allowRetry = true)
         {
             // With nothing to acknowledge, the method returns true without contacting the server.
@@ -109,10 +109,10 @@ namespace EVTAREL.Scheduler.Services
             string revCode,
             int totalTasks,
             int changedTasks,
-            string notes,
-            string targetChannelId,
-            string serverUrl,
-            string token,
+            string notes = null,
+            string targetChannelId = null,
+            string serverUrl = null,
+            string token = null,
             bool allowRetry = true)
         {
             var auth = GetEffectiveAuth();
@@ -197,8 +197,8 @@ namespace EVTAREL.Scheduler.Services
             string projectFolder,
             string revIdOrBackupName,
             string destinationFilePath,
-            string serverUrl,
-            string token,
+            string serverUrl = null,
+            string token = null,
             bool allowRetry = true)
         {
             // This is checked before any auth or network work, so a relative or blank path fails

@@ -28,7 +28,7 @@ namespace EVTAREL.Scheduler.Services
         /// Only a 401 gets special handling here; the body of any other reply goes through the same
         /// parsing and mapping as a successful one.
         /// </summary>
-        public static async Task<FieldProgressResponseDto> GetFieldProgressAsync(string projectFolder, string statusDate, string fileName, bool includeApplied, string serverUrl, string token, bool allowRetry)
+        public static async Task<FieldProgressResponseDto> GetFieldProgressAsync(string projectFolder, string statusDate = null, string fileName = null, bool includeApplied = false, string serverUrl = null, string token = null, bool allowRetry = true)
         {
             var auth = GetEffectiveAuth();
             string normServerUrl = NormalizeServerUrl(serverUrl, auth?.Item1);
@@ -172,7 +172,7 @@ namespace EVTAREL.Scheduler.Services
         /// Returns an empty IceConfigResponseDto when "data" is missing or not an object, and in
         /// that case TtlSeconds keeps its default.
         /// </summary>
-        public static async Task<IceConfigResponseDto> GetIceConfigAsync(string serverUrl, string token, bool allowRetry)
+        public static async Task<IceConfigResponseDto> GetIceConfigAsync(string serverUrl = null, string token = null, bool allowRetry = true)
         {
             var auth = GetEffectiveAuth();
             string normServerUrl = NormalizeServerUrl(serverUrl, auth?.Item1);
@@ -265,7 +265,7 @@ namespace EVTAREL.Scheduler.Services
         /// Unlike the other two calls, this one throws on a failed status instead of parsing the
         /// reply body.
         /// </summary>
-        public static async Task<CloudHistoryResultDto> GetProjectHistoryAsync(string projectFolder, string serverUrl, string token, bool allowRetry)
+        public static async Task<CloudHistoryResultDto> GetProjectHistoryAsync(string projectFolder, string serverUrl = null, string token = null, bool allowRetry = true)
         {
             var auth = GetEffectiveAuth();
             string normServerUrl = NormalizeServerUrl(serverUrl, auth?.Item1);

@@ -252,7 +252,7 @@ namespace EVTAREL.Scheduler.Services
         /// <summary>
         /// Get team members, optionally scoped to a project folder
         /// </summary>
-        public static async Task<List<TeamMemberDto>> GetTeamMembersAsync(string serverUrl = null, string token = null, string projectFolder = null, bool forceRefresh = false)
+        public static async Task<List<TeamMemberDto>> GetTeamMembersAsync(string projectFolder = null, string serverUrl = null, string token = null, bool forceRefresh = false)
         {
             var auth = GetEffectiveAuth();
             var effServerUrl = ResolveApiBaseUrl(serverUrl, auth?.Item1);

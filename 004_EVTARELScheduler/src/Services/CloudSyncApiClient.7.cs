@@ -508,7 +508,7 @@ namespace EVTAREL.Scheduler.Services
         /// file; otherwise returns whether the server answered with a success status. Network
         /// exceptions are not caught here and reach the caller.
         /// </summary>
-        public static async Task<bool> RejectFieldProgressAsync(string scheduleFile, string statusDateIso, List<int> submissionIds, string notes, string serverUrl, string token, bool allowRetry = true)
+        public static async Task<bool> RejectFieldProgressAsync(string scheduleFile, string statusDateIso, List<int> submissionIds, string notes, string serverUrl = null, string token = null, bool allowRetry = true)
         {
             if (submissionIds == null || submissionIds.Count == 0 || string.IsNullOrWhiteSpace(scheduleFile))
             {

@@ -45,7 +45,7 @@ namespace EVTAREL.Scheduler.Services
         /// constant is returned instead of null once every match fails. allowInteractivePrompt is
         /// only passed on to GetProjectsAsync.
         /// </summary>
-        public static async Task<string> ResolveProjectFolderAsync(string fileNameOrPath, Microsoft.Office.Interop.MSProject.Project project = null, bool allowHeuristicMatch = false, bool allowInteractivePrompt = true)
+        public static async Task<string> ResolveProjectFolderAsync(string fileNameOrPath, Microsoft.Office.Interop.MSProject.Project project = null, bool allowInteractivePrompt = false, bool allowHeuristicMatch = true)
         {
             // With neither a path nor a project there is nothing to identify. A project alone is
             // enough, since only the embedded metadata step needs it.

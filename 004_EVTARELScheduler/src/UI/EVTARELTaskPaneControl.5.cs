@@ -253,7 +253,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     // The saved folder is reused when present; otherwise it is resolved with
                     // promptIfUnknown false, so a background refresh never opens a dialog.
-                    var resolved = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, project, promptIfUnknown: false, true);
+                    var resolved = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, project, allowInteractivePrompt: false, allowHeuristicMatch: true);
                     folderName = resolved;
                 }
 
@@ -539,7 +539,7 @@ namespace EVTAREL.Scheduler.UI
                     // The current folder is resolved the same way the refresh does it, without a
                     // prompt, and falls back to Individual so exactly one menu item can be
                     // checked.
-                    currentFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, proj, promptIfUnknown: false, true);
+                    currentFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, proj, allowInteractivePrompt: false, allowHeuristicMatch: true);
                 }
                 if (string.IsNullOrWhiteSpace(currentFolder)) currentFolder = "Individual";
 

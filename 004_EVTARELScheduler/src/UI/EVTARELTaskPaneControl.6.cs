@@ -13,7 +13,6 @@ using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using EVTAREL.Scheduler.Utilities;
 using Microsoft.Office.Interop.MSProject;
-using Microsoft.Office.Core;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.Generic;

@@ -538,7 +538,7 @@ namespace EVTAREL.Scheduler.UI
                 string activeProjName = string.IsNullOrWhiteSpace(_project?.FullName) ? (_project?.Name ?? "") : _project.FullName;
                 // The lookup name is the full path when it is set, otherwise the project name or
                 // an empty string; the returned folder name alone decides the preselection.
-                string resolvedFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(activeProjName, _project, strict: false, forcePromptIfAmbiguous: true);
+                string resolvedFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(activeProjName, _project, allowInteractivePrompt: true, allowHeuristicMatch: true);
                 
                 // Select resolved project if active file is from a registered project
                 int matchIndex = -1;
