@@ -16,7 +16,7 @@ namespace Microsoft.Office.Interop.MSProject
         internal readonly List<Table> TableList = new List<Table>();
         internal readonly List<string> ViewNames = new List<string> { "Gantt Chart", "Tracking Gantt", "Task Usage" };
         internal readonly Dictionary<string, string> ViewTables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        internal readonly DocumentProperties Properties = new DocumentProperties();
+        internal readonly DocumentProperties Properties;
         internal readonly Dictionary<PjField, CustomField> CustomFields = new Dictionary<PjField, CustomField>();
         internal readonly Dictionary<Tuple<int, string>, CellFormat> CellFormats = new Dictionary<Tuple<int, string>, CellFormat>();
         internal readonly Task SummaryTask;
@@ -32,6 +32,7 @@ namespace Microsoft.Office.Interop.MSProject
         internal Project(ApplicationClass app)
         {
             App = app;
+            Properties = new DocumentProperties(this);
             SummaryTask = new Task(this) { uniqueId = 0, outlineLevel = 0 };
             CalendarList.Add(Calendar.CreateStandard(this, "Standard"));
             TableList.Add(new Table("Entry", new[] { "ID", "Name", "Duration", "Start", "Finish", "Predecessors", "Resource Names" }));
@@ -507,6 +508,12 @@ namespace Microsoft.Office.Interop.MSProject
     public class DocumentProperties : IEnumerable
     {
         internal readonly List<DocumentProperty> Items = new List<DocumentProperty>();
+        private readonly Project _project;
+
+        internal DocumentProperties(Project project)
+        {
+            _project = project;
+        }
 
         public int Count => Items.Count;
 
@@ -526,7 +533,8 @@ namespace Microsoft.Office.Interop.MSProject
         {
             if (Items.Any(p => string.Equals(p.Name, Name, StringComparison.OrdinalIgnoreCase)))
                 throw new ArgumentException("A property named " + Name + " exists.");
-            var property = new DocumentProperty { Name = Name, Value = Value };
+            var property = new DocumentProperty(_project) { Name = Name };
+            property.Value = Value;
             Items.Add(property);
             return property;
         }
@@ -536,7 +544,24 @@ namespace Microsoft.Office.Interop.MSProject
 
     public class DocumentProperty
     {
+        private readonly Project _project;
+        private object _value;
+
+        internal DocumentProperty(Project project)
+        {
+            _project = project;
+        }
+
         public string Name { get; set; }
-        public object Value { get; set; }
+
+        public object Value
+        {
+            get => _value;
+            set
+            {
+                _value = value;
+                if (_project != null && !_project.Loading) _project.Saved = false;
+            }
+        }
     }
 }

@@ -32,6 +32,7 @@ namespace Microsoft.Office.Interop.MSProject
 
             var project = new Project(app) { Loading = true, FilePath = path };
             project.Title = Attr(root, "title") ?? Path.GetFileNameWithoutExtension(path);
+            project.SummaryTask.name = project.Title;
             project.HoursPerDay = Num(root, "hoursPerDay") ?? 8;
             project.StartDate = Date(root, "start") ?? DateTime.Today;
             project.Status = Date(root, "statusDate");
@@ -77,7 +78,7 @@ namespace Microsoft.Office.Interop.MSProject
 
             foreach (var p in root.Elements("Properties").Elements("Property"))
             {
-                project.Properties.Items.Add(new DocumentProperty { Name = Attr(p, "name"), Value = Attr(p, "value") ?? string.Empty });
+                project.Properties.Items.Add(new DocumentProperty(project) { Name = Attr(p, "name"), Value = Attr(p, "value") ?? string.Empty });
             }
 
             foreach (var t in root.Elements("Tables").Elements("Table"))
@@ -160,7 +161,7 @@ namespace Microsoft.Office.Interop.MSProject
         internal static void Save(Project project, string path)
         {
             var root = new XElement("Project",
-                new XAttribute("title", project.Title),
+                new XAttribute("title", string.IsNullOrEmpty(project.SummaryTask.name) ? project.Title : project.SummaryTask.name),
                 new XAttribute("start", project.StartDate.ToString(StartFormat(project.StartDate), CultureInfo.InvariantCulture)),
                 new XAttribute("hoursPerDay", project.HoursPerDay.ToString(CultureInfo.InvariantCulture)),
                 new XAttribute("calendar", project.ProjectCalendarName));
