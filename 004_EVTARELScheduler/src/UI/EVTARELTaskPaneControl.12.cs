@@ -19,6 +19,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Drawing.Drawing2D;
 using System.Threading.Tasks;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.Utilities;
 using ClosedXML.Excel;

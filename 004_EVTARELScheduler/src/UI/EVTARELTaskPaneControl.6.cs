@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Linq;
 using System.Text.RegularExpressions;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.UI;
 using Task = System.Threading.Tasks.Task;

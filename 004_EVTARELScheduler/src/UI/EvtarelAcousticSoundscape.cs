@@ -15,6 +15,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using EVTAREL.Scheduler.Models;
+using EvtarelAcousticCue = EVTAREL.Scheduler.Services.EvtarelAcousticCue;
 using SettingsService = EVTAREL.Scheduler.Services.SettingsService;
 
 namespace EVTAREL.Scheduler.UI

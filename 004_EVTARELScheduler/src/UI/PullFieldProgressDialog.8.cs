@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 
 namespace EVTAREL.Scheduler.UI

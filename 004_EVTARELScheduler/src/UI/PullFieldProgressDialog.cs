@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.MSProject;
 using System.Net.Http;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 
 namespace EVTAREL.Scheduler.UI
