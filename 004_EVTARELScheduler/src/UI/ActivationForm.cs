@@ -470,11 +470,11 @@ namespace EVTAREL.Scheduler.UI
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
 
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 layoutBottomButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             ResumeLayout(false);
             PerformLayout();

@@ -531,12 +531,12 @@ namespace EVTAREL.Scheduler.UI
                 layoutBottom();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 WinFormsDpiHelper.ScaleDataGridView(gridActions);
                 layoutBottom();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
             ResumeLayout(false);
             PerformLayout();
             layoutBottom();

@@ -239,7 +239,7 @@ namespace EVTAREL.Scheduler.UI
             pnlBottom.SizeChanged += delegate(object s, EventArgs e) { layoutBottomButtons(); };
             Controls.Add(pnlBody); Controls.Add(pnlBottom); Controls.Add(pnlHeader);
             Load += delegate(object s, EventArgs e) { WinFormsDpiHelper.ScaleListViewColumns(lstRevisions); WinFormsDpiHelper.ScaleListViewColumns(lstBackups); layoutBody(); layoutBottomButtons(); WinFormsDpiHelper.FitFormToWorkingArea(this, true); };
-            DpiChanged += delegate(object s, DpiChangedEventArgs e) { WinFormsDpiHelper.ScaleListViewColumns(lstRevisions); WinFormsDpiHelper.ScaleListViewColumns(lstBackups); layoutBody(); layoutBottomButtons(); WinFormsDpiHelper.FitFormToWorkingArea(this, true); };
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) => { WinFormsDpiHelper.ScaleListViewColumns(lstRevisions); WinFormsDpiHelper.ScaleListViewColumns(lstBackups); layoutBody(); layoutBottomButtons(); WinFormsDpiHelper.FitFormToWorkingArea(this, true); });
 
             ResumeLayout(false); PerformLayout(); layoutBody(); layoutBottomButtons();
         }

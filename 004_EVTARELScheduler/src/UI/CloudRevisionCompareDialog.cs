@@ -707,7 +707,7 @@ namespace EVTAREL.Scheduler.UI
                 ApplyResponsiveKpis();
             }
             Load += (s, e) => ApplyDpiScaling();
-            DpiChanged += (s, e) => ApplyDpiScaling();
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) => ApplyDpiScaling());
 
             ResumeLayout(false);
             PerformLayout();

@@ -386,7 +386,7 @@ namespace EVTAREL.Scheduler.UI
                 WinFormsDpiHelper.FitFormToWorkingArea(this, preserveCentre: true);
                 updateCategoriesHeight();
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 WinFormsDpiHelper.ScaleDataGridView(gridCategories);
                 WinFormsDpiHelper.ScaleDataGridView(gridTasks);
@@ -394,7 +394,7 @@ namespace EVTAREL.Scheduler.UI
                 layoutChrome();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, preserveCentre: true);
                 updateCategoriesHeight();
-            };
+            });
 
             ResumeLayout(false);
             PerformLayout();

@@ -321,12 +321,12 @@ namespace EVTAREL.Scheduler.UI
                 };
                 // Scaled gaps change with DPI, so a monitor change needs the same relayout and
                 // refit as Load.
-                DpiChanged += (s, e) =>
+                WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
                 {
                     layoutTop();
                     layoutBot();
                     WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-                };
+                });
 
                 ResumeLayout(false);
                 PerformLayout();

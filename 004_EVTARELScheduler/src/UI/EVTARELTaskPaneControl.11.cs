@@ -415,12 +415,12 @@ namespace EVTAREL.Scheduler.UI
                     LayoutDrawerComposer();
                     WinFormsDpiHelper.FitFormToWorkingArea(this, preferSizeToContent: true);
                 };
-                DpiChanged += (s, e) =>
+                WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
                 {
                     layoutHeader();
                     LayoutDrawerComposer();
                     WinFormsDpiHelper.FitFormToWorkingArea(this, preferSizeToContent: true);
-                };
+                });
                 ResumeLayout(false);
                 PerformLayout();
 

@@ -491,11 +491,11 @@ namespace EVTAREL.Scheduler.UI
                 layoutBottomButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 layoutBottomButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             this.ResumeLayout(false);
             this.PerformLayout();

@@ -535,13 +535,13 @@ namespace EVTAREL.Scheduler.UI
                 LayoutToolbarRow();
             };
             this.Load += (s, e) => LayoutToolbarRow();
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 LayoutToolbarRow();
                 AdjustColumns();
                 if (gridProgress != null)
                     gridProgress.Refresh();
-            };
+            });
 
             this.ResumeLayout(false);
             this.PerformLayout();

@@ -211,7 +211,7 @@ namespace EVTAREL.Scheduler.UI
             WinFormsDpiHelper.FitFormToWorkingArea(this, keepLocationWhenPossible: true);
         }
 
-        private void PullFieldProgressDialog_DpiChanged(object s, DpiChangedEventArgs e)
+        private void PullFieldProgressDialog_DpiChanged(object s, EventArgs e)
         {
             WinFormsDpiHelper.ScaleDataGridView(gridProgress);
             WinFormsDpiHelper.ScaleComboBox(cboProjects, 0, 350, 0);

@@ -218,11 +218,11 @@ namespace EVTAREL.Scheduler.UI
                 btnCancel.Location = new Point(btnRedeem.Left - gap - btnCancel.Width, buttonY);
             };
             this.SizeChanged += (s, e) => layoutButtons();
-            this.DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 layoutButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, keepCentered: true);
-            };
+            });
             this.Load += (s, e) =>
             {
                 layoutButtons();

@@ -443,7 +443,7 @@ namespace EVTAREL.Scheduler.UI
 
             // When the DPI changes, fonts are scaled with overrides keyed by name, matched
             // case-insensitively, and then the whole control tree is rescaled.
-            this.DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 WinFormsDpiHelper.ScaleControlFonts(
                     this,
@@ -454,7 +454,7 @@ namespace EVTAREL.Scheduler.UI
                         { "ProgressGridRowHeader", new Font("Segoe UI", 7.5F, FontStyle.Bold, GraphicsUnit.Point, 0) }
                     });
                 WinFormsDpiHelper.RescaleControlTree(this);
-            };
+            });
         }
 
         private void SCurveForm_Shown(object? sender, EventArgs e)

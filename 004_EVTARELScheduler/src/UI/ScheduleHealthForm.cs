@@ -216,11 +216,11 @@ namespace EVTAREL.Scheduler.UI
                 ScaleIssueGrid();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 ScaleIssueGrid();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             ResumeLayout(false);
             PerformLayout();

@@ -219,10 +219,10 @@ namespace EVTAREL.Scheduler.UI
             {
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            this.DpiChanged += delegate
+            WinFormsDpiHelper.SubscribeDpiChanged(this, delegate
             {
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             this.ResumeLayout(false);
             this.PerformLayout();

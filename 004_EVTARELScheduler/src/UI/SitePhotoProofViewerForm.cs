@@ -316,12 +316,12 @@ namespace EVTAREL.Scheduler.UI
                 layoutBottom();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, centerOnScreen: true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 layoutHeader();
                 layoutBottom();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, centerOnScreen: true);
-            };
+            });
 
             this.ResumeLayout(false);
             this.PerformLayout();
