@@ -6,7 +6,7 @@
  * with allowRetry set, the call asks LicenseService to handle it; if that succeeds, it re-reads
  * the auth state and calls itself with allowRetry false, so there is at most one retry. Replies
  * are parsed by the shared _serializer into dictionaries and copied field by field into DTOs, with
- * defaults for absent keys; history hands its dictionary to CloudHistoryResultMapper instead.
+ * defaults for absent keys; history hands its dictionary to CloudHistoryParser instead.
  */
 using System;
 using System.Collections;
@@ -293,7 +293,7 @@ namespace EVTAREL.Scheduler.Services
 
                 // projectFolder is passed along with the parsed reply, presumably so the mapper
                 // has a value when the reply omits it, as the field-progress path does.
-                return CloudHistoryResultMapper.From(_serializer.Deserialize<Dictionary<string, object>>(txt), projectFolder);
+                return CloudHistoryParser.ParseHistory(_serializer.Deserialize<Dictionary<string, object>>(txt), projectFolder);
             }
         }
         #endregion
