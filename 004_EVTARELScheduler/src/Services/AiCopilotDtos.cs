@@ -102,7 +102,7 @@ namespace EVTAREL.Scheduler.Services
         }
 
         /// <summary>The value of the first of the keys that is present and not null.</summary>
-        public object GetRaw(string[] keys)
+        public object GetRaw(params string[] keys)
         {
             if (Data == null || keys == null) return null;
             foreach (var key in keys)
@@ -116,7 +116,7 @@ namespace EVTAREL.Scheduler.Services
             return null;
         }
 
-        public string GetString(string[] keys)
+        public string GetString(params string[] keys)
         {
             var raw = GetRaw(keys);
             if (raw == null) return null;
@@ -125,7 +125,7 @@ namespace EVTAREL.Scheduler.Services
                 : raw.ToString();
         }
 
-        public double? GetDouble(string[] keys)
+        public double? GetDouble(params string[] keys)
         {
             return AiValueParser.ToNullableDouble(GetRaw(keys));
         }

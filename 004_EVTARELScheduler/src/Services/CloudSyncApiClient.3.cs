@@ -53,7 +53,7 @@ namespace EVTAREL.Scheduler.Services
                 "v2|{0}|{1}|{2}|{3}",
                 authKey,
                 photo.Source ?? string.Empty,
-                photo.Id ?? string.Empty,
+                photo.id?.ToString() ?? string.Empty,
                 photo.Url ?? string.Empty);
 
             // A new Bitmap copy is returned, so the caller can dispose its image without disposing

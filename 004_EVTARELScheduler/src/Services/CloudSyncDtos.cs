@@ -222,7 +222,7 @@ namespace EVTAREL.Scheduler.Services
     /// <summary>A site photo of a submission: a URL to fetch, or an inline thumbnail.</summary>
     public class FieldProgressPhotoDto
     {
-        public string Id { get; set; }
+        public int Id { get; set; }
         public string Source { get; set; }
         public string Url { get; set; }
         public string ThumbnailBase64 { get; set; }
@@ -235,11 +235,11 @@ namespace EVTAREL.Scheduler.Services
         public string url { get => Url; set => Url = value; }
         public string photoUrl { get => Url; set => Url = value; }
 
-        /// <summary>The numeric id, when Id holds one.</summary>
+        /// <summary>The id under the older routes' name; null when the photo has none.</summary>
         public int? id
         {
-            get { int v; return int.TryParse(Id, out v) ? v : (int?)null; }
-            set { Id = value?.ToString(); }
+            get { return Id != 0 ? Id : (int?)null; }
+            set { Id = value ?? 0; }
         }
     }
 
@@ -258,9 +258,9 @@ namespace EVTAREL.Scheduler.Services
     public class CloudCutoffPointDto
     {
         public string CutoffDate { get; set; }
-        public DateTime Date { get; set; }
-        public double ActualPercent { get; set; }
-        public double PlannedPercent { get; set; }
+        public DateTime? Date { get; set; }
+        public double? ActualPercent { get; set; }
+        public double? PlannedPercent { get; set; }
         public string VarianceText { get; set; }
         public string StatusText { get; set; }
         public string StatusColor { get; set; }

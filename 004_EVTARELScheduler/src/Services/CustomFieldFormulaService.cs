@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using EVTAREL.Scheduler.Models;
 using Task = Microsoft.Office.Interop.MSProject.Task;
 using System.ComponentModel;

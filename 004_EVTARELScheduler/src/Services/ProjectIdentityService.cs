@@ -13,6 +13,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 
 namespace EVTAREL.Scheduler.Services
 {

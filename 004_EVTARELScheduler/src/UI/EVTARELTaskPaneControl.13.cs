@@ -25,6 +25,7 @@ using System.Windows.Forms;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using EVTAREL.Scheduler.Calculations;
 using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;

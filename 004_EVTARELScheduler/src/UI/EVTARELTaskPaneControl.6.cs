@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using EVTAREL.Scheduler.Utilities;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.Generic;

@@ -6,6 +6,7 @@
  * partial failure and reloads the list, the dashboard and the pending badge.
  */
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using EVTAREL.Scheduler.Services;
 using System;
 using System.Drawing;

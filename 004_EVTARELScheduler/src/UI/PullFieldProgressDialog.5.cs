@@ -10,6 +10,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using Task = System.Threading.Tasks.Task;
 using EVTAREL.Scheduler.Services;
 

@@ -9,6 +9,8 @@
  * indexes are rebuilt.
  */
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.Utilities;
 using System;

@@ -16,6 +16,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.Utilities;
 
@@ -436,7 +438,7 @@ namespace EVTAREL.Scheduler.UI
                         // earlier rows' edits in place.
                         if (appliedCount % 20 == 0)
                         {
-                            Application.DoEvents();
+                            System.Windows.Forms.Application.DoEvents();
                             if (!IsOriginalProjectActive())
                             {
                                 throw new InvalidOperationException("The active schedule changed. Reopen Pull Field Progress for the intended schedule.");
@@ -699,7 +701,7 @@ namespace EVTAREL.Scheduler.UI
                                     processedTasks++;
                                     if (processedTasks % 20 == 0)
                                     {
-                                        Application.DoEvents();
+                                        System.Windows.Forms.Application.DoEvents();
                                         if (!IsOriginalProjectActive())
                                         {
                                             throw new InvalidOperationException("The active schedule changed. Reopen Pull Field Progress for the intended schedule.");
