@@ -7,6 +7,7 @@ internal static class zl
 {
     internal static class aox
     {
+        internal static string @in() => throw HiddenString.NotDecoded();
         internal static string BD() => throw HiddenString.NotDecoded();
         internal static string Bc() => throw HiddenString.NotDecoded();
         internal static string Bd() => throw HiddenString.NotDecoded();

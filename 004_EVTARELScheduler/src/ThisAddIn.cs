@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.UI;
+using EVTAREL.Scheduler.Utilities;
 using MSProject = Microsoft.Office.Interop.MSProject;
 
 namespace EVTAREL.Scheduler

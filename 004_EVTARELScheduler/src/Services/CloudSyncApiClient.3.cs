@@ -78,9 +78,9 @@ namespace EVTAREL.Scheduler.Services
                     byte[] bytes = Convert.FromBase64String(raw);
                     using (var ms = new MemoryStream(bytes))
                     {
-                        // Decoding and storing under cacheKey are left to CacheDecodedPhoto, whose
+                        // Decoding and storing under cacheKey are left to PutIntoPhotoCache, whose
                         // result is returned as the photo; the same helper ends the download path.
-                        return CacheDecodedPhoto(cacheKey, ms);
+                        return PutIntoPhotoCache(cacheKey, ms);
                     }
                 }
                 catch { }
@@ -148,7 +148,7 @@ namespace EVTAREL.Scheduler.Services
                         // Rewinds the buffer so decoding starts at the first byte written, not at
                         // the end where the writes left the position.
                         ms.Position = 0;
-                        return CacheDecodedPhoto(cacheKey, ms);
+                        return PutIntoPhotoCache(cacheKey, ms);
                     }
                 }
             }
@@ -165,7 +165,7 @@ namespace EVTAREL.Scheduler.Services
         /// Matches by folder path only: the schedule's folder is resolved from its FullName and
         /// compared with each authorized project's Folder.
         /// </summary>
-        private static async Task<CloudProjectDto> FindProjectForSchedulerProjectAsync(Microsoft.Office.Interop.MSProject.Project project, List<CloudProjectDto> authorizedProjects)
+        internal static async Task<CloudProjectDto> FindProjectForSchedulerProjectAsync(Microsoft.Office.Interop.MSProject.Project project, List<CloudProjectDto> authorizedProjects)
         {
             // A null project or an empty list returns before the folder lookup does any work.
             if (project == null || authorizedProjects.Count == 0) return null;

@@ -35,6 +35,34 @@ namespace EVTAREL.Scheduler.Services
         public string Sha256 { get; set; }
         public string LastMatchedAtUtc { get; set; }
         public string Source { get; set; }
+
+        // Custom document properties stamped into the schedule, and the Text30 fallback prefix.
+        public const string EmbeddedKey = "EVTAREL_ProjectFolder";
+        public const string EmbeddedIdKey = "EVTAREL_ProjectId";
+        public const string EmbeddedCodeKey = "EVTAREL_ProjectCode";
+        public const string EmbeddedRevKey = "EVTAREL_RevCode";
+        public const string EmbeddedDateKey = "EVTAREL_StampedAtUtc";
+        public const string EmbeddedFallbackPrefix = "EVTAREL_Folder=";
+        public const string SourceEmbedded = "embedded";
+        public const string DateFormat = "o";
+
+        // Keys of the local mapping cache file; the short forms are read too.
+        public const string CacheVersionKey = "version";
+        public const string CacheCollectionKey = "mappings";
+        public const string CacheFolderKey = "projectFolder";
+        public const string CacheFolderKeyShort = "folder";
+        public const string CacheIdKey = "projectId";
+        public const string CacheIdShortKey = "id";
+        public const string CacheCodeKey = "projectCode";
+        public const string CacheCodeShortKey = "code";
+        public const string CacheRevKey = "activeRevCode";
+        public const string CacheRevShortKey = "rev";
+        public const string CacheShaKey = "sha256";
+        public const string CacheShaShortKey = "sha";
+        public const string CacheDateKey = "lastMatchedAtUtc";
+        public const string CacheDateShortKey = "at";
+        public const string CacheSourceKey = "source";
+        public const string CacheSourceShortKey = "src";
     }
 
     public static partial class CloudSyncApiClient

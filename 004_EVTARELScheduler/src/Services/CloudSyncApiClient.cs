@@ -20,6 +20,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using EVTAREL.Scheduler.Models;
 
 namespace EVTAREL.Scheduler.Services
 {

@@ -81,6 +81,7 @@ namespace EVTAREL.Scheduler.Services
         public string ProjectFolder { get; set; }
         public string ActiveSchedule { get; set; }
         public string RevisionCode { get; set; }
+        public int http_status { get; set; }
 
         [ScriptIgnore]
         public bool Success { get => success; set => success = value; }
@@ -139,6 +140,7 @@ namespace EVTAREL.Scheduler.Services
         public string ConfidentialJson { get; set; }
         public List<FieldProgressAttachmentDto> Attachments { get; set; } = new List<FieldProgressAttachmentDto>();
         public int PhotoCount { get; set; }
+        public List<object> WorkActions { get; set; }
     }
 
     public class FieldProgressAttachmentDto

@@ -17,7 +17,12 @@ namespace EVTAREL.Scheduler.Services
         ValidTrial,
         ExpiredTrial,
         ClockRollbackTampered,
-        HardDeadlinePassed
+        HardDeadlinePassed,
+
+        // The names LicenseService and LicenseInfo use for the same states.
+        Developer = DeveloperPermanent,
+        ValidServerLicense = ActiveServerLicense,
+        ValidGracePeriod = GracePeriodServerLicense
     }
 
     /// <summary>

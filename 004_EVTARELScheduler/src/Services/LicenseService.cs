@@ -40,6 +40,9 @@ namespace EVTAREL.Scheduler.Services
 
         public static string GetLicenseFilePath() => SuiteSessionVault.LegacyLicenseFilePath;
 
+        /// <summary>The signed-in suite user of the vault, or empty when nobody is signed in.</summary>
+        public static string GetDesktopUsername() => SuiteSessionVault.Read()?.Username ?? string.Empty;
+
         private static string TryExtractTokenSubject(string token)
         {
             if (string.IsNullOrWhiteSpace(token))
@@ -86,14 +89,14 @@ namespace EVTAREL.Scheduler.Services
                         safeServerUrl,
                         LicenseConstants.ProductIdDesktop,
                         out updated,
-                        desktopLicenseToken: token,
-                        clearDesktopToken: true,
+                        newDesktopLicenseToken: token,
+                        updateDesktopSeat: true,
                         desktopSeatStatus: LicenseConstants.DesktopSeatActive,
                         desktopSeatErrorCode: string.Empty,
                         desktopSeatMessage: LicenseConstants.ActiveMessage,
-                        companyName: tokenCompany,
+                        desktopCompanyName: tokenCompany,
                         role: tokenRole,
-                        licenseType: tokenPlanTier);
+                        planTier: tokenPlanTier);
                     CloudSyncApiClient.InvalidateProjectsCache();
                     return;
                 }
@@ -585,8 +588,8 @@ namespace EVTAREL.Scheduler.Services
                     serverUrl,
                     LicenseConstants.ProductIdDesktop,
                     out _,
-                    desktopLicenseToken: String.Empty,
-                    clearDesktopToken: true,
+                    newDesktopLicenseToken: String.Empty,
+                    updateDesktopSeat: true,
                     desktopSeatStatus: LicenseConstants.DesktopSeatLicenseRevoked,
                     desktopSeatErrorCode: refreshResult.DesktopSeatErrorCode ?? LicenseConstants.CodeSeatRemoved,
                     desktopSeatMessage: refreshResult.DesktopSeatMessage ?? refreshResult.ErrorMessage ?? LicenseConstants.RevokedVaultMessageDefault);
@@ -634,18 +637,18 @@ namespace EVTAREL.Scheduler.Services
                 serverUrl,
                 LicenseConstants.ProductIdDesktop,
                 out rotatedRecord,
-                accessToken: refreshResult.AccessToken,
-                refreshToken: refreshResult.RefreshToken,
-                desktopLicenseToken: tokenToPersist,
+                newAccessToken: refreshResult.AccessToken,
+                newRefreshToken: refreshResult.RefreshToken,
+                updateDesktopSeat: true, newDesktopLicenseToken: tokenToPersist,
                 desktopSeatStatus: !String.IsNullOrWhiteSpace(tokenToPersist) ? LicenseConstants.DesktopSeatActive : (refreshResult.DesktopSeatStatus ?? LicenseConstants.DesktopSeatSignedOut),
                 desktopSeatErrorCode: !String.IsNullOrWhiteSpace(tokenToPersist) ? String.Empty : (refreshResult.DesktopSeatErrorCode ?? String.Empty),
                 desktopSeatMessage: !String.IsNullOrWhiteSpace(tokenToPersist) ? LicenseConstants.ActiveMessage : (refreshResult.DesktopSeatMessage ?? String.Empty),
-                companyName: refreshResult.CompanyName,
-                seatDisplay: refreshResult.SeatDisplay,
-                maxDevices: refreshResult.MaxDevices > 0 ? (int?)refreshResult.MaxDevices : null,
+                desktopCompanyName: refreshResult.CompanyName,
+                desktopSeatDisplay: refreshResult.SeatDisplay,
+                desktopMaxDevices: refreshResult.MaxDevices > 0 ? (int?)refreshResult.MaxDevices : null,
                 role: refreshResult.Role,
                 userId: refreshResult.UserId > 0 ? (int?)refreshResult.UserId : null,
-                licenseType: refreshResult.PlanTier,
+                planTier: refreshResult.PlanTier,
                 chatTranslationAllowed: refreshResult.UsedLegacyFallback ? (bool?)null : (bool?)refreshResult.ChatTranslationAllowed,
                 chatTranslationTier: refreshResult.ChatTranslationTier)
                 || rotatedRecord == null)
@@ -693,8 +696,8 @@ namespace EVTAREL.Scheduler.Services
                             serverUrl,
                             LicenseConstants.ProductIdDesktop,
                             out _,
-                            desktopLicenseToken: String.Empty,
-                            clearDesktopToken: true,
+                            newDesktopLicenseToken: String.Empty,
+                            updateDesktopSeat: true,
                             desktopSeatStatus: LicenseConstants.DesktopSeatLicenseRevoked,
                             desktopSeatErrorCode: refreshResult.DesktopSeatErrorCode ?? LicenseConstants.CodeSeatRemoved,
                             desktopSeatMessage: refreshResult.DesktopSeatMessage ?? refreshResult.ErrorMessage ?? LicenseConstants.RevokedVaultMessage);
@@ -731,18 +734,18 @@ namespace EVTAREL.Scheduler.Services
                         serverUrl,
                         LicenseConstants.ProductIdDesktop,
                         out rotated,
-                        accessToken: refreshResult.AccessToken,
-                        refreshToken: refreshResult.RefreshToken,
-                        desktopLicenseToken: tokenToPersist,
+                        newAccessToken: refreshResult.AccessToken,
+                        newRefreshToken: refreshResult.RefreshToken,
+                        updateDesktopSeat: true, newDesktopLicenseToken: tokenToPersist,
                         desktopSeatStatus: !string.IsNullOrWhiteSpace(tokenToPersist) ? LicenseConstants.DesktopSeatActive : (refreshResult.DesktopSeatStatus ?? LicenseConstants.DesktopSeatSignedOut),
                         desktopSeatErrorCode: !string.IsNullOrWhiteSpace(tokenToPersist) ? string.Empty : (refreshResult.DesktopSeatErrorCode ?? string.Empty),
                         desktopSeatMessage: !string.IsNullOrWhiteSpace(tokenToPersist) ? LicenseConstants.ActiveMessage : (refreshResult.DesktopSeatMessage ?? string.Empty),
-                        companyName: refreshResult.CompanyName,
-                        seatDisplay: refreshResult.SeatDisplay,
-                        maxDevices: refreshResult.MaxDevices > 0 ? (int?)refreshResult.MaxDevices : null,
+                        desktopCompanyName: refreshResult.CompanyName,
+                        desktopSeatDisplay: refreshResult.SeatDisplay,
+                        desktopMaxDevices: refreshResult.MaxDevices > 0 ? (int?)refreshResult.MaxDevices : null,
                         role: refreshResult.Role,
                         userId: refreshResult.UserId > 0 ? (int?)refreshResult.UserId : null,
-                        licenseType: refreshResult.PlanTier,
+                        planTier: refreshResult.PlanTier,
                         chatTranslationAllowed: refreshResult.UsedLegacyFallback ? (bool?)null : (bool?)refreshResult.ChatTranslationAllowed,
                         chatTranslationTier: refreshResult.ChatTranslationTier))
                     {

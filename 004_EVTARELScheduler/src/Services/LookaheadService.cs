@@ -126,7 +126,7 @@ namespace EVTAREL.Scheduler.Services
                 if (!included) continue;
 
                 // Resolve calendar for this task
-                CalendarData taskCal = SCurveCalculator.GetCalendarForTask(task, defaultCalendar, snapshot.Calendars);
+                CalendarData taskCal = SCurveCalculator.GetTaskCalendar(task, defaultCalendar, snapshot.Calendars);
 
                 actualRatios[i] = ResolveTaskActualRatio(task);
                 durationMinutesArr[i] = ResolveTaskDurationDays(task, taskCal);
@@ -239,7 +239,7 @@ namespace EVTAREL.Scheduler.Services
                 }
 
                 // Resolve calendar for this task
-                CalendarData taskCal = SCurveCalculator.GetCalendarForTask(task, defaultCalendar, snapshot.Calendars);
+                CalendarData taskCal = SCurveCalculator.GetTaskCalendar(task, defaultCalendar, snapshot.Calendars);
 
                 // Use the resolved effective start, or the scheduled start when none was resolved
                 DateTime? effectiveStart = effectiveStarts[i];
@@ -393,7 +393,7 @@ namespace EVTAREL.Scheduler.Services
                     // A summary with no included children is forecast as if it were a detail task,
                     // from its own dates and calendar. Its capacity flag is discarded, so
                     // summaries are never marked as capped.
-                    CalendarData taskCal = SCurveCalculator.GetCalendarForTask(tasks[i], defaultCalendar, snapshot.Calendars);
+                    CalendarData taskCal = SCurveCalculator.GetTaskCalendar(tasks[i], defaultCalendar, snapshot.Calendars);
                     DateTime? effStart = effectiveStarts[i];
                     DateTime start = effStart.HasValue ? effStart.Value : tasks[i].Start.GetValueOrDefault(statusDate);
                     bool isCapacityCapped = false;
@@ -1383,7 +1383,7 @@ namespace EVTAREL.Scheduler.Services
         /// </summary>
         public static double ResolveTaskActualRatio(TaskData task)
         {
-            return SCurveCalculator.GetTaskProgressRatio(task);
+            return SCurveCalculator.GetTaskPlannedDurationMinutes(task);
         }
 
         /// <summary>
@@ -1430,7 +1430,7 @@ namespace EVTAREL.Scheduler.Services
                     if (predTask != null)
                     {
                         validPredsCount++;
-                        double pctComplete = SCurveCalculator.GetTaskProgressRatio(predTask);
+                        double pctComplete = SCurveCalculator.GetTaskPlannedDurationMinutes(predTask);
                         // A predecessor short of 99.99% progress, or finishing after the status
                         // date, makes the whole result false straight away.
                         if (pctComplete < 0.9999)

@@ -363,6 +363,14 @@ namespace EVTAREL.Scheduler.Services
         /// memoized per (path, length, lastWriteTicks) so repeated hashes on a
         /// non-changing file are O(1) instead of doubling IO.
         /// </summary>
+        /// <summary>The SHA-256 of the project's saved file, or null when it has none on disk.</summary>
+        public static string GetActiveFileHash(Project project)
+        {
+            string path = null;
+            try { path = project?.FullName; } catch { }
+            return !string.IsNullOrWhiteSpace(path) && File.Exists(path) ? ComputeSha256(path) : null;
+        }
+
         public static string ComputeSha256(string filePath)
         {
             // Every failure, such as a locked or vanished file, gives null instead of throwing.

@@ -506,7 +506,7 @@ namespace EVTAREL.Scheduler.Services
                     {
                         // A null actual percent is reported as 0 below, so a package with no
                         // actual data reads as not started.
-                        var res = calculator.Calculate(snapshot, scope, statusDate, SCurveFrequency.Weekly, weeklyAnchorDay, monthlyAnchorDay, null, true);
+                        var res = calculator.CalculateInternal(snapshot, scope, statusDate, SCurveFrequency.Weekly, weeklyAnchorDay, monthlyAnchorDay, null, true);
                         scope.PlannedPercent = res.CurrentPlannedPercentAtStatus;
                         scope.ActualPercent = res.CurrentActualPercentAtStatus ?? 0;
                         scope.AheadDelayDays = res.CurrentAheadDelayDays;

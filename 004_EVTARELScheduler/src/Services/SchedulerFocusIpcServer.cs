@@ -316,10 +316,10 @@ namespace EVTAREL.Scheduler.Services
 										applyProjectId),
 									ct,
 									waitForStartedMutation: true).ConfigureAwait(false);
-								// APPLIED, rather than OK, marks a successful progress update to
-								// the client.
+								// OK_SAVED, rather than OK, marks a successful progress update to
+								// the client; the handler's message is "subId|pct|taskName|file".
 								response = applyResult.Item1
-									? "APPLIED|" + applyResult.Item2
+									? "OK_SAVED|" + applyResult.Item2
 									: "ERR|" + Sanitize(applyResult.Item2);
 							}
 						}

@@ -206,8 +206,9 @@ namespace EVTAREL.Scheduler.Services
         }
 
         /// <summary>As MakeRequestAsync, sent once more after a network failure or a 5xx answer.</summary>
-        public static async Task<HttpResponseMessage> MakeRequestWithRetryAsync(Func<HttpClient, Task<HttpResponseMessage>> send)
+        public static async Task<HttpResponseMessage> MakeRequestWithRetryAsync(Func<HttpClient, Task<HttpResponseMessage>> send, bool allowRetry = true)
         {
+            if (!allowRetry) return await MakeRequestAsync(send).ConfigureAwait(false);
             try
             {
                 var response = await MakeRequestAsync(send).ConfigureAwait(false);

@@ -46,6 +46,17 @@ namespace EVTAREL.Scheduler.Services
 
     public static class SuiteAuthCoordinator
     {
+        // Commands and replies of the Scheduler's IPC pipe, as Discuss's SchedulerFocusIpcClient sends and reads them.
+        public const string SchedulerFocusProtocolPrefix = "FOCUS_TASK";
+        public const string SchedulerPingTaskProtocolPrefix = "PING_TASK";
+        public const string SchedulerApplyUpdateProtocolPrefix = "APPLY_VERIFIED_PROGRESS";
+        public const string SchedulerOpenPullProtocolPrefix = "OPEN_PULL_PROGRESS";
+        public const string SchedulerAuthSignedInCommand = "AUTH_SYNC";
+        public const string SchedulerAuthSignedOutCommand = "AUTH_LOGOUT";
+        public const string SchedulerAuthSignedInAck = "OK|AUTH_SYNC";
+        public const string SchedulerAuthSignedOutAck = "OK|AUTH_LOGOUT";
+        public const string SchedulerFocusResultError = "ERR|Request too long.";
+
         /// <summary>
         /// One serializer shared by all calls; it is only used here to turn the logout payload into
         /// JSON.

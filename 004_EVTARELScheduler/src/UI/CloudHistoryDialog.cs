@@ -260,7 +260,7 @@ namespace EVTAREL.Scheduler.UI
                 lblStatusMessage.ForeColor = Color.FromArgb(37, 99, 235);
 
                 var projects = await CloudSyncApiClient.GetProjectsAsync(null, null, true, true, true);
-                var matchedProject = await CloudSyncApiClient.ResolveCurrentCloudProjectAsync(_project, projects);
+                var matchedProject = await CloudSyncApiClient.FindProjectForSchedulerProjectAsync(_project, projects);
                 // Checked once, after both awaits, before any control is touched.
                 if (IsDisposed) return;
 

@@ -29,7 +29,7 @@ namespace EVTAREL.Scheduler.UI
                 lblStatusMessage.Text = "Finding the active schedule's cloud project...";
 
                 List<CloudProjectDto> projects = await CloudSyncApiClient.GetProjectsAsync(null, null, true, true, true);
-                CloudProjectDto matched = await CloudSyncApiClient.FindLinkedProjectAsync(_project, projects);
+                CloudProjectDto matched = await CloudSyncApiClient.FindProjectForSchedulerProjectAsync(_project, projects);
                 // The form may have been closed during the awaits, and using its controls after
                 // disposal would throw, so the method quits silently.
                 if (IsDisposed) return;
