@@ -261,6 +261,21 @@ namespace EVTAREL.Scheduler.Calculations
         }
 
         /// <summary>
+        /// The period boundaries of the whole-project curve for these settings, so several scopes
+        /// can be calculated on the same dates (an empty list when the project has no curve).
+        /// </summary>
+        public List<DateTime> GetPeriodBoundaries(ProjectSnapshot snapshot, DateTime statusDate, SCurveFrequency frequency, DayOfWeek weeklyAnchorDay, int monthlyAnchorDay)
+        {
+            var overall = Calculate(snapshot, null, statusDate, frequency, weeklyAnchorDay, monthlyAnchorDay, null);
+            var boundaries = new List<DateTime>(overall.Points.Count);
+            foreach (var point in overall.Points)
+            {
+                boundaries.Add(point.Date);
+            }
+            return boundaries;
+        }
+
+        /// <summary>
         /// Whole-project overload with a caller-chosen frequency and anchors.
         /// </summary>
         public SCurveResult Calculate(ProjectSnapshot snapshot, DateTime statusDate, SCurveFrequency frequency, DayOfWeek weeklyAnchorDay, int monthlyAnchorDay)

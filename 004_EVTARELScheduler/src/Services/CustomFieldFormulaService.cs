@@ -796,5 +796,11 @@ namespace EVTAREL.Scheduler.Services
         /// </summary>
         public int PercentComplete => TotalTasks > 0 ? (int)Math.Min(100, Math.Round((double)ProcessedTasks / TotalTasks * 100)) : 0;
         public string StatusMessage { get; set; }
+
+        // The pane's extraction labels read the same counts as text.
+        public string Counter => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:N0} / {1:N0}", ProcessedTasks, TotalTasks);
+        public string WorkDone => ProcessedTasks.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        public string WorkTotal => TotalTasks.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        public string Percent => PercentComplete.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%";
     }
 }

@@ -20,6 +20,34 @@ namespace EVTAREL.Scheduler.Services
             return clamped.ToString(GZTR.HrUwpt(), CultureInfo.InvariantCulture) + GZTR.HrUwpx();
         }
 
+        /// <summary>
+        /// After a merge and save: the row's task now holds the submitted percent (rounded and
+        /// clamped as the merge writes it) and still carries the submitted WBS, so the submission
+        /// may be acknowledged.
+        /// </summary>
+        internal static bool IsSatisfied(UI.PullFieldProgressDialog.MergedTaskRow row)
+        {
+            if (row == null || row.Submission == null || row.MatchedTask == null)
+            {
+                return false;
+            }
+
+            double expected = Math.Max(0, Math.Min(100, Math.Round(row.Submission.FieldPercent)));
+            double saved;
+            string wbs;
+            try
+            {
+                saved = Convert.ToDouble(row.MatchedTask.PercentComplete, CultureInfo.InvariantCulture);
+                wbs = Convert.ToString(row.MatchedTask.WBS, CultureInfo.InvariantCulture);
+            }
+            catch
+            {
+                return false;
+            }
+
+            return Math.Abs(saved - expected) < 0.5 && DoesTaskMatchExpectedWbs(wbs, row.Submission.Wbs);
+        }
+
         public static bool IsDownwardRegression(double currentPercent, double fieldPercent)
         {
             // The 0.001 tolerance absorbs floating noise: with current 50, a field value of

@@ -26,7 +26,7 @@ namespace EVTAREL.Scheduler.UI
         /// _allRows and from the grid row's Tag, so a change to IsSelected made through either one
         /// is seen by UpdateButtonStates.
         /// </summary>
-        private class MergedTaskRow
+        internal class MergedTaskRow
         {
             public FieldProgressItemDto Submission { get; set; }
             /// <summary>

@@ -951,7 +951,7 @@ namespace EVTAREL.Scheduler.UI
                     }
                 }
 
-                var snapshot = cachedSnapshot ?? await new ProjectDataService().CaptureProjectDataAsync(project, cancellation.Token);
+                var snapshot = cachedSnapshot ?? await new ProjectDataService().ExtractHealthSnapshotAsync(project, cancellation.Token);
                 await WinFormsDpiHelper.SwitchToUiThreadAsync(this);
                 cancellation.Token.ThrowIfCancellationRequested();
                 // Missing health-audit settings fall back to a default HealthAuditSettings

@@ -40,5 +40,38 @@ namespace EVTAREL.Scheduler.Utilities
             catch { }
             return null;
         }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct NativeRect
+        {
+            public int Left, Top, Right, Bottom;
+        }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool GetWindowRect(IntPtr hWnd, out NativeRect rect);
+
+        /// <summary>
+        /// The window's bounds in screen coordinates: a WinForms window's own bounds, else the
+        /// native window rectangle, else the primary screen's working area.
+        /// </summary>
+        public static System.Drawing.Rectangle GetWindowRect(IntPtr handle)
+        {
+            var control = Control.FromHandle(handle);
+            if (control != null)
+            {
+                return control is Form ? control.Bounds : control.RectangleToScreen(control.ClientRectangle);
+            }
+            try
+            {
+                NativeRect rect;
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && GetWindowRect(handle, out rect))
+                {
+                    return System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
+                }
+            }
+            catch (DllNotFoundException) { }
+            catch (EntryPointNotFoundException) { }
+            return Screen.PrimaryScreen.WorkingArea;
+        }
     }
 }
