@@ -42,15 +42,15 @@ namespace EVTAREL.Scheduler.Models
         public double? CurrentCalendarAheadDelayDays { get; set; }
         public double TotalDurationDays { get; set; }
         public DateTime PlannedStartDate { get; set; }
-        public DateTime PlannedFinishDate { get; set; }
+        public DateTime? PlannedFinishDate { get; set; }
 
         /// <summary>True when the status date lies after the planned finish.</summary>
         public bool IsPastPlannedFinish =>
-            PlannedFinishDate != default(DateTime) && StatusDate.Date > PlannedFinishDate.Date;
+            PlannedFinishDate.HasValue && StatusDate.Date > PlannedFinishDate.Value.Date;
 
         /// <summary>Calendar days from the planned finish to the status date; 0 when not past it.</summary>
         public int DaysPastPlannedFinish =>
-            IsPastPlannedFinish ? (int)(StatusDate.Date - PlannedFinishDate.Date).TotalDays : 0;
+            IsPastPlannedFinish ? (int)(StatusDate.Date - PlannedFinishDate.Value.Date).TotalDays : 0;
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ namespace EVTAREL.Scheduler.Models
         public double? AheadDelayDays { get; set; }
         public double? CalendarAheadDelayDays { get; set; }
         public double DurationDays { get; set; }
-        public DateTime PlannedFinishDate { get; set; }
+        public DateTime? PlannedFinishDate { get; set; }
         public bool IsPastPlannedFinish { get; set; }
         public int DaysPastPlannedFinish { get; set; }
 

@@ -64,7 +64,7 @@ namespace EVTAREL.Scheduler.Services
                 ws.Cell(row + 2, 1).Value = "Ahead/Delay (days)";
                 if (result.CurrentAheadDelayDays.HasValue) ws.Cell(row + 2, 3).Value = Math.Round(result.CurrentAheadDelayDays.Value, 1);
                 ws.Cell(row + 3, 1).Value = "Planned finish";
-                ws.Cell(row + 3, 3).Value = result.PlannedFinishDate;
+                if (result.PlannedFinishDate.HasValue) ws.Cell(row + 3, 3).Value = result.PlannedFinishDate.Value;
                 ws.Cell(row + 3, 3).Style.DateFormat.Format = "dd-MMM-yyyy";
                 ws.Columns().AdjustToContents();
 
