@@ -39,6 +39,16 @@ namespace EVTAREL.Scheduler.Services
         public string StatusNote { get; set; }
         public Dictionary<string, object> SanitizedFields { get; set; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public AiScheduleActionDto OriginalAction { get; set; }
+
+        /// <summary>The target as the preview lists it: WBS and Unique ID, or the new task's placeholder.</summary>
+        public string TargetKeyDisplay
+        {
+            get
+            {
+                string key = TargetUid.HasValue ? "UID " + TargetUid.Value : (string.IsNullOrWhiteSpace(PlaceholderId) ? "—" : PlaceholderId);
+                return string.IsNullOrWhiteSpace(ExpectedWbs) ? key : ExpectedWbs + " · " + key;
+            }
+        }
     }
 
     public class AiApplyExecutionResult

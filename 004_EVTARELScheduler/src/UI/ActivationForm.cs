@@ -600,7 +600,7 @@ namespace EVTAREL.Scheduler.UI
                         // The same save, revalidate and refresh sequence appears in every branch
                         // that keeps a session; a refresh exception is swallowed so the activation
                         // still completes.
-                        LicenseService.SaveOAuthRelayResult(waitResult, serverUrl, remember: true);
+                        LicenseService.SaveOAuthRelayResult(waitResult, serverUrl);
                         LicenseService.Instance.ValidateLicense(true);
                         try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
 
@@ -673,7 +673,7 @@ namespace EVTAREL.Scheduler.UI
                             MessageBoxIcon.Warning) == DialogResult.Yes)
                         {
                             await RevokePriorSuiteAccountBestEffortAsync(priorVault);
-                            LicenseService.SaveOAuthRelayResult(waitResult, serverUrl, remember: true);
+                            LicenseService.SaveOAuthRelayResult(waitResult, serverUrl);
                             LicenseService.Instance.ValidateLicense(true);
                             try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
                         }
@@ -683,7 +683,7 @@ namespace EVTAREL.Scheduler.UI
                         // With no switch pending, a suite payload that carries an access token is
                         // still saved, so the account stays signed in even though no desktop seat
                         // was granted.
-                        LicenseService.SaveOAuthRelayResult(waitResult, serverUrl, remember: true);
+                        LicenseService.SaveOAuthRelayResult(waitResult, serverUrl);
                         LicenseService.Instance.ValidateLicense(true);
                         try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
                     }
@@ -822,7 +822,7 @@ namespace EVTAREL.Scheduler.UI
 
                         // Saves the login result instead of a relay result; otherwise this is the
                         // same sequence as the Google success path.
-                        LicenseService.SaveSuiteAuthResult(result, serverUrl, remember: true);
+                        LicenseService.SaveSuiteAuthResult(result, serverUrl);
                         LicenseService.Instance.ValidateLicense(true);
                         try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
 
@@ -885,7 +885,7 @@ namespace EVTAREL.Scheduler.UI
                             MessageBoxIcon.Warning) == DialogResult.Yes)
                         {
                             await RevokePriorSuiteAccountBestEffortAsync(priorVault);
-                            LicenseService.SaveSuiteAuthResult(result, serverUrl, remember: true);
+                            LicenseService.SaveSuiteAuthResult(result, serverUrl);
                             LicenseService.Instance.ValidateLicense(true);
                             try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
                         }
@@ -894,7 +894,7 @@ namespace EVTAREL.Scheduler.UI
                     {
                         // When no switch over a stored token is involved, the session is saved
                         // without asking, even though there is no seat.
-                        LicenseService.SaveSuiteAuthResult(result, serverUrl, remember: true);
+                        LicenseService.SaveSuiteAuthResult(result, serverUrl);
                         LicenseService.Instance.ValidateLicense(true);
                         try { Globals.ThisAddIn?.RefreshAfterLocalAuthChange(true); } catch { }
                     }

@@ -983,7 +983,7 @@ namespace EVTAREL.Scheduler.UI
                 auth.ServerUrl,
                 ResolveOwner(),
                 "Sign in with your EVTAREL Suite account to compare cloud schedule revisions.",
-                showInteractiveLogin: true).ConfigureAwait(true);
+                allowInteractivePrompt: true).ConfigureAwait(true);
 
             if (restored && !IsDisposed && !Disposing)
             {

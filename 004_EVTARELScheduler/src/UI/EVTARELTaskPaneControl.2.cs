@@ -925,7 +925,7 @@ namespace EVTAREL.Scheduler.UI
                 else
                 {
                     _pendingTaskPaneUpdateCheck = true;
-                    await EVTAREL.Scheduler.Services.DesktopAutoUpdateService.Instance.CheckForUpdatesAsync(silent: true);
+                    await EVTAREL.Scheduler.Services.DesktopAutoUpdateService.Instance.CheckForUpdatesAsync(userInitiated: false);
                 }
             };
             pnlFooter.Controls.Add(btnCheckUpdate);

@@ -352,7 +352,7 @@ namespace EVTAREL.Scheduler.UI
                 // The cached license is used when present; otherwise it is validated without
                 // forcing a refresh.
                 var li = LicenseService.Instance.CurrentLicense
-                         ?? LicenseService.Instance.ValidateLicense(forceRefresh: false);
+                         ?? LicenseService.Instance.ValidateLicense(forceRecheck: false);
 
                 var isNoSeat = li != null && li.State == LicenseState.SignedInNoDesktopSeat;
                 var isSignedOut = li == null || !li.IsSignedIn || !li.IsValid;

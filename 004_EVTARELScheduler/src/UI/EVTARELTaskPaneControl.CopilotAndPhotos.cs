@@ -72,7 +72,7 @@ namespace EVTAREL.Scheduler.UI
             };
             // The refresh button forces a reload. Selection-driven refreshes from the hooks pass
             // false.
-            btnRefreshTaskPhotos.Click += (s, e) => RefreshSelectedTaskPhotos(forceReload: true);
+            btnRefreshTaskPhotos.Click += (s, e) => RefreshSelectedTaskPhotos(force: true);
             _dashboardToolTip?.SetToolTip(btnRefreshTaskPhotos, "Refresh site photos for the selected task");
             pnlTaskPhotosCard.Controls.Add(btnRefreshTaskPhotos);
 
@@ -552,7 +552,7 @@ namespace EVTAREL.Scheduler.UI
             {
                 // A change to the discussion card's task label is treated as a selection change.
                 // It refreshes photos without forcing a reload.
-                lblDiscussionTaskInfo.TextChanged += (s, e) => RefreshSelectedTaskPhotos(forceReload: false);
+                lblDiscussionTaskInfo.TextChanged += (s, e) => RefreshSelectedTaskPhotos(force: false);
             }
 
             if (lblProjectName != null)

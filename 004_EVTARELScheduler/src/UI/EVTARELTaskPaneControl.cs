@@ -487,7 +487,7 @@ namespace EVTAREL.Scheduler.UI
 
                 // The cached license is used when present. Otherwise ValidateLicense runs without
                 // forcing a refresh.
-                var licInfo = LicenseService.Instance.CurrentLicense ?? LicenseService.Instance.ValidateLicense(forceRefresh: false);
+                var licInfo = LicenseService.Instance.CurrentLicense ?? LicenseService.Instance.ValidateLicense(forceRecheck: false);
                 var suiteSes = SuiteSessionVault.Read();
 
                 if (suiteSes != null && suiteSes.SignedIn && !string.IsNullOrWhiteSpace(suiteSes.Username))

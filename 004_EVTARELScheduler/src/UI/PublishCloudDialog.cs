@@ -876,13 +876,13 @@ namespace EVTAREL.Scheduler.UI
                 // Awaited on the UI thread, so the result handling below updates controls
                 // directly.
                 var result = await CloudSyncApiClient.PublishScheduleAsync(
-                    targetFolder: targetFolder,
-                    masterFilePath: filePath,
+                    projectFolder: targetFolder,
+                    filePath: filePath,
                     revisionType: revType,
                     notes: notes,
-                    cutoffDate: statusDateStr,
-                    wpKpisJson: wpKpisJson,
-                    onProgress: progress);
+                    statusDateStr: statusDateStr,
+                    tradeBreakdownJson: wpKpisJson,
+                    progress: progress);
 
                 if (result.Success)
                 {

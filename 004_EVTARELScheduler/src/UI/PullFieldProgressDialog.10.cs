@@ -92,8 +92,7 @@ namespace EVTAREL.Scheduler.UI
                         distinctIds,
                         revisionReason,
                         null,
-                        null,
-                        enforceProjectFlow: true);
+                        null);
 
                     // A failed group does not stop the remaining groups; the failure is only
                     // reported after all groups are sent.

@@ -83,12 +83,8 @@ namespace EVTAREL.Scheduler.UI
                 // 3. Call with project filename and alias matching enabled
                 var response = await CloudSyncApiClient.GetFieldProgressAsync(
                     selectedProj.FolderName,
-                    filterDate: filterDate,
-                    projectFileName: projFileName,
-                    discoverDocuments: false,
-                    vendorCode: null,
-                    revisionNo: null,
-                    includeAliases: true);
+                    statusDate: filterDate,
+                    fileName: projFileName);
 
                 // The await can finish after the form has closed, so no controls are touched once
                 // it is disposed. The finally block also checks IsDisposed.

@@ -206,8 +206,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     SchedulerSentinelService.Instance.ReportHandledException(
                         ex,
-                        "ScheduleHealthForm.KeyDown",
-                        showEmailPrompt: true);
+                        "ScheduleHealthForm.KeyDown");
                 }
             };
 
@@ -866,8 +865,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     SchedulerSentinelService.Instance.ReportHandledException(
                         ex,
-                        context ?? "ScheduleHealthForm.AsyncHandler",
-                        showEmailPrompt: true);
+                        context ?? "ScheduleHealthForm.AsyncHandler");
                 }
                 catch { }
 
