@@ -209,9 +209,9 @@ namespace Microsoft.Office.Interop.MSProject
 
         public string Name { get; set; }
 
-        public object Start => StartDate;
+        public dynamic Start => StartDate;
 
-        public object Finish => FinishDate;
+        public dynamic Finish => FinishDate;
     }
 
     public class Exceptions : IEnumerable
@@ -237,8 +237,8 @@ namespace Microsoft.Office.Interop.MSProject
         internal TimeSpan From;
         internal TimeSpan To;
 
-        public object Start => IsSet ? From.ToString(@"hh\:mm", CultureInfo.InvariantCulture) : Task.NotAvailable;
+        public dynamic Start => IsSet ? From.ToString(@"hh\:mm", CultureInfo.InvariantCulture) : Task.NotAvailable;
 
-        public object Finish => IsSet ? (To >= TimeSpan.FromHours(24) ? "00:00" : To.ToString(@"hh\:mm", CultureInfo.InvariantCulture)) : Task.NotAvailable;
+        public dynamic Finish => IsSet ? (To >= TimeSpan.FromHours(24) ? "00:00" : To.ToString(@"hh\:mm", CultureInfo.InvariantCulture)) : Task.NotAvailable;
     }
 }

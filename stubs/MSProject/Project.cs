@@ -61,31 +61,31 @@ namespace Microsoft.Office.Interop.MSProject
 
         internal double MinutesPerDay => HoursPerDay > 0 ? HoursPerDay * 60 : 480;
 
-        public object ProjectStart
+        public dynamic ProjectStart
         {
             get => SummaryTask.start;
             set
             {
-                StartDate = ProjectValues.ToDate(value) ?? StartDate;
+                StartDate = ProjectValues.ToDate((object)value) ?? StartDate;
                 Saved = false;
                 AfterChange();
             }
         }
 
-        public object ProjectFinish => SummaryTask.finish;
+        public dynamic ProjectFinish => SummaryTask.finish;
 
         /// <summary>The status date, or "NA" when none is set.</summary>
-        public object StatusDate
+        public dynamic StatusDate
         {
             get => Status.HasValue ? (object)Status.Value : Task.NotAvailable;
             set
             {
-                Status = ProjectValues.ToDate(value);
+                Status = ProjectValues.ToDate((object)value);
                 Saved = false;
             }
         }
 
-        public object CurrentDate { get; set; } = DateTime.Today;
+        public dynamic CurrentDate { get; set; } = DateTime.Today;
 
         public string CurrentView { get; internal set; }
 
@@ -102,7 +102,7 @@ namespace Microsoft.Office.Interop.MSProject
         public Tables TaskTables => new Tables(TableList);
 
         /// <summary>The file's custom properties (late-bound in the add-in: items with Name and Value, and Add).</summary>
-        public object CustomDocumentProperties => Properties;
+        public dynamic CustomDocumentProperties => Properties;
 
         public void Activate()
         {

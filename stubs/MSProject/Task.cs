@@ -107,7 +107,7 @@ namespace Microsoft.Office.Interop.MSProject
             set => Change(PjField.pjTaskOutlineLevel, value, () => outlineLevel = Math.Max((short)1, value));
         }
 
-        public object Summary => IsSummary;
+        public dynamic Summary => IsSummary;
 
         internal bool IsSummary => Owner != null && Owner.HasChildren(this);
 
@@ -116,60 +116,60 @@ namespace Microsoft.Office.Interop.MSProject
         /// <summary>The object that holds the task: its project.</summary>
         public Project Parent => Owner;
 
-        public object Active
+        public dynamic Active
         {
             get => active;
-            set => Change(PjField.pjTaskActive, value, () => active = Convert.ToBoolean(value, CultureInfo.InvariantCulture));
+            set => Change(PjField.pjTaskActive, (object)value, () => active = Convert.ToBoolean((object)value, CultureInfo.InvariantCulture));
         }
 
-        public object Milestone
+        public dynamic Milestone
         {
             get => milestoneFlag || (!IsSummary && durationMinutes <= 0);
-            set => Change(PjField.pjTaskMilestone, value, () => milestoneFlag = Convert.ToBoolean(value, CultureInfo.InvariantCulture));
+            set => Change(PjField.pjTaskMilestone, (object)value, () => milestoneFlag = Convert.ToBoolean((object)value, CultureInfo.InvariantCulture));
         }
 
-        public object Critical => !IsSummary ? totalSlackMinutes <= 0 && percentComplete < 100 : Owner.ChildrenOf(this).Any(c => Convert.ToBoolean(c.Critical));
+        public dynamic Critical => !IsSummary ? totalSlackMinutes <= 0 && percentComplete < 100 : Owner.ChildrenOf(this).Any(c => Convert.ToBoolean((object)c.Critical));
 
         /// <summary>Duration in working minutes; a write takes minutes or text such as "5d", "4h", "2w".</summary>
-        public object Duration
+        public dynamic Duration
         {
             get => durationMinutes;
-            set => Change(PjField.pjTaskDuration, value, () => durationMinutes = ProjectValues.ParseMinutes(value, Owner?.MinutesPerDay ?? 480));
+            set => Change(PjField.pjTaskDuration, (object)value, () => durationMinutes = ProjectValues.ParseMinutes((object)value, Owner?.MinutesPerDay ?? 480));
         }
 
-        public object RemainingDuration => durationMinutes * (100 - percentComplete) / 100.0;
+        public dynamic RemainingDuration => durationMinutes * (100 - percentComplete) / 100.0;
 
-        public object ActualDuration => durationMinutes * percentComplete / 100.0;
+        public dynamic ActualDuration => durationMinutes * percentComplete / 100.0;
 
-        public object BaselineDuration => baselineDurationMinutes.HasValue ? (object)baselineDurationMinutes.Value : 0.0;
+        public dynamic BaselineDuration => baselineDurationMinutes.HasValue ? (object)baselineDurationMinutes.Value : 0.0;
 
-        public object Work
+        public dynamic Work
         {
             get => workMinutes;
-            set => Change(PjField.pjTaskWork, value, () => workMinutes = ProjectValues.ParseMinutes(value, Owner?.MinutesPerDay ?? 480));
+            set => Change(PjField.pjTaskWork, (object)value, () => workMinutes = ProjectValues.ParseMinutes((object)value, Owner?.MinutesPerDay ?? 480));
         }
 
-        public object ActualWork
+        public dynamic ActualWork
         {
             get => actualWorkMinutes;
-            set => Change(PjField.pjTaskActualWork, value, () => actualWorkMinutes = ProjectValues.ParseMinutes(value, Owner?.MinutesPerDay ?? 480));
+            set => Change(PjField.pjTaskActualWork, (object)value, () => actualWorkMinutes = ProjectValues.ParseMinutes((object)value, Owner?.MinutesPerDay ?? 480));
         }
 
-        public object PercentComplete
+        public dynamic PercentComplete
         {
             get => percentComplete;
-            set => Change(PjField.pjTaskPercentComplete, value, () => SetPercentComplete(Convert.ToInt32(Convert.ToDouble(value, CultureInfo.InvariantCulture))));
+            set => Change(PjField.pjTaskPercentComplete, (object)value, () => SetPercentComplete(Convert.ToInt32(Convert.ToDouble((object)value, CultureInfo.InvariantCulture))));
         }
 
-        public object PercentWorkComplete => workMinutes > 0 ? (int)Math.Round(actualWorkMinutes * 100.0 / workMinutes) : percentComplete;
+        public dynamic PercentWorkComplete => workMinutes > 0 ? (int)Math.Round(actualWorkMinutes * 100.0 / workMinutes) : percentComplete;
 
         /// <summary>Writing a start date pins the task with a start-no-earlier-than constraint.</summary>
-        public object Start
+        public dynamic Start
         {
             get => start;
-            set => Change(PjField.pjTaskStart, value, () =>
+            set => Change(PjField.pjTaskStart, (object)value, () =>
             {
-                var date = ProjectValues.ToDate(value) ?? start;
+                var date = ProjectValues.ToDate((object)value) ?? start;
                 constraintType = PjConstraint.pjSNET;
                 constraintDate = date;
                 start = date;
@@ -178,58 +178,58 @@ namespace Microsoft.Office.Interop.MSProject
         }
 
         /// <summary>Writing a finish date keeps the start and changes the duration to fit.</summary>
-        public object Finish
+        public dynamic Finish
         {
             get => finish;
-            set => Change(PjField.pjTaskFinish, value, () =>
+            set => Change(PjField.pjTaskFinish, (object)value, () =>
             {
-                var date = ProjectValues.ToDate(value) ?? finish;
+                var date = ProjectValues.ToDate((object)value) ?? finish;
                 durationMinutes = Math.Max(0, Owner.CalendarFor(this).WorkingMinutesBetween(start, date));
                 finish = date;
             });
         }
 
-        public object ActualStart
+        public dynamic ActualStart
         {
             get => actualStart.HasValue ? (object)actualStart.Value : NotAvailable;
-            set => Change(PjField.pjTaskActualStart, value, () => actualStart = ProjectValues.ToDate(value));
+            set => Change(PjField.pjTaskActualStart, (object)value, () => actualStart = ProjectValues.ToDate((object)value));
         }
 
-        public object ActualFinish
+        public dynamic ActualFinish
         {
             get => actualFinish.HasValue ? (object)actualFinish.Value : NotAvailable;
-            set => Change(PjField.pjTaskActualFinish, value, () =>
+            set => Change(PjField.pjTaskActualFinish, (object)value, () =>
             {
-                actualFinish = ProjectValues.ToDate(value);
+                actualFinish = ProjectValues.ToDate((object)value);
                 if (actualFinish.HasValue) SetPercentComplete(100);
             });
         }
 
-        public object BaselineStart
+        public dynamic BaselineStart
         {
             get => baselineStart.HasValue ? (object)baselineStart.Value : NotAvailable;
-            set => Change(PjField.pjTaskBaselineStart, value, () => baselineStart = ProjectValues.ToDate(value));
+            set => Change(PjField.pjTaskBaselineStart, (object)value, () => baselineStart = ProjectValues.ToDate((object)value));
         }
 
-        public object BaselineFinish
+        public dynamic BaselineFinish
         {
             get => baselineFinish.HasValue ? (object)baselineFinish.Value : NotAvailable;
-            set => Change(PjField.pjTaskBaselineFinish, value, () => baselineFinish = ProjectValues.ToDate(value));
+            set => Change(PjField.pjTaskBaselineFinish, (object)value, () => baselineFinish = ProjectValues.ToDate((object)value));
         }
 
-        public object ConstraintType
+        public dynamic ConstraintType
         {
             get => (int)constraintType;
-            set => Change(PjField.pjTaskConstraintType, value, () => constraintType = (PjConstraint)Convert.ToInt32(value, CultureInfo.InvariantCulture));
+            set => Change(PjField.pjTaskConstraintType, (object)value, () => constraintType = (PjConstraint)Convert.ToInt32((object)value, CultureInfo.InvariantCulture));
         }
 
-        public object ConstraintDate
+        public dynamic ConstraintDate
         {
             get => constraintDate.HasValue ? (object)constraintDate.Value : NotAvailable;
-            set => Change(PjField.pjTaskConstraintDate, value, () => constraintDate = ProjectValues.ToDate(value));
+            set => Change(PjField.pjTaskConstraintDate, (object)value, () => constraintDate = ProjectValues.ToDate((object)value));
         }
 
-        public object TotalSlack => totalSlackMinutes;
+        public dynamic TotalSlack => totalSlackMinutes;
 
         /// <summary>Predecessors as the host shows them: "3,5SS+2d" (IDs, link type unless FS, lag in days).</summary>
         public string Predecessors
