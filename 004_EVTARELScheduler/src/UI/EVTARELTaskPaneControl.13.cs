@@ -424,29 +424,26 @@ namespace EVTAREL.Scheduler.UI
                 // Run S-Curve and Package tables calculations in a single background thread pass to avoid UI thread stall
                 var curveResult = await Task.Run(() =>
                 {
-                    // Available levels come from the package summaries, and the preferred level is
+                    // Available levels come from the snapshot's outline, and the preferred level is
                     // resolved against them before either the S-curve or the table is built.
-                    var summaries = CalculatePackageSummaries(currentHealthSnapshot, activeViewMode);
-                    var availableLevels = BuildAvailableOutlineLevels(summaries);
-                    var resolvedLevel = ResolvePreferredLevel(preferredOutlineLevel, availableLevels);
+                    var scService = new SCurveService();
+                    var availableLevels = scService.GetAvailableOutlineLevels(currentHealthSnapshot);
+                    var resolvedLevel = preferredOutlineLevel > 0 && availableLevels.Any(l => l.Level == preferredOutlineLevel)
+                        ? preferredOutlineLevel
+                        : scService.ResolveDefaultOutlineLevel(currentHealthSnapshot, preferredOutlineLevel);
 
                     SCurveResult? sc = null;
                     string? err = null;
-                    List<WorkPackageSummary> pkgs = new List<WorkPackageSummary>();
-                    string? pkgsError = null;
+                    List<WorkPackageScope> pkgs = new List<WorkPackageScope>();
+                    Exception? pkgsError = null;
 
                     try
                     {
-                        // Trades mode computes the S-curve over the whole snapshot with a null
-                        // second argument. Outline mode computes it only for a resolved level
-                        // above zero, otherwise the curve stays null.
-                        if (activeViewMode == WorkPackageViewMode.Trades)
+                        // The dashboard curve is the whole project's in both modes; Outline mode
+                        // computes it only for a resolved level above zero, otherwise it stays null.
+                        if (activeViewMode == WorkPackageViewMode.Trades || resolvedLevel > 0)
                         {
-                            sc = new SCurveService().Calculate(currentHealthSnapshot, null, weeklyAnchor);
-                        }
-                        else if (resolvedLevel > 0)
-                        {
-                            sc = SCurveService.CalculateForLevel(currentHealthSnapshot, resolvedLevel, weeklyAnchor);
+                            sc = scService.GenerateSCurve(currentHealthSnapshot, SCurveFrequency.Weekly, weeklyAnchor);
                         }
                     }
                     catch (Exception ex)
@@ -459,28 +456,14 @@ namespace EVTAREL.Scheduler.UI
                         // The S-curve and package table are built in separate try blocks, so a
                         // failure in one leaves the other intact. Packages with no tasks are
                         // dropped.
-                        var validSummaries = summaries.Where(p => p.TotalTasks > 0).ToList();
-
-                        // Completed tasks are estimated from the percentage with Math.Round's
-                        // default to-even rounding. For example, 12 tasks at 37.5% gives 4.5,
-                        // which rounds to 4.
-                        pkgs = validSummaries.Select(p => new WorkPackageSummary
-                        {
-                            PackageName = p.PackageName,
-                            LinkedTrades = p.LinkedTrades,
-                            MappedTasks = p.TotalTasks,
-                            CompletedTasks = (int)System.Math.Round(p.TotalTasks * (p.ActualProgressPercent / 100.0)),
-                            CompletionPercent = p.ActualProgressPercent,
-                            AssociatedItems = p.AssociatedItems,
-                            AssociatedPkgNo = p.AssociatedPkgNo,
-                            OutlineLevel = p.OutlineLevel,
-                            OutlineNumber = p.OutlineNumber,
-                            AggregationModeUsed = p.AggregationModeUsed
-                        }).ToList();
+                        var packages = activeViewMode == WorkPackageViewMode.Outline
+                            ? scService.CalculateOutlineWorkPackageProgress(currentHealthSnapshot, resolvedLevel)
+                            : scService.CalculateAllWorkPackageProgress(currentHealthSnapshot);
+                        pkgs = packages.Where(p => p != null && p.DescendantTaskIds != null && p.DescendantTaskIds.Count > 0).ToList();
                     }
                     catch (Exception ex)
                     {
-                        pkgsError = $"Package calc error: {ex.Message}";
+                        pkgsError = new InvalidOperationException("Package calc error: " + ex.Message, ex);
                     }
 
                       // The payload carries everything the UI step needs, so no

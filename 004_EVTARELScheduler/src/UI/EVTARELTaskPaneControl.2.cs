@@ -127,6 +127,7 @@ namespace EVTAREL.Scheduler.UI
                 BackColor = Color.FromArgb(2, 132, 199),
                 Visible = false
             };
+            InitializeExtractionLabels();
 
             // --- User Avatar Badge (Right-Aligned in Header Top Row) ---
             pnlUserAvatarBadge = new Panel

@@ -458,6 +458,7 @@ namespace EVTAREL.Scheduler.UI
         /// </summary>
         private void RenderDrawingsList(System.Collections.Generic.List<DrawingAttachmentDto> drawings)
         {
+            _currentDrawings = drawings;
             // Layout stays suspended while rows are added; both exit paths call ResumeLayout so it
             // is never left suspended.
             pnlDrawingsList.SuspendLayout();
