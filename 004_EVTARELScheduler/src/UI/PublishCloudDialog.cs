@@ -894,12 +894,11 @@ namespace EVTAREL.Scheduler.UI
                         // code over the selection; errors are swallowed so a successful upload is
                         // still reported.
                         ProjectIdentityService.SaveMapping(
-                            projectPath: filePath,
+                            filePath: filePath,
                             projectFolder: result.ProjectFolder ?? targetFolder,
                             projectId: selectedCloudProject?.ProjectId,
                             projectCode: selectedCloudProject?.ProjectCode,
-                            activeRevCode: result.RevisionCode ?? selectedCloudProject?.ActiveRevCode,
-                            projectName: null,
+                            revCode: result.RevisionCode ?? selectedCloudProject?.ActiveRevCode,
                             source: "publish");
 
                         ProjectIdentityService.StampProjectMetadata(
@@ -933,12 +932,11 @@ namespace EVTAREL.Scheduler.UI
                                 : publishedTaskCount;
                             await CloudSyncApiClient.BroadcastTelegramTransmittalAsync(
                                 projectFolder: result.ProjectFolder ?? targetFolder,
-                                projectDisplayName: selectedCloudProject?.DisplayName ?? targetFolder,
-                                revisionCode: result.RevisionCode,
-                                tasksCount: publishedTaskCount,
-                                tasksUpdated: tasksUpdatedForBroadcast,
-                                notes: notes,
-                                allowSilentUi: true);
+                                projectName: selectedCloudProject?.DisplayName ?? targetFolder,
+                                revCode: result.RevisionCode,
+                                totalTasks: publishedTaskCount,
+                                changedTasks: tasksUpdatedForBroadcast,
+                                notes: notes);
                         }
                         catch (Exception)
                         {

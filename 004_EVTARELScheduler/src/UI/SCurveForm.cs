@@ -327,8 +327,9 @@ namespace EVTAREL.Scheduler.UI
 
             UpdateSummaryBanner();
 
-            TableLayoutPanel? layoutToolbarRef;
+            Action<int, float> layoutToolbarRef;
             Panel controlsPanel = CreateControlsPanel(out layoutToolbarRef);
+            _layoutToolbar = layoutToolbarRef;
 
             chart = CreateChart();
             progressGrid = CreateProgressGrid();
