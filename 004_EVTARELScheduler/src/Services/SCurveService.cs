@@ -104,7 +104,8 @@ namespace EVTAREL.Scheduler.Services
             DateTime statusDate,
             SCurveFrequency frequency,
             DayOfWeek weeklyAnchorDay,
-            int monthlyAnchorDay)
+            int monthlyAnchorDay,
+            List<DateTime> sharedBoundaries = null)
         {
             if (snapshot == null) return null;
 
@@ -114,9 +115,9 @@ namespace EVTAREL.Scheduler.Services
             }
 
             var calculator = new SCurveCalculator();
-            // The trailing null means no shared timeline is passed in. GenerateMultiScopeSCurve
-            // passes the overall curve's dates in this position instead.
-            return calculator.Calculate(snapshot, scope, statusDate, frequency, weeklyAnchorDay, monthlyAnchorDay, null);
+            // A null timeline lets the scope use its own dates; the export passes the overall
+            // curve's dates here, as GenerateMultiScopeSCurve does.
+            return calculator.Calculate(snapshot, scope, statusDate, frequency, weeklyAnchorDay, monthlyAnchorDay, sharedBoundaries);
         }
 
         // ─── Combined Multi-Scope Discovery & Generation ───────────────────────
