@@ -3,8 +3,8 @@
  * and status-date lists and a fetch button, a selection toolbar, the merge grid, a notes and photo
  * strip, the merge option checkboxes, a status line with a marquee bar, and the bottom action bar.
  * A checkbox edit in the grid is committed as soon as it turns dirty, so CellValueChanged fires at
- * once and RecalcSelection recounts the selection. The select buttons set colChk directly, then
- * call RefreshEdit and RecalcSelection. LayoutToolbarRow repositions the toolbar on Load, Resize
+ * once and UpdateButtonStates recounts the selection. The select buttons set colChk directly, then
+ * call RefreshEdit and UpdateButtonStates. LayoutToolbarRow repositions the toolbar on Load, Resize
  * and DpiChanged.
  */
 using System;
@@ -44,7 +44,7 @@ namespace EVTAREL.Scheduler.UI
             this.Controls.Add(pnlHeader);
 
             // ── FILTER ROW (full-width header/filter panel) ──
-            var pnlFilter = new Panel
+            pnlFilter = new Panel
             {
                 Location = new Point(24, 94),
                 Size = new Size(1212, 52),
@@ -62,7 +62,7 @@ namespace EVTAREL.Scheduler.UI
 
             var lblCutoff = new Label { Text = "Status Date:", AutoSize = true, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(51, 65, 85), UseMnemonic = false };
             cboStatusDate = new ComboBox { AccessibleName = "Status date", DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9F), DropDownWidth = 260, Enabled = false };
-            cboStatusDate.SelectedIndexChanged += (s, e) => UpdateFormLabels();
+            cboStatusDate.SelectedIndexChanged += cboStatusDate_SelectedIndexChanged;
 
             btnFetch = new PillButton
             {
@@ -77,7 +77,7 @@ namespace EVTAREL.Scheduler.UI
                 BorderWidth = 1f,
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold)
             };
-            btnFetch.Click += (s, e) => DoFetchUpdates();
+            btnFetch.Click += btnLoad_Click;
 
             lblSummaryBadge = new Label
             {
@@ -130,7 +130,7 @@ namespace EVTAREL.Scheduler.UI
                     }
                 }
                 gridProgress.RefreshEdit();
-                RecalcSelection();
+                UpdateButtonStates();
             };
 
             btnSelectAll = new PillButton
@@ -155,7 +155,7 @@ namespace EVTAREL.Scheduler.UI
                         gridProgress.Rows[i].Cells["colChk"].Value = true;
                 }
                 gridProgress.RefreshEdit();
-                RecalcSelection();
+                UpdateButtonStates();
             };
 
             btnDeselectAll = new PillButton
@@ -180,7 +180,7 @@ namespace EVTAREL.Scheduler.UI
                         gridProgress.Rows[i].Cells["colChk"].Value = false;
                 }
                 gridProgress.RefreshEdit();
-                RecalcSelection();
+                UpdateButtonStates();
             };
 
             chkFilterChangedOnly = new CheckBox
@@ -192,7 +192,7 @@ namespace EVTAREL.Scheduler.UI
                 Font = new Font("Segoe UI", 9F),
                 ForeColor = Color.FromArgb(51, 65, 85)
             };
-            chkFilterChangedOnly.CheckedChanged += (s, e) => { };
+            chkFilterChangedOnly.CheckedChanged += (s, e) => ApplyGridFilter();
 
             btnAiPhotoScan = new PillButton
             {
@@ -210,7 +210,7 @@ namespace EVTAREL.Scheduler.UI
                 BorderWidth = 1f,
                 Font = new Font("Segoe UI", 8.5F, FontStyle.Bold)
             };
-            btnAiPhotoScan.Click += (s, e) => MessageBox.Show("AI tools not connected.", "AI Photo Scan", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            btnAiPhotoScan.Click += btnAiPhotoScan_Click;
 
             btnPareto = new PillButton
             {
@@ -226,7 +226,7 @@ namespace EVTAREL.Scheduler.UI
                 BorderWidth = 1f,
                 Font = new Font("Segoe UI", 8.5F, FontStyle.Bold)
             };
-            btnPareto.Click += (s, e) => MessageBox.Show("Pareto Analysis not connected.", "Pareto", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            btnPareto.Click += btnDelayAnalysis_Click;
 
             pnlToolbar.Controls.Add(btnSelectChanged);
             pnlToolbar.Controls.Add(btnSelectAll);
@@ -273,7 +273,7 @@ namespace EVTAREL.Scheduler.UI
             {
                 if (e.RowIndex >= 0 && gridProgress.Columns[e.ColumnIndex].Name == "colChk")
                 {
-                    RecalcSelection();
+                    UpdateButtonStates();
                 }
             };
             gridProgress.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
@@ -347,14 +347,14 @@ namespace EVTAREL.Scheduler.UI
             this.Controls.Add(gridProgress);
 
             // ── SITE NOTES AND VISUAL PHOTO GALLERY ──
-            var pnlDetails = new Panel
+            pnlDetails = new Panel
             {
                 Location = new Point(24, 566),
                 Size = new Size(1212, 82),
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                 BackColor = Color.White
             };
-            int detailsDivider = 0;
+            detailsDivider = 0;
             pnlDetails.Paint += (s, e) =>
             {
                 using (var p = new Pen(EvtarelDesignTokens.GreyBorder))
@@ -377,7 +377,7 @@ namespace EVTAREL.Scheduler.UI
                 Text = "Select a task above to view site engineer notes, photos, and matched MS Project details."
             };
 
-            var lblPhotosTag = new Label { Text = "SITE PHOTO PROOF EVIDENCE (CLICK TO INSPECT):", Location = new Point(715, 8), AutoEllipsis = true, Font = new Font("Segoe UI", 7.5F, FontStyle.Bold), ForeColor = Color.FromArgb(2, 132, 199), UseMnemonic = false };
+            lblPhotosTag = new Label { Text = "SITE PHOTO PROOF EVIDENCE (CLICK TO INSPECT):", Location = new Point(715, 8), AutoEllipsis = true, Font = new Font("Segoe UI", 7.5F, FontStyle.Bold), ForeColor = Color.FromArgb(2, 132, 199), UseMnemonic = false };
             pnlPhotoStrip = new Panel
             {
                 Location = new Point(715, 24),
@@ -395,7 +395,7 @@ namespace EVTAREL.Scheduler.UI
             this.Controls.Add(pnlDetails);
 
             // ── OPTIONS AND MERGE CONTROLS ──
-            var pnlOptions = new FlowLayoutPanel
+            pnlOptions = new FlowLayoutPanel
             {
                 Location = new Point(24, 654),
                 Size = new Size(1212, 48),
@@ -452,7 +452,7 @@ namespace EVTAREL.Scheduler.UI
             this.Controls.Add(prgLoading);
 
             // ── BOTTOM ACTION BAR (compact 58px action footer) ──
-            var pnlBottom = new Panel
+            pnlBottom = new Panel
             {
                 Dock = DockStyle.Bottom,
                 Height = 58,
@@ -493,7 +493,7 @@ namespace EVTAREL.Scheduler.UI
                 Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
                 Enabled = false
             };
-            btnApply.Click += (s, e) => DoPullFieldProgress();
+            btnApply.Click += btnApply_Click;
 
             btnReject = new PillButton
             {
@@ -511,7 +511,7 @@ namespace EVTAREL.Scheduler.UI
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold),
                 Enabled = false
             };
-            btnReject.Click += (s, e) => DoRejectRevision();
+            btnReject.Click += btnReject_Click;
 
             pnlBottom.Controls.Add(btnCancel);
             pnlBottom.Controls.Add(btnReject);
@@ -538,7 +538,7 @@ namespace EVTAREL.Scheduler.UI
             WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 LayoutToolbarRow();
-                AdjustColumns();
+                WinFormsDpiHelper.ScaleDataGridView(gridProgress);
                 if (gridProgress != null)
                     gridProgress.Refresh();
             });

@@ -124,12 +124,12 @@ namespace EVTAREL.Scheduler.UI
 
         private async void btnApply_Click(object s, EventArgs e)
         {
-            await OnApplyClickedAsync();
+            await btnSync_Click(s, e);
         }
 
         private async void btnReject_Click(object s, EventArgs e)
         {
-            await OnRejectClickedAsync();
+            await RequestRevisionSelected();
         }
 
         private async void cboStatusDate_SelectedIndexChanged(object s, EventArgs e)
@@ -194,6 +194,15 @@ namespace EVTAREL.Scheduler.UI
             gridProgress.Top = pnlToolbar.Bottom + gap;
             // The grid height is clamped at zero when the form is too short to show it.
             gridProgress.Height = Math.Max(0, pnlDetails.Top - gap - gridProgress.Top);
+        }
+
+        /// <summary>The filter bar spans the dialog's width below the header, with the summary badge at its right end.</summary>
+        private void LayoutFilterPanel()
+        {
+            int margin = WinFormsDpiHelper.Scale((Control)this, 24);
+            pnlFilter.Left = margin;
+            pnlFilter.Width = Math.Max(0, ClientSize.Width - margin * 2);
+            lblSummaryBadge.Left = Math.Max(0, pnlFilter.ClientSize.Width - lblSummaryBadge.Width - WinFormsDpiHelper.Scale((Control)this, 10));
         }
 
         private void PullFieldProgressDialog_Resize(object s, EventArgs e)

@@ -74,6 +74,13 @@ namespace EVTAREL.Scheduler.UI
         private PillButton btnReject;
         private PillButton btnApply;
         private PillButton btnCancel;
+        private Panel pnlFilter;
+        private Panel pnlDetails;
+        private FlowLayoutPanel pnlOptions;
+        private Panel pnlBottom;
+        private Label lblPhotosTag;
+        /// <summary>x of the line between the notes and the photos in pnlDetails.</summary>
+        private int detailsDivider;
         private AiPhotoScanSessionMeta _lastAiPhotoScanMeta = null;
 
         /// <summary>Optional preselection when dialog is opened for one task (e.g. status card pull).</summary>
