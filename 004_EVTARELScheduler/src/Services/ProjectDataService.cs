@@ -73,10 +73,10 @@ namespace EVTAREL.Scheduler.Services
             PopulateSavedFileMetadata(project, snapshot);
             // A current date that is missing or rejected by SafeDate becomes DateTime.MinValue,
             // while status, start and finish stay null in those cases.
-            snapshot.CurrentDate = SafeDate(() => project.CurrentDate) ?? DateTime.MinValue;
-            snapshot.StatusDate = SafeDate(() => project.StatusDate);
-            snapshot.StartDate = SafeDate(() => project.ProjectStart);
-            snapshot.FinishDate = SafeDate(() => project.ProjectFinish);
+            snapshot.CurrentDate = SafeDateField(() => project.CurrentDate) ?? DateTime.MinValue;
+            snapshot.StatusDate = SafeDateField(() => project.StatusDate);
+            snapshot.StartDate = SafeDateField(() => project.ProjectStart);
+            snapshot.FinishDate = SafeDateField(() => project.ProjectFinish);
             // Minutes per working day is read once and passed to every calendar built below; for
             // example, 7.5 hours per day gives 450.
             double mpd = GetMinutesPerDay(project);
@@ -194,10 +194,10 @@ namespace EVTAREL.Scheduler.Services
                 snapshot.Name = SafeString(() => project.Name);
                 if (!healthOnly)
                     PopulateSavedFileMetadata(project, snapshot);
-                snapshot.CurrentDate = SafeDate(() => project.CurrentDate) ?? DateTime.MinValue;
-                snapshot.StatusDate = SafeDate(() => project.StatusDate);
-                snapshot.StartDate = SafeDate(() => project.ProjectStart);
-                snapshot.FinishDate = SafeDate(() => project.ProjectFinish);
+                snapshot.CurrentDate = SafeDateField(() => project.CurrentDate) ?? DateTime.MinValue;
+                snapshot.StatusDate = SafeDateField(() => project.StatusDate);
+                snapshot.StartDate = SafeDateField(() => project.ProjectStart);
+                snapshot.FinishDate = SafeDateField(() => project.ProjectFinish);
                 double mpd = GetMinutesPerDay(project);
                 LogExtractProgress(LanguageRegistry.Common.ExtractMetadataDone, sw, ref lastElapsedMs);
 
