@@ -615,7 +615,7 @@ namespace EVTAREL.Scheduler.Services
 
         /// <summary>
         /// Configures Flag3 Flag:
-        /// - Flag3 → "Flag3" (Flag)
+        /// - Flag3 → "Auto Planned" (Flag); an alias equal to the field's own name reads as unset in AreMissingFormulas
         /// </summary>
         public static void EnsureFlag3Configured(Application app, bool setDefaultOnTasks = false)
         {
@@ -627,14 +627,14 @@ namespace EVTAREL.Scheduler.Services
             {
                 if (app.ActiveProject == null) return;
 
-                if (HasAlias(app, PjCustomField.pjCustomTaskFlag3, "Flag3"))
+                if (HasAlias(app, PjCustomField.pjCustomTaskFlag3, "Auto Planned"))
                 {
                     // If alias is already there, we leave it alone to avoid unnecessary write operations and .mpp writes!
                     return;
                 }
 
-                // Flag3 → Flag3
-                try { app.CustomFieldRename(PjCustomField.pjCustomTaskFlag3, "Flag3"); } catch { }
+                // Flag3 → Auto Planned
+                try { app.CustomFieldRename(PjCustomField.pjCustomTaskFlag3, "Auto Planned"); } catch { }
                 // pjCalcNone gives summary tasks no calculated flag value. The rename and
                 // properties steps succeed or fail independently.
                 try { app.CustomFieldPropertiesEx(PjCustomField.pjCustomTaskFlag3, PjCustomFieldAttribute.pjFieldAttributeNone, PjSummaryCalc.pjCalcNone); } catch { }
