@@ -271,7 +271,7 @@ namespace EVTAREL.Scheduler.Services
                             {
                                 summary.SkippedInProgressCount++;
                             }
-                            else if (task.ConstraintType != MSProj.PjConstraint.pjASAP)
+                            else if (Convert.ToInt32(task.ConstraintType) != (int)MSProj.PjConstraint.pjASAP)
                             {
                                 task.ConstraintType = MSProj.PjConstraint.pjASAP;
                                 summary.FixedCount++;

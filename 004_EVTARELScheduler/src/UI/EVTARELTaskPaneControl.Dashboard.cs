@@ -309,7 +309,8 @@ namespace EVTAREL.Scheduler.UI
             }
             string args = string.IsNullOrWhiteSpace(_activeDiscussionTaskId)
                 ? string.Empty
-                : "--task \"" + _activeDiscussionTaskId + "\" --project \"" + (_activeDiscussionProjectFile ?? string.Empty) + "\"";
+                : "\"--project=" + Clean(Path.GetFileName(_activeDiscussionProjectFile ?? string.Empty)) + "\" \"--task-id=" + Clean(_activeDiscussionTaskId)
+                  + "\" \"--wbs=" + Clean(_activeDiscussionTaskWbs) + "\" \"--task-name=" + Clean(_activeDiscussionTaskName).Replace("\"", "'") + "\"";
             UnelevatedShellLauncher.LaunchProcessOrFallback(exe, args, Path.GetDirectoryName(exe));
             lblDiscussionLaunchHint.Text = "Starting EVTAREL Discuss…";
         }
@@ -368,7 +369,9 @@ namespace EVTAREL.Scheduler.UI
         {
             if (!IsFollowSelectionOutboundEnabled || string.IsNullOrWhiteSpace(taskId)) return;
             if (Process.GetProcessesByName("EVTAREL.Discuss").Length == 0) return;
-            string line = SuiteAuthCoordinator.SchedulerFocusProtocolPrefix + "|" + Clean(Path.GetFileName(projectFile ?? string.Empty)) + "|" + Clean(taskId) + "|" + Clean(taskWbs);
+            // Discuss's OPEN_TASK: file|id|wbs|name (Base64 UTF-8)|account|thread|activate (0 = follow in the background)|draft|uri.
+            string line = "OPEN_TASK|" + Clean(Path.GetFileName(projectFile ?? string.Empty)) + "|" + Clean(taskId) + "|" + Clean(taskWbs) + "|"
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(taskName ?? string.Empty)) + "|||0||0";
             Task.Run(() =>
             {
                 try
@@ -376,7 +379,7 @@ namespace EVTAREL.Scheduler.UI
                     using (var pipe = new NamedPipeClientStream(".", DiscussIpcPipeName, PipeDirection.InOut))
                     {
                         pipe.Connect(400);
-                        var bytes = Encoding.UTF8.GetBytes(line + "\n");
+                        var bytes = Encoding.UTF8.GetBytes(line);
                         pipe.Write(bytes, 0, bytes.Length);
                         pipe.Flush();
                     }
