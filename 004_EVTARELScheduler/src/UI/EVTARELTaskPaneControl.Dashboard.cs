@@ -473,8 +473,15 @@ namespace EVTAREL.Scheduler.UI
                 lblUpdateBannerText.Text = "EVTAREL Scheduler " + (manifest?.Version ?? string.Empty) + " is ready. Restart to update.";
                 pnlUpdateReadyBanner.Visible = true;
             });
-            DesktopAutoUpdateService.Instance.UpdateReadyForPrompt += handler;
-            Disposed += (s, e) => DesktopAutoUpdateService.Instance.UpdateReadyForPrompt -= handler;
+            try
+            {
+                DesktopAutoUpdateService.Instance.UpdateReadyForPrompt += handler;
+                Disposed += (s, e) => DesktopAutoUpdateService.Instance.UpdateReadyForPrompt -= handler;
+            }
+            catch (TypeInitializationException)
+            {
+                // The update service's addresses are hidden strings; without them there is no update to announce.
+            }
         }
 
         /// <summary>An installed suite program: beside the add-in, in a sibling folder, or under the suite's install folder.</summary>

@@ -1232,6 +1232,8 @@ namespace EVTAREL.Scheduler.UI
 
             // The initial look depends on whether an update is already waiting; after that,
             // applyAboutUpdateButton keeps the button in step with service events.
+            try
+            {
             PillButton btnCheckUpdates = new PillButton
             {
                 Text = DesktopAutoUpdateService.Instance.State == DesktopUpdateState.ReadyToInstall ? "↻ Restart to Update" : "↻ Check for Updates",
@@ -1378,6 +1380,11 @@ namespace EVTAREL.Scheduler.UI
             };
 
             grpAbout.Controls.Add(btnCheckUpdates);
+            }
+            catch (TypeInitializationException)
+            {
+                // The update service's addresses are hidden strings; without them the About tab has no update button.
+            }
 
             // Shared by every Sign Out button; the account label only decorates the confirmation
             // text. Nothing happens unless the user answers Yes.
