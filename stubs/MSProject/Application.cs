@@ -317,7 +317,7 @@ namespace Microsoft.Office.Interop.MSProject
         public bool SelectTaskField(object Row, object Column, object RowRelative = null, object Width = null, object Height = null, object Add = null, object Extend = null)
         {
             var p = RequireProject();
-            string column = RequireField(p, Column);
+            string column = RequireShownField(p, Column);
             var rows = RowsFrom(p, Row, RowRelative, Height);
             return Select(rows, ColumnsFrom(p, column, Width));
         }
@@ -326,7 +326,7 @@ namespace Microsoft.Office.Interop.MSProject
         public bool SelectTaskColumn(object Column = null, object Additional = null, object Add = null, object Extend = null)
         {
             var p = RequireProject();
-            string column = Column == null || Column == Type.Missing ? (_selectedFields.FirstOrDefault() ?? "Name") : RequireField(p, Column);
+            string column = Column == null || Column == Type.Missing ? (_selectedFields.FirstOrDefault() ?? "Name") : RequireShownField(p, Column);
             return Select(p.TaskList.ToList(), ColumnsFrom(p, column, Additional));
         }
 
@@ -523,6 +523,16 @@ namespace Microsoft.Office.Interop.MSProject
             string name = Convert.ToString(column, CultureInfo.InvariantCulture);
             if (!ProjectValues.TryFindField(name, p.AliasMap(), out _)) throw new ArgumentException("The field \"" + name + "\" does not exist.");
             return name;
+        }
+
+        /// <summary>A cell can only be selected in a column that the current table shows.</summary>
+        private static string RequireShownField(Project p, object column)
+        {
+            string name = RequireField(p, column);
+            var aliases = p.AliasMap();
+            ProjectValues.TryFindField(name, aliases, out var field);
+            string shown = p.TableFieldNames().FirstOrDefault(n => ProjectValues.TryFindField(n, aliases, out var f) && f == field);
+            return shown ?? throw new ArgumentException("The current table has no column \"" + name + "\".");
         }
 
         private List<Task> RowsFrom(Project p, object row, object rowRelative, object height)
