@@ -1635,13 +1635,33 @@ namespace EVTAREL.Scheduler.UI
         /// JumpToSelectedTask. Auto-Fix Selected follows IsSafeToAutoFix for the selected issue,
         /// which may be null.
         /// </summary>
+        /// <summary>
+        /// The auto-fixer's action keys and patterns are hidden strings; until they can be read no
+        /// issue counts as safe to fix, and the audit itself still works.
+        /// </summary>
+        private static bool IsSafeToAutoFix(ScheduleIssue issue)
+        {
+            try
+            {
+                return ScheduleHealthAutoFixer.IsSafeToAutoFix(issue);
+            }
+            catch (TypeInitializationException)
+            {
+                return false;
+            }
+            catch (NotSupportedException)
+            {
+                return false;
+            }
+        }
+
         private void UpdateJumpButtonState()
         {
             var selected = CanUseReport ? GetSelectedIssue() : null;
             if (jumpButton != null)
                 jumpButton.Enabled = selected != null && selected.TaskId > 0;
             if (autoFixSelectedButton != null)
-                autoFixSelectedButton.Enabled = ScheduleHealthAutoFixer.IsSafeToAutoFix(selected);
+                autoFixSelectedButton.Enabled = IsSafeToAutoFix(selected);
         }
 
         /// <summary>
@@ -1669,7 +1689,7 @@ namespace EVTAREL.Scheduler.UI
                 // Counts over allIssues rather than the filtered list, because the batch fix
                 // always targets every safe issue. While busy, the count is forced to 0, which
                 // relabels the button and disables it.
-                int safeCount = reportIsCurrent ? allIssues.Count(ScheduleHealthAutoFixer.IsSafeToAutoFix) : 0;
+                int safeCount = reportIsCurrent ? allIssues.Count(IsSafeToAutoFix) : 0;
                 autoFixAllButton.Text = $"Auto-Fix Safe ({safeCount})";
                 autoFixAllButton.Enabled = safeCount > 0;
             }
@@ -1682,7 +1702,7 @@ namespace EVTAREL.Scheduler.UI
         private async Task AutoFixSelectedIssueAsync()
         {
             var issue = GetSelectedIssue();
-            if (!ScheduleHealthAutoFixer.IsSafeToAutoFix(issue)) return;
+            if (!IsSafeToAutoFix(issue)) return;
 
             var confirm = EvtarelLuxuryDialog.Show(
                 this,
@@ -1705,7 +1725,7 @@ namespace EVTAREL.Scheduler.UI
             var safeIssues = new List<ScheduleIssue>();
             foreach (var issue in allIssues)
             {
-                if (ScheduleHealthAutoFixer.IsSafeToAutoFix(issue))
+                if (IsSafeToAutoFix(issue))
                     safeIssues.Add(issue);
             }
 
