@@ -13,8 +13,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using EVTAREL.Scheduler.Models;
-using EVTAREL.Scheduler.Chat.Data;
 using Task = Microsoft.Office.Interop.MSProject.Task;
 using System.ComponentModel;
 
@@ -615,7 +615,7 @@ namespace EVTAREL.Scheduler.Services
 
         /// <summary>
         /// Configures Flag3 Flag:
-        /// - Flag3 → "Flag3" (Flag)
+        /// - Flag3 → "Auto Planned" (Flag); an alias equal to the field's own name reads as unset in AreMissingFormulas
         /// </summary>
         public static void EnsureFlag3Configured(Application app, bool setDefaultOnTasks = false)
         {
@@ -627,14 +627,14 @@ namespace EVTAREL.Scheduler.Services
             {
                 if (app.ActiveProject == null) return;
 
-                if (HasAlias(app, PjCustomField.pjCustomTaskFlag3, "Flag3"))
+                if (HasAlias(app, PjCustomField.pjCustomTaskFlag3, "Auto Planned"))
                 {
                     // If alias is already there, we leave it alone to avoid unnecessary write operations and .mpp writes!
                     return;
                 }
 
-                // Flag3 → Flag3
-                try { app.CustomFieldRename(PjCustomField.pjCustomTaskFlag3, "Flag3"); } catch { }
+                // Flag3 → Auto Planned
+                try { app.CustomFieldRename(PjCustomField.pjCustomTaskFlag3, "Auto Planned"); } catch { }
                 // pjCalcNone gives summary tasks no calculated flag value. The rename and
                 // properties steps succeed or fail independently.
                 try { app.CustomFieldPropertiesEx(PjCustomField.pjCustomTaskFlag3, PjCustomFieldAttribute.pjFieldAttributeNone, PjSummaryCalc.pjCalcNone); } catch { }
@@ -796,5 +796,11 @@ namespace EVTAREL.Scheduler.Services
         /// </summary>
         public int PercentComplete => TotalTasks > 0 ? (int)Math.Min(100, Math.Round((double)ProcessedTasks / TotalTasks * 100)) : 0;
         public string StatusMessage { get; set; }
+
+        // The pane's extraction labels read the same counts as text.
+        public string Counter => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:N0} / {1:N0}", ProcessedTasks, TotalTasks);
+        public string WorkDone => ProcessedTasks.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        public string WorkTotal => TotalTasks.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        public string Percent => PercentComplete.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%";
     }
 }

@@ -8,7 +8,6 @@
  * then builds the UI and renders the transcript and suggestions.
  */
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.SubPlanning;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -18,7 +17,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ExcelInterop = Microsoft.Office.Interop.Excel;
 
 namespace EVTAREL.Scheduler.UI
 {
@@ -323,12 +321,12 @@ namespace EVTAREL.Scheduler.UI
                 };
                 // Scaled gaps change with DPI, so a monitor change needs the same relayout and
                 // refit as Load.
-                DpiChanged += (s, e) =>
+                WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
                 {
                     layoutTop();
                     layoutBot();
                     WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-                };
+                });
 
                 ResumeLayout(false);
                 PerformLayout();

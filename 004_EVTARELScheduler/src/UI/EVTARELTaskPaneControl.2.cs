@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.Services.Voice;
 
 namespace EVTAREL.Scheduler.UI
 {
@@ -128,6 +127,7 @@ namespace EVTAREL.Scheduler.UI
                 BackColor = Color.FromArgb(2, 132, 199),
                 Visible = false
             };
+            InitializeExtractionLabels();
 
             // --- User Avatar Badge (Right-Aligned in Header Top Row) ---
             pnlUserAvatarBadge = new Panel
@@ -926,7 +926,7 @@ namespace EVTAREL.Scheduler.UI
                 else
                 {
                     _pendingTaskPaneUpdateCheck = true;
-                    await EVTAREL.Scheduler.Services.DesktopAutoUpdateService.Instance.CheckForUpdatesAsync(silent: true);
+                    await EVTAREL.Scheduler.Services.DesktopAutoUpdateService.Instance.CheckForUpdatesAsync(userInitiated: false);
                 }
             };
             pnlFooter.Controls.Add(btnCheckUpdate);

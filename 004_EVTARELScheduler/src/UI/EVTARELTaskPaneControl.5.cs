@@ -253,7 +253,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     // The saved folder is reused when present; otherwise it is resolved with
                     // promptIfUnknown false, so a background refresh never opens a dialog.
-                    var resolved = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, project, promptIfUnknown: false, true);
+                    var resolved = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, project, allowInteractivePrompt: false, allowHeuristicMatch: true);
                     folderName = resolved;
                 }
 
@@ -352,7 +352,7 @@ namespace EVTAREL.Scheduler.UI
                 // The cached license is used when present; otherwise it is validated without
                 // forcing a refresh.
                 var li = LicenseService.Instance.CurrentLicense
-                         ?? LicenseService.Instance.ValidateLicense(forceRefresh: false);
+                         ?? LicenseService.Instance.ValidateLicense(forceRecheck: false);
 
                 var isNoSeat = li != null && li.State == LicenseState.SignedInNoDesktopSeat;
                 var isSignedOut = li == null || !li.IsSignedIn || !li.IsValid;
@@ -539,7 +539,7 @@ namespace EVTAREL.Scheduler.UI
                     // The current folder is resolved the same way the refresh does it, without a
                     // prompt, and falls back to Individual so exactly one menu item can be
                     // checked.
-                    currentFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, proj, promptIfUnknown: false, true);
+                    currentFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(targetFile, proj, allowInteractivePrompt: false, allowHeuristicMatch: true);
                 }
                 if (string.IsNullOrWhiteSpace(currentFolder)) currentFolder = "Individual";
 

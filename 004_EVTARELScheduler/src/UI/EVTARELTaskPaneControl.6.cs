@@ -13,8 +13,7 @@ using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using EVTAREL.Scheduler.Utilities;
 using Microsoft.Office.Interop.MSProject;
-using Microsoft.Office.Core;
-using Excel = Microsoft.Office.Interop.Excel;
+using Exception = System.Exception;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -22,6 +21,7 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Linq;
 using System.Text.RegularExpressions;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.UI;
 using Task = System.Threading.Tasks.Task;
@@ -458,6 +458,7 @@ namespace EVTAREL.Scheduler.UI
         /// </summary>
         private void RenderDrawingsList(System.Collections.Generic.List<DrawingAttachmentDto> drawings)
         {
+            _currentDrawings = drawings;
             // Layout stays suspended while rows are added; both exit paths call ResumeLayout so it
             // is never left suspended.
             pnlDrawingsList.SuspendLayout();

@@ -491,11 +491,11 @@ namespace EVTAREL.Scheduler.UI
                 layoutBottomButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 layoutBottomButtons();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             this.ResumeLayout(false);
             this.PerformLayout();
@@ -538,7 +538,7 @@ namespace EVTAREL.Scheduler.UI
                 string activeProjName = string.IsNullOrWhiteSpace(_project?.FullName) ? (_project?.Name ?? "") : _project.FullName;
                 // The lookup name is the full path when it is set, otherwise the project name or
                 // an empty string; the returned folder name alone decides the preselection.
-                string resolvedFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(activeProjName, _project, strict: false, forcePromptIfAmbiguous: true);
+                string resolvedFolder = await CloudSyncApiClient.ResolveProjectFolderAsync(activeProjName, _project, allowInteractivePrompt: true, allowHeuristicMatch: true);
                 
                 // Select resolved project if active file is from a registered project
                 int matchIndex = -1;
@@ -876,13 +876,13 @@ namespace EVTAREL.Scheduler.UI
                 // Awaited on the UI thread, so the result handling below updates controls
                 // directly.
                 var result = await CloudSyncApiClient.PublishScheduleAsync(
-                    targetFolder: targetFolder,
-                    masterFilePath: filePath,
+                    projectFolder: targetFolder,
+                    filePath: filePath,
                     revisionType: revType,
                     notes: notes,
-                    cutoffDate: statusDateStr,
-                    wpKpisJson: wpKpisJson,
-                    onProgress: progress);
+                    statusDateStr: statusDateStr,
+                    tradeBreakdownJson: wpKpisJson,
+                    progress: progress);
 
                 if (result.Success)
                 {
@@ -894,12 +894,11 @@ namespace EVTAREL.Scheduler.UI
                         // code over the selection; errors are swallowed so a successful upload is
                         // still reported.
                         ProjectIdentityService.SaveMapping(
-                            projectPath: filePath,
+                            filePath: filePath,
                             projectFolder: result.ProjectFolder ?? targetFolder,
                             projectId: selectedCloudProject?.ProjectId,
                             projectCode: selectedCloudProject?.ProjectCode,
-                            activeRevCode: result.RevisionCode ?? selectedCloudProject?.ActiveRevCode,
-                            projectName: null,
+                            revCode: result.RevisionCode ?? selectedCloudProject?.ActiveRevCode,
                             source: "publish");
 
                         ProjectIdentityService.StampProjectMetadata(
@@ -933,12 +932,11 @@ namespace EVTAREL.Scheduler.UI
                                 : publishedTaskCount;
                             await CloudSyncApiClient.BroadcastTelegramTransmittalAsync(
                                 projectFolder: result.ProjectFolder ?? targetFolder,
-                                projectDisplayName: selectedCloudProject?.DisplayName ?? targetFolder,
-                                revisionCode: result.RevisionCode,
-                                tasksCount: publishedTaskCount,
-                                tasksUpdated: tasksUpdatedForBroadcast,
-                                notes: notes,
-                                allowSilentUi: true);
+                                projectName: selectedCloudProject?.DisplayName ?? targetFolder,
+                                revCode: result.RevisionCode,
+                                totalTasks: publishedTaskCount,
+                                changedTasks: tasksUpdatedForBroadcast,
+                                notes: notes);
                         }
                         catch (Exception)
                         {

@@ -6,6 +6,7 @@
  * partial failure and reloads the list, the dashboard and the pending badge.
  */
 using Microsoft.Office.Interop.MSProject;
+using Exception = System.Exception;
 using EVTAREL.Scheduler.Services;
 using System;
 using System.Drawing;
@@ -91,8 +92,7 @@ namespace EVTAREL.Scheduler.UI
                         distinctIds,
                         revisionReason,
                         null,
-                        null,
-                        enforceProjectFlow: true);
+                        null);
 
                     // A failed group does not stop the remaining groups; the failure is only
                     // reported after all groups are sent.

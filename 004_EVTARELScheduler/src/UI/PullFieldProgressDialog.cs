@@ -14,9 +14,8 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.MSProject;
 using System.Net.Http;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.Design;
-using EVTAREL.Scheduler.Utils;
 
 namespace EVTAREL.Scheduler.UI
 {
@@ -75,6 +74,13 @@ namespace EVTAREL.Scheduler.UI
         private PillButton btnReject;
         private PillButton btnApply;
         private PillButton btnCancel;
+        private Panel pnlFilter;
+        private Panel pnlDetails;
+        private FlowLayoutPanel pnlOptions;
+        private Panel pnlBottom;
+        private Label lblPhotosTag;
+        /// <summary>x of the line between the notes and the photos in pnlDetails.</summary>
+        private int detailsDivider;
         private AiPhotoScanSessionMeta _lastAiPhotoScanMeta = null;
 
         /// <summary>Optional preselection when dialog is opened for one task (e.g. status card pull).</summary>

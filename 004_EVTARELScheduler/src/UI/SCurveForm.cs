@@ -327,8 +327,9 @@ namespace EVTAREL.Scheduler.UI
 
             UpdateSummaryBanner();
 
-            TableLayoutPanel? layoutToolbarRef;
+            Action<int, float> layoutToolbarRef;
             Panel controlsPanel = CreateControlsPanel(out layoutToolbarRef);
+            _layoutToolbar = layoutToolbarRef;
 
             chart = CreateChart();
             progressGrid = CreateProgressGrid();
@@ -443,7 +444,7 @@ namespace EVTAREL.Scheduler.UI
 
             // When the DPI changes, fonts are scaled with overrides keyed by name, matched
             // case-insensitively, and then the whole control tree is rescaled.
-            this.DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 WinFormsDpiHelper.ScaleControlFonts(
                     this,
@@ -454,7 +455,7 @@ namespace EVTAREL.Scheduler.UI
                         { "ProgressGridRowHeader", new Font("Segoe UI", 7.5F, FontStyle.Bold, GraphicsUnit.Point, 0) }
                     });
                 WinFormsDpiHelper.RescaleControlTree(this);
-            };
+            });
         }
 
         private void SCurveForm_Shown(object? sender, EventArgs e)

@@ -206,8 +206,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     SchedulerSentinelService.Instance.ReportHandledException(
                         ex,
-                        "ScheduleHealthForm.KeyDown",
-                        showEmailPrompt: true);
+                        "ScheduleHealthForm.KeyDown");
                 }
             };
 
@@ -216,11 +215,11 @@ namespace EVTAREL.Scheduler.UI
                 ScaleIssueGrid();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
             };
-            DpiChanged += (s, e) =>
+            WinFormsDpiHelper.SubscribeDpiChanged(this, (s, e) =>
             {
                 ScaleIssueGrid();
                 WinFormsDpiHelper.FitFormToWorkingArea(this, true);
-            };
+            });
 
             ResumeLayout(false);
             PerformLayout();
@@ -866,8 +865,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     SchedulerSentinelService.Instance.ReportHandledException(
                         ex,
-                        context ?? "ScheduleHealthForm.AsyncHandler",
-                        showEmailPrompt: true);
+                        context ?? "ScheduleHealthForm.AsyncHandler");
                 }
                 catch { }
 
@@ -951,7 +949,7 @@ namespace EVTAREL.Scheduler.UI
                     }
                 }
 
-                var snapshot = cachedSnapshot ?? await new ProjectDataService().CaptureProjectDataAsync(project, cancellation.Token);
+                var snapshot = cachedSnapshot ?? await new ProjectDataService().ExtractHealthSnapshotAsync(project, cancellation.Token);
                 await WinFormsDpiHelper.SwitchToUiThreadAsync(this);
                 cancellation.Token.ThrowIfCancellationRequested();
                 // Missing health-audit settings fall back to a default HealthAuditSettings
@@ -1637,13 +1635,33 @@ namespace EVTAREL.Scheduler.UI
         /// JumpToSelectedTask. Auto-Fix Selected follows IsSafeToAutoFix for the selected issue,
         /// which may be null.
         /// </summary>
+        /// <summary>
+        /// The auto-fixer's action keys and patterns are hidden strings; until they can be read no
+        /// issue counts as safe to fix, and the audit itself still works.
+        /// </summary>
+        private static bool IsSafeToAutoFix(ScheduleIssue issue)
+        {
+            try
+            {
+                return ScheduleHealthAutoFixer.IsSafeToAutoFix(issue);
+            }
+            catch (TypeInitializationException)
+            {
+                return false;
+            }
+            catch (NotSupportedException)
+            {
+                return false;
+            }
+        }
+
         private void UpdateJumpButtonState()
         {
             var selected = CanUseReport ? GetSelectedIssue() : null;
             if (jumpButton != null)
                 jumpButton.Enabled = selected != null && selected.TaskId > 0;
             if (autoFixSelectedButton != null)
-                autoFixSelectedButton.Enabled = ScheduleHealthAutoFixer.IsSafeToAutoFix(selected);
+                autoFixSelectedButton.Enabled = IsSafeToAutoFix(selected);
         }
 
         /// <summary>
@@ -1671,7 +1689,7 @@ namespace EVTAREL.Scheduler.UI
                 // Counts over allIssues rather than the filtered list, because the batch fix
                 // always targets every safe issue. While busy, the count is forced to 0, which
                 // relabels the button and disables it.
-                int safeCount = reportIsCurrent ? allIssues.Count(ScheduleHealthAutoFixer.IsSafeToAutoFix) : 0;
+                int safeCount = reportIsCurrent ? allIssues.Count(IsSafeToAutoFix) : 0;
                 autoFixAllButton.Text = $"Auto-Fix Safe ({safeCount})";
                 autoFixAllButton.Enabled = safeCount > 0;
             }
@@ -1684,7 +1702,7 @@ namespace EVTAREL.Scheduler.UI
         private async Task AutoFixSelectedIssueAsync()
         {
             var issue = GetSelectedIssue();
-            if (!ScheduleHealthAutoFixer.IsSafeToAutoFix(issue)) return;
+            if (!IsSafeToAutoFix(issue)) return;
 
             var confirm = EvtarelLuxuryDialog.Show(
                 this,
@@ -1707,7 +1725,7 @@ namespace EVTAREL.Scheduler.UI
             var safeIssues = new List<ScheduleIssue>();
             foreach (var issue in allIssues)
             {
-                if (ScheduleHealthAutoFixer.IsSafeToAutoFix(issue))
+                if (IsSafeToAutoFix(issue))
                     safeIssues.Add(issue);
             }
 
