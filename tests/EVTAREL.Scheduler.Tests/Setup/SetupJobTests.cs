@@ -2,11 +2,12 @@
  * One test a job of the setup wizard (SET-1 .. SET-7), through SetupForm and InstallerCore as the
  * program joins them. The form tests need an X display (xvfb-run).
  */
+extern alias setup;
 using System;
 using System.IO;
 using System.Windows.Forms;
-using EVTAREL.Scheduler.Models;
-using EVTAREL.Scheduler.Setup;
+using setup::EVTAREL.Scheduler.Models;
+using setup::EVTAREL.Scheduler.Setup;
 using Xunit;
 
 namespace EVTAREL.Scheduler.Tests.Setup

@@ -3,6 +3,7 @@
  * fails, bad install folders are refused, and SET-8's building blocks (delta-plan signature V3,
  * confined and bounded zip extraction) refuse what they must.
  */
+extern alias setup;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,7 +11,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using EVTAREL.Scheduler.Setup;
+using setup::EVTAREL.Scheduler.Setup;
 using Xunit;
 
 namespace EVTAREL.Scheduler.Tests.Setup

@@ -4,12 +4,13 @@
  * slate of the setup's HKCU entries. Setup.runsettings points HOME at a temp folder, so Mono's
  * file-backed registry and the Desktop used here are not the real user's.
  */
+extern alias setup;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using EVTAREL.Scheduler.Setup;
+using setup::EVTAREL.Scheduler.Setup;
 using Microsoft.Win32;
 using Xunit;
 
