@@ -23,7 +23,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Windows;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Rti;
 using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss.Data;

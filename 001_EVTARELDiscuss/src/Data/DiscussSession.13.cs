@@ -17,13 +17,8 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using HamburgerMenu.Network;
-using HamburgerMenu.Network.Models;
-using EVTAREL.Discuss.Localization;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Core.Dependency;
-using EVTAREL.Services;
 
 namespace EVTAREL.Discuss.Data;
 

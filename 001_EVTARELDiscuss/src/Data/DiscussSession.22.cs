@@ -17,11 +17,8 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Linq;
 using EVTAREL.Discuss;
-using EVTAREL.Discuss.Commands;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Views;
 
 namespace EVTAREL.Discuss.Data;
 

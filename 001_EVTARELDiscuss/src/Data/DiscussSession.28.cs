@@ -21,7 +21,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
-using EVTAREL.Discuss.Ipc;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Models;
 

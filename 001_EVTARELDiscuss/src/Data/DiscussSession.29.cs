@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Threading;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Views;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 

@@ -8,7 +8,6 @@
  * retry and clear methods reset together.
  */
 using System.Globalization;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using System.Collections.Concurrent;

@@ -9,7 +9,6 @@
 using System.Net.Http;
 using System.Net.WebSockets;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Login.Api;
 
 namespace EVTAREL.Discuss.Data;
 

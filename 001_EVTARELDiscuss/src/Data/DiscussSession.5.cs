@@ -17,7 +17,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Utils;
 
 namespace EVTAREL.Discuss.Data;
 

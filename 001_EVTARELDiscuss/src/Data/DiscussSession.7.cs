@@ -16,7 +16,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EVTAREL.Discuss.Config;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 

@@ -7,7 +7,6 @@
  */
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Styles;
 
 namespace EVTAREL.Discuss.Data;
 

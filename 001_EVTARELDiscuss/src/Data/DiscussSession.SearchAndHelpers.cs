@@ -25,7 +25,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using EVTAREL.Discuss.Infrastructure;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 

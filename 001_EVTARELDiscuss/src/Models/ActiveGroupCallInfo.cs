@@ -5,7 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
-using EVTAREL.Discuss.Services.Diagnostics;
+using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Models;
 
 namespace EVTAREL.Discuss.Models

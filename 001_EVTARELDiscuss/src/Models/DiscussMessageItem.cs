@@ -17,7 +17,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using EVTAREL.Discuss.Converters;
 
 namespace EVTAREL.Discuss.Models;
 

@@ -189,14 +189,6 @@ public enum ScheduleTaskFilterKind
     InProgress
 }
 
-public enum TaskContextHealthTone
-{
-    OnTrack,
-    Completed,
-    Delayed,
-    Critical
-}
-
 public enum ThreadMessageFilterKind
 {
     All,

@@ -10,7 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Services.Diagnostics;
+using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss.Models
 {

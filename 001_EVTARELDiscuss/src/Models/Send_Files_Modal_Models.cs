@@ -18,7 +18,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using EVTAREL.Discuss.Shared;
+using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss.Models
 {

@@ -2,7 +2,6 @@
  * Holds window-frame styling outcomes as an immutable value type with record equality.
  */
 using System.Windows.Interop;
-using static EVTAREL.Discuss.Native.Win32Methods;
 
 namespace EVTAREL.Discuss.Services;
 

@@ -18,7 +18,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using EVTAREL.Scheduler.Messenger;
 
 namespace EVTAREL.Scheduler.Services
 {
