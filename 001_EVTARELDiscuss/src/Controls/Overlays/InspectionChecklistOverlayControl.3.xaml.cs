@@ -33,7 +33,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
         {
             if (_activeChecklist != null)
             {
-                SetViewMode(createVisible: false, chips: false, detail: true);
+                SetViewMode(false, false, true);
                 UpdateDetailHeaderStats();
             }
             else
@@ -156,7 +156,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 }
 
                 ToastRequested?.Invoke($"Created {created.RefCode}", false);
-                await RefreshAllAsync(selectId: created.Id);
+                await RefreshAllAsync(preferChecklistId: created.Id);
             }
             catch (Exception ex)
             {

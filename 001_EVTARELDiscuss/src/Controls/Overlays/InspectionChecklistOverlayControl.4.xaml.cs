@@ -17,7 +17,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Controls.Windows;
 
 namespace EVTAREL.Discuss.Controls.Overlays;
 
@@ -306,7 +305,7 @@ public partial class InspectionChecklistOverlayControl : UserControl
             };
             // The row id is copied into a local that the delete handler captures, so each button
             // deletes its own load together with the checklist id.
-            string capId = r.Id;
+            int capId = r.Id;
             delBtn.Click += async (_, __) => await DeleteConcreteLogAsync(chk.Id, capId);
             Grid.SetColumn(delBtn, 1);
             rowGrid.Children.Add(delBtn);
@@ -362,4 +361,135 @@ public partial class InspectionChecklistOverlayControl : UserControl
         addCard.Child = addStack;
         PnlDossierTabHost.Children.Add(addCard);
     }
+
+    /// <summary>
+    /// Raised by the field-tests card's switch button; the constructor subscribes the control's own
+    /// tab switch to it.
+    /// </summary>
+    public event Action<string>? TabRequested;
+
+    /// <summary>
+    /// One path for the five permit buttons. "issue" and "save" send the ten spec fields (the three
+    /// spec boxes and the second clearance fill the concrete or the work-permit fields, validity 24
+    /// hours); "completed" sets the status "used", "revoked" revokes with a fixed remark, and "renew"
+    /// re-validates for 24 hours with the typed reason (at least 3 characters). On success the
+    /// returned checklist replaces the active one and the view is redrawn.
+    /// </summary>
+    private Task SubmitPermitActionAsync(int checklistId, string action, string? reason, bool isConc, string mlmupc, string tio, string wir, string spec1, string spec2, string spec3, string method, string clr1, string clr2, string ctrl)
+    {
+        var meta = new IssuePourPermitRequest
+        {
+            ValidityHours = 24,
+            MlmupcPermitRef = mlmupc,
+            TioLicenseRef = tio,
+            WirRfiRef = wir,
+            ConcreteGrade = isConc ? spec1 : null,
+            DesignSlumpMm = isConc ? spec2 : null,
+            PlannedVolumeM3 = isConc ? ParseNullableDouble(spec3) : null,
+            DisciplineSpec = !isConc ? spec1 : null,
+            InstrumentCalibRef = !isConc ? spec2 : null,
+            BuildingUseType = !isConc ? spec3 : null,
+            PourMethod = method,
+            SurveyClearanceBy = clr1,
+            MepClearanceBy = isConc ? clr2 : null,
+            SecondaryClearanceBy = !isConc ? clr2 : null,
+            WeatherContingency = ctrl,
+        };
+        return RunOverlayAsync(async () =>
+        {
+            (bool Ok, InspectionChecklistDetailDto? Detail, string Error) res;
+            string done;
+            switch (action)
+            {
+                case "issue":
+                    res = await _api.IssuePourPermitAsync(checklistId, meta);
+                    done = "Issued 24h permit " + res.Detail?.PourPermit?.PermitNumber;
+                    break;
+                case "completed":
+                    res = await _api.UpdatePourPermitStatusAsync(checklistId, new UpdatePourPermitStatusRequest { Status = "used" });
+                    done = "Permit marked completed";
+                    break;
+                case "revoked":
+                    res = await _api.UpdatePourPermitStatusAsync(checklistId, new UpdatePourPermitStatusRequest { Status = "revoked", Remarks = "Revoked on site" });
+                    done = "Permit revoked";
+                    break;
+                case "renew":
+                    if ((reason ?? string.Empty).Length < 3)
+                    {
+                        ToastRequested?.Invoke("Enter a re-validation reason (>= 3 chars).", true);
+                        return;
+                    }
+                    res = await _api.RevalidatePourPermitAsync(checklistId, new RevalidatePourPermitRequest { Reason = reason, ValidityHours = 24 });
+                    done = "Permit re-validated for +24h";
+                    break;
+                default:
+                    res = await _api.UpdateDossierMetaAsync(checklistId, meta);
+                    done = "Saved MLMUPC dossier specifications";
+                    break;
+            }
+            if (!res.Ok || res.Detail == null)
+            {
+                ToastRequested?.Invoke(res.Error, true);
+                return;
+            }
+            _activeChecklist = res.Detail;
+            ToastRequested?.Invoke(done, false);
+            RenderDetailView();
+        }, "PermitAction:" + action);
+    }
+
+    /// <summary>
+    /// Logs one ready-mix truck load. Only the ticket number is required; blank or unreadable
+    /// numbers go as null, and site water defaults to 0.
+    /// </summary>
+    private Task SubmitConcreteLogAsync(int checklistId, string ticketNo, string truckPlate, string grade, string volume, string batchTime, string pourEndTime, string slump, string tempC, string waterL, string cubeSetId)
+    {
+        if (string.IsNullOrWhiteSpace(ticketNo))
+        {
+            ToastRequested?.Invoke("Ticket No. is required.", true);
+            return Task.CompletedTask;
+        }
+        return RunOverlayAsync(async () =>
+        {
+            var (ok, detail, error) = await _api.AddConcreteLogAsync(checklistId, new CreateConcreteLogRequest
+            {
+                TicketNo = ticketNo,
+                TruckPlate = truckPlate,
+                ConcreteGrade = grade,
+                VolumeM3 = ParseNullableDouble(volume),
+                BatchTime = batchTime,
+                PourEndTime = pourEndTime,
+                SlumpMm = ParseNullableDouble(slump),
+                ConcreteTempC = ParseNullableDouble(tempC),
+                WaterAddedL = ParseNullableDouble(waterL) ?? 0,
+                CubeSetId = cubeSetId
+            });
+            if (!ok || detail == null)
+            {
+                ToastRequested?.Invoke(error, true);
+                return;
+            }
+            _activeChecklist = detail;
+            ToastRequested?.Invoke("Truck batch logged", false);
+            RenderDetailView();
+        }, "BtnAddConcreteLog");
+    }
+
+    /// <summary>Deletes one truck load; on success the view is redrawn from the returned checklist, without a toast.</summary>
+    private Task DeleteConcreteLogAsync(int checklistId, int logId) =>
+        RunOverlayAsync(async () =>
+        {
+            var (ok, detail, error) = await _api.DeleteConcreteLogAsync(checklistId, logId);
+            if (!ok || detail == null)
+            {
+                ToastRequested?.Invoke(error, true);
+                return;
+            }
+            _activeChecklist = detail;
+            RenderDetailView();
+        }, "BtnDeleteConcreteLog");
+
+    /// <summary>Blank or non-numeric text (invariant culture) gives null.</summary>
+    internal static double? ParseNullableDouble(string? s) =>
+        double.TryParse((s ?? string.Empty).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 }

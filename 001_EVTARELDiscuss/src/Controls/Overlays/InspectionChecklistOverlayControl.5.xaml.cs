@@ -57,8 +57,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
             var cBtn = new Button { Height = 25, Padding = new System.Windows.Thickness(10, 0, 10, 0), Style = (Style)FindResource("PillButtonStyle") };
             cBtn.Content = new TextBlock { Text = "🚛 Switch to Concrete Log", FontSize = 10.5, FontWeight = FontWeights.SemiBold };
-            // The button only raises TabRequested with "concrete"; any actual tab switch is up to
-            // whoever handles that event.
+            // The button raises TabRequested with "concrete"; the control's own handler (set in the
+            // constructor) forces concrete mode and shows that tab.
             cBtn.Click += (s, e) => TabRequested?.Invoke("concrete");
             Grid.SetColumn(cBtn, 1);
             g.Children.Add(cBtn);
@@ -115,10 +115,10 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         origMeasured = cur;
                         // A cleared box is sent as an empty string. From the returned item, only
                         // IsComplete is copied back into the local item.
-                        var r = await _api.PatchChecklistItemMetricAsync(_activeChecklist!.Id, it.Id, cur);
-                        if (r.ok && r.item != null)
+                        var r = await _api.PatchChecklistItemAsync(_activeChecklist!.Id, it.Id, new PatchInspectionItemRequest { MeasuredValue = cur });
+                        if (r.Ok && r.Item != null)
                         {
-                            it.IsComplete = r.item.IsComplete;
+                            it.IsComplete = r.Item.IsComplete;
                         }
                     }
                     finally { isSavingReading = false; }
@@ -208,8 +208,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         
                         if (pdfBytes == null || pdfBytes.Length == 0)
                         {
-                            var res = await _api.DownloadInspectionNcrPdfBytesAsync(_activeChecklist.Id);
-                            if (res.ok && res.bytes != null) pdfBytes = res.bytes;
+                            var res = await _api.DownloadStandaloneNcrPdfAsync(_activeChecklist.Id, capturedNcrId, ncrPath);
+                            if (res.Success && File.Exists(ncrPath)) pdfBytes = File.ReadAllBytes(ncrPath);
                         }
 
                         if (pdfBytes != null && pdfBytes.Length > 0)
@@ -241,7 +241,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                             // _activeChecklist and the view is redrawn. On failure the server's
                             // error text is shown as an error toast, and the finally block
                             // restores the button either way.
-                            var (ok, upd, err) = await _api.PatchInspectionNcrAsync(_activeChecklist!.Id, capturedNcrId, "verified_closed");
+                            var (ok, upd, err) = await _api.UpdateNcrAsync(_activeChecklist!.Id, capturedNcrId, new UpdateNcrRequest { Status = "verified_closed" });
                             if (ok && upd != null) { _activeChecklist = upd; RenderDetailView(); ToastRequested?.Invoke("NCR Verified & Closed", false); }
                             else ToastRequested?.Invoke(err, true);
                         }
@@ -296,7 +296,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 {
                     // Root cause and corrective action are sent trimmed and may be empty. On
                     // failure the typed fields are left as they are.
-                    var (ok, upd, err) = await _api.PostInspectionNcrAsync(_activeChecklist!.Id, tTitle.Text.Trim(), tRoot.Text.Trim(), tCorr.Text.Trim());
+                    var (ok, upd, err) = await _api.CreateNcrAsync(_activeChecklist!.Id, new CreateNcrRequest { Severity = "major", Title = tTitle.Text.Trim(), RootCause = tRoot.Text.Trim(), CorrectiveAction = tCorr.Text.Trim() });
                     if (ok && upd != null) { _activeChecklist = upd; RenderDetailView(); ToastRequested?.Invoke("NCR Filed", false); }
                     else ToastRequested?.Invoke(err, true);
                 }

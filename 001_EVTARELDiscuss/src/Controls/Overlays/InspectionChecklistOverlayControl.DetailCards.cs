@@ -529,31 +529,31 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 // An NCR returned with the grade is merged by Id: it replaces a matching entry or
                 // goes first in the list. Either way it forces a full re-render so the new NCR is
                 // shown.
-                if (res.Ncr != null)
+                if (res.AutoNcr != null)
                 {
                     chk.Ncrs ??= new List<InspectionNcrDto>();
-                    var nidx = chk.Ncrs.FindIndex(n => n.Id == res.Ncr.Id);
+                    var nidx = chk.Ncrs.FindIndex(n => n.Id == res.AutoNcr.Id);
                     if (nidx >= 0)
                     {
-                        chk.Ncrs[nidx] = res.Ncr;
+                        chk.Ncrs[nidx] = res.AutoNcr;
                     }
                     else
                     {
-                        chk.Ncrs.Insert(0, res.Ncr);
+                        chk.Ncrs.Insert(0, res.AutoNcr);
                     }
 
                     shouldFullRender = true;
                     // The NCR status becomes the toast verb. "open" gives "Auto-NCR {code}
                     // raised", "verified_closed" gives "closed", "void" gives "voided", and
                     // anything else gives "updated".
-                    var lifecycleAction = (res.Ncr.Status ?? string.Empty).ToLowerInvariant() switch
+                    var lifecycleAction = (res.AutoNcr.Status ?? string.Empty).ToLowerInvariant() switch
                     {
                         "open" => "raised",
                         "verified_closed" => "closed",
                         "void" => "voided",
                         _ => "updated"
                     };
-                    ToastRequested?.Invoke($"Auto-NCR {res.Ncr.NcrCode} {lifecycleAction}", false);
+                    ToastRequested?.Invoke($"Auto-NCR {res.AutoNcr.NcrCode} {lifecycleAction}", false);
                 }
 
                 SyncSummaryBadgeInList(chk);
@@ -808,7 +808,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             e.Handled = true;
             if (PnlCreatorMode.Visibility == Visibility.Visible && _activeChecklist != null)
             {
-                SetViewMode(detail: false, creator: false, refreshDetail: true);
+                SetViewMode(false, false, true);
                 UpdateDetailHeaderStats();
                 return;
             }
@@ -867,7 +867,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
         private void BtnShowTemplateCreator_Click(object sender, RoutedEventArgs e)
         {
             PrepareCreatorDefaults();
-            SetViewMode(detail: false, creator: true, refreshDetail: false);
+            SetViewMode(false, true, false);
         }
     }
 }

@@ -323,6 +323,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
             // Unloading runs the close cleanup, which also bumps the generation, so any load still
             // in flight discards its reply.
             Unloaded += (_, _) => ResetTransientCachesOnClose();
+            // The field-tests card asks for the concrete log through TabRequested; that forces concrete mode.
+            TabRequested += key => { if (key == "concrete") _forceConcreteTab = true; _detailTab = key; RenderDetailView(); };
             // Rendered at construction so the trade chips exist before any task is loaded.
             RenderCreatorTradeFilterPills();
         }
@@ -419,7 +421,6 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 projectId: _projectId,
                 projectFile: _projectFile,
                 taskId: string.IsNullOrWhiteSpace(_taskId) ? null : _taskId,
-                taskName: null,
                 threadId: string.IsNullOrWhiteSpace(_threadId) ? null : _threadId);
 
             // WhenAll waits for both calls, and an exception from either one propagates to the
@@ -435,7 +436,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             var templatesResult = templateTask.Result;
             if (templatesResult.Ok)
             {
-                _templates = templatesResult.Items;
+                _templates = templatesResult.Templates;
             }
 
             var listResult = listTask.Result;
@@ -449,7 +450,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 return;
             }
 
-            _taskChecklists = listResult.Items;
+            _taskChecklists = listResult.Checklists;
             ChecklistsUpdated?.Invoke(_taskChecklists);
             RenderSwitcherBar();
 
@@ -493,7 +494,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
             // On failure the creator opens, but the previous active checklist is kept, so the
             // cancel button stays available.
-            if (!result.Ok || result.Item == null)
+            if (!result.Ok || result.Checklist == null)
             {
                 ToastRequested?.Invoke(result.Error, true);
                 PrepareCreatorDefaults();
@@ -501,7 +502,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 return;
             }
 
-            _activeChecklist = result.Item;
+            _activeChecklist = result.Checklist;
             // The switcher is re-rendered after the active checklist is set, so the highlight
             // moves to the new pill.
             RenderSwitcherBar();
@@ -754,7 +755,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             }
 
             // Stored before rendering, so the cards are built from the latest successful reply.
-            _wmsSources = res.Items;
+            _wmsSources = res.Rows;
             RenderWmsSourceCards();
         }
     }
