@@ -38,7 +38,7 @@ public sealed partial class DiscussSession : IDisposable
         var cleanQuery = (query ?? string.Empty).Trim();
         // Only the All tab skips a blank query; the other tabs still send the empty string to the
         // server.
-        if (tab == GlobalSearchTabKind.All && string.IsNullOrWhiteSpace(cleanQuery))
+        if (tab == GlobalSearchTabKind.Chats && string.IsNullOrWhiteSpace(cleanQuery))
             return localItems.ToList();
 
         bool hasContactsCache;
@@ -65,7 +65,7 @@ public sealed partial class DiscussSession : IDisposable
 
             // Contacts are fetched only on the All tab and only when the cache is empty, wrapped
             // in SafeSyncStepAsync with an empty-list default.
-            Task<List<DiscussTeamMember>>? globalContactsTask = tab == GlobalSearchTabKind.All && !hasContactsCache
+            Task<List<DiscussTeamMember>>? globalContactsTask = tab == GlobalSearchTabKind.Chats && !hasContactsCache
                 ? SafeSyncStepAsync(() => _api.GetProjectMembersAsync("NON_PROJECT", ct), new List<DiscussTeamMember>())
                 : null;
 
@@ -130,7 +130,7 @@ public sealed partial class DiscussSession : IDisposable
 
             // Server threads and refreshed contacts are merged only on the All tab. Other tabs
             // keep only the local dialogs and people, plus the server message hits.
-            if (tab == GlobalSearchTabKind.All)
+            if (tab == GlobalSearchTabKind.Chats)
             {
                 if (refreshedMembers != null && refreshedMembers.Count > 0)
                 {

@@ -395,9 +395,9 @@ public sealed partial class DiscussSession : IDisposable
     {
         var items = new List<GlobalSearchResultItem>();
 
-        // Chats and people appear only on the Default tab; every tab can show the messages
+        // Chats and people appear only on the Chats tab; every tab can show the messages
         // section.
-        if (tab == GlobalSearchTabKind.Default)
+        if (tab == GlobalSearchTabKind.Chats)
         {
             if (matchedDialogs.Count > 0)
             {

@@ -52,7 +52,7 @@ public sealed partial class DiscussSession : IDisposable
             {
                 OutboxWalRecord? next;
                 var earliestFutureDue = 0L;
-                // Picks the first Queued record, in queue order, that has no schedule (zero or
+                // Picks the first Sending (not yet sent) record, in queue order, that has no schedule (zero or
                 // less) or whose time has passed. For example, with nowMs 10,000, a record
                 // scheduled at 12,000 is skipped and earliestFutureDue becomes 12,000.
                 var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -61,7 +61,7 @@ public sealed partial class DiscussSession : IDisposable
                     next = null;
                     foreach (var rec in _outboxQueue)
                     {
-                        if (rec.State != MessageDeliveryState.Queued)
+                        if (rec.State != MessageDeliveryState.Sending)
                             continue;
                         if (rec.ScheduledAtMs <= 0 || rec.ScheduledAtMs <= nowMs)
                         {

@@ -326,7 +326,7 @@ public sealed partial class DiscussSession
         }
 
         var result = await _api.GetThreadPinsAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty).ConfigureAwait(false);
-        if (result.Status != DiscussPinApiStatus.Ok)
+        if (result.Status != DiscussPinApiStatus.Success)
         {
             return;
         }
@@ -368,7 +368,7 @@ public sealed partial class DiscussSession
         if (_auth.HasAnyToken && !_realtime.IsClientOffline)
         {
             var api = await _api.UnpinThreadMessageAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty, messageId).ConfigureAwait(false);
-            if (api.Status == DiscussPinApiStatus.Ok)
+            if (api.Status == DiscussPinApiStatus.Success)
             {
                 UpsertSystemMessageIntoCacheAndUi(tid, api.SystemMessage);
                 ApplyServerPinnedMessages(tid, api.PinnedMessages, api.PinnedMessageIds, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -462,7 +462,7 @@ public sealed partial class DiscussSession
         if (_auth.HasAnyToken && !_realtime.IsClientOffline)
         {
             var api = await _api.UnpinAllThreadMessagesAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty).ConfigureAwait(false);
-            if (api.Status == DiscussPinApiStatus.Ok)
+            if (api.Status == DiscussPinApiStatus.Success)
             {
                 UpsertSystemMessageIntoCacheAndUi(tid, api.SystemMessage);
                 // Null lists from the server are replaced with empty ones before applying, so an

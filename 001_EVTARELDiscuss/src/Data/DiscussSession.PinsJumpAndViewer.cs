@@ -16,7 +16,7 @@ public sealed partial class DiscussSession : IDisposable
     /// Pins the message in its thread: through the server when online, otherwise in the local cache,
     /// then refreshes the pinned list UI. At most three messages are pinned per thread.
     /// </summary>
-    public async Task<DiscussPinActionResult> PinMessageAsync(DiscussMessageItem msg, bool replaceOldest = false)
+    public async Task<DiscussPinActionResult> PinMessageWithResultAsync(DiscussMessageItem msg, bool replaceOldestIfAtLimit = false)
     {
         if (msg == null || msg.IsDeleted || msg.IsCallMessage || _disposed)
             return new DiscussPinActionResult(DiscussPinActionStatus.Failed, 0, null, "Message cannot be pinned.");
@@ -38,7 +38,7 @@ public sealed partial class DiscussSession : IDisposable
         var alreadyPinned = list.Any(r => r.MessageId == effectiveId);
         // Re-pinning a message that is already pinned passes at the cap, because it only moves the
         // existing entry.
-        if (!alreadyPinned && list.Count >= 3 && !replaceOldest)
+        if (!alreadyPinned && list.Count >= 3 && !replaceOldestIfAtLimit)
             return new DiscussPinActionResult(DiscussPinActionStatus.LimitReached, list.Count, null, null);
 
         DiscussDialogItem? d;
@@ -53,7 +53,7 @@ public sealed partial class DiscussSession : IDisposable
                     string.IsNullOrWhiteSpace(msg.ProjectFile) ? d?.ProjectFile ?? string.Empty : msg.ProjectFile,
                     string.IsNullOrWhiteSpace(msg.TaskId) ? d?.TaskId ?? string.Empty : msg.TaskId,
                     msg.Id,
-                    replaceOldest: replaceOldest)
+                    replaceOldest: replaceOldestIfAtLimit)
                 .ConfigureAwait(false);
             if (apiRes.Status == DiscussPinApiStatus.Success)
             {
@@ -67,7 +67,7 @@ public sealed partial class DiscussSession : IDisposable
                 ApplyServerPinnedMessages(tid, apiRes.PinnedMessages, apiRes.PinnedMessageIds, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 var total = GetPinnedCountForThread(tid);
                 return new DiscussPinActionResult(
-                    apiRes.ReplacedMessageId != null ? DiscussPinActionStatus.Replaced : DiscussPinActionStatus.Success,
+                    apiRes.ReplacedMessageId != null ? DiscussPinActionStatus.ReplacedOldest : DiscussPinActionStatus.Pinned,
                     total,
                     replaced);
             }
@@ -94,7 +94,7 @@ public sealed partial class DiscussSession : IDisposable
         // pinning D gives [B,C,D] and reports A as replaced.
         if (next.Count >= 3)
         {
-            if (!replaceOldest)
+            if (!replaceOldestIfAtLimit)
                 return new DiscussPinActionResult(DiscussPinActionStatus.LimitReached, next.Count, null, null);
             replacedMessage = next[0].Message;
             next.RemoveAt(0);
@@ -112,9 +112,8 @@ public sealed partial class DiscussSession : IDisposable
                     TdStorageEngine.BuildThreadKey(tid),
                     StringComparison.OrdinalIgnoreCase))
                 return;
-            RebuildConversationPanelLayout();
-            ReloadPinViewerItems(idSet, explicitTargets);
-            UpdatePinButtonsUi();
+            ApplyPinStatesForThreadOnUi(tid, idSet, explicitTargets);
+            PinnedMessageChanged?.Invoke(this, tid);
         });
         await _storage.SetThreadPinnedMessagesAsync(tid, next).ConfigureAwait(false);
         // The notice is sent only for newly pinned messages in a known dialog, and its quick tag
@@ -132,6 +131,6 @@ public sealed partial class DiscussSession : IDisposable
         }
 
         // The returned count includes the new pin, at most three.
-        return new DiscussPinActionResult(replacedMessage != null ? DiscussPinActionStatus.Replaced : DiscussPinActionStatus.Success, next.Count, replacedMessage);
+        return new DiscussPinActionResult(replacedMessage != null ? DiscussPinActionStatus.ReplacedOldest : DiscussPinActionStatus.Pinned, next.Count, replacedMessage);
     }
 }

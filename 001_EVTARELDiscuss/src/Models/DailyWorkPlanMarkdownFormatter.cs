@@ -45,8 +45,8 @@ public static class DailyWorkPlanMarkdownFormatter
             // this branch, so the division is always defined.
             var daily = Math.Round(hit * 100.0 / planned.Count, 1);
 
-            // Any phase other than Plan produces the evening close-out.
-            if (phase == DailyPlanReportPhase.Plan)
+            // Any phase other than Morning produces the evening close-out.
+            if (phase == DailyPlanReportPhase.Morning)
             {
                 sb.AppendLine($"📋 **Daily Work Plan (Morning) — {name}**");
                 sb.AppendLine($"📅 Date: {dateDisplay} · Committed Tasks: **{planned.Count}**");

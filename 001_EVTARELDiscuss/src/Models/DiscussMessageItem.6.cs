@@ -528,7 +528,7 @@ namespace EVTAREL.Discuss.Models
                 // Id > 0 is used as the sign the server has stored the message. Pending and failed
                 // sends are excluded as well, so the button never appears for a local-only item.
                 return IsAudioMedia && !IsDeleted && Id > 0
-                    && DeliveryState != MessageDeliveryState.Pending
+                    && DeliveryState != MessageDeliveryState.Sending
                     && DeliveryState != MessageDeliveryState.Failed;
             }
         }

@@ -282,3 +282,68 @@ public sealed class RealtimeMessageDrawingLinkedEventArgs : EventArgs
     public string LinkedDrawingRevision { get; init; } = string.Empty;
     public string LinkedDrawingDiscipline { get; init; } = string.Empty;
 }
+
+/// <summary>Everything in a scope (or one project) was read by ReadBy, possibly on another client.</summary>
+public sealed class RealtimeAllReadEventArgs : EventArgs
+{
+    public string Channel { get; init; } = string.Empty;
+    public string ClientId { get; init; } = string.Empty;
+    public string ProjectFile { get; init; } = string.Empty;
+    public string ReadBy { get; init; } = string.Empty;
+    public string Scope { get; init; } = string.Empty;
+}
+
+public sealed class RealtimeMessagePhotoPinnedEventArgs : EventArgs
+{
+    public string Channel { get; init; } = string.Empty;
+    public string ThreadId { get; init; } = string.Empty;
+    public long MessageId { get; init; }
+    public int LinkedDrawingId { get; init; }
+    public string LinkedDrawingCode { get; init; } = string.Empty;
+    public string LinkedDrawingTitle { get; init; } = string.Empty;
+    public string LinkedDrawingRevision { get; init; } = string.Empty;
+    public string LinkedDrawingDiscipline { get; init; } = string.Empty;
+    public int PinnedDrawingPinId { get; init; }
+    public int PinnedDrawingPage { get; init; }
+    public string PinnedDrawingZone { get; init; } = string.Empty;
+}
+
+public sealed class RealtimeMessageDrawingUnlinkedEventArgs : EventArgs
+{
+    public string Channel { get; init; } = string.Empty;
+    public string ThreadId { get; init; } = string.Empty;
+    public long MessageId { get; init; }
+    public int DrawingId { get; init; }
+    public bool DrawingDeleted { get; init; }
+    public List<UnlinkedDrawingMessageRef> UnlinkedMessages { get; init; } = new();
+}
+
+public sealed class RealtimeThreadPinsUpdatedEventArgs : EventArgs
+{
+    public string Channel { get; init; } = string.Empty;
+    public string ThreadId { get; init; } = string.Empty;
+    public List<string> ThreadIds { get; init; } = new();
+    public string ProjectFile { get; init; } = string.Empty;
+    public List<long> PinnedMessageIds { get; init; } = new();
+    public List<DiscussMessageItem> PinnedMessages { get; init; } = new();
+    public int MaxPins { get; init; }
+    public long UpdatedAtMs { get; init; }
+}
+
+/// <summary>The last message of a project that is not the open one (sidebar preview and unread badge).</summary>
+public sealed class RealtimeProjectInboxUpdateEventArgs : EventArgs
+{
+    public string Channel { get; init; } = string.Empty;
+    public string ProjectFile { get; init; } = string.Empty;
+    public string ProjectName { get; init; } = string.Empty;
+    public string ThreadId { get; init; } = string.Empty;
+    public string TaskId { get; init; } = string.Empty;
+    public string TaskName { get; init; } = string.Empty;
+    public string Wbs { get; init; } = string.Empty;
+    public string Sender { get; init; } = string.Empty;
+    public int SenderId { get; init; }
+    public string Content { get; init; } = string.Empty;
+    public string MessageType { get; init; } = string.Empty;
+    public long TimestampMs { get; init; }
+    public long MessageId { get; init; }
+}

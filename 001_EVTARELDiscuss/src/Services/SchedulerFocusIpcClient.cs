@@ -7,6 +7,7 @@
  * offline text it passed in rather than throwing. The only shared state is the cached user key,
  * plus two delegates that replace the ping and apply round-trips when set.
  */
+using EVTAREL.Discuss.Models;
 using System;
 using System.IO;
 using System.IO.Pipes;

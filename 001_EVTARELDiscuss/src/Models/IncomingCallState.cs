@@ -1,0 +1,5 @@
+namespace EVTAREL.Discuss.Models;
+
+public sealed class IncomingCallState
+{
+}

@@ -1,0 +1,5 @@
+namespace EVTAREL.Discuss.Services;
+
+public sealed partial class DiscussSentinelService
+{
+}
