@@ -13,6 +13,12 @@ public sealed record DiscussTodoCategoryOption(string Tag, string Label)
     public override string ToString() => Label;
 }
 
+/// <summary>A recurrence choice of the to-do modal: the rule sent to the server and the label shown.</summary>
+public sealed record DiscussTodoRecurrenceOption(string Rule, string Label)
+{
+    public override string ToString() => Label;
+}
+
 internal sealed class TodoDisplayRowTemplateSelector : DataTemplateSelector
 {
     public DataTemplate? SectionHeaderTemplate { get; set; }
