@@ -536,7 +536,7 @@ public sealed partial class DiscussSession : IDisposable
                 }
                 else
                 {
-                    await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", summaryPlain.ToString())
+                    await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", summaryPlain.ToString(), null, null, 0)
                         .ConfigureAwait(false);
                 }
 

@@ -52,7 +52,7 @@ public sealed partial class DiscussSession : IDisposable
                 // The local set is read before the remote fetch, so only reminders that existed
                 // locally before this pull count as candidates to push.
                 var localBefore = await _storage.LoadActiveMessageRemindersAsync(200).ConfigureAwait(false);
-                var remoteSnapshot = await _api.GetRemindersAsync(0L, true, 200, ct).ConfigureAwait(false);
+                var remoteSnapshot = await _api.FetchMessageRemindersAsync(0L, true, 200, ct).ConfigureAwait(false);
                 // A result fetched for a previous session or another account is thrown away, not
                 // merged.
                 if (!IsSessionGenerationValid(sessionGen) || !string.Equals(acctKey, _storage.AccountKey, StringComparison.Ordinal))
@@ -88,7 +88,7 @@ public sealed partial class DiscussSession : IDisposable
             }
             else
             {
-                var remote = await _api.GetRemindersAsync(sinceMs, true, 200, ct).ConfigureAwait(false);
+                var remote = await _api.FetchMessageRemindersAsync(sinceMs, true, 200, ct).ConfigureAwait(false);
                 if (!IsSessionGenerationValid(sessionGen) || !string.Equals(acctKey, _storage.AccountKey, StringComparison.Ordinal))
                     return;
 
@@ -181,7 +181,7 @@ public sealed partial class DiscussSession : IDisposable
                 // The generation is checked again inside the task because the task may start after
                 // a session switch.
                 if (!IsSessionGenerationValid(sessionGen)) return;
-                await _api.PatchReminderAsync(id, lastNotifiedUtcMs: ts).ConfigureAwait(false);
+                await _api.PatchReminderAsync(id, notifiedAtMs: ts).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ public sealed partial class DiscussSession : IDisposable
         {
             try
             {
-                var canonical = await _api.PatchReminderAsync(id, status: "snoozed", dueUtcMs: newDueUtcMs, lastNotifiedUtcMs: 0).ConfigureAwait(false);
+                var canonical = await _api.PatchReminderAsync(id, status: "snoozed", dueAtMs: newDueUtcMs, notifiedAtMs: 0).ConfigureAwait(false);
                 if (canonical is not null)
                 {
                     await _storage.ReconcileCloudRemindersAsync(new[] { canonical }).ConfigureAwait(false);

@@ -609,7 +609,7 @@ public sealed partial class DiscussSession : IDisposable
             // The storage upsert merges read state and is not awaited before the UI update is
             // queued.
             if (persistList.Count > 0)
-                _ = _storage.UpsertMessagesAsync(dlg.ThreadId, persistList, mergeReadState: true);
+                _ = _storage.UpsertMessagesAsync(dlg.ThreadId, persistList);
 
             DiscussMessageItem latest = created[^1];
             // The UI update is queued to run later, and it checks disposal again because the
@@ -621,7 +621,7 @@ public sealed partial class DiscussSession : IDisposable
 
                 // The summary update first counts the new messages as unread. If this thread is
                 // open, the count is reset to zero just after.
-                ApplyMessageToDialogSummary(dlg, latest, incrementUnread: true);
+                ApplyMessageToDialogSummary(dlg, latest, true);
                 PromoteDialogToTopOnUi(dlg);
                 HydrateDialogThumbnailIfNeeded(dlg);
 
@@ -643,7 +643,7 @@ public sealed partial class DiscussSession : IDisposable
                     }
 
                     RefreshActiveTimelinePresentationOnUi();
-                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(latest, instant: true));
+                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(latest, ForceScroll: true));
                 }
             });
         }
@@ -748,7 +748,7 @@ public sealed partial class DiscussSession : IDisposable
             PostUi(() =>
             {
                 if (!_disposed && string.Equals(_selectedThreadId, postedMessage.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(postedMessage, instant: true));
+                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(postedMessage, ForceScroll: true));
             });
         }
     }

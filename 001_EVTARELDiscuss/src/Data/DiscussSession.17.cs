@@ -478,7 +478,7 @@ public sealed partial class DiscussSession : IDisposable
             if (msg is not null && msg.IsDeleted)
                 continue;
             if (msg is not null && msg.IsVisualMedia)
-                HydrateThumbnailIfNeeded(msg, downloadMissingFile: false);
+                HydrateThumbnailIfNeeded(msg);
             // An existing pin keeps its pin time. New pins get the current time plus their index,
             // so pins added together have distinct, increasing times, for example 1000 and 1001.
             long pinnedAt = previousList?.FirstOrDefault(r => r.MessageId == id)?.PinnedAtMs
@@ -604,7 +604,7 @@ public sealed partial class DiscussSession : IDisposable
         foreach (var pinned in resolvedPins)
         {
             if (pinned.Message is not null && pinned.Message.IsVisualMedia)
-                HydrateThumbnailIfNeeded(pinned.Message, downloadMissingFile: false);
+                HydrateThumbnailIfNeeded(pinned.Message);
         }
 
         if (recordsChanged)

@@ -360,7 +360,7 @@ namespace EVTAREL.Discuss.Data
                 });
 
                 // Persists the cloned copy with editOnly set.
-                _storage.UpsertMessagesAsync(tid, new[] { replacement }, editOnly: true);
+                _storage.UpsertMessagesAsync(tid, new[] { replacement }, appendAtTail: false);
             }
             else if (target == null)
             {
@@ -383,7 +383,7 @@ namespace EVTAREL.Discuss.Data
                                 cachedMsg.ClearLinkPreviewIfUrlChanged();
                                 cachedMsg.IsEdited = true;
                                 cachedMsg.EditedAt = updated.EditedAt;
-                                await _storage.UpsertMessagesAsync(tid, new[] { cachedMsg }, editOnly: true).ConfigureAwait(false);
+                                await _storage.UpsertMessagesAsync(tid, new[] { cachedMsg }, appendAtTail: false).ConfigureAwait(false);
                             }
                         }
                     }
@@ -450,7 +450,7 @@ namespace EVTAREL.Discuss.Data
                         cleaned.Add(rec);
 
                         if (isVisible && rec.Message != null && rec.Message.IsVisualMedia)
-                            HydrateThumbnailIfNeeded(rec.Message, force: false, desiredPixelWidth: 720);
+                            HydrateThumbnailIfNeeded(rec.Message, forceRestart: false, maxDisplayWidth: 720);
                     }
 
                     // At most three pins are kept, and the earliest are dropped. Five valid
@@ -517,7 +517,7 @@ namespace EVTAREL.Discuss.Data
                     // Attachment download states are refreshed with force only when some
                     // downloaded files are known.
                     if (_downloadedFiles.Count > 0)
-                        RefreshAttachmentDownloadStates(ActiveMessages, force: true);
+                        RefreshAttachmentDownloadStates(ActiveMessages);
                 });
 
                 // Draft and mute syncs start only after the disk caches have been applied.

@@ -667,7 +667,7 @@ namespace EVTAREL.Discuss.Data
                     IsMuted = IsThreadMuted(tid)
                 };
                 dmDlg.ApplyCurrentUserIdentity(_auth.Username, ResolveCurrentUserDisplayNameLocked());
-                ApplyMessageToDialogSummary(dmDlg, msg, isLatestActivity: true);
+                ApplyMessageToDialogSummary(dmDlg, msg, forceOverwriteTime: true);
                 _allDialogs.Add(dmDlg);
                 EnrichDialogsFromMembersLocked();
                 createdNew = true;
@@ -692,7 +692,7 @@ namespace EVTAREL.Discuss.Data
                     if (existingGeneral != null)
                     {
                         if (msg.CreatedAt >= existingGeneral.LastMessageTime || existingGeneral.LastMessageTime <= 0)
-                            ApplyMessageToDialogSummary(existingGeneral, msg, isLatestActivity: true);
+                            ApplyMessageToDialogSummary(existingGeneral, msg, forceOverwriteTime: true);
                         if (!isSelected && !msg.IsOwnMessage)
                             existingGeneral.UnreadCount++;
                         return existingGeneral;
@@ -718,7 +718,7 @@ namespace EVTAREL.Discuss.Data
                     IsMuted = IsThreadMuted(tid)
                 };
                 newDlg.ApplyCurrentUserIdentity(_auth.Username, ResolveCurrentUserDisplayNameLocked());
-                ApplyMessageToDialogSummary(newDlg, msg, isLatestActivity: true);
+                ApplyMessageToDialogSummary(newDlg, msg, forceOverwriteTime: true);
                 _allDialogs.Add(newDlg);
                 createdNew = true;
                 return newDlg;

@@ -284,7 +284,7 @@ public sealed partial class DiscussSession : IDisposable
                     dialog.ProjectFile,
                     dialog.TaskId,
                     80,
-                    anchorMessageId: messageId,
+                    aroundId: messageId,
                     historyTimestampMs: timestampMs,
                     ct: ct);
 
@@ -395,7 +395,7 @@ public sealed partial class DiscussSession : IDisposable
                         try
                         {
                             SyncActiveMessagesInPlaceOnUi(snapshot, out _);
-                            RefreshAttachmentDownloadStates(ActiveMessages, force: true);
+                            RefreshAttachmentDownloadStates(ActiveMessages);
                             RefreshActiveTimelinePresentationOnUi();
                             OlderMessagesAvailabilityChanged?.Invoke(this, hasMore);
                             NewerMessagesAvailabilityChanged?.Invoke(this, newerFlag);

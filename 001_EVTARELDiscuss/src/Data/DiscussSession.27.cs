@@ -93,11 +93,7 @@ namespace EVTAREL.Discuss.Data
                     dialog.ProjectFile,
                     dialog.TaskId,
                     limit: chunkSize,
-                    delta: null,
-                    silent: null,
-                    visibleWindowTimelineId: null,
-                    visibleWindowLastMessageId: null,
-                    since: latestTs);
+                    afterTimestamp: latestTs);
                 // Results are dropped if the session was reset, disposed or rejected while the
                 // request was in flight.
                 if (gen != Volatile.Read(ref _sessionGeneration) || _disposed || _authRejected)
@@ -257,11 +253,6 @@ namespace EVTAREL.Discuss.Data
                     dialog.ProjectFile,
                     dialog.TaskId,
                     limit: 100,
-                    silent: null,
-                    visibleWindowTimelineId: null,
-                    visibleWindowLastMessageId: null,
-                    delta: null,
-                    since: null,
                     ct: ct);
                 if (gen != Volatile.Read(ref _sessionGeneration) || _disposed || _authRejected
                     || !string.Equals(_selectedThreadId, tid, StringComparison.OrdinalIgnoreCase))
@@ -281,8 +272,7 @@ namespace EVTAREL.Discuss.Data
                 // with the server page after the cutoff is applied.
                 var localPage = await _storage.LoadHistoryPageWithCursorAsync(
                     tid,
-                    limit: 200,
-                    cursorTimestampMs: null);
+                    limit: 200);
                 var cached = localPage.Messages;
                 var cutoff = GetClearedCutoff(tid);
                 var merged = MergeLatestPageWithCache(cached, page.Messages, cutoff);
@@ -326,7 +316,7 @@ namespace EVTAREL.Discuss.Data
                         try
                         {
                             SyncActiveMessagesInPlaceOnUi(uiSnapshot, out _);
-                            RefreshAttachmentDownloadStates(ActiveMessages, preserveExistingWhenUnknown: true);
+                            RefreshAttachmentDownloadStates(ActiveMessages, preserveFailed: true);
                             RefreshActiveTimelinePresentationOnUi(null);
                             OlderMessagesAvailabilityChanged?.Invoke(this, hasOlder);
                             NewerMessagesAvailabilityChanged?.Invoke(this, false);

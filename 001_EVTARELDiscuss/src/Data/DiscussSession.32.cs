@@ -488,7 +488,7 @@ namespace EVTAREL.Discuss.Data
                 cleanQuery,
                 tab,
                 projectDisplayMap,
-                maxListItems: int.MaxValue);
+                maxMessages: int.MaxValue);
 
             // TotalEstimate counts only this page's hits after scope, cutoff and de-duplication,
             // not every match in storage.

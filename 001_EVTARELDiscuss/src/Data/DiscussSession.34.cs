@@ -208,7 +208,7 @@ public sealed partial class DiscussSession : IDisposable
             if (hasMsgId && SelectedDialog != null && string.Equals(_selectedThreadId, targetDlg.ThreadId, StringComparison.OrdinalIgnoreCase) && ActiveMessages.Count > 0)
             {
                 if (projectSwitchedThisCall)
-                    _ = SyncAllAsync(forceScrollToBottom: false, unackedAfterCountOverride: 0, force: true, refreshProjects: true);
+                    _ = SyncAllAsync();
                 return true;
             }
 
@@ -231,7 +231,7 @@ public sealed partial class DiscussSession : IDisposable
             }
 
             if (projectSwitchedThisCall)
-                _ = SyncAllAsync(forceScrollToBottom: false, unackedAfterCountOverride: 0, force: true, refreshProjects: true);
+                _ = SyncAllAsync();
 
             return SelectedDialog != null;
         }
@@ -242,12 +242,12 @@ public sealed partial class DiscussSession : IDisposable
         {
             await ActivateOrSelectTaskAsync(jumpProjectFile, item.TaskId, item.Wbs, item.TaskName, null, true);
             if (projectSwitchedThisCall)
-                _ = SyncAllAsync(forceScrollToBottom: false, unackedAfterCountOverride: 0, force: true, refreshProjects: true);
+                _ = SyncAllAsync();
             return SelectedDialog != null;
         }
 
         if (projectSwitchedThisCall)
-            _ = SyncAllAsync(forceScrollToBottom: false, unackedAfterCountOverride: 0, force: true, refreshProjects: true);
+            _ = SyncAllAsync();
 
         return false;
     }

@@ -115,7 +115,7 @@ namespace EVTAREL.Discuss.Data
                         if (!_historyCache.TryGetValue(rec.ThreadId, out thr!))
                         {
                             thr = thrList;
-                            SetHistoryLocked(rec.ThreadId, thr, markSaved: false);
+                            SetHistoryLocked(rec.ThreadId, thr);
                         }
                         // Matching on LocalTempId means a row already in history only gets its
                         // delivery fields overwritten, instead of appearing twice.
@@ -413,10 +413,10 @@ namespace EVTAREL.Discuss.Data
                 RetryFailedThumbnailsInActiveThread();
                 // Field-mobile delta after hub + socket are current:
                 RefreshProjectPreviewsAsync(forceRefresh: true);
-                SyncRemindersFromCloudAsync(force: false);
+                SyncRemindersFromCloudAsync(fullPull: false);
                 SyncCloudMutesInBackgroundAsync(Volatile.Read(ref _sessionGeneration), force: true);
                 RetryTransientFailedOutboxOnReconnectAsync();
-                DrainFieldProgressOutboxAsync(force: true);
+                DrainFieldProgressOutboxAsync(forceImmediate: true);
             }
             catch (Exception)
             {
@@ -455,10 +455,10 @@ namespace EVTAREL.Discuss.Data
                 // Keep this lightweight fallback: a live socket can still need a fresh preview
                 // or overdue-reminder cloud pass after long background intervals or failed awaits.
                 RefreshProjectPreviewsAsync(forceRefresh: true);
-                SyncRemindersFromCloudAsync(force: false);
+                SyncRemindersFromCloudAsync(fullPull: false);
                 SyncCloudMutesInBackgroundAsync(Volatile.Read(ref _sessionGeneration), force: true);
                 RetryTransientFailedOutboxOnReconnectAsync();
-                DrainFieldProgressOutboxAsync(force: true);
+                DrainFieldProgressOutboxAsync(forceImmediate: true);
             }
             catch (Exception)
             {

@@ -209,8 +209,8 @@ public sealed partial class DiscussSession : IDisposable
         var syncStartRealtimeSeq = Volatile.Read(ref _realtimeDialogSynthesisSeq);
 
         // Fetch dialogs, members, and active call concurrently — they use independent API round-trips.
-        var dialogsTask = SafeSyncStepAsync<DiscussFetchResult<DiscussDialogItem>>(() => _api.GetDialogsWithStatusAsync(scope), new DiscussFetchResult<DiscussDialogItem> { Success = false, IsTransientError = true });
-        var membersTask = SafeSyncStepAsync<DiscussFetchResult<DiscussTeamMember>>(() => _api.GetProjectMembersWithStatusAsync(scope), new DiscussFetchResult<DiscussTeamMember> { Success = false, IsTransientError = true });
+        var dialogsTask = SafeSyncStepAsync<DiscussFetchResult<DiscussDialogItem>>(() => _api.FetchThreadSummariesAsync(scope), new DiscussFetchResult<DiscussDialogItem> { Success = false, IsTransientError = true });
+        var membersTask = SafeSyncStepAsync<DiscussFetchResult<DiscussTeamMember>>(() => _api.FetchContactsAsync(scope), new DiscussFetchResult<DiscussTeamMember> { Success = false, IsTransientError = true });
         // The group-call lookup uses the realtime-aligned key rather than scope, and its fallback
         // is null (no active call).
         var groupCallTask = SafeSyncStepAsync(() => _api.GetActiveGroupCallAsync(realtimeScope), null as ActiveGroupCallInfo);
@@ -642,7 +642,7 @@ public sealed partial class DiscussSession : IDisposable
         // schedule-enabled or the cache is still fresh). The user stays on chat and never sees a
         // second API hit; when the user later opens schedule we render from the warmed cache.
         _ = EnsureScheduleTasksHydratedForProjectAsync(SelectedProject ?? activeProjSnapshot);
-        SyncCloudMutesInBackgroundAsync(gen, fireAndForget: false);
+        SyncCloudMutesInBackgroundAsync(gen);
         // With UI hydration deferred, the thumbnail hydration, default selection and active-thread
         // delta fetch below are skipped.
         if (DeferUiHydrationUntilShown)

@@ -104,7 +104,7 @@ public sealed partial class DiscussSession : IDisposable
                         var merged = new List<DiscussMessageItem>(deduped.Count + mem.Count);
                         merged.AddRange(deduped);
                         merged.AddRange(mem);
-                        SetHistoryLocked(tid, merged, forceDisk: true);
+                        SetHistoryLocked(tid, merged);
                     }
                     // Only the rows that survived the second dedup are shown, so the UI matches
                     // what was merged.
@@ -129,7 +129,7 @@ public sealed partial class DiscussSession : IDisposable
                         // the timeline in ascending order.
                         ActiveMessages.InsertRange(0, prependSnapshot);
                         for (int si = 0; si < prependSnapshot.Count; si++)
-                            HydrateThumbnailIfNeeded(prependSnapshot[si], prioritizePreview: false, targetWidthPixels: 720);
+                            HydrateThumbnailIfNeeded(prependSnapshot[si], maxDisplayWidth: 720);
                         RefreshActiveTimelinePresentationOnUi(null);
                         OlderMessagesAvailabilityChanged?.Invoke(this, localNextHasMore);
                     });
@@ -148,7 +148,7 @@ public sealed partial class DiscussSession : IDisposable
             // The server page uses the same anchor as the local query. This phase runs only when
             // the local rows were not shown.
             DiscussMessagesPageResult page = await _api
-                .GetThreadMessagesPageAsync(tid, dialog.ProjectFile, dialog.TaskId, limit: 100, beforeTimestampMs: earliestTs);
+                .GetThreadMessagesPageAsync(tid, dialog.ProjectFile, dialog.TaskId, limit: 100, beforeTimestamp: earliestTs);
 
             if (gen != Volatile.Read(ref _sessionGeneration) || _disposed || _authRejected)
                 return 0;
@@ -190,7 +190,7 @@ public sealed partial class DiscussSession : IDisposable
                     var merged = new List<DiscussMessageItem>(olderToPrepend.Count + mem.Count);
                     merged.AddRange(olderToPrepend);
                     merged.AddRange(mem);
-                    SetHistoryLocked(tid, merged, forceDisk: true);
+                    SetHistoryLocked(tid, merged);
                     // The list is copied under the lock, so the pin sync outside the lock sees a
                     // stable list.
                     diskSnapshot = merged.ToList();
@@ -203,7 +203,7 @@ public sealed partial class DiscussSession : IDisposable
 
             if (olderToPrepend.Count > 0)
             {
-                await _storage.MergeHistorySliceAsync(tid, olderToPrepend, cutoff, persistDisk: true);
+                await _storage.MergeHistorySliceAsync(tid, olderToPrepend, cutoff, prependOlder: true);
                 SyncPinsFromMessagesPage(tid, page, diskSnapshot);
 
                 if (gen == Volatile.Read(ref _sessionGeneration)
@@ -217,7 +217,7 @@ public sealed partial class DiscussSession : IDisposable
                             return;
                         ActiveMessages.InsertRange(0, prependSnapshot);
                         for (int si = 0; si < prependSnapshot.Count; si++)
-                            HydrateThumbnailIfNeeded(prependSnapshot[si], prioritizePreview: false, targetWidthPixels: 720);
+                            HydrateThumbnailIfNeeded(prependSnapshot[si], maxDisplayWidth: 720);
                         RefreshActiveTimelinePresentationOnUi(null);
                         OlderMessagesAvailabilityChanged?.Invoke(this, hasMore);
                     });

@@ -98,7 +98,7 @@ namespace EVTAREL.Discuss.Data
             // The upsert task is discarded, so its failure is not observed here.
             if (found != null && !string.IsNullOrWhiteSpace(resolvedThreadId))
             {
-                _ = _storage.UpsertMessagesAsync(resolvedThreadId, new[] { found }, isPagingAppend: false);
+                _ = _storage.UpsertMessagesAsync(resolvedThreadId, new[] { found }, appendAtTail: false);
             }
 
             DiscussMessageItem? targetCopy = found;

@@ -270,7 +270,7 @@ public sealed partial class DiscussSession
         {
             // Fire-and-forget: the storage task is discarded, so the method neither waits for it
             // nor sees a failure from it.
-            _ = _storage.UpsertMessagesAsync(tid, [sysMsg], markOutgoingPendingSend: true);
+            _ = _storage.UpsertMessagesAsync(tid, [sysMsg]);
         }
 
         DiscussDialogItem dlg;
@@ -292,7 +292,7 @@ public sealed partial class DiscussSession
             // message time, so a late older notice cannot replace a newer preview.
             if (dlg != null && sysMsg.CreatedAt >= dlg.LastMessageTime)
             {
-                ApplyMessageToDialogSummary(dlg, sysMsg, incrementUnreadIfNeeded: false);
+                ApplyMessageToDialogSummary(dlg, sysMsg, false);
             }
 
             // The notice is appended to the view only for the selected thread and only if no item
@@ -416,23 +416,15 @@ public sealed partial class DiscussSession
         if (hadPin && dlg != null)
         {
             var qtag = $"{UnpinQuickTagPrefix}{messageId}";
-            var eventText = BuildPinSystemEventText(_auth.Username, unpinnedTarget, unpin: true);
+            var eventText = BuildPinSystemEventText(_auth.Username, unpinnedTarget, isUnpin: true);
             await EnqueueOptimisticMessageAsync(
                 dlg,
                 "SYSTEM_EVENT",
                 eventText,
-                isUrgent: null,
-                responseText: null,
-                pollOptionCount: 0,
-                actionId: null,
-                quickTag: qtag,
-                pollQuestion: null,
-                pollSelectionRole: 0,
-                responseCallbackPayload: null,
-                responseDeleteOnPress: false,
-                responseExpiresAtMs: 0,
-                systemEventType: null,
-                systemEventValue: null).ConfigureAwait(false);
+                null,
+                null,
+                0,
+                quickTag: qtag).ConfigureAwait(false);
         }
 
         return hadPin;
@@ -497,23 +489,15 @@ public sealed partial class DiscussSession
         {
             // With no target message, the notice text is built with a null pinnedMessage, and the
             // fixed UnpinQuickTag is used instead of a per-id tag.
-            var eventText = BuildPinSystemEventText(_auth.Username, pinnedMessage: null, unpin: true);
+            var eventText = BuildPinSystemEventText(_auth.Username, target: null, isUnpin: true);
             await EnqueueOptimisticMessageAsync(
                 dlg,
                 "SYSTEM_EVENT",
                 eventText,
-                isUrgent: null,
-                responseText: null,
-                pollOptionCount: 0,
-                actionId: null,
-                quickTag: UnpinQuickTag,
-                pollQuestion: null,
-                pollSelectionRole: 0,
-                responseCallbackPayload: null,
-                responseDeleteOnPress: false,
-                responseExpiresAtMs: 0,
-                systemEventType: null,
-                systemEventValue: null).ConfigureAwait(false);
+                null,
+                null,
+                0,
+                quickTag: UnpinQuickTag).ConfigureAwait(false);
         }
 
         return hadPin;

@@ -120,13 +120,16 @@ public sealed partial class DiscussSession : IDisposable
         // carries the effective id.
         if (d != null && !alreadyPinned)
         {
-            var quoteText = BuildPinSystemEventText(_auth.Username, msg, forConversation: false);
+            var quoteText = BuildPinSystemEventText(_auth.Username, msg, isUnpin: false);
             var quickTag = $"{PinQuickTagPrefix}{effectiveId}";
             await EnqueueOptimisticMessageAsync(
                     d,
                     "SYSTEM_EVENT",
                     quoteText,
-                    system: quickTag)
+                    null,
+                    null,
+                    0,
+                    quickTag: quickTag)
                 .ConfigureAwait(false);
         }
 

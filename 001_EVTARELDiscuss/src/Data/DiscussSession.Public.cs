@@ -755,18 +755,10 @@ namespace EVTAREL.Discuss.Data
                 targetDialog,
                 "TEXT",
                 content.Trim(),
-                attachments: null,
-                attachmentPath: null,
-                attachmentBytes: 0L,
-                replySource: replyTo,
-                payloadJson: null,
-                voiceWaveformB64: null,
-                locationMode: 0,
-                locationMapPayloadJson: null,
-                contactRenderWide: false,
-                phoneLinkDeviceId: 0L,
-                default(int?),
-                null);
+                null,
+                null,
+                0L,
+                replyTo);
         }
 
         private void UpdatePendingFieldProgressCount(int count)

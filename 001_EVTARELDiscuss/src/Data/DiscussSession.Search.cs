@@ -47,7 +47,7 @@ public sealed partial class DiscussSession : IDisposable
 
                 // Thread filtering applies only when the dialog has a thread id; with no dialog,
                 // every non-deleted message with a sender counts.
-                if (!string.IsNullOrWhiteSpace(tid) && !DoesMessageBelongToThread(m, tid!, useStrictTeamGrammar: true))
+                if (!string.IsNullOrWhiteSpace(tid) && !DoesMessageBelongToThread(m, tid!, allowBlankThreadId: false))
                 {
                     continue;
                 }
@@ -185,7 +185,7 @@ public sealed partial class DiscussSession : IDisposable
                 ? snap
                 : ActiveMessages.ToList();
 
-            sourceMessages = sourceMessages.Where(m => DoesMessageBelongToThread(m, tid, useStrictTeamGrammar: true)).ToList();
+            sourceMessages = sourceMessages.Where(m => DoesMessageBelongToThread(m, tid, allowBlankThreadId: false)).ToList();
             localMatches = FilterThreadMessages(sourceMessages, cleanQuery, kind, beforeMs, cleanSender);
         }
 
@@ -235,7 +235,7 @@ public sealed partial class DiscussSession : IDisposable
 
                     // Database hits are checked with the non-strict thread grammar, while
                     // in-memory and remote messages use the strict one.
-                    if (!DoesMessageBelongToThread(msg, tid, useStrictTeamGrammar: false))
+                    if (!DoesMessageBelongToThread(msg, tid, allowBlankThreadId: true))
                     {
                         continue;
                     }
@@ -332,7 +332,7 @@ public sealed partial class DiscussSession : IDisposable
                     beforeId: null,
                     limit: boundedPage,
                     ct: ct,
-                    senderFilter: cleanSender,
+                    sender: cleanSender,
                     beforeIdCompound: beforeId)
                 .ConfigureAwait(false);
 
@@ -378,7 +378,7 @@ public sealed partial class DiscussSession : IDisposable
                     continue;
                 }
 
-                if (!DoesMessageBelongToThread(dmsg, tid, useStrictTeamGrammar: true))
+                if (!DoesMessageBelongToThread(dmsg, tid, allowBlankThreadId: false))
                 {
                     continue;
                 }

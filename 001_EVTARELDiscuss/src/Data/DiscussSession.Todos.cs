@@ -261,10 +261,10 @@ namespace EVTAREL.Discuss.Data
                 }
 
                 // 4. 拉取最新合并状态
-                var pullRes = await _api.GetTodosAsync(ct).ConfigureAwait(false);
+                var pullRes = await _api.FetchTodosAsync(ct).ConfigureAwait(false);
                 // A failed pull returns false, while the deletes, uploads and pushes already
                 // applied remain in storage.
-                if (!pullRes.ok)
+                if (!pullRes.Ok)
                 {
                     return false;
                 }
@@ -291,7 +291,7 @@ namespace EVTAREL.Discuss.Data
                 // Collects every server id seen in the pull, so the removal pass below can find
                 // local rows the server no longer has.
                 var remoteIds = new HashSet<int>();
-                foreach (var remoteTodo in pullRes.serverTodos)
+                foreach (var remoteTodo in pullRes.Todos)
                 {
                     if (remoteTodo.ServerId is > 0)
                     {

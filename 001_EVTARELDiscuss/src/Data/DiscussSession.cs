@@ -79,7 +79,7 @@ namespace EVTAREL.Discuss.Data
             // Passes requireCachedFile: false to GetBestLocalAttachmentPath. The path it returns
             // is not opened directly. It goes to MaterializeReadableOpenCopy with the file name
             // and URL, and the caller receives that method's result.
-            var resolvedCache = GetBestLocalAttachmentPath(msg, requireCachedFile: false);
+            var resolvedCache = GetBestLocalAttachmentPath(msg);
             return string.IsNullOrWhiteSpace(resolvedCache)
                 ? null
                 : _media.MaterializeReadableOpenCopy(resolvedCache, msg.FileName, msg.MediaUrl);
@@ -140,7 +140,7 @@ namespace EVTAREL.Discuss.Data
                 }
                 // includeCachedLookup is false because the cache was just emptied. Thumbnails for
                 // ActiveMessages are then rebuilt with the argument 36 as it stands.
-                RefreshAttachmentDownloadStates(allMsgs, includeCachedLookup: false);
+                RefreshAttachmentDownloadStates(allMsgs);
                 HydrateSharedMediaThumbnails(ActiveMessages, 36);
             });
         }
@@ -504,7 +504,7 @@ namespace EVTAREL.Discuss.Data
                     // scheme other than http and https. That check applies only after safe-URL
                     // validation and absolute-URI parsing have passed.
                     if (string.IsNullOrWhiteSpace(entity.Url) ||
-                        !TelegramMessageFormatter.TryValidateSafeExternalUrl(entity.Url, out var normalizedUrl, addHttpsIfMissingScheme: false) ||
+                        !TelegramMessageFormatter.TryValidateSafeExternalUrl(entity.Url, out var normalizedUrl, allowImplicitHttps: false) ||
                         !Uri.TryCreate(normalizedUrl, UriKind.Absolute, out var uri) ||
                         !string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) &&
                         !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))

@@ -997,8 +997,7 @@ namespace EVTAREL.Discuss.Models
                 if (!string.IsNullOrWhiteSpace(_linkPreview?.CanonicalUrl) &&
                     Services.TelegramMessageFormatter.TryValidateSafeExternalUrl(
                         _linkPreview.CanonicalUrl,
-                        out string canonical,
-                        allowCustomScheme: false))
+                        out string canonical))
                 {
                     return canonical;
                 }
@@ -1006,8 +1005,7 @@ namespace EVTAREL.Discuss.Models
                 if (!string.IsNullOrWhiteSpace(_linkPreview?.Url) &&
                     Services.TelegramMessageFormatter.TryValidateSafeExternalUrl(
                         _linkPreview.Url,
-                        out string primary,
-                        allowCustomScheme: false))
+                        out string primary))
                 {
                     return primary;
                 }

@@ -427,7 +427,7 @@ public sealed partial class DiscussApiClient : IDisposable
             using var resp = await SendWithBestTokenAsync(
                     () => new HttpRequestMessage(HttpMethod.Get, url),
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
@@ -476,7 +476,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseContentRead);
             if (!resp.IsSuccessStatusCode)
             {
@@ -532,7 +532,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
@@ -606,7 +606,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: null,
+                    clientOverride: null,
                     HttpCompletionOption.ResponseContentRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)

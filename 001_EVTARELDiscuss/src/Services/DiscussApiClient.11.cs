@@ -453,7 +453,7 @@ namespace EVTAREL.Discuss.Services
             {
                 // After the inspection the response still takes the non-success branch below, so a
                 // 401 or 403 is reported as a failed result.
-                await InspectSingleAuthFailureAsync(resp, ct, allowRefresh: false).ConfigureAwait(false);
+                await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
             }
 
             if (!resp.IsSuccessStatusCode)

@@ -312,7 +312,7 @@ public sealed partial class DiscussApiClient : IDisposable
                 // 401 and 403 responses are handed to the auth-failure check before the empty
                 // result is returned; every other non-success status just gives an empty list.
                 if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    await InspectSingleAuthFailureAsync(resp, ct, isDesktopEndpoint: false).ConfigureAwait(false);
+                    await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
                 return new List<ScheduleProgressSubmissionSnapshot>();
             }
 
@@ -423,7 +423,7 @@ public sealed partial class DiscussApiClient : IDisposable
             if (!resp.IsSuccessStatusCode)
             {
                 if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    await InspectSingleAuthFailureAsync(resp, ct, isDesktopEndpoint: false).ConfigureAwait(false);
+                    await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
                 // 404 gets a fixed message. Other failures show the server's detail, trimmed to
                 // 300 characters, or a generic message when there is none.
                 if (resp.StatusCode == HttpStatusCode.NotFound)
@@ -537,7 +537,7 @@ public sealed partial class DiscussApiClient : IDisposable
         if (!resp.IsSuccessStatusCode)
         {
             if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                await InspectSingleAuthFailureAsync(resp, ct, isDesktopEndpoint: false).ConfigureAwait(false);
+                await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
             // The failure text is the server's sanitized detail, cut to 300 characters, or else
             // the HTTP status code.
             string detail = SanitizeAndTruncateError(TryExtractDetail(await SafeReadBodyAsync(resp, ct).ConfigureAwait(false)), 300);

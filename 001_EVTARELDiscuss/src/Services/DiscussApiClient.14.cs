@@ -99,7 +99,7 @@ namespace EVTAREL.Discuss.Services
             // Only 401 is inspected here, with notify off. A 403 goes straight to the generic
             // failure branch below.
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
-                await InspectSingleAuthFailureAsync(resp, runCt, notify: false).ConfigureAwait(false);
+                await InspectSingleAuthFailureAsync(resp, runCt).ConfigureAwait(false);
             // Error results carry the raw format argument, not the normalized one. When the body
             // yields no usable detail, the message falls back to the numeric status, for example
             // "(500)".
@@ -625,7 +625,7 @@ namespace EVTAREL.Discuss.Services
                 // afterwards, so the caller gets a failed result carrying the server's detail or
                 // the status code.
                 if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    await InspectSingleAuthFailureAsync(resp, timeoutCts.Token, notify: true).ConfigureAwait(false);
+                    await InspectSingleAuthFailureAsync(resp, timeoutCts.Token).ConfigureAwait(false);
                 var raw = await ReadBoundedStringAsync(resp.Content, MaxJsonResponseBytes, timeoutCts.Token).ConfigureAwait(false);
                 return ParsePhotoScanResponse(raw, resp.StatusCode);
             }
@@ -700,7 +700,7 @@ namespace EVTAREL.Discuss.Services
                     return req;
                 }, ct).ConfigureAwait(false);
                 if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    await InspectSingleAuthFailureAsync(resp, ct, notify: true).ConfigureAwait(false);
+                    await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
                 var raw = await ReadBoundedStringAsync(resp.Content, MaxJsonResponseBytes, ct).ConfigureAwait(false);
                 return ParsePhotoScanSaveResponse(raw, resp.StatusCode);
             }

@@ -392,7 +392,7 @@ namespace EVTAREL.Discuss.Services
                     Content = new StringContent(bodyJson, Encoding.UTF8, "application/json"),
                 },
                 runCt,
-                httpClientOverride: _mediaHttp).ConfigureAwait(false);
+                clientOverride: _mediaHttp).ConfigureAwait(false);
             // A 401 goes to InspectSingleAuthFailureAsync first and then still falls through to
             // the generic failure result below.
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -500,7 +500,7 @@ namespace EVTAREL.Discuss.Services
                 using var resp = await SendWithBestTokenAsync(
                     () => new HttpRequestMessage(HttpMethod.Get, url),
                     timeoutCts.Token,
-                    httpClientOverride: _mediaHttp).ConfigureAwait(false);
+                    clientOverride: _mediaHttp).ConfigureAwait(false);
                 // As with slash commands, a 401 is inspected first and then reported through the
                 // normal failure path.
                 if (resp.StatusCode == HttpStatusCode.Unauthorized)

@@ -83,7 +83,7 @@ public sealed partial class DiscussApiClient : IDisposable
         {
             // With throwOnAuthFailure false, the caller gets an empty list instead of an error for
             // this request.
-            await InspectSingleAuthFailureAsync(resp, ct, throwOnAuthFailure: false).ConfigureAwait(false);
+            await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
             return new();
         }
 
@@ -347,7 +347,7 @@ public sealed partial class DiscussApiClient : IDisposable
             using var resp = await SendWithBestTokenAsync(() => new HttpRequestMessage(HttpMethod.Get, url), ct).ConfigureAwait(false);
             // Non-success statuses are inspected without throwing and map to null, matching the
             // documented contract.
-            if (!resp.IsSuccessStatusCode) { await InspectSingleAuthFailureAsync(resp, ct, throwOnAuthFailure: false).ConfigureAwait(false); return null; }
+            if (!resp.IsSuccessStatusCode) { await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false); return null; }
 
             var json = await ReadBoundedStringAsync(resp.Content, MaxJsonResponseBytes, ct).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(json)) return null;
@@ -489,7 +489,7 @@ public sealed partial class DiscussApiClient : IDisposable
 
         // Any other mobile failure, such as a paged request or a direct-message thread, returns an
         // empty page after inspection.
-        await InspectSingleAuthFailureAsync(resp, ct, throwOnAuthFailure: false).ConfigureAwait(false);
+        await InspectSingleAuthFailureAsync(resp, ct).ConfigureAwait(false);
         return new DiscussMessagesPageResult();
     }
 
@@ -523,7 +523,7 @@ public sealed partial class DiscussApiClient : IDisposable
                 // Only 401 and 403 go to the auth inspector; other errors such as 404 just give
                 // null.
                 if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized || resp.StatusCode == System.Net.HttpStatusCode.Forbidden)
-                    await InspectSingleAuthFailureAsync(resp, ct, throwOnAuthFailure: false);
+                    await InspectSingleAuthFailureAsync(resp, ct);
                 return null;
             }
 
@@ -636,7 +636,7 @@ public sealed partial class DiscussApiClient : IDisposable
         {
             // Only 401 and 403 go to the auth inspector; every failure returns an empty response.
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized || resp.StatusCode == System.Net.HttpStatusCode.Forbidden)
-                await InspectSingleAuthFailureAsync(resp, ct, throwOnAuthFailure: false);
+                await InspectSingleAuthFailureAsync(resp, ct);
             return new DiscussSearchResponse();
         }
 

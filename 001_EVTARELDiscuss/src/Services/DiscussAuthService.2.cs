@@ -160,7 +160,7 @@ public sealed partial class DiscussAuthService
         // but only when the caller asks for it; silent prune paths skip
         // this so Scheduler's status bar doesn't flicker.
         if (notifyPeer && !_isInMemoryTestInstance && _testAuthDirOverride == null)
-            SchedulerFocusIpcClient.NotifyAuthChangedAsync(isSignedIn: false);
+            SchedulerFocusIpcClient.NotifyAuthChangedAsync(signedIn: false);
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed partial class DiscussAuthService
 
         // The notification runs outside the lock and only for on-disk instances, as in Logout.
         if (!_isInMemoryTestInstance && _testAuthDirOverride == null)
-            SchedulerFocusIpcClient.NotifyAuthChangedAsync(isSignedIn: false);
+            SchedulerFocusIpcClient.NotifyAuthChangedAsync(signedIn: false);
     }
 
     /// <summary>Clear in-memory JWTs but keep UI identity + Desktop Seat hints.</summary>
@@ -606,27 +606,27 @@ public sealed partial class DiscussAuthService
                             // changeSet is true exactly when no refresh token was sent. Seat
                             // arguments are null when the response had no desktop_license object.
                             tokensUpdated = SuiteSessionVault.TryUpdateTokensForSameUser(
-                                expectedAuthGeneration: startSuiteGen,
+                                startGeneration: startSuiteGen,
                                 expectedUsername: startUser,
                                 expectedServerUrl: serverUrl,
-                                lastWriter: "discuss",
-                                garage: out garage,
-                                sessionToken: newAccess,
-                                refreshToken: newRefresh,
-                                changeSet: hasRefresh == false,
-                                desktopLicenseToken: hasDesktopLicenseObj ? dlToken : null,
-                                desktopLicenseUrlInResponse: hasDesktopLicenseObj,
+                                source: "discuss",
+                                updatedRecord: out garage,
+                                newAccessToken: newAccess,
+                                newRefreshToken: newRefresh,
+                                clearRefreshTokenIfEmpty: hasRefresh == false,
+                                newDesktopLicenseToken: hasDesktopLicenseObj ? dlToken : null,
+                                updateDesktopSeat: hasDesktopLicenseObj,
                                 desktopSeatStatus: hasDesktopLicenseObj ? dlStatus : null,
                                 desktopSeatErrorCode: hasDesktopLicenseObj ? dlErrCode : null,
                                 desktopSeatMessage: hasDesktopLicenseObj ? dlMsg : null,
-                                desktopSeatCompanyName: hasDesktopLicenseObj ? dlComp : null,
+                                desktopCompanyName: hasDesktopLicenseObj ? dlComp : null,
                                 desktopSeatDisplay: hasDesktopLicenseObj ? dlSeatDisp : null,
-                                desktopSeatMaxDevices: hasDesktopLicenseObj ? dlMaxDev : (int?)null,
-                                parsedRole: parsedRole,
-                                parsedUserId: parsedUserId,
-                                parsedPlanTier: parsedPlanTier,
-                                parsedChatAllowed: parsedChatAllowed,
-                                parsedChatTier: parsedChatTier);
+                                desktopMaxDevices: hasDesktopLicenseObj ? dlMaxDev : (int?)null,
+                                role: parsedRole,
+                                userId: parsedUserId,
+                                planTier: parsedPlanTier,
+                                chatTranslationAllowed: parsedChatAllowed,
+                                chatTranslationTier: parsedChatTier);
                         }
 
                         // A rejected write leaves the newly issued access token without a local
@@ -641,7 +641,7 @@ public sealed partial class DiscussAuthService
                                 // with a 2000 ms timeout; the refresh and licence tokens are
                                 // passed as null.
                                 RevokeTokensBestEffortAsync(
-                                    serverUrl, newAccess, refreshToken: null, licenseToken: null, timeoutMs: 2000);
+                                    serverUrl, newAccess, serverUrl, licenseToken: null, timeoutMs: 2000);
                             }
                             return false;
                         }
@@ -734,7 +734,7 @@ public sealed partial class DiscussAuthService
                             // "active" sends no notification. The call runs after the lock has
                             // been released.
                             SchedulerFocusIpcClient.NotifyAuthChangedAsync(
-                                   isSignedIn: true);
+                                   signedIn: true);
                         }
                         // Raised outside the lock, once both disk and memory hold the new tokens.
                         SessionTokenRefreshed?.Invoke(this, EventArgs.Empty);
@@ -794,13 +794,13 @@ public sealed partial class DiscussAuthService
                         {
                             // Dead refresh token — clear only the refresh slot via the guarded header path.
                             SuiteSessionVault.TryUpdateTokensForSameUser(
-                                expectedAuthGeneration: startSuiteGen,
+                                startGeneration: startSuiteGen,
                                 expectedUsername: revokeMarkerUser,
                                 expectedServerUrl: revokeMarkerServer,
-                                lastWriter: "discuss",
-                                garage: out _,
-                                refreshToken: null,
-                                changeSet: true);
+                                source: "discuss",
+                                updatedRecord: out _,
+                                newRefreshToken: null,
+                                clearRefreshTokenIfEmpty: true);
                         }
                         return false;
                     }

@@ -236,9 +236,9 @@ public sealed partial class DiscussAuthService
                 }
                 try
                 {
-                    // schedulePersist is passed as true, so the write goes through the same core
+                    // reapplyQueuedAppearance is passed as true, so the write goes through the same core
                     // path that UpdateSettings uses.
-                    UpdateSettingsCore(mutation, path, schedulePersist: true);
+                    UpdateSettingsCore(mutation, path, reapplyQueuedAppearance: true);
                 }
                 catch (Exception ex)
                 {

@@ -456,7 +456,7 @@ public sealed partial class DiscussAuthService
                 // fields below fall back to the raw callback values.
                 var sessionRec = CanPersistToDisk
                     ? SuiteSessionVault.WriteSignedIn(
-                        server: baseUrl,
+                        serverUrl: baseUrl,
                         username: resolvedUser,
                         source: "discuss",
                         accessToken: suiteSessionValid ? accessToken ?? string.Empty : string.Empty,
@@ -483,7 +483,7 @@ public sealed partial class DiscussAuthService
                     googleGen = Interlocked.Increment(ref _authGeneration);
                     CancelActivationUnsafe();
                     var selectedAccount = rec != null ? rec.Username : resolvedUser;
-                    MarkSignedInSettings(baseUrl, username: null, selectedAccount);
+                    MarkSignedInSettings(baseUrl, null, selectedAccount);
                     // The saved workspace is restored only when it belongs to the account now
                     // signed in, compared case-insensitively; otherwise it is cleared so another
                     // account's workspace is not opened.

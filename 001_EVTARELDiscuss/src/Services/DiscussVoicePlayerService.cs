@@ -808,7 +808,7 @@ public sealed class DiscussVoicePlayerService : System.ComponentModel.INotifyPro
             isLoading: _isLoading,
             progress: _progress,
             speedLabel: SpeedLabel,
-            progressLabel: label);
+            activeTimeLabel: label);
     }
 
     private static void ResetItemVoiceState(DiscussMessageItem item)
@@ -821,7 +821,7 @@ public sealed class DiscussVoicePlayerService : System.ComponentModel.INotifyPro
             isLoading: false,
             progress: 0,
             speedLabel: "1x",
-            progressLabel: string.Empty);
+            activeTimeLabel: string.Empty);
     }
 
     private static TimeSpan ResolveEffectiveDuration(DiscussMessageItem item, TimeSpan playerDuration)
