@@ -89,7 +89,7 @@ public sealed class BubbleHoverRowPanel : Panel
     /// </summary>
     public static readonly DependencyProperty IsScrollHoverSuppressedProperty =
         DependencyProperty.RegisterAttached(
-            nameof(IsScrollHoverSuppressed),
+            "IsScrollHoverSuppressed",
             typeof(bool),
             typeof(BubbleHoverRowPanel),
             new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.Inherits));

@@ -1424,8 +1424,7 @@ public class ColorEmojiSelectableText : RichTextBox, ISelectableMessageText
 
                 if (!string.IsNullOrEmpty(parts[i]))
                 {
-                    TelegramStyledRun piece = run;
-                    piece.Text = parts[i];
+                    TelegramStyledRun piece = run with { Text = parts[i] };
                     current.Add(piece);
                 }
             }

@@ -18,7 +18,11 @@ public enum EvtarelEmptyMotif
     Reminders,
     Media,
     Voice,
-    Links
+    Links,
+    LoadingPulse,
+    NoSearchResults,
+    /// <summary>No motif chosen; the card shows Discussion.</summary>
+    Unknown
 }
 
 /// <summary>

@@ -343,7 +343,7 @@ namespace EVTAREL.Discuss.Controls
                     _materializedTemplate = null;
                     RemoveLogicalChild(oldChild);
                     RemoveVisualChild(oldChild);
-                    LazySlotPool.Release(oldTemplate, oldChild, preserveLocalValues: true);
+                    LazySlotPool.Release(oldTemplate, oldChild, enablePooling: true);
                     InvalidateMeasure();
                 }
                 return;
@@ -363,12 +363,12 @@ namespace EVTAREL.Discuss.Controls
                     _materializedTemplate = null;
                     RemoveLogicalChild(oldChild);
                     RemoveVisualChild(oldChild);
-                    LazySlotPool.Release(oldTemplate, oldChild, preserveLocalValues: true);
+                    LazySlotPool.Release(oldTemplate, oldChild, enablePooling: true);
                 }
 
                 // fromPool reports whether the element was reused; a null return leaves the slot
                 // without a child.
-                var pooled = LazySlotPool.Acquire(targetTemplate, preserveLocalValues: true, out var fromPool);
+                var pooled = LazySlotPool.Acquire(targetTemplate, enablePooling: true, out var fromPool);
                 if (pooled != null)
                 {
                     _child = pooled;

@@ -1869,8 +1869,8 @@ public class TelegramRichComposer : RichTextBox
                 label,
                 styledRun,
                 FontSize,
-                rebindDynamicBrushes: true,
-                applyLinkColor: true);
+                spoilerRevealed: true,
+                forComposer: true);
 
             InsertRunAtPointer(insertPos!, linkRun);
             CaretPosition = linkRun.ElementEnd;
@@ -2813,7 +2813,7 @@ public class TelegramRichComposer : RichTextBox
             // paragraph fills the caret's paragraph, and each later one gets a new paragraph after
             // the previous insertion point, keeping their order. A leading quote paragraph
             // therefore styles the caret's existing paragraph.
-            if (parsed.Paragraphs.Count == 1 && parsed.Paragraphs[0].Kind == TelegramParagraphKind.Body)
+            if (parsed.Paragraphs.Count == 1 && parsed.Paragraphs[0].Kind == TelegramParagraphKind.Normal)
             {
                 insertPos = InsertRunsIntoParagraphAt(insertPos, parsed.Paragraphs[0].Runs);
             }
@@ -2881,7 +2881,7 @@ public class TelegramRichComposer : RichTextBox
         for (var pIdx = 0; pIdx < parsed.Paragraphs.Count; pIdx++)
         {
             var pInfo = parsed.Paragraphs[pIdx];
-            if (pInfo.Kind != TelegramParagraphKind.Body)
+            if (pInfo.Kind != TelegramParagraphKind.Normal)
             {
                 return true;
             }
@@ -2939,7 +2939,7 @@ public class TelegramRichComposer : RichTextBox
                     continue;
                 }
 
-                var newRun = RichTextFlowDocumentHelper.CreateStyledRun(segments[i], styled, baseFont, rebindDynamicBrushes: true, applyLinkColor: true);
+                var newRun = RichTextFlowDocumentHelper.CreateStyledRun(segments[i], styled, baseFont, spoilerRevealed: true, forComposer: true);
                 caret = InsertRunAtPointer(caret, newRun);
             }
         }
@@ -3341,17 +3341,17 @@ public class TelegramRichComposer : RichTextBox
                         codeLines[cli],
                         new TelegramStyledRun(
                             codeLines[cli],
-                            isBold: false,
-                            isItalic: false,
-                            isUnderline: false,
-                            isStrikethrough: false,
-                            isCode: true,
-                            isSpoiler: false,
-                            spoilerGroupId: 0,
-                            linkUrl: null),
+                            IsBold: false,
+                            IsItalic: false,
+                            IsUnderline: false,
+                            IsStrikethrough: false,
+                            IsCode: true,
+                            IsSpoiler: false,
+                            SpoilerGroupId: 0,
+                            LinkUrl: null),
                         baseFontSize: baseFont,
-                        rebindDynamicBrushes: true,
-                        applyLinkColor: true);
+                        spoilerRevealed: true,
+                        forComposer: true);
                     paragraph.Inlines.Add(codeRun);
                 }
 
@@ -3379,7 +3379,7 @@ public class TelegramRichComposer : RichTextBox
                         continue;
                     }
 
-                    var run = RichTextFlowDocumentHelper.CreateStyledRun(segments[i], styled, baseFont, rebindDynamicBrushes: true, applyLinkColor: true);
+                    var run = RichTextFlowDocumentHelper.CreateStyledRun(segments[i], styled, baseFont, spoilerRevealed: true, forComposer: true);
                     paragraph.Inlines.Add(run);
                 }
             }

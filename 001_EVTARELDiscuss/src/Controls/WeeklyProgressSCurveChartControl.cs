@@ -19,6 +19,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;

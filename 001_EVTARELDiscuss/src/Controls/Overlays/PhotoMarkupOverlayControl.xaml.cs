@@ -156,9 +156,19 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
         /// <summary>
         /// Raised once per successful apply with the merged bitmap and the item the overlay was
-        /// opened for; busy state is already cleared when it fires.
+        /// opened for (null for a received photo opened with SetPhoto); busy state is already
+        /// cleared when it fires.
         /// </summary>
-        public event Action<BitmapSource, DiscussStagedAttachmentItem>? ApplyRequested;
+        public event Action<BitmapSource, DiscussStagedAttachmentItem?>? ApplyRequested;
+
+        /// <summary>Set by the host when it opens markup; this overlay has no video trim of its own.</summary>
+        internal bool IsTrimMode { get; set; }
+
+        /// <summary>
+        /// Opens markup for a staged item, or with a null item for a received photo, whose apply
+        /// the host sends as a new document.
+        /// </summary>
+        public void SetPhoto(BitmapSource loadedBitmap, DiscussStagedAttachmentItem? item) => OpenForItem(item!, loadedBitmap);
 
         /// <summary>
         /// Raised when the user dismisses the overlay by Cancel, the close button, Escape or a
@@ -1250,7 +1260,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
             // With no open session there is nothing to apply; the busy flag is not yet set, so
             // returning leaves the state unchanged.
-            if (_workingBitmap is null || _targetItem is null)
+            if (_workingBitmap is null)
             {
                 return;
             }
@@ -1301,9 +1311,9 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 SetSavingState(false);
                 handedOffToApply = true;
 
-                // itemRef is not null here: _targetItem was non-null before the await, and the
-                // check above confirmed it is still the same object.
-                ApplyRequested?.Invoke(merged, itemRef!);
+                // itemRef is the item the session was opened for (null for a received photo), and
+                // the check above confirmed it is still the same one.
+                ApplyRequested?.Invoke(merged, itemRef);
             }
             catch (Exception ex)
             {

@@ -77,9 +77,9 @@ namespace EVTAREL.Discuss.Controls.Overlays
             LstSubThreadReplies.ItemsSource = _replies;
             _repliesSmoothScroller = new SmoothScrollController(
                 LstSubThreadReplies,
-                isActive: () => SubThreadDrawerRoot.Visibility == Visibility.Visible,
-                edgeMarginPx: 28,
-                deadZonePx: 18);
+                isActiveGuard: () => SubThreadDrawerRoot.Visibility == Visibility.Visible,
+                pixelsPerLine: 28,
+                dampingRate: 18);
             _repliesSmoothScroller.Attach();
 
             // The input starts empty, so this shows the placeholder and disables Send.

@@ -532,26 +532,26 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 tile.ApplyState(
                     date: cellDate,
                     dayText: cellDate.Day.ToString(CultureInfo.InvariantCulture),
-                    dayAccessibleName: cellDate.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture),
-                    isInDisplayMonth: isInDisplayMonth,
+                    accessibleName: cellDate.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture),
+                    isCurrentMonth: isInDisplayMonth,
                     isSelected: isSelected,
                     isToday: isToday,
                     hasMessages: hasMessages,
                     hasVisualMedia: hasVisualMedia,
                     isClickable: isClickable,
                     summary: summary,
-                    selectionFillBrush: selectionFill,
-                    hoverFillBrush: hoverFill,
+                    circleBackground: selectionFill,
+                    hoverBackground: hoverFill,
                     textBrush: dayTextBrush,
                     textOpacity: dayTextOpacity,
-                    numberWeight: (isSelected || hasMessages || isToday) ? FontWeights.SemiBold : FontWeights.Normal,
-                    outerRingBrush: outerRingBrush,
-                    outerRingThickness: outerRingThickness,
-                    dotBrush: isSelected ? Brushes.White : serverBlueBrush,
-                    showDot: hasMessages && !hasVisualMedia && !isSelected,
-                    opacity: isInDisplayMonth ? 1.0 : 0.56,
-                    thumbScrimBrush: thumbScrim,
-                    tooltip: tooltip);
+                    dayFontWeight: (isSelected || hasMessages || isToday) ? FontWeights.SemiBold : FontWeights.Normal,
+                    ringBrush: outerRingBrush,
+                    ringThickness: outerRingThickness,
+                    activityDotBrush: isSelected ? Brushes.White : serverBlueBrush,
+                    showActivityDot: hasMessages && !hasVisualMedia && !isSelected,
+                    thumbnailOpacity: isInDisplayMonth ? 1.0 : 0.56,
+                    thumbnailScrimBrush: thumbScrim,
+                    tooltipText: tooltip);
 
                 if (!useExistingVms)
                 {

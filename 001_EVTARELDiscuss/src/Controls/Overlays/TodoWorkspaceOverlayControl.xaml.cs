@@ -77,7 +77,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
         /// less), and a positive value keeps only that project.
         /// </summary>
         private int? _selectedProjectFilterId;
-        private DiscussTodoSortMode _selectedSortMode = DiscussTodoSortMode.RecentFirst;
+        private DiscussTodoSortMode _selectedSortMode = DiscussTodoSortMode.Recent;
         /// <summary>
         /// Empty means no category filter. Otherwise it is trimmed and compared to each task's
         /// Category, ignoring case.
@@ -902,13 +902,13 @@ namespace EVTAREL.Discuss.Controls.Overlays
         }
 
         /// <summary>
-        /// TitleAsc switches to RecentFirst and any other mode switches to TitleAsc, and the change
+        /// TitleAsc switches to Recent and any other mode switches to TitleAsc, and the change
         /// is announced to the host.
         /// </summary>
         private void BtnToggleTodoSort_Click(object sender, RoutedEventArgs e)
         {
             DiscussTodoSortMode next = _selectedSortMode == DiscussTodoSortMode.TitleAsc
-                ? DiscussTodoSortMode.RecentFirst
+                ? DiscussTodoSortMode.Recent
                 : DiscussTodoSortMode.TitleAsc;
             SetSortMode(next, applyFilters: true, raiseChanged: true);
         }

@@ -14,6 +14,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using EVTAREL.Discuss.Models;
 
 namespace EVTAREL.Discuss.Controls.Overlays;
