@@ -50,13 +50,13 @@ public readonly record struct TelegramStyledRun(
     bool IsUnderline,
     bool IsStrikethrough,
     bool IsCode,
-    bool IsSpoiler,
+    bool IsSpoiler = false,
     /// <summary>
     /// Identifies the spoiler this run belongs to.
     /// </summary>
-    int SpoilerGroupId,
+    int SpoilerGroupId = 0,
     /// <summary>The link target this run displays; null when not a link.</summary>
-    string? LinkUrl)
+    string? LinkUrl = null)
 {
     /// <summary>Whether any inline formatting/link applies (i.e. not just raw text).</summary>
     public bool HasAnyStyle =>
