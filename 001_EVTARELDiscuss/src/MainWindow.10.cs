@@ -36,10 +36,7 @@ using System.Windows.Media.Imaging;
 using EVTAREL.Discuss;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Dialogs;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Native;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
 

@@ -18,13 +18,10 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using EVTAREL.Discuss.Diagnostics;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Windows;
-using UiRichMarkdownColors = EVTAREL.Discuss.Controls.RichMarkdownViewer.MarkdownRenderColors;
 
 namespace EVTAREL.Discuss;
 

@@ -28,8 +28,6 @@ using Microsoft.Win32;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Windows;
 using EVTAREL.Discuss.Controls.Overlays;
 using SysPath = System.IO.Path;
 using SysRuntimeInformation = System.Runtime.InteropServices.RuntimeInformation;

@@ -31,14 +31,11 @@ using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Scheduler.Data;
 using EVTAREL.Scheduler.Services;
-using EVTAREL.Scheduler.UI;
 using System.Windows.Documents;
 using DWF = System.Drawing.Font;
 using DWFS = System.Drawing.FontStyle;
 using RichTextBox = System.Windows.Controls.RichTextBox;
-using SchedulerTelegramTaskControl = EVTAREL.Scheduler.UI.TelegramTaskControl;
 
 namespace EVTAREL.Discuss;
 

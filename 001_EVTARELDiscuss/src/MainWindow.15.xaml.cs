@@ -8,16 +8,7 @@
  * toast actions act only when the signed-in account matches the account they name.
  */
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Controls.Copilot;
-using EVTAREL.Discuss.Controls.Notifications;
-using EVTAREL.Discuss.Controls.Calls;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Panes;
-using EVTAREL.Discuss.Controls.Modals;
-using EVTAREL.Discuss.Controls.Authentication;
-using EVTAREL.Discuss.Controls.Chat;
-using EVTAREL.Discuss.Controls.Presence;
-using EVTAREL.Discuss.Controls.Sidebar;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
@@ -30,7 +21,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using EVTAREL.Scheduler.Setup;
 
 namespace EVTAREL.Discuss;
 

@@ -40,8 +40,6 @@ namespace EVTAREL.Discuss
         private int _cacheRetentionDaysDraft = 30;
         private double? _pendingScrollRestoreVerticalOffset;
         private bool _isRestoringScrollPosition;
-        private EVTAREL.Discuss.UI.Controls.PillSeekBar? _historyTimePills;
-        private EVTAREL.Discuss.UI.Controls.PillSeekCanvas? _historyCalendarPills;
         private bool _suppressUiScaleSliderEvent;
         private string _weeklyProgressLastProjectKey = string.Empty;
         private bool? _lastToolbarInfoButtonAboveMenu;
@@ -50,10 +48,9 @@ namespace EVTAREL.Discuss
         private List<DiscussMessageReminder> _activeReminders = new();
         private HashSet<string> _shownDueReminderToastKeys = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// A System.Threading.Timer runs its callback on a thread-pool thread, not the UI
-        /// dispatcher, unlike the DispatcherTimer fields.
+        /// Created in MainWindow.8 on the UI dispatcher, at background priority.
         /// </summary>
-        private System.Threading.Timer? _reminderCheckTimer;
+        private System.Windows.Threading.DispatcherTimer? _reminderCheckTimer;
         private readonly CallRingtoneService _ringtoneService = new();
         private readonly DiscussSoundscapeService _soundscape = new();
         private string _preEditComposerDraft = string.Empty;
@@ -107,8 +104,6 @@ namespace EVTAREL.Discuss
         private readonly RangeObservableCollection<SharedVoiceItem> _chatInfoVoices = new();
         private string _lastChatInfoThreadId = string.Empty;
 
-        private EVTAREL.Discuss.Models.ChatScrollTracker _scrollTracker = new();
-        private EVTAREL.Discuss.UI.Controls.ScrollBackActionPill? _floatingScrollBadge;
         private readonly List<GroupCallMemberOption> _allGroupPickerMembers = new();
         private readonly RangeObservableCollection<GroupCallMemberOption> _filteredGroupPickerMembers = new();
         private readonly List<ScheduleTaskOption> _allTaskPickerTasks = new();

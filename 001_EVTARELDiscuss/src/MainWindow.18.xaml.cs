@@ -653,11 +653,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The task is discarded, but RunSafeUiAsync catches every exception, so none goes unobserved.
+    /// Callers may discard the task: RunSafeUiAsync catches every exception, so none goes unobserved.
     /// </summary>
-    private void RunUiAsync(Func<Task> action, string context)
+    private Task RunUiAsync(Func<Task> action, [System.Runtime.CompilerServices.CallerMemberName] string context = "")
     {
-        _ = RunSafeUiAsync(action, context);
+        return RunSafeUiAsync(action, context);
     }
 
     private async Task RunSafeUiAsync(Func<Task> action, string context)

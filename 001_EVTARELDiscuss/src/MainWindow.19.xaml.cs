@@ -20,18 +20,10 @@ using System.Windows.Threading;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using System.Threading.Tasks;
-using EVTAREL.Discuss.Utils;
 using EVTAREL.Discuss.Themes;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Controls.InfoOverlay;
-using EVTAREL.Discuss.Controls.Media;
-using EVTAREL.Discuss.Controls.Navigation;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Reactions;
-using EVTAREL.Discuss.Controls.Toasts;
-using EVTAREL.Discuss.Win32;
-using EVTAREL.Discuss.Services.Media;
 
 namespace EVTAREL.Discuss
 {

@@ -32,7 +32,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Controls.Composer;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;

@@ -11,13 +11,10 @@
  */
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Converters;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Dialogs;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
-using EVTAREL.Discuss.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -31,9 +31,6 @@ using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Windows;
-using EVTAREL.Shared;
 
 namespace EVTAREL.Discuss;
 

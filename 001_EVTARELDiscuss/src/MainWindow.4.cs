@@ -30,8 +30,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using EVTAREL.Discuss.API;
-using EVTAREL.Discuss.Controls.Workspace;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;

@@ -29,21 +29,10 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.App;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Services.Chat;
-using EVTAREL.Discuss.Services.Download;
-using EVTAREL.Discuss.Services.Media;
-using EVTAREL.Discuss.Services.Voice;
-using EVTAREL.Discuss.Services.Http;
-using EVTAREL.Discuss.Services.Update;
 using EVTAREL.Discuss.Themes;
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Controls.Chat;
-using EVTAREL.Discuss.Controls.Sidebar;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Security;
 
 namespace EVTAREL.Discuss
 {

@@ -10,13 +10,9 @@
  */
 using Microsoft.Win32;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Primitives;
-using EVTAREL.Discuss.Export;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Services.Storage;
 using EVTAREL.Discuss.Themes;
-using EVTAREL.Discuss.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -20,7 +20,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Views;
 using EVTAREL.Scheduler.Services;
 
 namespace EVTAREL.Discuss;

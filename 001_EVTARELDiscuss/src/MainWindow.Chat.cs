@@ -24,7 +24,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Contracts;
 using EVTAREL.Discuss.Services;
 namespace EVTAREL.Discuss
 {

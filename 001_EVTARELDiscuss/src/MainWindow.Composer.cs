@@ -21,8 +21,6 @@ using System.Windows.Threading;
 using System.Windows.Interop;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Logging;
-using EVTAREL.Discuss.Native;
 using EVTAREL.Discuss.Services;
 using MediaBrushes = System.Windows.Media.Brushes;
 

@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Logic;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using DragDropEffects = System.Windows.DragDropEffects;

@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using Forms = System.Windows.Forms;

@@ -25,9 +25,7 @@ using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Properties;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.UI.Chat;
 using MessageBox = System.Windows.MessageBox;
 
 

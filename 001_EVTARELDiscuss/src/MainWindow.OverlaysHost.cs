@@ -25,7 +25,6 @@ using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Services.DiscussProtocol;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Rectangle = System.Drawing.Rectangle;

@@ -20,7 +20,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using Forms = System.Windows.Forms;

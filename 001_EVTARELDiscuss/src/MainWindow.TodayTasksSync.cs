@@ -14,7 +14,6 @@
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Utils;
 using System.Globalization;
 
 namespace EVTAREL.Discuss;

@@ -43,18 +43,11 @@ using WpfDataGridClipboardCopyMode = System.Windows.Controls.DataGridClipboardCo
 using WpfDataGridColumnHeader = System.Windows.Controls.Primitives.DataGridColumnHeader;
 using WpfVisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 using WpfVisibility = System.Windows.Visibility;
-using EVTAREL.Discuss.Constants;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Logging;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Models.DownloadQueue;
-using EVTAREL.Discuss.Services.DownloadQueue;
-using LinkTargets = EVTAREL.Discuss.Services.DownloadQueue.TargetTypes;
-using DownloadIntents = EVTAREL.Discuss.Services.DownloadQueue.Intents;
 
 namespace EVTAREL.Discuss;
 

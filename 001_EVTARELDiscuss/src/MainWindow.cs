@@ -38,8 +38,6 @@ using WinForms = System.Windows.Forms;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Motion;
-using EVTAREL.Discuss.CustomControls;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;

@@ -12,7 +12,7 @@ namespace EVTAREL.Discuss;
 
 using EVTAREL.Discuss.Services;
 
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+public partial class MainWindow : System.Windows.Window {
     private void UpdateSlashCommandBannerAnimation(bool active)
     {
         // The banner animates only when the caller asks for it, motion is allowed, the window is

@@ -29,7 +29,6 @@ using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
-using EVTAREL.Discuss.Utils;
 using Microsoft.Data.Sqlite;
 
 namespace EVTAREL.Discuss;
