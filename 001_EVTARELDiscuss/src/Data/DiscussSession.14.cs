@@ -243,7 +243,7 @@ namespace EVTAREL.Discuss.Data
                 ? "thread_" + projectFile + "_GENERAL"
                 : dialog.ThreadId.Trim();
 
-            return _api.FetchWeeklyProgressSnapshotAsync(threadId, projectFile ?? string.Empty, "GENERAL", forceRefresh, ct, revId, asOfDate);
+            return _api.GetWeeklyProgressResultAsync(threadId, projectFile ?? string.Empty, "GENERAL", forceRefresh, revId, asOfDate, ct);
         }
 
         /// <summary>

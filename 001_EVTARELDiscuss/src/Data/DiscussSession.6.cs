@@ -458,7 +458,7 @@ public sealed partial class DiscussSession : IDisposable
             });
         }
 
-        return _api.GetDiscussionProjectDrawingsAsync(projectFile, projectId, ct);
+        return _api.FetchProjectDrawingsAsync(projectFile, projectId, ct);
     }
 
     public Task<byte[]?> FetchDrawingPageImageBytesAsync(

@@ -315,6 +315,7 @@ public sealed partial class DiscussApiClient : IDisposable
         };
     }
 
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.19 FetchProjectDrawingsAsync (uses the missing DiscussionProjectDrawingResult); kept out of the build.
     /// <summary>
     /// Sends a GET through the helper's default client. A zero or negative project id and a blank
     /// project file are left out of the query, so with neither the request has no query string.
@@ -400,6 +401,7 @@ public sealed partial class DiscussApiClient : IDisposable
             return new DiscussionProjectDrawingsResult { Success = false, ErrorMessage = ex.Message, ProjectId = projectId ?? 0 };
         }
     }
+#endif
 
     /// <summary>
     /// Fetch one PDF sheet as PNG for turnaround inspection (5-sheet UD flow).

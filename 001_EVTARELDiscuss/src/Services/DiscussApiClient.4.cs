@@ -482,6 +482,7 @@ namespace EVTAREL.Discuss.Services
             return sb.ToString();
         }
 
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.18 GetWeeklyProgressResultAsync (uses WeeklyProgressWeek and fields the model lacks); kept out of the build.
         /// <summary>
         /// Fetches a weekly progress snapshot, with its weekly series, overall summary, document
         /// header fields and revision list, and maps the JSON into a WeeklyProgressFetchResult.
@@ -659,6 +660,7 @@ namespace EVTAREL.Discuss.Services
                 return new WeeklyProgressFetchResult { Success = false, ErrorMessage = SanitizeAndTruncateError(ex.Message, 300) };
             }
         }
+#endif
 
         /// <summary>
         /// Reads an optional integer that the server may send as a whole number, a fractional
