@@ -680,7 +680,12 @@ public sealed partial class DiscussSession : IDisposable
                     return;
                 }
                 await _storage.MarkCloudReminderProcessedLocalOnlyAsync(e.Reminder).ConfigureAwait(false);
-                if (IsSessionGenerationValid(sessionGen)) RaiseRemindersChangedOnUi();
+                if (IsSessionGenerationValid(sessionGen))
+                {
+                    RaiseRemindersChangedOnUi();
+                    var due = e.Reminder!;
+                    PostUi(() => { if (!_disposed && IsSessionGenerationValid(sessionGen)) CloudReminderDue?.Invoke(this, due); });
+                }
             }
             catch (Exception ex)
             {
