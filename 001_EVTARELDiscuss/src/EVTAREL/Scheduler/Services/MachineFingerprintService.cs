@@ -172,39 +172,6 @@ namespace EVTAREL.Scheduler.Services
             // puts the same text into the hash.
             return "MACHINE_GUID_NOT_AVAILABLE";
         }
-
-        /// <summary>SMBIOS system UUID (Win32_ComputerSystemProduct.UUID), or a fixed marker when WMI cannot answer.</summary>
-        private static string GetSystemUuid()
-        {
-            return ReadFirstWmiValue("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID") ?? "UUID_NOT_AVAILABLE";
-        }
-
-        /// <summary>Processor id of the first CPU (Win32_Processor.ProcessorId), or a fixed marker when WMI cannot answer.</summary>
-        private static string GetCpuIdentifier()
-        {
-            return ReadFirstWmiValue("SELECT ProcessorId FROM Win32_Processor", "ProcessorId") ?? "CPU_NOT_AVAILABLE";
-        }
-
-        private static string ReadFirstWmiValue(string query, string property)
-        {
-            try
-            {
-                using (var searcher = new System.Management.ManagementObjectSearcher(query))
-                using (var results = searcher.Get())
-                {
-                    foreach (var obj in results)
-                    {
-                        using (obj)
-                        {
-                            var value = obj[property];
-                            if (value != null && !string.IsNullOrWhiteSpace(value.ToString())) return value.ToString().Trim();
-                        }
-                    }
-                }
-            }
-            catch { }
-
-            return null;
         }
     }
 }
