@@ -172,6 +172,5 @@ namespace EVTAREL.Scheduler.Services
             // puts the same text into the hash.
             return "MACHINE_GUID_NOT_AVAILABLE";
         }
-        }
     }
 }
