@@ -55,7 +55,7 @@ public sealed partial class DiscussSession : IDisposable
     /// Holds the draft text and its update time as one tuple per thread, so replacing an entry
     /// swaps both values together.
     /// </summary>
-    private readonly ConcurrentDictionary<string, (string Text, long UpdatedAtUtc)> _threadDrafts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (string Text, long UpdatedAtMs)> _threadDrafts = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// A byte-valued ConcurrentDictionary acts as a concurrent set: only key presence matters, and
     /// TryAdd returning false shows the key is already there.
@@ -308,7 +308,7 @@ public sealed partial class DiscussSession : IDisposable
     // ALL-channels-in-scope list). hits is always omitted because ApplySearchResponse/ApplyOrMergeSearchHits
     // drops the expensive per-row hydration (~428 MB HydratedHits over 1200 ticks was 90% of the heap).
     // A tiny VALUE over the same 1200-distinct-key LRU is insignificant; the breakdown is now only 10 MB.
-    private readonly Dictionary<string, (long CachedAtUtc, int CatalogGen, DiscussSearchResponse Response)> _globalRemoteSearchCache = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (long Ts, int Gen, DiscussSearchResponse Resp)> _globalRemoteSearchCache = new(StringComparer.Ordinal);
     /// <summary>
     /// Recency list for _globalRemoteSearchCache, with keys compared Ordinal to match that
     /// dictionary.

@@ -68,7 +68,7 @@ public sealed partial class DiscussSession : IDisposable
     private long _lastProjectsSyncedTickMs;
     private long _lastInboxScopeSyncedTickMs;
     private Task? _inFlightSyncTask;
-    private (int Gen, long ThreadId, bool IncludeHealth, bool ForceFeedRefresh) _inFlightSyncKey;
+    private (int Gen, long Scope, bool Emit, bool SkipThread) _inFlightSyncKey;
     private int _inFlightProjectsGen;
     private Task<DiscussFetchResult<DiscussProjectItem>>? _inFlightProjectsTask;
     private CancellationTokenSource? _outboxCts;

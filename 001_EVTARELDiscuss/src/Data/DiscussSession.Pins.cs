@@ -561,7 +561,7 @@ public sealed partial class DiscussSession
 
         var key = TdStorageEngine.BuildThreadKey(dialog.ThreadId);
         dialog.IsPinnedDialog = _pinnedDialogs.TryGetValue(key, out var ts) && ts > 0;
-        dialog.DraftText = _threadDrafts.TryGetValue(key, out var d) ? d.text : string.Empty;
+        dialog.DraftText = _threadDrafts.TryGetValue(key, out var d) ? d.Text : string.Empty;
     }
 
     /// <summary>
@@ -685,6 +685,6 @@ public sealed partial class DiscussSession
         }
 
         var key = TdStorageEngine.BuildThreadKey(threadId);
-        return _threadDrafts.TryGetValue(key, out var d) ? d.text : string.Empty;
+        return _threadDrafts.TryGetValue(key, out var d) ? d.Text : string.Empty;
     }
 }

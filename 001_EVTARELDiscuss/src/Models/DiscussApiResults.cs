@@ -92,7 +92,7 @@ public sealed class DiscussDeleteMessageResult
 public sealed class DiscussSlashCommandResult
 {
     public bool Success { get; set; }
-    public string Message { get; set; } = string.Empty;
+    public DiscussMessageItem? Message { get; set; }
     public string ErrorMessage { get; set; } = string.Empty;
     public string Command { get; set; } = string.Empty;
     public string FileName { get; set; } = string.Empty;

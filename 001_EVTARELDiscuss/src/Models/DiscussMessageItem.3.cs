@@ -152,7 +152,7 @@ namespace EVTAREL.Discuss.Models
         /// The colour is chosen from the full upper-case extension, but the label is cut to four
         /// characters. For example ".backup" gives label "BACK" with the default colour.
         /// </summary>
-        internal static (string Label, string ColorHex) ResolveAttachmentBadge(string fileName)
+        internal static (string Text, string BgHex) ResolveAttachmentBadge(string fileName)
         {
             string extension = System.IO.Path.GetExtension(string.IsNullOrWhiteSpace(fileName) ? "Document" : fileName)
                 .TrimStart('.')

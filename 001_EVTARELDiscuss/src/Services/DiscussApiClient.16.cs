@@ -449,7 +449,7 @@ namespace EVTAREL.Discuss.Services
 
         // ── Todo Network APIs ────────────────────────────────────────────────
 
-        public async Task<(bool Success, DiscussTodoItem? CreatedTodo, int StatusCode, string Message)> CreateTodoAsync(DiscussTodoItem? item, CancellationToken ct = default)
+        public async Task<(bool ok, DiscussTodoItem? todo, int statusCode, string Message)> CreateTodoAsync(DiscussTodoItem? item, CancellationToken ct = default)
         {
             // A null item fails with a 400 made up locally, and no request is sent.
             if (item is null) return (false, null, 400, "Invalid To-Do item.");
@@ -535,7 +535,7 @@ namespace EVTAREL.Discuss.Services
             }
         }
 
-        public async Task<(bool Success, DiscussTodoItem? UpdatedTodo, int StatusCode, string Message)> UpdateTodoAsync(int serverId, DiscussTodoItem? item, CancellationToken ct = default)
+        public async Task<(bool ok, DiscussTodoItem? serverTodo, int statusCode, string Message)> UpdateTodoAsync(int serverId, DiscussTodoItem? item, CancellationToken ct = default)
         {
             // A non-positive server id or a null item fails with a local 400, and no request is
             // sent.
@@ -610,7 +610,7 @@ namespace EVTAREL.Discuss.Services
             }
         }
 
-        public async Task<(bool Success, int StatusCode)> DeleteTodoAsync(int serverId, CancellationToken ct = default)
+        public async Task<(bool ok, int StatusCode)> DeleteTodoAsync(int serverId, CancellationToken ct = default)
         {
             // A non-positive id is reported as deleted with status 200, and no request is sent.
             if (serverId <= 0) return (true, 200);

@@ -25,7 +25,7 @@ namespace EVTAREL.Discuss.Services
     public sealed partial class DiscussApiClient : IDisposable
     {
         /// <returns>Success flag and server id mapped per local id.</returns>
-        public async Task<(bool Success, Dictionary<string, int> IdMap)> BatchSyncTodosAsync(
+        public async Task<(bool ok, Dictionary<string, int> idMap)> BatchSyncTodosAsync(
             IReadOnlyList<DiscussTodoItem> items, CancellationToken ct = default)
         {
             // Keyed by the local ids the client sent, compared case-insensitively, so ids that

@@ -180,7 +180,7 @@ namespace EVTAREL.Discuss.Services
         /// Returns the open response on success, otherwise null plus the failing
         /// status code when there is one.
         /// </summary>
-        private async Task<(HttpResponseMessage? Response, System.Net.HttpStatusCode? FailStatus)> SendBearerMediaWithManualRedirectsAsync(
+        private async Task<(HttpResponseMessage? Response, System.Net.HttpStatusCode? FailStatus)> SendMediaGetWithRedirectsAsync(
             string url,
             long cappedMax,
             CancellationToken ct,

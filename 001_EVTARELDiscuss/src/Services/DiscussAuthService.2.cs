@@ -569,7 +569,7 @@ public sealed partial class DiscussAuthService
                                 var verification = await VerifyLoopbackLicenseTokenAsync(
                                     dlToken, serverUrl, clientMachineId, ct)
                                     .ConfigureAwait(false);
-                                if (!verification.Verified)
+                                if (!verification.Ok)
                                 {
                                     // A token that fails verification is discarded. A blank or
                                     // "active" status becomes "unactivated", so the stored status

@@ -263,7 +263,7 @@ namespace EVTAREL.Discuss.Services
                     // the caller's cancellation.
                     using var actTimeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     actTimeoutCts.CancelAfter(3000);
-                    (licToken, seatStatus, companyName, seatDisplay, maxDevices) = await TryFetchLegacyDesktopLicenseAsync(baseUrl, username.Trim(), password, actTimeoutCts.Token)
+                    (licToken, seatStatus, companyName, seatDisplay, maxDevices) = await ValidateOfflineWebLicenseAsync(username.Trim(), password, baseUrl, actTimeoutCts.Token)
                         .ConfigureAwait(false);
                 }
 
