@@ -223,31 +223,6 @@ public sealed class InspectionChecklistSummaryDto
     public InspectionDossierSummaryDto? DossierSummary { get; set; }
 }
 
-/// <summary>One row of a task's checklist list.</summary>
-public sealed class InspectionChecklistSummaryDto
-{
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("ref_code")]
-    public string RefCode { get; set; } = string.Empty;
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("trade")]
-    public string Trade { get; set; } = string.Empty;
-
-    [JsonPropertyName("status")]
-    public string? Status { get; set; }
-
-    [JsonPropertyName("inspection_date")]
-    public string InspectionDate { get; set; } = string.Empty;
-
-    [JsonPropertyName("stats")]
-    public InspectionChecklistStatsDto? Stats { get; set; }
-}
-
 /// <summary>A checklist with its items, NCRs, photos, pour permit and concrete logs.</summary>
 public sealed class InspectionChecklistDetailDto
 {
@@ -313,273 +288,6 @@ public sealed class InspectionChecklistDetailDto
 
     [JsonPropertyName("concrete_log_summary")]
     public InspectionConcreteLogSummaryDto? ConcreteLogSummary { get; set; }
-}
-
-/// <summary>One check of a checklist; Result is pass, fail, na or pending (blank counts as pending).</summary>
-public sealed class InspectionChecklistItemDto
-{
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("section")]
-    public string Section { get; set; } = "General Checks";
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("criteria")]
-    public string Criteria { get; set; } = string.Empty;
-
-    [JsonPropertyName("tolerance")]
-    public string Tolerance { get; set; } = string.Empty;
-
-    [JsonPropertyName("standard_ref")]
-    public string StandardRef { get; set; } = string.Empty;
-
-    [JsonPropertyName("verification_point")]
-    public string VerificationPoint { get; set; } = "W";
-
-    [JsonPropertyName("is_hold_point")]
-    public bool IsHoldPoint { get; set; }
-
-    [JsonPropertyName("result")]
-    public string? Result { get; set; }
-
-    [JsonPropertyName("measured_value")]
-    public string? MeasuredValue { get; set; }
-
-    [JsonPropertyName("remarks")]
-    public string? Remarks { get; set; }
-
-    [JsonPropertyName("sort_order")]
-    public int SortOrder { get; set; }
-
-    [JsonPropertyName("is_complete")]
-    public bool IsComplete { get; set; }
-}
-
-/// <summary>A non-conformance report, linked to the item it was raised on when ItemId is set.</summary>
-public sealed class InspectionNcrDto
-{
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("item_id")]
-    public int? ItemId { get; set; }
-
-    [JsonPropertyName("ncr_code")]
-    public string NcrCode { get; set; } = string.Empty;
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("severity")]
-    public string Severity { get; set; } = "minor";
-
-    [JsonPropertyName("status")]
-    public string Status { get; set; } = "open";
-
-    [JsonPropertyName("root_cause")]
-    public string RootCause { get; set; } = string.Empty;
-
-    [JsonPropertyName("corrective_action")]
-    public string CorrectiveAction { get; set; } = string.Empty;
-}
-
-/// <summary>A photo of the checklist, of one item or of an NCR.</summary>
-public sealed class InspectionPhotoDto
-{
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("item_id")]
-    public int? ItemId { get; set; }
-
-    [JsonPropertyName("ncr_id")]
-    public int? NcrId { get; set; }
-
-    [JsonPropertyName("category")]
-    public string Category { get; set; } = string.Empty;
-
-    [JsonPropertyName("category_label")]
-    public string CategoryLabel { get; set; } = string.Empty;
-
-    [JsonPropertyName("caption")]
-    public string Caption { get; set; } = string.Empty;
-
-    [JsonPropertyName("location_tag")]
-    public string LocationTag { get; set; } = string.Empty;
-
-    [JsonPropertyName("uploaded_by")]
-    public string UploadedBy { get; set; } = string.Empty;
-
-    [JsonPropertyName("captured_at_utc7")]
-    public string CapturedAtUtc7 { get; set; } = string.Empty;
-}
-
-/// <summary>What the dossier export holds so far, kept as the server sends it.</summary>
-public sealed class InspectionDossierSummaryDto
-{
-    [JsonExtensionData]
-    public Dictionary<string, System.Text.Json.JsonElement>? Fields { get; set; }
-}
-
-/// <summary>The labels of the permit kind (concrete pour or work release).</summary>
-public sealed class InspectionPermitProfileDto
-{
-    [JsonPropertyName("permit_title")]
-    public string? PermitTitle { get; set; }
-
-    [JsonPropertyName("short_tab_label")]
-    public string? ShortTabLabel { get; set; }
-
-    [JsonPropertyName("completed_label")]
-    public string? CompletedLabel { get; set; }
-}
-
-/// <summary>The pour (work release) permit of a checklist.</summary>
-public sealed class InspectionPourPermitDto
-{
-    [JsonPropertyName("status")]
-    public string? Status { get; set; }
-
-    [JsonPropertyName("effective_status")]
-    public string? EffectiveStatus { get; set; }
-
-    [JsonPropertyName("permit_number")]
-    public string PermitNumber { get; set; } = string.Empty;
-
-    [JsonPropertyName("issued_at_utc7")]
-    public string IssuedAtUtc7 { get; set; } = string.Empty;
-
-    [JsonPropertyName("expires_at_utc7")]
-    public string ExpiresAtUtc7 { get; set; } = string.Empty;
-
-    [JsonPropertyName("remaining_label")]
-    public string RemainingLabel { get; set; } = string.Empty;
-
-    [JsonPropertyName("meta")]
-    public InspectionPourPermitMetaDto? Meta { get; set; }
-
-    [JsonPropertyName("permit_profile")]
-    public InspectionPermitProfileDto? PermitProfile { get; set; }
-}
-
-/// <summary>The permit's references, specs and clearances.</summary>
-public sealed class InspectionPourPermitMetaDto
-{
-    [JsonPropertyName("mlmupc_permit_ref")]
-    public string? MlmupcPermitRef { get; set; }
-
-    [JsonPropertyName("tio_license_ref")]
-    public string? TioLicenseRef { get; set; }
-
-    [JsonPropertyName("wir_rfi_ref")]
-    public string? WirRfiRef { get; set; }
-
-    [JsonPropertyName("concrete_grade")]
-    public string? ConcreteGrade { get; set; }
-
-    [JsonPropertyName("design_slump_mm")]
-    public string? DesignSlumpMm { get; set; }
-
-    [JsonPropertyName("planned_volume_m3")]
-    public double? PlannedVolumeM3 { get; set; }
-
-    [JsonPropertyName("discipline_spec")]
-    public string? DisciplineSpec { get; set; }
-
-    [JsonPropertyName("instrument_calib_ref")]
-    public string? InstrumentCalibRef { get; set; }
-
-    [JsonPropertyName("building_use_type")]
-    public string? BuildingUseType { get; set; }
-
-    [JsonPropertyName("pour_method")]
-    public string? PourMethod { get; set; }
-
-    [JsonPropertyName("survey_clearance_by")]
-    public string? SurveyClearanceBy { get; set; }
-
-    [JsonPropertyName("mep_clearance_by")]
-    public string? MepClearanceBy { get; set; }
-
-    [JsonPropertyName("secondary_clearance_by")]
-    public string? SecondaryClearanceBy { get; set; }
-
-    [JsonPropertyName("weather_contingency")]
-    public string? WeatherContingency { get; set; }
-}
-
-/// <summary>One ready-mix truck load of a pour.</summary>
-public sealed class InspectionConcreteLogDto
-{
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("load_no")]
-    public int LoadNo { get; set; }
-
-    [JsonPropertyName("ticket_no")]
-    public string TicketNo { get; set; } = string.Empty;
-
-    [JsonPropertyName("truck_plate")]
-    public string TruckPlate { get; set; } = string.Empty;
-
-    [JsonPropertyName("concrete_grade")]
-    public string ConcreteGrade { get; set; } = string.Empty;
-
-    [JsonPropertyName("volume_m3")]
-    public double? VolumeM3 { get; set; }
-
-    [JsonPropertyName("batch_time")]
-    public string BatchTime { get; set; } = string.Empty;
-
-    [JsonPropertyName("pour_start_time")]
-    public string PourStartTime { get; set; } = string.Empty;
-
-    [JsonPropertyName("pour_end_time")]
-    public string PourEndTime { get; set; } = string.Empty;
-
-    [JsonPropertyName("slump_mm")]
-    public double? SlumpMm { get; set; }
-
-    [JsonPropertyName("concrete_temp_c")]
-    public double? ConcreteTempC { get; set; }
-
-    [JsonPropertyName("water_added_l")]
-    public double WaterAddedL { get; set; }
-
-    [JsonPropertyName("cube_set_id")]
-    public string CubeSetId { get; set; } = string.Empty;
-
-    [JsonPropertyName("verdict")]
-    public string Verdict { get; set; } = "pending";
-
-    [JsonPropertyName("is_compliant")]
-    public bool IsCompliant { get; set; }
-
-    [JsonPropertyName("compliance_flags")]
-    public List<string> ComplianceFlags { get; set; } = new();
-}
-
-/// <summary>Totals of the logged loads.</summary>
-public sealed class InspectionConcreteLogSummaryDto
-{
-    [JsonPropertyName("total_loads")]
-    public int TotalLoads { get; set; }
-
-    [JsonPropertyName("total_volume_m3")]
-    public double TotalVolumeM3 { get; set; }
-
-    [JsonPropertyName("max_temp_c")]
-    public double? MaxTempC { get; set; }
-
-    [JsonPropertyName("cube_set_count")]
-    public int CubeSetCount { get; set; }
-
-    [JsonPropertyName("flagged_loads")]
-    public int FlaggedLoads { get; set; }
 }
 
 /// <summary>A work method statement (or other source document) a checklist can be generated from.</summary>
@@ -920,3 +628,112 @@ public sealed class UpdateNcrRequest
     public string Status { get; set; } = string.Empty;
 }
 
+/// <summary>One coloured arc of the checklist donut ("pass", "fail" or "na"), in degrees from twelve o'clock.</summary>
+public readonly record struct InspectionDonutArc(string Kind, double StartAngleDeg, double SweepAngleDeg);
+
+public static class InspectionChecklistLogic
+{
+    private static readonly HashSet<string> ExportFormats =
+        new(StringComparer.Ordinal) { "pdf", "docx", "itp_pdf", "itp_docx", "dossier_pdf", "dossier_docx" };
+
+    /// <summary>
+    /// Lower-case, with '-', '.' and spaces as '_' and "word" as docx; anything that is not one of
+    /// the six export formats becomes "pdf".
+    /// </summary>
+    public static string NormalizeExportFormat(string? format)
+    {
+        var f = (format ?? string.Empty).Trim().TrimStart('.').ToLowerInvariant().Replace('-', '_').Replace(' ', '_').Replace('.', '_');
+        f = f.Replace("word", "docx");
+        return ExportFormats.Contains(f) ? f : "pdf";
+    }
+
+    /// <summary>Counts the items by result (blank or unknown counts as pending) and the hold points.</summary>
+    public static InspectionChecklistStatsDto ComputeStats(IEnumerable<InspectionChecklistItemDto>? items)
+    {
+        var s = new InspectionChecklistStatsDto();
+        foreach (var it in items ?? Enumerable.Empty<InspectionChecklistItemDto>())
+        {
+            s.Total++;
+            var r = (it.Result ?? string.Empty).Trim().ToLowerInvariant();
+            if (r == "pass") s.Passed++;
+            else if (r == "fail") s.Failed++;
+            else if (r is "na" or "n/a") s.Na++;
+            else s.Pending++;
+            if (!it.IsHoldPoint) continue;
+            s.HoldPointsTotal++;
+            if (r == "pass") s.HoldPointsPassed++;
+            else if (r == "fail") s.HoldPointsFailed++;
+        }
+        s.CompletionPct = s.Total == 0 ? 0 : Math.Round((s.Total - s.Pending) * 100.0 / s.Total, 1);
+        return s;
+    }
+
+    /// <summary>
+    /// A signed-off checklist stays signed off; otherwise any failure gives "failed", nothing
+    /// pending (with at least one item) "passed", else "in_progress".
+    /// </summary>
+    public static string ComputeStatus(InspectionChecklistStatsDto? stats, string? currentStatus)
+    {
+        if (string.Equals(currentStatus, "signed_off", StringComparison.OrdinalIgnoreCase))
+            return currentStatus!;
+        if (stats == null || stats.Total == 0) return string.IsNullOrWhiteSpace(currentStatus) ? "in_progress" : currentStatus!;
+        if (stats.Failed > 0) return "failed";
+        return stats.Pending == 0 ? "passed" : "in_progress";
+    }
+
+    /// <summary>Whole percent of passed items among all items (0 with none).</summary>
+    public static int ComputeDonutPercent(InspectionChecklistStatsDto? stats)
+        => stats == null || stats.Total <= 0 ? 0 : (int)Math.Round(Math.Min(stats.Passed, stats.Total) * 100.0 / stats.Total);
+
+    /// <summary>Pass, fail and N/A arcs one after another; pending is the uncovered ring. Empty arcs are left out.</summary>
+    public static List<InspectionDonutArc> ComputeDonutArcs(InspectionChecklistStatsDto? stats)
+    {
+        var arcs = new List<InspectionDonutArc>(3);
+        if (stats == null || stats.Total <= 0) return arcs;
+        double start = 0;
+        foreach (var (kind, count) in new[] { ("pass", stats.Passed), ("fail", stats.Failed), ("na", stats.Na) })
+        {
+            if (count <= 0) continue;
+            double sweep = Math.Min(360.0 - start, count * 360.0 / stats.Total);
+            if (sweep <= 0) break;
+            arcs.Add(new InspectionDonutArc(kind, start, sweep));
+            start += sweep;
+        }
+        return arcs;
+    }
+
+    /// <summary>
+    /// The task button's text: the number of checklists while no check exists, else "passed/total",
+    /// with a tick when every list is passed or signed off, and the failures.
+    /// </summary>
+    public static string FormatBadgeText(int checklistCount, int passed, int total, int failed, bool allSatisfied)
+    {
+        if (total <= 0)
+            return checklistCount == 1 ? "1 Checklist" : string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} Checklists", checklistCount);
+        var text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}/{2}", allSatisfied && failed == 0 ? "✓ " : string.Empty, passed, total);
+        return failed > 0 ? text + string.Format(System.Globalization.CultureInfo.InvariantCulture, " · {0} Fail", failed) : text;
+    }
+
+    /// <summary>The chat message of a published checklist: title line, scope, status, counts and the failed checks.</summary>
+    public static string BuildChatSummaryMarkdown(InspectionChecklistDetailDto? chk)
+    {
+        if (chk == null) return string.Empty;
+        var stats = chk.Stats ?? ComputeStats(chk.Items);
+        var sb = new StringBuilder();
+        sb.Append("**").Append(string.IsNullOrWhiteSpace(chk.RefCode) ? "Checklist" : chk.RefCode.Trim());
+        if (!string.IsNullOrWhiteSpace(chk.Title)) sb.Append(" · ").Append(chk.Title.Trim());
+        sb.Append("**\n");
+        var scope = new[] { chk.Trade, chk.LocationZone, chk.DrawingRef, chk.InspectionDate }
+            .Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!.Trim()).ToList();
+        if (scope.Count > 0) sb.Append(string.Join(" · ", scope)).Append('\n');
+        sb.Append("Status: ").Append(ComputeStatus(stats, chk.Status).Replace('_', ' ').ToUpperInvariant()).Append('\n');
+        sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Pass {0}/{1} · Fail {2} · N/A {3} · Pending {4}",
+            stats.Passed, stats.Total, stats.Failed, stats.Na, stats.Pending));
+        foreach (var it in (chk.Items ?? new()).Where(i => string.Equals(i.Result?.Trim(), "fail", StringComparison.OrdinalIgnoreCase)))
+        {
+            sb.Append("\n- ✗ ").Append(it.Title.Trim());
+            if (!string.IsNullOrWhiteSpace(it.Remarks)) sb.Append(" — ").Append(it.Remarks.Trim());
+        }
+        return sb.ToString();
+    }
+}
