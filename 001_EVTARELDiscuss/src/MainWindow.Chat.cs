@@ -95,16 +95,16 @@ namespace EVTAREL.Discuss
         /// </summary>
         private void InitializeVoiceUi()
         {
-            _voiceReadinessService.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoiceComposerRowUi);
-            _voiceReadinessService.AudioActivityChanged += (_, _) => _ = Dispatcher.InvokeAsync(UpdateLiveVoiceMeterUi);
-            _voicePreviewPlayer.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoicePreviewPlaybackUi);
+            _voiceRecorderService.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoiceComposerRowUi);
+            _voiceRecorderService.LiveWaveformTick += (_, _) => _ = Dispatcher.InvokeAsync(UpdateLiveVoiceMeterUi);
+            _voiceRecorderService.PreviewPlaybackChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoicePreviewPlaybackUi);
             // Hitting the recorder's maximum length pauses into preview instead of discarding the
             // recording, so the user can still review and send it.
-            _voiceRecorderService.RecordingMaxDurationReached += (_, _) => _ = Dispatcher.InvokeAsync(() =>
+            _voiceRecorderService.MaxDurationReached += (_, _) => _ = Dispatcher.InvokeAsync(() =>
                 PauseVoiceRecordingToPreviewUi("Maximum 10-minute voice note reached — preview before sending"));
-            _audioDeviceService.InputLevelChanged += (_, level) =>
+            _audioDeviceService.MicLevelChanged += (_, level) =>
                 _ = Dispatcher.InvokeAsync(() => UpdateAudioMicTestMeterUi(level));
-            _audioDeviceService.IsMicTestingChanged += (_, isActive) =>
+            _audioDeviceService.MicTestStateChanged += (_, isActive) =>
                 _ = Dispatcher.InvokeAsync(() => UpdateAudioMicTestStateUi(isActive));
             _voiceRecordingDurationTimer.Tick += OnVoiceRecordingDurationTick;
             _voiceRecordingPulseTimer.Tick += (_, _) => ToggleVoiceRecordingPulseUi();
