@@ -223,7 +223,6 @@ public sealed class InspectionChecklistSummaryDto
     public InspectionDossierSummaryDto? DossierSummary { get; set; }
 }
 
-/// <summary>A checklist with its items, NCRs, photos, pour permit and concrete logs.</summary>
 public sealed class InspectionChecklistDetailDto
 {
     [JsonPropertyName("id")]
@@ -235,38 +234,27 @@ public sealed class InspectionChecklistDetailDto
     [JsonPropertyName("title")]
     public string Title { get; set; } = string.Empty;
 
-    [JsonPropertyName("trade")]
-    public string Trade { get; set; } = string.Empty;
-
+    /// <summary>"in_progress", "passed", "failed" or "signed_off" (read-only).</summary>
     [JsonPropertyName("status")]
     public string? Status { get; set; }
 
-    [JsonPropertyName("project_file")]
-    public string ProjectFile { get; set; } = string.Empty;
-
-    [JsonPropertyName("task_id")]
-    public string TaskId { get; set; } = string.Empty;
-
-    [JsonPropertyName("task_wbs")]
-    public string TaskWbs { get; set; } = string.Empty;
-
-    [JsonPropertyName("task_name")]
-    public string TaskName { get; set; } = string.Empty;
-
-    [JsonPropertyName("location_zone")]
-    public string LocationZone { get; set; } = string.Empty;
-
-    [JsonPropertyName("drawing_ref")]
-    public string DrawingRef { get; set; } = string.Empty;
+    [JsonPropertyName("trade")]
+    public string Trade { get; set; } = string.Empty;
 
     [JsonPropertyName("wms_ref")]
-    public string WmsRef { get; set; } = string.Empty;
+    public string? WmsRef { get; set; }
+
+    [JsonPropertyName("drawing_ref")]
+    public string? DrawingRef { get; set; }
+
+    [JsonPropertyName("location_zone")]
+    public string? LocationZone { get; set; }
 
     [JsonPropertyName("inspection_date")]
-    public string InspectionDate { get; set; } = string.Empty;
+    public string? InspectionDate { get; set; }
 
     [JsonPropertyName("items")]
-    public List<InspectionChecklistItemDto>? Items { get; set; }
+    public List<InspectionChecklistItemDto> Items { get; set; } = new();
 
     [JsonPropertyName("ncrs")]
     public List<InspectionNcrDto>? Ncrs { get; set; }
@@ -274,466 +262,340 @@ public sealed class InspectionChecklistDetailDto
     [JsonPropertyName("photos")]
     public List<InspectionPhotoDto>? Photos { get; set; }
 
+    /// <summary>Null until the server sends it or the overlay computes it from the items.</summary>
     [JsonPropertyName("stats")]
     public InspectionChecklistStatsDto? Stats { get; set; }
 
     [JsonPropertyName("pour_permit")]
     public InspectionPourPermitDto? PourPermit { get; set; }
 
-    [JsonPropertyName("dossier_summary")]
-    public InspectionDossierSummaryDto? DossierSummary { get; set; }
-
     [JsonPropertyName("concrete_logs")]
     public List<InspectionConcreteLogDto>? ConcreteLogs { get; set; }
 
     [JsonPropertyName("concrete_log_summary")]
     public InspectionConcreteLogSummaryDto? ConcreteLogSummary { get; set; }
+
+    [JsonPropertyName("dossier_summary")]
+    public InspectionDossierSummaryDto? DossierSummary { get; set; }
 }
 
-/// <summary>A work method statement (or other source document) a checklist can be generated from.</summary>
+/// <summary>An approved method statement or document a checklist can be generated from.</summary>
 public sealed class WmsSourceItemDto
 {
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
-    [JsonPropertyName("source_type")]
-    public string SourceType { get; set; } = string.Empty;
-
-    [JsonPropertyName("discipline")]
-    public string Discipline { get; set; } = string.Empty;
-
-    [JsonPropertyName("display_code")]
-    public string DisplayCode { get; set; } = string.Empty;
-
-    [JsonPropertyName("display_title")]
-    public string DisplayTitle { get; set; } = string.Empty;
+    [JsonPropertyName("id")] public int Id { get; set; }
+    [JsonPropertyName("source_type")] public string SourceType { get; set; } = string.Empty;
+    [JsonPropertyName("display_code")] public string? DisplayCode { get; set; }
+    [JsonPropertyName("display_title")] public string DisplayTitle { get; set; } = string.Empty;
+    [JsonPropertyName("discipline")] public string Discipline { get; set; } = string.Empty;
 }
 
-/// <summary>Answer of a batch grade: how many items changed and the checklist after it.</summary>
 public sealed class BatchGradeInspectionItemsResponse
 {
-    [JsonPropertyName("updated_count")]
-    public int UpdatedCount { get; set; }
-
-    [JsonPropertyName("checklist")]
-    public InspectionChecklistDetailDto? Checklist { get; set; }
+    [JsonPropertyName("updated_count")] public int UpdatedCount { get; set; }
+    [JsonPropertyName("checklist")] public InspectionChecklistDetailDto? Checklist { get; set; }
 }
 
-/// <summary>Answer of publish-to-chat: the file posted and its message.</summary>
 public sealed class PublishChecklistToChatResponse
 {
-    [JsonPropertyName("file_name")]
-    public string? FileName { get; set; }
-
-    [JsonPropertyName("message_id")]
-    public long MessageId { get; set; }
-
-    [JsonPropertyName("thread_id")]
-    public string? ThreadId { get; set; }
+    [JsonPropertyName("file_name")] public string? FileName { get; set; }
 }
 
-/// <summary>Body of a new checklist from templates.</summary>
 public sealed class CreateInspectionChecklistRequest
 {
-    [JsonPropertyName("template_ids")]
-    public List<int> TemplateIds { get; set; } = new();
-
-    [JsonPropertyName("project_id")]
-    public int? ProjectId { get; set; }
-
-    [JsonPropertyName("project_file")]
-    public string? ProjectFile { get; set; }
-
-    [JsonPropertyName("project_name")]
-    public string? ProjectName { get; set; }
-
-    [JsonPropertyName("task_id")]
-    public string? TaskId { get; set; }
-
-    [JsonPropertyName("task_wbs")]
-    public string? TaskWbs { get; set; }
-
-    [JsonPropertyName("task_name")]
-    public string? TaskName { get; set; }
-
-    [JsonPropertyName("thread_id")]
-    public string? ThreadId { get; set; }
-
-    [JsonPropertyName("location_zone")]
-    public string? LocationZone { get; set; }
-
-    [JsonPropertyName("drawing_ref")]
-    public string? DrawingRef { get; set; }
-
-    [JsonPropertyName("wms_ref")]
-    public string? WmsRef { get; set; }
+    [JsonPropertyName("project_id")] public int? ProjectId { get; set; }
+    [JsonPropertyName("project_file")] public string ProjectFile { get; set; } = string.Empty;
+    [JsonPropertyName("project_name")] public string ProjectName { get; set; } = string.Empty;
+    [JsonPropertyName("task_id")] public string TaskId { get; set; } = string.Empty;
+    [JsonPropertyName("task_wbs")] public string TaskWbs { get; set; } = string.Empty;
+    [JsonPropertyName("task_name")] public string TaskName { get; set; } = string.Empty;
+    [JsonPropertyName("thread_id")] public string ThreadId { get; set; } = string.Empty;
+    [JsonPropertyName("template_ids")] public List<int> TemplateIds { get; set; } = new();
+    [JsonPropertyName("location_zone")] public string LocationZone { get; set; } = string.Empty;
+    [JsonPropertyName("drawing_ref")] public string DrawingRef { get; set; } = string.Empty;
+    [JsonPropertyName("wms_ref")] public string WmsRef { get; set; } = string.Empty;
 }
 
-/// <summary>Body of a checklist update (null fields are left as they are).</summary>
 public sealed class UpdateInspectionChecklistRequest
 {
-    [JsonPropertyName("sign_off"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    [JsonPropertyName("sign_off")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? SignOff { get; set; }
-
-    [JsonPropertyName("title"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? Title { get; set; }
-
-    [JsonPropertyName("status"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? Status { get; set; }
 }
 
-/// <summary>Body of a checklist generated from a WMS source.</summary>
 public sealed class CreateChecklistFromWmsRequest
 {
-    [JsonPropertyName("source_id")]
-    public int SourceId { get; set; }
-
-    [JsonPropertyName("source_type")]
-    public string? SourceType { get; set; }
-
-    [JsonPropertyName("project_id")]
-    public int? ProjectId { get; set; }
-
-    [JsonPropertyName("project_file")]
-    public string? ProjectFile { get; set; }
-
-    [JsonPropertyName("project_name")]
-    public string? ProjectName { get; set; }
-
-    [JsonPropertyName("task_id")]
-    public string? TaskId { get; set; }
-
-    [JsonPropertyName("task_wbs")]
-    public string? TaskWbs { get; set; }
-
-    [JsonPropertyName("task_name")]
-    public string? TaskName { get; set; }
-
-    [JsonPropertyName("thread_id")]
-    public string? ThreadId { get; set; }
-
-    [JsonPropertyName("location_zone")]
-    public string? LocationZone { get; set; }
-
-    [JsonPropertyName("drawing_ref")]
-    public string? DrawingRef { get; set; }
-
-    [JsonPropertyName("wms_ref")]
-    public string? WmsRef { get; set; }
+    [JsonPropertyName("source_type")] public string SourceType { get; set; } = string.Empty;
+    [JsonPropertyName("source_id")] public int SourceId { get; set; }
+    [JsonPropertyName("project_id")] public int? ProjectId { get; set; }
+    [JsonPropertyName("project_file")] public string ProjectFile { get; set; } = string.Empty;
+    [JsonPropertyName("project_name")] public string ProjectName { get; set; } = string.Empty;
+    [JsonPropertyName("task_id")] public string TaskId { get; set; } = string.Empty;
+    [JsonPropertyName("task_wbs")] public string TaskWbs { get; set; } = string.Empty;
+    [JsonPropertyName("task_name")] public string TaskName { get; set; } = string.Empty;
+    [JsonPropertyName("thread_id")] public string ThreadId { get; set; } = string.Empty;
+    [JsonPropertyName("location_zone")] public string LocationZone { get; set; } = string.Empty;
+    [JsonPropertyName("drawing_ref")] public string DrawingRef { get; set; } = string.Empty;
+    [JsonPropertyName("wms_ref")] public string WmsRef { get; set; } = string.Empty;
 }
 
-/// <summary>Body of a new check.</summary>
 public sealed class AddInspectionItemRequest
 {
-    [JsonPropertyName("section")]
-    public string Section { get; set; } = "General Checks";
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("tolerance")]
-    public string? Tolerance { get; set; }
-
-    [JsonPropertyName("verification_point")]
-    public string VerificationPoint { get; set; } = "W";
-
-    [JsonPropertyName("is_hold_point")]
-    public bool IsHoldPoint { get; set; }
+    [JsonPropertyName("section")] public string Section { get; set; } = string.Empty;
+    [JsonPropertyName("title")] public string Title { get; set; } = string.Empty;
+    [JsonPropertyName("tolerance")] public string Tolerance { get; set; } = string.Empty;
+    [JsonPropertyName("is_hold_point")] public bool IsHoldPoint { get; set; }
+    [JsonPropertyName("verification_point")] public string VerificationPoint { get; set; } = "W";
 }
 
-/// <summary>Body of an item change (null fields are left as they are).</summary>
+/// <summary>Only the fields that are set are sent, so a grade does not clear the reading and the other way round.</summary>
 public sealed class PatchInspectionItemRequest
 {
-    [JsonPropertyName("result"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    [JsonPropertyName("result")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Result { get; set; }
 
-    [JsonPropertyName("measured_value"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    [JsonPropertyName("measured_value")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? MeasuredValue { get; set; }
 
-    [JsonPropertyName("remarks"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    [JsonPropertyName("remarks")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Remarks { get; set; }
 }
 
-/// <summary>Body of grading a whole section at once.</summary>
 public sealed class BatchGradeInspectionItemsRequest
 {
-    [JsonPropertyName("section")]
-    public string Section { get; set; } = string.Empty;
-
-    [JsonPropertyName("result")]
-    public string Result { get; set; } = "pass";
-
-    [JsonPropertyName("only_pending")]
-    public bool OnlyPending { get; set; }
+    [JsonPropertyName("section")] public string Section { get; set; } = string.Empty;
+    [JsonPropertyName("result")] public string Result { get; set; } = "pass";
+    [JsonPropertyName("only_pending")] public bool OnlyPending { get; set; }
 }
 
-/// <summary>Body of saving a checklist as a template.</summary>
 public sealed class SaveChecklistAsTemplateRequest
 {
-    [JsonPropertyName("name")]
-    public string Name { get; set; } = string.Empty;
-
-    [JsonPropertyName("trade")]
-    public string? Trade { get; set; }
-
-    [JsonPropertyName("scope_type")]
-    public string ScopeType { get; set; } = "company";
+    [JsonPropertyName("name")] public string Name { get; set; } = string.Empty;
+    [JsonPropertyName("trade")] public string Trade { get; set; } = string.Empty;
+    [JsonPropertyName("scope_type")] public string ScopeType { get; set; } = "company";
 }
 
-/// <summary>Body of publishing an export into a chat thread.</summary>
 public sealed class PublishChecklistToChatRequest
 {
-    [JsonPropertyName("format")]
-    public string Format { get; set; } = "pdf";
-
-    [JsonPropertyName("include_itp")]
-    public bool IncludeItp { get; set; }
-
-    [JsonPropertyName("include_dossier")]
-    public bool IncludeDossier { get; set; }
-
-    [JsonPropertyName("thread_id")]
-    public string? ThreadId { get; set; }
-
-    [JsonPropertyName("caption")]
-    public string? Caption { get; set; }
+    [JsonPropertyName("format")] public string Format { get; set; } = "pdf";
+    [JsonPropertyName("include_itp")] public bool IncludeItp { get; set; }
+    [JsonPropertyName("include_dossier")] public bool IncludeDossier { get; set; }
+    [JsonPropertyName("thread_id")] public string? ThreadId { get; set; }
+    [JsonPropertyName("caption")] public string? Caption { get; set; }
 }
 
-/// <summary>Body of issuing a permit or saving its dossier fields.</summary>
+/// <summary>Issues a permit, and (as the dossier-meta body) saves its spec fields.</summary>
 public sealed class IssuePourPermitRequest
 {
-    [JsonPropertyName("validity_hours")]
-    public int ValidityHours { get; set; }
-
-    [JsonPropertyName("mlmupc_permit_ref"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? MlmupcPermitRef { get; set; }
-
-    [JsonPropertyName("tio_license_ref"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? TioLicenseRef { get; set; }
-
-    [JsonPropertyName("wir_rfi_ref"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? WirRfiRef { get; set; }
-
-    [JsonPropertyName("concrete_grade"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? ConcreteGrade { get; set; }
-
-    [JsonPropertyName("design_slump_mm"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? DesignSlumpMm { get; set; }
-
-    [JsonPropertyName("planned_volume_m3"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public double? PlannedVolumeM3 { get; set; }
-
-    [JsonPropertyName("discipline_spec"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? DisciplineSpec { get; set; }
-
-    [JsonPropertyName("instrument_calib_ref"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? InstrumentCalibRef { get; set; }
-
-    [JsonPropertyName("building_use_type"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? BuildingUseType { get; set; }
-
-    [JsonPropertyName("pour_method"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? PourMethod { get; set; }
-
-    [JsonPropertyName("survey_clearance_by"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? SurveyClearanceBy { get; set; }
-
-    [JsonPropertyName("mep_clearance_by"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? MepClearanceBy { get; set; }
-
-    [JsonPropertyName("secondary_clearance_by"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? SecondaryClearanceBy { get; set; }
-
-    [JsonPropertyName("weather_contingency"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? WeatherContingency { get; set; }
+    [JsonPropertyName("validity_hours")] public int ValidityHours { get; set; } = 24;
+    [JsonPropertyName("mlmupc_permit_ref")] public string? MlmupcPermitRef { get; set; }
+    [JsonPropertyName("tio_license_ref")] public string? TioLicenseRef { get; set; }
+    [JsonPropertyName("wir_rfi_ref")] public string? WirRfiRef { get; set; }
+    [JsonPropertyName("concrete_grade")] public string? ConcreteGrade { get; set; }
+    [JsonPropertyName("design_slump_mm")] public string? DesignSlumpMm { get; set; }
+    [JsonPropertyName("planned_volume_m3")] public double? PlannedVolumeM3 { get; set; }
+    [JsonPropertyName("discipline_spec")] public string? DisciplineSpec { get; set; }
+    [JsonPropertyName("instrument_calib_ref")] public string? InstrumentCalibRef { get; set; }
+    [JsonPropertyName("building_use_type")] public string? BuildingUseType { get; set; }
+    [JsonPropertyName("pour_method")] public string? PourMethod { get; set; }
+    [JsonPropertyName("survey_clearance_by")] public string? SurveyClearanceBy { get; set; }
+    [JsonPropertyName("mep_clearance_by")] public string? MepClearanceBy { get; set; }
+    [JsonPropertyName("secondary_clearance_by")] public string? SecondaryClearanceBy { get; set; }
+    [JsonPropertyName("weather_contingency")] public string? WeatherContingency { get; set; }
 }
 
-/// <summary>Body of renewing a permit.</summary>
 public sealed class RevalidatePourPermitRequest
 {
-    [JsonPropertyName("reason")]
-    public string Reason { get; set; } = string.Empty;
-
-    [JsonPropertyName("validity_hours")]
-    public int ValidityHours { get; set; }
+    [JsonPropertyName("reason")] public string? Reason { get; set; }
+    [JsonPropertyName("validity_hours")] public int ValidityHours { get; set; } = 24;
 }
 
-/// <summary>Body of a permit status change (used, revoked).</summary>
 public sealed class UpdatePourPermitStatusRequest
 {
-    [JsonPropertyName("status")]
-    public string Status { get; set; } = string.Empty;
-
-    [JsonPropertyName("remarks")]
-    public string? Remarks { get; set; }
+    [JsonPropertyName("status")] public string Status { get; set; } = string.Empty;
+    [JsonPropertyName("remarks")] public string? Remarks { get; set; }
 }
 
-/// <summary>Body of logging one truck load.</summary>
 public sealed class CreateConcreteLogRequest
 {
-    [JsonPropertyName("ticket_no")]
-    public string TicketNo { get; set; } = string.Empty;
-
-    [JsonPropertyName("truck_plate")]
-    public string? TruckPlate { get; set; }
-
-    [JsonPropertyName("concrete_grade")]
-    public string? ConcreteGrade { get; set; }
-
-    [JsonPropertyName("volume_m3")]
-    public double? VolumeM3 { get; set; }
-
-    [JsonPropertyName("batch_time")]
-    public string? BatchTime { get; set; }
-
-    [JsonPropertyName("pour_end_time")]
-    public string? PourEndTime { get; set; }
-
-    [JsonPropertyName("slump_mm")]
-    public double? SlumpMm { get; set; }
-
-    [JsonPropertyName("concrete_temp_c")]
-    public double? ConcreteTempC { get; set; }
-
-    [JsonPropertyName("water_added_l")]
-    public double WaterAddedL { get; set; }
-
-    [JsonPropertyName("cube_set_id")]
-    public string? CubeSetId { get; set; }
+    [JsonPropertyName("ticket_no")] public string TicketNo { get; set; } = string.Empty;
+    [JsonPropertyName("truck_plate")] public string TruckPlate { get; set; } = string.Empty;
+    [JsonPropertyName("concrete_grade")] public string ConcreteGrade { get; set; } = string.Empty;
+    [JsonPropertyName("volume_m3")] public double? VolumeM3 { get; set; }
+    [JsonPropertyName("batch_time")] public string BatchTime { get; set; } = string.Empty;
+    [JsonPropertyName("pour_end_time")] public string PourEndTime { get; set; } = string.Empty;
+    [JsonPropertyName("slump_mm")] public double? SlumpMm { get; set; }
+    [JsonPropertyName("concrete_temp_c")] public double? ConcreteTempC { get; set; }
+    [JsonPropertyName("water_added_l")] public double WaterAddedL { get; set; }
+    [JsonPropertyName("cube_set_id")] public string CubeSetId { get; set; } = string.Empty;
 }
 
-/// <summary>Body of raising an NCR.</summary>
 public sealed class CreateNcrRequest
 {
-    [JsonPropertyName("item_id")]
-    public int? ItemId { get; set; }
-
-    [JsonPropertyName("severity")]
-    public string Severity { get; set; } = "minor";
-
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("root_cause")]
-    public string? RootCause { get; set; }
-
-    [JsonPropertyName("corrective_action")]
-    public string? CorrectiveAction { get; set; }
+    [JsonPropertyName("severity")] public string Severity { get; set; } = "major";
+    [JsonPropertyName("title")] public string Title { get; set; } = string.Empty;
+    [JsonPropertyName("root_cause")] public string RootCause { get; set; } = string.Empty;
+    [JsonPropertyName("corrective_action")] public string CorrectiveAction { get; set; } = string.Empty;
 }
 
-/// <summary>Body of an NCR status change.</summary>
 public sealed class UpdateNcrRequest
 {
-    [JsonPropertyName("status")]
-    public string Status { get; set; } = string.Empty;
+    [JsonPropertyName("status")] public string Status { get; set; } = string.Empty;
 }
 
-/// <summary>One coloured arc of the checklist donut ("pass", "fail" or "na"), in degrees from twelve o'clock.</summary>
-public readonly record struct InspectionDonutArc(string Kind, double StartAngleDeg, double SweepAngleDeg);
+/// <summary>One coloured arc of the checklist donut, in degrees clockwise from twelve o'clock.</summary>
+public readonly record struct ChecklistDonutArc(string Kind, double StartAngleDeg, double SweepAngleDeg);
 
 public static class InspectionChecklistLogic
 {
-    private static readonly HashSet<string> ExportFormats =
-        new(StringComparer.Ordinal) { "pdf", "docx", "itp_pdf", "itp_docx", "dossier_pdf", "dossier_docx" };
+    /// <summary>The export keys the server renders; anything else is sent as "pdf".</summary>
+    private static readonly string[] ExportFormats = { "pdf", "docx", "dossier_pdf", "dossier_docx", "itp_pdf", "itp_docx" };
 
-    /// <summary>
-    /// Lower-case, with '-', '.' and spaces as '_' and "word" as docx; anything that is not one of
-    /// the six export formats becomes "pdf".
-    /// </summary>
-    public static string NormalizeExportFormat(string? format)
+    private static string Grade(InspectionChecklistItemDto item)
     {
-        var f = (format ?? string.Empty).Trim().TrimStart('.').ToLowerInvariant().Replace('-', '_').Replace(' ', '_').Replace('.', '_');
-        f = f.Replace("word", "docx");
-        return ExportFormats.Contains(f) ? f : "pdf";
+        var g = (item.Result ?? string.Empty).Trim().ToLowerInvariant();
+        return g.Length == 0 ? "pending" : g;
     }
 
-    /// <summary>Counts the items by result (blank or unknown counts as pending) and the hold points.</summary>
+    /// <summary>
+    /// Counts the grades: "pass", "fail", "na", and everything else (blank, "pending") as pending.
+    /// Hold points are counted with their own pass/fail. CompletionPct is the graded share, one
+    /// decimal.
+    /// </summary>
     public static InspectionChecklistStatsDto ComputeStats(IEnumerable<InspectionChecklistItemDto>? items)
     {
-        var s = new InspectionChecklistStatsDto();
-        foreach (var it in items ?? Enumerable.Empty<InspectionChecklistItemDto>())
+        var stats = new InspectionChecklistStatsDto();
+        foreach (var item in items ?? Enumerable.Empty<InspectionChecklistItemDto>())
         {
-            s.Total++;
-            var r = (it.Result ?? string.Empty).Trim().ToLowerInvariant();
-            if (r == "pass") s.Passed++;
-            else if (r == "fail") s.Failed++;
-            else if (r is "na" or "n/a") s.Na++;
-            else s.Pending++;
-            if (!it.IsHoldPoint) continue;
-            s.HoldPointsTotal++;
-            if (r == "pass") s.HoldPointsPassed++;
-            else if (r == "fail") s.HoldPointsFailed++;
+            if (item == null) continue;
+            stats.Total++;
+            var g = Grade(item);
+            switch (g)
+            {
+                case "pass": stats.Passed++; break;
+                case "fail": stats.Failed++; break;
+                case "na": stats.Na++; break;
+                default: stats.Pending++; break;
+            }
+            if (item.IsHoldPoint)
+            {
+                stats.HoldPointsTotal++;
+                if (g == "pass") stats.HoldPointsPassed++;
+                else if (g == "fail") stats.HoldPointsFailed++;
+            }
         }
-        s.CompletionPct = s.Total == 0 ? 0 : Math.Round((s.Total - s.Pending) * 100.0 / s.Total, 1);
-        return s;
+        stats.CompletionPct = stats.Total == 0 ? 0 : Math.Round(100.0 * (stats.Total - stats.Pending) / stats.Total, 1);
+        return stats;
     }
 
     /// <summary>
-    /// A signed-off checklist stays signed off; otherwise any failure gives "failed", nothing
-    /// pending (with at least one item) "passed", else "in_progress".
+    /// A signed-off checklist stays signed off. Otherwise any failed check makes it "failed", all
+    /// checks graded (and at least one) makes it "passed", and anything else is "in_progress".
     /// </summary>
     public static string ComputeStatus(InspectionChecklistStatsDto? stats, string? currentStatus)
     {
         if (string.Equals(currentStatus, "signed_off", StringComparison.OrdinalIgnoreCase))
             return currentStatus!;
-        if (stats == null || stats.Total == 0) return string.IsNullOrWhiteSpace(currentStatus) ? "in_progress" : currentStatus!;
+        if (stats == null) return currentStatus ?? "in_progress";
         if (stats.Failed > 0) return "failed";
-        return stats.Pending == 0 ? "passed" : "in_progress";
+        if (stats.Total > 0 && stats.Pending == 0) return "passed";
+        return "in_progress";
     }
 
-    /// <summary>Whole percent of passed items among all items (0 with none).</summary>
+    /// <summary>Share of graded checks (pass, fail and N/A), 0-100, which is how much of the donut is filled.</summary>
     public static int ComputeDonutPercent(InspectionChecklistStatsDto? stats)
-        => stats == null || stats.Total <= 0 ? 0 : (int)Math.Round(Math.Min(stats.Passed, stats.Total) * 100.0 / stats.Total);
-
-    /// <summary>Pass, fail and N/A arcs one after another; pending is the uncovered ring. Empty arcs are left out.</summary>
-    public static List<InspectionDonutArc> ComputeDonutArcs(InspectionChecklistStatsDto? stats)
     {
-        var arcs = new List<InspectionDonutArc>(3);
+        if (stats == null || stats.Total <= 0) return 0;
+        var graded = stats.Passed + stats.Failed + stats.Na;
+        return (int)Math.Round(Math.Clamp(100.0 * graded / stats.Total, 0, 100));
+    }
+
+    /// <summary>
+    /// Pass, fail and N/A arcs in that order, each sized by its share of all checks and starting
+    /// where the previous one ended; pending checks stay unfilled. Empty kinds give no arc.
+    /// </summary>
+    public static IReadOnlyList<ChecklistDonutArc> ComputeDonutArcs(InspectionChecklistStatsDto? stats)
+    {
+        var arcs = new List<ChecklistDonutArc>(3);
         if (stats == null || stats.Total <= 0) return arcs;
         double start = 0;
         foreach (var (kind, count) in new[] { ("pass", stats.Passed), ("fail", stats.Failed), ("na", stats.Na) })
         {
             if (count <= 0) continue;
-            double sweep = Math.Min(360.0 - start, count * 360.0 / stats.Total);
-            if (sweep <= 0) break;
-            arcs.Add(new InspectionDonutArc(kind, start, sweep));
+            double sweep = 360.0 * count / stats.Total;
+            arcs.Add(new ChecklistDonutArc(kind, start, sweep));
             start += sweep;
         }
         return arcs;
     }
 
     /// <summary>
-    /// The task button's text: the number of checklists while no check exists, else "passed/total",
-    /// with a tick when every list is passed or signed off, and the failures.
+    /// Text of the task's checklist button: passed/total checks, the failures when there are any,
+    /// a tick when every list is passed or signed off, and the number of lists when there are
+    /// several. With no checks it names the lists.
     /// </summary>
-    public static string FormatBadgeText(int checklistCount, int passed, int total, int failed, bool allSatisfied)
+    public static string FormatBadgeText(int listCount, int passedChecks, int totalChecks, int failedChecks, bool allSatisfied)
     {
-        if (total <= 0)
-            return checklistCount == 1 ? "1 Checklist" : string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} Checklists", checklistCount);
-        var text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}/{2}", allSatisfied && failed == 0 ? "✓ " : string.Empty, passed, total);
-        return failed > 0 ? text + string.Format(System.Globalization.CultureInfo.InvariantCulture, " · {0} Fail", failed) : text;
+        if (totalChecks <= 0)
+            return listCount == 1 ? "1 Checklist" : $"{listCount} Checklists";
+        var text = $"{passedChecks}/{totalChecks}";
+        if (failedChecks > 0) text += $" · {failedChecks} Fail";
+        else if (allSatisfied) text = "✓ " + text;
+        if (listCount > 1) text += $" ({listCount})";
+        return text;
     }
 
-    /// <summary>The chat message of a published checklist: title line, scope, status, counts and the failed checks.</summary>
+    /// <summary>
+    /// Lower-cases and trims the key and accepts "-" or a space for "_"; "word"/"doc" mean "docx".
+    /// Unknown keys fall back to "pdf".
+    /// </summary>
+    public static string NormalizeExportFormat(string? format)
+    {
+        var f = (format ?? string.Empty).Trim().TrimStart('.').ToLowerInvariant().Replace('-', '_').Replace(' ', '_');
+        if (f is "word" or "doc") return "docx";
+        return Array.IndexOf(ExportFormats, f) >= 0 ? f : "pdf";
+    }
+
+    /// <summary>
+    /// Markdown posted to the task chat: the ref code and title, status and counts, location and
+    /// drawing, then the failed checkpoints and the open NCRs (up to ten of each).
+    /// </summary>
     public static string BuildChatSummaryMarkdown(InspectionChecklistDetailDto? chk)
     {
         if (chk == null) return string.Empty;
         var stats = chk.Stats ?? ComputeStats(chk.Items);
+        var status = (chk.Status ?? "in_progress").ToUpperInvariant().Replace('_', ' ');
         var sb = new StringBuilder();
-        sb.Append("**").Append(string.IsNullOrWhiteSpace(chk.RefCode) ? "Checklist" : chk.RefCode.Trim());
-        if (!string.IsNullOrWhiteSpace(chk.Title)) sb.Append(" · ").Append(chk.Title.Trim());
-        sb.Append("**\n");
-        var scope = new[] { chk.Trade, chk.LocationZone, chk.DrawingRef, chk.InspectionDate }
-            .Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!.Trim()).ToList();
-        if (scope.Count > 0) sb.Append(string.Join(" · ", scope)).Append('\n');
-        sb.Append("Status: ").Append(ComputeStatus(stats, chk.Status).Replace('_', ' ').ToUpperInvariant()).Append('\n');
-        sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Pass {0}/{1} · Fail {2} · N/A {3} · Pending {4}",
-            stats.Passed, stats.Total, stats.Failed, stats.Na, stats.Pending));
-        foreach (var it in (chk.Items ?? new()).Where(i => string.Equals(i.Result?.Trim(), "fail", StringComparison.OrdinalIgnoreCase)))
+        sb.Append("**QA/QC Checklist ").Append(chk.RefCode).Append("** — ").Append(chk.Title).Append('\n');
+        sb.Append("Status: ").Append(status)
+          .Append(" · Pass ").Append(stats.Passed).Append('/').Append(stats.Total)
+          .Append(" · Fail ").Append(stats.Failed)
+          .Append(" · N/A ").Append(stats.Na)
+          .Append(" · Pending ").Append(stats.Pending).Append('\n');
+        if (!string.IsNullOrWhiteSpace(chk.LocationZone) || !string.IsNullOrWhiteSpace(chk.DrawingRef))
+            sb.Append("Location: ").Append(string.IsNullOrWhiteSpace(chk.LocationZone) ? "-" : chk.LocationZone)
+              .Append(" · Drawing: ").Append(string.IsNullOrWhiteSpace(chk.DrawingRef) ? "-" : chk.DrawingRef).Append('\n');
+        var failed = (chk.Items ?? new List<InspectionChecklistItemDto>()).Where(i => i != null && Grade(i) == "fail").ToList();
+        if (failed.Count > 0)
         {
-            sb.Append("\n- ✗ ").Append(it.Title.Trim());
-            if (!string.IsNullOrWhiteSpace(it.Remarks)) sb.Append(" — ").Append(it.Remarks.Trim());
+            sb.Append("\n**Failed checkpoints:**\n");
+            foreach (var i in failed.Take(10))
+            {
+                sb.Append("- ").Append(i.Title);
+                if (!string.IsNullOrWhiteSpace(i.Remarks)) sb.Append(" — ").Append(i.Remarks!.Trim());
+                sb.Append('\n');
+            }
+            if (failed.Count > 10) sb.Append("- … ").Append(failed.Count - 10).Append(" more\n");
         }
-        return sb.ToString();
+        var openNcrs = (chk.Ncrs ?? new List<InspectionNcrDto>()).Where(n => string.Equals(n.Status, "open", StringComparison.OrdinalIgnoreCase)).ToList();
+        if (openNcrs.Count > 0)
+        {
+            sb.Append("\n**Open NCRs:**\n");
+            foreach (var n in openNcrs.Take(10))
+                sb.Append("- ").Append(n.NcrCode).Append(" — ").Append(n.Title).Append('\n');
+        }
+        return sb.ToString().TrimEnd('\n');
     }
 }
