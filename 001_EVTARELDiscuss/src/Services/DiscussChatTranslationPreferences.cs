@@ -20,6 +20,9 @@ public sealed record DiscussChatTranslationPreferences(
     public IReadOnlyList<string> EffectiveAutoTranslateThreads =>
         AutoTranslateThreads ?? Array.Empty<string>();
 
+    /// <summary>Received messages are translated automatically while chat translation is enabled.</summary>
+    public bool AutoTranslateReceivedMessages => Enabled;
+
     public IReadOnlyList<string> EffectiveDismissedTranslateBarThreads =>
         DismissedTranslateBarThreads ?? Array.Empty<string>();
 }
