@@ -277,7 +277,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (result == AppLockHelloResult.Success)
+            if (result == AppLockHelloResult.Verified)
             {
                 UnlockWorkspaceUi();
                 return;

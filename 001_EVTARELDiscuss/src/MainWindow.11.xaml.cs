@@ -483,7 +483,7 @@ namespace EVTAREL.Discuss
             if (sender is not Button btn || btn.Tag is not DiscussMessageItem msg)
                 return;
             // Nothing is copied, and no toast is shown, when the message has no copyable text.
-            var text = ResolveCopyableText(msg);
+            var text = ResolveCopyableText(msg, null);
             if (string.IsNullOrEmpty(text))
                 return;
             try

@@ -539,7 +539,7 @@ namespace EVTAREL.Discuss
         {
             HideComposerFormattingPopups();
             if (_session.SelectedDialog == null) return;
-            if (_voiceRecorderService.State != VoiceRecorderState.Idle)
+            if (_voiceRecorderService.State != VoiceRecordingState.Idle)
                 CancelVoiceRecordingUi(true, null);
             HideStickyDatePill(true);
             _session.ClearSelectedDialog();

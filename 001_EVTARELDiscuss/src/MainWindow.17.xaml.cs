@@ -92,8 +92,8 @@ namespace EVTAREL.Discuss
         private readonly SemaphoreSlim _externalAuthSyncGate = new SemaphoreSlim(1, 1);
 
         private readonly DiscussAudioDeviceService _audioDeviceService = new();
-        private AudioDeviceOption[] _audioInputOptions = Array.Empty<AudioDeviceOption>();
-        private AudioDeviceOption[] _audioOutputOptions = Array.Empty<AudioDeviceOption>();
+        private IReadOnlyList<AudioDeviceOption> _audioInputOptions = Array.Empty<AudioDeviceOption>();
+        private IReadOnlyList<AudioDeviceOption> _audioOutputOptions = Array.Empty<AudioDeviceOption>();
         private double _micTestOpacity;
 
         private bool _audioSettingsReady;

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             // This only ever shrinks the sidebar; a sidebar already narrower than the new cap
             // keeps its width.
             if (currentSidebarWidth > maxSidebarWidth)
-                ApplySidebarWidth(maxSidebarWidth);
+                ApplySidebarWidth(maxSidebarWidth, false);
         }
     }
 

@@ -372,7 +372,7 @@ namespace EVTAREL.Discuss
                                          _session.Calls.HasActiveCall || _session.Calls.PendingIncomingCall != null;
             // Any recorder state other than Idle counts, as well as playback.
             bool isVoicePlaying = _voicePlayerService.IsPlaying ||
-                                 _voiceRecorderService.State != DiscussVoiceRecorderState.Idle;
+                                 _voiceRecorderService.State != VoiceRecordingState.Idle;
 
             _soundscape.TryPlay(cue, isForeground, isIncomingCallRinging, isVoicePlaying, isSilentAction, forcePreview);
         }

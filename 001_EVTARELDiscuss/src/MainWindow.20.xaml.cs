@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         // Only a run for the selected thread that is in the Processing phase gets its text
         // refreshed; a missing, null or other-phase run takes this branch.
         if (!_slashCommandRuns.TryGet(tid, out var run) || run == null || run.Phase !=
-            SlashCommandRunTracker.SlashCommandRunPhase.Processing)
+            SlashCommandRunPhase.Processing)
         {
             // The timer keeps ticking while another thread still has a processing run, so
             // switching back to that thread finds its text still updating. It stops only when no

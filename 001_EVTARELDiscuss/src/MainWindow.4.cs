@@ -814,7 +814,7 @@ namespace EVTAREL.Discuss
             _prefCustomHexInputDirty = false;
 
             UpdateDownloadSettingsOptionUi();
-            RefreshAudioDevicePreferencesAsync();
+            RefreshAudioDevicePreferencesAsync(showToast: false);
             RefreshWorkspacesAndDevicesAsync();
             // This placeholder stays until RefreshDownloadCacheUsageAsync, started last, supplies
             // the real figure.

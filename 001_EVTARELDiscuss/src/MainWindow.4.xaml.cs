@@ -876,7 +876,7 @@ public partial class MainWindow : Window
 
                 if (!IsActive
                     || !TxtComposer.IsKeyboardFocusWithin
-                    || _voiceRecorderService.State != VoiceRecorderState.Idle
+                    || _voiceRecorderService.State != VoiceRecordingState.Idle
                     || (PopupComposerLink != null && PopupComposerLink.IsOpen)
                     || (PopupComposerAutocomplete != null && PopupComposerAutocomplete.IsOpen)
                     || !HasNoComposerBlockingOverlay())

@@ -54,7 +54,7 @@ public partial class MainWindow
         // The popup stays closed when no conversation is selected, while voice recording is not
         // idle, or when the caret is not inside a trigger token. A pending '#' debounce is stopped
         // as well, so it cannot reopen the popup later.
-        if (_session.SelectedDialog is null || _voiceRecorderService.State != DiscussVoiceRecorderService.RecordingState.Idle ||
+        if (_session.SelectedDialog is null || _voiceRecorderService.State != VoiceRecordingState.Idle ||
             !TxtComposer.TryGetActiveTriggerToken(out var ch, out var activeToken))
         {
             _taskAutocompleteDebounceTimer?.Stop();

@@ -144,7 +144,7 @@ public partial class MainWindow
         var generalDialog = await EnsureWeeklyProgressTargetDialogActiveAsync(targetDialog);
         if (generalDialog == null || _allowClose) return;
 
-        await ExecuteProjectExportSlashCommandAsync(generalDialog, invocation);
+        await ExecuteProjectExportSlashCommandAsync(generalDialog, invocation, clearComposer: false);
     }
 
 

@@ -187,7 +187,7 @@ public partial class MainWindow
             // The send-key buttons read _prefSendShortcutMode directly rather than a draft field,
             // and the hint text below is built from the same value.
             if (overlay.BtnPrefSendWithEnter != null)
-                overlay.BtnPrefSendWithEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.EnterToSend ? activeToggleStyle : inactiveToggleStyle;
+                overlay.BtnPrefSendWithEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.Enter ? activeToggleStyle : inactiveToggleStyle;
             if (overlay.BtnPrefSendWithCtrlEnter != null)
                 overlay.BtnPrefSendWithCtrlEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.CtrlEnter ? activeToggleStyle : inactiveToggleStyle;
         }

@@ -412,20 +412,9 @@ namespace EVTAREL.Discuss
             var status = _session.GetSelectedThreadHeaderStatus();
             overlay.TxtChatInfoSubtitle.Text = status.Text;
             // Semi-bold marks a status that is active or online.
-            overlay.TxtChatInfoSubtitle.FontWeight = status.IsActive || status.IsOnline ? FontWeights.SemiBold : FontWeights.Normal;
-            try
-            {
-                // A color string that ColorConverter cannot parse throws and is swallowed, which
-                // keeps the previous foreground; the new brush is frozen because it is only
-                // assigned and never changed.
-                var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(status.ColorHex));
-                brush.Freeze();
-                overlay.TxtChatInfoSubtitle.Foreground = brush;
-            }
-            catch
-            {
-                // ignored
-            }
+            overlay.TxtChatInfoSubtitle.FontWeight = status.IsActivity || status.IsOnline ? FontWeights.SemiBold : FontWeights.Normal;
+            // The status names a palette brush key, so the colour follows theme changes.
+            overlay.TxtChatInfoSubtitle.SetResourceReference(TextBlock.ForegroundProperty, status.BrushKey);
 
             // The online dot is changed only for direct messages; for task threads its visibility
             // is left as it is.

@@ -54,9 +54,9 @@ public partial class MainWindow
             {
                 var url = await _session.BuildAuthenticatedOpenDrawingUrlAsync(
                     target.DrawingId,
-                    target.ProjectFile,
-                    target.ProjectFileId,
-                    target.ProjectId);
+                    target.Wbs,
+                    target.PinId,
+                    target.Page);
                 // When no authenticated URL comes back, the project's drawings page is used
                 // instead, but only when a dialog was selected.
                 if (string.IsNullOrWhiteSpace(url) && dlg != null)

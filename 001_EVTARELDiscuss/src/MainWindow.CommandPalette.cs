@@ -77,7 +77,7 @@ public partial class MainWindow
             UpdateCommandPaletteCategoryTabsUi();
             // The refresh is not awaited, so the key handler returns at once and the list updates
             // later.
-            RunUiAsync(() => RefreshCommandPaletteItemsAsync(false), nameof(TxtCommandPaletteSearch_PreviewKeyDown));
+            RunUiAsync(() => RefreshCommandPaletteResultsAsync(false), nameof(TxtCommandPaletteSearch_PreviewKeyDown));
             return;
         }
 
@@ -93,7 +93,7 @@ public partial class MainWindow
             {
                 RunUiAsync(async () =>
                 {
-                    await RefreshCommandPaletteItemsAsync(false);
+                    await RefreshCommandPaletteResultsAsync(false);
                     // The palette may have been closed while the refresh was awaited, and then
                     // nothing runs.
                     if (!IsCommandPaletteOverlayOpen || _commandPaletteOverlayControl == null)

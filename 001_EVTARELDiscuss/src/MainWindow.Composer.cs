@@ -872,7 +872,7 @@ public partial class MainWindow
             _voiceRecPulseHigh = true;
             _voicePulseTimer.Start();
             _voiceActivityHeartbeatTimer.Start();
-            _ = _session.NotifyVoiceRecordingActivity(true, _voiceRecordingDialog);
+            _session.NotifyVoiceRecordingActivity(true, _voiceRecordingDialog);
             SyncVoiceComposerRowUi();
             UpdateLiveVoiceMeterUi();
             return true;

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _backgroundIdleTrimTimer;
     private Button? _btnMenuScaleDown;
     private Button? _btnMenuScaleUp;
-    private bool _cachedAutoStartEnabled;
+    private bool? _cachedAutoStartEnabled;
     private bool _cachedDragHasDialog;
     private DiscussDragPayloadState _cachedDragPayloadState;
     private bool _calendarPopupFromGlobalSearch;
@@ -93,8 +93,8 @@ public partial class MainWindow : Window
     private TaskContextCardInfo? _catchUpTargetTaskContext;
     private ChatDragOverlayControl? _chatDragOverlayControl;
     private readonly RangeObservableCollection<SharedDrawingItem> _chatInfoDrawings = new();
-    private readonly RangeObservableCollection<DiscussMessageItem> _chatInfoFiles = new();
-    private readonly RangeObservableCollection<DiscussMessageItem> _chatInfoLinks = new();
+    private readonly RangeObservableCollection<SharedFileItem> _chatInfoFiles = new();
+    private readonly RangeObservableCollection<SharedLinkItem> _chatInfoLinks = new();
     private readonly RangeObservableCollection<DiscussTeamMember> _chatInfoMembers = new();
     private ChatInfoOverlayControl? _chatInfoOverlayControl;
     private DispatcherTimer? _chatInfoRefreshDebounceTimer;
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
     private bool _isSyncingFilterPillIndicator;
     private bool _isSyncingProgressOutbox;
     private bool _isSyncingTodoCloud;
-    private bool _isTaskContextCompactActions;
+    private bool? _isTaskContextCompactActions;
     private bool _isTaskPickerLoading;
     private bool _isTestingSpeakerSound;
     private bool _isTgSessionBusy;
@@ -229,10 +229,10 @@ public partial class MainWindow : Window
     private KeyboardShortcutsOverlayControl? _keyboardShortcutsOverlayControl;
     private string? _lastActiveCallModalId;
     private Button? _lastActiveFilterPillButton;
-    private int _lastAnimatedSlashCmdTrackWidth;
+    private double _lastAnimatedSlashCmdTrackWidth;
     private long _lastAutoTranslateScheduleTick;
     private int _lastAutocompleteCaret;
-    private int _lastAutocompleteDocVersion;
+    private long _lastAutocompleteDocVersion;
     private long _lastDialogsHoverSuspendTick;
     private double _lastFilterPillW;
     private bool _lastFilterPillWasSlide;
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
     private WeeklyProgressSnapshot? _weeklyProgressSnapshot;
     private DiscussDialogItem? _weeklyProgressTargetDialog;
     private WhoReactedOverlayControl? _whoReactedOverlayControl;
-    private bool _windowsHelloAvailableCache;
+    private bool? _windowsHelloAvailableCache;
     private bool _workspaceSwitchInFlight;
 
     public MainWindow(Func<bool> hideToTrayOnClose, Action restoreMainWindow, Action<string, string, Action> onInteractiveNotificationToast)

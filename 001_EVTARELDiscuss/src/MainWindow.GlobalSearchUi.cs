@@ -295,10 +295,10 @@ namespace EVTAREL.Discuss
             {
                 var hasQuery = !string.IsNullOrWhiteSpace(query);
                 // The loading card shows only during a remote search with a query or a tab other
-                // than All. For example, on the All tab with a blank query, the card reads "No
+                // than Chats. For example, on the Chats tab with a blank query, the card reads "No
                 // matching results" even while searching.
                 var isWaitingForRemote = isSearchingRemote
-                                         && (tab != GlobalSearchTabKind.All || hasQuery);
+                                         && (tab != GlobalSearchTabKind.Chats || hasQuery);
 
                 EmptyGlobalSearchCard.Motif = isWaitingForRemote
                     ? EvtarelEmptyMotif.LoadingPulse

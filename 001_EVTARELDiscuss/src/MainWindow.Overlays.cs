@@ -62,7 +62,7 @@ public partial class MainWindow
 
         if (ChipThreadSearchCategory is not null)
         {
-            var hasCategory = _threadSearchFilter != ThreadMessageFilterKind.None;
+            var hasCategory = _threadSearchFilter != ThreadMessageFilterKind.All;
             ChipThreadSearchCategory.Visibility = hasCategory ? Visibility.Visible : Visibility.Collapsed;
             if (hasCategory && TxtChipThreadSearchCategory is not null)
             {
@@ -189,7 +189,7 @@ public partial class MainWindow
         var filter = _threadSearchFilter;
         var beforeMs = _threadSearchDateBeforeMs;
         var senderFilter = _threadSearchSenderFilter;
-        var hasAnyCriterion = !string.IsNullOrWhiteSpace(query) || filter != ThreadMessageFilterKind.None || beforeMs.HasValue || !string.IsNullOrWhiteSpace(senderFilter);
+        var hasAnyCriterion = !string.IsNullOrWhiteSpace(query) || filter != ThreadMessageFilterKind.All || beforeMs.HasValue || !string.IsNullOrWhiteSpace(senderFilter);
         try
         {
             if (!hasAnyCriterion)
@@ -439,7 +439,7 @@ public partial class MainWindow
         // AnimateModalOpen runs after both the overlay and its host are visible;
         // CloseCommandPaletteModal resets this motion state.
         DiscussMotionHelper.AnimateModalOpen(ctrl.CommandPaletteCard, ctrl.CommandPaletteOverlay, 8d);
-        _ = RefreshCommandPaletteItemsAsync();
+        _ = RefreshCommandPaletteResultsAsync(false);
 
         // Focus is deferred to Input priority, so it runs after the pending visibility and layout
         // updates and the search box can accept it.
@@ -550,7 +550,7 @@ public partial class MainWindow
         ctrl.TxtCommandPalettePlaceholder.Visibility = string.IsNullOrEmpty(text) ? Visibility.Visible : Visibility.Collapsed;
         ctrl.BtnClearCommandPaletteSearch.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
         // Items are re-queried on every keystroke, including when the text is set from code.
-        _ = RefreshCommandPaletteItemsAsync(true);
+        _ = RefreshCommandPaletteResultsAsync(true);
     }
 
     internal void BtnClearCommandPaletteSearch_Click(object sender, RoutedEventArgs e)
@@ -570,7 +570,7 @@ public partial class MainWindow
         var category = raw.Trim();
         _commandPaletteCategory = string.IsNullOrWhiteSpace(category) ? "All" : category;
         UpdateCommandPaletteCategoryTabsUi();
-        _ = RefreshCommandPaletteItemsAsync();
+        _ = RefreshCommandPaletteResultsAsync(false);
         // The search box gets focus back, so typing can continue after a tab is clicked.
         var summo = _commandPaletteOverlayControl;
         if (summo is null) return;

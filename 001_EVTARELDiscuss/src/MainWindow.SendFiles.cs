@@ -622,7 +622,9 @@ public partial class MainWindow
                 byte[] bytes;
                 if (item.PendingTempWriteTask is not null)
                 {
-                    bytes = await item.PendingTempWriteTask;
+                    // The pending task writes the staged PNG; the bytes are read once it is done.
+                    await item.PendingTempWriteTask;
+                    bytes = await File.ReadAllBytesAsync(sourcePath);
                 }
                 else if (new FileInfo(sourcePath).Length <= 32L * 1024 * 1024)
                 {

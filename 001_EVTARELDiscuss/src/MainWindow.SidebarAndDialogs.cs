@@ -275,8 +275,8 @@ namespace EVTAREL.Discuss
                     // The stored filter is a project file key, matched case-insensitively against
                     // the session's options. The matched display name is shown when non-blank;
                     // otherwise the raw key is shown.
-                    var match = optionsList.FirstOrDefault(o => string.Equals(o.ProjectFile, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase));
-                    var name = !string.IsNullOrWhiteSpace(match.DisplayName) ? match.DisplayName : _globalSearchProjectFilter;
+                    var match = optionsList.FirstOrDefault(o => string.Equals(o.Value, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase));
+                    var name = !string.IsNullOrWhiteSpace(match.Label) ? match.Label : _globalSearchProjectFilter;
                     TxtGlobalFilterProject.Text = name + " ▾";
                 }
             }
@@ -349,11 +349,11 @@ namespace EVTAREL.Discuss
             {
                 var item = new MenuItem
                 {
-                    Header = option.DisplayName,
+                    Header = option.Label,
                     IsCheckable = true,
-                    IsChecked = string.IsNullOrEmpty(option.ProjectFile)
+                    IsChecked = string.IsNullOrEmpty(option.Value)
                         ? string.IsNullOrWhiteSpace(_globalSearchProjectFilter)
-                        : string.Equals(option.ProjectFile, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase)
+                        : string.Equals(option.Value, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase)
                 };
                 if (itemStyle is not null)
                 {
@@ -361,7 +361,7 @@ namespace EVTAREL.Discuss
                 }
                 // Picking an item stores its key, or null for a blank key so the all-projects
                 // entry clears the filter, then refreshes the pills and results.
-                var currentKey = option.ProjectFile; // Capture key
+                var currentKey = option.Value; // Capture key
                 item.Click += (_, _) =>
                 {
                     _globalSearchProjectFilter = string.IsNullOrWhiteSpace(currentKey) ? null : currentKey;

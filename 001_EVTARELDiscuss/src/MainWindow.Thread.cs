@@ -89,7 +89,7 @@ namespace EVTAREL.Discuss
             // Returns without starting a second export while the flag reports one in flight. The
             // cached catch-up response goes to the export together with the thread and scope.
             if (_isExportingCatchUpPdf) return;
-            RunUiAsync(() => ExportDailyBriefPdfAsync(threadId, scope, cachedResp), "ExportDailyBriefPdfAsync");
+            RunUiAsync(() => ExportThreadCatchUpDailySiteBriefPdfAsync(threadId, scope), "ExportDailyBriefPdfAsync");
         }
 
         /// <summary>Header-menu "Auto Translate": toggles auto-translate for the selected thread,
@@ -188,7 +188,7 @@ namespace EVTAREL.Discuss
                         mi.Header = muteLabel; mi.IsEnabled = !_isChatInfoMuteBusy;
                         // The icon is swapped only when it has the Viewbox, Canvas, Path
                         // structure; any other icon keeps its look and only the header changes.
-                        if (mi.Icon is Viewbox mvb && mvb.Child is Canvas mCanvas && mCanvas.Children.Count > 0 && mCanvas.Children[0] is Path mPath) {
+                        if (mi.Icon is Viewbox mvb && mvb.Child is Canvas mCanvas && mCanvas.Children.Count > 0 && mCanvas.Children[0] is System.Windows.Shapes.Path mPath) {
                             // The icon shows the action a click would take: a muted thread shows
                             // the volume-up geometry with the blue accent.
                             var geoKey = muted ? "GeoVolumeUp" : "GeoVolumeOff";

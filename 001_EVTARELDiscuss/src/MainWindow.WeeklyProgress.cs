@@ -772,8 +772,8 @@ public partial class MainWindow
         // outline scopes; otherwise the Baseline tab is chosen.
         var preferTab = activeMode == WeeklyProgressViewMode.OutlineLevels
             && _weeklyProgressSnapshot.SCurve?.HasOutlineScopes == true
-            ? SCurveStudioScopeTab.Outline
-            : SCurveStudioScopeTab.Baseline;
+            ? SCurveStudioScopeTab.OutlineLevels
+            : SCurveStudioScopeTab.WorkPackages;
 
         overlay.SetSnapshot(_weeklyProgressSnapshot, _session.CanCurrentUserRunProjectExportCommands, preferTab, optionalOutlineLevel, preferredScopeKey);
         overlay.SCurveOverlay.Visibility = Visibility.Visible;

@@ -628,7 +628,7 @@ public partial class MainWindow : Window
             ov.TxtAppLockError.Visibility = Visibility.Collapsed;
             ov.TxtAppLockError.Text = string.Empty;
 
-            if (!await _appLockService.VerifyPasscodeAsync(candidate))
+            if (!(await Task.Run(() => _appLockService.VerifyPasscode(candidate))).Succeeded)
             {
                 ov.TxtAppLockError.Text = "Incorrect passcode";
                 ov.TxtAppLockError.Visibility = Visibility.Visible;
@@ -721,8 +721,8 @@ public partial class MainWindow : Window
             ov.TxtAppLockError.Text = string.Empty;
             ov.TxtAppLockError.Visibility = Visibility.Collapsed;
 
-            var result = await _appLockService.TryUnlockWithWindowsHelloAsync(ResolveWindowsHelloOwnerHandle());
-            if (result.Success)
+            var result = await _appLockService.TryUnlockWithWindowsHelloAsync(ownerWindowHandle: ResolveWindowsHelloOwnerHandle());
+            if (result == AppLockHelloResult.Verified)
             {
                 UnlockWorkspaceUi();
                 return;
@@ -730,7 +730,7 @@ public partial class MainWindow : Window
 
             if (showFailureBanner)
             {
-                ov.TxtAppLockError.Text = result.Message ?? "Windows Hello could not verify your identity.";
+                ov.TxtAppLockError.Text = "Windows Hello could not verify your identity.";
                 ov.TxtAppLockError.Visibility = Visibility.Visible;
             }
         }
