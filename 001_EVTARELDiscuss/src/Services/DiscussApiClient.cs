@@ -14,7 +14,7 @@ public sealed partial class DiscussApiClient : IDisposable
     private const long MaxExternalPreviewImageBytes = 2097152L;
     private const long MaxJsonResponseBytes = 16777216L;
     private const long MaxErrorBodyBytes = 8192L;
-    private const long MaxMediaDownloadBytes = 524288000L;
+    internal const long MaxMediaDownloadBytes = 524288000L;
     private const int MaxRedirects = 2;
     private readonly DiscussAuthService _auth;
     private readonly HttpClient _http;

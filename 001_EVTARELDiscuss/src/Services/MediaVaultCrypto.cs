@@ -79,6 +79,22 @@ namespace EVTAREL.Discuss.Services
             return bytes.Slice(0, MagicBytes.Length).SequenceEqual(MagicBytes);
         }
 
+        /// <summary>True when the file starts with the vault magic (a missing or unreadable file gives false).</summary>
+        public static bool IsEncryptedVaultFile(string? path)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return false;
+            try
+            {
+                using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                Span<byte> head = stackalloc byte[MagicBytes.Length];
+                return fs.Read(head) == head.Length && HasMagicHeader(head);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>Encrypt an in-memory plaintext buffer into the self-describing vault format.</summary>
         public static byte[] EncryptBytes(ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> key, int chunkSize = DefaultChunkSizeBytes)
         {
