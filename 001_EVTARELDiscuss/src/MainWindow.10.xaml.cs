@@ -379,7 +379,7 @@ public partial class MainWindow
         var c = EnsureLazyOverlay(ref _rfiPollOverlayControl, HostRfiPollOverlay, ctl =>
         {
             // Closing from the overlay always asks for compose focus to be restored.
-            ctl.CloseRequested += () => CloseRfiPollComposerModal(restoreComposeFocus: true);
+            ctl.CloseRequested += () => CloseRfiPollComposerModal(restoreFocus: true);
             ctl.SubmitMarkdownRequested += RfiPollOverlay_SubmitMarkdownRequested;
         });
         HostRfiPollOverlay.Visibility = Visibility.Visible;

@@ -304,7 +304,7 @@ public partial class MainWindow
         {
             if (IsDownloadSettingsOverlayOpen)
             {
-                UpdateDownloadSettingsOptionUi(showBusyIndicator: true, forceSaveButtonEnabled: true);
+                UpdateDownloadSettingsOptionUi();
             }
 
             // Passing true lets the refresh also schedule viewport translation when the new tier

@@ -289,7 +289,7 @@ public partial class MainWindow : Window
                 "End Call & Restart",
                 () => LaunchRestartForUpdate(),
                 "Cancel",
-                useDangerAccent: true);
+                isDestructive: true);
             return;
         }
 
@@ -583,7 +583,7 @@ public partial class MainWindow : Window
                 "End Call & Update",
                 () => LaunchDiscussOnly(),
                 "Cancel",
-                useDangerAccent: true);
+                isDestructive: true);
             return;
         }
 

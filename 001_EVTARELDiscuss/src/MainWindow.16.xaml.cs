@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                 var msg = inviteRes.Invites.Count == 1
                     ? $"You have a pending workspace invitation from {companyName}. Open Preferences to respond."
                     : $"You have {inviteRes.Invites.Count} pending workspace invitations. Open Preferences to respond.";
-                ShowChatToast(msg, isSuccess: false);
+                ShowChatToast(msg, isError: true);
             }
         }
         catch
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
                 var rr = await _session.Api.SwitchWorkspaceAsync(slot.Type, slot.CompanyId);
                 if (!rr.Success)
                 {
-                    ShowChatToast(string.IsNullOrWhiteSpace(rr.ErrorMessage) ? "Failed to switch workspace." : rr.ErrorMessage!, isSuccess: false);
+                    ShowChatToast(string.IsNullOrWhiteSpace(rr.ErrorMessage) ? "Failed to switch workspace." : rr.ErrorMessage!, isError: true);
                     return;
                 }
 
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
                     }
                 }, nameof(BtnPrefTerminateDevice_Click));
             },
-            cancelText: "Cancel",
+            cancelLabel: "Cancel",
             isDestructive: true);
     }
 
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
                     }
                 }, nameof(BtnPrefTerminateOtherDevices_Click));
             },
-            cancelText: "Cancel",
+            cancelLabel: "Cancel",
             isDestructive: true);
     }
 

@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             : ColLeftSidebar.Width.Value;
         // The dragged width is persisted. Then the open drawer is resized, because the sidebar
         // width changes the room left for it.
-        ApplySidebarWidth(currentWidth, persist: true);
+        ApplySidebarWidth(currentWidth, saveToSettings: true);
         if (IsRightInspectorDrawerOpen)
             SyncChatInfoDrawerResponsiveWidth();
     }
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         // Marking the event handled stops the double-click from reaching other handlers.
         e.Handled = true;
         // Reset to the standard sidebar width.
-        ApplySidebarWidth(316, persist: true);
+        ApplySidebarWidth(316, saveToSettings: true);
         if (IsRightInspectorDrawerOpen)
             SyncChatInfoDrawerResponsiveWidth();
     }
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             : (ColRightChatInfo.Width.IsAbsolute ? ColRightChatInfo.Width.Value : _preferredChatInfoWidth);
         // The width is kept as the user's choice, then the split limits are recomputed, because
         // the docked drawer width feeds the sidebar cap.
-        ApplyChatInfoDrawerWidth(currentWidth, persistAsUserChoice: true);
+        ApplyChatInfoDrawerWidth(currentWidth, saveToSettings: true);
         RefreshWorkspaceSplitConstraints();
     }
 
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
 
         e.Handled = true;
         // 344 is the drawer's reset width, the counterpart of the sidebar's 316.
-        ApplyChatInfoDrawerWidth(344, persistAsUserChoice: true);
+        ApplyChatInfoDrawerWidth(344, saveToSettings: true);
         RefreshWorkspaceSplitConstraints();
     }
     private void BtnTitleMinimize_Click(object sender, RoutedEventArgs e)
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
             if (_voiceRecorderService.State == VoiceRecordingState.Recording)
             {
                 if (_voiceRecorderService.ElapsedMilliseconds < 250)
-                    CancelVoiceRecordingUi(flushSpinner: true);
+                    CancelVoiceRecordingUi(silent: true);
                 else
                     PauseVoiceRecordingToPreviewUi();
             }
@@ -292,12 +292,12 @@ public partial class MainWindow : Window
         try { Microsoft.Win32.SystemEvents.SessionSwitch -= OnSystemSessionSwitch; } catch { /* ignore */ }
         // The offline presence call is started with force and not awaited, so teardown continues
         // at once.
-        try { _session.SetPresenceOfflineAsync(force: true); } catch { /* ignore */ }
+        try { _session.SetPresenceOfflineAsync(true); } catch { /* ignore */ }
         CancelDragDialogHoverTimer();
-        HideDragOverlay(safeReset: true);
+        HideDragOverlay(clearCache: true);
         // The flags together ask for an unconditional close of the send-files modal, cancelling
         // any loading still in flight.
-        CloseSendFilesModal(markSkip: true, cancelLoading: true, inProgressAsyncReturn: true, forceClose: true);
+        CloseSendFilesModal(cleanupTempFiles: true, force: true, synchronousTempCleanup: true);
         ClearIncomingCallAlerts();
         try
         {
@@ -688,7 +688,7 @@ public partial class MainWindow : Window
                     {
                         ShowChatToast(reported
                             ? $"Action failed ({context}). Reported to EVTAREL Sentinel."
-                            : $"Action failed: {ex.Message}", error: true);
+                            : $"Action failed: {ex.Message}", isError: true);
                     }
                 });
             }
@@ -715,7 +715,7 @@ public partial class MainWindow : Window
         {
             if (!_allowClose && IsLoaded)
             {
-                ShowChatToast("An unexpected error occurred and was reported to EVTAREL Sentinel.", error: true);
+                ShowChatToast("An unexpected error occurred and was reported to EVTAREL Sentinel.", isError: true);
             }
         });
     }
@@ -772,7 +772,7 @@ public partial class MainWindow : Window
                 PnlMessageSelectionBar.Visibility = Visibility.Collapsed;
             if (PnlAutoTranslateBar is not null)
                 PnlAutoTranslateBar.Visibility = Visibility.Collapsed;
-            UpdateAutoTranslateIconPulse(isActive: false);
+            UpdateAutoTranslateIconPulse(active: false);
             if (PnlThreadHeader is not null)
                 PnlThreadHeader.Visibility = Visibility.Collapsed;
             if (PnlComposerBar is not null)
@@ -816,13 +816,13 @@ public partial class MainWindow : Window
             ClosePinLimitModal();
             UpdateGroupCallBanner(_session.ActiveGroupCall);
             UpdateThreadEmptyAndLoadingUi();
-            RefreshTaskContextCardForActiveDialog(forceReload: false);
+            RefreshTaskContextCardForActiveDialog(forceRefresh: false);
             UpdateLoadOlderButtonVisibility(null);
             UpdateComposerPrimaryActionUi();
             UpdateComposerExpandButtonVisibility();
             UpdateComposerAiButtonVisibility();
             UpdateComposerRfiPollButtonVisibility();
-            RefreshSlashCommandBannerForActiveDialog(force: false);
+            RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
             return;
         }
 
@@ -954,13 +954,13 @@ public partial class MainWindow : Window
 
         UpdateGroupCallBanner(_session.ActiveGroupCall);
         UpdateThreadEmptyAndLoadingUi();
-        RefreshTaskContextCardForActiveDialog(forceReload: false);
+        RefreshTaskContextCardForActiveDialog(forceRefresh: false);
         UpdateLoadOlderButtonVisibility(null);
         UpdateComposerPrimaryActionUi();
         UpdateComposerExpandButtonVisibility();
         UpdateComposerAiButtonVisibility();
         UpdateComposerRfiPollButtonVisibility();
-        RefreshSlashCommandBannerForActiveDialog(force: false);
+        RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ namespace EVTAREL.Discuss
                     _scrollTracker.ResetForThread(activeThreadId);
                 }
                 UpdateFloatingScrollButtonUi();
-                ScheduleCoalescedAutoTranslateBarRefresh(immediate: true);
+                ScheduleCoalescedAutoTranslateBarRefresh(scheduleAutoTranslate: true);
                 ScheduleViewportLinkPreviews(160);
                 // Reset handling ends here; the append logic below does not apply to a reset.
                 return;
@@ -178,7 +178,7 @@ namespace EVTAREL.Discuss
                     }
                 }
             }
-            ScheduleCoalescedAutoTranslateBarRefresh(immediate: true);
+            ScheduleCoalescedAutoTranslateBarRefresh(scheduleAutoTranslate: true);
             ScheduleViewportLinkPreviews(180);
         }
 
@@ -298,7 +298,7 @@ namespace EVTAREL.Discuss
         }
 
         internal void SendBtnCtxSilent_Click(object sender, RoutedEventArgs e) =>
-            RunUiAsync(() => SendComposerTextAsync(silent: true, scheduledAtUnixMs: 0), nameof(SendBtnCtxSilent_Click));
+            RunUiAsync(() => SendComposerTextAsync(isSilent: true, scheduledAtMs: 0), nameof(SendBtnCtxSilent_Click));
 
         internal void SendBtnCtxSchedule_Click(object sender, RoutedEventArgs e)
         {
@@ -309,7 +309,7 @@ namespace EVTAREL.Discuss
             var tag = (mi.Tag as string ?? string.Empty).Trim();
             long whenMs = ComputeScheduledSendUnixMs(tag, DateTimeOffset.Now);
             // Scheduled sends are never silent.
-            RunUiAsync(() => SendComposerTextAsync(silent: false, scheduledAtUnixMs: whenMs), nameof(SendBtnCtxSchedule_Click));
+            RunUiAsync(() => SendComposerTextAsync(isSilent: false, scheduledAtMs: whenMs), nameof(SendBtnCtxSchedule_Click));
         }
 
         internal static long ComputeScheduledSendUnixMs(string presetTag, DateTimeOffset nowLocal)
@@ -377,7 +377,7 @@ namespace EVTAREL.Discuss
             _soundscape.TryPlay(cue, isForeground, isIncomingCallRinging, isVoicePlaying, isSilentAction, forcePreview);
         }
 
-        private void ShowChatToast(string msg, bool isWarning = false)
+        private void ShowChatToast(string msg, bool isError = false)
         {
             if (string.IsNullOrWhiteSpace(msg))
             {
@@ -385,7 +385,7 @@ namespace EVTAREL.Discuss
             }
 
             // Map toast message or warning flag into cute musical cue
-            var cue = DiscussSoundscapeService.InferCueForToast(msg, isWarning);
+            var cue = DiscussSoundscapeService.InferCueForToast(msg, isError);
             if (cue.HasValue)
             {
                 PlaySubtleAcousticCue(cue.Value);
@@ -401,10 +401,10 @@ namespace EVTAREL.Discuss
             try
             {
                 HideStickyDatePill();
-                ChatToastDot.Fill = ThemePalette.CreateBrush(isWarning ? "Evtarel.Accent.Amber" : "Evtarel.Accent.Green");
+                ChatToastDot.Fill = ThemePalette.CreateBrush(isError ? "Evtarel.Accent.Amber" : "Evtarel.Accent.Green");
                 TxtChatToast.Text = msg;
                 PnlChatToastBanner.Visibility = Visibility.Visible;
-                DiscussMotionHelper.AnimateRevealDown(PnlChatToastBanner, yOffset: -6);
+                DiscussMotionHelper.AnimateRevealDown(PnlChatToastBanner, offsetY: -6);
             }
             catch
             {
@@ -418,7 +418,7 @@ namespace EVTAREL.Discuss
                 {
                     // Warnings stay for 2200 ms, other toasts for 1400 ms; the delay continues on
                     // the dispatcher because it is started through Dispatcher.InvokeAsync.
-                    await Task.Delay(isWarning ? 2200 : 1400, cts.Token);
+                    await Task.Delay(isError ? 2200 : 1400, cts.Token);
                     if (!cts.IsCancellationRequested)
                     {
                         DiscussMotionHelper.AnimateToastFadeOut(PnlChatToastBanner);

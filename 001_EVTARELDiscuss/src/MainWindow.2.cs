@@ -139,7 +139,7 @@ namespace EVTAREL.Discuss
                 // single-message paths.
                 if (selected.Count > 1)
                 {
-                    RunUiAsync(() => CopySelectedMessagesAsync(selected, copyAsSeparateMessages: true), nameof(MsgCtxCopyText_Click));
+                    RunUiAsync(() => CopySelectedMessagesAsync(selected, clearSelectionAfterCopy: true), nameof(MsgCtxCopyText_Click));
                     return;
                 }
 
@@ -238,7 +238,7 @@ namespace EVTAREL.Discuss
                 var selected = _session.GetSelectedMessages();
                 if (selected.Count > 1)
                 {
-                    RunUiAsync(() => CopySelectedMessagesAsync(selected, copyAsSeparateMessages: true), nameof(MsgCtxCopy_Click));
+                    RunUiAsync(() => CopySelectedMessagesAsync(selected, clearSelectionAfterCopy: true), nameof(MsgCtxCopy_Click));
                     return;
                 }
                 else if (selected.Count == 1)
@@ -707,10 +707,10 @@ namespace EVTAREL.Discuss
             EnsureForwardMessageOverlay().Open(
                 _session,
                 sourceMessages,
-                editExistingDraft: false,
-                selectedTargetThreadId: null,
-                dropAuthor: false,
-                dropCaptions: false,
+                isChangeRecipientMode: false,
+                currentTargetThreadId: null,
+                initialDropAuthor: false,
+                initialDropCaptions: false,
                 initialComment: null);
             return Task.CompletedTask;
         }
@@ -873,10 +873,10 @@ namespace EVTAREL.Discuss
             EnsureForwardMessageOverlay().Open(
                 _session,
                 draft.Messages.ToList(),
-                editExistingDraft: true,
-                selectedTargetThreadId: draft.TargetThreadId,
-                dropAuthor: draft.DropAuthor,
-                dropCaptions: draft.EffectiveDropCaptions,
+                isChangeRecipientMode: true,
+                currentTargetThreadId: draft.TargetThreadId,
+                initialDropAuthor: draft.DropAuthor,
+                initialDropCaptions: draft.EffectiveDropCaptions,
                 initialComment: currentComment);
             return Task.CompletedTask;
         }

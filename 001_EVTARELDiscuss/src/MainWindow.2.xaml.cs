@@ -616,7 +616,7 @@ namespace EVTAREL.Discuss
                 { var _sfEmojiPopup = _sendFilesOverlayControl?.PopupSendFilesEmoji; if (_sfEmojiPopup != null && _sfEmojiPopup.IsOpen) { _sfEmojiPopup.IsOpen = false; e.Handled = true; return; } }
                 // The arguments ask for the composer to get focus back and for a success toast.
                 // Clipboard files are not consumed on this cancel path.
-                if (IsSendFilesOverlayOpen) { CloseSendFilesModal(refocusComposer: true, consumeClipboardFilesOnCancel: false, toastOnSuccess: true); e.Handled = true; return; }
+                if (IsSendFilesOverlayOpen) { CloseSendFilesModal(cleanupTempFiles: true); e.Handled = true; return; }
                 if (IsPinLimitOverlayOpen) { ClosePinLimitModal(); e.Handled = true; return; }
                 if (IsPinnedMessagesOverlayOpen) { ClosePinnedMessagesModal(); e.Handled = true; return; }
                 if (IsDeleteMessageOverlayOpen) { CloseDeleteMessageModal(false); e.Handled = true; return; }
@@ -705,7 +705,7 @@ namespace EVTAREL.Discuss
                 if (FindName("PopupThreadSearchMembers") is System.Windows.Controls.Primitives.Popup miniPop && miniPop.IsOpen) { miniPop.IsOpen = false; e.Handled = true; return; }
                 // The link popover goes through its own close method instead of setting IsOpen, so
                 // composer focus is restored.
-                if (FindName("PopupComposerLink") is System.Windows.Controls.Primitives.Popup linkPop && linkPop.IsOpen) { CloseComposerLinkPopover(restoreComposerFocus: true); e.Handled = true; return; }
+                if (FindName("PopupComposerLink") is System.Windows.Controls.Primitives.Popup linkPop && linkPop.IsOpen) { CloseComposerLinkPopover(restoreFocus: true); e.Handled = true; return; }
                 if (FindName("PopupComposerFormatBar") is System.Windows.Controls.Primitives.Popup fmtPop && fmtPop.IsOpen) { fmtPop.IsOpen = false; e.Handled = true; return; }
                 if (FindName("PopupComposerEmoji") is System.Windows.Controls.Primitives.Popup emojiPop && emojiPop.IsOpen) { emojiPop.IsOpen = false; e.Handled = true; return; }
                 if (FindName("PopupComposerAiAssist") is System.Windows.Controls.Primitives.Popup aiPop && aiPop.IsOpen) { aiPop.IsOpen = false; e.Handled = true; return; }

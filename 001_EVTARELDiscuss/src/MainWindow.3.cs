@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         // explains why it cannot be dropped instead of being silently ignored.
         if (_session.SelectedDialog is null)
         {
-            var noSelectionState = EvaluateDragPayloadState(e.Data, allowPlainText: true);
+            var noSelectionState = EvaluateDragPayloadState(e.Data, hasActiveDialogOverride: false);
             if (noSelectionState.ShowOverlay || !string.IsNullOrWhiteSpace(noSelectionState.RejectionReason))
             {
                 ShowRejectedDragOverlay("Select a chat or task conversation first.");
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         {
             // Any zone other than UncompressedFile, including when no dual zones are shown, opens
             // the bitmap with the compression toggle on.
-            StageDroppedBitmapIntoModal(e.Data, showCompressionToggle: dropZone != DiscussDropTargetZone.UncompressedFile);
+            StageDroppedBitmapIntoModal(e.Data, initialCompressImages: dropZone != DiscussDropTargetZone.UncompressedFile);
             e.Handled = true;
             return;
         }

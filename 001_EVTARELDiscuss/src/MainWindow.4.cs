@@ -447,7 +447,7 @@ namespace EVTAREL.Discuss
             {
                 // Valid files open with append: false and the batch's current compression setting.
                 // A rejection reason for the remaining files is still shown.
-                OpenSendFilesModal(payload.ValidFiles, initialCompressImages: _sendFilesState.CompressImages, append: false);
+                OpenSendFilesModal(payload.ValidFiles, initialCompressImages: _sendFilesState.CompressImages);
                 if (!string.IsNullOrWhiteSpace(payload.RejectionReason))
                     ShowChatToast(payload.RejectionReason, isError: true);
                 e.Handled = true;
@@ -678,7 +678,7 @@ namespace EVTAREL.Discuss
                         _suppressComposerDraftTyping = false;
                     }
 
-                    ClearReplyState(refreshText: true);
+                    ClearReplyState(restorePreEditDraft: true);
                     CloseSendFilesModal(false, true, false, false);
                     sentAndClosed = true;
                 }

@@ -265,13 +265,13 @@ public partial class MainWindow : Window
 
             if (PopupComposerLink != null && PopupComposerLink.IsOpen && e.Key == Key.Escape)
             {
-                CloseComposerLinkPopover(applyFocus: true);
+                CloseComposerLinkPopover(restoreFocus: true);
                 e.Handled = true;
                 return;
             }
             if (PopupComposerAiAssist != null && PopupComposerAiAssist.IsOpen && e.Key == Key.Escape)
             {
-                CloseComposerAiAssist(applyFocus: true);
+                CloseComposerAiAssist(restoreFocus: true);
                 e.Handled = true;
                 return;
             }
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
             // returns false, the event stays unhandled and the normal text paste runs.
             if (e.Key == Key.V && (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)) == ModifierKeys.Control)
             {
-                if (TryStageClipboardAttachmentIntoModal(preferTextSourceWhenNoBinaryAttachment: true))
+                if (TryStageClipboardAttachmentIntoModal())
                 {
                     e.Handled = true;
                     return;
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(dispatchThreadId))
             {
                 _composerDrafts.Remove(dispatchThreadId);
-                _session.SetThreadDraft(dispatchThreadId, string.Empty, preserveEditable: false);
+                _session.SetThreadDraft(dispatchThreadId, string.Empty);
             }
 
             // The flag makes TextChanged skip saving the empty text as a draft. The finally block
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
                 SetComposerFullScreen(false);
             }
 
-            ClearReplyState(reflowComposer: false);
+            ClearReplyState(restorePreEditDraft: false);
             UpdateComposerPrimaryActionUi();
         }
 
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
             // after TryBegin succeeds, so the typed command stays available to resend.
             if (!_slashCommandRuns.TryBegin(lockThreadId, cmdInvocation.Command, DateTime.UtcNow, out var runState) || runState == null)
             {
-                RefreshSlashCommandBannerForActiveDialog(dialogActuallySwitched: false);
+                RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
                 ShowChatToast("Export is already in progress for this project...", isError: true);
                 return;
             }
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
                 ClearComposerStateAfterSlashDispatch(cmdDialog);
             }
 
-            RefreshSlashCommandBannerForActiveDialog(dialogActuallySwitched: true);
+            RefreshSlashCommandBannerForActiveDialog(animateReveal: true);
 
             try
             {
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
                     PlaySubtleAcousticCue(DiscussAcousticCue.Send);
                     if (dialogStillOnProject)
                     {
-                        RefreshSlashCommandBannerForActiveDialog(dialogActuallySwitched: false);
+                        RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
                     }
                     else
                     {
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
                     _slashCommandRuns.CompleteFailure(lockThreadId, runState.Generation, failureMessage, DateTime.UtcNow);
                     if (dialogStillOnProject)
                     {
-                        RefreshSlashCommandBannerForActiveDialog(dialogActuallySwitched: false);
+                        RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
                     }
                     else
                     {
@@ -523,7 +523,7 @@ public partial class MainWindow : Window
                 // ids again before choosing between the banner and a toast.
                 if (string.Equals(_session.SelectedDialog?.ThreadId, lockThreadId, StringComparison.OrdinalIgnoreCase))
                 {
-                    RefreshSlashCommandBannerForActiveDialog(dialogActuallySwitched: false);
+                    RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
                 }
                 else
                 {
@@ -553,7 +553,7 @@ public partial class MainWindow : Window
 
                 // The composer and edit state are cleared before the server edit is awaited, so on
                 // failure the text is already gone and only the error toast remains.
-                ClearReplyState(reflowComposer: false);
+                ClearReplyState(restorePreEditDraft: false);
                 _suppressComposerDraftTyping = true;
                 try
                 {
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(conversationThreadId))
             {
                 _composerDrafts.Remove(conversationThreadId);
-                _session.SetThreadDraft(conversationThreadId, string.Empty, preserveEditable: false);
+                _session.SetThreadDraft(conversationThreadId, string.Empty);
             }
 
             _suppressComposerDraftTyping = true;
@@ -749,7 +749,7 @@ public partial class MainWindow : Window
                 SetComposerFullScreen(false);
             }
 
-            ClearReplyState(reflowComposer: false);
+            ClearReplyState(restorePreEditDraft: false);
             UpdateComposerPrimaryActionUi();
             await _session.SendTextMessageAsync(text, replyTarget, isSilent, scheduledAtMs);
             // The send cue plays only for immediate sends that are not silent.
@@ -816,7 +816,7 @@ public partial class MainWindow : Window
                 PopupComposerFormatBar.IsOpen = false;
             if (PopupComposerLink != null && PopupComposerLink.IsOpen) PopupComposerLink.IsOpen = false;
             if (PopupComposerAutocomplete != null && PopupComposerAutocomplete.IsOpen) PopupComposerAutocomplete.IsOpen = false;
-            CloseComposerAiAssist(applyFocus: false);
+            CloseComposerAiAssist(restoreFocus: false);
         }
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace EVTAREL.Discuss
             // does that refresh itself.
             if (!themeAppearanceChanged)
                 SyncHamburgerMenuThemeUi();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: !themeAppearanceChanged);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: themeAppearanceChanged);
         }
 
         internal void BtnPrefScaleDown_Click(object sender, RoutedEventArgs e)
@@ -405,7 +405,7 @@ namespace EVTAREL.Discuss
                 _cachedAutoStartEnabled = _prefAutoStartDraft;
                 SyncHamburgerMenuThemeUi();
             }
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
             e.Handled = true;
         }
 
@@ -438,7 +438,7 @@ namespace EVTAREL.Discuss
             _prefUseWindowsNotificationsDraft = !_prefUseWindowsNotificationsDraft;
             DiscussAuthService.SaveUseWindowsNotifications(_prefUseWindowsNotificationsDraft);
             _notifications.UseWindowsNotifications = _prefUseWindowsNotificationsDraft;
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
             e.Handled = true;
         }
 
@@ -447,11 +447,11 @@ namespace EVTAREL.Discuss
             _prefSubtleSoundscapeDraft = !_prefSubtleSoundscapeDraft;
             DiscussAuthService.SaveSubtleSoundscapeEnabled(_prefSubtleSoundscapeDraft);
             _soundscape.IsEnabled = _prefSubtleSoundscapeDraft;
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
             // When the soundscape is switched on, a confirm cue plays, forced even if the
             // soundscape would otherwise stay silent. Switching it off plays nothing.
             if (_prefSubtleSoundscapeDraft)
-                PlaySubtleAcousticCue(DiscussAcousticCue.Confirm, ignoreActiveSoundscapeRate: false, forceEvenWhenSoundscapeOff: true);
+                PlaySubtleAcousticCue(DiscussAcousticCue.Confirm, forcePreview: true);
             e.Handled = true;
         }
 
@@ -463,7 +463,7 @@ namespace EVTAREL.Discuss
             _prefSendShortcutMode = mode;
             DiscussAuthService.SaveSendShortcutMode(mode);
             ApplySendShortcutPreferenceToUi();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace EVTAREL.Discuss
         {
             _prefTranslateEnabledDraft = !_prefTranslateEnabledDraft;
             SaveInstantTranslationPreferences();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
             e.Handled = true;
         }
 
@@ -512,7 +512,7 @@ namespace EVTAREL.Discuss
             }
 
             SaveInstantTranslationPreferences();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
         }
 
         internal void BtnPrefDoNotTranslatePill_Click(object sender, RoutedEventArgs e)
@@ -524,7 +524,7 @@ namespace EVTAREL.Discuss
             if (!_prefDoNotTranslateLangsDraft.Add(opt.Code))
                 _prefDoNotTranslateLangsDraft.Remove(opt.Code);
             SaveInstantTranslationPreferences();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
         }
 
         private void SaveInstantDownloadPreferences()
@@ -557,7 +557,7 @@ namespace EVTAREL.Discuss
             // 1024 × 1024).
             _autoDownloadMaxBytesDraft = Math.Clamp(capBytes, 0L, 104_857_600L);
             SaveInstantDownloadPreferences();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
         }
 
         internal void BtnPrefCacheLimit_Click(object sender, RoutedEventArgs e)
@@ -570,7 +570,7 @@ namespace EVTAREL.Discuss
             // doesn't parse leaves the limit unchanged.
             _maxMediaCacheBytesDraft = Math.Clamp(limitBytes, 128L * 1024 * 1024, 50L * 1024 * 1024 * 1024);
             SaveInstantDownloadPreferences();
-            UpdateDownloadSettingsOptionUi(skipHamburgerMenuRefresh: true);
+            UpdateDownloadSettingsOptionUi(notifyOptionItems: false);
             // Enforce new cap immediately
             _session.SchedulePeriodicCacheQuotaEnforcement(force: true);
             RefreshDownloadCacheUsageAsync();
@@ -589,7 +589,7 @@ namespace EVTAREL.Discuss
             // from the stored values rather than the drafts.
             var prefs = DiscussAuthService.LoadChatTranslationPreferences();
             _session.OnChatTranslationPreferencesChanged(prevTarget, prefs);
-            RefreshAutoTranslateBarUi(force: true);
+            RefreshAutoTranslateBarUi();
         }
     }
 }

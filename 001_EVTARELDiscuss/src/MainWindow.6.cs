@@ -428,7 +428,7 @@ namespace EVTAREL.Discuss
         /// </summary>
         private void OpenTrustedBrowserUrl(string url)
         {
-            if (!TelegramMessageFormatter.TryValidateSafeExternalUrl(url, out var safeUrl, allowPrivateHosts: false))
+            if (!TelegramMessageFormatter.TryValidateSafeExternalUrl(url, out var safeUrl))
             {
                 ShowChatToast("Drawings link is unavailable right now.", isError: true);
                 return;
@@ -598,7 +598,7 @@ namespace EVTAREL.Discuss
             // The dismissal is stored per thread id, and the refresh passes forceTranslationState:
             // false, as Show Original does; enable and retry use the default.
             DiscussAuthService.SetTranslateBarDismissed(selected.ThreadId, dismissed: true);
-            RefreshAutoTranslateBarUi(forceTranslationState: false);
+            RefreshAutoTranslateBarUi();
         }
 
         private void BtnAutoTranslateShowOriginal_Click(object sender, RoutedEventArgs e)
@@ -610,7 +610,7 @@ namespace EVTAREL.Discuss
             }
 
             _session.DisableAndShowOriginalForThread(selected.ThreadId);
-            RefreshAutoTranslateBarUi(forceTranslationState: false);
+            RefreshAutoTranslateBarUi();
         }
 
         private void BtnAutoTranslateRetry_Click(object sender, RoutedEventArgs e)
@@ -692,7 +692,7 @@ namespace EVTAREL.Discuss
             }
 
             _session.DisableAndShowOriginalForThread(selected.ThreadId);
-            RefreshAutoTranslateBarUi(forceTranslationState: false);
+            RefreshAutoTranslateBarUi();
         }
 
         /// <summary>

@@ -735,7 +735,7 @@ public partial class MainWindow : Window
         _lastAttachmentStateRefreshTickMs = now;
         // The rescan covers only the messages loaded for the active dialog, and only when the
         // session's row-management mode is active.
-        _session.RefreshAttachmentDownloadStates(_session.ActiveMessages, onlyWhenRowManagementActive: true);
+        _session.RefreshAttachmentDownloadStates(_session.ActiveMessages);
     }
 
     private static void ConfigureAttachmentContextMenuItems(

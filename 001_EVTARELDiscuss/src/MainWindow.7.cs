@@ -131,7 +131,7 @@ namespace EVTAREL.Discuss
             // Each teardown step has its own try, so one step that throws does not skip the steps
             // after it.
             try { _voicePlayerService.Stop(); } catch { /* ignore */ }
-            try { CancelVoiceRecordingUi(discardRecording: true); } catch { /* ignore */ }
+            try { CancelVoiceRecordingUi(silent: true); } catch { /* ignore */ }
             try { _audioDeviceService.StopMicTest(); } catch { /* ignore */ }
             try { VideoPipWindow.CloseActivePip(); } catch { /* ignore */ }
             CloseAllPopOutChatWindows();

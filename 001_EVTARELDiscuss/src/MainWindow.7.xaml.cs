@@ -606,9 +606,9 @@ namespace EVTAREL.Discuss
             // Shift extends the selection up to the pressed item; without Shift the item's
             // selection state is toggled.
             if ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
-                _session.SelectMessageRangeTo(pressedMsg, singleItemPerClick: !pressedGroupItem);
+                _session.SelectMessageRangeTo(pressedMsg, toggleWholeGroup: pressedGroupItem);
             else
-                _session.ToggleMessageSelection(pressedMsg, singleItemPerClick: !pressedGroupItem);
+                _session.ToggleMessageSelection(pressedMsg, toggleWholeGroup: pressedGroupItem);
         }
 
         private static (DiscussMessageItem Msg, bool IsGroupItem) ResolveSelectionClickTarget(

@@ -389,11 +389,11 @@ public partial class MainWindow
                         _activeTaskContext = ctx;
                         ApplyTaskContextCardUi(ctx);
                     }
-                    ShowChatToast($"Synced {synced} queued field progress {(synced == 1 ? "update" : "updates")} to Cloud", isInfo: false);
+                    ShowChatToast($"Synced {synced} queued field progress {(synced == 1 ? "update" : "updates")} to Cloud", isError: false);
                 }
                 else if (_session.PendingFieldProgressCount > 0)
                 {
-                    ShowChatToast("Still unable to reach Cloud — queued items remain safely saved.", isInfo: true);
+                    ShowChatToast("Still unable to reach Cloud — queued items remain safely saved.", isError: true);
                 }
             }
             finally
@@ -419,7 +419,7 @@ public partial class MainWindow
             {
                 ShowChatToast(
                     $"Discarded {removed} failed progress {(removed == 1 ? "item" : "items")}",
-                    isInfo: false);
+                    isError: false);
             }
         });
     }
@@ -561,7 +561,7 @@ public partial class MainWindow
         // The draft is stored only when the selected thread has an id.
         string? tid = _session.SelectedDialog?.ThreadId;
         if (!string.IsNullOrWhiteSpace(tid))
-            _session.SetThreadDraft(tid, TxtComposer.Text, isFocused: true, isTyping: false);
+            _session.SetThreadDraft(tid, TxtComposer.Text);
 
         UpdateComposerPrimaryActionUi();
         TxtComposer.Focus();
@@ -608,7 +608,7 @@ public partial class MainWindow
             // A failed probe resets the link indicator instead of leaving stale percentages on
             // screen.
             ResetLiveMsProjectLinkIndicator();
-            UpdateTaskContextCardResponsiveMode(isInit: true);
+            UpdateTaskContextCardResponsiveMode(force: true);
             return;
         }
 
@@ -646,7 +646,7 @@ public partial class MainWindow
             BtnFocusTaskInMsProject.ToolTip =
                 $"MS Project linked ({live.ProjectName}) · {livePctText} — click to focus this task";
         }
-        UpdateTaskContextCardResponsiveMode(isInit: true);
+        UpdateTaskContextCardResponsiveMode(force: true);
     }
 
 

@@ -497,7 +497,7 @@ public partial class MainWindow
         // recomputed. It also refreshes the auto-translate bar without its loading skeleton.
         _session.ClearAllAutoTranslateThreads();
         UpdateDownloadSettingsOptionUi();
-        RefreshAutoTranslateBarUi(showSkeleton: false);
+        RefreshAutoTranslateBarUi();
         ShowChatToast("Auto-translate reset for all chats");
     }
 

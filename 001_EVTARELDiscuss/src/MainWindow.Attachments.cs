@@ -196,7 +196,7 @@ public partial class MainWindow
 
         // The markdown goes out as an ordinary text message that is not a reply.
         RunUiAsync(
-            () => _session.SendTextMessageAsync(markdown, replyTo: null, isSystemLog: false, replyToCreatedAt: 0L),
+            () => _session.SendTextMessageAsync(markdown, replyTo: null),
             nameof(RfiPollOverlay_SubmitMarkdownRequested));
     }
 

@@ -295,12 +295,12 @@ public partial class MainWindow
                     AppVersion: typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "2.0.7",
                     ServerHost: serverHost,
                     AppLockConfigured: _appLockService.IsPasscodeConfigured,
-                    ScreenShareProtectionActive: IsWindowCaptureProtectionActive,
-                    IncludeRecentErrors: true,
-                    ReadPoolAvailable: pendingReads,
-                    ReadPoolMaxPending: maxPendingReads,
-                    ReadPoolAcquireTotal: acquireCount,
-                    ReadPoolAcquireContention: acquireContentionCount));
+                    BlockScreenCapture: IsWindowCaptureProtectionActive,
+                    MediaVaultEncrypted: true,
+                    ReadPoolIdleCount: pendingReads,
+                    ReadPoolPeakReaders: maxPendingReads,
+                    ReadPoolHits: acquireCount,
+                    ReadPoolOpens: acquireContentionCount));
 
             // A bare file name gives an empty directory. Creation is then skipped, and the temp
             // file resolves against the current directory.
@@ -400,7 +400,7 @@ public partial class MainWindow
                 if (!wasReauthPaused || !isSameAccountResume)
                 {
                     DiscussSentinelService.Shared.ClearSessionCredentials(clearSuiteToken: true);
-                    ResetWorkspaceUiOnAuthTransition(resetLeftPaneSelection: true, targetAccountKey: targetKey);
+                    ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: targetKey);
                     UpdateAuthUiState();
                     await _session.ResetAfterSignInAsync();
                 }
@@ -593,7 +593,7 @@ public partial class MainWindow
             if (!wasReauthPaused || !isSameAccountResume)
             {
                 DiscussSentinelService.Shared.ClearSessionCredentials(clearSuiteToken: true);
-                ResetWorkspaceUiOnAuthTransition(resetLeftPaneSelection: true, targetAccountKey: targetKey);
+                ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: targetKey);
                 UpdateAuthUiState();
                 await _session.ResetAfterSignInAsync();
             }

@@ -371,7 +371,7 @@ namespace EVTAREL.Discuss
                     // Cancel any in-progress voice recording if the user jumped to a different dialog
                     if (!string.Equals(_voiceRecordingThreadId, incomingTid, StringComparison.OrdinalIgnoreCase)
                         && _voiceRecorderService.State != VoiceRecordingState.Idle)
-                        CancelVoiceRecordingUi(immediate: true);
+                        CancelVoiceRecordingUi(silent: true);
 
                     // Clear jump highlight on a thread switch unless a jump is in progress.
                     if (_activeMessageJumpDepth == 0)
@@ -394,20 +394,20 @@ namespace EVTAREL.Discuss
                 // Clear pending reply target when thread changes to prevent cross-thread Reply IDs
                 if (_replyToMessage != null
                     && !string.Equals(_replyToMessage.ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    ClearReplyState(restoreDraftToComposer: true);
+                    ClearReplyState(restorePreEditDraft: true);
 
                 // Close delete-message modal if thread changes
                 if (_pendingDeleteMessages.Count > 0
                     && !string.Equals(_pendingDeleteMessages[0].ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    CloseDeleteMessageModal(immediate: true);
+                    CloseDeleteMessageModal(force: true);
                 // The clear-history and delete-chat modals close only when their dialog can no
                 // longer stay open in the selected project's scope, not on every thread change.
                 if (_pendingClearDialog != null
                     && !_session.CanKeepDialogOpenInScope(_pendingClearDialog, _session.SelectedProject))
-                    CloseClearHistoryModal(immediate: true);
+                    CloseClearHistoryModal(force: true);
                 if (_pendingDeleteChatDialog != null
                     && !_session.CanKeepDialogOpenInScope(_pendingDeleteChatDialog, _session.SelectedProject))
-                    CloseDeleteChatModal(immediate: true);
+                    CloseDeleteChatModal(force: true);
 
                 // Pinned-message modals close when the pinned bar was last built for a different
                 // thread than the incoming one.
@@ -426,10 +426,10 @@ namespace EVTAREL.Discuss
                 // The send-files modal closes on any selection event unless staged files are
                 // currently being sent, so an upload in progress keeps its modal.
                 if (_sendFilesState != null && !_isSendingStagedFiles)
-                    CloseSendFilesModal(immediate: true);
+                    CloseSendFilesModal(cleanupTempFiles: true, force: true);
 
                 // Tear down lingering drag overlay on thread change
-                HideDragOverlay(immediate: true);
+                HideDragOverlay(clearCache: true);
                 HideStickyDatePill(resetTelegramHysteresis: true);
 
                 // The scroll tracker keeps its own active thread, so it is reset when that differs
@@ -467,7 +467,7 @@ namespace EVTAREL.Discuss
                         RefreshChatInfoOverlayContent();
                 }
 
-                RefreshAutoTranslateBarUi(skipWidthUpdate: true);
+                RefreshAutoTranslateBarUi();
 
                 if (_session.SelectedDialog != null)
                     ScheduleViewportLinkPreviews(140);
@@ -725,7 +725,7 @@ namespace EVTAREL.Discuss
                 {
                     if (_voiceRecorderService.ElapsedMilliseconds < 250)
                     {
-                        CancelVoiceRecordingUi(immediate: true);
+                        CancelVoiceRecordingUi(silent: true);
                     }
                     else
                     {
@@ -745,7 +745,7 @@ namespace EVTAREL.Discuss
 
         private void OnSessionRuntimeErrorToast(object? sender, string message)
         {
-            _ = Dispatcher.InvokeAsync(() => ShowChatToast(message, isWarning: false));
+            _ = Dispatcher.InvokeAsync(() => ShowChatToast(message, isError: false));
         }
 
         private string? OnSessionDownloadRequested()

@@ -212,7 +212,7 @@ public partial class MainWindow
                 {
                     // force: true makes the loader fetch again even though the cache entry is
                     // already marked loaded.
-                    await EnsureChatInfoServerTabLoadedAsync(dlg.ThreadId, _activeChatInfoTab, force: true);
+                    await EnsureChatInfoServerTabLoadedAsync(dlg.ThreadId, _activeChatInfoTab);
                 }
                 else
                 {
@@ -432,7 +432,7 @@ public partial class MainWindow
         => OpenProjectUpdateProgressInBrowser(_session.SelectedDialog, "this-week");
 
     internal void HeaderCtxPendingApprovals_Click(object sender, RoutedEventArgs e)
-        => OpenProjectUpdateProgressInBrowser(_session.SelectedDialog, "this-week", pendingApprovals: true);
+        => OpenProjectUpdateProgressInBrowser(_session.SelectedDialog, "this-week", openApprovals: true);
 
     internal void HeaderCtxChatInfo_Click(object sender, RoutedEventArgs e)
     {
@@ -663,7 +663,7 @@ public partial class MainWindow
         // third value is passed on as text to append to the note.
         var (prefillPercent, prefillNote, noteAppend) =
             ThreadCatchUpOverlayControl.BuildCatchUpProgressPrefill(item, activeMsg);
-        OpenFieldProgressModal(taskCtx, prefillPercent, prefillNote, noteAppendText: noteAppend);
+        OpenFieldProgressModal(taskCtx, prefillPercent, string.IsNullOrWhiteSpace(noteAppend) ? prefillNote : (prefillNote + "\n" + noteAppend).Trim(), null);
     }
 
     private static bool TrySetClipboardTextSafely(string? text)

@@ -177,12 +177,11 @@ namespace EVTAREL.Discuss
                 var response = await _session.Api.SearchDiscussionAsync(
                     query: string.Empty,
                     threadId: threadId,
-                    messageType: null,
-                    attachmentCategory: category,
+                    category: category,
                     beforeMs: loadMore ? cache.NextBeforeMs : null,
                     afterMs: null,
                     limit: 80,
-                    cancellationToken: ct,
+                    ct: ct,
                     beforeId: loadMore ? cache.NextBeforeId : null);
 
                 // Checked after the await: if cancelled or the user moved to another chat, the
@@ -304,7 +303,7 @@ namespace EVTAREL.Discuss
             HostChatInfoOverlay.Visibility = Visibility.Visible;
 
             if (PnlTaskContextCard is { Visibility: Visibility.Visible })
-                UpdateTaskContextCardResponsiveMode(forceNoteOverflowCheck: true);
+                UpdateTaskContextCardResponsiveMode(force: true);
 
             if (ChatInfoSplitter != null)
                 ChatInfoSplitter.Visibility = Visibility.Visible;
@@ -394,7 +393,7 @@ namespace EVTAREL.Discuss
             if (HostChatInfoOverlay != null)
                 HostChatInfoOverlay.Visibility = Visibility.Collapsed;
             if (PnlTaskContextCard is { Visibility: Visibility.Visible })
-                UpdateTaskContextCardResponsiveMode(forceNoteOverflowCheck: true);
+                UpdateTaskContextCardResponsiveMode(force: true);
 
             if (!IsRightInspectorDrawerOpen)
             {
@@ -526,7 +525,7 @@ namespace EVTAREL.Discuss
 
                 // If this throws, the finally block still clears the busy flag and re-enables the
                 // button, no toast is shown, and the exception reaches the caller.
-                await _session.SetThreadMutedAsync(d.ThreadId, muted, forceWhenUnknown: true, expiresAtMs: expiresAtMs);
+                await _session.SetThreadMutedAsync(d.ThreadId, muted, mutedUntilMs: expiresAtMs);
 
                 // The mute is applied to d regardless, but the panel and header badge only change
                 // if d is still the selected chat, compared by reference.
@@ -617,7 +616,7 @@ namespace EVTAREL.Discuss
         internal void BtnChatInfoActionCall_Click(object sender, RoutedEventArgs e)
         {
             // Passes the panel's own call button, not sender, to StartCallFromHeaderAsync.
-            RunUiAsync(() => StartCallFromHeaderAsync(isVideoCall: false,
+            RunUiAsync(() => StartCallFromHeaderAsync(isVideo: false,
                     _chatInfoOverlayControl?.BtnChatInfoActionCall),
                 "BtnChatInfoActionCall_Click");
         }
@@ -625,7 +624,7 @@ namespace EVTAREL.Discuss
         internal void BtnChatInfoActionVideo_Click(object sender, RoutedEventArgs e)
         {
             // Same as the voice call, but with isVideoCall set and the panel's video button.
-            RunUiAsync(() => StartCallFromHeaderAsync(isVideoCall: true,
+            RunUiAsync(() => StartCallFromHeaderAsync(isVideo: true,
                     _chatInfoOverlayControl?.BtnChatInfoActionVideo),
                 "BtnChatInfoActionVideo_Click");
         }

@@ -72,7 +72,7 @@ public partial class MainWindow
                 ComposerBackdropLayer.Visibility = Visibility.Collapsed;
             }
 
-            SyncAllTopFloatingBackdrops(barsFloating: false);
+            SyncAllTopFloatingBackdrops(active: false);
             // Row 2 with a span of 5 covers rows 2 through 6, so the editor fills everything below
             // the header, including the docked row; z-index 75 keeps it above the docked z-index
             // of 25.
@@ -173,7 +173,7 @@ public partial class MainWindow
                 ComposerBackdropLayer.IsBackdropActive = true;
                 ComposerBackdropLayer.SyncBounds();
             }
-            SyncAllTopFloatingBackdrops(barsFloating: true);
+            SyncAllTopFloatingBackdrops(active: true);
             UpdateMessageStreamTopOverlayInset();
 
             if (PnlFullScreenComposerHeader != null)
@@ -854,7 +854,7 @@ public partial class MainWindow
             {
                 _pendingCancelVoiceAfterStart = false;
                 _pendingSendVoiceAfterStart = false;
-                CancelVoiceRecordingUi(announcePeerTyping: false, "Voice recording discarded");
+                CancelVoiceRecordingUi(silent: false, "Voice recording discarded");
                 return false;
             }
 
@@ -863,7 +863,7 @@ public partial class MainWindow
             if (_pendingSendVoiceAfterStart)
             {
                 _pendingSendVoiceAfterStart = false;
-                await SendActiveVoiceRecordingAsync(holdGesture: true);
+                await SendActiveVoiceRecordingAsync(showShortHoldHint: true);
                 return true;
             }
 
@@ -961,7 +961,7 @@ public partial class MainWindow
 
         if (slideCancel)
         {
-            CancelVoiceRecordingUi(announcePeerTyping: false, "Voice recording discarded");
+            CancelVoiceRecordingUi(silent: false, "Voice recording discarded");
             return;
         }
 
@@ -969,7 +969,7 @@ public partial class MainWindow
         // after the press before the hold timer has marked it held leaves the recording running.
         if (wasHeld || elapsed >= 350)
         {
-            _ = SendActiveVoiceRecordingAsync(holdGesture: true);
+            _ = SendActiveVoiceRecordingAsync(showShortHoldHint: true);
         }
         else
         {
@@ -1035,6 +1035,6 @@ public partial class MainWindow
     /// </summary>
     private void BtnVoiceRecCancel_Click(object sender, RoutedEventArgs e)
     {
-        CancelVoiceRecordingUi(announcePeerTyping: false, "Voice recording discarded");
+        CancelVoiceRecordingUi(silent: false, "Voice recording discarded");
     }
 }

@@ -919,7 +919,7 @@ public partial class MainWindow
             return;
         if (!SlashTemplateService.UpsertTemplate(overlay.TxtPrefTplCommand.Text, overlay.TxtPrefTplTitle.Text, overlay.TxtPrefTplBody.Text))
         {
-            ShowChatToast("A template needs a command and a text.", isWarning: true);
+            ShowChatToast("A template needs a command and a text.", isError: true);
             return;
         }
 

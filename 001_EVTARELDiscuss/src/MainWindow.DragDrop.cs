@@ -401,7 +401,7 @@ public partial class MainWindow
             return;
         }
 
-        HideDragOverlay(hideStoredTranslateHint: false);
+        HideDragOverlay(clearCache: false);
     }
 
     private void MainWorkspaceGrid_PreviewDragLeave(object sender, DragEventArgs e)
@@ -415,13 +415,13 @@ public partial class MainWindow
         }
 
         CancelDragDialogHoverTimer();
-        HideDragOverlay(hideStoredTranslateHint: true);
+        HideDragOverlay(clearCache: true);
     }
 
     private void LstDialogs_PreviewDragOver(object sender, DragEventArgs e)
     {
         // Keep the chat drop overlay hidden while hovering the sidebar.
-        HideDragOverlay(hideStoredTranslateHint: false);
+        HideDragOverlay(clearCache: false);
 
         // With a blocking overlay open, the sidebar refuses the drop and cancels any pending
         // switch.
@@ -473,7 +473,7 @@ public partial class MainWindow
         // The row under the drop point is found before the hover state is cleared.
         var hoveredDialog = HitTestSidebarDialog(e.GetPosition(LstDialogs));
         CancelDragDialogHoverTimer();
-        HideDragOverlay(hideStoredTranslateHint: false);
+        HideDragOverlay(clearCache: false);
 
         if (!HasNoBlockingOverlay() || hoveredDialog == null)
         {

@@ -489,7 +489,7 @@ namespace EVTAREL.Discuss
             var query = (TxtSearchQuery?.Text ?? string.Empty).Trim();
             // Queries shorter than two characters after trimming are not saved as recent searches.
             if (query.Length >= 2)
-                _session.SaveRecentSearchAsync("global", query, threadId: null, senderFilter: null, tab: "all");
+                _session.SaveRecentSearchAsync("global", query, senderFilter: null, category: "all");
 
             // Counts activations in progress. The finally block decrements it and never takes it
             // below zero.
@@ -498,7 +498,7 @@ namespace EVTAREL.Discuss
             {
                 // Overlays that would cover the conversation are closed before switching to it.
                 if (IsDownloadSettingsOverlayOpen)
-                    CloseDownloadSettingsModal(pushActivationSync: false);
+                    CloseDownloadSettingsModal();
                 if (IsSubThreadDrawerOpen)
                     CloseSubThreadDrawer();
                 if (IsTodoWorkspaceOverlayOpen)

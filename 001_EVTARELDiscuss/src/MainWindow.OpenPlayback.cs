@@ -69,7 +69,7 @@ namespace EVTAREL.Discuss
             {
                 // The file is already on disk, so only the download-state indicators are
                 // refreshed, with showCheck true.
-                _session.RefreshAttachmentDownloadStates(new[] { msg }, showCheck: true);
+                _session.RefreshAttachmentDownloadStates(new[] { msg });
             }
 
             // The path may still be empty after re-resolution; OpenLocalAttachmentPath returns
@@ -264,7 +264,7 @@ namespace EVTAREL.Discuss
             string? path = _session.ResolveLocalPathForShowInFolder(msg);
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
-                _session.RefreshAttachmentDownloadStates(new[] { msg }, showCheck: false);
+                _session.RefreshAttachmentDownloadStates(new[] { msg });
                 ShowChatToast("File not found on disk — click Download");
                 return;
             }

@@ -212,7 +212,7 @@ public partial class MainWindow
             // Placeholders are included, so messages that are still pending can match the local
             // filter too.
             var searchablePool = _session.ActiveMessages
-                .Where(m => DiscussSession.DoesMessageBelongToThread(m, expectedThreadId, includePlaceholders: true))
+                .Where(m => DiscussSession.DoesMessageBelongToThread(m, expectedThreadId, allowBlankThreadId: true))
                 .ToList();
             var localMatches = DiscussSession.FilterThreadMessages(searchablePool, query, filter, beforeMs, senderFilter);
             if (!string.Equals(_session.SelectedDialog?.ThreadId, expectedThreadId, StringComparison.OrdinalIgnoreCase)) return;

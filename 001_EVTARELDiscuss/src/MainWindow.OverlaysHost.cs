@@ -187,7 +187,7 @@ public partial class MainWindow
                     // An empty or whitespace path closes the recorder without opening the send
                     // dialog.
                     if (!string.IsNullOrWhiteSpace(path))
-                        OpenSendFilesModal(new[] { path }, pickedFromDialog: false, fromVideo: true);
+                        OpenSendFilesModal(new[] { path }, initialCompressImages: false);
                 };
             });
 
@@ -331,7 +331,7 @@ public partial class MainWindow
                 c.ApplyResultRequested += AiComposerAssistView_ApplyResultRequested;
                 // Closing from the panel itself restores the draft, while the auth reset closes
                 // with restoreDraft false so the previous account's text is not put back.
-                c.CloseRequested += () => CloseComposerAiAssist(restoreDraft: true);
+                c.CloseRequested += () => CloseComposerAiAssist(restoreFocus: true);
                 c.UpgradeRequested += AiComposerAssistView_UpgradeRequested;
             });
     }
@@ -447,7 +447,7 @@ public partial class MainWindow
         try { _voicePlayerService.Stop(); } catch { }
         if (clearVoiceAndComposer)
         {
-            try { CancelVoiceRecordingUi(recordingAborted: true); } catch { }
+            try { CancelVoiceRecordingUi(silent: true); } catch { }
             try { _voiceRecorderService.PurgeAllDraftFiles(); } catch { }
         }
 
@@ -483,7 +483,7 @@ public partial class MainWindow
         {
             _composerDrafts.Clear();
             _activeDraftThreadId = string.Empty;
-            ClearReplyState(restore: false);
+            ClearReplyState(restorePreEditDraft: false);
             _editingMessage = null;
             _preEditComposerDraft = string.Empty;
             // The suppress flag is raised while the text box is emptied and is lowered in finally,
@@ -547,7 +547,7 @@ public partial class MainWindow
         CloseSignOutModal();
         CloseTaskPickerModal();
         CloseGroupCallMemberPicker();
-        CloseDownloadSettingsModal(force: true);
+        CloseDownloadSettingsModal();
         CloseTranslateUpgradeModal();
         CloseTelegramSessionModal(force: true);
         CloseCommandPaletteModal();
@@ -560,7 +560,7 @@ public partial class MainWindow
         CloseSubThreadDrawer();
         CloseCreateTodoModal();
         // clearDraft false closes the RFI poll composer without clearing its draft.
-        CloseRfiPollComposerModal(clearDraft: false);
+        CloseRfiPollComposerModal();
         CloseCreateTopicOverlay();
         CloseForwardMessageOverlay();
         CloseLinkToDrawingOverlay();
@@ -573,19 +573,19 @@ public partial class MainWindow
         ClosePhotoMarkupOverlay();
         // Pending composer attachments are discarded, while picker state is kept and the composer
         // text is not restored.
-        CloseSendFilesModal(forceClose: true, discardComposerAttachments: true, clearPickerState: false, restoreTextOnCancel: false);
+        CloseSendFilesModal(cleanupTempFiles: true, force: true, restoreCaptionToComposer: false);
         CloseGlobalSearchPanel();
         _globalRecentSearches.Clear();
         CloseThreadSearchPanel();
-        CloseComposerAiAssist(restoreDraft: false);
-        CloseComposerLinkPopover(restoreDraft: false);
+        CloseComposerAiAssist(restoreFocus: false);
+        CloseComposerLinkPopover(restoreFocus: false);
         if (PopupTelegramCalendar != null) PopupTelegramCalendar.IsOpen = false;
         // The calendar's state is reset in addition to closing its popup, so its previous
         // selection is not carried over to the next account.
         if (_telegramCalendarControl != null)
             _telegramCalendarControl.ResetState();
         // Runs last, after the reset above has finished, with silent false.
-        RefreshAutoTranslateBarUi(silent: false);
+        RefreshAutoTranslateBarUi();
     }
 
     /// <summary>

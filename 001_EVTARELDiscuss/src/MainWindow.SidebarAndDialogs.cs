@@ -463,7 +463,7 @@ namespace EVTAREL.Discuss
             // Otherwise the calendar opens in single-date mode, preselected on the chosen date or
             // today. It is flagged as coming from global search so CloseGlobalSearchPanel may
             // close it.
-            OpenTelegramCalendarPopup(BtnGlobalFilterDate, _selectedGlobalSearchDate ?? DateTime.Now.Date, _selectedGlobalSearchDate ?? DateTime.Now.Date, singleDateMode: true, fromGlobalSearch: true);
+            OpenTelegramCalendarPopup(BtnGlobalFilterDate, _selectedGlobalSearchDate ?? DateTime.Now.Date, _selectedGlobalSearchDate ?? DateTime.Now.Date, isSearchFilterMode: true, isGlobalSearchFilterMode: true);
         }
 
         /// <summary>
@@ -552,7 +552,7 @@ namespace EVTAREL.Discuss
         {
             try
             {
-                var chatsTask = _session.GetRecentChatDialogsAsync(limit: 8, ct: ct);
+                var chatsTask = _session.GetRecentChatDialogsAsync(maxCount: 8, ct: ct);
                 var recentsTask = _session.LoadRecentSearchesAsync(scope: "global", limit: 8, ct: ct);
 
                 // ConfigureAwait(true) resumes on the dispatcher, which the collection updates and

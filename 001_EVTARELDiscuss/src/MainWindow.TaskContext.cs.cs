@@ -644,8 +644,8 @@ namespace EVTAREL.Discuss
                     // A project id of zero or less is sent as null.
                     var res = await api.GetTaskChecklistsAsync(
                         projectId: info.ProjectId > 0 ? info.ProjectId : (int?)null,
-                        projectFile: info.ProjectFile, taskId: info.TaskId, wbs: null, threadId: info.ThreadId,
-                        cancellationToken: ct).ConfigureAwait(false);
+                        projectFile: info.ProjectFile, taskId: info.TaskId, taskWbs: null, threadId: info.ThreadId,
+                        ct: ct).ConfigureAwait(false);
 
                     // A newer trigger both cancels the token and replaces the key; the key check
                     // still drops a result that arrived before the cancel could stop the call.

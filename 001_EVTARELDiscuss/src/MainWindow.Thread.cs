@@ -101,7 +101,7 @@ namespace EVTAREL.Discuss
             // refreshes the bar without animation. Turning it off never checks the plan.
             if (_session.IsThreadAutoTranslateEnabled(d.ThreadId)) {
                 _session.DisableAndShowOriginalForThread(d.ThreadId);
-                RefreshAutoTranslateBarUi(animate: false);
+                RefreshAutoTranslateBarUi();
                 return;
             }
             // Only turning auto-translate on needs paid access; without it the upgrade modal opens

@@ -143,7 +143,7 @@ public partial class MainWindow
                         _todaySelectedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         new[] { upsertRequest },
                         _todayPlanPhase == DailyPlanReportPhase.Evening ? "evening" : "morning",
-                        cancellationToken: default);
+                        ct: default);
                     if (updatedPlan != null)
                     {
                         _todayDailyPlan = updatedPlan;
@@ -311,7 +311,7 @@ public partial class MainWindow
                 _todaySelectedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 new[] { upsertRequest },
                 _todayPlanPhase == DailyPlanReportPhase.Evening ? "evening" : "morning",
-                cancellationToken: default);
+                ct: default);
             if (updatedPlan != null)
             {
                 _todayDailyPlan = updatedPlan;
@@ -348,9 +348,9 @@ public partial class MainWindow
             projectName,
             _todaySubmissionsByTaskId,
             _session.CanCurrentUserApproveFieldProgress,
-            currentUtcTime: null,
+            referenceToday: null,
             dailyPlan: _todayDailyPlan,
-            phase: _todayPlanPhase);
+            reportPhase: _todayPlanPhase);
         _todayTasksDrawerControl.ApplyEvaluatedTasks(evaluation, _todayRawTasks);
         _todayTasksDrawerControl.SetDailyPlanState(_todayDailyPlan, _todayPlanPhase);
         UpdateTodayCountBadge(evaluation.AllCount, evaluation.OverdueCount);

@@ -44,7 +44,7 @@ public partial class MainWindow
         drawer.WeeklyProgressDrawerRoot.Visibility = Visibility.Visible;
         HostWeeklyProgressDrawer.Visibility = Visibility.Visible;
 
-        if (PnlTaskContextCard is { Visibility: Visibility.Visible }) { UpdateTaskContextCardResponsiveMode(animateTransition: true); }
+        if (PnlTaskContextCard is { Visibility: Visibility.Visible }) { UpdateTaskContextCardResponsiveMode(force: true); }
         if (ChatInfoSplitter != null) { ChatInfoSplitter.Visibility = Visibility.Visible; }
         // The right margin is 5 here and 10 in CloseWeeklyProgressDrawer, which narrows the gap
         // beside the splitter while the drawer column is shown.
@@ -102,7 +102,7 @@ public partial class MainWindow
         drawer.WeeklyProgressDrawerRoot.Visibility = Visibility.Visible;
         HostWeeklyProgressDrawer.Visibility = Visibility.Visible;
 
-        if (PnlTaskContextCard is { Visibility: Visibility.Visible }) { UpdateTaskContextCardResponsiveMode(animateTransition: true); }
+        if (PnlTaskContextCard is { Visibility: Visibility.Visible }) { UpdateTaskContextCardResponsiveMode(force: true); }
         if (ChatInfoSplitter != null) { ChatInfoSplitter.Visibility = Visibility.Visible; }
         if (RightChatStageHost != null) { RightChatStageHost.Margin = new Thickness(3, 2, 5, 10); }
         SyncChatInfoDrawerResponsiveWidth();
@@ -177,7 +177,7 @@ public partial class MainWindow
 
         if (PnlTaskContextCard is { Visibility: Visibility.Visible })
         {
-            UpdateTaskContextCardResponsiveMode(animateTransition: true);
+            UpdateTaskContextCardResponsiveMode(force: true);
         }
 
         // The splitter and right column are shared with the right inspector drawer, so they return
@@ -233,7 +233,7 @@ public partial class MainWindow
             _weeklyProgressLastProjectKey = string.Empty;
             _weeklyProgressDrawerControl.SetError(
                 title: "Select a project chat",
-                detail: "Open a project's General Project Discussion to inspect live weekly progress.",
+                subtitle: "Open a project's General Project Discussion to inspect live weekly progress.",
                 showRetry: false);
             return;
         }

@@ -200,7 +200,7 @@ public partial class MainWindow
             // below scopes local storage to the incoming account rather than the previous one.
             var scopedStorageKey = DiscussAuthService.BuildTranslateAccountKey(_session.Auth.ServerUrl, _session.Auth.Username);
             DiscussSentinelService.Shared.ClearSessionCredentials(reloadAfterDisk: true);
-            ResetWorkspaceUiOnAuthTransition(clearSessionRecord: true, scopedStorageKey);
+            ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, scopedStorageKey);
             ClearPasswordInputs();
             if (_loginOverlayControl?.BtnCancelReauthOverlay != null)
             {
@@ -859,7 +859,7 @@ public partial class MainWindow
     {
         ClearAppLockOnSignOut();
         DiscussSentinelService.Shared.ClearSessionCredentials(reloadAfterDisk: true);
-        ResetWorkspaceUiOnAuthTransition(clearSessionRecord: true, storageAccountKey: "anon");
+        ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: "anon");
         try
         {
             // A failure while clearing the media cache is ignored so the rest of the reset still

@@ -489,7 +489,7 @@ public partial class MainWindow : System.Windows.Window {
     {
         // The argument is passed only from this visibility handler, not from the size handler
         // above.
-        UpdateTaskContextCardResponsiveMode(rearrangeInRelease: true);
+        UpdateTaskContextCardResponsiveMode(force: true);
         UpdateMessageStreamTopOverlayInset();
         SyncAllTopFloatingBackdrops(!_isComposerFullScreen);
     }

@@ -362,7 +362,7 @@ public partial class MainWindow : Window
         ApplyWindowCaptureProtection();
         DiscussDiagnosticLogger.Clear();
         SyncHamburgerLockMenuItemUi();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
 
         // Focus is queued at Input priority so it runs once the overlay is up. The
@@ -497,7 +497,7 @@ public partial class MainWindow : Window
         }
         _lastUserInteractionUtc = DateTime.UtcNow;
         ApplyWindowCaptureProtection();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
         SyncHamburgerLockMenuItemUi();
 
@@ -533,7 +533,7 @@ public partial class MainWindow : Window
         ApplyWindowCaptureProtection();
         DiscussDiagnosticLogger.Clear();
         SyncHamburgerLockMenuItemUi();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
     }
 
