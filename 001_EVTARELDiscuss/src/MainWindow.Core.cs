@@ -514,8 +514,63 @@ public partial class MainWindow : Window
         _voicePlayerService.PropertyChanged += VoicePlayerService_PropertyChanged;
         _updateService.StateChanged += UpdateServiceOnStateChanged;
         _updateService.UpdateReadyForPrompt += OnDesktopUpdateReadyForPrompt;
+        _notifications.Activated += OnNotificationActivated;
 
         StartSuiteAuthWatcher();
+    }
+
+    /// <summary>
+    /// A click on a Windows notification, one of its buttons or its reply box: mark-read and
+    /// quick-reply act in the background; snooze and complete act on the reminder or to-do it
+    /// names; anything else brings the window forward at the call, to-do or thread it points at.
+    /// </summary>
+    private void OnNotificationActivated(object? sender, ToastActivationTarget target)
+    {
+        _ = Dispatcher.InvokeAsync(() => RunUiAsync(async () =>
+        {
+            var reminderId = target.ReminderId ?? string.Empty;
+            var todoKey = reminderId.StartsWith("todo:", StringComparison.OrdinalIgnoreCase) ? reminderId.Substring(5) : null;
+            switch (target.Action.ToLowerInvariant())
+            {
+                case "mark-read":
+                    HandleMarkReadFromNotification(target);
+                    return;
+                case "quick-reply":
+                    if (!await HandleQuickReplyFromNotificationAsync(target, target.QuickReplyText))
+                        _onInteractiveNotificationToast("EVTAREL Discuss", "The reply could not be sent.", _restoreMainWindow);
+                    return;
+                case "snooze":
+                    if (todoKey != null)
+                        await HandleTodoSnoozeFromNotificationAsync(todoKey, target.AccountUsername);
+                    else
+                        await HandleReminderSnoozeFromNotificationAsync(reminderId, target.AccountUsername);
+                    return;
+                case "complete":
+                    if (todoKey != null)
+                        await HandleTodoCompleteFromNotificationAsync(todoKey, target.AccountUsername);
+                    else
+                        await HandleReminderCompleteFromNotificationAsync(reminderId, target.AccountUsername);
+                    return;
+                case "todo":
+                    await OpenTodoWorkspaceFromNotificationAsync(todoKey, target.AccountUsername);
+                    return;
+            }
+
+            _restoreMainWindow();
+            if (!string.IsNullOrWhiteSpace(target.CallId))
+            {
+                FocusIncomingCallIfPending(target.CallId, target.AccountUsername);
+                return;
+            }
+
+            if (!string.IsNullOrWhiteSpace(target.ThreadId) || !string.IsNullOrWhiteSpace(target.TaskId))
+            {
+                await HandleExternalTaskTargetAsync(
+                    new LaunchTarget(target.ProjectFile, target.TaskId, string.Empty, string.Empty, ShouldActivate: true,
+                        AccountUsername: target.AccountUsername, ThreadId: target.ThreadId),
+                    bringToFront: true);
+            }
+        }, nameof(OnNotificationActivated)));
     }
 
     private DispatcherTimer CreateTimer(TimeSpan interval, EventHandler? tick)
