@@ -24,17 +24,25 @@ public partial class App : Application
     private MainWindow? _mainWindow;
     private bool _isExiting;
 
+    /// <summary>"EVTAREL_Discuss_IPC_" plus the user's 12-hex SID hash, the scheme of the Scheduler's pipe.</summary>
+    internal static string InstancePipeName => SchedulerFocusIpcClient.GetUserScopedPipeName(DiscussInstanceIpc.PipeNamePrefix);
+
+    private static string InstanceMutexName => SchedulerFocusIpcClient.GetUserScopedPipeName(DiscussInstanceIpc.InstanceMutexPrefix);
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         var options = DiscussInstanceIpc.ParseCommandLine(e.Args);
 
-        _instanceMutex = new Mutex(true, DiscussInstanceIpc.InstanceMutexName, out var createdNew);
+        _instanceMutex = new Mutex(true, InstanceMutexName, out var createdNew);
         if (!createdNew)
         {
             // Another Discuss runs for this user: it gets this start's request and this process ends.
             foreach (var message in DiscussInstanceIpc.BuildForwardMessages(options))
-                DiscussInstanceIpc.TrySend(message);
+            {
+                if (!DiscussInstanceIpc.TrySend(message, InstancePipeName))
+                    DiscussDiagnosticLogger.Warn("ipc", "The running instance did not take " + message.Split('|')[0]);
+            }
             _instanceMutex.Dispose();
             _instanceMutex = null;
             Shutdown(0);
@@ -52,7 +60,8 @@ public partial class App : Application
 
         // A toast activation starts the process only to receive the activation; the window is
         // shown by the action if it needs to be.
-        var inTray = options.StartMinimized || options.ToastActivated;
+        var toastActivated = Array.Exists(e.Args, a => string.Equals(a, ToastNotificationActivator.ToastActivatedArg, StringComparison.OrdinalIgnoreCase));
+        var inTray = options.StartMinimized || toastActivated;
         if (!inTray)
             _mainWindow.Show();
         _ = StartMainWindowAsync(_mainWindow, options.Target);
@@ -183,7 +192,7 @@ public partial class App : Application
     /// <summary>One connection at a time: read the message, hand it to the UI thread, listen again.</summary>
     private async Task RunInstancePipeServerAsync(CancellationToken token)
     {
-        var pipeName = DiscussInstanceIpc.PipeName;
+        var pipeName = InstancePipeName;
         while (!token.IsCancellationRequested)
         {
             try

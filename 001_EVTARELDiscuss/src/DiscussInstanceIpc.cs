@@ -10,7 +10,8 @@
  *                 select a task discussion (activate 1 = bring to front; uri 1 = from a link);
  *                 the task name and the draft prompt are Base64 UTF-8, the other fields have any
  *                 '|' and line breaks replaced by spaces.
- * A second Discuss process forwards its own command line this way and exits.
+ * A second Discuss process forwards its own command line this way and exits. App names the pipe
+ * and the instance mutex for the current user; this file holds only the message rules.
  */
 using System;
 using System.Collections.Generic;
@@ -19,7 +20,6 @@ using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss;
 
@@ -27,7 +27,6 @@ namespace EVTAREL.Discuss;
 public sealed record DiscussLaunchOptions(
     bool StartMinimized,
     bool PerfTrace,
-    bool ToastActivated,
     bool IsExternalUri,
     LaunchTarget? Target);
 
@@ -56,10 +55,7 @@ public static class DiscussInstanceIpc
     /// <summary>Messages longer than this are not read to the end (a task target is far shorter).</summary>
     public const int MaxMessageBytes = 64 * 1024;
 
-    public static string PipeName => SchedulerFocusIpcClient.GetUserScopedPipeName(PipeNamePrefix);
-
-    /// <summary>The per-user mutex one running Discuss holds.</summary>
-    public static string InstanceMutexName => SchedulerFocusIpcClient.GetUserScopedPipeName("EVTAREL_Discuss_Instance");
+    public const string InstanceMutexPrefix = "EVTAREL_Discuss_Instance";
 
     /// <summary>
     /// Reads the arguments case-insensitively in one pass; a later duplicate wins and unknown ones
@@ -68,7 +64,7 @@ public static class DiscussInstanceIpc
     /// </summary>
     public static DiscussLaunchOptions ParseCommandLine(IReadOnlyList<string?>? args)
     {
-        bool minimized = false, perf = false, toast = false, isUri = false;
+        bool minimized = false, perf = false, isUri = false;
         string project = string.Empty, taskId = string.Empty, wbs = string.Empty, taskName = string.Empty;
         string account = string.Empty, threadId = string.Empty, draft = string.Empty;
 
@@ -81,8 +77,6 @@ public static class DiscussInstanceIpc
                 minimized = true;
             else if (arg.Equals("--perf-trace", StringComparison.OrdinalIgnoreCase))
                 perf = true;
-            else if (arg.Equals(ToastNotificationActivator.ToastActivatedArg, StringComparison.OrdinalIgnoreCase))
-                toast = true;
             else if (TryValue(arg, "--project=", out var v)) project = v;
             else if (TryValue(arg, "--task-id=", out v)) taskId = v;
             else if (TryValue(arg, "--wbs=", out v)) wbs = v;
@@ -111,7 +105,7 @@ public static class DiscussInstanceIpc
                 StartMinimized: minimized, AccountUsername: account, ThreadId: threadId, IsExternalUri: isUri, DraftPrompt: draft);
         }
 
-        return new DiscussLaunchOptions(minimized, perf && !isUri, toast, isUri, target);
+        return new DiscussLaunchOptions(minimized, perf && !isUri, isUri, target);
     }
 
     /// <summary>
@@ -183,11 +177,11 @@ public static class DiscussInstanceIpc
     }
 
     /// <summary>Writes one message to the running instance; false when none answers within the timeout.</summary>
-    public static bool TrySend(string message, string? pipeName = null, int timeoutMs = 1500)
+    public static bool TrySend(string message, string pipeName, int timeoutMs = 1500)
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", pipeName ?? PipeName, PipeDirection.Out);
+            using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
             client.Connect(timeoutMs);
             var bytes = Encoding.UTF8.GetBytes(message);
             client.Write(bytes, 0, bytes.Length);
@@ -196,7 +190,6 @@ public static class DiscussInstanceIpc
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
         {
-            DiscussDiagnosticLogger.TraceSwallowed("ipc", "forward_to_running_instance", ex);
             return false;
         }
     }
