@@ -653,13 +653,13 @@ namespace EVTAREL.Discuss
                         return;
 
                     // A response that is not ok leaves the badge as it was.
-                    if (res.ok)
+                    if (res.Ok)
                     {
                         // Badge controls belong to the UI thread, so the count is applied through
                         // the dispatcher.
                         await Dispatcher.InvokeAsync(() =>
                         {
-                            ApplyChecklistBadgeCount(res.checklists);
+                            ApplyChecklistBadgeCount(res.Checklists);
                         });
                     }
                 }
