@@ -241,7 +241,7 @@ public partial class MainWindow
 
         // The ReferenceEquals check stops the template from being attached again when it is
         // already the button's menu.
-        if (TryFindResource("HamburgerContextMenuTemplate") is ContextMenu menu && !ReferenceEquals(BtnHamburgerMenu.ContextMenu, menu))
+        if (TryFindResource("HamburgerContextMenu") is ContextMenu menu && !ReferenceEquals(BtnHamburgerMenu.ContextMenu, menu))
         {
             menu.PlacementTarget = BtnHamburgerMenu;
             BtnHamburgerMenu.ContextMenu = menu;
