@@ -351,7 +351,7 @@ public partial class MainWindow
             ctl.DeleteConfirmRequested += TodoWorkspace_DeleteConfirmRequested;
             ctl.DeleteRequested += TodoWorkspace_DeleteRequested;
             ctl.ClearCompletedRequested += TodoWorkspace_ClearCompletedRequested;
-            ctl.SetSortMode(DiscussAuthService.LoadTodoSortMode(), refreshListing: false, save: false);
+            ctl.SetSortMode(DiscussAuthService.LoadTodoSortMode(), applyFilters: false, raiseChanged: false);
             ctl.SortModeChanged += TodoWorkspace_SortModeChanged;
         });
         HostTodoWorkspaceOverlay.Visibility = Visibility.Visible;

@@ -555,18 +555,15 @@ public partial class MainWindow : Window
             // ContextMenu; otherwise no menu is set here.
             if (TryFindResource("MessageBubbleContextMenu") is ContextMenu sharedMenu)
                 MessageBubbleRowHost.SetBubbleContextMenu(LstMessages, sharedMenu);
-            // The messages list alone gets a custom ScrollViewer lookup, 34 per line, a line
-            // fraction of 14 and direct application of minimum progress. The other three lists
-            // share 28 and 18 with no lookup.
+            // The messages list alone gets a custom ScrollViewer lookup, 34 per line and a damping
+            // of 14. The other three lists share 28 and 18 with no lookup.
             _messagesSmoothScroller = new SmoothScrollController(
                 LstMessages,
-                findScrollViewer: EnsureMessagesScrollViewer,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendChatStreamBackdropsForScroll,
+                scrollViewerResolver: EnsureMessagesScrollViewer,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendChatStreamBackdropsForScroll,
                 pixelsPerLine: 34,
-                lineScrollFraction: 14,
-                preferCanonicalScrollableExtent: false,
-                applyDirectlyMinimumProgress: true);
+                dampingRate: 14);
             _messagesSmoothScroller.Attach();
         }
 
@@ -580,12 +577,11 @@ public partial class MainWindow : Window
             DialogRowHost.SetIsCompactRail(LstDialogs, IsCompactSidebarRail);
             _dialogsSmoothScroller = new SmoothScrollController(
                 LstDialogs,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendDialogsHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendDialogsHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _dialogsSmoothScroller.Attach();
         }
 
@@ -593,12 +589,11 @@ public partial class MainWindow : Window
         {
             _membersSmoothScroller = new SmoothScrollController(
                 LstMembers,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendSidebarSecondaryHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendSidebarSecondaryHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _membersSmoothScroller.Attach();
         }
 
@@ -606,12 +601,11 @@ public partial class MainWindow : Window
         {
             _globalSearchSmoothScroller = new SmoothScrollController(
                 LstGlobalSearchResults,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendSidebarSecondaryHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendSidebarSecondaryHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _globalSearchSmoothScroller.Attach();
         }
     }

@@ -887,6 +887,26 @@ public partial class MainWindow
             BtnClearThreadSearchDate_Click(this, new RoutedEventArgs());
     }
 
+    /// <summary>The date chip in the stream opens the calendar at that message's day to jump to another.</summary>
+    internal void BtnInlineDateSeparator_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement chip)
+            return;
+        var msg = chip.Tag as DiscussMessageItem ?? chip.DataContext as DiscussMessageItem;
+        DateTime? day = msg != null && msg.CreatedAt > 0
+            ? DateTimeOffset.FromUnixTimeMilliseconds(msg.CreatedAt).LocalDateTime.Date
+            : null;
+        OpenTelegramCalendarPopup(chip, day, day);
+    }
+
+    /// <summary>The composer's camera button records a video message.</summary>
+    private void BtnRecordVideo_Click(object sender, RoutedEventArgs e)
+    {
+        if (_session.SelectedDialog == null)
+            return;
+        EnsureVideoRecorderOverlay().OpenAndInitialize();
+    }
+
     private void OnVoiceRecordingDurationTick(object? sender, EventArgs e)
     {
         if (_voiceRecorderService.State == VoiceRecordingState.Recording && TxtVoiceRecTimer != null)

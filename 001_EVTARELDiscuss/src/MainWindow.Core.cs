@@ -442,6 +442,7 @@ public partial class MainWindow : Window
         ThemeManager.RegisterWindow(this);
 
         DataContext = _session;
+        PnlVoicePlayerDock.DataContext = _voicePlayerService;
         LstGlobalSearchResults.ItemsSource = _globalSearchResults;
         LstComposerAutocomplete.ItemsSource = _composerAutocompleteItems;
         LstGlobalRecentSearches.ItemsSource = _globalRecentSearches;

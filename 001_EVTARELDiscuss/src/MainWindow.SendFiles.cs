@@ -672,9 +672,9 @@ public partial class MainWindow
                     _sendFilesOverlayControl.SendFilesOverlay.Visibility = Visibility.Collapsed;
                 }
 
-                if (_photoMarkupOverlayControl is not null)
+                if (EnsurePhotoMarkupOverlay() is not null)
                 {
-                    _photoMarkupOverlayControl.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
+                    _photoMarkupOverlayControl!.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
                     _photoMarkupOverlayControl.IsTrimMode = false;
                     _photoMarkupOverlayControl.SetPhoto(bitmap, item);
                     _photoMarkupOverlayControl.Visibility = Visibility.Visible;
@@ -732,9 +732,9 @@ public partial class MainWindow
                     _sendFilesOverlayControl.SendFilesOverlay.DataContext = null;
                 }
 
-                if (_photoMarkupOverlayControl is not null)
+                if (EnsurePhotoMarkupOverlay() is not null)
                 {
-                    _photoMarkupOverlayControl.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
+                    _photoMarkupOverlayControl!.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
                     _photoMarkupOverlayControl.IsTrimMode = false;
                     _photoMarkupOverlayControl.SetPhoto(bitmap, null);
                     _photoMarkupOverlayControl.Visibility = Visibility.Visible;
