@@ -554,10 +554,9 @@ public partial class MainWindow
 
     private void UpdateDialogsEmptyUi()
     {
-        var empty = !_isGlobalSearchOpen && !_isQuickPeopleMode && _session.SidebarItems.Count == 0;
-        if (PnlEmptyThreadHint != null && _session.SelectedDialog == null)
-            PnlNoChatSelected.Visibility = Visibility.Visible;
-        LstDialogs.Opacity = empty ? 0 : 1;
+        var empty = !_isGlobalSearchOpen && !_isQuickPeopleMode && _session.ActiveFilter != DialogFilterKind.Tasks
+                    && _session.SidebarItems.Count == 0;
+        PnlDialogsEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void UpdateTasksEmptyUi()
