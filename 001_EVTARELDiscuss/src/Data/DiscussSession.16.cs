@@ -315,7 +315,7 @@ public sealed partial class DiscussSession : IDisposable
 
             if (target is not null)
             {
-                target.UpdateUploadProgress(bytesSent, totalBytes);
+                target.UpdateAttachmentUploadProgress(bytesSent, totalBytes);
                 return;
             }
 
@@ -339,7 +339,7 @@ public sealed partial class DiscussSession : IDisposable
 
                     if (fromCache != null)
                     {
-                        fromCache.UpdateUploadProgress(bytesSent, totalBytes);
+                        fromCache.UpdateAttachmentUploadProgress(bytesSent, totalBytes);
                     }
                 }
             }

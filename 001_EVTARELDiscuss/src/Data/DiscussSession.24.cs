@@ -162,15 +162,14 @@ namespace EVTAREL.Discuss.Data
                 PostUi(() =>
                 {
                     matched.Id = msg.Id;
-                    if (!string.IsNullOrWhiteSpace(msg.Message))
+                    if (!string.IsNullOrWhiteSpace(msg.Content))
                     {
-                        matched.Message = msg.Message;
+                        matched.Content = msg.Content;
                     }
                     matched.DeliveryState = msg.DeliveryState;
                     if (msg.CreatedAt > 0)
                     {
                         matched.CreatedAt = msg.CreatedAt;
-                        matched.CreatedLabel = ToLocalDateTime(msg.CreatedAt).ToString("g");
                     }
                 });
             }

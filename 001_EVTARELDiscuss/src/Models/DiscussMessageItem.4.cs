@@ -18,6 +18,7 @@ using System.Windows;
 using System.Windows.Media;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
+using WpfApplication = System.Windows.Application;
 
 namespace EVTAREL.Discuss.Models;
 
@@ -123,7 +124,7 @@ public partial class DiscussMessageItem : INotifyPropertyChanged
         {
             try
             {
-                var bars = DiscussVoiceRecorderService.ExtractWaveformFromWav(wavPath);
+                var bars = DiscussVoiceRecorderService.ExtractWaveformBarsFromWavFile(wavPath);
                 // An empty or null result leaves the placeholder in place.
                 if (bars == null || bars.Length == 0) return;
                 // The field, the notification and the cache writes are posted to the UI
@@ -310,22 +311,22 @@ public partial class DiscussMessageItem : INotifyPropertyChanged
         while (i < n)
         {
             // Voice-note-like cadence: loud words followed by soft pauses and short syllables
-            int wordLen = 3 + (int)(NextUnit(ref state) * 4);
-            double wordAmp = 0.42 + NextUnit(ref state) * 0.58;
+            int wordLen = 3 + (int)(NextXorShiftUnit(ref state) * 4);
+            double wordAmp = 0.42 + NextXorShiftUnit(ref state) * 0.58;
             for (int j = 0; j < wordLen && i < n; j++, i++)
             {
                 // A sine hump over the word: for a 4-bar word the shape values run 0.43, 0.93,
                 // 0.93, 0.43 before jitter, so the middle bars stand tallest.
                 double shape = Math.Sin((j + 0.6) / (wordLen + 0.2) * Math.PI);
-                double jitter = 0.65 + NextUnit(ref state) * 0.5;
+                double jitter = 0.65 + NextXorShiftUnit(ref state) * 0.5;
                 // The floor of 0.04 keeps even the quietest word bar visible.
                 base_[i] = Math.Max(0.04, wordAmp * shape * jitter);
             }
             // A pause is two bars when the draw exceeds 0.62, otherwise one; both loops also stop
             // at n, so the array is filled exactly.
-            int pauseLen = NextUnit(ref state) > 0.62 ? 2 : 1;
+            int pauseLen = NextXorShiftUnit(ref state) > 0.62 ? 2 : 1;
             for (int p = 0; p < pauseLen && i < n; p++, i++)
-                base_[i] = 0.02 + NextUnit(ref state) * 0.05;
+                base_[i] = 0.02 + NextXorShiftUnit(ref state) * 0.05;
         }
 
         return DiscussVoiceRecorderService.BuildStaticWaveformBars(base_, n);

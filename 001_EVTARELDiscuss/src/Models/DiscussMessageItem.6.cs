@@ -948,7 +948,7 @@ namespace EVTAREL.Discuss.Models
         {
             // An empty array stands in for null so bindings can enumerate the chips without a null
             // check.
-            get { return _linkPreview?.MetaChips ?? Array.Empty<string>(); }
+            get { return (IReadOnlyList<string>?)_linkPreview?.MetaChips ?? Array.Empty<string>(); }
         }
 
         [System.Text.Json.Serialization.JsonIgnore]
