@@ -330,7 +330,7 @@ public sealed class DiscussCallController : IDisposable
                 psi.ArgumentList.Add(a);
             process = Process.Start(psi);
             if (process == null) return false;
-            process.StandardInput.WriteLine(_auth.SessionToken);
+            process.StandardInput.WriteLine(_auth.EffectiveToken);
             process.StandardInput.Close();
             process.EnableRaisingEvents = true;
             var p = process;
