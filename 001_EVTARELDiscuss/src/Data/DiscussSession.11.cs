@@ -534,7 +534,7 @@ public sealed partial class DiscussSession : IDisposable
         ).ConfigureAwait(false);
         // The save counts only if it reports success and a NewPercent exactly equal to the target
         // percent.
-        if (!saved.Success || saved.NewPercent != target.Percent)
+        if (!saved.Success || saved.AppliedPercent != target.Percent)
             return (false, false, string.IsNullOrWhiteSpace(saved.Message) ? "MS Project did not confirm the save." : saved.Message);
 
         // From here on the local save has happened, so every failure returns Merged true with a

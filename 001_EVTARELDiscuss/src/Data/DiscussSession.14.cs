@@ -194,7 +194,7 @@ namespace EVTAREL.Discuss.Data
             {
                 // The dialog is selected only when it is not already the selected one, which
                 // avoids a reselect and repeated mark-read.
-                await SelectDialogAsync(liveDialog, autoMarkRead: true);
+                await SelectDialogAsync(liveDialog, markThreadRead: true);
             }
             if (switchedProject && !_disposed && !_authRejected)
             {
@@ -326,7 +326,7 @@ namespace EVTAREL.Discuss.Data
             {
                 // The thread is marked read before the reply is queued.
                 MarkThreadReadFromNotification(projectFile, taskId, targetDialog.ThreadId);
-                await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", content.Trim()).ConfigureAwait(false);
+                await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", content.Trim(), null, null, 0).ConfigureAwait(false);
                 return true;
             }
             catch

@@ -533,7 +533,7 @@ namespace EVTAREL.Discuss.Data
             var ct = cts.Token;
             // The same token is passed to `Task.Run`, so a cancel issued before the task starts
             // keeps it from running at all.
-            _ = Task.Run(() => RunOutboxWorkerAsync(ct, sGen, oGen), ct);
+            _ = Task.Run(() => RunOutboxWorkerAsync(sGen, oGen, ct), ct);
         }
 
         /// <summary>

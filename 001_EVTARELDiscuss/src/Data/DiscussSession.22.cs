@@ -156,7 +156,7 @@ public sealed partial class DiscussSession : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    DiscussDiagnosticLogger.Log("session", "MaintainPresenceTick", ex);
+                    DiscussDiagnosticLogger.TraceSwallowed("session", "MaintainPresenceTick", ex);
                 }
             }
         }, ct);

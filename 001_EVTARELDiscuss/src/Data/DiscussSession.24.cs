@@ -275,7 +275,7 @@ namespace EVTAREL.Discuss.Data
 
                 PostUi(() =>
                 {
-                    ApplyDialogFiltersToCollections();
+                    RebuildFilteredCollectionsOnUi();
                 });
 
                 // For direct messages the event counts as active only when the selected project is

@@ -285,7 +285,7 @@ public sealed partial class DiscussSession : IDisposable
                     dialog.TaskId,
                     80,
                     aroundId: messageId,
-                    historyTimestampMs: timestampMs,
+                    aroundTimestamp: timestampMs,
                     ct: ct);
 
                 // Discards the page if the session changed, auth was rejected, or the user moved

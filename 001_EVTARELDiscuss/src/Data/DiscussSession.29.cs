@@ -325,14 +325,11 @@ public sealed partial class DiscussSession : IDisposable
             }
         }
 
-        // Implicit avatar fetching for other users is turned off for picker-driven opens.
         await ActivateOrSelectTaskAsync(
             scopeFileKey,
             preferredTaskId,
             task.Wbs,
-            task.Name,
-            rowIncludedInScheduleDetailJson: null,
-            suppressImplicitOtherUserAvatarFetch: true).ConfigureAwait(false);
+            task.Name).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -166,7 +166,7 @@ public sealed partial class DiscussSession : IDisposable
                             return;
 
                         lastUiProgressTick = tick;
-                        void Dispatch() => ApplyUploadProgress(
+                        void Dispatch() => ReportUploadProgressOnUi(
                             record.ThreadId,
                             record.LocalTempId,
                             p.bytesRead,

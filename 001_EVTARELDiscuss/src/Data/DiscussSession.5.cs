@@ -213,7 +213,7 @@ public sealed partial class DiscussSession : IDisposable
         var membersTask = SafeSyncStepAsync<DiscussFetchResult<DiscussTeamMember>>(() => _api.FetchContactsAsync(scope), new DiscussFetchResult<DiscussTeamMember> { Success = false, IsTransientError = true });
         // The group-call lookup uses the realtime-aligned key rather than scope, and its fallback
         // is null (no active call).
-        var groupCallTask = SafeSyncStepAsync(() => _api.GetActiveGroupCallAsync(realtimeScope), null as ActiveGroupCallInfo);
+        var groupCallTask = SafeSyncStepAsync(() => _api.GetActiveGroupCallAsync(realtimeScope, CancellationToken.None), null as ActiveGroupCallInfo);
         await Task.WhenAll(dialogsTask, membersTask, groupCallTask);
 
         // Besides the usual stale-check, the pass stops if the active project key no longer

@@ -99,7 +99,7 @@ namespace EVTAREL.Discuss.Data
                         // Only items for which the setter reports true are recorded for refresh
                         // and persistence. The setter used here is the notification-free one;
                         // RefreshLinkedDrawing is called later on the UI thread instead.
-                        if (item.SetLinkedDrawingFieldsWithoutNotify(null, null))
+                        if (item.SetLinkedDrawingFieldsWithoutNotify(null, null, null, null, null))
                         {
                             mutatedHistoryItems.Add(item);
                             dirtyForThread ??= new List<DiscussMessageItem>();

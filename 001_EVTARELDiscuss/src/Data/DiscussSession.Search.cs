@@ -329,11 +329,10 @@ public sealed partial class DiscussSession : IDisposable
                     projectFile: dialog.ProjectFile,
                     category: MapFilterKindToApiCategory(kind),
                     beforeMs: beforeMs,
-                    beforeId: null,
                     limit: boundedPage,
                     ct: ct,
                     sender: cleanSender,
-                    beforeIdCompound: beforeId)
+                    beforeId: beforeId)
                 .ConfigureAwait(false);
 
             if (!string.Equals(SelectedDialog?.ThreadId, tid, StringComparison.OrdinalIgnoreCase))

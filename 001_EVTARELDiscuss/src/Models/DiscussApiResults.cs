@@ -61,6 +61,10 @@ public sealed class AttachmentDownloadJob
     public string CanonicalKey { get; set; } = string.Empty;
     public CancellationTokenSource Cts { get; set; } = new();
     public Task<string?> Task { get; set; } = System.Threading.Tasks.Task.FromResult<string?>(null);
+    /// <summary>Progress of the transfer; fields, so the progress callback can write them with Interlocked.</summary>
+    public long BytesReceived;
+    public long TotalBytes;
+    public volatile bool IsFinished;
 }
 
 public sealed class DiscussUploadResult
