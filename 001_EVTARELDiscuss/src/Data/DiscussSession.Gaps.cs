@@ -23,7 +23,7 @@ public sealed partial class DiscussSession : IDisposable
         new(StringComparer.OrdinalIgnoreCase) { ".dwg", ".dxf", ".dwf", ".dwfx" };
 
     /// <summary>Outcome of a pin request: the status, the pins now in the thread, and the pin it replaced.</summary>
-    public sealed record DiscussPinActionResult(DiscussPinActionStatus Status, int PinnedCount, DiscussMessageItem? Replaced = null, string? Error = null);
+    public sealed record DiscussPinActionResult(DiscussPinActionStatus Status, int PinnedCount, DiscussMessageItem? Replaced = null, string? ErrorMessage = null);
 
     /// <summary>Quiet time before a typed draft is sent to the server, and before a cleared draft is.</summary>
     private const int RemoteDraftSyncDebounceMs = 1500;

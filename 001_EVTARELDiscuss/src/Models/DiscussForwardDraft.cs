@@ -56,6 +56,22 @@ public sealed class DiscussForwardDraft
         }
     }
 
+    /// <summary>The composer banner's title: "Forward 3 photos to Ann" (or without a target).</summary>
+    public string HeaderTitleText
+    {
+        get
+        {
+            var what = $"Forward {MessageCount} {MediaTypeLabel}";
+            var to = Target?.DisplayTitle;
+            return string.IsNullOrWhiteSpace(to) ? what : $"{what} to {to}";
+        }
+    }
+
+    /// <summary>The banner's options line: whether sender names and captions go along.</summary>
+    public string OptionsSubtitleText
+        => (DropAuthor ? "Sender names hidden" : "Sender names shown")
+           + (HasMediaCaptions ? (EffectiveDropCaptions ? " · captions removed" : " · captions kept") : string.Empty);
+
     public static bool IsMediaMessage(DiscussMessageItem? m)
         => m != null && (m.IsImageMedia || m.IsVideoMedia || m.IsAudioMedia || m.IsFileMedia);
 

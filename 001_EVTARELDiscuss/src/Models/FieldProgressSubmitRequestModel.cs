@@ -17,6 +17,14 @@ public sealed class FieldProgressSubmitRequestModel
     public int CurrentPercent { get; init; }
     public int PlannedPercent { get; init; }
     public string Notes { get; init; } = string.Empty;
+    /// <summary>The percent the card showed before (Today's tasks), the percent the edit started from, and who submits.</summary>
+    public int PreviousPercent { get; init; }
+    public int StartPct { get; init; }
+    public string SubmittedBy { get; init; } = string.Empty;
+    /// <summary>The task's planned dates (yyyy-MM-dd) and whether this is the automatic monthly update.</summary>
+    public string PlannedStartDate { get; init; } = string.Empty;
+    public string PlannedFinishDate { get; init; } = string.Empty;
+    public bool IsAutomaticMonthlyUpdate { get; init; }
     public string DelayCategory { get; init; } = string.Empty;
     public string DelayReason { get; init; } = string.Empty;
     public string PhotoEvidenceUri { get; init; } = string.Empty;

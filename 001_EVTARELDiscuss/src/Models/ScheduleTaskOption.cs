@@ -53,6 +53,9 @@ public sealed class ScheduleTaskOption
     public double CalendarDays { get; set; }
     /// <summary>G7: Unix ms start/finish for the task-context card's "Dates" row; 0 when unknown.</summary>
     public long StartUtcMs { get; set; }
+    /// <summary>Planned start and finish as local dates (yyyy-MM-dd); empty when unknown.</summary>
+    public string StartDate => StartUtcMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(StartUtcMs).LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+    public string EndDate => EndUtcMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(EndUtcMs).LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
     public long EndUtcMs { get; set; }
     /// <summary>BRIEF: task has an Excluded-from-Progress flag set in MS Project's Flag1.. field group (raw IsExcludedFromProgress/exclude_from_progress or a custom flag field with an "excluded"/"exclu(de)" name).</summary>
     public bool IsExcludedFlag1 { get; set; }

@@ -73,6 +73,22 @@ public sealed partial class DiscussApiClient
         return new DiscussFetchResult<DiscussProjectItem> { Success = true, Items = items, HttpStatusCode = statusCode };
     }
 
+    /// <summary>Signs out every other device of this account (each one through TerminateSessionAsync); answers how many.</summary>
+    public async Task<(bool Success, int Count, string Error)> TerminateOtherSessionsAsync(CancellationToken ct = default)
+    {
+        var list = await GetActiveSessionsAsync(ct).ConfigureAwait(false);
+        if (!list.Success) return (false, 0, string.IsNullOrWhiteSpace(list.ErrorMessage) ? "Could not load the signed-in devices." : list.ErrorMessage);
+        int count = 0;
+        string error = string.Empty;
+        foreach (var s in list.Sessions.Where(s => !s.IsCurrent && !string.Equals(s.Id, list.CurrentSessionId, StringComparison.Ordinal)))
+        {
+            var (ok, msg) = await TerminateSessionAsync(s.Id, ct).ConfigureAwait(false);
+            if (ok) count++;
+            else error = msg;
+        }
+        return (error.Length == 0 || count > 0, count, error);
+    }
+
     /// <summary>
     /// POST /api/mobile/v1/schedule/progress/submit. Answers the server's submission id and status;
     /// a failure says whether it may be queued for a later resend (transient network or status).
@@ -97,6 +113,12 @@ public sealed partial class DiscussApiClient
             photo_evidence_uri = req.PhotoEvidenceUri,
             apply_to_ms_project = req.ApplyToMsProject,
             post_summary_to_chat = req.PostSummaryToChat,
+            previous_percent = req.PreviousPercent,
+            start_percent = req.StartPct,
+            submitted_by = req.SubmittedBy,
+            planned_start_date = req.PlannedStartDate,
+            planned_finish_date = req.PlannedFinishDate,
+            is_automatic_monthly_update = req.IsAutomaticMonthlyUpdate,
             client_request_id = clientRequestId
         });
         string url = BuildScheduleProgressSubmitUrl(_auth.ServerUrl);
