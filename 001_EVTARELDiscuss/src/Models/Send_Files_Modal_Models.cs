@@ -669,6 +669,14 @@ namespace EVTAREL.Discuss.Models
             return true;
         }
 
+        /// <summary>The upload checks of a path (existing plain file, allowed type, size), run off the calling thread.</summary>
+        public Task<(bool valid, string fullPath, FileInfo? info, string errorReason)> TryValidatePathAsync(string? path)
+            => Task.Run(() =>
+            {
+                bool ok = DiscussDragDropHelper.TryValidateUploadFile(path, null, out var full, out var info, out var reason);
+                return (ok, full, info, reason);
+            });
+
         /// <summary>
         /// Off-thread replace. The replacement is created on Task.Run via
         /// FromFileLightweight, swapped in on the calling thread, and then its
