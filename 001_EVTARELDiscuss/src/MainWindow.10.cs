@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             }
             if (target == null)
             {
-                target = _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted && m.CreatedAtMs >= startOfDayMs && m.CreatedAtMs <= endOfDayMs);
+                target = _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted && m.CreatedAt >= startOfDayMs && m.CreatedAt <= endOfDayMs);
             }
             if (target == null && anchorId.HasValue && anchorId.Value > 0)
             {
@@ -131,8 +131,8 @@ public partial class MainWindow : Window
             }
             if (target == null)
             {
-                target = _session.ActiveMessages.FirstOrDefault(m => m.CreatedAtMs >= startOfDayMs)
-                    ?? _session.ActiveMessages.LastOrDefault(m => m.CreatedAtMs <= endOfDayMs)
+                target = _session.ActiveMessages.FirstOrDefault(m => m.CreatedAt >= startOfDayMs)
+                    ?? _session.ActiveMessages.LastOrDefault(m => m.CreatedAt <= endOfDayMs)
                     ?? _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted);
             }
             // Reached only when nothing is loaded or every loaded message is deleted.
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
             // exists, the hidden target is kept.
             if (target.IsHiddenFromTimeline)
             {
-                DiscussMessageItem? visible = _session.ActiveMessages.FirstOrDefault(m => !m.IsHiddenFromTimeline && m.CreatedAtMs >= startOfDayMs && m.CreatedAtMs <= endOfDayMs);
+                DiscussMessageItem? visible = _session.ActiveMessages.FirstOrDefault(m => !m.IsHiddenFromTimeline && m.CreatedAt >= startOfDayMs && m.CreatedAt <= endOfDayMs);
                 if (visible != null)
                 {
                     target = visible;

@@ -131,9 +131,6 @@ namespace EVTAREL.Discuss
             };
             _session.CurrentMemberMuteStateChanged += (_, _) =>
                 _ = Dispatcher.InvokeAsync(UpdateThreadEmptyAndLoadingUi);
-            // Monitoring starts only after every handler above is attached, so the first level and
-            // mic-test events already reach the UI.
-            _audioDeviceService.StartMonitoringDefaultDevice();
         }
 
         private void ComposerFormatBar_KeyboardFocusChanged(object sender, KeyboardFocusChangedEventArgs e)

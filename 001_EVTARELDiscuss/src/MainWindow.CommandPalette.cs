@@ -152,8 +152,8 @@ public partial class MainWindow
         // The palette closes for every kind, even when the payload does not match and no action
         // follows.
         CloseCommandPaletteModal();
-        // Any entry except a Settings one also closes an open download settings modal.
-        if (item.Kind != CommandPaletteItemKind.Settings && IsDownloadSettingsOverlayOpen)
+        // Any entry except an action (the settings commands are actions) also closes an open download settings modal.
+        if (item.Kind != CommandPaletteItemKind.Action && IsDownloadSettingsOverlayOpen)
         {
             CloseDownloadSettingsModal(false);
         }

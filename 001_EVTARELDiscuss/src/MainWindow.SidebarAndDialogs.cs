@@ -728,7 +728,7 @@ namespace EVTAREL.Discuss
 
                 if (ct.IsCancellationRequested || !_isGlobalSearchOpen) return;
 
-                // Local results replace the list with reset: true and the paging cursor is
+                // Local results replace the list while the remote search still runs, and the paging cursor is
                 // cleared, so load-more state cannot carry over from an earlier query. Only the
                 // estimate comes from the local page.
                 _globalSearchHasMore = false;
@@ -736,7 +736,7 @@ namespace EVTAREL.Discuss
                 _globalSearchNextBeforeId = null;
                 _globalSearchTotalEstimate = localPage.TotalEstimate;
 
-                ApplyGlobalSearchItemsOnUi(localPage.Items, query, tab, reset: true);
+                ApplyGlobalSearchItemsOnUi(localPage.Items, query, tab, isSearchingRemote: true);
 
                 // The project filter is left out here. With the Chats tab, no query, no sender and
                 // no date, only the local list is shown even when a project is chosen, and the
@@ -782,7 +782,7 @@ namespace EVTAREL.Discuss
                 _globalSearchNextBeforeId = serverPage.NextBeforeId;
                 _globalSearchTotalEstimate = serverPage.TotalEstimate;
 
-                ApplyGlobalSearchItemsOnUi(serverPage.Items, query, tab, reset: false);
+                ApplyGlobalSearchItemsOnUi(serverPage.Items, query, tab, isSearchingRemote: false);
             }
             catch (OperationCanceledException) { }
             catch (Exception) { }

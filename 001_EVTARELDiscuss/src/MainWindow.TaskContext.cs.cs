@@ -709,7 +709,7 @@ namespace EVTAREL.Discuss
                 ShowChatToast("Uploaded " + uploaded + " to task chat", false);
                 // Messages are reloaded only if the same thread is still selected.
                 if (string.Equals(_session.SelectedDialog?.ThreadId, activeDialog.ThreadId, StringComparison.Ordinal))
-                    _session.SelectDialogAsync(activeDialog, refreshMessages: true);
+                    _session.SelectDialogAsync(activeDialog, forceReload: true);
                 return true;
             }
 

@@ -791,7 +791,7 @@ namespace EVTAREL.Discuss
             // match the newly selected thread.
             RunUiAsync(async () =>
             {
-                await _session.ActivateOrSelectTaskAsync(item.ProjectFile, item.Task.Id, item.Task.Name, item.Task.Wbs, null, true);
+                await _session.ActivateOrSelectTaskAsync(item.ProjectFile, item.Task.Id, item.Task.Wbs, item.Task.Name, null, true);
                 SyncSelectedProjectCombo();
                 UpdateHeaderFromSession();
                 ShowChatToast("Opened task discussion: " + item.Task.Name, false);
