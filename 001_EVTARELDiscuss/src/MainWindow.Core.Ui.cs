@@ -617,6 +617,24 @@ public partial class MainWindow
         SyncSelectedProjectCombo();
         UpdateHeaderFromSession();
         SetDialogsVerticalScrollOffset(0);
+        PlayPendingSidebarTransition(isForward: true);
+    }
+
+    /// <summary>The snapshot taken before the navigation slides out while the new list slides in.</summary>
+    private void PlayPendingSidebarTransition(bool isForward)
+    {
+        if (!_hasPendingSidebarTransition)
+            return;
+        DiscussMotionHelper.AnimateSidebarPushPopTransition(
+            ImgSidebarTransitionSnapshot,
+            _pendingSidebarTransitionBitmap,
+            _pendingSidebarTransitionWidth,
+            _pendingSidebarTransitionHeight,
+            isForward,
+            LstDialogs,
+            PnlDialogFilterPills);
+        _hasPendingSidebarTransition = false;
+        _pendingSidebarTransitionBitmap = null;
     }
 
     /// <summary>The header's project pill opens that project's topics in the sidebar.</summary>
@@ -638,6 +656,7 @@ public partial class MainWindow
             await _session.ExitProjectScopeAsync();
             UpdateHeaderFromSession();
             RestorePendingRootScrollOffsetIfReady();
+            PlayPendingSidebarTransition(isForward: false);
         }, nameof(TryHandleSidebarEscapeNavigation));
         return true;
     }
