@@ -36,10 +36,7 @@ using System.Windows.Media.Imaging;
 using EVTAREL.Discuss;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Dialogs;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Native;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
 
@@ -126,7 +123,7 @@ public partial class MainWindow : Window
             }
             if (target == null)
             {
-                target = _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted && m.CreatedAtMs >= startOfDayMs && m.CreatedAtMs <= endOfDayMs);
+                target = _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted && m.CreatedAt >= startOfDayMs && m.CreatedAt <= endOfDayMs);
             }
             if (target == null && anchorId.HasValue && anchorId.Value > 0)
             {
@@ -134,8 +131,8 @@ public partial class MainWindow : Window
             }
             if (target == null)
             {
-                target = _session.ActiveMessages.FirstOrDefault(m => m.CreatedAtMs >= startOfDayMs)
-                    ?? _session.ActiveMessages.LastOrDefault(m => m.CreatedAtMs <= endOfDayMs)
+                target = _session.ActiveMessages.FirstOrDefault(m => m.CreatedAt >= startOfDayMs)
+                    ?? _session.ActiveMessages.LastOrDefault(m => m.CreatedAt <= endOfDayMs)
                     ?? _session.ActiveMessages.FirstOrDefault(m => !m.IsDeleted);
             }
             // Reached only when nothing is loaded or every loaded message is deleted.
@@ -148,7 +145,7 @@ public partial class MainWindow : Window
             // exists, the hidden target is kept.
             if (target.IsHiddenFromTimeline)
             {
-                DiscussMessageItem? visible = _session.ActiveMessages.FirstOrDefault(m => !m.IsHiddenFromTimeline && m.CreatedAtMs >= startOfDayMs && m.CreatedAtMs <= endOfDayMs);
+                DiscussMessageItem? visible = _session.ActiveMessages.FirstOrDefault(m => !m.IsHiddenFromTimeline && m.CreatedAt >= startOfDayMs && m.CreatedAt <= endOfDayMs);
                 if (visible != null)
                 {
                     target = visible;
@@ -280,7 +277,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (result == AppLockHelloResult.Success)
+            if (result == AppLockHelloResult.Verified)
             {
                 UnlockWorkspaceUi();
                 return;

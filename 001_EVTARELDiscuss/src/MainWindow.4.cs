@@ -30,8 +30,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using EVTAREL.Discuss.API;
-using EVTAREL.Discuss.Controls.Workspace;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
@@ -449,7 +447,7 @@ namespace EVTAREL.Discuss
             {
                 // Valid files open with append: false and the batch's current compression setting.
                 // A rejection reason for the remaining files is still shown.
-                OpenSendFilesModal(payload.ValidFiles, initialCompressImages: _sendFilesState.CompressImages, append: false);
+                OpenSendFilesModal(payload.ValidFiles, initialCompressImages: _sendFilesState.CompressImages);
                 if (!string.IsNullOrWhiteSpace(payload.RejectionReason))
                     ShowChatToast(payload.RejectionReason, isError: true);
                 e.Handled = true;
@@ -680,7 +678,7 @@ namespace EVTAREL.Discuss
                         _suppressComposerDraftTyping = false;
                     }
 
-                    ClearReplyState(refreshText: true);
+                    ClearReplyState(restorePreEditDraft: true);
                     CloseSendFilesModal(false, true, false, false);
                     sentAndClosed = true;
                 }
@@ -816,7 +814,7 @@ namespace EVTAREL.Discuss
             _prefCustomHexInputDirty = false;
 
             UpdateDownloadSettingsOptionUi();
-            RefreshAudioDevicePreferencesAsync();
+            RefreshAudioDevicePreferencesAsync(showToast: false);
             RefreshWorkspacesAndDevicesAsync();
             // This placeholder stays until RefreshDownloadCacheUsageAsync, started last, supplies
             // the real figure.

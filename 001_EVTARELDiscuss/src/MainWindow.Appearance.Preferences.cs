@@ -10,13 +10,9 @@
  */
 using Microsoft.Win32;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Primitives;
-using EVTAREL.Discuss.Export;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Services.Storage;
 using EVTAREL.Discuss.Themes;
-using EVTAREL.Discuss.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -191,7 +187,7 @@ public partial class MainWindow
             // The send-key buttons read _prefSendShortcutMode directly rather than a draft field,
             // and the hint text below is built from the same value.
             if (overlay.BtnPrefSendWithEnter != null)
-                overlay.BtnPrefSendWithEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.EnterToSend ? activeToggleStyle : inactiveToggleStyle;
+                overlay.BtnPrefSendWithEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.Enter ? activeToggleStyle : inactiveToggleStyle;
             if (overlay.BtnPrefSendWithCtrlEnter != null)
                 overlay.BtnPrefSendWithCtrlEnter.Style = _prefSendShortcutMode == DiscussSendShortcutMode.CtrlEnter ? activeToggleStyle : inactiveToggleStyle;
         }
@@ -501,7 +497,7 @@ public partial class MainWindow
         // recomputed. It also refreshes the auto-translate bar without its loading skeleton.
         _session.ClearAllAutoTranslateThreads();
         UpdateDownloadSettingsOptionUi();
-        RefreshAutoTranslateBarUi(showSkeleton: false);
+        RefreshAutoTranslateBarUi();
         ShowChatToast("Auto-translate reset for all chats");
     }
 

@@ -25,9 +25,7 @@ using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Properties;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.UI.Chat;
 using MessageBox = System.Windows.MessageBox;
 
 
@@ -64,7 +62,7 @@ public partial class MainWindow
 
         if (ChipThreadSearchCategory is not null)
         {
-            var hasCategory = _threadSearchFilter != ThreadMessageFilterKind.None;
+            var hasCategory = _threadSearchFilter != ThreadMessageFilterKind.All;
             ChipThreadSearchCategory.Visibility = hasCategory ? Visibility.Visible : Visibility.Collapsed;
             if (hasCategory && TxtChipThreadSearchCategory is not null)
             {
@@ -191,7 +189,7 @@ public partial class MainWindow
         var filter = _threadSearchFilter;
         var beforeMs = _threadSearchDateBeforeMs;
         var senderFilter = _threadSearchSenderFilter;
-        var hasAnyCriterion = !string.IsNullOrWhiteSpace(query) || filter != ThreadMessageFilterKind.None || beforeMs.HasValue || !string.IsNullOrWhiteSpace(senderFilter);
+        var hasAnyCriterion = !string.IsNullOrWhiteSpace(query) || filter != ThreadMessageFilterKind.All || beforeMs.HasValue || !string.IsNullOrWhiteSpace(senderFilter);
         try
         {
             if (!hasAnyCriterion)
@@ -214,7 +212,7 @@ public partial class MainWindow
             // Placeholders are included, so messages that are still pending can match the local
             // filter too.
             var searchablePool = _session.ActiveMessages
-                .Where(m => DiscussSession.DoesMessageBelongToThread(m, expectedThreadId, includePlaceholders: true))
+                .Where(m => DiscussSession.DoesMessageBelongToThread(m, expectedThreadId, allowBlankThreadId: true))
                 .ToList();
             var localMatches = DiscussSession.FilterThreadMessages(searchablePool, query, filter, beforeMs, senderFilter);
             if (!string.Equals(_session.SelectedDialog?.ThreadId, expectedThreadId, StringComparison.OrdinalIgnoreCase)) return;
@@ -441,7 +439,7 @@ public partial class MainWindow
         // AnimateModalOpen runs after both the overlay and its host are visible;
         // CloseCommandPaletteModal resets this motion state.
         DiscussMotionHelper.AnimateModalOpen(ctrl.CommandPaletteCard, ctrl.CommandPaletteOverlay, 8d);
-        _ = RefreshCommandPaletteItemsAsync();
+        _ = RefreshCommandPaletteResultsAsync(false);
 
         // Focus is deferred to Input priority, so it runs after the pending visibility and layout
         // updates and the search box can accept it.
@@ -552,7 +550,7 @@ public partial class MainWindow
         ctrl.TxtCommandPalettePlaceholder.Visibility = string.IsNullOrEmpty(text) ? Visibility.Visible : Visibility.Collapsed;
         ctrl.BtnClearCommandPaletteSearch.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
         // Items are re-queried on every keystroke, including when the text is set from code.
-        _ = RefreshCommandPaletteItemsAsync(true);
+        _ = RefreshCommandPaletteResultsAsync(true);
     }
 
     internal void BtnClearCommandPaletteSearch_Click(object sender, RoutedEventArgs e)
@@ -572,7 +570,7 @@ public partial class MainWindow
         var category = raw.Trim();
         _commandPaletteCategory = string.IsNullOrWhiteSpace(category) ? "All" : category;
         UpdateCommandPaletteCategoryTabsUi();
-        _ = RefreshCommandPaletteItemsAsync();
+        _ = RefreshCommandPaletteResultsAsync(false);
         // The search box gets focus back, so typing can continue after a tab is clicked.
         var summo = _commandPaletteOverlayControl;
         if (summo is null) return;

@@ -275,8 +275,8 @@ namespace EVTAREL.Discuss
                     // The stored filter is a project file key, matched case-insensitively against
                     // the session's options. The matched display name is shown when non-blank;
                     // otherwise the raw key is shown.
-                    var match = optionsList.FirstOrDefault(o => string.Equals(o.ProjectFile, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase));
-                    var name = !string.IsNullOrWhiteSpace(match.DisplayName) ? match.DisplayName : _globalSearchProjectFilter;
+                    var match = optionsList.FirstOrDefault(o => string.Equals(o.Value, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase));
+                    var name = !string.IsNullOrWhiteSpace(match.Label) ? match.Label : _globalSearchProjectFilter;
                     TxtGlobalFilterProject.Text = name + " ▾";
                 }
             }
@@ -349,11 +349,11 @@ namespace EVTAREL.Discuss
             {
                 var item = new MenuItem
                 {
-                    Header = option.DisplayName,
+                    Header = option.Label,
                     IsCheckable = true,
-                    IsChecked = string.IsNullOrEmpty(option.ProjectFile)
+                    IsChecked = string.IsNullOrEmpty(option.Value)
                         ? string.IsNullOrWhiteSpace(_globalSearchProjectFilter)
-                        : string.Equals(option.ProjectFile, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase)
+                        : string.Equals(option.Value, _globalSearchProjectFilter, StringComparison.OrdinalIgnoreCase)
                 };
                 if (itemStyle is not null)
                 {
@@ -361,7 +361,7 @@ namespace EVTAREL.Discuss
                 }
                 // Picking an item stores its key, or null for a blank key so the all-projects
                 // entry clears the filter, then refreshes the pills and results.
-                var currentKey = option.ProjectFile; // Capture key
+                var currentKey = option.Value; // Capture key
                 item.Click += (_, _) =>
                 {
                     _globalSearchProjectFilter = string.IsNullOrWhiteSpace(currentKey) ? null : currentKey;
@@ -463,7 +463,7 @@ namespace EVTAREL.Discuss
             // Otherwise the calendar opens in single-date mode, preselected on the chosen date or
             // today. It is flagged as coming from global search so CloseGlobalSearchPanel may
             // close it.
-            OpenTelegramCalendarPopup(BtnGlobalFilterDate, _selectedGlobalSearchDate ?? DateTime.Now.Date, _selectedGlobalSearchDate ?? DateTime.Now.Date, singleDateMode: true, fromGlobalSearch: true);
+            OpenTelegramCalendarPopup(BtnGlobalFilterDate, _selectedGlobalSearchDate ?? DateTime.Now.Date, _selectedGlobalSearchDate ?? DateTime.Now.Date, isSearchFilterMode: true, isGlobalSearchFilterMode: true);
         }
 
         /// <summary>
@@ -552,7 +552,7 @@ namespace EVTAREL.Discuss
         {
             try
             {
-                var chatsTask = _session.GetRecentChatDialogsAsync(limit: 8, ct: ct);
+                var chatsTask = _session.GetRecentChatDialogsAsync(maxCount: 8, ct: ct);
                 var recentsTask = _session.LoadRecentSearchesAsync(scope: "global", limit: 8, ct: ct);
 
                 // ConfigureAwait(true) resumes on the dispatcher, which the collection updates and
@@ -728,7 +728,7 @@ namespace EVTAREL.Discuss
 
                 if (ct.IsCancellationRequested || !_isGlobalSearchOpen) return;
 
-                // Local results replace the list with reset: true and the paging cursor is
+                // Local results replace the list while the remote search still runs, and the paging cursor is
                 // cleared, so load-more state cannot carry over from an earlier query. Only the
                 // estimate comes from the local page.
                 _globalSearchHasMore = false;
@@ -736,7 +736,7 @@ namespace EVTAREL.Discuss
                 _globalSearchNextBeforeId = null;
                 _globalSearchTotalEstimate = localPage.TotalEstimate;
 
-                ApplyGlobalSearchItemsOnUi(localPage.Items, query, tab, reset: true);
+                ApplyGlobalSearchItemsOnUi(localPage.Items, query, tab, isSearchingRemote: true);
 
                 // The project filter is left out here. With the Chats tab, no query, no sender and
                 // no date, only the local list is shown even when a project is chosen, and the
@@ -782,7 +782,7 @@ namespace EVTAREL.Discuss
                 _globalSearchNextBeforeId = serverPage.NextBeforeId;
                 _globalSearchTotalEstimate = serverPage.TotalEstimate;
 
-                ApplyGlobalSearchItemsOnUi(serverPage.Items, query, tab, reset: false);
+                ApplyGlobalSearchItemsOnUi(serverPage.Items, query, tab, isSearchingRemote: false);
             }
             catch (OperationCanceledException) { }
             catch (Exception) { }

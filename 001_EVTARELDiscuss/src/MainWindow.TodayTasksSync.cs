@@ -14,7 +14,6 @@
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Utils;
 using System.Globalization;
 
 namespace EVTAREL.Discuss;
@@ -144,7 +143,7 @@ public partial class MainWindow
                         _todaySelectedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         new[] { upsertRequest },
                         _todayPlanPhase == DailyPlanReportPhase.Evening ? "evening" : "morning",
-                        cancellationToken: default);
+                        ct: default);
                     if (updatedPlan != null)
                     {
                         _todayDailyPlan = updatedPlan;
@@ -312,7 +311,7 @@ public partial class MainWindow
                 _todaySelectedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 new[] { upsertRequest },
                 _todayPlanPhase == DailyPlanReportPhase.Evening ? "evening" : "morning",
-                cancellationToken: default);
+                ct: default);
             if (updatedPlan != null)
             {
                 _todayDailyPlan = updatedPlan;
@@ -349,9 +348,9 @@ public partial class MainWindow
             projectName,
             _todaySubmissionsByTaskId,
             _session.CanCurrentUserApproveFieldProgress,
-            currentUtcTime: null,
+            referenceToday: null,
             dailyPlan: _todayDailyPlan,
-            phase: _todayPlanPhase);
+            reportPhase: _todayPlanPhase);
         _todayTasksDrawerControl.ApplyEvaluatedTasks(evaluation, _todayRawTasks);
         _todayTasksDrawerControl.SetDailyPlanState(_todayDailyPlan, _todayPlanPhase);
         UpdateTodayCountBadge(evaluation.AllCount, evaluation.OverdueCount);

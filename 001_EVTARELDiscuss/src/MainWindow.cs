@@ -38,8 +38,6 @@ using WinForms = System.Windows.Forms;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Controls.Motion;
-using EVTAREL.Discuss.CustomControls;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
@@ -202,7 +200,7 @@ public partial class MainWindow
             // below scopes local storage to the incoming account rather than the previous one.
             var scopedStorageKey = DiscussAuthService.BuildTranslateAccountKey(_session.Auth.ServerUrl, _session.Auth.Username);
             DiscussSentinelService.Shared.ClearSessionCredentials(reloadAfterDisk: true);
-            ResetWorkspaceUiOnAuthTransition(clearSessionRecord: true, scopedStorageKey);
+            ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, scopedStorageKey);
             ClearPasswordInputs();
             if (_loginOverlayControl?.BtnCancelReauthOverlay != null)
             {
@@ -243,7 +241,7 @@ public partial class MainWindow
 
         // The ReferenceEquals check stops the template from being attached again when it is
         // already the button's menu.
-        if (TryFindResource("HamburgerContextMenuTemplate") is ContextMenu menu && !ReferenceEquals(BtnHamburgerMenu.ContextMenu, menu))
+        if (TryFindResource("HamburgerContextMenu") is ContextMenu menu && !ReferenceEquals(BtnHamburgerMenu.ContextMenu, menu))
         {
             menu.PlacementTarget = BtnHamburgerMenu;
             BtnHamburgerMenu.ContextMenu = menu;
@@ -861,7 +859,7 @@ public partial class MainWindow
     {
         ClearAppLockOnSignOut();
         DiscussSentinelService.Shared.ClearSessionCredentials(reloadAfterDisk: true);
-        ResetWorkspaceUiOnAuthTransition(clearSessionRecord: true, storageAccountKey: "anon");
+        ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: "anon");
         try
         {
             // A failure while clearing the media cache is ignored so the rest of the reset still

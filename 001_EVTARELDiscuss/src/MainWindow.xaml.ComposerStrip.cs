@@ -12,7 +12,7 @@ namespace EVTAREL.Discuss;
 
 using EVTAREL.Discuss.Services;
 
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+public partial class MainWindow : System.Windows.Window {
     private void UpdateSlashCommandBannerAnimation(bool active)
     {
         // The banner animates only when the caller asks for it, motion is allowed, the window is
@@ -489,7 +489,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
     {
         // The argument is passed only from this visibility handler, not from the size handler
         // above.
-        UpdateTaskContextCardResponsiveMode(rearrangeInRelease: true);
+        UpdateTaskContextCardResponsiveMode(force: true);
         UpdateMessageStreamTopOverlayInset();
         SyncAllTopFloatingBackdrops(!_isComposerFullScreen);
     }

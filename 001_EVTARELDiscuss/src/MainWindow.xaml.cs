@@ -29,7 +29,6 @@ using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Themes;
-using EVTAREL.Discuss.Utils;
 using Microsoft.Data.Sqlite;
 
 namespace EVTAREL.Discuss;
@@ -363,7 +362,7 @@ public partial class MainWindow : Window
         ApplyWindowCaptureProtection();
         DiscussDiagnosticLogger.Clear();
         SyncHamburgerLockMenuItemUi();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
 
         // Focus is queued at Input priority so it runs once the overlay is up. The
@@ -498,7 +497,7 @@ public partial class MainWindow : Window
         }
         _lastUserInteractionUtc = DateTime.UtcNow;
         ApplyWindowCaptureProtection();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
         SyncHamburgerLockMenuItemUi();
 
@@ -534,7 +533,7 @@ public partial class MainWindow : Window
         ApplyWindowCaptureProtection();
         DiscussDiagnosticLogger.Clear();
         SyncHamburgerLockMenuItemUi();
-        SyncWindowPresenceState(forceActivity: false);
+        SyncWindowPresenceState();
         SyncReminderCheckTimerState();
     }
 
@@ -629,7 +628,7 @@ public partial class MainWindow : Window
             ov.TxtAppLockError.Visibility = Visibility.Collapsed;
             ov.TxtAppLockError.Text = string.Empty;
 
-            if (!await _appLockService.VerifyPasscodeAsync(candidate))
+            if (!(await Task.Run(() => _appLockService.VerifyPasscode(candidate))).Succeeded)
             {
                 ov.TxtAppLockError.Text = "Incorrect passcode";
                 ov.TxtAppLockError.Visibility = Visibility.Visible;
@@ -722,8 +721,8 @@ public partial class MainWindow : Window
             ov.TxtAppLockError.Text = string.Empty;
             ov.TxtAppLockError.Visibility = Visibility.Collapsed;
 
-            var result = await _appLockService.TryUnlockWithWindowsHelloAsync(ResolveWindowsHelloOwnerHandle());
-            if (result.Success)
+            var result = await _appLockService.TryUnlockWithWindowsHelloAsync(ownerWindowHandle: ResolveWindowsHelloOwnerHandle());
+            if (result == AppLockHelloResult.Verified)
             {
                 UnlockWorkspaceUi();
                 return;
@@ -731,7 +730,7 @@ public partial class MainWindow : Window
 
             if (showFailureBanner)
             {
-                ov.TxtAppLockError.Text = result.Message ?? "Windows Hello could not verify your identity.";
+                ov.TxtAppLockError.Text = "Windows Hello could not verify your identity.";
                 ov.TxtAppLockError.Visibility = Visibility.Visible;
             }
         }

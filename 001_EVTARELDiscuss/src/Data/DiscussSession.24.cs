@@ -162,15 +162,14 @@ namespace EVTAREL.Discuss.Data
                 PostUi(() =>
                 {
                     matched.Id = msg.Id;
-                    if (!string.IsNullOrWhiteSpace(msg.Message))
+                    if (!string.IsNullOrWhiteSpace(msg.Content))
                     {
-                        matched.Message = msg.Message;
+                        matched.Content = msg.Content;
                     }
                     matched.DeliveryState = msg.DeliveryState;
                     if (msg.CreatedAt > 0)
                     {
                         matched.CreatedAt = msg.CreatedAt;
-                        matched.CreatedLabel = ToLocalDateTime(msg.CreatedAt).ToString("g");
                     }
                 });
             }
@@ -276,7 +275,7 @@ namespace EVTAREL.Discuss.Data
 
                 PostUi(() =>
                 {
-                    ApplyDialogFiltersToCollections();
+                    RebuildFilteredCollectionsOnUi();
                 });
 
                 // For direct messages the event counts as active only when the selected project is
@@ -667,7 +666,7 @@ namespace EVTAREL.Discuss.Data
                     IsMuted = IsThreadMuted(tid)
                 };
                 dmDlg.ApplyCurrentUserIdentity(_auth.Username, ResolveCurrentUserDisplayNameLocked());
-                ApplyMessageToDialogSummary(dmDlg, msg, isLatestActivity: true);
+                ApplyMessageToDialogSummary(dmDlg, msg, forceOverwriteTime: true);
                 _allDialogs.Add(dmDlg);
                 EnrichDialogsFromMembersLocked();
                 createdNew = true;
@@ -692,7 +691,7 @@ namespace EVTAREL.Discuss.Data
                     if (existingGeneral != null)
                     {
                         if (msg.CreatedAt >= existingGeneral.LastMessageTime || existingGeneral.LastMessageTime <= 0)
-                            ApplyMessageToDialogSummary(existingGeneral, msg, isLatestActivity: true);
+                            ApplyMessageToDialogSummary(existingGeneral, msg, forceOverwriteTime: true);
                         if (!isSelected && !msg.IsOwnMessage)
                             existingGeneral.UnreadCount++;
                         return existingGeneral;
@@ -718,7 +717,7 @@ namespace EVTAREL.Discuss.Data
                     IsMuted = IsThreadMuted(tid)
                 };
                 newDlg.ApplyCurrentUserIdentity(_auth.Username, ResolveCurrentUserDisplayNameLocked());
-                ApplyMessageToDialogSummary(newDlg, msg, isLatestActivity: true);
+                ApplyMessageToDialogSummary(newDlg, msg, forceOverwriteTime: true);
                 _allDialogs.Add(newDlg);
                 createdNew = true;
                 return newDlg;

@@ -21,7 +21,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
-using EVTAREL.Discuss.Ipc;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Models;
 
@@ -396,9 +395,9 @@ public sealed partial class DiscussSession : IDisposable
     {
         var items = new List<GlobalSearchResultItem>();
 
-        // Chats and people appear only on the Default tab; every tab can show the messages
+        // Chats and people appear only on the Chats tab; every tab can show the messages
         // section.
-        if (tab == GlobalSearchTabKind.Default)
+        if (tab == GlobalSearchTabKind.Chats)
         {
             if (matchedDialogs.Count > 0)
             {

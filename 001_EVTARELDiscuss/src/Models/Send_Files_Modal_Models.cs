@@ -18,7 +18,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using EVTAREL.Discuss.Shared;
+using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss.Models
 {
@@ -668,6 +668,14 @@ namespace EVTAREL.Discuss.Models
             NotifyComputedChanged();
             return true;
         }
+
+        /// <summary>The upload checks of a path (existing plain file, allowed type, size), run off the calling thread.</summary>
+        public Task<(bool valid, string fullPath, FileInfo? info, string errorReason)> TryValidatePathAsync(string? path)
+            => Task.Run(() =>
+            {
+                bool ok = DiscussDragDropHelper.TryValidateUploadFile(path, null, out var full, out var info, out var reason);
+                return (ok, full, info, reason);
+            });
 
         /// <summary>
         /// Off-thread replace. The replacement is created on Task.Run via

@@ -392,7 +392,7 @@ namespace EVTAREL.Discuss.Services
                     Content = new StringContent(bodyJson, Encoding.UTF8, "application/json"),
                 },
                 runCt,
-                httpClientOverride: _mediaHttp).ConfigureAwait(false);
+                clientOverride: _mediaHttp).ConfigureAwait(false);
             // A 401 goes to InspectSingleAuthFailureAsync first and then still falls through to
             // the generic failure result below.
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -482,6 +482,7 @@ namespace EVTAREL.Discuss.Services
             return sb.ToString();
         }
 
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.18 GetWeeklyProgressResultAsync (uses WeeklyProgressWeek and fields the model lacks); kept out of the build.
         /// <summary>
         /// Fetches a weekly progress snapshot, with its weekly series, overall summary, document
         /// header fields and revision list, and maps the JSON into a WeeklyProgressFetchResult.
@@ -500,7 +501,7 @@ namespace EVTAREL.Discuss.Services
                 using var resp = await SendWithBestTokenAsync(
                     () => new HttpRequestMessage(HttpMethod.Get, url),
                     timeoutCts.Token,
-                    httpClientOverride: _mediaHttp).ConfigureAwait(false);
+                    clientOverride: _mediaHttp).ConfigureAwait(false);
                 // As with slash commands, a 401 is inspected first and then reported through the
                 // normal failure path.
                 if (resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -659,6 +660,7 @@ namespace EVTAREL.Discuss.Services
                 return new WeeklyProgressFetchResult { Success = false, ErrorMessage = SanitizeAndTruncateError(ex.Message, 300) };
             }
         }
+#endif
 
         /// <summary>
         /// Reads an optional integer that the server may send as a whole number, a fractional
