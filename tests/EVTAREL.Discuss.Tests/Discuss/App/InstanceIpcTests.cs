@@ -14,13 +14,19 @@ public class InstanceIpcTests
         // terminator and closes, a second Discuss start forwards its task argument the same way.
         var pipeName = "EVTAREL_Discuss_IPC_test_" + Guid.NewGuid().ToString("N")[..12];
         var received = new List<DiscussPipeCommand>();
+        var handled = new SemaphoreSlim(0);
         var server = Task.Run(async () =>
         {
             for (var i = 0; i < 2; i++)
             {
-                await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
-                received.Add(DiscussInstanceIpc.ParseMessage(await DiscussInstanceIpc.ReadMessageAsync(pipe, CancellationToken.None)));
+                string message;
+                await using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                {
+                    await pipe.WaitForConnectionAsync();
+                    message = await DiscussInstanceIpc.ReadMessageAsync(pipe, CancellationToken.None);
+                }
+                received.Add(DiscussInstanceIpc.ParseMessage(message));
+                handled.Release();
             }
         });
 
@@ -31,6 +37,9 @@ public class InstanceIpcTests
             await scheduler.WriteAsync(bytes);
         }
 
+        // The second start comes after the first message was handled (off Windows a client could
+        // otherwise reach the instance that is closing).
+        Assert.True(await handled.WaitAsync(5000));
         var secondStart = DiscussInstanceIpc.ParseCommandLine(new[] { "--project=C:\\Jobs\\Tower|A.mpp", "--task-id=42", "--wbs=1.2", "--task-name=Pour | slab" });
         foreach (var message in DiscussInstanceIpc.BuildForwardMessages(secondStart))
             Assert.True(DiscussInstanceIpc.TrySend(message, pipeName, 5000));
