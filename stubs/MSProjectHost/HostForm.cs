@@ -127,6 +127,11 @@ namespace MSProjectHost
                     }
                     if ((bool)task.Summary) _grid.Rows[row].DefaultCellStyle.Font = new Font(_grid.Font, FontStyle.Bold);
                 }
+                var selected = _app.ActiveSelection?.Tasks.Cast<Task>().FirstOrDefault();
+                foreach (DataGridViewRow row in _grid.Rows)
+                {
+                    row.Selected = ReferenceEquals(row.Tag, selected);
+                }
                 _status.Text = string.Format("{0}   view: {1}   table: {2}   status date: {3}   {4}",
                     project.FullName, project.CurrentView, project.CurrentTable, project.Status.HasValue ? project.Status.Value.ToString("yyyy-MM-dd") : "NA", project.Saved ? "saved" : "unsaved");
             }
