@@ -458,7 +458,6 @@ namespace EVTAREL.Scheduler.UI
         /// </summary>
         private void RenderDrawingsList(System.Collections.Generic.List<DrawingAttachmentDto> drawings)
         {
-            _currentDrawings = drawings;
             // Layout stays suspended while rows are added; both exit paths call ResumeLayout so it
             // is never left suspended.
             pnlDrawingsList.SuspendLayout();
@@ -549,11 +548,6 @@ namespace EVTAREL.Scheduler.UI
                 };
                 _dashboardToolTip?.SetToolTip(btnAiScan, "AI Title Block Scan (Gemini Vision CAD)");
 
-                // The id is copied into a local so this button's handler scans the drawing of its
-                // own row.
-                int currentDrawingId = drawing.Id;
-                btnAiScan.Click += (s, evt) => BtnAiScanTitleBlock_Click(currentDrawingId);
-
                 var (discBg, discFg, discLabel) = GetDisciplineBadge(drawing.Discipline);
 
                 Panel pnlDiscipline = new Panel
@@ -562,21 +556,6 @@ namespace EVTAREL.Scheduler.UI
                     Size = new Size(pillWidth, pillHeight),
                     BackColor = Color.Transparent,
                     Cursor = Cursors.Hand
-                };
-                // The pill draws its own rounded background and centred label on every paint,
-                // using the colours captured for this row.
-                pnlDiscipline.Paint += (s, pe) =>
-                {
-                    Panel p = (Panel)s;
-                    float ls = WinFormsDpiHelper.GetScaleFactor(p);
-                    WinFormsDpiHelper.ConfigureHighQualityGraphics(pe.Graphics);
-                    using (System.Drawing.Drawing2D.GraphicsPath path = GetRoundedPath(new Rectangle(0, 0, p.Width - 1, p.Height - 1), -1))
-                    using (SolidBrush b = new SolidBrush(discBg))
-                    {
-                        pe.Graphics.FillPath(b, path);
-                    }
-                    TextRenderer.DrawText(pe.Graphics, discLabel, new Font("Segoe UI", 6.5f, FontStyle.Bold), new Rectangle(0, 0, p.Width, p.Height), discFg, 
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
                 };
 
                 // When a drawing code is present, the title is prefixed with it in brackets, for
@@ -624,14 +603,12 @@ namespace EVTAREL.Scheduler.UI
                     UseMnemonic = false
                 };
 
-                // Capture local vars for strict row-level lambda closures
-                int localDrawingId = drawing.Id;
-                string localFilename = drawing.Filename;
+                // The AI scan, the discipline pill's paint and the row's open action.
+                WireDrawingItemHandlers(row, btnAiScan, pnlDiscipline, drawing, discBg, discFg, discLabel);
 
-                // The row and every child except the AI button share one handler, so a click
+                // Every child except the AI button passes its click to the row, so a click
                 // anywhere on the row opens that drawing while the button only runs its scan.
-                EventHandler clickHandler = (s, evt) => OpenDrawing(localDrawingId);
-                row.Click += clickHandler;
+                EventHandler clickHandler = (s, evt) => InvokeOnClick(row, evt);
                 lblIcon.Click += clickHandler;
                 lblTitle.Click += clickHandler;
                 lblMeta.Click += clickHandler;

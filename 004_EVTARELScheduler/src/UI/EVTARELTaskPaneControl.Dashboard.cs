@@ -29,8 +29,6 @@ namespace EVTAREL.Scheduler.UI
         private Label lblExtractionWorkDone;
         private Label lblExtractionWorkTotal;
         private Label lblExtractionPercent;
-        /// <summary>The drawings the card shows, so a row click can tell a PDF from another file.</summary>
-        private System.Collections.Generic.List<DrawingAttachmentDto> _currentDrawings;
 
         /// <summary>Refreshes the dashboard (health, progress, packages) without blocking the caller.</summary>
         public void RefreshDashboard(Project project, bool forceSync)
@@ -240,36 +238,6 @@ namespace EVTAREL.Scheduler.UI
                 try { DisposeCopilotAndPhotosResources(); } catch { }
             }
             base.Dispose(disposing);
-        }
-
-        // ── Drawings ───────────────────────────────────────────────────────
-
-        /// <summary>A row click: PDFs open in the viewer page, other files are downloaded and opened.</summary>
-        private void OpenDrawing(int drawingId)
-        {
-            var drawing = _currentDrawings?.FirstOrDefault(d => d != null && d.Id == drawingId);
-            if (drawing != null && drawing.IsPdf)
-            {
-                DrawingApiClient.OpenDrawingInBrowser(drawingId, null);
-                return;
-            }
-            DrawingApiClient.DownloadAndOpenDrawingAsync(drawingId, drawing?.Filename ?? ("drawing_" + drawingId), null, null).SafeFireAndForget(nameof(OpenDrawing));
-        }
-
-        /// <summary>Runs the AI title-block scan of one drawing and reloads the card when it succeeds.</summary>
-        private async void BtnAiScanTitleBlock_Click(int drawingId)
-        {
-            var result = await DrawingApiClient.AiScanDrawingAsync(drawingId, null, null);
-            if (IsDisposed) return;
-            if (result != null && result.Success)
-            {
-                EvtarelCornerToast.ShowSuccess("Title block read", string.Join(" · ", new[] { result.SheetCode, result.SheetTitle, result.Revision }.Where(x => !string.IsNullOrWhiteSpace(x))), this, 3000);
-                if (!string.IsNullOrWhiteSpace(_selectedProjectFile)) UpdateDrawingsCard(_selectedProjectFile, _selectedTaskWbs);
-            }
-            else
-            {
-                EvtarelCornerToast.ShowWarning("AI scan failed", result?.Error ?? "No answer from the server.", this, 3500);
-            }
         }
 
         private static PillButton CreateDlgClose(Form dialog)
