@@ -1,7 +1,7 @@
 // Stand-in renderer for System.Windows.Forms.DataVisualization.Charting (not the framework's chart
 // library): a WinForms control that lays out its legend and chart areas and draws, with GDI+, the
 // axes (titles, labels, custom labels, grid, strip lines) and line/spline series with markers and
-// point labels. Point and legend tooltips show on hover; HitTest finds legend items and points.
+// point labels. Point and legend tooltips show on hover.
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -43,23 +43,23 @@ namespace System.Windows.Forms.DataVisualization.Charting
         /// <summary>Raised after each chart area is drawn (ChartElement is the area), then once for the chart.</summary>
         public event EventHandler<ChartPaintEventArgs> PostPaint;
 
-        public HitTestResult HitTest(int x, int y)
+        internal HitTestResult HitTest(int x, int y)
         {
             EnsureLayout();
             var p = new PointF(x, y);
             foreach (var item in _legendItems)
             {
-                if (item.Item1.Contains(p)) return new HitTestResult { ChartElementType = ChartElementType.LegendItem, Series = item.Item2, Object = item.Item2 };
+                if (item.Item1.Contains(p)) return new HitTestResult { ChartElementType = ChartElementType.LegendItem, Series = item.Item2 };
             }
             foreach (var spot in _pointSpots)
             {
                 float r = Math.Max(5, spot.Item2.Points[spot.Item3].MarkerSize);
                 if (Math.Abs(spot.Item1.X - x) <= r && Math.Abs(spot.Item1.Y - y) <= r)
-                    return new HitTestResult { ChartElementType = ChartElementType.DataPoint, Series = spot.Item2, PointIndex = spot.Item3, Object = spot.Item2.Points[spot.Item3] };
+                    return new HitTestResult { ChartElementType = ChartElementType.DataPoint, Series = spot.Item2, PointIndex = spot.Item3 };
             }
             foreach (var area in ChartAreas)
             {
-                if (area.PlotRect.Contains(p)) return new HitTestResult { ChartElementType = ChartElementType.PlottingArea, ChartArea = area, Object = area };
+                if (area.PlotRect.Contains(p)) return new HitTestResult { ChartElementType = ChartElementType.PlottingArea };
             }
             return new HitTestResult { ChartElementType = ChartElementType.Nothing };
         }
@@ -162,14 +162,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 }
                 RenderArea(g, area, areaRect, draw);
                 areaIndex++;
-                if (draw) PostPaint?.Invoke(this, new ChartPaintEventArgs(area, g));
+                if (draw) PostPaint?.Invoke(this, new ChartPaintEventArgs(area));
             }
-            if (draw) PostPaint?.Invoke(this, new ChartPaintEventArgs(this, g));
+            if (draw) PostPaint?.Invoke(this, new ChartPaintEventArgs(this));
         }
 
         private IEnumerable<Series> SeriesOf(ChartArea area)
         {
-            return Series.Where(s => s.Enabled && (s.ChartArea == area.Name || (string.IsNullOrEmpty(s.ChartArea) && ReferenceEquals(area, ChartAreas[0]))));
+            return Series.Where(s => (s.ChartArea == area.Name || (string.IsNullOrEmpty(s.ChartArea) && ReferenceEquals(area, ChartAreas[0]))));
         }
 
         private Color ColorOf(Series s)
@@ -442,7 +442,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
             {
                 case ChartDashStyle.Dash: pen.DashStyle = DashStyle.Dash; break;
                 case ChartDashStyle.DashDot: pen.DashStyle = DashStyle.DashDot; break;
-                case ChartDashStyle.DashDotDot: pen.DashStyle = DashStyle.DashDotDot; break;
                 case ChartDashStyle.Dot: pen.DashStyle = DashStyle.Dot; break;
             }
             return pen;

@@ -10,24 +10,24 @@ namespace System.Windows.Forms.DataVisualization.Charting
 {
     public enum AntiAliasingStyles { None = 0, Text = 1, Graphics = 2, All = 3 }
 
-    public enum TextAntiAliasingQuality { Normal, High, SystemDefault }
+    public enum TextAntiAliasingQuality { Normal, High }
 
-    public enum ChartDashStyle { NotSet, Dash, DashDot, DashDotDot, Dot, Solid }
+    public enum ChartDashStyle { Dash, DashDot, Dot, Solid }
 
     public enum ChartValueType { Auto, Double, DateTime }
 
-    public enum Docking { Top, Right, Bottom, Left }
+    public enum Docking { Top }
 
     [Flags]
-    public enum LabelAlignmentStyles { Top = 1, Bottom = 2, Right = 4, Left = 8, TopLeft = 16, TopRight = 32, BottomLeft = 64, BottomRight = 128, Center = 256 }
+    public enum LabelAlignmentStyles { Top = 1, Bottom = 2, TopLeft = 16, TopRight = 32, BottomLeft = 64, BottomRight = 128 }
 
-    public enum LabelMarkStyle { None, SideMark, LineSideMark, Box }
+    public enum LabelMarkStyle { None }
 
     public enum MarkerStyle { None, Square, Circle, Diamond, Triangle }
 
     public enum SeriesChartType { Line, Spline }
 
-    public enum ChartElementType { Nothing, PlottingArea, DataPoint, LegendItem, Axis, AxisLabels }
+    internal enum ChartElementType { Nothing, PlottingArea, DataPoint, LegendItem }
 
     /// <summary>A chart element with a name, found by FindByName in its collection.</summary>
     public abstract class ChartNamedElement
@@ -45,8 +45,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
         internal Chart Owner;
 
         public T FindByName(string name) => this.FirstOrDefault(e => e.Name == name);
-
-        public T this[string name] => FindByName(name) ?? throw new ArgumentException("No element named " + name + ".");
 
         protected override void InsertItem(int index, T item)
         {
@@ -76,8 +74,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class ChartArea : ChartNamedElement
     {
-        public ChartArea() : this("ChartArea1") { }
-
         public ChartArea(string name) : base(name)
         {
             AxisX = new Axis(this, true);
@@ -128,8 +124,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class CustomLabel
     {
-        public CustomLabel() { }
-
         public CustomLabel(double fromPosition, double toPosition, string text, int labelRow, LabelMarkStyle markStyle)
         {
             FromPosition = fromPosition;
@@ -139,11 +133,11 @@ namespace System.Windows.Forms.DataVisualization.Charting
             LabelMark = markStyle;
         }
 
-        public double FromPosition { get; set; }
-        public double ToPosition { get; set; }
-        public string Text { get; set; }
-        public int RowIndex { get; set; }
-        public LabelMarkStyle LabelMark { get; set; }
+        internal double FromPosition { get; }
+        internal double ToPosition { get; }
+        internal string Text { get; }
+        internal int RowIndex { get; }
+        internal LabelMarkStyle LabelMark { get; }
     }
 
     public class CustomLabelsCollection : Collection<CustomLabel> { }
@@ -204,14 +198,12 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class Legend : ChartNamedElement
     {
-        public Legend() : this("Legend1") { }
-
         public Legend(string name) : base(name) { }
 
         public StringAlignment Alignment { get; set; } = StringAlignment.Near;
         public Color BackColor { get; set; } = Color.Transparent;
         public Color BorderColor { get; set; } = Color.Transparent;
-        public Docking Docking { get; set; } = Docking.Right;
+        public Docking Docking { get; set; } = Docking.Top;
         public Font Font { get; set; } = new Font(FontFamily.GenericSansSerif, 8f);
         public bool IsDockedInsideChartArea { get; set; } = true;
         public int ItemColumnSpacing { get; set; } = 50;
@@ -261,15 +253,15 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class DataPoint : DataPointCustomProperties
     {
-        public DataPoint() : base(string.Empty) { }
+        internal DataPoint() : base(string.Empty) { }
 
-        public DataPoint(double xValue, double yValue) : base(string.Empty)
+        internal DataPoint(double xValue, double yValue) : base(string.Empty)
         {
             XValue = xValue;
             YValues = new[] { yValue };
         }
 
-        public double XValue { get; set; }
+        internal double XValue { get; set; }
         public double[] YValues { get; set; } = { 0d };
     }
 
@@ -311,8 +303,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class Series : DataPointCustomProperties
     {
-        public Series() : this("Series1") { }
-
         public Series(string name) : base(name)
         {
             Points = new DataPointCollection(this);
@@ -325,29 +315,23 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public SmartLabelStyle SmartLabelStyle { get; } = new SmartLabelStyle();
         public ChartValueType XValueType { get; set; } = ChartValueType.Auto;
         public ChartValueType YValueType { get; set; } = ChartValueType.Auto;
-        public bool Enabled { get; set; } = true;
     }
 
     public class ChartPaintEventArgs : EventArgs
     {
-        internal ChartPaintEventArgs(object element, Graphics graphics)
+        internal ChartPaintEventArgs(object element)
         {
             ChartElement = element;
-            Graphics = graphics;
         }
 
         public object ChartElement { get; }
-
-        /// <summary>The graphics the chart is drawing with.</summary>
-        public Graphics Graphics { get; }
     }
 
-    public class HitTestResult
+    /// <summary>What lies under the mouse (for tooltips).</summary>
+    internal class HitTestResult
     {
-        public ChartElementType ChartElementType { get; internal set; }
-        public Series Series { get; internal set; }
-        public int PointIndex { get; internal set; } = -1;
-        public ChartArea ChartArea { get; internal set; }
-        public object Object { get; internal set; }
+        internal ChartElementType ChartElementType;
+        internal Series Series;
+        internal int PointIndex = -1;
     }
 }

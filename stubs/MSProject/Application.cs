@@ -12,11 +12,8 @@ namespace Microsoft.Office.Interop.MSProject
     public delegate void _EProjectApp2_ProjectBeforeSaveEventHandler(Project pj, bool SaveAsUi, ref bool Cancel);
     public delegate void _EProjectApp2_ProjectCalculateEventHandler(Project pj);
     public delegate void _EProjectApp2_ProjectBeforeTaskChangeEventHandler(Task tsk, PjField Field, object NewVal, ref bool Cancel);
-    public delegate void _EProjectApp2_ProjectBeforeCloseEventHandler(Project pj, ref bool Cancel);
-    public delegate void _EProjectApp2_NewProjectEventHandler(Project pj);
     public delegate void _EProjectApp2_WindowActivateEventHandler(Window activatedWindow);
     public delegate void _EProjectApp2_WindowSelectionChangeEventHandler(Window Window, Selection sel, object selType);
-    public delegate void _EProjectApp2_ApplicationBeforeCloseEventHandler(ref bool Cancel);
 
     /// <summary>The host application's methods and properties.</summary>
     public interface _MSProject
@@ -28,8 +25,6 @@ namespace Microsoft.Office.Interop.MSProject
         PjCalculation Calculation { get; set; }
         bool ScreenUpdating { get; set; }
         bool DisplayAlerts { get; set; }
-        string Name { get; }
-        string Version { get; }
 
         void CalculateAll();
         void CalculateProject();
@@ -45,7 +40,6 @@ namespace Microsoft.Office.Interop.MSProject
             object Map = null, object openPool = null, object Password = null, object WriteResPassword = null,
             object IgnoreReadOnlyRecommended = null, object XMLName = null, object DoNotLoadFromEnterprise = null);
         bool FileSave();
-        bool FileClose(object Save = null, object NoAuto = null);
         void Quit(object SaveChanges = null);
         void Activate();
 
@@ -77,11 +71,8 @@ namespace Microsoft.Office.Interop.MSProject
         event _EProjectApp2_ProjectBeforeSaveEventHandler ProjectBeforeSave;
         event _EProjectApp2_ProjectCalculateEventHandler ProjectCalculate;
         event _EProjectApp2_ProjectBeforeTaskChangeEventHandler ProjectBeforeTaskChange;
-        event _EProjectApp2_ProjectBeforeCloseEventHandler ProjectBeforeClose;
-        event _EProjectApp2_NewProjectEventHandler NewProject;
         event _EProjectApp2_WindowActivateEventHandler WindowActivate;
         event _EProjectApp2_WindowSelectionChangeEventHandler WindowSelectionChange;
-        event _EProjectApp2_ApplicationBeforeCloseEventHandler ApplicationBeforeClose;
     }
 
     public interface Application : _MSProject, _EProjectApp2_Event
@@ -100,11 +91,8 @@ namespace Microsoft.Office.Interop.MSProject
         public event _EProjectApp2_ProjectBeforeSaveEventHandler ProjectBeforeSave;
         public event _EProjectApp2_ProjectCalculateEventHandler ProjectCalculate;
         public event _EProjectApp2_ProjectBeforeTaskChangeEventHandler ProjectBeforeTaskChange;
-        public event _EProjectApp2_ProjectBeforeCloseEventHandler ProjectBeforeClose;
-        public event _EProjectApp2_NewProjectEventHandler NewProject;
         public event _EProjectApp2_WindowActivateEventHandler WindowActivate;
         public event _EProjectApp2_WindowSelectionChangeEventHandler WindowSelectionChange;
-        public event _EProjectApp2_ApplicationBeforeCloseEventHandler ApplicationBeforeClose;
 
         public Project ActiveProject => ActiveProjectIndex >= 0 && ActiveProjectIndex < ProjectList.Count ? ProjectList[ActiveProjectIndex] : null;
 
@@ -117,7 +105,7 @@ namespace Microsoft.Office.Interop.MSProject
             get
             {
                 var task = _selectedTasks.FirstOrDefault(t => ActiveProject != null && ActiveProject.TaskList.Contains(t));
-                return task == null ? null : new Cell(task, _selectedFields.FirstOrDefault() ?? "Name");
+                return task == null ? null : new Cell(task);
             }
         }
 
@@ -136,10 +124,6 @@ namespace Microsoft.Office.Interop.MSProject
         public bool ScreenUpdating { get; set; } = true;
 
         public bool DisplayAlerts { get; set; } = true;
-
-        public string Name => "Microsoft Project";
-
-        public string Version => "16.0";
 
         public void CalculateAll()
         {
@@ -199,7 +183,6 @@ namespace Microsoft.Office.Interop.MSProject
         /// <summary>A task field by its name or a custom field's alias; an unknown name throws, as the host does.</summary>
         public PjField FieldNameToFieldConstant(string FieldName, PjFieldType FieldType = PjFieldType.pjTask)
         {
-            if (FieldType != PjFieldType.pjTask) throw new ArgumentException("Only task fields are held by this stand-in.");
             if (ProjectValues.TryFindField(FieldName, ActiveProject?.AliasMap(), out var field)) return field;
             throw new ArgumentException("The field \"" + FieldName + "\" does not exist.");
         }
@@ -246,19 +229,10 @@ namespace Microsoft.Office.Interop.MSProject
             return true;
         }
 
-        public bool FileClose(object Save = null, object NoAuto = null)
-        {
-            var project = RequireProject();
-            return CloseProject(project, Save is PjSaveType s ? s : PjSaveType.pjDoNotSave);
-        }
-
         /// <summary>Closes every project (saving them with pjSave) and tells the host program to end.</summary>
         public void Quit(object SaveChanges = null)
         {
             var save = SaveChanges is PjSaveType s ? s : PjSaveType.pjDoNotSave;
-            bool cancel = false;
-            ApplicationBeforeClose?.Invoke(ref cancel);
-            if (cancel) return;
             foreach (var p in ProjectList.ToList())
             {
                 CloseProject(p, save);
@@ -277,11 +251,8 @@ namespace Microsoft.Office.Interop.MSProject
         /// <summary>Host program side (not part of the add-in's surface): raised when the add-in brings the host to the front.</summary>
         public event EventHandler ActivateRequested;
 
-        private bool CloseProject(Project project, PjSaveType save)
+        private void CloseProject(Project project, PjSaveType save)
         {
-            bool cancel = false;
-            ProjectBeforeClose?.Invoke(project, ref cancel);
-            if (cancel) return false;
             if (save == PjSaveType.pjSave && !project.Saved && !project.ReadOnly)
             {
                 int keep = ActiveProjectIndex;
@@ -293,7 +264,6 @@ namespace Microsoft.Office.Interop.MSProject
             project.App = null;
             ActiveProjectIndex = ProjectList.Count - 1;
             _selectedTasks.RemoveAll(t => ReferenceEquals(t.Owner, project));
-            return true;
         }
 
         // ----- selection -----

@@ -192,8 +192,6 @@ namespace Microsoft.Office.Interop.MSProject
     public enum PjFieldType
     {
         pjTask = 0,
-        pjResource = 1,
-        pjProject = 2,
     }
 
     public enum PjSummaryCalc
@@ -246,13 +244,10 @@ namespace Microsoft.Office.Interop.MSProject
     {
         pjDoNotSave = 0,
         pjSave = 1,
-        pjPromptSave = 2,
     }
 
     public enum PjPoolOpen
     {
         pjPromptPool = 0,
-        pjPoolReadOnly = 1,
-        pjPoolReadWrite = 2,
     }
 }

@@ -25,14 +25,11 @@ namespace Microsoft.Office.Tools.Ribbon
 {
     public delegate void RibbonControlEventHandler(object sender, RibbonControlEventArgs e);
 
-    public delegate void RibbonUIEventHandler(object sender, RibbonUIEventArgs e);
-
     public interface RibbonFactory
     {
         RibbonTab CreateRibbonTab();
         RibbonGroup CreateRibbonGroup();
         RibbonButton CreateRibbonButton();
-        RibbonSeparator CreateRibbonSeparator();
     }
 
     /// <summary>Host side: makes the plain ribbon controls.</summary>
@@ -41,20 +38,9 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonTab CreateRibbonTab() => new RibbonTab();
         public RibbonGroup CreateRibbonGroup() => new RibbonGroup();
         public RibbonButton CreateRibbonButton() => new RibbonButton();
-        public RibbonSeparator CreateRibbonSeparator() => new RibbonSeparator();
     }
 
     public class RibbonControlEventArgs : EventArgs
-    {
-        public RibbonControlEventArgs(RibbonControl control)
-        {
-            Control = control;
-        }
-
-        public RibbonControl Control { get; }
-    }
-
-    public class RibbonUIEventArgs : EventArgs
     {
     }
 
@@ -62,41 +48,22 @@ namespace Microsoft.Office.Tools.Ribbon
     {
         public string Name { get; set; }
         public string Label { get; set; }
-        public object Tag { get; set; }
-
-        public void SuspendLayout() { }
-        public void ResumeLayout(bool performLayout = true) { }
     }
 
-    public abstract class RibbonControl : RibbonComponent
+    public class RibbonButton : RibbonComponent
     {
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
-        public string ScreenTip { get; set; }
-        public string SuperTip { get; set; }
-    }
-
-    public class RibbonButton : RibbonControl
-    {
-        public System.Drawing.Image Image { get; set; }
-        public bool ShowImage { get; set; }
-
         public event RibbonControlEventHandler Click;
 
         /// <summary>Host side: what a click on the button does.</summary>
         public void PerformClick()
         {
-            if (Enabled) Click?.Invoke(this, new RibbonControlEventArgs(this));
+            Click?.Invoke(this, new RibbonControlEventArgs());
         }
-    }
-
-    public class RibbonSeparator : RibbonControl
-    {
     }
 
     public class RibbonGroup : RibbonComponent
     {
-        public IList<RibbonControl> Items { get; } = new List<RibbonControl>();
+        public IList<RibbonButton> Items { get; } = new List<RibbonButton>();
     }
 
     public class RibbonTab : RibbonComponent
@@ -116,16 +83,6 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonFactory Factory { get; }
 
         public IList<RibbonTab> Tabs { get; } = new List<RibbonTab>();
-
-        public string RibbonType { get; set; } = "Microsoft.Project.Project";
-
-        public event RibbonUIEventHandler Load;
-
-        /// <summary>Host side: the host raises Load once the ribbon is shown.</summary>
-        public void PerformLoad()
-        {
-            Load?.Invoke(this, new RibbonUIEventArgs());
-        }
     }
 
     /// <summary>The add-in's collection of ribbons (Globals.Ribbons).</summary>

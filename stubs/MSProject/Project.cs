@@ -51,8 +51,6 @@ namespace Microsoft.Office.Interop.MSProject
 
         public string FullName => string.IsNullOrEmpty(FilePath) ? Title : FilePath;
 
-        public string Path => string.IsNullOrEmpty(FilePath) ? string.Empty : System.IO.Path.GetDirectoryName(FilePath);
-
         public bool Saved { get; set; } = true;
 
         public bool ReadOnly { get; internal set; }
@@ -513,19 +511,6 @@ namespace Microsoft.Office.Interop.MSProject
         internal DocumentProperties(Project project)
         {
             _project = project;
-        }
-
-        public int Count => Items.Count;
-
-        public DocumentProperty this[object Index]
-        {
-            get
-            {
-                if (Index is string s)
-                    return Items.FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase))
-                        ?? throw new ArgumentException("No property named " + s + ".");
-                return Items[Convert.ToInt32(Index, CultureInfo.InvariantCulture) - 1];
-            }
         }
 
         /// <summary>Adds a property (Type 4 is text, the only type the add-in writes).</summary>

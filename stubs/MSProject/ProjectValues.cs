@@ -112,14 +112,14 @@ namespace Microsoft.Office.Interop.MSProject
                 case PjField.pjTaskStart: return FormatDate((object)t.Start);
                 case PjField.pjTaskFinish: return FormatDate((object)t.Finish);
                 case PjField.pjTaskDuration: return FormatDays(t.durationMinutes, mpd);
-                case PjField.pjTaskRemainingDuration: return FormatDays(Convert.ToDouble((object)t.RemainingDuration), mpd);
+                case PjField.pjTaskRemainingDuration: return FormatDays(t.RemainingMinutes, mpd);
                 case PjField.pjTaskActualDuration: return FormatDays(Convert.ToDouble((object)t.ActualDuration), mpd);
                 case PjField.pjTaskPercentComplete: return t.percentComplete.ToString(CultureInfo.InvariantCulture) + "%";
                 case PjField.pjTaskPercentWorkComplete: return Convert.ToString((object)t.PercentWorkComplete, CultureInfo.InvariantCulture) + "%";
                 case PjField.pjTaskActualStart: return FormatDate((object)t.ActualStart);
                 case PjField.pjTaskActualFinish: return FormatDate((object)t.ActualFinish);
-                case PjField.pjTaskBaselineStart: return FormatDate((object)t.BaselineStart);
-                case PjField.pjTaskBaselineFinish: return FormatDate((object)t.BaselineFinish);
+                case PjField.pjTaskBaselineStart: return t.baselineStart.HasValue ? FormatDate(t.baselineStart.Value) : Task.NotAvailable;
+                case PjField.pjTaskBaselineFinish: return t.baselineFinish.HasValue ? FormatDate(t.baselineFinish.Value) : Task.NotAvailable;
                 case PjField.pjTaskBaselineDuration: return t.baselineDurationMinutes.HasValue ? FormatDays(t.baselineDurationMinutes.Value, mpd) : Task.NotAvailable;
                 case PjField.pjTaskNotes: return t.Notes;
                 case PjField.pjTaskResourceNames: return t.ResourceNames;
@@ -161,8 +161,8 @@ namespace Microsoft.Office.Interop.MSProject
                 case PjField.pjTaskPercentComplete: t.PercentComplete = double.Parse(value.Trim().TrimEnd('%'), CultureInfo.InvariantCulture); return;
                 case PjField.pjTaskActualStart: t.ActualStart = value; return;
                 case PjField.pjTaskActualFinish: t.ActualFinish = value; return;
-                case PjField.pjTaskBaselineStart: t.BaselineStart = value; return;
-                case PjField.pjTaskBaselineFinish: t.BaselineFinish = value; return;
+                case PjField.pjTaskBaselineStart: t.Change(field, value, () => t.baselineStart = ToDate(value)); return;
+                case PjField.pjTaskBaselineFinish: t.Change(field, value, () => t.baselineFinish = ToDate(value)); return;
                 case PjField.pjTaskNotes: t.Notes = value; return;
                 case PjField.pjTaskResourceNames: t.ResourceNames = value; return;
                 case PjField.pjTaskPredecessors: t.Predecessors = value; return;

@@ -49,8 +49,6 @@ namespace Microsoft.Office.Interop.MSProject
             Owner = owner;
         }
 
-        public Application Application => Owner?.Application;
-
         /// <summary>The row number in the project (1-based); 0 for the project summary task.</summary>
         public int ID => Owner == null || ReferenceEquals(this, Owner.SummaryTask) ? 0 : Owner.TaskList.IndexOf(this) + 1;
 
@@ -111,8 +109,6 @@ namespace Microsoft.Office.Interop.MSProject
 
         internal bool IsSummary => Owner != null && Owner.HasChildren(this);
 
-        public Task OutlineParent => Owner?.ParentOf(this);
-
         /// <summary>The object that holds the task: its project.</summary>
         public Project Parent => Owner;
 
@@ -137,7 +133,7 @@ namespace Microsoft.Office.Interop.MSProject
             set => Change(PjField.pjTaskDuration, (object)value, () => durationMinutes = ProjectValues.ParseMinutes((object)value, Owner?.MinutesPerDay ?? 480));
         }
 
-        public dynamic RemainingDuration => durationMinutes * (100 - percentComplete) / 100.0;
+        internal double RemainingMinutes => durationMinutes * (100 - percentComplete) / 100.0;
 
         public dynamic ActualDuration => durationMinutes * percentComplete / 100.0;
 
@@ -205,18 +201,6 @@ namespace Microsoft.Office.Interop.MSProject
             });
         }
 
-        public dynamic BaselineStart
-        {
-            get => baselineStart.HasValue ? (object)baselineStart.Value : NotAvailable;
-            set => Change(PjField.pjTaskBaselineStart, (object)value, () => baselineStart = ProjectValues.ToDate((object)value));
-        }
-
-        public dynamic BaselineFinish
-        {
-            get => baselineFinish.HasValue ? (object)baselineFinish.Value : NotAvailable;
-            set => Change(PjField.pjTaskBaselineFinish, (object)value, () => baselineFinish = ProjectValues.ToDate((object)value));
-        }
-
         public dynamic ConstraintType
         {
             get => (int)constraintType;
@@ -264,7 +248,6 @@ namespace Microsoft.Office.Interop.MSProject
         public double Number10 { get => number[10]; set => SetNumber(10, value); }
 
         public bool Flag1 { get => flag[1]; set => SetFlag(1, value); }
-        public bool Flag3 { get => flag[3]; set => SetFlag(3, value); }
 
         /// <summary>The field's display text, as the host shows it in a table cell.</summary>
         public string GetField(PjField FieldID)
@@ -373,8 +356,6 @@ namespace Microsoft.Office.Interop.MSProject
             }
         }
 
-        public Project Parent => _project;
-
         /// <summary>Adds a task at the end, or before the given row number.</summary>
         public Task Add(object Name = null, object Before = null)
         {
@@ -398,9 +379,9 @@ namespace Microsoft.Office.Interop.MSProject
         }
 
         public Task From { get; }
-        public Task To { get; }
-        public PjTaskLinkType Type { get; set; }
-        public double Lag { get; set; }
+        internal readonly Task To;
+        internal readonly PjTaskLinkType Type;
+        internal readonly double Lag;
 
         public void Delete()
         {

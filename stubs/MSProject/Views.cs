@@ -22,7 +22,7 @@ namespace Microsoft.Office.Interop.MSProject
             }
         }
 
-        public string Name { get; set; }
+        internal string Name;
 
         public TableFields TableFields => new TableFields(Fields);
     }
@@ -35,8 +35,6 @@ namespace Microsoft.Office.Interop.MSProject
         {
             _list = list;
         }
-
-        public int Count => _list.Count;
 
         /// <summary>A table by name or 1-based position; a name not held throws, as the host does.</summary>
         public Table this[object Index] => Index is string s
@@ -57,10 +55,10 @@ namespace Microsoft.Office.Interop.MSProject
             AlignData = alignment;
         }
 
-        public string FieldName { get; internal set; }
-        public string Title { get; set; }
-        public int Width { get; set; }
-        public PjAlignment AlignData { get; set; }
+        public string FieldName { get; }
+        public string Title { get; internal set; }
+        internal int Width;
+        internal PjAlignment AlignData;
     }
 
     public class TableFields : IEnumerable
@@ -94,20 +92,15 @@ namespace Microsoft.Office.Interop.MSProject
         public Tasks Tasks => new Tasks(_project, _tasks.ToList());
     }
 
-    /// <summary>The active cell: its task and field.</summary>
+    /// <summary>The active cell; the add-in reads its task.</summary>
     public class Cell
     {
-        internal Cell(Task task, string fieldName)
+        internal Cell(Task task)
         {
             Task = task;
-            FieldName = fieldName;
         }
 
         public Task Task { get; }
-
-        public string FieldName { get; }
-
-        public string Text => Task == null || !ProjectValues.TryFindField(FieldName, null, out var f) ? string.Empty : ProjectValues.FieldText(Task, f);
     }
 
     /// <summary>The window of a project (the host's selection and window events carry it).</summary>
@@ -119,7 +112,5 @@ namespace Microsoft.Office.Interop.MSProject
         }
 
         public Project ActiveProject { get; }
-
-        public string Caption => ActiveProject?.Name ?? string.Empty;
     }
 }

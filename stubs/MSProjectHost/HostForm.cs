@@ -77,17 +77,15 @@ namespace MSProjectHost
                 {
                     var box = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2) };
                     box.Controls.Add(new Label { Text = group.Label, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(4, 8, 4, 4) });
-                    foreach (var button in group.Items.OfType<RibbonButton>().Where(b => b.Visible))
+                    foreach (var button in group.Items)
                     {
-                        var b = new Button { Text = button.Label, AutoSize = true, Enabled = button.Enabled, Tag = button };
-                        if (!string.IsNullOrEmpty(button.ScreenTip)) new ToolTip().SetToolTip(b, button.ScreenTip);
+                        var b = new Button { Text = button.Label, AutoSize = true, Tag = button };
                         b.Click += (s, e) => Run(() => ((RibbonButton)((Button)s).Tag).PerformClick());
                         box.Controls.Add(b);
                     }
                     _ribbon.Controls.Add(box);
                 }
             }
-            ribbon.PerformLoad();
         }
 
         /// <summary>Shows the active project's current table: its columns, one row per task.</summary>
