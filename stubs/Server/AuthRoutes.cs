@@ -1,7 +1,7 @@
 /*
  * Stand-in for the maker's backend: sign-in and licence routes (LicenseApiClient,
  * SuiteAuthCoordinator, DesktopOAuthRelayService). Sign-in accepts the user it is given and issues
- * an access and a refresh token; the desktop seat in its answer is always refused, as are the
+ * an access and a refresh token (JWT form, signed by the server); the desktop seat in its answer is always refused, as are the
  * licence routes (activate, heartbeat, deactivate, public key, voucher), in the error shape
  * LicenseApiClient.ParseActivateError reads. No licence token is ever issued.
  */
@@ -29,7 +29,33 @@ public static class AuthRoutes
         error = new { ErrorCode = "NO_DESKTOP_SEAT", message = SeatRefused, activeDevices = Array.Empty<object>() }
     }, 403);
 
-    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+    private static readonly byte[] SigningKey = RandomNumberGenerator.GetBytes(32);
+
+    /// <summary>
+    /// A token in the JWT form the clients' session vault reads (header.payload.signature, base64url): the payload
+    /// names the user (sub, u), the kind (typ access or refresh), a random id and the expiry; HMAC-SHA256 signs it.
+    /// </summary>
+    private static string NewToken(string username, string typ, TimeSpan lifetime)
+    {
+        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
+        string body = B64(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            sub = username,
+            u = username,
+            typ,
+            jti = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant(),
+            iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            exp = DateTimeOffset.UtcNow.Add(lifetime).ToUnixTimeSeconds()
+        }));
+        return head + "." + body + "." + B64(HMACSHA256.HashData(SigningKey, System.Text.Encoding.ASCII.GetBytes(head + "." + body)));
+    }
+
+    private static void Issue(Session session)
+    {
+        session.AccessToken = NewToken(session.Username, "access", TimeSpan.FromDays(7));
+        session.RefreshToken = NewToken(session.Username, "refresh", TimeSpan.FromDays(30));
+    }
 
     private static object SignedIn(Session session, User user) => new
     {
@@ -57,12 +83,11 @@ public static class AuthRoutes
                 }
                 var session = new Session
                 {
-                    AccessToken = NewToken(),
-                    RefreshToken = NewToken(),
                     Username = user.Username,
                     MachineId = Http.Str(body, "machineId"),
                     CreatedAt = Store.Now()
                 };
+                Issue(session);
                 store.Sessions.Add(session);
                 store.Save();
                 return Http.Ok(SignedIn(session, user));
@@ -78,8 +103,7 @@ public static class AuthRoutes
                 var session = store.Sessions.FirstOrDefault(s => !string.IsNullOrEmpty(refresh) && s.RefreshToken == refresh);
                 if (session == null)
                     return Http.Ok(new { error = new { ErrorCode = "SESSION_EXPIRED", message = "Sign in again." } }, 401);
-                session.AccessToken = NewToken();
-                session.RefreshToken = NewToken();
+                Issue(session);
                 store.Save();
                 return Http.Ok(SignedIn(session, store.UserNamed(session.Username)));
             }

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using EVTAREL.Scheduler.Services;
+using Xunit;
+
+namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
+{
+    /// <summary>
+    /// Starts the backend stand-in for the cloud tests the way README does (stubs/Server/start.sh: build, certificate
+    /// trusted for mono, start) on a free port with a data folder of its own, and signs a new user in the way the
+    /// add-in's sign-in does: LicenseApiClient.SuiteLoginAsync, then LicenseService.SaveSuiteAuthResult into a vault
+    /// folder of the tests. The server refuses the desktop seat, so the session is signed in without one.
+    /// </summary>
+    public sealed class CloudServer : IDisposable
+    {
+        public const string Username = "site-planner";
+        private readonly string _script;
+        private readonly string _dataDir;
+        private readonly IDisposable _vault;
+
+        public string Url { get; }
+        public string VaultDir { get; }
+        public SuiteAuthResult Login { get; }
+
+        public CloudServer()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "stubs", "Server", "start.sh"))) dir = Path.GetDirectoryName(dir);
+            if (dir == null) throw new InvalidOperationException("stubs/Server/start.sh not found above " + AppDomain.CurrentDomain.BaseDirectory);
+            _script = Path.Combine(dir, "stubs", "Server", "start.sh");
+
+            // One folder for the certificate, trusted once; the stored data is cleared before every start.
+            _dataDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "server");
+            if (Directory.Exists(_dataDir))
+                foreach (string entry in Directory.GetFileSystemEntries(_dataDir))
+                    if (!entry.EndsWith(".pem", StringComparison.Ordinal))
+                    {
+                        if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
+                    }
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string output = RunScript(port.ToString());
+            Url = "https://127.0.0.1:" + port;
+            Assert.Contains(Url, output);
+
+            VaultDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "vault-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(VaultDir);
+            _vault = SuiteSessionVault.BeginDirOverrideForTests(VaultDir);
+            Login = LicenseApiClient.SuiteLoginAsync(Url, Username, "any-password",
+                MachineFingerprintService.GetMachineId(), MachineFingerprintService.GetMachineName(), MachineFingerprintService.GetOsInfo()).GetAwaiter().GetResult();
+            LicenseService.SaveSuiteAuthResult(Login, Url, notifyPeer: false);
+            LicenseService.Instance.ValidateLicense(true);
+        }
+
+        public string Token => CloudSyncApiClient.GetEffectiveAuth().Item2;
+
+        private string RunScript(string argument)
+        {
+            var start = new ProcessStartInfo("bash", "\"" + _script + "\" " + argument)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.EnvironmentVariables["EVTAREL_SERVER_DATA"] = _dataDir;
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException("start.sh " + argument + " failed: " + output + error);
+                return output;
+            }
+        }
+
+        public void Dispose()
+        {
+            _vault.Dispose();
+            RunScript("stop");
+        }
+    }
+
+    [CollectionDefinition("Cloud")]
+    public sealed class CloudCollection : ICollectionFixture<CloudServer> { }
+}
