@@ -12,11 +12,8 @@ namespace Microsoft.Office.Interop.MSProject
     {
         internal readonly WeekDay[] Days = new WeekDay[7];
         internal readonly List<Exception> ExceptionList = new List<Exception>();
-        internal readonly Project Owner;
-
-        internal Calendar(Project owner, string name)
+        internal Calendar(string name)
         {
-            Owner = owner;
             Name = name;
             for (int i = 0; i < 7; i++)
             {
@@ -25,9 +22,9 @@ namespace Microsoft.Office.Interop.MSProject
         }
 
         /// <summary>Monday to Friday, 08:00-12:00 and 13:00-17:00.</summary>
-        internal static Calendar CreateStandard(Project owner, string name)
+        internal static Calendar CreateStandard(string name)
         {
-            var cal = new Calendar(owner, name);
+            var cal = new Calendar(name);
             for (int i = 1; i <= 5; i++)
             {
                 cal.Days[i].SetShifts(new[] { new TimeSpan(8, 0, 0), new TimeSpan(12, 0, 0), new TimeSpan(13, 0, 0), new TimeSpan(17, 0, 0) });

@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.MSProject
             App = app;
             Properties = new DocumentProperties(this);
             SummaryTask = new Task(this) { uniqueId = 0, outlineLevel = 0 };
-            CalendarList.Add(Calendar.CreateStandard(this, "Standard"));
+            CalendarList.Add(Calendar.CreateStandard("Standard"));
             TableList.Add(new Table("Entry", new[] { "ID", "Name", "Duration", "Start", "Finish", "Predecessors", "Resource Names" }));
             TableList.Add(new Table("Tracking", new[] { "ID", "Name", "Actual Start", "Actual Finish", "% Complete", "Actual Duration", "Remaining Duration" }));
             ViewTables["Gantt Chart"] = "Entry";
@@ -151,17 +151,6 @@ namespace Microsoft.Office.Interop.MSProject
         {
             int i = TaskList.IndexOf(task);
             return i > 0 ? TaskList[i - 1] : null;
-        }
-
-        internal Task ParentOf(Task task)
-        {
-            if (ReferenceEquals(task, SummaryTask)) return null;
-            int i = TaskList.IndexOf(task);
-            for (int j = i - 1; j >= 0; j--)
-            {
-                if (TaskList[j].outlineLevel < task.outlineLevel) return TaskList[j];
-            }
-            return SummaryTask;
         }
 
         internal List<Task> ChildrenOf(Task task)

@@ -44,7 +44,7 @@ namespace Microsoft.Office.Interop.MSProject
                 var cal = project.FindCalendar(name);
                 if (cal == null)
                 {
-                    cal = Calendar.CreateStandard(project, name);
+                    cal = Calendar.CreateStandard(name);
                     project.CalendarList.Add(cal);
                 }
                 foreach (var wd in c.Elements("WeekDay"))

@@ -2,7 +2,8 @@
  * Stand-in for the maker's backend: analytics computed from what was stored. The S-curve cut-offs
  * and the revision compare read the task rows of the published project files (an XML project file
  * with Task elements holding UID, Name, WBS, Start, Finish, PercentComplete, Milestone, Summary,
- * Critical, as MS Project's XML format names them); the delay Pareto groups the field-progress
+ * Critical as child elements or attributes, in any case, as MS Project's XML format and the host
+ * stand-in's file name them); the delay Pareto groups the field-progress
  * reports that fall behind plan by their delay category.
  */
 using System.Globalization;
@@ -24,16 +25,22 @@ public sealed class TaskRow
         try { doc = XDocument.Load(path); }
         catch (Exception) { return null; }
         string Value(XElement task, string name) =>
-            task.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value ?? task.Attribute(name)?.Value;
+            task.Elements().FirstOrDefault(e => e.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value
+            ?? task.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
         bool Flag(XElement task, string name) => Value(task, name) is string v && (v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase));
         DateTime? Date(XElement task, string name) =>
             DateTime.TryParse(Value(task, name), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
         var rows = new List<TaskRow>();
-        foreach (var task in doc.Descendants().Where(e => e.Name.LocalName == "Task"))
+        var tasks = doc.Descendants().Where(e => e.Name.LocalName == "Task").ToList();
+        for (int i = 0; i < tasks.Count; i++)
         {
+            var task = tasks[i];
             string uid = Value(task, "UID") ?? Value(task, "UniqueID");
-            if (string.IsNullOrEmpty(uid) || uid == "0" || Flag(task, "Summary")) continue;
+            // A task whose next row lies deeper in the outline is a summary (the host stand-in's file names only levels).
+            bool parent = i + 1 < tasks.Count && int.TryParse(Value(task, "level") ?? Value(task, "OutlineLevel"), out int level)
+                && int.TryParse(Value(tasks[i + 1], "level") ?? Value(tasks[i + 1], "OutlineLevel"), out int next) && next > level;
+            if (string.IsNullOrEmpty(uid) || uid == "0" || Flag(task, "Summary") || parent) continue;
             rows.Add(new TaskRow
             {
                 Uid = uid,
@@ -67,9 +74,8 @@ public static class AnalyticsRoutes
     public static void Map(RouteGroupBuilder api, Store store)
     {
         // Cut-off points of the S-curve: one per published revision, at its status date.
-        api.MapGet("/api/cloud-sync/s-curve-cutoffs", (HttpContext http) =>
+        IResult Cutoffs(string folder)
         {
-            string folder = Http.Query(http, "folder");
             lock (store.Gate)
             {
                 var p = store.ProjectByFolder(folder);
@@ -100,7 +106,9 @@ public static class AnalyticsRoutes
                 }
                 return Http.Ok(new { success = true, projectId = p.Id, projectName = p.DisplayName, projectFolder = p.Folder, totalCutoffs = points.Count, cutoffs = points });
             }
-        });
+        }
+        api.MapGet("/api/cloud-sync/s-curve-cutoffs", (HttpContext http) => Cutoffs(Http.Query(http, "folder")));
+        api.MapGet("/api/integration/projects/{folder}/cutoffs", (string folder) => Cutoffs(folder));
 
         api.MapGet("/api/analytics/revisions/compare", (HttpContext http) =>
         {
@@ -153,36 +161,33 @@ public static class AnalyticsRoutes
                 int? finishShift = Delta(finishA, finishB);
                 int changed = added + deleted + modified;
                 string status = finishShift > 0 ? "DELAYED" : finishShift < 0 ? "AHEAD" : "ON_TRACK";
+                // ScheduleAnalyticsApiClient reads the comparison itself (CloudRevisionCompareDto), not a wrapper.
                 return Http.Ok(new
                 {
-                    success = true,
-                    data = new
+                    labelA = a.RevisionCode,
+                    labelB = b.RevisionCode,
+                    revA = new { label = a.RevisionCode, taskCount = rowsA.Count, finish = Day(finishA) },
+                    revB = new { label = b.RevisionCode, taskCount = rowsB.Count, finish = Day(finishB) },
+                    variance = new
                     {
-                        labelA = a.RevisionCode,
-                        labelB = b.RevisionCode,
-                        revA = new { label = a.RevisionCode, taskCount = rowsA.Count, finish = Day(finishA) },
-                        revB = new { label = b.RevisionCode, taskCount = rowsB.Count, finish = Day(finishB) },
-                        variance = new
-                        {
-                            finishDateDeltaDays = finishShift,
-                            overallStatus = status,
-                            executiveSummary = string.Format("{0} → {1}: finish {2} days, {3} added, {4} removed, {5} modified, {6} delayed.",
-                                a.RevisionCode, b.RevisionCode, finishShift?.ToString("+0;-0;0") ?? "?", added, deleted, modified, delayed),
-                            totalChangedTasks = changed,
-                            tasksAddedCount = added,
-                            tasksDeletedCount = deleted,
-                            tasksModifiedCount = modified,
-                            delayedTasksCount = delayed,
-                            aheadTasksCount = ahead,
-                            milestonesCount = rowsB.Count(t => t.Milestone),
-                            milestonesDelayedCount = msDelayed,
-                            criticalAddedCount = critAdded,
-                            criticalRemovedCount = critRemoved,
-                            criticalDelayedCount = critDelayed,
-                            churnRatePct = diff.Count == 0 ? 0 : Math.Round(changed * 100.0 / diff.Count, 1)
-                        },
-                        tasksDiff = diff
-                    }
+                        finishDateDeltaDays = finishShift,
+                        overallStatus = status,
+                        executiveSummary = string.Format("{0} → {1}: finish {2} days, {3} added, {4} removed, {5} modified, {6} delayed.",
+                            a.RevisionCode, b.RevisionCode, finishShift?.ToString("+0;-0;0") ?? "?", added, deleted, modified, delayed),
+                        totalChangedTasks = changed,
+                        tasksAddedCount = added,
+                        tasksDeletedCount = deleted,
+                        tasksModifiedCount = modified,
+                        delayedTasksCount = delayed,
+                        aheadTasksCount = ahead,
+                        milestonesCount = rowsB.Count(t => t.Milestone),
+                        milestonesDelayedCount = msDelayed,
+                        criticalAddedCount = critAdded,
+                        criticalRemovedCount = critRemoved,
+                        criticalDelayedCount = critDelayed,
+                        churnRatePct = diff.Count == 0 ? 0 : Math.Round(changed * 100.0 / diff.Count, 1)
+                    },
+                    tasksDiff = diff
                 });
             }
         });
