@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.MSProject
             App = app;
             Properties = new DocumentProperties(this);
             SummaryTask = new Task(this) { uniqueId = 0, outlineLevel = 0 };
-            CalendarList.Add(Calendar.CreateStandard(this, "Standard"));
+            CalendarList.Add(Calendar.CreateStandard("Standard"));
             TableList.Add(new Table("Entry", new[] { "ID", "Name", "Duration", "Start", "Finish", "Predecessors", "Resource Names" }));
             TableList.Add(new Table("Tracking", new[] { "ID", "Name", "Actual Start", "Actual Finish", "% Complete", "Actual Duration", "Remaining Duration" }));
             ViewTables["Gantt Chart"] = "Entry";
@@ -50,8 +50,6 @@ namespace Microsoft.Office.Interop.MSProject
         public string Name => string.IsNullOrEmpty(FilePath) ? Title : System.IO.Path.GetFileName(FilePath);
 
         public string FullName => string.IsNullOrEmpty(FilePath) ? Title : FilePath;
-
-        public string Path => string.IsNullOrEmpty(FilePath) ? string.Empty : System.IO.Path.GetDirectoryName(FilePath);
 
         public bool Saved { get; set; } = true;
 
@@ -153,17 +151,6 @@ namespace Microsoft.Office.Interop.MSProject
         {
             int i = TaskList.IndexOf(task);
             return i > 0 ? TaskList[i - 1] : null;
-        }
-
-        internal Task ParentOf(Task task)
-        {
-            if (ReferenceEquals(task, SummaryTask)) return null;
-            int i = TaskList.IndexOf(task);
-            for (int j = i - 1; j >= 0; j--)
-            {
-                if (TaskList[j].outlineLevel < task.outlineLevel) return TaskList[j];
-            }
-            return SummaryTask;
         }
 
         internal List<Task> ChildrenOf(Task task)
@@ -513,19 +500,6 @@ namespace Microsoft.Office.Interop.MSProject
         internal DocumentProperties(Project project)
         {
             _project = project;
-        }
-
-        public int Count => Items.Count;
-
-        public DocumentProperty this[object Index]
-        {
-            get
-            {
-                if (Index is string s)
-                    return Items.FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase))
-                        ?? throw new ArgumentException("No property named " + s + ".");
-                return Items[Convert.ToInt32(Index, CultureInfo.InvariantCulture) - 1];
-            }
         }
 
         /// <summary>Adds a property (Type 4 is text, the only type the add-in writes).</summary>
