@@ -197,7 +197,8 @@ public partial class App : Application
         {
             try
             {
-                await using var server = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
+                // Both ways: the Scheduler's Follow-Me client opens the pipe for reading and writing.
+                await using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await server.WaitForConnectionAsync(token).ConfigureAwait(false);
                 var message = await DiscussInstanceIpc.ReadMessageAsync(server, token).ConfigureAwait(false);

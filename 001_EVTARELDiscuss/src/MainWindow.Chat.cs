@@ -129,7 +129,7 @@ namespace EVTAREL.Discuss
                     SyncVoiceComposerRowUi();
                 }
             };
-            _session.CurrentMemberMuteStateChanged += (_, _) =>
+            _session.ActiveThreadLoadingChanged += (_, _) =>
                 _ = Dispatcher.InvokeAsync(UpdateThreadEmptyAndLoadingUi);
         }
 

@@ -847,22 +847,7 @@ public partial class MainWindow
     private MenuItem CreateMuteMenuItem(string header, bool mute, TimeSpan? duration, string? durationLabel = null)
     {
         var item = new MenuItem { Header = header, Style = TryFindResource("ChatMenuItemStyle") as Style };
-        item.Click += (_, _) =>
-        {
-            var dialog = _session.SelectedDialog;
-            if (dialog == null)
-                return;
-            long? untilMs = mute && duration.HasValue
-                ? DateTimeOffset.UtcNow.Add(duration.Value).ToUnixTimeMilliseconds()
-                : null;
-            _ = RunUiAsync(async () =>
-            {
-                await _session.SetThreadMutedAsync(dialog.ThreadId, mute, untilMs);
-                ShowChatToast(mute
-                    ? (durationLabel != null ? $"Muted for {durationLabel}" : "Muted")
-                    : "Notifications on");
-            }, nameof(CreateMuteMenuItem));
-        };
+        item.Click += (_, _) => _ = RunUiAsync(() => ApplyTimedMuteAsync(_session.SelectedDialog, mute, duration, durationLabel), nameof(CreateMuteMenuItem));
         return item;
     }
 

@@ -442,6 +442,10 @@ public partial class MainWindow : Window
         ThemeManager.RegisterWindow(this);
 
         DataContext = _session;
+        _session.ShouldAutoMarkThreadRead = IsInboxForegroundForReadReceipts;
+        _session.CanMarkOpenedThreadRead = IsMessageStreamScrollActive;
+        _session.ShouldSuppressIncomingNotification = IsForegroundViewingThread;
+        _voicePlayerService.TrackPlaybackStarted += VoiceListenUi_VoiceMessageTransportListened;
         PnlVoicePlayerDock.DataContext = _voicePlayerService;
         LstGlobalSearchResults.ItemsSource = _globalSearchResults;
         LstComposerAutocomplete.ItemsSource = _composerAutocompleteItems;
@@ -465,6 +469,14 @@ public partial class MainWindow : Window
 
         InitializeVoiceUi();
         InitializeWorkflowBridge();
+
+        // The saved layout and focus mode come back at start (the preferences write them).
+        _preferredChatInfoWidth = DiscussAuthService.LoadChatInfoWidth();
+        ApplySidebarWidth(DiscussAuthService.LoadSidebarWidth(), false);
+        _userPinnedCompactRail = DiscussAuthService.LoadCompactSidebarRail();
+        if (_userPinnedCompactRail) ApplyCompactSidebarRailState(true);
+        _notifications.FocusModeUntilUtcMs = DiscussAuthService.LoadFocusModeUntilUtcMs();
+        SyncFocusModeUi();
 
         Activated += MainWindow_Activated;
         Deactivated += MainWindow_Deactivated;
@@ -518,6 +530,7 @@ public partial class MainWindow : Window
         _notifications.Activated += OnNotificationActivated;
 
         StartSuiteAuthWatcher();
+        HandleColdStartAppLock();
     }
 
     /// <summary>

@@ -12,9 +12,6 @@ namespace EVTAREL.Discuss.Data;
 
 public sealed partial class DiscussSession
 {
-    /// <summary>Raised when the signed-in member's mute state in the open project changes.</summary>
-    public event EventHandler? CurrentMemberMuteStateChanged;
-
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _stagedCompressedUploads = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Every row (and grouped media tile) shows whether selection mode is on and whether it is selected.</summary>

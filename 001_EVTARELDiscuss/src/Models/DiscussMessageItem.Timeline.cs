@@ -130,6 +130,7 @@ public partial class DiscussMessageItem
     /// </summary>
     internal static void ApplyTimeline(IList<DiscussMessageItem> messages, int start, bool isDirect, string unreadDividerKey, int unreadDividerCount)
     {
+        ApplyMediaGroups(messages);
         var visible = new List<int>();
         for (int i = 0; i < messages.Count; i++)
             if (messages[i] != null && !messages[i].IsHiddenFromTimeline) visible.Add(i);
@@ -156,6 +157,52 @@ public partial class DiscussMessageItem
             messages[visible[v]].SetTimelineState(isDirect, states[v].Cont, followed, v == 0, v == visible.Count - 1,
                 states[v].DateSep, states[v].DateText, states[v].Unread, states[v].Unread ? unreadDividerCount : 0, v > 0);
         }
+    }
+
+    /// <summary>
+    /// Files sent as one batch carry the batch's quick tag ("album_…" for photos, "docgroup_…" for
+    /// documents; SendFilesBoxState.ResolveItemQuickTag). Consecutive rows with the same tag form one
+    /// group: the first row leads and holds every member (and the caption), the others hide.
+    /// </summary>
+    internal static void ApplyMediaGroups(IList<DiscussMessageItem> messages)
+    {
+        for (int i = 0; i < messages.Count;)
+        {
+            string? tag = messages[i] == null ? null : MediaGroupTagOf(messages[i]);
+            int end = i + 1;
+            while (tag != null && end < messages.Count && messages[end] != null && MediaGroupTagOf(messages[end]) == tag)
+                end++;
+            var members = end - i > 1 ? Enumerable.Range(i, end - i).Select(k => messages[k]).ToList() : new List<DiscussMessageItem>();
+            for (int k = i; k < end; k++)
+                messages[k]?.SetMediaGroupState(members, k == i, tag);
+            i = end;
+        }
+    }
+
+    private static string? MediaGroupTagOf(DiscussMessageItem m)
+    {
+        var tag = (m.QuickTag ?? string.Empty).Trim();
+        return tag.StartsWith("album_", StringComparison.Ordinal) || tag.StartsWith("docgroup_", StringComparison.Ordinal) ? tag : null;
+    }
+
+    private void SetMediaGroupState(List<DiscussMessageItem> members, bool first, string? tag)
+    {
+        bool grouped = members.Count > 1;
+        string caption = grouped ? members.Select(m => (m.Content ?? string.Empty).Trim()).FirstOrDefault(c => c.Length > 0) ?? string.Empty : string.Empty;
+        if (_isGroupedMediaMember == grouped && _isGroupedMediaLeader == (grouped && first)
+            && _groupMediaItems.SequenceEqual(members) && _groupCaptionText == caption)
+            return;
+        (_isGroupedMediaMember, _isGroupedMediaLeader, _isHiddenInMediaGroup) = (grouped, grouped && first, grouped && !first);
+        _isImageAlbumGroup = grouped && tag!.StartsWith("album_", StringComparison.Ordinal);
+        _isDocumentAttachmentGroup = grouped && tag!.StartsWith("docgroup_", StringComparison.Ordinal);
+        (_groupMediaItems, _groupCaptionText, _hasGroupCaption) = (members, caption, caption.Length > 0);
+        foreach (var name in new[]
+        {
+            nameof(IsGroupedMediaLeader), nameof(IsGroupedMediaMember), nameof(IsHiddenInMediaGroup), nameof(IsHiddenFromTimeline),
+            nameof(IsImageAlbumGroup), nameof(IsDocumentAttachmentGroup), nameof(GroupMediaItems), nameof(HasGroupCaption), nameof(EffectiveContent)
+        })
+            OnPropertyChanged(name);
+        NotifyVisualLayoutChanged();
     }
 
     /// <summary>"Today", "Yesterday", "Monday, March 3" this year, else "March 3, 2025".</summary>

@@ -20,7 +20,7 @@ public class InstanceIpcTests
             for (var i = 0; i < 2; i++)
             {
                 string message;
-                await using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                await using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                 {
                     await pipe.WaitForConnectionAsync();
                     message = await DiscussInstanceIpc.ReadMessageAsync(pipe, CancellationToken.None);
