@@ -57,6 +57,19 @@ public partial class App : Application
         CreateTrayIcon();
         StartInstancePipeServer();
         SessionEnding += (_, _) => ExitApplicationCleanly(false);
+        // Errors nothing else caught go to Sentinel: on the UI thread the app carries on with a
+        // short note (MainWindow.ShowSentinelRecoveryToast), elsewhere the process is ending.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            args.Handled = true;
+            if (DiscussSentinelService.Shared.CaptureException(args.Exception, "ui:dispatcher"))
+                _mainWindow?.ShowSentinelRecoveryToast();
+        };
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+        {
+            if (args.ExceptionObject is Exception ex)
+                DiscussSentinelService.Shared.CaptureException(ex, "app:unhandled", isFatal: true, isCrash: true);
+        };
 
         // A toast activation starts the process only to receive the activation; the window is
         // shown by the action if it needs to be.

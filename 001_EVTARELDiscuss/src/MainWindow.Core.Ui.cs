@@ -839,8 +839,10 @@ public partial class MainWindow
     {
         if (IsWeeklyProgressDrawerOpen)
             CloseWeeklyProgressDrawer();
+        else if (ResolveGeneralDialogForActiveSelection() is { } general)
+            OpenWeeklyProgressDrawer(general);
         else
-            OpenWeeklyProgressDrawer(ResolveGeneralDialogForActiveSelection() ?? _session.SelectedDialog);
+            OpenWeeklyProgressDrawerEmptyPrompt();
     }
 
     /// <summary>One entry of the chat mute menu: mute for a duration (null = until unmuted) or unmute.</summary>
