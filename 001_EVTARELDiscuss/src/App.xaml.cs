@@ -57,6 +57,19 @@ public partial class App : Application
         CreateTrayIcon();
         StartInstancePipeServer();
         SessionEnding += (_, _) => ExitApplicationCleanly(false);
+        // Errors nothing else caught go to Sentinel: on the UI thread the app carries on with a
+        // short note (MainWindow.ShowSentinelRecoveryToast), elsewhere the process is ending.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            args.Handled = true;
+            if (DiscussSentinelService.Shared.CaptureException(args.Exception, "ui:dispatcher"))
+                _mainWindow?.ShowSentinelRecoveryToast();
+        };
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+        {
+            if (args.ExceptionObject is Exception ex)
+                DiscussSentinelService.Shared.CaptureException(ex, "app:unhandled", isFatal: true, isCrash: true);
+        };
 
         // A toast activation starts the process only to receive the activation; the window is
         // shown by the action if it needs to be.
@@ -197,7 +210,8 @@ public partial class App : Application
         {
             try
             {
-                await using var server = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
+                // Both ways: the Scheduler's Follow-Me client opens the pipe for reading and writing.
+                await using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await server.WaitForConnectionAsync(token).ConfigureAwait(false);
                 var message = await DiscussInstanceIpc.ReadMessageAsync(server, token).ConfigureAwait(false);

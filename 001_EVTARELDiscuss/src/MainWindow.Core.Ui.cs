@@ -839,30 +839,17 @@ public partial class MainWindow
     {
         if (IsWeeklyProgressDrawerOpen)
             CloseWeeklyProgressDrawer();
+        else if (ResolveGeneralDialogForActiveSelection() is { } general)
+            OpenWeeklyProgressDrawer(general);
         else
-            OpenWeeklyProgressDrawer(ResolveGeneralDialogForActiveSelection() ?? _session.SelectedDialog);
+            OpenWeeklyProgressDrawerEmptyPrompt();
     }
 
     /// <summary>One entry of the chat mute menu: mute for a duration (null = until unmuted) or unmute.</summary>
     private MenuItem CreateMuteMenuItem(string header, bool mute, TimeSpan? duration, string? durationLabel = null)
     {
         var item = new MenuItem { Header = header, Style = TryFindResource("ChatMenuItemStyle") as Style };
-        item.Click += (_, _) =>
-        {
-            var dialog = _session.SelectedDialog;
-            if (dialog == null)
-                return;
-            long? untilMs = mute && duration.HasValue
-                ? DateTimeOffset.UtcNow.Add(duration.Value).ToUnixTimeMilliseconds()
-                : null;
-            _ = RunUiAsync(async () =>
-            {
-                await _session.SetThreadMutedAsync(dialog.ThreadId, mute, untilMs);
-                ShowChatToast(mute
-                    ? (durationLabel != null ? $"Muted for {durationLabel}" : "Muted")
-                    : "Notifications on");
-            }, nameof(CreateMuteMenuItem));
-        };
+        item.Click += (_, _) => _ = RunUiAsync(() => ApplyTimedMuteAsync(_session.SelectedDialog, mute, duration, durationLabel), nameof(CreateMuteMenuItem));
         return item;
     }
 
