@@ -190,33 +190,16 @@ public partial class MainWindow
     /// Loads the older page and keeps the message that was at the top of the viewport where it
     /// was, so the list does not jump when rows are inserted above it.
     /// </summary>
-    private async Task LoadOlderPageWithAnchorAsync()
-    {
-        if (_isLoadingOlderMessages || !_hasMoreOlderMessages)
-            return;
-        var sv = EnsureMessagesScrollViewer();
-        var anchor = sv != null ? FindTopVisibleMessage(sv, out _) : null;
-        var anchorTop = 0d;
-        if (sv != null && anchor != null && LstMessages.ItemContainerGenerator.ContainerFromItem(anchor) is FrameworkElement before)
-            anchorTop = before.TranslatePoint(new Point(0, 0), sv).Y;
-
-        _isLoadingOlderMessages = true;
-        try
-        {
-            await _session.LoadOlderMessagesAsync();
-        }
-        finally
-        {
-            _isLoadingOlderMessages = false;
-        }
-
-        RestoreScrollAnchor(anchor, anchorTop);
-    }
+    private Task LoadOlderPageWithAnchorAsync()
+        => LoadPageWithAnchorAsync(_hasMoreOlderMessages, () => _session.LoadOlderMessagesAsync());
 
     /// <summary>Pages newer history into a detached slice, keeping the top visible message in place.</summary>
-    private async Task LoadNewerPageWithAnchorAsync()
+    private Task LoadNewerPageWithAnchorAsync()
+        => LoadPageWithAnchorAsync(_session.HasMoreNewerForSelectedThread, () => _session.LoadNewerMessagesAsync());
+
+    private async Task LoadPageWithAnchorAsync(bool hasMore, Func<Task> loadPage)
     {
-        if (_isLoadingOlderMessages || !_session.HasMoreNewerForSelectedThread)
+        if (_isLoadingOlderMessages || !hasMore)
             return;
         var sv = EnsureMessagesScrollViewer();
         var anchor = sv != null ? FindTopVisibleMessage(sv, out _) : null;
@@ -227,7 +210,7 @@ public partial class MainWindow
         _isLoadingOlderMessages = true;
         try
         {
-            await _session.LoadNewerMessagesAsync();
+            await loadPage();
         }
         finally
         {
