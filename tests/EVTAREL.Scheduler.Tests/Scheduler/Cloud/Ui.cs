@@ -1,0 +1,85 @@
+using System;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Threading.Tasks;
+using EVTAREL.Scheduler.UI;
+using Microsoft.Office.Interop.MSProject;
+using Task = System.Threading.Tasks.Task;
+using Exception = System.Exception;
+using ProjectApp = Microsoft.Office.Interop.MSProject.Application;
+
+namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
+{
+    /// <summary>Reaches a dialog's own handlers and controls, as a click on them would.</summary>
+    internal static class Ui
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        private static readonly Lazy<SynchronizationContext> UiThread = new Lazy<SynchronizationContext>(() =>
+        {
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return context;
+        });
+
+        /// <summary>
+        /// Runs a test body on one UI thread with a message loop, as the host's thread is: the dialogs' awaits come
+        /// back to the thread that made their controls.
+        /// </summary>
+        public static void Pump(Func<Task> body, int timeoutSeconds = 180)
+        {
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            UiThread.Value.Post(async _ =>
+            {
+                try { await body(); }
+                catch (Exception ex) { error = ex; }
+                finally { done.Set(); }
+            }, null);
+            if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("The UI test body did not finish.");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        public static async Task Run(object target, string method, params object[] args)
+        {
+            var result = target.GetType().GetMethod(method, Any).Invoke(target, args);
+            if (result is Task task) await task;
+        }
+
+        /// <summary>Lets the message loop run until the condition holds (a dialog loading what it shows).</summary>
+        public static async Task Until(Func<bool> condition, int timeoutSeconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("The dialog did not reach the expected state.");
+                await Task.Delay(100);
+            }
+        }
+
+        public static T Get<T>(object target, string field) => (T)target.GetType().GetField(field, Any).GetValue(target);
+
+        public static void Set(object target, string field, object value) => target.GetType().GetField(field, Any).SetValue(target, value);
+
+        /// <summary>The add-in object over the project's host application, as the host hands it in (no startup).</summary>
+        public static ThisAddIn AddIn(Project project)
+        {
+            if (Globals.ThisAddIn == null) return new ThisAddIn(new Microsoft.Office.Tools.HostFactory(), (ProjectApp)project.Application);
+            Globals.ThisAddIn.Application = (ProjectApp)project.Application;
+            return Globals.ThisAddIn;
+        }
+    }
+}
