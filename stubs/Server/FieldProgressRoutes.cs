@@ -115,7 +115,8 @@ public static class FieldProgressRoutes
             Acknowledge(http, folder, await Http.Body(http)));
 
         // Sent back for revision: the reports leave the pending list with the reviewer's reason.
-        api.MapPost("/api/cloud-sync/field-progress/reject", async (HttpContext http) =>
+        // CloudSyncApiClient.7 posts the rejection to {server}/field-progress/reject.
+        async Task<IResult> Reject(HttpContext http)
         {
             var body = await Http.Body(http);
             var ids = Http.Ints(body, "submission_ids");
@@ -134,7 +135,9 @@ public static class FieldProgressRoutes
                 store.Save();
                 return Http.Ok(new { success = true, rejected_count = found.Count });
             }
-        });
+        }
+        api.MapPost("/api/cloud-sync/field-progress/reject", (Delegate)Reject);
+        api.MapPost("/field-progress/reject", (Delegate)Reject);
 
         // Discuss: a field-progress report for one task. Percents come whole (new_percent) or as
         // fractions (progress), the way Discuss's submission list reads them back.

@@ -19,7 +19,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         public PublishAndHistoryTests(CloudServer server) { _server = server; }
 
         /// <summary>Publishes the open project through the publish dialog into a new cloud folder.</summary>
-        private static async Task<PublishCloudDialog> Publish(Project project, string folder, string notes)
+        internal static async Task<PublishCloudDialog> Publish(Project project, string folder, string notes)
         {
             Ui.AddIn(project);
             var dialog = new PublishCloudDialog(project);

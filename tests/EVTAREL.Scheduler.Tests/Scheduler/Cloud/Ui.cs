@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -69,6 +70,25 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 await Task.Delay(100);
             }
         }
+
+        /// <summary>Answers the next modal window the code opens (a confirmation or a prompt), typing the text first if given.</summary>
+        public static void Answer(DialogResult result, string text = null)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var modal = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                if (modal == null) return;
+                timer.Stop();
+                timer.Dispose();
+                if (text != null) Find<TextBox>(modal).Text = text;
+                modal.DialogResult = result;
+            };
+            timer.Start();
+        }
+
+        private static T Find<T>(Control parent) where T : Control =>
+            parent.Controls.OfType<T>().FirstOrDefault() ?? parent.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(c => c != null);
 
         public static T Get<T>(object target, string field) => (T)target.GetType().GetField(field, Any).GetValue(target);
 
