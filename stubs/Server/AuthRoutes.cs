@@ -103,7 +103,9 @@ public static class AuthRoutes
                 var session = store.Sessions.FirstOrDefault(s => !string.IsNullOrEmpty(refresh) && s.RefreshToken == refresh);
                 if (session == null)
                     return Http.Ok(new { error = new { ErrorCode = "SESSION_EXPIRED", message = "Sign in again." } }, 401);
-                Issue(session);
+                // A new refresh token; the access token stays valid until sign-out, so requests already sent with it
+                // (the Scheduler and Discuss share the session) are not refused while the refresh is under way.
+                session.RefreshToken = NewToken(session.Username, "refresh", TimeSpan.FromDays(30));
                 store.Save();
                 return Http.Ok(SignedIn(session, store.UserNamed(session.Username)));
             }

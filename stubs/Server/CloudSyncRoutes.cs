@@ -223,11 +223,17 @@ public static class CloudSyncRoutes
             Download(Http.Query(http, "folder"), Http.Query(http, "rev_id")));
         api.MapGet("/api/sync/projects/{folder}/pull-revision/{rev}/file", (string folder, string rev) => Download(folder, rev));
 
-        api.MapGet("/api/cloud-sync/check-status/{folder}", (string folder) =>
+        api.MapGet("/api/cloud-sync/check-status/{folder}", (HttpContext http, string folder) =>
         {
             lock (store.Gate)
             {
                 var p = store.ProjectByFolder(folder);
+                string local = Http.Query(http, "local_filename");
+                if (p != null && local != null && !p.LocalFiles.Contains(local, StringComparer.OrdinalIgnoreCase))
+                {
+                    p.LocalFiles.Add(local);
+                    store.Save();
+                }
                 int pending = store.Submissions.Count(s => string.Equals(s.Folder, folder, StringComparison.OrdinalIgnoreCase) && s.Status == "pending");
                 bool published = p?.ActiveSchedule != null;
                 string state = !published ? "not_published" : pending > 0 ? "pending_updates" : "synced";

@@ -4,7 +4,8 @@
  * /static/pdf-viewer/index.html?drawing_id= and /schedule; the other routes here are the ones the
  * missing DrawingApiClient is written against. Drawings are kept per cloud folder and task WBS,
  * within a storage quota per project. The title-block scan is an AI stand-in that reads nothing.
- * The browser pages need no token: a browser carries none.
+ * The browser pages need no token: a browser carries none. A schedule is named by its local file
+ * name (file=), which the server learns from the Scheduler's check-status calls.
  */
 using System.Net;
 
@@ -62,7 +63,7 @@ public static class DrawingRoutes
         Project ProjectOf(HttpContext http)
         {
             if (int.TryParse(Http.Query(http, "project_id"), out int id)) return store.Projects.FirstOrDefault(p => p.Id == id);
-            string file = Http.Query(http, "project_file");
+            string file = Http.Query(http, "file", "project_file");
             return file == null ? null : store.ProjectByFolder(store.ResolveProjectFile(file).Folder);
         }
 
@@ -71,18 +72,17 @@ public static class DrawingRoutes
             lock (store.Gate) return Http.Ok(new { projectId = ProjectOf(http)?.Id });
         });
 
-        api.MapGet("/api/drawings/quota", (HttpContext http) =>
+        IResult Quota(Project p)
         {
             lock (store.Gate)
-            {
-                var p = ProjectOf(http);
                 return p == null ? Http.Error(404, "No cloud project for this schedule.") : Http.Ok(QuotaJson(store, p));
-            }
-        });
+        }
+        api.MapGet("/api/drawings/quota", (HttpContext http) => Quota(ProjectOf(http)));
+        api.MapGet("/api/drawings/quota/{id:int}", (int id) => Quota(store.Projects.FirstOrDefault(p => p.Id == id)));
 
-        api.MapGet("/api/drawings", (HttpContext http) =>
+        IResult List(HttpContext http)
         {
-            string wbs = Http.Query(http, "task_wbs");
+            string wbs = Http.Query(http, "wbs", "task_wbs");
             lock (store.Gate)
             {
                 var p = ProjectOf(http);
@@ -90,10 +90,12 @@ public static class DrawingRoutes
                 return Http.Ok(store.Drawings.Where(d => d.ProjectId == p.Id && (wbs == null || d.TaskWbs == wbs))
                     .OrderBy(d => d.Id).Select(d => DrawingJson(store, d)).ToList());
             }
-        });
+        }
+        api.MapGet("/api/drawings", (Delegate)List);
+        api.MapGet("/api/drawings/task", (Delegate)List);
 
         // Drawing counts by task WBS.
-        api.MapGet("/api/drawings/attachment-summary", (HttpContext http) =>
+        IResult Summary(HttpContext http)
         {
             lock (store.Gate)
             {
@@ -102,7 +104,9 @@ public static class DrawingRoutes
                 return Http.Ok(store.Drawings.Where(d => d.ProjectId == p.Id && !string.IsNullOrEmpty(d.TaskWbs))
                     .GroupBy(d => d.TaskWbs).ToDictionary(g => g.Key, g => g.Count()));
             }
-        });
+        }
+        api.MapGet("/api/drawings/attachment-summary", (Delegate)Summary);
+        api.MapGet("/api/drawings/summary", (Delegate)Summary);
 
         api.MapPost("/api/drawings/upload", async (HttpContext http) =>
         {

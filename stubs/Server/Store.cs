@@ -40,6 +40,8 @@ public sealed class Project
     public long FileSizeBytes { get; set; }
     public string LastPublishedAt { get; set; }
     public string LastPublishedBy { get; set; }
+    /// <summary>Local file names the Scheduler reported for this folder (check-status), by which the drawing routes find it.</summary>
+    public List<string> LocalFiles { get; set; } = new();
 }
 
 public sealed class Revision
@@ -238,7 +240,8 @@ public sealed class Store
         int slash = value.IndexOf('/');
         if (slash > 0) return (value.Substring(0, slash), value.Substring(slash + 1));
         if (ProjectByFolder(value) != null) return (value, null);
-        var byFile = Projects.FirstOrDefault(p => string.Equals(p.ActiveSchedule, value, StringComparison.OrdinalIgnoreCase));
+        var byFile = Projects.FirstOrDefault(p => string.Equals(p.ActiveSchedule, value, StringComparison.OrdinalIgnoreCase))
+            ?? Projects.FirstOrDefault(p => p.LocalFiles.Contains(value, StringComparer.OrdinalIgnoreCase));
         return byFile != null ? (byFile.Folder, value) : (value, null);
     }
 

@@ -22,6 +22,8 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         private readonly IDisposable _vault;
 
         public string Url { get; }
+        /// <summary>The server's stored state (state.json), for what no route reads back.</summary>
+        public string StoredState => File.ReadAllText(Path.Combine(_dataDir, "state.json"));
         public string VaultDir { get; }
         public SuiteAuthResult Login { get; }
 
