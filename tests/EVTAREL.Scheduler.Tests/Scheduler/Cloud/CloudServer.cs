@@ -88,6 +88,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         }
     }
 
-    [CollectionDefinition("Cloud")]
+    // Not beside other tests: the dialogs read the add-in object (Globals), which other tests set too.
+    [CollectionDefinition("Cloud", DisableParallelization = true)]
     public sealed class CloudCollection : ICollectionFixture<CloudServer> { }
 }
