@@ -108,7 +108,7 @@ namespace EVTAREL.Scheduler
             var service = new LookaheadService();
             var result = service.CalculateLookahead(snapshot, status, status.AddDays(14));
             int written = service.ApplyLookaheadToProject(project, result);
-            using (var dialog = new SaveFileDialog { Filter = "Excel Workbook (*.xlsx)|*.xlsx", FileName = SanitizeFileName(snapshot.Name) + " Look-ahead.xlsx" })
+            using (var dialog = new SaveFileDialog { Filter = "Excel Workbook (*.xlsx)|*.xlsx", FileName = LookaheadService.BuildDefaultExportFileName(snapshot.Name, status) })
             {
                 if (dialog.ShowDialog(WindowWrapper.GetProjectWindow()) == DialogResult.OK)
                     service.ExportToExcel(result, snapshot, dialog.FileName);
@@ -116,7 +116,7 @@ namespace EVTAREL.Scheduler
             EvtarelCornerToast.ShowSuccess("Look-ahead", written + " tasks updated to " + status.AddDays(14).ToString("dd MMM yyyy"), WindowWrapper.GetProjectWindow(), 3000);
         }
 
-        /// <summary>The daily workbook of the selected leaf task.</summary>
+        /// <summary>The daily workbook of the selected task (a summary gets one row block per sub-task).</summary>
         private void ExportLeafTaskWorkbook()
         {
             var app = Globals.ThisAddIn?.Application;
@@ -125,10 +125,10 @@ namespace EVTAREL.Scheduler
             MSProject.Task selected = null;
             try { selected = app.ActiveSelection?.Tasks?[1]; } catch { }
             var snapshot = new ProjectDataService().ExtractSnapshot(project);
-            var task = selected == null ? null : snapshot.Tasks.FirstOrDefault(t => t.Id == selected.ID && !t.IsSummary);
+            var task = selected == null ? null : snapshot.Tasks.FirstOrDefault(t => t.Id == selected.ID);
             if (task == null)
             {
-                EvtarelLuxuryDialog.Show(WindowWrapper.GetProjectWindow(), "Select one task that is not a summary task.", "Task Workbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                EvtarelLuxuryDialog.Show(WindowWrapper.GetProjectWindow(), "Select the task to export first.", "Task Workbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             using (var dialog = new SaveFileDialog { Filter = "Excel Workbook (*.xlsx)|*.xlsx", FileName = SanitizeFileName(task.Name) + ".xlsx" })

@@ -447,7 +447,7 @@ namespace EVTAREL.Scheduler.Services
                 }
 
                 // ======== ADD FLAG3 FIELD ========
-                // Flag3 (Flag3) for app status markers
+                // Flag3 (Auto Planned) for app status markers
                 try
                 {
                     // Like the BOQ step, this counts as one applied entry whenever the call
@@ -615,7 +615,7 @@ namespace EVTAREL.Scheduler.Services
 
         /// <summary>
         /// Configures Flag3 Flag:
-        /// - Flag3 → "Auto Planned" (Flag); an alias equal to the field's own name reads as unset in AreMissingFormulas
+        /// - Flag3 → "Auto Planned" (Flag)
         /// </summary>
         public static void EnsureFlag3Configured(Application app, bool setDefaultOnTasks = false)
         {

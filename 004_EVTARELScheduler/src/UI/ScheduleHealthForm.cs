@@ -1635,6 +1635,15 @@ namespace EVTAREL.Scheduler.UI
         /// JumpToSelectedTask. Auto-Fix Selected follows IsSafeToAutoFix for the selected issue,
         /// which may be null.
         /// </summary>
+        private void UpdateJumpButtonState()
+        {
+            var selected = CanUseReport ? GetSelectedIssue() : null;
+            if (jumpButton != null)
+                jumpButton.Enabled = selected != null && selected.TaskId > 0;
+            if (autoFixSelectedButton != null)
+                autoFixSelectedButton.Enabled = IsSafeToAutoFix(selected);
+        }
+
         /// <summary>
         /// The auto-fixer's action keys and patterns are hidden strings; until they can be read no
         /// issue counts as safe to fix, and the audit itself still works.
@@ -1653,15 +1662,6 @@ namespace EVTAREL.Scheduler.UI
             {
                 return false;
             }
-        }
-
-        private void UpdateJumpButtonState()
-        {
-            var selected = CanUseReport ? GetSelectedIssue() : null;
-            if (jumpButton != null)
-                jumpButton.Enabled = selected != null && selected.TaskId > 0;
-            if (autoFixSelectedButton != null)
-                autoFixSelectedButton.Enabled = IsSafeToAutoFix(selected);
         }
 
         /// <summary>
