@@ -34,14 +34,14 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             if (dir == null) throw new InvalidOperationException("stubs/Server/start.sh not found above " + AppDomain.CurrentDomain.BaseDirectory);
             _script = Path.Combine(dir, "stubs", "Server", "start.sh");
 
-            // One folder for the certificate, trusted once; the stored data is cleared before every start.
-            _dataDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "server");
-            if (Directory.Exists(_dataDir))
-                foreach (string entry in Directory.GetFileSystemEntries(_dataDir))
-                    if (!entry.EndsWith(".pem", StringComparison.Ordinal))
-                    {
-                        if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
-                    }
+            // A data folder per test process (two runs at once, e.g. both developers of this worktree, must not share
+            // the stored state or the pid file); the certificate is made and trusted once and copied into it.
+            string certDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "server");
+            _dataDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "server-" + Process.GetCurrentProcess().Id);
+            if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, true);
+            Directory.CreateDirectory(_dataDir);
+            foreach (string pem in new[] { "cert.pem", "key.pem" })
+                if (File.Exists(Path.Combine(certDir, pem))) File.Copy(Path.Combine(certDir, pem), Path.Combine(_dataDir, pem));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -50,6 +50,11 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             string output = RunScript(port.ToString());
             Url = "https://127.0.0.1:" + port;
             Assert.Contains(Url, output);
+            if (!File.Exists(Path.Combine(certDir, "cert.pem")))
+            {
+                Directory.CreateDirectory(certDir);
+                foreach (string pem in new[] { "key.pem", "cert.pem" }) File.Copy(Path.Combine(_dataDir, pem), Path.Combine(certDir, pem), true);
+            }
 
             VaultDir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "vault-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(VaultDir);
@@ -85,6 +90,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         {
             _vault.Dispose();
             RunScript("stop");
+            try { Directory.Delete(_dataDir, true); } catch (IOException) { }
         }
     }
 

@@ -70,7 +70,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Ui.AddIn(project);
             var dialog = new PullFieldProgressDialog(project);
             dialog.Show();
-            await Ui.Until(() => Ui.Get<List<PullFieldProgressDialog.MergedTaskRow>>(dialog, "_allRows").Count > 0);
+            await Ui.Until(() => Ui.Get<List<PullFieldProgressDialog.MergedTaskRow>>(dialog, "_allRows").Count > 0 && !Ui.Get<bool>(dialog, "_isLoadingCloud"));
             return dialog;
         }
 
