@@ -65,7 +65,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             return Tuple.Create(project, folder);
         }
 
-        private static async System.Threading.Tasks.Task<PullFieldProgressDialog> OpenPull(Project project)
+        internal static async System.Threading.Tasks.Task<PullFieldProgressDialog> OpenPull(Project project)
         {
             Ui.AddIn(project);
             var dialog = new PullFieldProgressDialog(project);

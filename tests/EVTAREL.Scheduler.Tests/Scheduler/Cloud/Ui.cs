@@ -72,23 +72,58 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         }
 
         /// <summary>Answers the next modal window the code opens (a confirmation or a prompt), typing the text first if given.</summary>
-        public static void Answer(DialogResult result, string text = null)
+        public static void Answer(DialogResult result, string text = null) => WhenModal(modal =>
+        {
+            if (text != null) Find<TextBox>(modal).Text = text;
+            modal.DialogResult = result;
+            return true;
+        });
+
+        /// <summary>
+        /// Picks a file in the next file dialog (Mono's own dialog form: its file name box and Open/Save button), then
+        /// sets up the answer to the window that follows, if given.
+        /// </summary>
+        public static void AnswerFile(string path, Action next = null) => WhenModal(modal =>
+        {
+            All<ComboBox>(modal).First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            All<Button>(modal).First(b => b.Text.Contains("Open") || b.Text.Contains("Save")).PerformClick();
+            next?.Invoke();
+            return true;
+        });
+
+        private static readonly System.Collections.Generic.HashSet<Form> Handled = new System.Collections.Generic.HashSet<Form>();
+
+        /// <summary>
+        /// Hands the next modal window the code opens (the topmost one not handed on before) to the action, again on
+        /// every tick until the action says it is done with it; the action may open a modal window of its own.
+        /// </summary>
+        public static void WhenModal(Func<Form, bool> action)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                var modal = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                var modal = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !Handled.Contains(f));
                 if (modal == null) return;
                 timer.Stop();
+                if (!action(modal))
+                {
+                    timer.Start();
+                    return;
+                }
+                Handled.Add(modal);
                 timer.Dispose();
-                if (text != null) Find<TextBox>(modal).Text = text;
-                modal.DialogResult = result;
             };
             timer.Start();
         }
 
+        public static System.Collections.Generic.IEnumerable<T> All<T>(Control parent) where T : Control =>
+            parent.Controls.OfType<T>().Concat(parent.Controls.Cast<Control>().SelectMany(All<T>));
+
         private static T Find<T>(Control parent) where T : Control =>
             parent.Controls.OfType<T>().FirstOrDefault() ?? parent.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(c => c != null);
+
+        /// <summary>A click on a control that is no button (a tile, a row), as the mouse gives it.</summary>
+        public static void Click(Control control) => typeof(Control).GetMethod("OnClick", Any).Invoke(control, new object[] { EventArgs.Empty });
 
         public static T Get<T>(object target, string field) => (T)target.GetType().GetField(field, Any).GetValue(target);
 
