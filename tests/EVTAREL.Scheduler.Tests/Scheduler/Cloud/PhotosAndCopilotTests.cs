@@ -83,5 +83,47 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(new Size(64, 48), shown);
             using (var image = Image.FromFile(saved)) Assert.Equal(new Size(64, 48), image.Size);
         });
+
+        /// <summary>
+        /// SCH-27: the copilot sends the prompt with the schedule and shows the server's answer, the chat history comes
+        /// back from the server and undo reports that there is nothing to undo; an action plan, as the copilot client
+        /// reads it from an answer, is previewed, approved and applied to the project.
+        /// </summary>
+        [Fact]
+        public void Copilot_ChatsKeepsHistory_AndAppliesAnApprovedPlanToTheProject() => Ui.Pump(async () =>
+        {
+            string folder = "Copilot-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var project = TestProjects.TwoPackages();
+            (await PublishAndHistoryTests.Publish(project, folder, "issue")).Dispose();
+            string wbs = project.Tasks[6].WBS;
+            using (var pane = new EVTARELTaskPaneControl())
+            {
+                pane.CreateControl();
+                pane.UpdateDiscussionCard(folder + "/" + project.Name, "6", "Lay pipes", wbs);
+                var answer = await Ui.Call<AiChatbotExecuteResponseDto>(pane, "SendCopilotPromptAsync", "Which tasks are behind?");
+                Assert.True(answer.Success);
+                Assert.Contains("read 7 tasks", answer.Summary);
+
+                await Ui.Run(pane, "LoadCopilotHistoryAsync", true);
+                var messages = Ui.Get<List<AiChatHistoryItemDto>>(pane, "_copilotMessages");
+                Assert.Equal(new[] { "user", "model" }, messages.Select(m => m.Role));
+                Assert.Equal("Which tasks are behind?", messages[0].Text);
+                await Ui.Run(pane, "ExecuteCopilotUndoRedoAsync", true);
+                Assert.StartsWith("ℹ Nothing to undo", messages.Last().Text);
+
+                var plan = AiCopilotApiClient.ParseExecuteResponse("{\"success\":true,\"data\":{\"summary\":\"Rename and extend the pipe laying\",\"actions\":["
+                    + "{\"action\":\"update_task\",\"data\":{\"id\":6,\"wbs\":\"" + wbs + "\",\"name\":\"Lay water pipes\",\"duration\":12}}]}}");
+                await Ui.Run(pane, "UpdatePendingAiActions", plan.Actions, plan.Summary);
+                Ui.WhenModal(preview =>
+                {
+                    preview.GetType().GetMethod("BtnApply_Click", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(preview, new object[] { null, EventArgs.Empty });
+                    return true;
+                });
+                await Ui.Run(pane, "OpenPendingActionsPreviewAndApply", new object[] { null });
+                Assert.StartsWith("✓ Applied 1 change(s)", messages.Last().Text);
+            }
+            Assert.Equal("Lay water pipes", (string)project.Tasks[6].Name);
+            Assert.Equal(12 * 480, Convert.ToInt32(project.Tasks[6].Duration));
+        });
     }
 }

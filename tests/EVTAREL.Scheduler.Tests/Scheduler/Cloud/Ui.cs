@@ -60,6 +60,9 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             if (result is Task task) await task;
         }
 
+        public static async Task<T> Call<T>(object target, string method, params object[] args) =>
+            await (Task<T>)target.GetType().GetMethod(method, Any).Invoke(target, args);
+
         /// <summary>Lets the message loop run until the condition holds (a dialog loading what it shows).</summary>
         public static async Task Until(Func<bool> condition, int timeoutSeconds = 30)
         {
