@@ -258,15 +258,29 @@ namespace EVTAREL.Scheduler.UI
 
         // ── Discussion card ────────────────────────────────────────────────
 
-        /// <summary>Brings EVTAREL Discuss to the front, or starts it when it is not running.</summary>
-        private void LaunchOrFocusDiscussApp()
+        /// <summary>Brings EVTAREL Discuss to the front on the selected task, or starts it there when it is not running.</summary>
+        private void LaunchOrFocusDiscussApp() => OpenDiscussOnActiveTask(null);
+
+        /// <summary>Opens EVTAREL Discuss on the selected task with a site progress request ready to send.</summary>
+        private void SendAskSiteUpdatePrompt()
         {
-            bool running = Process.GetProcessesByName("EVTAREL.Discuss").Length > 0;
-            if (running)
+            if (string.IsNullOrWhiteSpace(_activeDiscussionTaskId)) return;
+            OpenDiscussOnActiveTask(("Please send a progress update for " + (_activeDiscussionTaskWbs ?? string.Empty) + " " + (_activeDiscussionTaskName ?? string.Empty)).Trim() + ".");
+        }
+
+        /// <summary>
+        /// Hands the selected task (and a draft) to a running Discuss over its pipe, as a second Discuss start does;
+        /// when none answers, starts Discuss with the same target on its command line.
+        /// </summary>
+        private void OpenDiscussOnActiveTask(string draft)
+        {
+            bool hasTask = !string.IsNullOrWhiteSpace(_activeDiscussionTaskId);
+            string message = hasTask
+                ? BuildDiscussOpenTaskMessage(_activeDiscussionProjectFile, _activeDiscussionTaskId, _activeDiscussionTaskName, _activeDiscussionTaskWbs, true, draft)
+                : "ACTIVATE";
+            if (SendToDiscuss(message))
             {
-                if (!string.IsNullOrWhiteSpace(_activeDiscussionTaskId))
-                    DispatchTaskSelectionToRunningDiscuss(_activeDiscussionProjectFile, _activeDiscussionTaskId, _activeDiscussionTaskName, _activeDiscussionTaskWbs);
-                lblDiscussionLaunchHint.Text = "EVTAREL Discuss is open.";
+                lblDiscussionLaunchHint.Text = draft == null ? "EVTAREL Discuss is open." : "Site update request ready in EVTAREL Discuss.";
                 return;
             }
             string exe = FindSuiteExecutable("EVTAREL.Discuss.exe");
@@ -275,36 +289,20 @@ namespace EVTAREL.Scheduler.UI
                 lblDiscussionLaunchHint.Text = "EVTAREL Discuss is not installed on this computer.";
                 return;
             }
-            string args = string.IsNullOrWhiteSpace(_activeDiscussionTaskId)
+            string args = !hasTask
                 ? string.Empty
                 : "\"--project=" + Clean(Path.GetFileName(_activeDiscussionProjectFile ?? string.Empty)) + "\" \"--task-id=" + Clean(_activeDiscussionTaskId)
-                  + "\" \"--wbs=" + Clean(_activeDiscussionTaskWbs) + "\" \"--task-name=" + Clean(_activeDiscussionTaskName).Replace("\"", "'") + "\"";
+                  + "\" \"--wbs=" + Clean(_activeDiscussionTaskWbs) + "\" \"--task-name=" + Clean(_activeDiscussionTaskName).Replace("\"", "'") + "\""
+                  + (draft == null ? string.Empty : " \"--draft=" + Clean(draft).Replace("\"", "'") + "\"");
             UnelevatedShellLauncher.LaunchProcessOrFallback(exe, args, Path.GetDirectoryName(exe));
             lblDiscussionLaunchHint.Text = "Starting EVTAREL Discuss…";
-        }
-
-        /// <summary>Posts a request for a site update into the selected task's discussion.</summary>
-        private async void SendAskSiteUpdatePrompt()
-        {
-            if (string.IsNullOrWhiteSpace(_activeDiscussionTaskId)) return;
-            string folder = _currentSelectedProjectFolder;
-            if (string.IsNullOrWhiteSpace(folder))
-            {
-                lblDiscussionLaunchHint.Text = "Link the schedule to a cloud workspace first.";
-                return;
-            }
-            string text = "Please send a progress update for " + (_activeDiscussionTaskWbs ?? string.Empty) + " " + (_activeDiscussionTaskName ?? string.Empty) + ".";
-            var sent = await CloudSyncApiClient.SendTaskDiscussionMessageAsync(folder, _activeDiscussionTaskId, text.Trim(), _activeDiscussionTaskName, _activeDiscussionTaskWbs);
-            if (IsDisposed) return;
-            if (sent != null) EvtarelCornerToast.ShowSuccess("Update requested", text, this, 2600);
-            else EvtarelCornerToast.ShowWarning("Not sent", "The discussion message could not be posted.", this, 3000);
         }
 
         /// <summary>Turns following the Project selection into Discuss on or off.</summary>
         private void ToggleOutboundSyncFollow()
         {
             IsFollowSelectionOutboundEnabled = !IsFollowSelectionOutboundEnabled;
-            btnToggleSyncFollow.Text = IsFollowSelectionOutboundEnabled ? "🔗 Following" : "🔗 Follow";
+            btnToggleSyncFollow.Text = IsFollowSelectionOutboundEnabled ? "🔗 Sync: ON" : "🔗 Sync: OFF";
             btnToggleSyncFollow.Invalidate();
         }
 
@@ -332,31 +330,43 @@ namespace EVTAREL.Scheduler.UI
             lblDiscussionUnreadBadge.Visible = count > 0;
         }
 
-        /// <summary>Tells a running Discuss which task is selected (FOCUS_TASK over its pipe), when following is on.</summary>
+        /// <summary>Tells a running Discuss which task is selected (OPEN_TASK in the background over its pipe), when following is on.</summary>
         private void DispatchTaskSelectionToRunningDiscuss(string projectFile, string taskId, string taskName, string taskWbs)
         {
             if (!IsFollowSelectionOutboundEnabled || string.IsNullOrWhiteSpace(taskId)) return;
-            if (Process.GetProcessesByName("EVTAREL.Discuss").Length == 0) return;
-            // Discuss's OPEN_TASK: file|id|wbs|name (Base64 UTF-8)|account|thread|activate (0 = follow in the background)|draft|uri.
-            string line = "OPEN_TASK|" + Clean(Path.GetFileName(projectFile ?? string.Empty)) + "|" + Clean(taskId) + "|" + Clean(taskWbs) + "|"
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(taskName ?? string.Empty)) + "|||0||0";
-            Task.Run(() =>
-            {
-                try
-                {
-                    using (var pipe = new NamedPipeClientStream(".", DiscussIpcPipeName, PipeDirection.InOut))
-                    {
-                        pipe.Connect(400);
-                        var bytes = Encoding.UTF8.GetBytes(line);
-                        pipe.Write(bytes, 0, bytes.Length);
-                        pipe.Flush();
-                    }
-                }
-                catch { }
-            });
+            string line = BuildDiscussOpenTaskMessage(projectFile, taskId, taskName, taskWbs, false, null);
+            Task.Run(() => SendToDiscuss(line));
         }
 
-        private static string Clean(string value) => (value ?? string.Empty).Replace("|", "/").Replace("\r", " ").Replace("\n", " ").Trim();
+        /// <summary>Discuss's OPEN_TASK: file|id|wbs|name (Base64 UTF-8)|account|thread|activate (1 = to the front, 0 = follow in the background)|draft (Base64 UTF-8)|uri.</summary>
+        private static string BuildDiscussOpenTaskMessage(string projectFile, string taskId, string taskName, string taskWbs, bool activate, string draft)
+        {
+            return "OPEN_TASK|" + Clean(Path.GetFileName(projectFile ?? string.Empty)) + "|" + Clean(taskId) + "|" + Clean(taskWbs) + "|"
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(taskName ?? string.Empty)) + "|||" + (activate ? "1" : "0") + "|"
+                + (string.IsNullOrEmpty(draft) ? string.Empty : Convert.ToBase64String(Encoding.UTF8.GetBytes(draft))) + "|0";
+        }
+
+        /// <summary>One message to the running Discuss (UTF-8, no terminator, one per connection); false when none answers.</summary>
+        private static bool SendToDiscuss(string message)
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", DiscussIpcPipeName, PipeDirection.InOut))
+                {
+                    pipe.Connect(400);
+                    var bytes = Encoding.UTF8.GetBytes(message);
+                    pipe.Write(bytes, 0, bytes.Length);
+                    pipe.Flush();
+                    return true;
+                }
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static string Clean(string value) => (value ?? string.Empty).Replace("|", " ").Replace("\r", " ").Replace("\n", " ").Trim();
 
         /// <summary>A discussion message arriving over the realtime channel raises the task's unread count.</summary>
         private void RecordDiscussionWsMessage(string taskId, string taskWbs, string sender, string content)
