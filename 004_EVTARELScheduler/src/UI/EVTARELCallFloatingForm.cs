@@ -78,10 +78,12 @@ namespace EVTAREL.Scheduler.UI
                 return;
             }
             var auth = CloudSyncApiClient.GetEffectiveAuth();
+            // Screencast signs into the call as the account (the pane's callers hand in the name they show).
+            string account = LicenseService.GetDesktopUsername();
             var args = new List<string>
             {
                 "--call-id=" + Quote(roomId),
-                "--username=" + Quote(username),
+                "--username=" + Quote(string.IsNullOrWhiteSpace(account) ? username : account),
                 "--target-user=" + Quote(targetUsername),
                 "--task-id=" + Quote(taskId),
                 "--task-name=" + Quote(taskName),

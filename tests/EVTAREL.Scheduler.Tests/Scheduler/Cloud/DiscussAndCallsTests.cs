@@ -99,5 +99,63 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 EVTARELTaskPaneControl.IsFollowSelectionOutboundEnabled = true;
             }
         });
+
+        /// <summary>
+        /// SCH-30: a call from a task and an answered incoming call (its banner shown, as a call event from the realtime
+        /// channel raises it) each start Screencast with 003's arguments, signed in as the account, the token on stdin.
+        /// An installed Screencast is stood in for by a script beside the add-in that writes down what it was given.
+        /// </summary>
+        [Fact]
+        public void Calls_StartScreencastWithTheCallArguments() => Ui.Pump(async () =>
+        {
+            var project = TestProjects.TwoPackages();
+            Ui.AddIn(project);
+            string helper = Path.Combine(Path.GetDirectoryName(typeof(EVTARELTaskPaneControl).Assembly.Location), "EVTAREL.Screencast.exe");
+            string log = TestProjects.TempFile(".txt");
+            File.WriteAllText(helper, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$EVTAREL_TEST_CALL_LOG.tmp\"\nread token\necho \"token=$token\" >> \"$EVTAREL_TEST_CALL_LOG.tmp\"\nmv \"$EVTAREL_TEST_CALL_LOG.tmp\" \"$EVTAREL_TEST_CALL_LOG\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + helper + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("EVTAREL_TEST_CALL_LOG", log);
+            async System.Threading.Tasks.Task<string[]> Started()
+            {
+                await Ui.Until(() => File.Exists(log));
+                var lines = File.ReadAllLines(log);
+                File.Delete(log);
+                foreach (var form in Application.OpenForms.OfType<EVTARELCallFloatingForm>().ToList()) form.Close();
+                return lines;
+            }
+            try
+            {
+                using (var pane = new EVTARELTaskPaneControl())
+                {
+                    pane.CreateControl();
+                    await Ui.Run(pane, "ExecuteCall", "site-engineer", "Site Engineer", "Engineer", "6", "Lay pipes", "1.2.1", project.FullName, false);
+                    var call = await Started();
+                    Assert.Matches("^--call-id=call_[0-9a-f]{11}$", call[0]);
+                    Assert.Contains("--username=" + CloudServer.Username, call);
+                    Assert.Contains("--target-user=site-engineer", call);
+                    Assert.Contains("--task-name=Lay pipes", call);
+                    Assert.Contains("--initiator=true", call);
+                    Assert.Contains("--server=" + _server.Url, call);
+                    Assert.Contains("--audio-only", call);
+                    Assert.Equal("--token-stdin", call[call.Length - 3]);
+                    Assert.Equal("token=" + _server.Token, call.Last());
+
+                    await Ui.Run(pane, "HandleCallEvent", new CallEventArgs { Type = "call_request", CallId = "call_0123456789a", CallerUsername = "site-engineer", IsVideo = true, TaskName = "Lay pipes", Wbs = "1.2.1" });
+                    Assert.True(Ui.Get<Control>(pane, "pnlIncomingCallBanner").Visible);
+                    Assert.Equal("Video call from site-engineer", Ui.Get<Label>(pane, "lblIncomingCallTitle").Text);
+                    await Ui.Run(pane, "BtnIncomingAnswer_Click", null, EventArgs.Empty);
+                    Assert.False(Ui.Get<Control>(pane, "pnlIncomingCallBanner").Visible);
+                    var answered = await Started();
+                    Assert.Equal("--call-id=call_0123456789a", answered[0]);
+                    Assert.Contains("--username=" + CloudServer.Username, answered);
+                    Assert.Contains("--initiator=false", answered);
+                    Assert.Contains("--webcam", answered);
+                }
+            }
+            finally
+            {
+                File.Delete(helper);
+            }
+        });
     }
 }
