@@ -67,7 +67,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 Assert.Equal(Tuple.Create(true, "77|45|Lay pipes|plan.xml"), apply);
                 Assert.Equal(45, Convert.ToInt32(project.Tasks[6].PercentComplete));
                 Assert.Contains("verified | on site", (string)project.Tasks[6].Notes);
-                Assert.True(project.Saved);
+                Assert.Contains("percentComplete=\"45\"", File.ReadAllText(project.FullName));
 
                 PullFieldProgressDialog opened = null;
                 Ui.WhenModal(dialog => { opened = dialog as PullFieldProgressDialog; dialog.Close(); return true; });
