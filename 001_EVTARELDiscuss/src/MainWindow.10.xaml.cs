@@ -18,13 +18,10 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using EVTAREL.Discuss.Diagnostics;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Controls.Overlays;
-using EVTAREL.Discuss.Windows;
-using UiRichMarkdownColors = EVTAREL.Discuss.Controls.RichMarkdownViewer.MarkdownRenderColors;
 
 namespace EVTAREL.Discuss;
 
@@ -354,7 +351,7 @@ public partial class MainWindow
             ctl.DeleteConfirmRequested += TodoWorkspace_DeleteConfirmRequested;
             ctl.DeleteRequested += TodoWorkspace_DeleteRequested;
             ctl.ClearCompletedRequested += TodoWorkspace_ClearCompletedRequested;
-            ctl.SetSortMode(DiscussAuthService.LoadTodoSortMode(), refreshListing: false, save: false);
+            ctl.SetSortMode(DiscussAuthService.LoadTodoSortMode(), applyFilters: false, raiseChanged: false);
             ctl.SortModeChanged += TodoWorkspace_SortModeChanged;
         });
         HostTodoWorkspaceOverlay.Visibility = Visibility.Visible;
@@ -382,7 +379,7 @@ public partial class MainWindow
         var c = EnsureLazyOverlay(ref _rfiPollOverlayControl, HostRfiPollOverlay, ctl =>
         {
             // Closing from the overlay always asks for compose focus to be restored.
-            ctl.CloseRequested += () => CloseRfiPollComposerModal(restoreComposeFocus: true);
+            ctl.CloseRequested += () => CloseRfiPollComposerModal(restoreFocus: true);
             ctl.SubmitMarkdownRequested += RfiPollOverlay_SubmitMarkdownRequested;
         });
         HostRfiPollOverlay.Visibility = Visibility.Visible;

@@ -28,8 +28,6 @@ using Microsoft.Win32;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.ViewModels;
-using EVTAREL.Discuss.Windows;
 using EVTAREL.Discuss.Controls.Overlays;
 using SysPath = System.IO.Path;
 using SysRuntimeInformation = System.Runtime.InteropServices.RuntimeInformation;
@@ -485,7 +483,7 @@ namespace EVTAREL.Discuss
             if (sender is not Button btn || btn.Tag is not DiscussMessageItem msg)
                 return;
             // Nothing is copied, and no toast is shown, when the message has no copyable text.
-            var text = ResolveCopyableText(msg);
+            var text = ResolveCopyableText(msg, null);
             if (string.IsNullOrEmpty(text))
                 return;
             try

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             // This only ever shrinks the sidebar; a sidebar already narrower than the new cap
             // keeps its width.
             if (currentSidebarWidth > maxSidebarWidth)
-                ApplySidebarWidth(maxSidebarWidth);
+                ApplySidebarWidth(maxSidebarWidth, false);
         }
     }
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             : ColLeftSidebar.Width.Value;
         // The dragged width is persisted. Then the open drawer is resized, because the sidebar
         // width changes the room left for it.
-        ApplySidebarWidth(currentWidth, persist: true);
+        ApplySidebarWidth(currentWidth, saveToSettings: true);
         if (IsRightInspectorDrawerOpen)
             SyncChatInfoDrawerResponsiveWidth();
     }
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         // Marking the event handled stops the double-click from reaching other handlers.
         e.Handled = true;
         // Reset to the standard sidebar width.
-        ApplySidebarWidth(316, persist: true);
+        ApplySidebarWidth(316, saveToSettings: true);
         if (IsRightInspectorDrawerOpen)
             SyncChatInfoDrawerResponsiveWidth();
     }
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             : (ColRightChatInfo.Width.IsAbsolute ? ColRightChatInfo.Width.Value : _preferredChatInfoWidth);
         // The width is kept as the user's choice, then the split limits are recomputed, because
         // the docked drawer width feeds the sidebar cap.
-        ApplyChatInfoDrawerWidth(currentWidth, persistAsUserChoice: true);
+        ApplyChatInfoDrawerWidth(currentWidth, saveToSettings: true);
         RefreshWorkspaceSplitConstraints();
     }
 
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
 
         e.Handled = true;
         // 344 is the drawer's reset width, the counterpart of the sidebar's 316.
-        ApplyChatInfoDrawerWidth(344, persistAsUserChoice: true);
+        ApplyChatInfoDrawerWidth(344, saveToSettings: true);
         RefreshWorkspaceSplitConstraints();
     }
     private void BtnTitleMinimize_Click(object sender, RoutedEventArgs e)
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
             if (_voiceRecorderService.State == VoiceRecordingState.Recording)
             {
                 if (_voiceRecorderService.ElapsedMilliseconds < 250)
-                    CancelVoiceRecordingUi(flushSpinner: true);
+                    CancelVoiceRecordingUi(silent: true);
                 else
                     PauseVoiceRecordingToPreviewUi();
             }
@@ -292,12 +292,12 @@ public partial class MainWindow : Window
         try { Microsoft.Win32.SystemEvents.SessionSwitch -= OnSystemSessionSwitch; } catch { /* ignore */ }
         // The offline presence call is started with force and not awaited, so teardown continues
         // at once.
-        try { _session.SetPresenceOfflineAsync(force: true); } catch { /* ignore */ }
+        try { _session.SetPresenceOfflineAsync(true); } catch { /* ignore */ }
         CancelDragDialogHoverTimer();
-        HideDragOverlay(safeReset: true);
+        HideDragOverlay(clearCache: true);
         // The flags together ask for an unconditional close of the send-files modal, cancelling
         // any loading still in flight.
-        CloseSendFilesModal(markSkip: true, cancelLoading: true, inProgressAsyncReturn: true, forceClose: true);
+        CloseSendFilesModal(cleanupTempFiles: true, force: true, synchronousTempCleanup: true);
         ClearIncomingCallAlerts();
         try
         {
@@ -555,18 +555,15 @@ public partial class MainWindow : Window
             // ContextMenu; otherwise no menu is set here.
             if (TryFindResource("MessageBubbleContextMenu") is ContextMenu sharedMenu)
                 MessageBubbleRowHost.SetBubbleContextMenu(LstMessages, sharedMenu);
-            // The messages list alone gets a custom ScrollViewer lookup, 34 per line, a line
-            // fraction of 14 and direct application of minimum progress. The other three lists
-            // share 28 and 18 with no lookup.
+            // The messages list alone gets a custom ScrollViewer lookup, 34 per line and a damping
+            // of 14. The other three lists share 28 and 18 with no lookup.
             _messagesSmoothScroller = new SmoothScrollController(
                 LstMessages,
-                findScrollViewer: EnsureMessagesScrollViewer,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendChatStreamBackdropsForScroll,
+                scrollViewerResolver: EnsureMessagesScrollViewer,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendChatStreamBackdropsForScroll,
                 pixelsPerLine: 34,
-                lineScrollFraction: 14,
-                preferCanonicalScrollableExtent: false,
-                applyDirectlyMinimumProgress: true);
+                dampingRate: 14);
             _messagesSmoothScroller.Attach();
         }
 
@@ -580,12 +577,11 @@ public partial class MainWindow : Window
             DialogRowHost.SetIsCompactRail(LstDialogs, IsCompactSidebarRail);
             _dialogsSmoothScroller = new SmoothScrollController(
                 LstDialogs,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendDialogsHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendDialogsHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _dialogsSmoothScroller.Attach();
         }
 
@@ -593,12 +589,11 @@ public partial class MainWindow : Window
         {
             _membersSmoothScroller = new SmoothScrollController(
                 LstMembers,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendSidebarSecondaryHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendSidebarSecondaryHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _membersSmoothScroller.Attach();
         }
 
@@ -606,12 +601,11 @@ public partial class MainWindow : Window
         {
             _globalSearchSmoothScroller = new SmoothScrollController(
                 LstGlobalSearchResults,
-                findScrollViewer: null,
-                isControlEligible: () => IsVisible && WindowState != WindowState.Minimized,
-                suspendHoverPresenters: SuspendSidebarSecondaryHoverForScroll,
+                scrollViewerResolver: null,
+                isActiveGuard: () => IsVisible && WindowState != WindowState.Minimized,
+                onScrollActivity: SuspendSidebarSecondaryHoverForScroll,
                 pixelsPerLine: 28,
-                lineScrollFraction: 18,
-                preferCanonicalScrollableExtent: false);
+                dampingRate: 18);
             _globalSearchSmoothScroller.Attach();
         }
     }
@@ -653,11 +647,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The task is discarded, but RunSafeUiAsync catches every exception, so none goes unobserved.
+    /// Callers may discard the task: RunSafeUiAsync catches every exception, so none goes unobserved.
     /// </summary>
-    private void RunUiAsync(Func<Task> action, string context)
+    private Task RunUiAsync(Func<Task> action, [System.Runtime.CompilerServices.CallerMemberName] string context = "")
     {
-        _ = RunSafeUiAsync(action, context);
+        return RunSafeUiAsync(action, context);
     }
 
     private async Task RunSafeUiAsync(Func<Task> action, string context)
@@ -688,7 +682,7 @@ public partial class MainWindow : Window
                     {
                         ShowChatToast(reported
                             ? $"Action failed ({context}). Reported to EVTAREL Sentinel."
-                            : $"Action failed: {ex.Message}", error: true);
+                            : $"Action failed: {ex.Message}", isError: true);
                     }
                 });
             }
@@ -715,7 +709,7 @@ public partial class MainWindow : Window
         {
             if (!_allowClose && IsLoaded)
             {
-                ShowChatToast("An unexpected error occurred and was reported to EVTAREL Sentinel.", error: true);
+                ShowChatToast("An unexpected error occurred and was reported to EVTAREL Sentinel.", isError: true);
             }
         });
     }
@@ -772,7 +766,7 @@ public partial class MainWindow : Window
                 PnlMessageSelectionBar.Visibility = Visibility.Collapsed;
             if (PnlAutoTranslateBar is not null)
                 PnlAutoTranslateBar.Visibility = Visibility.Collapsed;
-            UpdateAutoTranslateIconPulse(isActive: false);
+            UpdateAutoTranslateIconPulse(active: false);
             if (PnlThreadHeader is not null)
                 PnlThreadHeader.Visibility = Visibility.Collapsed;
             if (PnlComposerBar is not null)
@@ -816,13 +810,13 @@ public partial class MainWindow : Window
             ClosePinLimitModal();
             UpdateGroupCallBanner(_session.ActiveGroupCall);
             UpdateThreadEmptyAndLoadingUi();
-            RefreshTaskContextCardForActiveDialog(forceReload: false);
+            RefreshTaskContextCardForActiveDialog(forceRefresh: false);
             UpdateLoadOlderButtonVisibility(null);
             UpdateComposerPrimaryActionUi();
             UpdateComposerExpandButtonVisibility();
             UpdateComposerAiButtonVisibility();
             UpdateComposerRfiPollButtonVisibility();
-            RefreshSlashCommandBannerForActiveDialog(force: false);
+            RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
             return;
         }
 
@@ -954,13 +948,13 @@ public partial class MainWindow : Window
 
         UpdateGroupCallBanner(_session.ActiveGroupCall);
         UpdateThreadEmptyAndLoadingUi();
-        RefreshTaskContextCardForActiveDialog(forceReload: false);
+        RefreshTaskContextCardForActiveDialog(forceRefresh: false);
         UpdateLoadOlderButtonVisibility(null);
         UpdateComposerPrimaryActionUi();
         UpdateComposerExpandButtonVisibility();
         UpdateComposerAiButtonVisibility();
         UpdateComposerRfiPollButtonVisibility();
-        RefreshSlashCommandBannerForActiveDialog(force: false);
+        RefreshSlashCommandBannerForActiveDialog(animateReveal: false);
     }
 
     /// <summary>

@@ -20,7 +20,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Controls.Overlays;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Views;
 using EVTAREL.Scheduler.Services;
 
 namespace EVTAREL.Discuss;
@@ -296,12 +295,12 @@ public partial class MainWindow
                     AppVersion: typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "2.0.7",
                     ServerHost: serverHost,
                     AppLockConfigured: _appLockService.IsPasscodeConfigured,
-                    ScreenShareProtectionActive: IsWindowCaptureProtectionActive,
-                    IncludeRecentErrors: true,
-                    ReadPoolAvailable: pendingReads,
-                    ReadPoolMaxPending: maxPendingReads,
-                    ReadPoolAcquireTotal: acquireCount,
-                    ReadPoolAcquireContention: acquireContentionCount));
+                    BlockScreenCapture: IsWindowCaptureProtectionActive,
+                    MediaVaultEncrypted: true,
+                    ReadPoolIdleCount: pendingReads,
+                    ReadPoolPeakReaders: maxPendingReads,
+                    ReadPoolHits: acquireCount,
+                    ReadPoolOpens: acquireContentionCount));
 
             // A bare file name gives an empty directory. Creation is then skipped, and the temp
             // file resolves against the current directory.
@@ -401,7 +400,7 @@ public partial class MainWindow
                 if (!wasReauthPaused || !isSameAccountResume)
                 {
                     DiscussSentinelService.Shared.ClearSessionCredentials(clearSuiteToken: true);
-                    ResetWorkspaceUiOnAuthTransition(resetLeftPaneSelection: true, targetAccountKey: targetKey);
+                    ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: targetKey);
                     UpdateAuthUiState();
                     await _session.ResetAfterSignInAsync();
                 }
@@ -594,7 +593,7 @@ public partial class MainWindow
             if (!wasReauthPaused || !isSameAccountResume)
             {
                 DiscussSentinelService.Shared.ClearSessionCredentials(clearSuiteToken: true);
-                ResetWorkspaceUiOnAuthTransition(resetLeftPaneSelection: true, targetAccountKey: targetKey);
+                ResetWorkspaceUiOnAuthTransition(clearVoiceAndComposer: true, nextAccountKey: targetKey);
                 UpdateAuthUiState();
                 await _session.ResetAfterSignInAsync();
             }

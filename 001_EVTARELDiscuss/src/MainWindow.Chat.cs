@@ -24,7 +24,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using EVTAREL.Discuss.Data;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Contracts;
 using EVTAREL.Discuss.Services;
 namespace EVTAREL.Discuss
 {
@@ -96,16 +95,16 @@ namespace EVTAREL.Discuss
         /// </summary>
         private void InitializeVoiceUi()
         {
-            _voiceReadinessService.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoiceComposerRowUi);
-            _voiceReadinessService.AudioActivityChanged += (_, _) => _ = Dispatcher.InvokeAsync(UpdateLiveVoiceMeterUi);
-            _voicePreviewPlayer.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoicePreviewPlaybackUi);
+            _voiceRecorderService.StateChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoiceComposerRowUi);
+            _voiceRecorderService.LiveWaveformTick += (_, _) => _ = Dispatcher.InvokeAsync(UpdateLiveVoiceMeterUi);
+            _voiceRecorderService.PreviewPlaybackChanged += (_, _) => _ = Dispatcher.InvokeAsync(SyncVoicePreviewPlaybackUi);
             // Hitting the recorder's maximum length pauses into preview instead of discarding the
             // recording, so the user can still review and send it.
-            _voiceRecorderService.RecordingMaxDurationReached += (_, _) => _ = Dispatcher.InvokeAsync(() =>
+            _voiceRecorderService.MaxDurationReached += (_, _) => _ = Dispatcher.InvokeAsync(() =>
                 PauseVoiceRecordingToPreviewUi("Maximum 10-minute voice note reached — preview before sending"));
-            _audioDeviceService.InputLevelChanged += (_, level) =>
+            _audioDeviceService.MicLevelChanged += (_, level) =>
                 _ = Dispatcher.InvokeAsync(() => UpdateAudioMicTestMeterUi(level));
-            _audioDeviceService.IsMicTestingChanged += (_, isActive) =>
+            _audioDeviceService.MicTestStateChanged += (_, isActive) =>
                 _ = Dispatcher.InvokeAsync(() => UpdateAudioMicTestStateUi(isActive));
             _voiceRecordingDurationTimer.Tick += OnVoiceRecordingDurationTick;
             _voiceRecordingPulseTimer.Tick += (_, _) => ToggleVoiceRecordingPulseUi();
@@ -130,11 +129,8 @@ namespace EVTAREL.Discuss
                     SyncVoiceComposerRowUi();
                 }
             };
-            _session.CurrentMemberMuteStateChanged += (_, _) =>
+            _session.ActiveThreadLoadingChanged += (_, _) =>
                 _ = Dispatcher.InvokeAsync(UpdateThreadEmptyAndLoadingUi);
-            // Monitoring starts only after every handler above is attached, so the first level and
-            // mic-test events already reach the UI.
-            _audioDeviceService.StartMonitoringDefaultDevice();
         }
 
         private void ComposerFormatBar_KeyboardFocusChanged(object sender, KeyboardFocusChangedEventArgs e)
@@ -372,7 +368,7 @@ namespace EVTAREL.Discuss
                     // Cancel any in-progress voice recording if the user jumped to a different dialog
                     if (!string.Equals(_voiceRecordingThreadId, incomingTid, StringComparison.OrdinalIgnoreCase)
                         && _voiceRecorderService.State != VoiceRecordingState.Idle)
-                        CancelVoiceRecordingUi(immediate: true);
+                        CancelVoiceRecordingUi(silent: true);
 
                     // Clear jump highlight on a thread switch unless a jump is in progress.
                     if (_activeMessageJumpDepth == 0)
@@ -395,20 +391,20 @@ namespace EVTAREL.Discuss
                 // Clear pending reply target when thread changes to prevent cross-thread Reply IDs
                 if (_replyToMessage != null
                     && !string.Equals(_replyToMessage.ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    ClearReplyState(restoreDraftToComposer: true);
+                    ClearReplyState(restorePreEditDraft: true);
 
                 // Close delete-message modal if thread changes
                 if (_pendingDeleteMessages.Count > 0
                     && !string.Equals(_pendingDeleteMessages[0].ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    CloseDeleteMessageModal(immediate: true);
+                    CloseDeleteMessageModal(force: true);
                 // The clear-history and delete-chat modals close only when their dialog can no
                 // longer stay open in the selected project's scope, not on every thread change.
                 if (_pendingClearDialog != null
                     && !_session.CanKeepDialogOpenInScope(_pendingClearDialog, _session.SelectedProject))
-                    CloseClearHistoryModal(immediate: true);
+                    CloseClearHistoryModal(force: true);
                 if (_pendingDeleteChatDialog != null
                     && !_session.CanKeepDialogOpenInScope(_pendingDeleteChatDialog, _session.SelectedProject))
-                    CloseDeleteChatModal(immediate: true);
+                    CloseDeleteChatModal(force: true);
 
                 // Pinned-message modals close when the pinned bar was last built for a different
                 // thread than the incoming one.
@@ -427,10 +423,10 @@ namespace EVTAREL.Discuss
                 // The send-files modal closes on any selection event unless staged files are
                 // currently being sent, so an upload in progress keeps its modal.
                 if (_sendFilesState != null && !_isSendingStagedFiles)
-                    CloseSendFilesModal(immediate: true);
+                    CloseSendFilesModal(cleanupTempFiles: true, force: true);
 
                 // Tear down lingering drag overlay on thread change
-                HideDragOverlay(immediate: true);
+                HideDragOverlay(clearCache: true);
                 HideStickyDatePill(resetTelegramHysteresis: true);
 
                 // The scroll tracker keeps its own active thread, so it is reset when that differs
@@ -468,7 +464,7 @@ namespace EVTAREL.Discuss
                         RefreshChatInfoOverlayContent();
                 }
 
-                RefreshAutoTranslateBarUi(skipWidthUpdate: true);
+                RefreshAutoTranslateBarUi();
 
                 if (_session.SelectedDialog != null)
                     ScheduleViewportLinkPreviews(140);
@@ -726,7 +722,7 @@ namespace EVTAREL.Discuss
                 {
                     if (_voiceRecorderService.ElapsedMilliseconds < 250)
                     {
-                        CancelVoiceRecordingUi(immediate: true);
+                        CancelVoiceRecordingUi(silent: true);
                     }
                     else
                     {
@@ -746,7 +742,7 @@ namespace EVTAREL.Discuss
 
         private void OnSessionRuntimeErrorToast(object? sender, string message)
         {
-            _ = Dispatcher.InvokeAsync(() => ShowChatToast(message, isWarning: false));
+            _ = Dispatcher.InvokeAsync(() => ShowChatToast(message, isError: false));
         }
 
         private string? OnSessionDownloadRequested()

@@ -15,10 +15,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using EVTAREL.Discuss.Controls;
-using EVTAREL.Discuss.Logic;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Updates;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -79,7 +77,7 @@ public partial class MainWindow
             UpdateCommandPaletteCategoryTabsUi();
             // The refresh is not awaited, so the key handler returns at once and the list updates
             // later.
-            RunUiAsync(() => RefreshCommandPaletteItemsAsync(false), nameof(TxtCommandPaletteSearch_PreviewKeyDown));
+            RunUiAsync(() => RefreshCommandPaletteResultsAsync(false), nameof(TxtCommandPaletteSearch_PreviewKeyDown));
             return;
         }
 
@@ -95,7 +93,7 @@ public partial class MainWindow
             {
                 RunUiAsync(async () =>
                 {
-                    await RefreshCommandPaletteItemsAsync(false);
+                    await RefreshCommandPaletteResultsAsync(false);
                     // The palette may have been closed while the refresh was awaited, and then
                     // nothing runs.
                     if (!IsCommandPaletteOverlayOpen || _commandPaletteOverlayControl == null)
@@ -154,8 +152,8 @@ public partial class MainWindow
         // The palette closes for every kind, even when the payload does not match and no action
         // follows.
         CloseCommandPaletteModal();
-        // Any entry except a Settings one also closes an open download settings modal.
-        if (item.Kind != CommandPaletteItemKind.Settings && IsDownloadSettingsOverlayOpen)
+        // Any entry except an action (the settings commands are actions) also closes an open download settings modal.
+        if (item.Kind != CommandPaletteItemKind.Action && IsDownloadSettingsOverlayOpen)
         {
             CloseDownloadSettingsModal(false);
         }

@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using EVTAREL.Discuss.Controls;
 using EVTAREL.Discuss.Data;
-using EVTAREL.Discuss.Helpers;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 using Forms = System.Windows.Forms;
@@ -296,10 +295,10 @@ namespace EVTAREL.Discuss
             {
                 var hasQuery = !string.IsNullOrWhiteSpace(query);
                 // The loading card shows only during a remote search with a query or a tab other
-                // than All. For example, on the All tab with a blank query, the card reads "No
+                // than Chats. For example, on the Chats tab with a blank query, the card reads "No
                 // matching results" even while searching.
                 var isWaitingForRemote = isSearchingRemote
-                                         && (tab != GlobalSearchTabKind.All || hasQuery);
+                                         && (tab != GlobalSearchTabKind.Chats || hasQuery);
 
                 EmptyGlobalSearchCard.Motif = isWaitingForRemote
                     ? EvtarelEmptyMotif.LoadingPulse
@@ -490,7 +489,7 @@ namespace EVTAREL.Discuss
             var query = (TxtSearchQuery?.Text ?? string.Empty).Trim();
             // Queries shorter than two characters after trimming are not saved as recent searches.
             if (query.Length >= 2)
-                _session.SaveRecentSearchAsync("global", query, threadId: null, senderFilter: null, tab: "all");
+                _session.SaveRecentSearchAsync("global", query, senderFilter: null, category: "all");
 
             // Counts activations in progress. The finally block decrements it and never takes it
             // below zero.
@@ -499,7 +498,7 @@ namespace EVTAREL.Discuss
             {
                 // Overlays that would cover the conversation are closed before switching to it.
                 if (IsDownloadSettingsOverlayOpen)
-                    CloseDownloadSettingsModal(pushActivationSync: false);
+                    CloseDownloadSettingsModal();
                 if (IsSubThreadDrawerOpen)
                     CloseSubThreadDrawer();
                 if (IsTodoWorkspaceOverlayOpen)

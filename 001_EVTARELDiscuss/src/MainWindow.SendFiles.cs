@@ -622,7 +622,9 @@ public partial class MainWindow
                 byte[] bytes;
                 if (item.PendingTempWriteTask is not null)
                 {
-                    bytes = await item.PendingTempWriteTask;
+                    // The pending task writes the staged PNG; the bytes are read once it is done.
+                    await item.PendingTempWriteTask;
+                    bytes = await File.ReadAllBytesAsync(sourcePath);
                 }
                 else if (new FileInfo(sourcePath).Length <= 32L * 1024 * 1024)
                 {
@@ -670,9 +672,9 @@ public partial class MainWindow
                     _sendFilesOverlayControl.SendFilesOverlay.Visibility = Visibility.Collapsed;
                 }
 
-                if (_photoMarkupOverlayControl is not null)
+                if (EnsurePhotoMarkupOverlay() is not null)
                 {
-                    _photoMarkupOverlayControl.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
+                    _photoMarkupOverlayControl!.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
                     _photoMarkupOverlayControl.IsTrimMode = false;
                     _photoMarkupOverlayControl.SetPhoto(bitmap, item);
                     _photoMarkupOverlayControl.Visibility = Visibility.Visible;
@@ -730,9 +732,9 @@ public partial class MainWindow
                     _sendFilesOverlayControl.SendFilesOverlay.DataContext = null;
                 }
 
-                if (_photoMarkupOverlayControl is not null)
+                if (EnsurePhotoMarkupOverlay() is not null)
                 {
-                    _photoMarkupOverlayControl.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
+                    _photoMarkupOverlayControl!.PnlVideoTrimOptions.Visibility = Visibility.Collapsed;
                     _photoMarkupOverlayControl.IsTrimMode = false;
                     _photoMarkupOverlayControl.SetPhoto(bitmap, null);
                     _photoMarkupOverlayControl.Visibility = Visibility.Visible;

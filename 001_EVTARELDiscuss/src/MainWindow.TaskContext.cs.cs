@@ -644,8 +644,8 @@ namespace EVTAREL.Discuss
                     // A project id of zero or less is sent as null.
                     var res = await api.GetTaskChecklistsAsync(
                         projectId: info.ProjectId > 0 ? info.ProjectId : (int?)null,
-                        projectFile: info.ProjectFile, taskId: info.TaskId, wbs: null, threadId: info.ThreadId,
-                        cancellationToken: ct).ConfigureAwait(false);
+                        projectFile: info.ProjectFile, taskId: info.TaskId, taskWbs: null, threadId: info.ThreadId,
+                        ct: ct).ConfigureAwait(false);
 
                     // A newer trigger both cancels the token and replaces the key; the key check
                     // still drops a result that arrived before the cancel could stop the call.
@@ -653,13 +653,13 @@ namespace EVTAREL.Discuss
                         return;
 
                     // A response that is not ok leaves the badge as it was.
-                    if (res.ok)
+                    if (res.Ok)
                     {
                         // Badge controls belong to the UI thread, so the count is applied through
                         // the dispatcher.
                         await Dispatcher.InvokeAsync(() =>
                         {
-                            ApplyChecklistBadgeCount(res.checklists);
+                            ApplyChecklistBadgeCount(res.Checklists);
                         });
                     }
                 }
@@ -709,7 +709,7 @@ namespace EVTAREL.Discuss
                 ShowChatToast("Uploaded " + uploaded + " to task chat", false);
                 // Messages are reloaded only if the same thread is still selected.
                 if (string.Equals(_session.SelectedDialog?.ThreadId, activeDialog.ThreadId, StringComparison.Ordinal))
-                    _session.SelectDialogAsync(activeDialog, refreshMessages: true);
+                    _session.SelectDialogAsync(activeDialog, forceReload: true);
                 return true;
             }
 

@@ -23,7 +23,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Windows;
 using EVTAREL.Discuss.Models;
-using EVTAREL.Discuss.Rti;
 using EVTAREL.Discuss.Services;
 
 namespace EVTAREL.Discuss.Data;
@@ -537,7 +536,7 @@ public sealed partial class DiscussSession : IDisposable
                 }
                 else
                 {
-                    await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", summaryPlain.ToString())
+                    await EnqueueOptimisticMessageAsync(targetDialog, "TEXT", summaryPlain.ToString(), null, null, 0)
                         .ConfigureAwait(false);
                 }
 

@@ -17,13 +17,8 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using HamburgerMenu.Network;
-using HamburgerMenu.Network.Models;
-using EVTAREL.Discuss.Localization;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Core.Dependency;
-using EVTAREL.Services;
 
 namespace EVTAREL.Discuss.Data;
 
@@ -614,7 +609,7 @@ public sealed partial class DiscussSession : IDisposable
             // The storage upsert merges read state and is not awaited before the UI update is
             // queued.
             if (persistList.Count > 0)
-                _ = _storage.UpsertMessagesAsync(dlg.ThreadId, persistList, mergeReadState: true);
+                _ = _storage.UpsertMessagesAsync(dlg.ThreadId, persistList);
 
             DiscussMessageItem latest = created[^1];
             // The UI update is queued to run later, and it checks disposal again because the
@@ -626,7 +621,7 @@ public sealed partial class DiscussSession : IDisposable
 
                 // The summary update first counts the new messages as unread. If this thread is
                 // open, the count is reset to zero just after.
-                ApplyMessageToDialogSummary(dlg, latest, incrementUnread: true);
+                ApplyMessageToDialogSummary(dlg, latest, true);
                 PromoteDialogToTopOnUi(dlg);
                 HydrateDialogThumbnailIfNeeded(dlg);
 
@@ -648,7 +643,7 @@ public sealed partial class DiscussSession : IDisposable
                     }
 
                     RefreshActiveTimelinePresentationOnUi();
-                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(latest, instant: true));
+                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(latest, ForceScroll: true));
                 }
             });
         }
@@ -753,7 +748,7 @@ public sealed partial class DiscussSession : IDisposable
             PostUi(() =>
             {
                 if (!_disposed && string.Equals(_selectedThreadId, postedMessage.ThreadId, StringComparison.OrdinalIgnoreCase))
-                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(postedMessage, instant: true));
+                    ScrollToBottomRequested?.Invoke(this, new DiscussScrollRequest(postedMessage, ForceScroll: true));
             });
         }
     }

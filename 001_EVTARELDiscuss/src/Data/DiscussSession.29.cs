@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Threading;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
-using EVTAREL.Discuss.Views;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 
@@ -326,14 +325,11 @@ public sealed partial class DiscussSession : IDisposable
             }
         }
 
-        // Implicit avatar fetching for other users is turned off for picker-driven opens.
         await ActivateOrSelectTaskAsync(
             scopeFileKey,
             preferredTaskId,
             task.Wbs,
-            task.Name,
-            rowIncludedInScheduleDetailJson: null,
-            suppressImplicitOtherUserAvatarFetch: true).ConfigureAwait(false);
+            task.Name).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -16,7 +16,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EVTAREL.Discuss.Config;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 
@@ -99,7 +98,7 @@ namespace EVTAREL.Discuss.Data
             // The upsert task is discarded, so its failure is not observed here.
             if (found != null && !string.IsNullOrWhiteSpace(resolvedThreadId))
             {
-                _ = _storage.UpsertMessagesAsync(resolvedThreadId, new[] { found }, isPagingAppend: false);
+                _ = _storage.UpsertMessagesAsync(resolvedThreadId, new[] { found }, appendAtTail: false);
             }
 
             DiscussMessageItem? targetCopy = found;

@@ -270,7 +270,7 @@ public sealed partial class DiscussSession
         {
             // Fire-and-forget: the storage task is discarded, so the method neither waits for it
             // nor sees a failure from it.
-            _ = _storage.UpsertMessagesAsync(tid, [sysMsg], markOutgoingPendingSend: true);
+            _ = _storage.UpsertMessagesAsync(tid, [sysMsg]);
         }
 
         DiscussDialogItem dlg;
@@ -292,7 +292,7 @@ public sealed partial class DiscussSession
             // message time, so a late older notice cannot replace a newer preview.
             if (dlg != null && sysMsg.CreatedAt >= dlg.LastMessageTime)
             {
-                ApplyMessageToDialogSummary(dlg, sysMsg, incrementUnreadIfNeeded: false);
+                ApplyMessageToDialogSummary(dlg, sysMsg, false);
             }
 
             // The notice is appended to the view only for the selected thread and only if no item
@@ -326,7 +326,7 @@ public sealed partial class DiscussSession
         }
 
         var result = await _api.GetThreadPinsAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty).ConfigureAwait(false);
-        if (result.Status != DiscussPinApiStatus.Ok)
+        if (result.Status != DiscussPinApiStatus.Success)
         {
             return;
         }
@@ -368,7 +368,7 @@ public sealed partial class DiscussSession
         if (_auth.HasAnyToken && !_realtime.IsClientOffline)
         {
             var api = await _api.UnpinThreadMessageAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty, messageId).ConfigureAwait(false);
-            if (api.Status == DiscussPinApiStatus.Ok)
+            if (api.Status == DiscussPinApiStatus.Success)
             {
                 UpsertSystemMessageIntoCacheAndUi(tid, api.SystemMessage);
                 ApplyServerPinnedMessages(tid, api.PinnedMessages, api.PinnedMessageIds, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -416,23 +416,15 @@ public sealed partial class DiscussSession
         if (hadPin && dlg != null)
         {
             var qtag = $"{UnpinQuickTagPrefix}{messageId}";
-            var eventText = BuildPinSystemEventText(_auth.Username, unpinnedTarget, unpin: true);
+            var eventText = BuildPinSystemEventText(_auth.Username, unpinnedTarget, isUnpin: true);
             await EnqueueOptimisticMessageAsync(
                 dlg,
                 "SYSTEM_EVENT",
                 eventText,
-                isUrgent: null,
-                responseText: null,
-                pollOptionCount: 0,
-                actionId: null,
-                quickTag: qtag,
-                pollQuestion: null,
-                pollSelectionRole: 0,
-                responseCallbackPayload: null,
-                responseDeleteOnPress: false,
-                responseExpiresAtMs: 0,
-                systemEventType: null,
-                systemEventValue: null).ConfigureAwait(false);
+                null,
+                null,
+                0,
+                quickTag: qtag).ConfigureAwait(false);
         }
 
         return hadPin;
@@ -462,7 +454,7 @@ public sealed partial class DiscussSession
         if (_auth.HasAnyToken && !_realtime.IsClientOffline)
         {
             var api = await _api.UnpinAllThreadMessagesAsync(tid, dlg?.ProjectFile ?? string.Empty, dlg?.TaskId ?? string.Empty).ConfigureAwait(false);
-            if (api.Status == DiscussPinApiStatus.Ok)
+            if (api.Status == DiscussPinApiStatus.Success)
             {
                 UpsertSystemMessageIntoCacheAndUi(tid, api.SystemMessage);
                 // Null lists from the server are replaced with empty ones before applying, so an
@@ -497,23 +489,15 @@ public sealed partial class DiscussSession
         {
             // With no target message, the notice text is built with a null pinnedMessage, and the
             // fixed UnpinQuickTag is used instead of a per-id tag.
-            var eventText = BuildPinSystemEventText(_auth.Username, pinnedMessage: null, unpin: true);
+            var eventText = BuildPinSystemEventText(_auth.Username, target: null, isUnpin: true);
             await EnqueueOptimisticMessageAsync(
                 dlg,
                 "SYSTEM_EVENT",
                 eventText,
-                isUrgent: null,
-                responseText: null,
-                pollOptionCount: 0,
-                actionId: null,
-                quickTag: UnpinQuickTag,
-                pollQuestion: null,
-                pollSelectionRole: 0,
-                responseCallbackPayload: null,
-                responseDeleteOnPress: false,
-                responseExpiresAtMs: 0,
-                systemEventType: null,
-                systemEventValue: null).ConfigureAwait(false);
+                null,
+                null,
+                0,
+                quickTag: UnpinQuickTag).ConfigureAwait(false);
         }
 
         return hadPin;
@@ -577,7 +561,7 @@ public sealed partial class DiscussSession
 
         var key = TdStorageEngine.BuildThreadKey(dialog.ThreadId);
         dialog.IsPinnedDialog = _pinnedDialogs.TryGetValue(key, out var ts) && ts > 0;
-        dialog.DraftText = _threadDrafts.TryGetValue(key, out var d) ? d.text : string.Empty;
+        dialog.DraftText = _threadDrafts.TryGetValue(key, out var d) ? d.Text : string.Empty;
     }
 
     /// <summary>
@@ -701,6 +685,6 @@ public sealed partial class DiscussSession
         }
 
         var key = TdStorageEngine.BuildThreadKey(threadId);
-        return _threadDrafts.TryGetValue(key, out var d) ? d.text : string.Empty;
+        return _threadDrafts.TryGetValue(key, out var d) ? d.Text : string.Empty;
     }
 }

@@ -528,7 +528,7 @@ namespace EVTAREL.Discuss.Models
                 // Id > 0 is used as the sign the server has stored the message. Pending and failed
                 // sends are excluded as well, so the button never appears for a local-only item.
                 return IsAudioMedia && !IsDeleted && Id > 0
-                    && DeliveryState != MessageDeliveryState.Pending
+                    && DeliveryState != MessageDeliveryState.Sending
                     && DeliveryState != MessageDeliveryState.Failed;
             }
         }
@@ -948,7 +948,7 @@ namespace EVTAREL.Discuss.Models
         {
             // An empty array stands in for null so bindings can enumerate the chips without a null
             // check.
-            get { return _linkPreview?.MetaChips ?? Array.Empty<string>(); }
+            get { return (IReadOnlyList<string>?)_linkPreview?.MetaChips ?? Array.Empty<string>(); }
         }
 
         [System.Text.Json.Serialization.JsonIgnore]
@@ -997,8 +997,7 @@ namespace EVTAREL.Discuss.Models
                 if (!string.IsNullOrWhiteSpace(_linkPreview?.CanonicalUrl) &&
                     Services.TelegramMessageFormatter.TryValidateSafeExternalUrl(
                         _linkPreview.CanonicalUrl,
-                        out string canonical,
-                        allowCustomScheme: false))
+                        out string canonical))
                 {
                     return canonical;
                 }
@@ -1006,8 +1005,7 @@ namespace EVTAREL.Discuss.Models
                 if (!string.IsNullOrWhiteSpace(_linkPreview?.Url) &&
                     Services.TelegramMessageFormatter.TryValidateSafeExternalUrl(
                         _linkPreview.Url,
-                        out string primary,
-                        allowCustomScheme: false))
+                        out string primary))
                 {
                     return primary;
                 }

@@ -315,6 +315,7 @@ public sealed partial class DiscussApiClient : IDisposable
         };
     }
 
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.19 FetchProjectDrawingsAsync (uses the missing DiscussionProjectDrawingResult); kept out of the build.
     /// <summary>
     /// Sends a GET through the helper's default client. A zero or negative project id and a blank
     /// project file are left out of the query, so with neither the request has no query string.
@@ -400,6 +401,7 @@ public sealed partial class DiscussApiClient : IDisposable
             return new DiscussionProjectDrawingsResult { Success = false, ErrorMessage = ex.Message, ProjectId = projectId ?? 0 };
         }
     }
+#endif
 
     /// <summary>
     /// Fetch one PDF sheet as PNG for turnaround inspection (5-sheet UD flow).
@@ -427,7 +429,7 @@ public sealed partial class DiscussApiClient : IDisposable
             using var resp = await SendWithBestTokenAsync(
                     () => new HttpRequestMessage(HttpMethod.Get, url),
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
@@ -476,7 +478,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseContentRead);
             if (!resp.IsSuccessStatusCode)
             {
@@ -532,7 +534,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: _mediaHttp,
+                    clientOverride: _mediaHttp,
                     HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
@@ -606,7 +608,7 @@ public sealed partial class DiscussApiClient : IDisposable
                         Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json"),
                     },
                     ct,
-                    http: null,
+                    clientOverride: null,
                     HttpCompletionOption.ResponseContentRead)
                 .ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
