@@ -19,16 +19,15 @@ namespace EVTAREL.Scheduler.Tests.Setup
         public void Set1_FreshMachine_ShowsPackageVersionDefaultFolderAndOptionsOn()
         {
             using (new SetupTestBed())
-            using (var form = new SetupForm())
+            SetupTestBed.Shown(form =>
             {
-                form.Show();
                 Assert.Equal(InstallerCore.DefaultInstallDir, SetupTestBed.Field<TextBox>(form, "txtLocation").Text);
                 Assert.StartsWith($"Package: v{LicenseConstants.CurrentVersion} (Build {LicenseConstants.CurrentBuildId})",
                     SetupTestBed.Field<Label>(form, "lblVersionDiff").Text);
                 Assert.True(SetupTestBed.Field<CheckBox>(form, "chkAutoStartDiscuss").Checked);
                 Assert.True(SetupTestBed.Field<CheckBox>(form, "chkCreateDesktopShortcut").Checked);
                 Assert.False(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
-            }
+            });
         }
 
         [Fact]
@@ -62,14 +61,13 @@ namespace EVTAREL.Scheduler.Tests.Setup
                 Assert.Equal(bed.InstallDir, SetupTestBed.RegValue(InstallerCore.UninstallKeyPath, "InstallLocation"));
                 Assert.EndsWith("--minimized", (string)SetupTestBed.RegValue(InstallerCore.RunKeyPath, InstallerCore.DiscussRunValueName));
 
-                using (var form = new SetupForm())
+                SetupTestBed.Shown(form =>
                 {
-                    form.Show();
                     Assert.Equal(bed.InstallDir, SetupTestBed.Field<TextBox>(form, "txtLocation").Text);
                     Assert.EndsWith("Matches this setup package", SetupTestBed.Field<Label>(form, "lblVersionDiff").Text);
                     Assert.True(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
                     Assert.True(SetupTestBed.Field<CheckBox>(form, "chkAutoStartDiscuss").Checked);
-                }
+                });
             }
         }
 
@@ -149,15 +147,14 @@ namespace EVTAREL.Scheduler.Tests.Setup
 
                 Assert.False(check.IsDeveloper);
                 Assert.Equal(beforeDeadline, check.Allowed);
-                using (var form = new SetupForm())
+                SetupTestBed.Shown(form =>
                 {
-                    form.Show();
                     Assert.Equal(beforeDeadline, SetupTestBed.Field<Button>(form, "btnInstall").Enabled);
                     Assert.Equal(beforeDeadline, SetupTestBed.Field<Button>(form, "btnRepair").Visible);
                     Assert.True(SetupTestBed.Field<Button>(form, "btnUninstall").Visible);
                     if (!beforeDeadline)
                         Assert.Equal(LicenseConstants.HardDeadlinePassedMessage, SetupTestBed.Field<Label>(form, "lblStatusDetail").Text);
-                }
+                });
             }
         }
     }

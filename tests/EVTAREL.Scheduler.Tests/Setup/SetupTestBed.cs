@@ -61,6 +61,20 @@ namespace EVTAREL.Scheduler.Tests.Setup
         public static T Field<T>(Form form, string name) =>
             (T)typeof(SetupForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
+        /// <summary>
+        /// Opens the setup window as its start does and looks at it, on the tests' one UI thread: Mono's WinForms is
+        /// not to be used from two threads, and the add-in tests keep theirs pumping.
+        /// </summary>
+        public static void Shown(Action<SetupForm> look) => Scheduler.Cloud.Ui.Pump(() =>
+        {
+            using (var form = new SetupForm())
+            {
+                form.Show();
+                look(form);
+            }
+            return System.Threading.Tasks.Task.CompletedTask;
+        });
+
         /// <summary>Starts a copy of /bin/sleep under <paramref name="name"/>, so the process list shows that name.</summary>
         public Process StartFakeProcess(string name)
         {

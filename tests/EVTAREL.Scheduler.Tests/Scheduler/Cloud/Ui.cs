@@ -5,6 +5,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Threading.Tasks;
+using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.UI;
 using Microsoft.Office.Interop.MSProject;
 using Task = System.Threading.Tasks.Task;
@@ -18,39 +19,75 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        private static readonly Lazy<SynchronizationContext> UiThread = new Lazy<SynchronizationContext>(() =>
+        private static readonly object UiThreadLock = new object();
+        private static SynchronizationContext _uiThread;
+
+        static Ui()
         {
-            SynchronizationContext context = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            // Mono's SoundPlayer never returns on a machine without a sound card (its silent device loops for good) and
+            // every later cue holds a pool thread on its lock, till awaits no longer come back: the tests' user keeps
+            // the add-in's soundscape off, also after a reset of the settings.
+            SettingsService.Instance.Current.General.EnableSubtleSoundscape = false;
+            SettingsService.Instance.SettingsChanged += (s, current) => current.General.EnableSubtleSoundscape = false;
+        }
+
+        private static SynchronizationContext UiThread()
+        {
+            lock (UiThreadLock)
             {
-                context = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(context);
-                ready.Set();
-                System.Windows.Forms.Application.Run();
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            ready.Wait();
-            return context;
-        });
+                if (_uiThread != null) return _uiThread;
+                var ready = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    _uiThread = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(_uiThread);
+                    ready.Set();
+                    System.Windows.Forms.Application.Run();
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                ready.Wait();
+                return _uiThread;
+            }
+        }
 
         /// <summary>
         /// Runs a test body on one UI thread with a message loop, as the host's thread is: the dialogs' awaits come
-        /// back to the thread that made their controls.
+        /// back to the thread that made their controls. Every test that makes windows runs here (setup tests too):
+        /// Mono's WinForms is not to be used from two threads at once. A body that does not finish (a dialog nobody
+        /// answers) has its open dialogs cancelled, so the thread is free for the next test.
         /// </summary>
-        public static void Pump(Func<Task> body, int timeoutSeconds = 180)
+        public static void Pump(Func<Task> body, int timeoutSeconds = 90)
         {
             Exception error = null;
             var done = new ManualResetEventSlim();
-            UiThread.Value.Post(async _ =>
+            var context = UiThread();
+            context.Post(async _ =>
             {
                 try { await body(); }
                 catch (Exception ex) { error = ex; }
-                finally { done.Set(); }
+                finally
+                {
+                    // An answer set up for a dialog that never came must not answer the next test's dialog.
+                    foreach (var timer in Waiting.ToList()) timer.Dispose();
+                    Waiting.Clear();
+                    done.Set();
+                }
             }, null);
-            if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("The UI test body did not finish.");
+            if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
+            {
+                string cancelled = "none (the UI thread is stuck)";
+                context.Post(_ =>
+                {
+                    var modals = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
+                    cancelled = string.Join(", ", modals.Select(f => f.GetType().Name + " \"" + f.Text + "\""));
+                    foreach (var form in modals) form.DialogResult = DialogResult.Cancel;
+                }, null);
+                if (!done.Wait(TimeSpan.FromSeconds(20)))
+                    lock (UiThreadLock) if (_uiThread == context) _uiThread = null;
+                throw new TimeoutException("The UI test body did not finish; dialogs cancelled: " + cancelled);
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -95,6 +132,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         private static readonly System.Collections.Generic.HashSet<Form> Handled = new System.Collections.Generic.HashSet<Form>();
+        private static readonly System.Collections.Generic.List<System.Windows.Forms.Timer> Waiting = new System.Collections.Generic.List<System.Windows.Forms.Timer>();
 
         /// <summary>
         /// Hands the next modal window the code opens (the topmost one not handed on before) to the action, again on
@@ -103,6 +141,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         public static void WhenModal(Func<Form, bool> action)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            Waiting.Add(timer);
             timer.Tick += (s, e) =>
             {
                 var modal = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !Handled.Contains(f));
@@ -114,6 +153,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                     return;
                 }
                 Handled.Add(modal);
+                Waiting.Remove(timer);
                 timer.Dispose();
             };
             timer.Start();
