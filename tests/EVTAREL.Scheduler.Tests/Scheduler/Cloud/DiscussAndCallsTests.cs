@@ -28,23 +28,30 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             private readonly BlockingCollection<string> _messages = new BlockingCollection<string>();
             private readonly CancellationTokenSource _stop = new CancellationTokenSource();
 
+            private readonly Task _serving;
+
             public DiscussPipe()
             {
-                Task.Run(async () =>
+                var server = Listen();
+                _serving = Task.Run(async () =>
                 {
-                    while (!_stop.IsCancellationRequested)
+                    while (true)
                     {
-                        using (var server = new NamedPipeServerStream(SuiteAuthCoordinator.DiscussIpcPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
-                        {
-                            try { await server.WaitForConnectionAsync(_stop.Token); }
-                            catch (OperationCanceledException) { return; }
-                            var buffer = new MemoryStream();
-                            await server.CopyToAsync(buffer);
-                            _messages.Add(Encoding.UTF8.GetString(buffer.ToArray()));
-                        }
+                        try { await server.WaitForConnectionAsync(_stop.Token); }
+                        catch (OperationCanceledException) { server.Dispose(); return; }
+                        var buffer = new MemoryStream();
+                        await server.CopyToAsync(buffer);
+                        server.Dispose();
+                        // Listening again before the message is handed on: the test's next click connects at once,
+                        // and the add-in waits only 400 ms for the pipe.
+                        server = Listen();
+                        _messages.Add(Encoding.UTF8.GetString(buffer.ToArray()));
                     }
                 });
             }
+
+            private static NamedPipeServerStream Listen() =>
+                new NamedPipeServerStream(SuiteAuthCoordinator.DiscussIpcPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
             public string[] Next()
             {
@@ -57,7 +64,11 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 return fields;
             }
 
-            public void Dispose() => _stop.Cancel();
+            public void Dispose()
+            {
+                _stop.Cancel();
+                _serving.Wait(TimeSpan.FromSeconds(10));
+            }
         }
 
         /// <summary>
