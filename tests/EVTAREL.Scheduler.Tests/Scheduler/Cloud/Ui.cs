@@ -19,9 +19,6 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        private static readonly object UiThreadLock = new object();
-        private static SynchronizationContext _uiThread;
-
         static Ui()
         {
             // Mono's SoundPlayer never returns on a machine without a sound card (its silent device loops for good) and
@@ -31,26 +28,23 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             SettingsService.Instance.SettingsChanged += (s, current) => current.General.EnableSubtleSoundscape = false;
         }
 
-        private static SynchronizationContext UiThread()
+        private static readonly Lazy<SynchronizationContext> UiThread = new Lazy<SynchronizationContext>(() =>
         {
-            lock (UiThreadLock)
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
             {
-                if (_uiThread != null) return _uiThread;
-                var ready = new ManualResetEventSlim();
-                var thread = new Thread(() =>
-                {
-                    _uiThread = new WindowsFormsSynchronizationContext();
-                    SynchronizationContext.SetSynchronizationContext(_uiThread);
-                    ready.Set();
-                    System.Windows.Forms.Application.Run();
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                ready.Wait();
-                return _uiThread;
-            }
-        }
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return context;
+        });
 
         /// <summary>
         /// Runs a test body on one UI thread with a message loop, as the host's thread is: the dialogs' awaits come
@@ -62,8 +56,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         {
             Exception error = null;
             var done = new ManualResetEventSlim();
-            var context = UiThread();
-            context.Post(async _ =>
+            UiThread.Value.Post(async _ =>
             {
                 try { await body(); }
                 catch (Exception ex) { error = ex; }
@@ -78,14 +71,15 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
             {
                 string cancelled = "none (the UI thread is stuck)";
-                context.Post(_ =>
+                var answered = new ManualResetEventSlim();
+                UiThread.Value.Post(_ =>
                 {
                     var modals = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
                     cancelled = string.Join(", ", modals.Select(f => f.GetType().Name + " \"" + f.Text + "\""));
                     foreach (var form in modals) form.DialogResult = DialogResult.Cancel;
+                    answered.Set();
                 }, null);
-                if (!done.Wait(TimeSpan.FromSeconds(20)))
-                    lock (UiThreadLock) if (_uiThread == context) _uiThread = null;
+                answered.Wait(TimeSpan.FromSeconds(20));
                 throw new TimeoutException("The UI test body did not finish; dialogs cancelled: " + cancelled);
             }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
