@@ -35,6 +35,16 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             var thread = new Thread(() =>
             {
                 context = new WindowsFormsSynchronizationContext();
+                // Mono's WindowsFormsSynchronizationContext posts through one control, made by the first thread that
+                // made any control: when a test made a window on another thread first, every await of this thread would
+                // wait for that thread's messages for good. The control is made again here.
+                var invoker = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+                if (invoker?.GetValue(null) is Control made && made.InvokeRequired)
+                {
+                    var control = new Control();
+                    control.CreateControl();
+                    invoker.SetValue(null, control);
+                }
                 SynchronizationContext.SetSynchronizationContext(context);
                 ready.Set();
                 System.Windows.Forms.Application.Run();
