@@ -210,9 +210,9 @@ public partial class MainWindow
                     && _chatInfoServerTabs.TryGetValue(_activeChatInfoTab, out var serverCache)
                     && serverCache.Loaded && serverCache.HasMore)
                 {
-                    // force: true makes the loader fetch again even though the cache entry is
-                    // already marked loaded.
-                    await EnsureChatInfoServerTabLoadedAsync(dlg.ThreadId, _activeChatInfoTab);
+                    // loadMore: true makes the loader fetch the next page even though the cache
+                    // entry is already marked loaded.
+                    await EnsureChatInfoServerTabLoadedAsync(dlg.ThreadId, _activeChatInfoTab, loadMore: true);
                 }
                 else
                 {

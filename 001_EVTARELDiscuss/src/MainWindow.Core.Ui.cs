@@ -97,11 +97,9 @@ public partial class MainWindow
 
     private void BtnScrollToMention_Click(object sender, RoutedEventArgs e)
     {
-        var anchor = _session.GetActiveUnreadAnchorMessage();
-        if (anchor != null)
-            ScrollMessagesToUnreadAnchor(anchor);
-        else
-            ScrollMessagesToBottom();
+        var target = _session.TakeNextUnreadMention();
+        if (target != null)
+            _ = RunUiAsync(() => JumpToMessageAsync(target), nameof(BtnScrollToMention_Click));
     }
 
     private void BtnScrollToUnreadReaction_Click(object sender, RoutedEventArgs e)

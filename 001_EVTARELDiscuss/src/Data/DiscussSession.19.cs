@@ -422,6 +422,7 @@ namespace EVTAREL.Discuss.Data
             switch (_activeFilter)
             {
                 case DialogFilterKind.Tasks:
+                case DialogFilterKind.Projects: // at the root: the project rows without the direct chats
                     filtered = filtered.Where(d => !d.EffectiveIsDirectMessage);
                     break;
                 case DialogFilterKind.Direct:

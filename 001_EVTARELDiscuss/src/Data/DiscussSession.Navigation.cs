@@ -6,6 +6,7 @@
  * thread, read bookkeeping, the project inbox rows (previews, unread totals, quiet projects) and the
  * realtime project key.
  */
+using System.Text.RegularExpressions;
 using EVTAREL.Discuss.Models;
 using EVTAREL.Discuss.Services;
 
@@ -490,11 +491,50 @@ public sealed partial class DiscussSession
     /// <summary>Drops the open thread's @mention jump list (its mentions were seen).</summary>
     private void ClearActiveThreadMentions()
     {
+        bool had;
         lock (_collectionsSync)
         {
+            had = _activeThreadUnreadMentions.Count > 0;
             _activeThreadUnreadMentions.Clear();
             _visitedMentionKeys.Clear();
         }
+        if (had) UnreadMentionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// The open thread's @mention jump list: its unread rows (from the unread divider on) that
+    /// mention the signed-in user and were not jumped to yet.
+    /// </summary>
+    private void RefreshActiveThreadMentionsOnUi()
+    {
+        var me = (_auth.Username ?? string.Empty).Trim().TrimStart('@');
+        var anchor = GetActiveUnreadAnchorMessage();
+        var mention = new Regex(@"(?<!\w)@" + Regex.Escape(me) + @"(?!\w)", RegexOptions.IgnoreCase);
+        lock (_collectionsSync)
+        {
+            var found = anchor == null || me.Length == 0 ? new List<DiscussMessageItem>()
+                : ActiveMessages.Skip(ActiveMessages.IndexOf(anchor)).Where(m => m is not null && m.IsEligibleForUnreadAnchor
+                    && !_visitedMentionKeys.Contains(m.GetStableTimelineKey()) && mention.IsMatch(m.Content ?? string.Empty)).ToList();
+            if (_activeThreadUnreadMentions.SequenceEqual(found)) return;
+            _activeThreadUnreadMentions.Clear();
+            _activeThreadUnreadMentions.AddRange(found);
+        }
+        UnreadMentionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>The open thread's next unread @mention, taken off the jump list; null when none is left.</summary>
+    public DiscussMessageItem? TakeNextUnreadMention()
+    {
+        DiscussMessageItem next;
+        lock (_collectionsSync)
+        {
+            if (_activeThreadUnreadMentions.Count == 0) return null;
+            next = _activeThreadUnreadMentions[0];
+            _activeThreadUnreadMentions.RemoveAt(0);
+            _visitedMentionKeys.Add(next.GetStableTimelineKey());
+        }
+        UnreadMentionsChanged?.Invoke(this, EventArgs.Empty);
+        return next;
     }
 
     /// <summary>The unread divider of the thread goes away (read elsewhere, or all marked read).</summary>
@@ -601,7 +641,8 @@ public sealed partial class DiscussSession
 
     /// <summary>
     /// The sidebar rows: inside a project its topics; at the root the active projects, then the
-    /// "quiet projects" toggle (and those projects when expanded), then the direct chats.
+    /// "quiet projects" toggle (and those projects when expanded), then the direct chats. At the
+    /// root the Direct pill leaves out the projects and the Unread pill those without unread messages.
     /// </summary>
     private void RebuildSidebarItemsOnUi()
     {
@@ -613,7 +654,9 @@ public sealed partial class DiscussSession
         else
         {
             long quietBefore = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - QuietProjectAgeMs;
-            var projects = Projects.Where(p => !p.IsNonProjectScope).OrderByDescending(p => p.LastMessageTime).ToList();
+            var projects = Projects.Where(p => !p.IsNonProjectScope && _activeFilter != DialogFilterKind.Direct
+                    && (_activeFilter != DialogFilterKind.Unread || p.UnreadCount > 0))
+                .OrderByDescending(p => p.LastMessageTime).ToList();
             var quiet = projects.Where(p => p.UnreadCount <= 0 && p.LastMessageTime < quietBefore).ToList();
             rows.AddRange(projects.Except(quiet));
             if (quiet.Count > 0)

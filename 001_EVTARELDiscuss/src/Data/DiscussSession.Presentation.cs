@@ -81,6 +81,7 @@ public sealed partial class DiscussSession
         // Runs after the presentation refresh, so row selection states are applied again to the
         // current ActiveMessages.
         SyncMessageSelectionStatesOnUi();
+        RefreshActiveThreadMentionsOnUi();
     }
 
     // Helper to expand a grouped item into selection targets (single view or entire grouped block members)

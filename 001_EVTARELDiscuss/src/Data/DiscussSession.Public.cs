@@ -952,9 +952,9 @@ namespace EVTAREL.Discuss.Data
         }
 
         /// <summary>
-        /// Zeroes the unread count, clears mentions and runs read bookkeeping for the selected
-        /// dialog. Unlike `MarkDialogRead`, it does not dismiss the unread divider or refresh the
-        /// timeline.
+        /// Zeroes the unread count and runs read bookkeeping for the selected dialog. Unlike
+        /// `MarkDialogRead`, it does not dismiss the unread divider (nor the mentions after it) or
+        /// refresh the timeline.
         /// </summary>
         public void MarkSelectedThreadRead()
         {
@@ -969,7 +969,6 @@ namespace EVTAREL.Discuss.Data
                 dialog.UnreadCount = 0;
             }
 
-            ClearActiveThreadMentions();
             MarkThreadReadWithBookkeeping(dialog.ThreadId, dialog.LastMessageTime);
         }
 
