@@ -7,6 +7,18 @@ using System;
 
 namespace EVTAREL.Scheduler.Services
 {
+    public enum SuiteLicenseVerifyStatus
+    {
+        Valid,
+        GracePeriod,
+        Revoked,
+        MachineMismatch,
+        Expired,
+        InvalidSignature,
+        MalformedPayload,
+        NoToken,
+    }
+
     public sealed class SuiteLicenseClaims
     {
         public string Username { get; set; } = string.Empty;
