@@ -136,6 +136,71 @@ namespace EVTAREL.Scheduler.Services
             }
         }
 
+#if MISSING_TYPES // SendCallEventAsync has no twin but uses AppState and ExternalInboxProjectName, which nothing in the suite defines; kept out of the build.
+        /// <summary>
+        /// Posts a call-ended event to the server. Every failure is swallowed and the response is
+        /// never read, so the caller cannot learn whether the server recorded the event.
+        /// </summary>
+        private static async Task SendCallEventAsync(string projectFile, string callerUsername, string calleeUsername, string taskId, string callId, string reason, int durationSeconds, bool isVideo)
+        {
+            try
+            {
+                var authFallback = GetEffectiveAuth();
+                // Unlike the other calls, this one always uses the stored server URL and token and
+                // never goes through NormalizeServerUrlForApi.
+                var baseUrl = authFallback.Item1.TrimEnd(new[] { '/' });
+                var token = authFallback.Item2;
+                var hc = HttpClientFactory.Get(TimeSpan.FromSeconds(10));
+
+                var projectKey = NormalizeDiscussionProjectKey(projectFile);
+                // Both names are trimmed, stripped of a leading '@' and lower-cased, so "@Bob "
+                // and "bob" give the same thread.
+                var caller = (callerUsername ?? AppState.CurrentUser ?? string.Empty).Trim().TrimStart('@').ToLowerInvariant();
+                var callee = (calleeUsername ?? AppState.UserEmail ?? string.Empty).Trim().TrimStart('@').ToLowerInvariant();
+                // The two names are ordered by ordinal comparison so that both sides of a call
+                // share one thread ID. For example caller "bob" and callee "alice" give
+                // "email:alice|bob", and the same pair in reverse gives the same ID.
+                var threadId = string.CompareOrdinal(caller, callee) <= 0
+                    ? "email:" + caller + "|" + callee
+                    : "email:" + callee + "|" + caller;
+
+                // No event is sent when there is no callee or when the project resolves to the
+                // external inbox project itself.
+                if (string.IsNullOrWhiteSpace(callee) || string.Equals(projectKey, ExternalInboxProjectName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+
+                // The ID gets an "_end" suffix after callId. The username fields carry the raw
+                // inputs (or the AppState fallbacks), not the normalized forms used for threadId,
+                // and projectName is always the external inbox project.
+                var payload = new Dictionary<string, object>
+                {
+                    { "id", callId + "_end" },
+                    { "callerUsername", callerUsername ?? AppState.CurrentUser },
+                    { "calleeUsername", calleeUsername ?? AppState.UserEmail },
+                    { "reason", reason ?? "Call Ended" },
+                    { "durationSeconds", durationSeconds },
+                    { "projectName", ExternalInboxProjectName },
+                    { "threadId", threadId },
+                    { "isVideo", isVideo }
+                };
+
+                var json = _serializer.Serialize(payload);
+                using (var request = HttpClientFactory.CreateRequest(HttpMethod.Post, baseUrl + "/calls/events", token))
+                using (request.Content = new StringContent(json, Encoding.UTF8, JsonContentType))
+                using (await hc.SendAsync(request))
+                {
+                    // Response ignored - call event reporting is fire-and-forget
+                }
+            }
+            catch
+            {
+                // Silently fail - call event reporting is best-effort
+            }
+        }
+#endif
+
         /// <summary>
         /// Returns the body of a successful response and throws HttpRequestException for anything
         /// else. PublishAsync relies on this to turn a server error into an exception whose message
@@ -198,6 +263,249 @@ namespace EVTAREL.Scheduler.Services
 
             return content;
         }
+
+#if MISSING_TYPES // PublishAsync has no twin but uses AppState, AuditLogDatabase, LocalProjectMappingDatabase, ProgressStream and HashServerCanonicalBytes, which nothing in the suite defines; kept out of the build.
+        /// <summary>
+        /// Uploads the file as multipart form data and returns the server's parsed result. It also
+        /// writes an audit entry and may record a local hash-to-project mapping. Throws
+        /// FileNotFoundException before any network call when the file is missing. Server errors
+        /// surface as HttpRequestException, with OnAuthenticationFailed raised first when the
+        /// message looks like a 401.
+        /// </summary>
+        public static async Task<CloudPublishResultDto> PublishAsync(
+            string serverUrl,
+            string token,
+            string filePath,
+            IProgress<UploadProgressReport> progress = null,
+            string projectFolder = null,
+            string revisionType = "R",
+            string notes = null,
+            string statusDateStr = null,
+            string tradeBreakdownJson = null,
+            bool allowRetry = true)
+        {
+            if (!System.IO.File.Exists(filePath))
+            {
+                throw new FileNotFoundException("File to publish was not found: " + filePath);
+            }
+
+            var authFallback = GetEffectiveAuth();
+            var baseUrl = NormalizeServerUrlForApi(serverUrl, authFallback?.Item1);
+            token = token ?? authFallback.Item2;
+            var url = baseUrl + "/publish";
+            // The canonical hash is taken before upload; it is the key for reading the existing
+            // local mapping and for writing the new one afterwards.
+            var rawHash = HashServerCanonicalBytes(filePath);
+
+            try
+            {
+                var hc = HttpClientFactory.Get(HttpClientTimeout);
+                using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var memoryStream = new MemoryStream())
+                using (var request = HttpClientFactory.CreateRequest(HttpMethod.Post, url, token))
+                using (var content = new MultipartFormDataContent())
+                {
+                    // The file is read fully into memory only when a progress reporter is given or
+                    // the connected-internet mode is on; otherwise it is streamed straight from
+                    // disk.
+                    if (progress != null || AppState.IsConnectedInternetEnabled)
+                    {
+                        await fileStream.CopyToAsync(memoryStream);
+                        byte[] dataBytes = memoryStream.ToArray();
+                        if (AppState.IsConnectedInternetEnabled)
+                        {
+                            string projName = Path.GetFileNameWithoutExtension(filePath);
+                            // The revision code comes from a trailing "_<digits>_Rev<code>" in the
+                            // file name. For example "Tower_12_RevB" gives "B", while "Tower_12"
+                            // or a name with no trailing number gives "A".
+                            var pouringMatch = Regex.Match(projName, @"_(\d+)(?:_Rev(?<rev>[^_]+))?$", RegexOptions.IgnoreCase);
+                            string revCode = pouringMatch.Success && pouringMatch.Groups["rev"].Success ? pouringMatch.Groups["rev"].Value : "A";
+                            
+                            string originalHash = HashServerCanonicalBytes(filePath);
+                            await AppState.SaveHistoryLocallyAsync(projName, originalHash, dataBytes, projectFolder, "ProjectHomeDrive/Pouring/", revCode, "CloudPublish", allowRetry: allowRetry);
+                        }
+                        if (progress != null)
+                        {
+                            // Upload progress is reported by wrapping a fresh stream over the
+                            // buffered bytes, so reading the file does not count as upload
+                            // progress.
+                            var progressStream = new ProgressStream(new MemoryStream(dataBytes), progress);
+                            var streamContent = new StreamContent(progressStream);
+                            content.Add(streamContent, "file", Path.GetFileName(filePath));
+                        }
+                        else
+                        {
+                            content.Add(new ByteArrayContent(dataBytes), "file", Path.GetFileName(filePath));
+                        }
+                    }
+                    else
+                    {
+                        // In streaming mode the content reads directly from fileStream, which must
+                        // stay open until SendAsync completes; the using block keeps it open until
+                        // then.
+                        var streamContent = new StreamContent(fileStream);
+                        content.Add(streamContent, "file", Path.GetFileName(filePath));
+                    }
+                    
+                    if (!string.IsNullOrEmpty(projectFolder))
+                    {
+                        content.Add(new StringContent(projectFolder), "projectFolder");
+                    }
+
+                    // Send the project name recorded in the local mapping, if any.
+                    if (!string.IsNullOrEmpty(rawHash))
+                    {
+                        // The mapping is looked up with the stored server URL when there is one,
+                        // and with serverUrl only when GetEffectiveAuth gives no pair; the upsert
+                        // below uses the same key so later publishes find it.
+                        var existingMapping = LocalProjectMappingDatabase.Get(rawHash, authFallback?.Item1 ?? serverUrl);
+                        if (existingMapping != null && !string.IsNullOrEmpty(existingMapping.ProjectName_local))
+                        {
+                            content.Add(new StringContent(existingMapping.ProjectName_local), "projectName");
+                        }
+                    }
+
+                    if (!string.IsNullOrEmpty(revisionType))
+                    {
+                        content.Add(new StringContent(revisionType), "revisionType");
+                    }
+                    if (!string.IsNullOrEmpty(notes))
+                    {
+                        content.Add(new StringContent(notes), "notes");
+                    }
+                    if (!string.IsNullOrWhiteSpace(statusDateStr))
+                    {
+                        content.Add(new StringContent(statusDateStr.Trim()), "statusDateStr");
+                    }
+                    if (!string.IsNullOrWhiteSpace(tradeBreakdownJson))
+                    {
+                        content.Add(new StringContent(tradeBreakdownJson.Trim()), "tradeBreakdownJson");
+                    }
+
+                    request.Content = content;
+
+                    using (var response = await hc.SendAsync(request))
+                    {
+                        // After a 401, one credential refresh is tried. On success the call
+                        // repeats with allowRetry false so a second 401 cannot loop. If the
+                        // refresh fails, the 401 falls through to ReadResponseContentAsync, which
+                        // throws "Server returned 401 ...", and the catch below then raises
+                        // OnAuthenticationFailed.
+                        if (response.StatusCode == HttpStatusCode.Unauthorized && allowRetry)
+                        {
+                            bool refreshed = await LicenseService.Instance.HandleUnauthorizedAsync(baseUrl, null, "publish", true);
+                            if (refreshed)
+                            {
+                                var authNew = GetEffectiveAuth();
+                                // The retry takes the token from AppState.AuthToken rather than
+                                // from the refreshed auth pair.
+                                return await PublishAsync(authNew?.Item1 ?? serverUrl, AppState.AuthToken, filePath, progress, projectFolder, revisionType, notes, statusDateStr, tradeBreakdownJson, allowRetry: false);
+                            }
+                        }
+
+                        if (rawHash == null)
+                        {
+                            try
+                            {
+                                rawHash = HashServerCanonicalBytes(filePath);
+                            }
+                            catch
+                            {
+                            }
+                        }
+
+                        var responseContent = await ReadResponseContentAsync(response);
+                        // The body must be JSON matching CloudPublishResultDto; a null result is
+                        // logged as a success with no project name.
+                        var result = _serializer.Deserialize<CloudPublishResultDto>(responseContent);
+
+                        // Skipped publishes map to audit actions in this order: error code
+                        // "CLAIMED_BY_OTHER" (case-insensitive) gives the claimed-by-other action,
+                        // any other error code gives the incomplete action, no code with
+                        // IncompleteOrMissing set also gives the incomplete action, and anything
+                        // else gives the plain skipped action.
+                        if (result != null && result.WasSkipped)
+                        {
+                            var action = AuditAction.CloudPublishSkipped;
+                            if (!string.IsNullOrWhiteSpace(result.ErrorCode))
+                            {
+                                action = string.Equals(result.ErrorCode, "CLAIMED_BY_OTHER", StringComparison.OrdinalIgnoreCase)
+                                    ? AuditAction.CloudPublishClaimedByOtherBlocked
+                                    : AuditAction.CloudPublishIncompleteBlocked;
+                            }
+                            else if (result.IncompleteOrMissing)
+                            {
+                                action = AuditAction.CloudPublishIncompleteBlocked;
+                            }
+
+                            AuditLogDatabase.Create(new AuditLog
+                            {
+                                Action = action,
+                                StatusCode = (int)response.StatusCode,
+                                Source = "client",
+                                ProjectName = result.ProjectName,
+                                ProjectId = result.ProjectId,
+                                Details = result.EventMessage ?? result.Message ?? string.Empty
+                            });
+                        }
+                        else
+                        {
+                            AuditLogDatabase.Create(new AuditLog
+                            {
+                                Action = AuditAction.CloudPublishSucceeded,
+                                StatusCode = (int)response.StatusCode,
+                                Source = "client",
+                                ProjectName = result?.ProjectName
+                            });
+                        }
+
+                        if (!string.IsNullOrWhiteSpace(rawHash))
+                        {
+                            LocalProjectMapping mapping = new LocalProjectMapping();
+                            string fileName = Path.GetFileNameWithoutExtension(filePath);
+                            // The mapping fields come from parsing the file name; when parsing
+                            // yields null, they are all left null.
+                            var pouring = TryParsePouringFromMppName(fileName);
+                            mapping.LocalFileName = Path.GetFileName(filePath);
+                            mapping.ProjectFolder_local = pouring?.ProjectFolder;
+                            mapping.ProjectName_local = pouring?.Project;
+                            mapping.ProjectId_local = pouring?.Year;
+                            mapping.RevCode_local = pouring?.RevCode;
+
+                            // The mapping is passed by reference, so appState_canSavedWorkbook may
+                            // change it before the upsert, and nothing is saved when it returns
+                            // false.
+                            if (appState_canSavedWorkbook(ref mapping, filePath, rawHash))
+                            {
+                                LocalProjectMappingDatabase.Upsert(rawHash, mapping, authFallback?.Item1 ?? serverUrl);
+                            }
+                        }
+
+                        return result;
+                    }
+                }
+            }
+            catch (HttpRequestException ex)
+            {
+                // Authentication failure is detected only by text in the exception message, so any
+                // HttpRequestException whose message mentions "401" or "Unauthorized" raises the
+                // event. The exception is always rethrown afterwards.
+                bool authFailed =
+                    IndexOfIgnoreCase(ex.Message, "401") >= 0 ||
+                    IndexOfIgnoreCase(ex.Message, "Unauthorized") >= 0;
+
+                if (authFailed)
+                {
+                    if (OnAuthenticationFailed != null)
+                    {
+                        OnAuthenticationFailed(null, EventArgs.Empty);
+                    }
+                }
+
+                throw;
+            }
+        }
+#endif
 
         /// <summary>
         /// Returns false without any network call when there are no submission IDs or no schedule

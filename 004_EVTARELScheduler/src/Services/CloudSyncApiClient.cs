@@ -512,6 +512,87 @@ namespace EVTAREL.Scheduler.Services
             return exactMatch;
         }
 
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.8 ResolveProjectFolderAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Finds the cloud folder name for a local schedule, stopping at the first hit. It tries
+        /// the stable matcher (summary name plus stable project id), then, if heuristics are
+        /// allowed, a hash match in the authorized project list, the server hash lookup when that
+        /// list is unavailable, and finally the local matcher by schedule name. If the list is
+        /// available but has zero or several hash matches, it returns null at once. An
+        /// UnauthorizedAccessException from GetProjectsAsync is not caught here.
+        /// </summary>
+        public static async Task<string> ResolveProjectFolderAsync(
+            string fileNameOrPath,
+            Microsoft.Office.Interop.MSProject.Project project = null,
+            bool allowInteractivePrompt = false,
+            bool allowHeuristicMatch = true)
+        {
+            string projectFolder = null;
+
+            if (project != null)
+            {
+                // The summary name is read on the calling thread; the matcher itself runs through
+                // HttpClientProvider.RunSTATask.
+                string summary = project.ProjectSummaryTask?.Name;
+                projectFolder = await HttpClientProvider.RunSTATask(() =>
+                {
+                    return SmartProjectMatcher.GetBestProjectFolder(fileNameOrPath, summary, ProjectIdentityService.GetStableProjectId(project));
+                }).ConfigureAwait(false);
+            }
+
+            // Smart Heuristic/Remote match (Only for legacy or unknown projects)
+            if (string.IsNullOrWhiteSpace(projectFolder) && allowHeuristicMatch)
+            {
+                // With a project, the hash comes from ProjectIdentityService.GetActiveFileHash on
+                // the current thread; without one, the file at fileNameOrPath is hashed with
+                // ComputeSha256 inside RunSTATask. A null or empty hash skips every heuristic
+                // step.
+                string localHash = project != null
+                    ? ProjectIdentityService.GetActiveFileHash(project)
+                    : await HttpClientProvider.RunSTATask(() => ProjectIdentityService.ComputeSha256(fileNameOrPath)).ConfigureAwait(false);
+                if (!string.IsNullOrEmpty(localHash))
+                {
+                    // allowInteractivePrompt is passed through, so a 401/403 during background
+                    // resolution can stay silent.
+                    var knownProjectList = await GetProjectsAsync(
+                        allowInteractivePrompt: allowInteractivePrompt).ConfigureAwait(false);
+                    if (knownProjectList != null)
+                    {
+                        var exactHashMatches = knownProjectList.FindAll(p =>
+                            string.Equals(p.ActiveFileHash, localHash, StringComparison.OrdinalIgnoreCase));
+                        // Exactly one match is accepted: two cloud projects uploaded from copies
+                        // of the same file share a hash and give null here.
+                        if (exactHashMatches.Count == 1) return exactHashMatches[0].FolderName;
+                        return null; // A shared hash is not proof of identity; require stable-ID matching instead.
+                    }
+
+                    // Keep the old hash endpoint as a conservative fallback when
+                    // an older server cannot enumerate authorized projects.
+                    var result = await LookupScheduleByHashAsync(localHash).ConfigureAwait(false);
+                    // Reached only when GetProjectsAsync returned null, that is with no token, a
+                    // failed request or a network error.
+                    if (result != null && !string.IsNullOrEmpty(result.FolderName))
+                        return result.FolderName;
+
+                    // Without a project object there is no schedule name, so the local matcher
+                    // gets a null summary.
+                    var summaryProject = project == null
+                        ? null
+                        : await HttpClientProvider.RunSTATask(() => ProjectIdentityService.GetProjectDetails(project)).ConfigureAwait(false);
+                    string summary = summaryProject?.ScheduleName;
+                    var localFolder = await HttpClientProvider.RunSTATask(() =>
+                        SmartProjectMatcher.GetBestProjectFolder(fileNameOrPath, summary)).ConfigureAwait(false);
+                    if (!string.IsNullOrEmpty(localFolder))
+                        return localFolder;
+                }
+            }
+
+            // Holds the first step's result. That is a found folder when the heuristic block was
+            // skipped, otherwise the blank value left after every fallback missed.
+            return projectFolder;
+        }
+#endif
+
         /// <summary>
         /// Uploads a schedule file as multipart form data and returns the server's publish result.
         /// Inputs are checked in order (token, folder, file existence), and each failure returns
@@ -666,6 +747,342 @@ namespace EVTAREL.Scheduler.Services
                 return new CloudPublishResultDto { success = false, error = "Upload Hatası (HTTP Tarafı): " + ex.Message };
             }
         }
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetProjectHistoryAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Fetches the revision history of one project folder. Returns null on a missing folder or
+        /// token, on 401, on any exception, or when the body is JSON "null". Other failed statuses
+        /// return a result with success false and an error such as "Server 404 HTTP".
+        /// </summary>
+        public static async Task<CloudHistoryResultDto> GetProjectHistoryAsync(string projectFolder, string serverUrl = null, string token = null, bool allowRetry = true)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+
+            if (string.IsNullOrEmpty(projectFolder) || string.IsNullOrEmpty(token))
+                return null;
+
+            try
+            {
+                var response = await HttpClientProvider.MakeRequestWithRetryAsync(async client =>
+                {
+                    client.Timeout = TimeSpan.FromSeconds(20);
+                    // The folder name becomes the last path segment of the history URL.
+                    return await client.GetAsync($"{serverUrl}/api/cloud-sync/history/{projectFolder}");
+                }, allowRetry).ConfigureAwait(false);
+
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) return null;
+                if (!response.IsSuccessStatusCode)
+                    return new CloudHistoryResultDto { success = false, error = $"Server {(int)response.StatusCode} HTTP" };
+
+                string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return _serializer.Deserialize<CloudHistoryResultDto>(json);
+            }
+            catch (ArgumentException) { return null; }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 DownloadRevisionAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Downloads a server-stored revision to a local destination path.
+        /// Pass the revId (numeric or "real_<n>") and the destination file path.
+        /// Returns the destination path on success, or null on failure.
+        /// </summary>
+        public static async Task<string> DownloadRevisionAsync(
+            string projectFolder,
+            string revIdOrBackupName,
+            string destinationFilePath,
+            string serverUrl = null, string token = null, bool allowRetry = true)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+
+            // All four values are required; any blank one returns null without a request.
+            if (string.IsNullOrEmpty(projectFolder)
+                || string.IsNullOrEmpty(revIdOrBackupName)
+                || string.IsNullOrEmpty(token)
+                || string.IsNullOrEmpty(destinationFilePath))
+                return null;
+
+            try
+            {
+                // Folder and revision id are both escaped as query values, so names with spaces or
+                // & arrive intact; folder "Site A" is sent as folder=Site%20A.
+                string url = $"{serverUrl}/api/cloud-sync/revision/download"
+                           + $"?folder={Uri.EscapeDataString(projectFolder)}"
+                           + $"&rev_id={Uri.EscapeDataString(revIdOrBackupName)}";
+
+                var response = await HttpClientProvider.MakeRequestWithRetryAsync(async client =>
+                {
+                    client.Timeout = TimeSpan.FromMinutes(10);
+                    return await client.GetAsync(url);
+                }, allowRetry).ConfigureAwait(false);
+
+                // Any failed status returns null, the same as a network failure, so callers cannot
+                // tell the two apart from the return value.
+                if (!response.IsSuccessStatusCode) return null;
+
+                // The whole revision is read into memory and then written in one step, overwriting
+                // any existing file at the destination.
+                var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                string dir = Path.GetDirectoryName(destinationFilePath);
+                // Missing parent folders are created. A bare file name has no directory part and
+                // is written relative to the process's current directory.
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
+
+                File.WriteAllBytes(destinationFilePath, bytes);
+                return destinationFilePath;
+            }
+            catch (ArgumentException) { return null; }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Returns site progress for a folder, optionally filtered by status date and file name,
+        /// and including already applied records when includeApplied is set. Returns null on
+        /// missing input, on 401 (after notifying AuthenticationManager) or on an exception. Other
+        /// failed statuses give success false with an error such as "HTTP 500".
+        /// </summary>
+        public static async Task<FieldProgressResponseDto> GetFieldProgressAsync(
+            string projectFolder,
+            string statusDate = null,
+            string fileName = null,
+            bool includeApplied = false,
+            string serverUrl = null,
+            string token = null,
+            bool allowRetry = true)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+
+            if (string.IsNullOrEmpty(projectFolder) || string.IsNullOrEmpty(token))
+            {
+                return null;
+            }
+
+            // The folder is escaped as a single path segment, so a slash inside it is sent as %2F
+            // instead of splitting the path.
+            string suffix = "/api/cloud-sync/field-progress/" + Uri.EscapeDataString(projectFolder);
+            var query = new List<string>();
+
+            if (!string.IsNullOrEmpty(statusDate))
+            {
+                query.Add("statusDate=" + Uri.EscapeDataString(statusDate));
+            }
+
+            if (!string.IsNullOrEmpty(fileName))
+            {
+                query.Add("fileName=" + Uri.EscapeDataString(fileName));
+            }
+
+            if (includeApplied)
+            {
+                query.Add("includeApplied=1");
+            }
+
+            // Query parts are added only when present and joined with &. With statusDate S, no
+            // file name and includeApplied set, the suffix ends in ?statusDate=S&includeApplied=1;
+            // with none of them there is no ? at all.
+            if (query.Count > 0)
+            {
+                suffix += "?" + string.Join("&", query.ToArray());
+            }
+
+            try
+            {
+                var response = await HttpClientProvider.MakeRequestWithRetryAsync(async client =>
+                {
+                    client.Timeout = TimeSpan.FromSeconds(30);
+                    return await client.GetAsync(serverUrl + suffix);
+                }, allowRetry).ConfigureAwait(false);
+
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    AuthenticationManager.OnTokenInvalidated();
+                    return null;
+                }
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    return new FieldProgressResponseDto
+                    {
+                        success = false,
+                        error = "HTTP " + ((int)response.StatusCode).ToString()
+                    };
+                }
+
+                var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return _serializer.Deserialize<FieldProgressResponseDto>(json);
+            }
+            catch (ArgumentException) { return null; }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 AcknowledgeFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Marks submissions as accepted on the server by posting the folder, the ids and the notes
+        /// as JSON. Returns true only for a non-null success response; any exception is swallowed
+        /// and gives false.
+        /// </summary>
+        public static async Task<bool> AcknowledgeFieldProgressAsync(string projectFolder, List<int> submissionIds, string notes = null, string serverUrl = null, string token = null, bool allowRetry = true)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+            bool success = false;
+            try
+            {
+                // The anonymous-type property names become the JSON keys, so they keep the
+                // snake_case spelling sent to the endpoint.
+                var payload = new
+                {
+                    project_folder = projectFolder,
+                    submission_ids = submissionIds,
+                    notes = notes
+                };
+                string json = _serializer.Serialize(payload);
+
+                var response = await HttpClientProvider.MakePostRequestAsync(
+                    $"{serverUrl}/api/cloud-sync/field-progress/acknowledge",
+                    json,
+                    "application/json").ConfigureAwait(false);
+
+                success = response != null && response.IsSuccessStatusCode;
+            }
+            catch (ArgumentException) { return false; }
+            catch (Exception) { }
+            return success;
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.7 RejectFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Project'te "Reject" tıklandığında saha ilerleme kayıtlarını reddeder.
+        /// </summary>
+        /// <param name="scheduleFile">Project dosya adı (scheduleId çözümü için).</param>
+        /// <param name="statusDateIso">Status date 'YYYY-MM-DD' veya null (bilinmiyorsa null).</param>
+        /// <param name="submissionIds">Reject edilecek SUBMITTED kayıt id'leri.</param>
+        /// <param name="notes">Reject notu.</param>
+        /// <returns>true = success.</returns>
+        public static async Task<bool> RejectFieldProgressAsync(string scheduleFile, string statusDateIso, List<int> submissionIds, string notes, string serverUrl = null, string token = null, bool allowRetry = true)
+        {
+            // Same pattern as the acknowledge call. The property names below, including camel-case
+            // statusDate beside the snake_case keys, become the JSON keys as spelled, and a null
+            // statusDateIso is sent as JSON null.
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+            bool success = false;
+            try
+            {
+                var payload = new
+                {
+                    schedule_file = scheduleFile,
+                    statusDate = statusDateIso,
+                    submission_ids = submissionIds,
+                    notes = notes
+                };
+                string json = _serializer.Serialize(payload);
+                var response = await HttpClientProvider.MakePostRequestAsync(
+                    $"{serverUrl}/api/cloud-sync/field-progress/reject",
+                    json,
+                    "application/json").ConfigureAwait(false);
+                success = response != null && response.IsSuccessStatusCode;
+            }
+            catch (ArgumentException) { return false; }
+            catch (Exception) { }
+            return success;
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.6 GetSCurveCutoffsAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// S-Curve cutoff endpoint. Compare dialog'undaki "S-Curve Cutoff"
+        /// bölümü bu cevapla beslenir.
+        /// </summary>
+        public static async Task<CloudCutoffsResponseDto> GetSCurveCutoffsAsync(
+            string projectFolder,
+            string serverUrl = null,
+            string token = null,
+            bool allowRetry = true)
+        {
+            // A missing folder or token returns null, and a 401 notifies AuthenticationManager and
+            // also returns null. Other failures return success false with "HTTP <code>", and a
+            // JSON "null" body gives the error empty_body.
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+
+            if (string.IsNullOrEmpty(projectFolder) || string.IsNullOrEmpty(token))
+                return null;
+
+            try
+            {
+                // The folder is passed as an escaped query value, not as a path segment.
+                string url = $"{serverUrl}/api/cloud-sync/s-curve-cutoffs"
+                           + $"?folder={Uri.EscapeDataString(projectFolder)}";
+
+                var response = await HttpClientProvider.MakeRequestWithRetryAsync(async client =>
+                {
+                    client.Timeout = TimeSpan.FromSeconds(20);
+                    return await client.GetAsync(url);
+                }, allowRetry).ConfigureAwait(false);
+
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    AuthenticationManager.OnTokenInvalidated();
+                    return null;
+                }
+                if (!response.IsSuccessStatusCode)
+                    return new CloudCutoffsResponseDto
+                    {
+                        success = false,
+                        error = "HTTP " + ((int)response.StatusCode).ToString()
+                    };
+
+                string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var dto = _serializer.Deserialize<CloudCutoffsResponseDto>(json);
+                return dto ?? new CloudCutoffsResponseDto { success = false, error = "empty_body" };
+            }
+            catch (ArgumentException) { return null; }
+            catch (Exception) { return null; }
+        }
+#endif
 
         /// <summary>
         /// Doğrudan sunucuya /check-status GET göndererek dönen ham response'u
@@ -1113,6 +1530,77 @@ namespace EVTAREL.Scheduler.Services
             catch (Exception) { return null; }
         }
 
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.6 GetTeamMembersAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Returns team members for a folder, or for all projects when projectFolder is null or
+        /// empty, cached for under 300 seconds per folder. A failed status or an exception clears
+        /// the cache and returns null, so the next call asks the server again; a 401 also notifies
+        /// AuthenticationManager. An ArgumentException returns null without touching the cache.
+        /// </summary>
+        public static async Task<List<TeamMemberDto>> GetTeamMembersAsync(string projectFolder = null,
+                                                              string serverUrl = null,
+                                                              string token = null,
+                                                              bool forceRefresh = false)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+
+            // Null and "" folders share the "" key: a list fetched for "Site A" 100 seconds ago is
+            // reused for "Site A" but not for "Site B". The cache does not record the token;
+            // InvalidateProjectsCache clears it.
+            if (!forceRefresh &&
+                _cachedTeamMembers != null &&
+                _cachedTeamMembersProject == (projectFolder ?? "") &&
+                (DateTime.Now - _teamMembersCacheTime).TotalSeconds < 300)
+            {
+                return _cachedTeamMembers;
+            }
+
+            try
+            {
+                string url = serverUrl.TrimEnd('/') + "/api/cloud-sync/team-members";
+                if (!string.IsNullOrEmpty(projectFolder))
+                    url += "?project_folder=" + Uri.EscapeDataString(projectFolder);
+                var response = await HttpClientProvider.MakeRequestAsync(async client =>
+                {
+                    // Short six-second timeout; a timeout lands in the general catch and clears
+                    // the cache.
+                    client.Timeout = TimeSpan.FromSeconds(6);
+                    return await client.GetAsync(url);
+                }).ConfigureAwait(false);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        AuthenticationManager.OnTokenInvalidated();
+                    _cachedTeamMembers = null;
+                    _teamMembersCacheTime = DateTime.MinValue;
+                    _cachedTeamMembersProject = projectFolder ?? "";
+                    return _cachedTeamMembers;
+                }
+
+                string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var members = _serializer.Deserialize<List<TeamMemberDto>>(json) ?? new List<TeamMemberDto>();
+                _cachedTeamMembersProject = projectFolder ?? "";
+                _cachedTeamMembers = members;
+                _teamMembersCacheTime = DateTime.Now;
+                return _cachedTeamMembers;
+            }
+            catch (ArgumentException) { return null; }
+            catch
+            {
+                _cachedTeamMembers = null;
+                _teamMembersCacheTime = DateTime.MinValue;
+                _cachedTeamMembersProject = projectFolder ?? "";
+                return _cachedTeamMembers;
+            }
+        }
+#endif
+
         /// <summary>
         /// Lists the group calls currently running in a project folder. Never returns null: a
         /// missing token or folder, a failed or null response, success false in the envelope, or
@@ -1209,5 +1697,100 @@ namespace EVTAREL.Scheduler.Services
             catch { return null; }
         }
 
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 BroadcastTelegramTransmittalAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// Asks the server to post a transmittal summary to a Telegram channel. The folder, name,
+        /// revision code, task counts, notes and an optional target channel id are sent as JSON.
+        /// Returns true only when a non-null success response comes back; failures and exceptions
+        /// give false.
+        /// </summary>
+        public static async Task<bool> BroadcastTelegramTransmittalAsync(
+            string projectFolder,
+            string projectName,
+            string revCode,
+            int totalTasks,
+            int changedTasks,
+            string notes = null,
+            string targetChannelId = null,
+            string serverUrl = null,
+            string token = null,
+            bool allowRetry = true)
+        {
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+            bool success = false;
+            try
+            {
+                var payload = new {
+                    projectFolder = projectFolder,
+                    projectName = projectName,
+                    revCode = revCode,
+                    totalTasks = totalTasks,
+                    changedTasks = changedTasks,
+                    notes = notes,
+                    targetChannelId = targetChannelId
+                };
+                string json = _serializer.Serialize(payload);
+
+                var response = await HttpClientProvider.MakePostRequestAsync(
+                    $"{serverUrl}/api/cloud-sync/telegram/broadcast",
+                    json,
+                    "application/json").ConfigureAwait(false);
+
+                success = response != null && response.IsSuccessStatusCode;
+            }
+            catch (ArgumentException) { return false; }
+            catch (Exception) { }
+            return success;
+        }
+#endif
+
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetIceConfigAsync (an older body on the missing HttpClientProvider); kept out of the build.
+        /// <summary>
+        /// ICE configuration for peer connections.
+        /// </summary>
+        public static async Task<IceConfigResponseDto> GetIceConfigAsync(
+            string serverUrl = null,
+            string token = null,
+            bool allowRetry = true)
+        {
+            // Requires a token. A 401 or other failed status, an envelope without success, a
+            // missing config or any exception all give null. The body is parsed with its own
+            // serializer instance.
+            if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrEmpty(token))
+            {
+                var auth = GetEffectiveAuth();
+                if (string.IsNullOrEmpty(serverUrl)) serverUrl = auth.Item1;
+                if (string.IsNullOrEmpty(token)) token = auth.Item2;
+            }
+            if (string.IsNullOrEmpty(token)) return null;
+
+            string url = serverUrl.TrimEnd('/') + "/api/cloud-sync/ice-config";
+            try
+            {
+                var response = await HttpClientProvider.MakeRequestAsync(async client =>
+                {
+                    client.Timeout = TimeSpan.FromSeconds(6);
+                    return await client.GetAsync(url).ConfigureAwait(false);
+                }).ConfigureAwait(false);
+
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) return null;
+                if (!response.IsSuccessStatusCode) return null;
+
+                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+
+                var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                IceConfigEnvelopeDto env = serializer.Deserialize<IceConfigEnvelopeDto>(body);
+                if (env == null || !env.success || env.config == null) return null;
+                return env.config;
+            }
+            catch (ArgumentException) { return null; }
+            catch (Exception) { return null; }
+        }
+#endif
     }
 }

@@ -107,6 +107,197 @@ namespace EVTAREL.Scheduler.UI
             pnlDrawingsList.Controls.Add(lblDrawingsEmpty);
         }
 
+#if STALE_REPEAT // Stale repeat of EVTARELTaskPaneControl.6 UpdateDrawingsCardAsync (a shorter variant on DrawingApiClient.GetQuotaAsync/GetTaskDrawingsAsync); kept out of the build.
+        /// <summary>
+        /// Loads quota and drawings for one project file and task key, renders both, and then syncs
+        /// the matching Project task's Text8, hyperlink and Notes with the result.
+        /// </summary>
+        private async Task UpdateDrawingsCardAsync(string projectFile, string taskWbs)
+        {
+            try
+            {
+                // Both requests start before either is awaited, so they run at the same time;
+                // WhenAll throws if either fails, which sends control to the signed-out fallback.
+                var quotaTask = DrawingApiClient.GetQuotaAsync(projectFile);
+                var drawingsTask = DrawingApiClient.GetTaskDrawingsAsync(projectFile, taskWbs);
+                await Task.WhenAll(quotaTask, drawingsTask);
+
+                // Result does not block here because WhenAll has already completed both tasks.
+                var quota = quotaTask.Result;
+                var drawings = drawingsTask.Result;
+
+                SafeInvoke(() =>
+                {
+                    RenderStorageGauge(quota);
+                    RenderDrawingsList(drawings);
+                    // Task fields are written only when at least one drawing came back; an empty
+                    // result renders the list but leaves the task untouched.
+                    if (drawings != null && drawings.Count > 0)
+                    {
+                        try
+                        {
+                            // The selection is read again after the await because the user may
+                            // have moved to another task while the requests were running.
+                            var sel = Globals.ThisAddIn?.Application?.ActiveSelection;
+                            if (sel?.Tasks != null && sel.Tasks.Count == 1)
+                            {
+                                var t = sel.Tasks[1];
+                                // The task key falls back from WBS to outline number to ID. Fields
+                                // are written only when this key equals taskWbs, ignoring case.
+                                string wbs = null; try { wbs = t.WBS; } catch { }
+                                if (string.IsNullOrWhiteSpace(wbs)) { try { wbs = t.OutlineNumber; } catch { } }
+                                if (string.IsNullOrWhiteSpace(wbs)) { try { wbs = t.ID.ToString(); } catch { } }
+
+                                if (string.Equals(wbs, taskWbs, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    string curText = null;
+                                    try { curText = t.Text8; } catch { }
+                                    // Text8 is overwritten only when it is empty or holds a value
+                                    // of this kind (starting with the paperclip, or containing
+                                    // "drawing" or "attach", case-sensitive). Other user text in
+                                    // Text8 is kept.
+                                    if (string.IsNullOrWhiteSpace(curText) || 
+                                        curText.StartsWith("📎") || 
+                                        curText.Contains("drawing") || 
+                                        curText.Contains("attach"))
+                                    {
+                                        var session = CloudSyncApiClient.GetEffectiveAuth();
+                                        // Item1 of the session is used as the server base URL; its
+                                        // trailing slash is removed so that joined paths get
+                                        // exactly one slash.
+                                        var baseUrl = session.Item1.TrimEnd('/');
+
+                                        // One URL per drawing, in the same order as drawings. An
+                                        // absolute FileUrl is kept; a relative one is joined to
+                                        // the base, so base "B/" and FileUrl "/x.dwg" give
+                                        // "B/x.dwg". Without a FileUrl, non-PDF drawings use the
+                                        // view endpoint and PDFs use the PDF viewer page with
+                                        // drawing_id.
+                                        var urlList = drawings.Select(d => 
+                                            !string.IsNullOrWhiteSpace(d.FileUrl) ? 
+                                                (d.FileUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? d.FileUrl : baseUrl + "/" + d.FileUrl.TrimStart('/')) : 
+                                                (!d.IsPdf ? $"{baseUrl}/api/drawings/{d.Id}/view" : $"{baseUrl}/static/pdf-viewer/index.html?drawing_id={d.Id}")
+                                        ).ToList();
+
+                                        string txt = $"📎 {drawings.Count}";
+                                        // The count is written only when the trimmed current text
+                                        // differs, which avoids changing an unchanged task.
+                                        if ((curText?.Trim() ?? string.Empty) != txt) t.Text8 = txt;
+
+                                        try
+                                        {
+                                            string url = urlList[0];
+                                            // The link label is the single filename (or the URL
+                                            // when the name is empty). For several drawings it is,
+                                            // for example, "A.pdf (+2 more)" for three drawings,
+                                            // or "3 Attachments" when the first has no filename.
+                                            string label = drawings.Count == 1
+                                                ? (string.IsNullOrWhiteSpace(drawings[0].Filename) ? url : drawings[0].Filename)
+                                                : (string.IsNullOrWhiteSpace(drawings[0].Filename) ? $"{drawings.Count} Attachments" : $"{drawings[0].Filename} (+{drawings.Count - 1} more)");
+
+                                            try
+                                            {
+                                                string oldUrl = null;
+                                                string oldTxt = null;
+                                                try { oldUrl = t.HyperlinkAddress; } catch { }
+                                                try { oldTxt = t.Hyperlink; } catch { }
+                                                if (string.IsNullOrWhiteSpace(oldUrl)) oldUrl = string.Empty;
+                                                if (string.IsNullOrWhiteSpace(oldTxt)) oldTxt = string.Empty;
+
+                                                // Each hyperlink part is compared after trimming and
+                                                // written only when it differs; empty or unreadable
+                                                // values count as empty.
+                                                if (oldUrl.Trim() != url)
+                                                {
+                                                    t.HyperlinkAddress = url;
+                                                }
+                                                if (oldTxt.Trim() != label)
+                                                {
+                                                    t.Hyperlink = label;
+                                                }
+                                            }
+                                            catch { }
+                                        }
+                                        catch { }
+
+                                        try
+                                        {
+                                            string noteStr = t.Notes ?? "";
+                                            string originalNotes = noteStr;
+                                            string block = "[EVTAREL Attachments]";
+                                            
+                                            // Removes any earlier attachments block, matched
+                                            // without regard to case. The block runs from the
+                                            // marker up to the next line that starts with "[", or
+                                            // to the end of the notes when no such line follows.
+                                            // The new block is then appended at the end, so other
+                                            // bracketed sections of the notes survive.
+                                            int bIdx = originalNotes.IndexOf(block, StringComparison.OrdinalIgnoreCase);
+                                            if (bIdx >= 0)
+                                            {
+                                                int end = originalNotes.IndexOf("\n[", bIdx + block.Length);
+                                                if (end > bIdx)
+                                                {
+                                                    // Example: "Intro\n[marker]\n• a\n  u\n[Other]\nx"
+                                                    // becomes "Intro\n[Other]\nx" before the fresh block
+                                                    // is added after it.
+                                                    originalNotes = originalNotes.Substring(0, bIdx).TrimEnd() + "\n" + originalNotes.Substring(end).TrimStart();
+                                                }
+                                                else
+                                                {
+                                                    originalNotes = originalNotes.Substring(0, bIdx).TrimEnd();
+                                                }
+                                            }
+                                            
+                                            var sbNote = new System.Text.StringBuilder();
+                                            if (!string.IsNullOrWhiteSpace(originalNotes))
+                                                sbNote.AppendLine(originalNotes.TrimEnd());
+                                            
+                                            sbNote.AppendLine(block);
+                                            // Each drawing adds a bullet line with its filename
+                                            // and an indented line with its URL from urlList,
+                                            // which shares the drawing's index.
+                                            for (int idx = 0; idx < drawings.Count; idx++)
+                                            {
+                                                sbNote.AppendLine($"• {drawings[idx].Filename}");
+                                                sbNote.AppendLine($"  {urlList[idx]}");
+                                            }
+                                            string newNote = sbNote.ToString().TrimEnd();
+
+                                            // Line endings are unified before comparing, so notes
+                                            // that differ only in CRLF versus LF are not
+                                            // rewritten.
+                                            if (noteStr.Replace("\r\n", "\n").TrimEnd() != newNote.Replace("\r\n", "\n").TrimEnd())
+                                            {
+                                                try { t.Notes = newNote; } catch { }
+                                            }
+                                        }
+                                        catch { }
+                                    }
+                                }
+                            }
+                        }
+                        catch { }
+                    }
+                });
+            }
+            catch
+            {
+                // Any failure in fetching or rendering ends in the same signed-out state that
+                // RefreshDrawingsDisplay produces.
+                SafeInvoke(() =>
+                {
+                    RenderStorageGauge(null);
+                    ClearDrawingsListPreserveEmpty();
+                    lblDrawingsEmpty.Text = "Sign in to view cloud drawings";
+                    pnlDrawingsList.Controls.Add(lblDrawingsEmpty);
+                    pnlDrawingsList.Height = 60;
+                    ResizeDrawingsCard();
+                });
+            }
+        }
+#endif
+
         // Hooks up the AI scan button, the discipline badge and the open action of one drawing row.
         private void WireDrawingItemHandlers(
             Control row,

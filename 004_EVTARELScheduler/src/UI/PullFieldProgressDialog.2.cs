@@ -15,6 +15,35 @@ namespace EVTAREL.Scheduler.UI
 {
     public partial class PullFieldProgressDialog : Form
     {
+#if STALE_REPEAT // Stale repeat of the 26 control fields declared in PullFieldProgressDialog.cs; kept out of the build.
+        private ComboBox cboProjects;
+        private PillButton btnFetch;
+        private ComboBox cboStatusDate;
+        private Panel pnlToolbar;
+        private PillButton btnSelectChanged;
+        private PillButton btnSelectAll;
+        private PillButton btnDeselectAll;
+        private CheckBox chkFilterChangedOnly;
+        private PillButton btnAiPhotoScan;
+        private PillButton btnPareto;
+        private DataGridView gridProgress;
+        private TextBox txtDetailNotes;
+        private Panel pnlPhotoStrip;
+        private Label lblNoPhotos;
+        private ToolTip _photoToolTip;
+        private CheckBox chkUpdateText2;
+        private CheckBox chkAppendNotes;
+        private CheckBox chkAckOnServer;
+        private CheckBox chkSyncAttachments;
+        private CheckBox chkUpdateBOQ;
+        private ProgressBar prgLoading;
+        private Label lblStatusMessage;
+        private Label lblSummaryBadge;
+        private PillButton btnReject;
+        private PillButton btnApply;
+        private PillButton btnCancel;
+#endif
+
         private void InitializeComponent()
         {
             this.SuspendLayout();
