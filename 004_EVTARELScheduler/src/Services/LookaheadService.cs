@@ -1000,11 +1000,11 @@ namespace EVTAREL.Scheduler.Services
                 // Row 3: Compact height
                 ws.Row(3).Height = 7;
 
-                // Row 4: Headers
+                // Row 4: Headers, one over each data column below (C stays hidden)
                 string[] headers = new string[]
                 {
-                    "SR", "WBS", "TASK Name", "DUR", "START", "FINISH", 
-                    "Baseline Ratio%", "Look Ahead Ratio%", "Ratio Delta%", "FIX NEEDED"
+                    "TASK Name", "DUR", "", "START", "FINISH", 
+                    "Baseline Ratio%", "Look Ahead Ratio%", "Ratio Delta%", "FIX NEEDED", ""
                 };
 
                 XLColor darkGray = XLColor.FromHtml("#808080");
@@ -1100,8 +1100,8 @@ namespace EVTAREL.Scheduler.Services
                         // Column G: +7 Day Ratio
                         ws.Cell(row, 7).Value = item.LookaheadRatio;
 
-                        // Column H: Ratio Delta
-                        ws.Cell(row, 8).FormulaA1 = string.Format("=IF($E{0}=0,\"-\",$F{1}-$E{2})", row, row, row, row);
+                        // Column H: Ratio Delta (look-ahead minus current)
+                        ws.Cell(row, 8).FormulaA1 = string.Format("=IF($E{0}=0,\"-\",$G{1}-$F{2})", row, row, row, row);
 
                         // Bold summary rows and add gray background
                         if (item.IsSummary)
@@ -1171,16 +1171,16 @@ namespace EVTAREL.Scheduler.Services
                 }
 
                 // Column Widths
-                ws.Column(1).Width = 52.0;  // SR
-                ws.Column(2).Width = 11.0;   // WBS
-                ws.Column(3).Width = 0.0;    // TASK Name
-                ws.Column(4).Width = 12.0;   // Duration
-                ws.Column(5).Width = 12.0;   // Start
-                ws.Column(6).Width = 13.0;   // Finish
-                ws.Column(7).Width = 14.0;   // Current Ratio
-                ws.Column(8).Width = 12.0;   // +7 Ratio
-                ws.Column(9).Width = 13.0;   // Delta
-                ws.Column(10).Width = 16.0;  // Fix Need
+                ws.Column(1).Width = 52.0;  // TASK Name
+                ws.Column(2).Width = 11.0;   // Duration
+                ws.Column(3).Width = 0.0;    // hidden
+                ws.Column(4).Width = 12.0;   // Start
+                ws.Column(5).Width = 12.0;   // Finish
+                ws.Column(6).Width = 13.0;   // Current Ratio
+                ws.Column(7).Width = 14.0;   // +7 Ratio
+                ws.Column(8).Width = 12.0;   // Delta
+                ws.Column(9).Width = 13.0;   // Fix Need
+                ws.Column(10).Width = 16.0;
 
                 // Print settings: Portrait, A4, 1 page wide (Fit to 1 page wide)
                 ws.PageSetup.PageOrientation = XLPageOrientation.Portrait;

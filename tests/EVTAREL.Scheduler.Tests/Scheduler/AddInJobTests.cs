@@ -142,8 +142,19 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
                 Assert.Equal(LookaheadService.BuildDefaultExportFileName("lookahead.xml", new DateTime(2025, 1, 23)), offered);
                 var pipes = project.Tasks.Cast<Microsoft.Office.Interop.MSProject.Task>().Single(t => t.Name == "Lay pipes");
                 Assert.Contains(Math.Round(expected.Items.Single(x => x.Name == "Lay pipes").LookaheadRatio * 100).ToString(System.Globalization.CultureInfo.InvariantCulture), (string)pipes.Text5);
+                // Each figure stands under its header, the delta being look-ahead minus current.
+                var pour = expected.Items.Single(x => x.Name == "Pour footing");
                 using (var workbook = new ClosedXML.Excel.XLWorkbook(path))
-                    Assert.Contains(workbook.Worksheets.SelectMany(w => w.CellsUsed()), c => c.GetString() == "Lay pipes");
+                {
+                    var sheet = workbook.Worksheet("Schedule Lookahead");
+                    int row = sheet.CellsUsed().Single(c => c.GetString() == "Pour footing").Address.RowNumber;
+                    Func<string, ClosedXML.Excel.IXLCell> under = header => sheet.Cell(row, sheet.Row(4).CellsUsed().Single(c => c.GetString() == header).Address.ColumnNumber);
+                    Assert.Equal("Pour footing", under("TASK Name").GetString());
+                    Assert.Equal(pour.Finish.Value.Date, under("FINISH").GetDateTime());
+                    Assert.Equal(pour.ActualRatio, under("Baseline Ratio%").GetDouble(), 4);
+                    Assert.Equal(pour.LookaheadRatio, under("Look Ahead Ratio%").GetDouble(), 4);
+                    Assert.Equal(pour.LookaheadRatio - pour.ActualRatio, under("Ratio Delta%").GetDouble(), 4);
+                }
             });
         }
 
