@@ -166,9 +166,9 @@ namespace EVTAREL.Scheduler.Services
         }
 
         /// <summary>
-        /// Export settings to file
+        /// Export settings to file: the given settings (a form's unsaved values), else Current
         /// </summary>
-        public void ExportToFile(string filePath)
+        public void ExportToFile(string filePath, AppSettings settings = null)
         {
             if (string.IsNullOrWhiteSpace(filePath))
                 throw new ArgumentException("File path cannot be empty", nameof(filePath));
@@ -177,9 +177,9 @@ namespace EVTAREL.Scheduler.Services
             {
                 using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    // If Current is null, a default AppSettings is written instead, so the export
+                    // If both are null, a default AppSettings is written instead, so the export
                     // always contains a complete document.
-                    serializer.Serialize(fileStream, Current ?? new AppSettings());
+                    serializer.Serialize(fileStream, settings ?? Current ?? new AppSettings());
                 }
             }
         }

@@ -1737,8 +1737,8 @@ namespace EVTAREL.Scheduler.UI
 
         /// <summary>
         /// Copies the current control values into workingSettings, then has settingsService write
-        /// its export to the chosen file. Any exception is shown in a dialog; cancelling the file
-        /// dialog does nothing.
+        /// them, unsaved edits included, to the chosen file. Any exception is shown in a dialog;
+        /// cancelling the file dialog does nothing.
         /// </summary>
         private void BtnExportProfile_Click(object sender, EventArgs e)
         {
@@ -1751,7 +1751,7 @@ namespace EVTAREL.Scheduler.UI
                     try
                     {
                         this.SaveUIToSettings(workingSettings);
-                        settingsService.ExportToFile(save.FileName);
+                        settingsService.ExportToFile(save.FileName, workingSettings);
                         EvtarelCornerToast.ShowSuccess("Settings Exported", "Settings exported successfully.", this, 3400);
                     }
                     catch (Exception ex)

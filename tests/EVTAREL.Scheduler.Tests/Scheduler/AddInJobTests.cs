@@ -341,13 +341,14 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
                     Assert.Equal(DayOfWeek.Monday, SettingsService.Instance.Current.General.DefaultWeekAnchor);
                     Assert.Equal(DayOfWeek.Monday, new SettingsService().Current.General.DefaultWeekAnchor);
 
-                    InSettings("Save & Apply", Press("About & Backup"),
+                    // The profile is exported with an edit not yet saved.
+                    InSettings("Save & Apply", form => Ui.Field<ComboBox>(form, "cboWeekAnchor").SelectedItem = DayOfWeek.Friday, Press("About & Backup"),
                         form => Ui.Answering(() => Press("Export Settings...")(form), Ui.FileName(profile)),
                         form => Ui.Answering(() => Press("Reset All Settings to Factory Defaults")(form), Ui.Press("Yes")));
                     Assert.Equal(new AppSettings().General.DefaultWeekAnchor, SettingsService.Instance.Current.General.DefaultWeekAnchor);
 
                     InSettings("Cancel", Press("About & Backup"), form => Ui.Answering(() => Press("Import Settings...")(form), Ui.FileName(profile)));
-                    Assert.Equal(DayOfWeek.Monday, SettingsService.Instance.Current.General.DefaultWeekAnchor);
+                    Assert.Equal(DayOfWeek.Friday, SettingsService.Instance.Current.General.DefaultWeekAnchor);
                 }
                 finally
                 {
