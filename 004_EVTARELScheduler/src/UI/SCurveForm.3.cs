@@ -308,8 +308,9 @@ namespace EVTAREL.Scheduler.UI
         /// Opens the Monte Carlo forecast dialog modally. Before this form has a window handle, the
         /// Project main window is used as the owner, so the dialog still gets a parent.
         /// </summary>
-        private void ForecastRiskButton_Click(object sender, EventArgs e)
+        private async void ForecastRiskButton_Click(object sender, EventArgs e)
         {
+            await ResolveCloudProjectAsync();
             var owner = IsHandleCreated ? (IWin32Window)this : WindowWrapper.GetProjectWindow();
             // All-scopes mode forecasts the whole project by passing a null scope.
             var scopeForForecast = isAllScopesMode ? null : GetSelectedScope();
@@ -653,6 +654,21 @@ namespace EVTAREL.Scheduler.UI
         }
 
         /// <summary>
+        /// Resolves the cloud project of the active project once, as the task pane does: its
+        /// file's cached mapping first, else the folder resolver, which never prompts.
+        /// </summary>
+        private async Task ResolveCloudProjectAsync()
+        {
+            if (!string.IsNullOrWhiteSpace(_resolvedCloudProjectFolder)) return;
+            var project = Globals.ThisAddIn?.Application?.ActiveProject;
+            var mapping = ProjectIdentityService.GetCachedMapping(project?.FullName);
+            _resolvedCloudProjectId = mapping?.ProjectId;
+            _resolvedCloudProjectFolder = !string.IsNullOrWhiteSpace(mapping?.ProjectFolder)
+                ? mapping.ProjectFolder
+                : await CloudSyncApiClient.ResolveProjectFolderAsync(project?.FullName, project);
+        }
+
+        /// <summary>
         /// Turning the overlay off keeps the cached cutoffs, so turning it back on redraws from
         /// memory. The service is called only when nothing is cached.
         /// </summary>
@@ -682,6 +698,7 @@ namespace EVTAREL.Scheduler.UI
 
                 // The await resumes on the UI thread through the form's synchronization context,
                 // so the fields below are set from that thread.
+                await ResolveCloudProjectAsync();
                 _cloudCutoffs = await ScheduleAnalyticsApiClient.GetHistoricalCutoffsAsync(
                     snapshot,
                     _resolvedCloudProjectId,

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EVTAREL.Scheduler.Services;
@@ -44,6 +45,26 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.True((await DrawingApiClient.GetStorageQuotaAsync(projectId.Value)).UsedBytes > 0);
             Assert.Equal(1, (await DrawingApiClient.GetAttachmentSummaryAsync(project.FullName))[wbs]);
             Assert.True((await DrawingApiClient.AiScanDrawingAsync(drawing.Id)).Success);
+        });
+
+        /// <summary>SCH-6: the S-curve's cloud cut-off overlay finds the published project by its mapping and shows the server's cut-offs.</summary>
+        [Fact]
+        public void SCurveCloudCutoffs_ShowTheCutoffsOfThePublishedProject() => Ui.Pump(async () =>
+        {
+            string folder = "Cutoffs-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var project = TestProjects.TwoPackages();
+            (await PublishAndHistoryTests.Publish(project, folder, "issue")).Dispose();
+            var held = (await CloudSyncApiClient.GetSCurveCutoffsAsync(folder)).Cutoffs;
+
+            // The form as the ribbon's S-Curve button builds it once the licence check lets it through.
+            var snapshot = new ProjectDataService().ExtractSnapshot(project);
+            using (var form = new SCurveForm(snapshot, new SCurveService().GenerateSCurve(snapshot)))
+            {
+                Ui.Click(Ui.Get<PillButton>(form, "toggleCloudCutoffsButton"));
+                await Ui.Until(() => Ui.Get<List<CloudCutoffPointDto>>(form, "_cloudCutoffs") != null);
+                Assert.True(Ui.Get<bool>(form, "showCloudCutoffs"));
+                Assert.Equal(held.Select(c => c.Date), Ui.Get<List<CloudCutoffPointDto>>(form, "_cloudCutoffs").Select(c => c.Date));
+            }
         });
 
         /// <summary>SCH-24: the delay Pareto groups the reports behind plan by their delay category.</summary>
