@@ -493,6 +493,7 @@ public partial class MainWindow : Window
         ThemeManager.ThemeChanged -= OnAppThemeChanged;
         ThemeManager.ScaleChanged -= OnAppScaleChanged;
         DiscussNotificationService.AutoStartChanged -= OnAutoStartChanged;
+        SlashTemplateService.CannedRepliesChanged -= OnCannedRepliesChanged;
         _session.IncomingNotificationRequested -= OnSessionIncomingNotification;
         _session.PlanTierUpdated -= OnSessionPlanTierUpdated;
         _session.AutoTranslateStateChanged -= OnSessionAutoTranslateStateChanged;

@@ -28,6 +28,43 @@ namespace EVTAREL.Discuss;
 
 public partial class MainWindow
 {
+#if STALE_REPEAT // Stale closure of BtnGlobalFilterSender_Click (MainWindow.SidebarAndDialogs), which builds these sender items inline; kept out of the build.
+    private sealed partial class fi
+    {
+        /// <summary>Adds one checkable sender entry to the global search sender filter menu.</summary>
+        internal void AddSenderFilterMenuItem(string label, string? val)
+        {
+            // A null value is the entry for any sender and is checked only while the filter is
+            // blank. Any other value is checked on a case-insensitive match, so a filter of "Bob"
+            // checks the entry whose value is "bob".
+            var item = new MenuItem
+            {
+                Header = label,
+                IsCheckable = true,
+                IsChecked = val is null
+                    ? string.IsNullOrWhiteSpace(eet._globalSearchSenderFilter)
+                    : string.Equals(val, eet._globalSearchSenderFilter, StringComparison.OrdinalIgnoreCase),
+            };
+            // The style is optional; when it is null, the item keeps the menu's default look.
+            if (itemStyle is not null)
+            {
+                item.Style = itemStyle;
+            }
+
+            // The click writes the filter before refreshing the bar and results, so both read the
+            // new value. The refresh task is discarded rather than awaited, so the handler returns
+            // at once.
+            item.Click += (_, _) =>
+            {
+                eet._globalSearchSenderFilter = val;
+                eet.UpdateGlobalSearchFilterBarUi();
+                _ = eet.RefreshGlobalSearchResultsAsync(0);
+            };
+            menu.Items.Add(item);
+        }
+    }
+#endif
+
     /// <summary>
     /// The finally block reports the trace as settled with the current task count even when the
     /// load throws.

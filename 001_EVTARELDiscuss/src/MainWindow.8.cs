@@ -460,7 +460,7 @@ public partial class MainWindow
 
         // When unlocked, the notification is always shown. The in-window toast is added only when
         // the window is visible and not minimized.
-        _notifications.ShowReminderNotification(rem, null, _session.Auth.Username);
+        _notifications.ShowReminderNotification(rem, _onInteractiveNotificationToast, _session.Auth.Username);
 
         if (IsVisible && WindowState != WindowState.Minimized)
         {

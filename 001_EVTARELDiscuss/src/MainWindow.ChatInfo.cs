@@ -505,6 +505,9 @@ namespace EVTAREL.Discuss
                 {
                     EnsureVoicePlayerDockContent();
                 }
+
+                // The dock shows while a track is active.
+                PnlVoicePlayerDock.Visibility = _voicePlayerService.HasActiveTrack ? Visibility.Visible : Visibility.Collapsed;
             }
 
             if (e.PropertyName is null or "" or nameof(DiscussVoicePlayerService.ActiveMessage) or nameof(DiscussVoicePlayerService.IsPlaying))

@@ -470,13 +470,18 @@ public partial class MainWindow : Window
         InitializeVoiceUi();
         InitializeWorkflowBridge();
 
-        // The saved layout and focus mode come back at start (the preferences write them).
+        // The saved layout, focus mode, notification, send-key and soundscape preferences come
+        // back at start (the preferences write them).
         _preferredChatInfoWidth = DiscussAuthService.LoadChatInfoWidth();
         ApplySidebarWidth(DiscussAuthService.LoadSidebarWidth(), false);
         _userPinnedCompactRail = DiscussAuthService.LoadCompactSidebarRail();
         if (_userPinnedCompactRail) ApplyCompactSidebarRailState(true);
         _notifications.FocusModeUntilUtcMs = DiscussAuthService.LoadFocusModeUntilUtcMs();
         SyncFocusModeUi();
+        _notifications.UseWindowsNotifications = DiscussAuthService.LoadUseWindowsNotifications();
+        _prefSendShortcutMode = DiscussAuthService.LoadSendShortcutMode();
+        ApplySendShortcutPreferenceToUi();
+        _soundscape.IsEnabled = DiscussAuthService.LoadSubtleSoundscapeEnabled();
 
         Activated += MainWindow_Activated;
         Deactivated += MainWindow_Deactivated;
@@ -492,6 +497,7 @@ public partial class MainWindow : Window
         ThemeManager.ThemeChanged += OnAppThemeChanged;
         ThemeManager.ScaleChanged += OnAppScaleChanged;
         DiscussNotificationService.AutoStartChanged += OnAutoStartChanged;
+        SlashTemplateService.CannedRepliesChanged += OnCannedRepliesChanged;
 
         _session.StatusChanged += OnSessionStatusChanged;
         _session.OlderMessagesAvailabilityChanged += OnSessionHasMoreOlderMessagesChanged;
@@ -511,6 +517,8 @@ public partial class MainWindow : Window
         _session.FilteredDialogsUpdated += SessionOnRootDialogsChanged;
         _session.ProjectsSynced += SessionOnRootDialogsChanged;
         _session.HeaderStatusChanged += SessionOnMessagePresenceChanged;
+        _session.InboxBadgeTotalsChanged += SessionOnInboxBadgeTotalsChanged;
+        _session.RedmineContextChanged += SessionOnRedmineContextChanged;
         _session.FloatingScrollBadgeRefreshRequested += OnSessionDialogUnreadChanged;
         _session.ActiveThreadMessagesDeleted += OnSessionMessagesRemovedFromStore;
         _session.RemoteThreadReadDismissedDivider += OnSessionUnreadCountsCleared;

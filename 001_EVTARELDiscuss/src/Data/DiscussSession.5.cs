@@ -607,6 +607,9 @@ public sealed partial class DiscussSession : IDisposable
                 {
                     _selectedThreadId = stillSelected.ThreadId;
                     SelectedDialog = stillSelected;
+                    // The fresh row carries the server's unread count, which the floating scroll
+                    // badge shows.
+                    FloatingScrollBadgeRefreshRequested?.Invoke(this, EventArgs.Empty);
                     // Raise the opening unread baseline when this fetch reports more unread messages than
                     // the dialog was opened with, so the "New Messages" divider can still be placed.
                     if (stillSelected.UnreadCount > _openingUnreadCount && !_didSyncFreshPageForActiveThread)

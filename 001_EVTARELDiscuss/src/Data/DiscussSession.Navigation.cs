@@ -21,11 +21,17 @@ public sealed partial class DiscussSession
     {
     }
 
+    /// <summary>The project context was switched (raised on the UI thread).</summary>
+    public event EventHandler? RedmineContextChanged;
+
     /// <summary>Inside a project's topics (false at the root list of projects and direct chats).</summary>
     public bool IsInProjectScope => SelectedProject is { IsNonProjectScope: false };
 
     /// <summary>Unread messages over every project and direct chat (the window title shows it).</summary>
     public int TotalUnifiedUnreadCount { get; private set; }
+
+    /// <summary>TotalUnifiedUnreadCount was recomputed to a new value (raised on the UI thread).</summary>
+    public event EventHandler? InboxBadgeTotalsChanged;
 
     /// <summary>The open thread's loaded rows.</summary>
     private IList<DiscussMessageItem> HistoryMessages => ActiveMessages;
@@ -72,6 +78,7 @@ public sealed partial class DiscussSession
         {
             SyncActiveProjectCardHighlightOnUi();
             HeaderStatusChanged?.Invoke(this, EventArgs.Empty);
+            RedmineContextChanged?.Invoke(this, EventArgs.Empty);
         });
         if (refreshList)
             await SyncAllAsync(false, 0, skipActiveThreadDeltaIfSameThread: keep != null, reuseRecentProjects: !forceRefresh).ConfigureAwait(false);
@@ -555,7 +562,7 @@ public sealed partial class DiscussSession
         }
         if (total == TotalUnifiedUnreadCount) return;
         TotalUnifiedUnreadCount = total;
-        HeaderStatusChanged?.Invoke(this, EventArgs.Empty);
+        InboxBadgeTotalsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>The selected project's row shows the unread total and the newest message of its topics.</summary>

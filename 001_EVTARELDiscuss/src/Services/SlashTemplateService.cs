@@ -38,6 +38,9 @@ public static class SlashTemplateService
 
     private static readonly object StoreLock = new();
 
+    /// <summary>Raised after a custom template was saved or removed, or the store reset.</summary>
+    public static event EventHandler? CannedRepliesChanged;
+
     /// <summary>
     /// These shared instances are never returned directly; LoadAllTemplates copies each one into
     /// its result.
@@ -226,8 +229,10 @@ public static class SlashTemplateService
 
             // Exceptions from saving are not caught here, so an I/O failure reaches the caller.
             SaveCustomOverridesLocked(items, pathOverride);
-            return true;
         }
+
+        CannedRepliesChanged?.Invoke(null, EventArgs.Empty);
+        return true;
     }
 
     public static bool DeleteTemplate(string? rawCommand, string? pathOverride = null)
@@ -247,8 +252,10 @@ public static class SlashTemplateService
                 return false;
 
             SaveCustomOverridesLocked(items, pathOverride);
-            return true;
         }
+
+        CannedRepliesChanged?.Invoke(null, EventArgs.Empty);
+        return true;
     }
 
     /// <summary>
@@ -271,6 +278,8 @@ public static class SlashTemplateService
                 DiscussDiagnosticLogger.TraceSwallowed("templates", "reset_to_defaults_delete_file", ex);
             }
         }
+
+        CannedRepliesChanged?.Invoke(null, EventArgs.Empty);
     }
 
     /// <summary>Autocomplete after <c>/</c>: prefix on command first, then substring on command, title and body.</summary>

@@ -51,6 +51,32 @@ public class SlashCommandTests
     }
 }
 
+public class CannedReplyTests
+{
+    [Fact]
+    public void Saving_removing_and_resetting_templates_raises_CannedRepliesChanged()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "evtarel-canned-" + Guid.NewGuid().ToString("N") + ".json");
+        var raised = 0;
+        EventHandler onChanged = (_, _) => raised++;
+        SlashTemplateService.CannedRepliesChanged += onChanged;
+        try
+        {
+            Assert.True(SlashTemplateService.UpsertTemplate("/site-walk", "Site walk", "Walk at 9.", pathOverride: path));
+            Assert.Equal(1, raised);
+            Assert.True(SlashTemplateService.DeleteTemplate("site-walk", path));
+            Assert.Equal(2, raised);
+            SlashTemplateService.ResetToDefaults(path);
+            Assert.Equal(3, raised);
+        }
+        finally
+        {
+            SlashTemplateService.CannedRepliesChanged -= onChanged;
+            File.Delete(path);
+        }
+    }
+}
+
 public class SmartListTests
 {
     [Fact]
