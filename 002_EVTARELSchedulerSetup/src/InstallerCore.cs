@@ -5,8 +5,10 @@
  * AtomicRollbackManager transaction that checks the full-install artifacts and rolls back on any
  * failure. It then registers the add-in for Microsoft Project under HKCU, writes the per-user
  * uninstall entry (which is also where the installed version is read back), and sets or clears
- * the Discuss autostart Run value and Desktop shortcut. Uninstall removes all of it. Everything is
- * per user, so no administrator rights are needed.
+ * the Discuss autostart Run value and Desktop shortcut. An install into another folder removes the
+ * previous one; run from the install folder, setup copies nothing and names the damaged files only
+ * the setup package restores. Uninstall removes all of it. Everything is per user, so no
+ * administrator rights are needed.
  */
 using System;
 using System.Collections.Generic;
@@ -191,16 +193,22 @@ namespace EVTAREL.Scheduler.Setup
             progress = progress ?? ((p, m) => { });
             string dir = NormalizeAndValidateInstallDir(installDir ?? InstallDir);
             string sourceDir = Path.GetDirectoryName(Path.GetFullPath(SetupExePath));
+            // Run from the install folder (the installed copy), setup has no other copy of the program files.
+            bool inPlace = string.Equals(AtomicRollbackManager.EnsureTrailingSeparator(sourceDir),
+                AtomicRollbackManager.EnsureTrailingSeparator(dir), StringComparison.OrdinalIgnoreCase);
+            var previous = GetInstalledVersionInfo();
+            string previousDir = previous.IsInstalled ? NormalizeAndValidateInstallDir(previous.InstallLocation) : null;
 
             progress(5, "Closing EVTAREL Discuss and EVTAREL Screencast...");
             CloseCompanionProcesses();
 
             progress(15, isRepair ? "Restoring program files..." : "Copying program files...");
-            AtomicRollbackManager.ExecuteAtomicUpgrade(
-                dir,
-                target => CopyPayload(sourceDir, target),
-                AtomicRollbackManager.FullInstallCriticalArtifacts,
-                runningExecutablePath: SetupExePath);
+            if (!inPlace)
+                AtomicRollbackManager.ExecuteAtomicUpgrade(
+                    dir,
+                    target => CopyPayload(sourceDir, target),
+                    AtomicRollbackManager.FullInstallCriticalArtifacts,
+                    runningExecutablePath: SetupExePath);
             InstallDir = dir;
 
             progress(70, "Registering the add-in with Microsoft Project...");
@@ -235,6 +243,18 @@ namespace EVTAREL.Scheduler.Setup
             }
             if (createDesktopShortcut) TryCreateDesktopShortcut(discussExe, dir);
             else DeleteDesktopShortcut();
+
+            // Moved to another folder: the previous one goes as Uninstall removes it (unless the new one lies inside it).
+            if (previousDir != null && !AtomicRollbackManager.EnsureTrailingSeparator(dir).StartsWith(
+                    AtomicRollbackManager.EnsureTrailingSeparator(previousDir), StringComparison.OrdinalIgnoreCase))
+                AtomicRollbackManager.DeleteDirectoryNoFollow(previousDir, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Path.GetFullPath(SetupExePath) });
+
+            var damaged = inPlace ? Array.FindAll(AtomicRollbackManager.FullInstallCriticalArtifacts,
+                f => !File.Exists(Path.Combine(dir, f)) || new FileInfo(Path.Combine(dir, f)).Length == 0) : new string[0];
+            if (damaged.Length > 0)
+                throw new InvalidOperationException("The add-in registration, uninstall entry and Discuss options are in place, but program files are "
+                    + "missing or empty (" + string.Join(", ", damaged) + ") and setup run from the installation folder has no other copy of them. "
+                    + "Run the EVTAREL Scheduler setup package to restore them.");
 
             progress(100, isRepair ? "Repair complete." : "Installation complete.");
         }
@@ -281,9 +301,6 @@ namespace EVTAREL.Scheduler.Setup
         private static void CopyPayload(string sourceDir, string targetDir)
         {
             var sourcePrefix = AtomicRollbackManager.EnsureTrailingSeparator(sourceDir);
-            if (string.Equals(sourcePrefix, AtomicRollbackManager.EnsureTrailingSeparator(targetDir), StringComparison.OrdinalIgnoreCase))
-                return; // setup runs from the install folder: its payload is already in place
-
             foreach (var file in AtomicRollbackManager.EnumerateFilesNoFollow(sourceDir))
             {
                 var relative = Path.GetFullPath(file).Substring(sourcePrefix.Length);

@@ -336,7 +336,18 @@ namespace EVTAREL.Scheduler.Setup
         private async void BtnUninstall_Click(object sender, EventArgs e)
         {
             if (_isBusy) return;
-            // The confirmation comes first, before the call check and the wait for Project.
+            // If setup is running from the install folder and the relaunch with /uninstall
+            // succeeds, this instance closes before asking anything and leaves the work, the
+            // questions included, to the relaunched one. If the relaunch returns false,
+            // uninstall continues here.
+            if (Setup.InstallerCore.IsRunningFromInstallDir() &&
+                Setup.InstallerCore.TryRelaunchUninstallFromTemp(new[] { "/uninstall" }))
+            {
+                Close();
+                return;
+            }
+
+            // The confirmation comes next, before the call check and the wait for Project.
             var q = SetupLuxuryDialog.Show(this, "Are you sure you want to uninstall EVTAREL Scheduler from Microsoft Project?",
                 "Confirm Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (q != DialogResult.Yes) return;
@@ -353,16 +364,6 @@ namespace EVTAREL.Scheduler.Setup
                     "Microsoft Project is Running — EVTAREL Scheduler Setup",
                     MessageBoxButtons.RetryCancel, MessageBoxIcon.Information);
                 if (retry == DialogResult.Cancel) return;
-            }
-
-            // If setup is running from the install folder and the relaunch with /uninstall
-            // succeeds, this instance closes and leaves the work to the relaunched one. If the
-            // relaunch returns false, uninstall continues here.
-            if (Setup.InstallerCore.IsRunningFromInstallDir() &&
-                Setup.InstallerCore.TryRelaunchUninstallFromTemp(new[] { "/uninstall" }))
-            {
-                Close();
-                return;
             }
 
             SetControlsBusy(true);

@@ -5,7 +5,9 @@
 extern alias setup;
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using setup::EVTAREL.Scheduler.Models;
 using setup::EVTAREL.Scheduler.Setup;
 using Xunit;
@@ -86,6 +88,72 @@ namespace EVTAREL.Scheduler.Tests.Setup
                 Assert.Equal("payload of EVTAREL.Scheduler.dll", File.ReadAllText(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.dll")));
                 Assert.True(File.Exists(Path.Combine(bed.InstallDir, "EVTAREL.Discuss.exe")));
                 Assert.Null(SetupTestBed.RegValue(InstallerCore.RunKeyPath, InstallerCore.DiscussRunValueName));
+            }
+        }
+
+        [Fact]
+        public void Set4_RepairFromTheInstalledCopyReRegistersAndNamesWhatOnlyThePackageRestores()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, true, false, bed.InstallDir);
+                File.WriteAllText(Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.dll"), string.Empty);
+                Registry.CurrentUser.DeleteSubKeyTree(InstallerCore.AddInKeyPath, false);
+                InstallerCore.SetupExePath = Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.Setup.exe");
+
+                string told = null;
+                SetupTestBed.Shown(form => Scheduler.Ui.Answering(() => SetupTestBed.Field<Button>(form, "btnRepair").PerformClick(),
+                    Scheduler.Ui.Read(d => told = string.Join(" ", Scheduler.Ui.All(d).OfType<Label>().Select(l => l.Text)), "OK")));
+
+                Assert.Contains("missing or empty (EVTAREL.Scheduler.dll)", told);
+                Assert.Contains("Run the EVTAREL Scheduler setup package", told);
+                Assert.Equal(3, SetupTestBed.RegValue(InstallerCore.AddInKeyPath, "LoadBehavior"));
+            }
+        }
+
+        [Fact]
+        public void Set2_Set3_UpdateIntoAnotherFolderRemovesThePreviousOne()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, true, false, bed.InstallDir);
+                var moved = Path.Combine(bed.Root, "Moved", "EVTAREL");
+
+                InstallerCore.Install(null, false, true, false, moved);
+
+                Assert.False(Directory.Exists(bed.InstallDir));
+                Assert.True(File.Exists(Path.Combine(moved, "EVTAREL.Scheduler.dll")));
+                Assert.Equal(moved, SetupTestBed.RegValue(InstallerCore.UninstallKeyPath, "InstallLocation"));
+            }
+        }
+
+        [Fact]
+        public void Set5_UninstallFromTheInstalledCopyAsksOnce_InTheTempCopyItHandsOverTo()
+        {
+            using (var bed = new SetupTestBed())
+            {
+                InstallerCore.Install(null, false, true, false, bed.InstallDir);
+                // The installed copy relaunches itself from a temp folder; /bin/true stands in for that process, and
+                // the form opened with /uninstall below plays the relaunched copy.
+                InstallerCore.SetupExePath = Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.Setup.exe");
+                File.Copy("/bin/true", InstallerCore.SetupExePath, true);
+
+                SetupTestBed.Shown(form =>
+                {
+                    Scheduler.Ui.Answering(() => SetupTestBed.Field<Button>(form, "btnUninstall").PerformClick());
+                    Assert.True(form.IsDisposed);
+                });
+                Assert.True(InstallerCore.GetInstalledVersionInfo().IsInstalled);
+
+                InstallerCore.SetupExePath = Path.Combine(bed.PayloadDir, "EVTAREL.Scheduler.Setup.exe");
+                Scheduler.Cloud.Ui.Pump(async () =>
+                {
+                    Scheduler.Cloud.Ui.Answer(DialogResult.Yes);
+                    var form = new SetupForm(true);
+                    form.Show();
+                    await Scheduler.Cloud.Ui.Until(() => form.IsDisposed);
+                });
+                Assert.False(InstallerCore.GetInstalledVersionInfo().IsInstalled);
             }
         }
 
