@@ -60,11 +60,14 @@ internal sealed class PeerAbrCoordinator
 
     /// <summary>
     /// Runs without the lock and returns no evaluation; GetOrAdd leaves an existing controller
-    /// untouched, so isWebcam only affects newly added peers.
+    /// untouched, so isWebcam only affects newly added peers. A named peer replaces the primary
+    /// controller ResetAll seeded, so a group summary comes from the registered peers.
     /// </summary>
     public void EnsurePeerRegistered(string? peerKey, bool isWebcam)
     {
         var key = NormalizeKey(peerKey);
+        if (!string.Equals(key, PrimaryPeerKey, StringComparison.OrdinalIgnoreCase))
+            _controllers.TryRemove(PrimaryPeerKey, out _);
         _ = _controllers.GetOrAdd(key, _ =>
         {
             var c = new AdaptiveBitrateController();

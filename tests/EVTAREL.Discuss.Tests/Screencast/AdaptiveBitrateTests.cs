@@ -1,6 +1,7 @@
 // Screencast (003) SC-7: adaptive bitrate tiers, signal quality and per-peer ABR coordination,
 // through AdaptiveBitrateController and PeerAbrCoordinator as the engine feeds them from RTCP.
 using EVTAREL.Screencast.WebRtc;
+using SIPSorcery.Net;
 using Xunit;
 
 namespace EVTAREL.Screencast.Tests;
@@ -96,13 +97,36 @@ public class AdaptiveBitrateTests
     }
 
     [Fact]
-    public void PeerCoordinator_SplitsWeakPeerIntoLowTier_AndMergesWhenItLeaves()
+    public async Task Rtt_FromThePeersReceiverReport()
+    {
+        using var sender = Vp8ReassemblyTests.NewVideoPeer();
+        using var receiver = Vp8ReassemblyTests.NewVideoPeer();
+        await Vp8ReassemblyTests.ConnectAsync(sender, receiver);
+        var reports = new System.Collections.Concurrent.ConcurrentQueue<(ReceptionReportSample Sample, int? RttMs)>();
+        // As HandleRtcpReceiveReport reads each block when the report arrives.
+        sender.OnReceiveReport += (_, _, rr) =>
+        {
+            foreach (var s in rr.ReceiverReport?.ReceptionReports ?? new())
+                reports.Enqueue((s, AdaptiveBitrateController.TryComputeRttMs(s.LastSenderReportTimestamp, s.DelaySinceLastSenderReport, DateTime.UtcNow)));
+        };
+
+        // A receiver reports once a second, against the sender report that came with the stream.
+        sender.SendVideo(3000, new byte[100]);
+        await Task.Delay(1100);
+        sender.SendVideo(3000, new byte[100]);
+        for (int i = 0; i < 100 && reports.IsEmpty; i++) await Task.Delay(20);
+        Assert.True(reports.TryDequeue(out var report));
+        Assert.NotEqual(0u, report.Sample.LastSenderReportTimestamp);
+        Assert.InRange(report.RttMs!.Value, 0, 500);
+    }
+
+    [Fact]
+    public void PeerCoordinator_SplitsWeakPeerIntoLowTier_SummaryFollowsThePeers_AndMergesWhenItLeaves()
     {
         var abr = new PeerAbrCoordinator();
         abr.ResetAll(isWebcam: false);
         abr.EnsurePeerRegistered("alice", false);
         abr.EnsurePeerRegistered("bob", false);
-        abr.RemovePeer(PeerAbrCoordinator.PrimaryPeerKey);
 
         // Keys are trimmed and case-insensitive: " BOB " is bob.
         var r = abr.IngestReport(" BOB ", Loss25Pct, 0, 40, 10_000, isWebcam: false);
@@ -112,6 +136,12 @@ public class AdaptiveBitrateTests
         Assert.Equal(new[] { "alice" }, r.HighTierPeers);
         Assert.Equal(new[] { "bob" }, r.LowTierPeers);
         Assert.Equal(2, r.TotalPeerCount);
+
+        // With both peers losing, the group summary (the badge) follows them down.
+        var both = abr.IngestReport("alice", Loss25Pct, 0, 40, 10_000, isWebcam: false);
+        Assert.False(both.HasSplitEncoding);
+        Assert.Equal(2000, both.HighTierSnapshot.TargetBitrateKbps);
+        Assert.Equal(CallSignalQuality.Poor, abr.GetCurrentSummarySnapshot().Quality);
 
         var afterLeave = abr.RemovePeer("Bob");
         Assert.False(afterLeave.HasSplitEncoding);

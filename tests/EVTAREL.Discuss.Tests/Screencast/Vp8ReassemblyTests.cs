@@ -14,14 +14,14 @@ public class Vp8ReassemblyTests
 {
     private const int W = 64, H = 48;
 
-    private static RTCPeerConnection NewVideoPeer()
+    internal static RTCPeerConnection NewVideoPeer()
     {
         var pc = new RTCPeerConnection(new RTCConfiguration(), 0, null, false);
         pc.addTrack(new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.VP8, 96, 90000, string.Empty), MediaStreamStatusEnum.SendRecv));
         return pc;
     }
 
-    private static async Task ConnectAsync(RTCPeerConnection caller, RTCPeerConnection callee)
+    internal static async Task ConnectAsync(RTCPeerConnection caller, RTCPeerConnection callee)
     {
         var offer = caller.createOffer();
         await caller.setLocalDescription(offer);
