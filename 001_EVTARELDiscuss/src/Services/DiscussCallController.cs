@@ -7,7 +7,8 @@
  * or --webcam, --group, --picker, the project/task and audio-device options) and driven afterwards
  * through its per-call pipe \\.\pipe\EVTAREL_Screencast_IPC_<call id> with one command line each
  * (MUTE:1/0, STOP_CALL, SET_AUDIO_IN/OUT, SET_CAMERA, TOGGLE_WEBCAM, SHOW_VIEWER, SHOW_PICKER).
- * Screencast does not announce a one-to-one hang-up, so this side sends call_discard itself.
+ * Screencast tells its peer of a hang-up over the call's signalling; the other Discuss hears of it
+ * through the call_discard this side sends.
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -240,8 +241,8 @@ public sealed class DiscussCallController : IDisposable
     }
 
     /// <summary>
-    /// Screen sharing: into the running call (its helper then opens the picker), or as a session of
-    /// its own whose picker process is the host, tied to this process.
+    /// Screen sharing: into the running call (its helper then opens the picker), or as a standalone
+    /// session of its own that ends with its Stop or a picker cancel.
     /// </summary>
     public void OpenStudioScreenShare()
     {
@@ -251,10 +252,7 @@ public sealed class DiscussCallController : IDisposable
             if (!SendPipeCommand(callId, "SHOW_PICKER")) LaunchHelper(callId, new[] { "--picker" }, out _);
             return;
         }
-        LaunchHelper("share_" + Guid.NewGuid().ToString("N"), new[]
-        {
-            "--picker", "--voice-host", "--host-pid=" + Environment.ProcessId.ToString(CultureInfo.InvariantCulture)
-        }, out _);
+        LaunchHelper("share_" + Guid.NewGuid().ToString("N"), new[] { "--picker" }, out _);
     }
 
     /// <summary>Ends everything at once (sign-out, account switch, exit): stops the helper, clears the ringing call, tells the peer best-effort.</summary>

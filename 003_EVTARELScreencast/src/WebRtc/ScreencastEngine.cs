@@ -2057,6 +2057,13 @@ namespace EVTAREL.Screencast.WebRtc
                 return;
             }
 
+            // A picture-loss request from the peer's Vp8FrameReceiver carries no reception blocks;
+            // it is answered with a keyframe.
+            if (rr.Feedback?.PayloadFeedbackMessageType == PSFBFeedbackTypesEnum.PLI)
+            {
+                TriggerKeyFrameBurst("rtcp_pli:" + peerUsername);
+            }
+
             // Receiver-report blocks are preferred. Reception blocks inside a sender report are
             // used only when the receiver report has none.
             var reports = rr.ReceiverReport?.ReceptionReports;
@@ -4352,6 +4359,13 @@ namespace EVTAREL.Screencast.WebRtc
                         ScreencastLogger.Info($"[ScreencastEngine] Sending group_call_leave (reason={leaveReason}) to server...");
                         await _signaling.SendGroupCallLeaveAsync(leaveReason).ConfigureAwait(false);
                     await Task.Delay(120).ConfigureAwait(false);
+                    }
+                    else if (!_isGroupCall && !_endedByRemote)
+                    {
+                        // A one-to-one call ends via end_call.
+                        ScreencastLogger.Info("[ScreencastEngine] Sending end_call to peer...");
+                        await _signaling.SendEndCallAsync().ConfigureAwait(false);
+                        await Task.Delay(120).ConfigureAwait(false);
                     }
                     _signaling.Dispose();
                     _signaling = null;

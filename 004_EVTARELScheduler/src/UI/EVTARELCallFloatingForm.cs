@@ -1,13 +1,17 @@
 /*
  * The small floating call window of the task pane. ShowCall opens it and starts the EVTAREL
  * Screencast helper with the call's arguments (the bearer token goes over standard input, never
- * on the command line); the window shows who is called and ends the helper on hang-up.
+ * on the command line); the window shows who is called and, on hang-up, asks the helper over its
+ * call pipe to end the call (it tells the other side), ending it only if it does not go.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using EVTAREL.Scheduler.Services;
 
@@ -17,6 +21,7 @@ namespace EVTAREL.Scheduler.UI
     {
         private readonly Label _status;
         private Process _helper;
+        private string _callId;
 
         private EVTARELCallFloatingForm(string title, string subtitle)
         {
@@ -71,6 +76,7 @@ namespace EVTAREL.Scheduler.UI
         private void StartHelper(string roomId, string username, string taskName, string taskWbs, string taskId, string projectFile,
             bool isVideo, bool isCaller, string targetUsername, bool isGroup)
         {
+            _callId = roomId;
             string exe = EVTARELTaskPaneControl.FindSuiteExecutable("EVTAREL.Screencast.exe");
             if (exe == null)
             {
@@ -125,12 +131,36 @@ namespace EVTAREL.Scheduler.UI
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try
+                {
+                    if (_helper != null && !_helper.HasExited && !(SendStopCall(_callId) && _helper.WaitForExit(5000))) _helper.Kill();
+                }
+                catch { }
+            });
+            base.OnFormClosed(e);
+        }
+
+        /// <summary>STOP_CALL on the helper's call pipe, named as Screencast names it; false when none listens.</summary>
+        private static bool SendStopCall(string callId)
+        {
             try
             {
-                if (_helper != null && !_helper.HasExited) _helper.Kill();
+                string id = Regex.Replace((callId ?? string.Empty).Trim(), "[^A-Za-z0-9_-]", "_");
+                using (var pipe = new NamedPipeClientStream(".", "EVTAREL_Screencast_IPC_" + id.Substring(0, Math.Min(96, id.Length)), PipeDirection.Out))
+                {
+                    pipe.Connect(1500);
+                    var bytes = Encoding.UTF8.GetBytes("STOP_CALL\n");
+                    pipe.Write(bytes, 0, bytes.Length);
+                    pipe.Flush();
+                    return true;
+                }
             }
-            catch { }
-            base.OnFormClosed(e);
+            catch
+            {
+                return false;
+            }
         }
     }
 

@@ -168,5 +168,35 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 File.Delete(helper);
             }
         });
+
+        /// <summary>
+        /// SCH-30: Hang up asks the running helper to end the call over its call pipe (as Screencast's App listens on
+        /// it), and ends the helper only when it has not gone by itself.
+        /// </summary>
+        [Fact]
+        public void HangUp_AsksScreencastToEndTheCallOverItsPipe() => Ui.Pump(async () =>
+        {
+            string helper = Path.Combine(Path.GetDirectoryName(typeof(EVTARELTaskPaneControl).Assembly.Location), "EVTAREL.Screencast.exe");
+            File.WriteAllText(helper, "#!/bin/sh\nexec sleep 60\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + helper + "\"").WaitForExit();
+            try
+            {
+                using (var pipe = new NamedPipeServerStream("EVTAREL_Screencast_IPC_call_0123456789b", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                {
+                    var form = EVTARELCallFloatingForm.ShowCall("call_0123456789b", "Site Engineer", "Engineer", "me", "Lay pipes", "1.2.1", "6", "plan.xml", false, true, "site-engineer", false);
+                    var running = Ui.Get<System.Diagnostics.Process>(form, "_helper");
+                    Ui.Click(Ui.All<Control>(form).Single(c => c.Text == "Hang up"));
+                    var asked = pipe.WaitForConnectionAsync();
+                    Assert.Same(asked, await Task.WhenAny(asked, Task.Delay(TimeSpan.FromSeconds(10))));
+                    Assert.Equal("STOP_CALL", await new StreamReader(pipe).ReadLineAsync());
+                    Assert.False(running.HasExited);
+                    await Ui.Until(() => running.HasExited);
+                }
+            }
+            finally
+            {
+                File.Delete(helper);
+            }
+        });
     }
 }
