@@ -1,7 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using EVTAREL.Scheduler.Models;
 using EVTAREL.Scheduler.Services;
+using EVTAREL.Scheduler.UI;
+using Microsoft.Win32;
 using Xunit;
 
 namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
@@ -45,5 +50,36 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
             Assert.Equal(LicenseState.SignedInNoDesktopSeat, LicenseService.Instance.ValidateLicense(true).State);
         }
+
+        /// <summary>
+        /// SCH-15: a machine with no sign-in history (no vault, no trial markers) gets the code's own trial before the build
+        /// deadline and "Build Expired" after it, as Settings shows; a sign-out there leaves it signed out.
+        /// </summary>
+        [Fact]
+        public void FreshMachine_TrialBeforeTheDeadline_BuildExpiredAfter_SignedOutAfterASignOut() => Ui.Pump(() =>
+        {
+            bool beforeDeadline = DateTime.UtcNow <= LicenseConstants.HardDeadline;
+            string dir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "vault-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\EVTAREL.Scheduler\License", false);
+            try
+            {
+                using (SuiteSessionVault.BeginDirOverrideForTests(dir))
+                {
+                    using (var settings = new SettingsForm())
+                        Assert.Contains("License: " + (beforeDeadline ? "Trial (3 days): 3 days left" : LicenseConstants.HardDeadlinePassedStatus),
+                            Ui.All<Label>(settings).Select(l => l.Text));
+                    Assert.Equal(beforeDeadline ? LicenseState.ValidTrial : LicenseState.HardDeadlinePassed, LicenseService.Instance.CurrentLicense.State);
+
+                    LicenseService.ClearLicenseToken(notifyPeer: false);
+                    Assert.Equal(LicenseState.SignedOut, LicenseService.Instance.ValidateLicense(true).State);
+                }
+            }
+            finally
+            {
+                LicenseService.Instance.ValidateLicense(true);
+            }
+            return Task.CompletedTask;
+        });
     }
 }
