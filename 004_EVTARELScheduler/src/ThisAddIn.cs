@@ -98,8 +98,14 @@ namespace EVTAREL.Scheduler
         {
             using (var dialog = new PublishCloudDialog(project ?? SafeActiveProject()))
             {
-                WinFormsDpiHelper.ShowDialogOwned(dialog, WindowWrapper.GetProjectWindow());
+                if (WinFormsDpiHelper.ShowDialogOwned(dialog, WindowWrapper.GetProjectWindow()) != DialogResult.OK) return;
             }
+            // The publish stamped the folder and revision: the card forgets the folder it kept for the file
+            // (as on a change of file) and resolves it again.
+            var pane = TaskPaneForm?.TaskPaneControl;
+            if (pane == null || pane.IsDisposed) return;
+            pane.UpdateCloudSyncCard(null);
+            pane.UpdateCloudSyncCard(project ?? SafeActiveProject());
         }
 
         /// <summary>Shows the task pane (creating it when needed) and refreshes its dashboard.</summary>

@@ -85,6 +85,42 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(folder, await CloudSyncApiClient.ResolveProjectFolderAsync(other.FullName, other, false, true));
         });
 
+        /// <summary>SCH-16: published from the pane's Publish button, the card shows the published revision at once.</summary>
+        [Fact]
+        public void SyncCard_ShowsThePublishedRevisionRightAfterPublish() => Ui.Pump(async () =>
+        {
+            string folder = "Wharf-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var project = TestProjects.TwoPackages();
+            var addIn = Ui.AddIn(project);
+            addIn.ShowTaskPaneAndRefresh(project);
+            var pane = addIn.TaskPaneForm.TaskPaneControl;
+            var badge = Ui.Get<Label>(pane, "lblCloudStatusBadge");
+            try
+            {
+                await Ui.Until(() => badge.Text == "○ Local File (Not Published)");
+
+                Ui.WhenModal(dialog =>
+                {
+                    var publish = Ui.Get<Control>(dialog, "btnPublish");
+                    if (!publish.Enabled) return false;
+                    var target = new CloudProjectDto { FolderName = folder, ProjectName = folder };
+                    var combo = Ui.Get<ComboBox>(dialog, "cboProjectFolder");
+                    combo.Items.Add(target);
+                    combo.SelectedItem = target;
+                    Ui.Click(publish);
+                    return true;
+                });
+                Ui.Click(Ui.Get<Control>(pane, "btnCloudPublish"));
+
+                var history = await CloudSyncApiClient.GetProjectHistoryAsync(folder);
+                await Ui.Until(() => badge.Text == "● Master Schedule In Sync (" + history.Revisions[0].RevisionCode + ")");
+            }
+            finally
+            {
+                addIn.TaskPaneForm.Dispose();
+            }
+        });
+
         /// <summary>SCH-18: the history dialog lists the revisions, opens one in Project and saves one as a file.</summary>
         [Fact]
         public void History_OpensARevisionInProject_AndSavesItAsAFile() => Ui.Pump(async () =>
