@@ -3,9 +3,10 @@
  * and status-date lists and a fetch button, a selection toolbar, the merge grid, a notes and photo
  * strip, the merge option checkboxes, a status line with a marquee bar, and the bottom action bar.
  * A checkbox edit in the grid is committed as soon as it turns dirty, so CellValueChanged fires at
- * once and UpdateButtonStates recounts the selection. The select buttons set colChk directly, then
- * call RefreshEdit and UpdateButtonStates. LayoutToolbarRow repositions the toolbar on Load, Resize
- * and DpiChanged.
+ * once and gridProgress_CellValueChanged selects the row and recounts. The select buttons set colChk
+ * directly (Select Changed Only ticks the rows the changed-only filter shows), which raises the same
+ * event, then call RefreshEdit and UpdateButtonStates. LayoutToolbarRow repositions the toolbar on
+ * Load, Resize and DpiChanged.
  */
 using System;
 using System.Drawing;
@@ -124,7 +125,7 @@ namespace EVTAREL.Scheduler.UI
             {
                 foreach (DataGridViewRow r in gridProgress.Rows)
                 {
-                    if (r.Cells["colStatus"].Value != null && r.Cells["colStatus"].Value.ToString() == "Changed")
+                    if (r.Tag is MergedTaskRow row && (Math.Abs(row.Variance) > 0.001 || row.HasBOQDiff))
                     {
                         r.Cells["colChk"].Value = true;
                     }
@@ -269,13 +270,7 @@ namespace EVTAREL.Scheduler.UI
                     gridProgress.CommitEdit(DataGridViewDataErrorContexts.Commit);
                 }
             };
-            gridProgress.CellValueChanged += (s, e) =>
-            {
-                if (e.RowIndex >= 0 && gridProgress.Columns[e.ColumnIndex].Name == "colChk")
-                {
-                    UpdateButtonStates();
-                }
-            };
+            gridProgress.CellValueChanged += gridProgress_CellValueChanged;
             gridProgress.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
             {
                 BackColor = Color.FromArgb(248, 250, 252),

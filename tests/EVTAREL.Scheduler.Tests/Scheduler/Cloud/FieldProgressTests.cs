@@ -114,21 +114,43 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(new[] { 4 }, pending.Items.Select(i => i.TaskId));
         });
 
-        /// <summary>SCH-22: a report sent back for revision leaves the pending list with the reason posted to its task.</summary>
+        /// <summary>
+        /// SCH-20/22: the ticks are what the dialog acts on. Deselect All unticks every report; Select Changed Only ticks
+        /// those whose percent differs from their task's, a downward one too but not the unchanged one; a report
+        /// unticked in the grid stays; Request Revision sends back the ticked ones with the reason posted to their tasks.
+        /// </summary>
         [Fact]
-        public void SendBack_RejectsTheSelectedReportWithTheReason() => Ui.Pump(async () =>
+        public void SendBack_RejectsTheTickedReportsWithTheReason() => Ui.Pump(async () =>
         {
-            var setup = await PublishedWithReports(_server, "Reject");
-            using (var dialog = await OpenPull(setup.Item1))
+            string folder = "Reject-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var project = TestProjects.TwoPackages();
+            (await PublishAndHistoryTests.Publish(project, folder, "issue")).Dispose();
+            await SubmitAsDiscuss(_server, folder, 6, "Lay pipes", 35, 0, 60, "material", "pipes on site late");
+            await SubmitAsDiscuss(_server, folder, 4, "Pour footing", 40, 50, 100, null, "recount of the pour");
+            await SubmitAsDiscuss(_server, folder, 3, "Excavate", 100, 100, 100, null, "done");
+            using (var dialog = await OpenPull(project))
             {
-                foreach (var row in Ui.Get<List<PullFieldProgressDialog.MergedTaskRow>>(dialog, "_allRows"))
-                    row.IsSelected = row.Submission.TaskId == 4;
+                var grid = Ui.Get<DataGridView>(dialog, "gridProgress");
+                var reject = Ui.Get<Control>(dialog, "btnReject");
+                int[] Ticked() => grid.Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells["colChk"].Value, true))
+                    .Select(r => ((PullFieldProgressDialog.MergedTaskRow)r.Tag).Submission.TaskId).OrderBy(id => id).ToArray();
+                Assert.Equal(new[] { 6 }, Ticked());
+
+                Ui.Click(Ui.Get<Control>(dialog, "btnDeselectAll"));
+                Assert.Empty(Ticked());
+                Assert.Equal("↩ Request Revision", reject.Text);
+                Ui.Click(Ui.Get<Control>(dialog, "btnSelectChanged"));
+                Assert.Equal(new[] { 4, 6 }, Ticked());
+                grid.Rows.Cast<DataGridViewRow>().Single(r => ((PullFieldProgressDialog.MergedTaskRow)r.Tag).Submission.TaskId == 6).Cells["colChk"].Value = false;
+                Assert.Equal("↩ Request Revision (1)", reject.Text);
+
                 Ui.Answer(DialogResult.OK, "Photo of the second pour missing");
-                await Ui.Run(dialog, "RequestRevisionSelected");
+                Ui.Click(reject);
+                await Ui.Until(() => Ui.Get<List<PullFieldProgressDialog.MergedTaskRow>>(dialog, "_allRows").Count == 2 && !Ui.Get<bool>(dialog, "_isLoadingCloud"));
             }
-            var pending = await CloudSyncApiClient.GetFieldProgressAsync(setup.Item2, "all");
-            Assert.Equal(new[] { 6 }, pending.Items.Select(i => i.TaskId));
-            var thread = await CloudSyncApiClient.GetTaskDiscussionAsync(setup.Item2, "4");
+            var pending = await CloudSyncApiClient.GetFieldProgressAsync(folder, "all");
+            Assert.Equal(new[] { 3, 6 }, pending.Items.Select(i => i.TaskId).OrderBy(id => id));
+            var thread = await CloudSyncApiClient.GetTaskDiscussionAsync(folder, "4");
             Assert.Contains(thread.Messages, m => m.Content.Contains("Photo of the second pour missing"));
         });
     }
