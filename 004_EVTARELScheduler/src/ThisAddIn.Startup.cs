@@ -183,6 +183,15 @@ namespace EVTAREL.Scheduler
 
         // ── Focus IPC handlers (commands from EVTAREL Discuss) ─────────────
 
+        /// <summary>The refusal of a command naming another file than the active project's (by file name), or null.</summary>
+        private Tuple<bool, string> RefuseOtherFile(string projectFile)
+        {
+            string active = Path.GetFileName(SafeProjectKey(SafeActiveProject()));
+            return string.Equals(Path.GetFileName(projectFile ?? string.Empty), active, StringComparison.OrdinalIgnoreCase)
+                ? null
+                : Tuple.Create(false, Clean(projectFile) + " is not the active project in MS Project.");
+        }
+
         private Task FindTask(string projectFile, string taskId, string wbs)
         {
             var project = SafeActiveProject();
@@ -199,6 +208,7 @@ namespace EVTAREL.Scheduler
 
         private Tuple<bool, string> FocusTask(string projectFile, string taskId, string wbs)
         {
+            if (RefuseOtherFile(projectFile) is Tuple<bool, string> refused) return refused;
             var task = FindTask(projectFile, taskId, wbs);
             if (task == null) return Tuple.Create(false, "Task not found in the active project.");
             ((_MSProject)Application).SelectRow(Convert.ToInt32(task.ID), false);
@@ -209,6 +219,7 @@ namespace EVTAREL.Scheduler
         /// <summary>The live task line: file|id|wbs|name|pct|hardLock|hasActuals|resources|actualWork|precisePct.</summary>
         private Tuple<bool, string> PingTask(string projectFile, string taskId, string wbs)
         {
+            if (RefuseOtherFile(projectFile) is Tuple<bool, string> refused) return refused;
             var task = FindTask(projectFile, taskId, wbs);
             if (task == null) return Tuple.Create(false, "Task not found in the active project.");
             double pct = Convert.ToDouble(task.PercentComplete, CultureInfo.InvariantCulture);
@@ -234,6 +245,7 @@ namespace EVTAREL.Scheduler
         private Tuple<bool, string> ApplyVerifiedProgress(string projectFile, string taskId, string wbs, int percent, string note, bool updateText2,
             string callerUser, int submissionId, int projectId)
         {
+            if (RefuseOtherFile(projectFile) is Tuple<bool, string> refused) return refused;
             var task = FindTask(projectFile, taskId, wbs);
             if (task == null) return Tuple.Create(false, "Task not found in the active project.");
             if ((bool)task.Summary) return Tuple.Create(false, "Summary tasks take their progress from their subtasks.");
@@ -264,6 +276,7 @@ namespace EVTAREL.Scheduler
         {
             var project = SafeActiveProject();
             if (project == null) return Tuple.Create(false, "No project is open.");
+            if (RefuseOtherFile(projectFile) is Tuple<bool, string> refused) return refused;
             TaskPaneForm?.TaskPaneControl?.BeginInvoke((Action)(() => ShowPullFieldProgressDialog(project, taskId)));
             return Tuple.Create(true, "Pull dialog opened.");
         }

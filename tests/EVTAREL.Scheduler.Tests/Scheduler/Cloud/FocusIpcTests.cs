@@ -30,7 +30,8 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         /// <summary>
         /// SCH-29: Discuss's commands, written as its SchedulerFocusIpcClient writes them, are read by the server's
         /// parsers and run through its UI-thread dispatch on the add-in's handlers against the open project; each reply,
-        /// with the status the server's loop puts before it, is in the form the client parses. (The loop itself reads
+        /// with the status the server's loop puts before it, is in the form the client parses; a command naming another
+        /// schedule than the open one is refused (the loop answers "ERR|" and the message). (The loop itself reads
         /// them from the pipe, which only opens on Windows: Mono has no PipeSecurity.)
         /// </summary>
         [Fact]
@@ -68,6 +69,17 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 Assert.Equal(45, Convert.ToInt32(project.Tasks[6].PercentComplete));
                 Assert.Contains("verified | on site", (string)project.Tasks[6].Notes);
                 Assert.Contains("percentComplete=\"45\"", File.ReadAllText(project.FullName));
+
+                // A command for another schedule is refused with an error line; the open plan is left as it is.
+                Assert.True(SchedulerFocusIpcServer.TryParseApplyProgressCommand("APPLY_VERIFIED_PROGRESS|other-plan.xml|6|" + project.Tasks[6].WBS + "|55|" + note + "|1|site-engineer|78|0",
+                    out file, out id, out w, out pct, out text, out text2, out caller, out submission, out projectId));
+                var refused = await OnUi(() => Field<Func<string, string, string, int, string, bool, string, int, int, Tuple<bool, string>>>("_applyProgressHandler")(file, id, w, pct, text, text2, caller, submission, projectId));
+                Assert.Equal(Tuple.Create(false, "other-plan.xml is not the active project in MS Project."), refused);
+                Assert.Equal(45, Convert.ToInt32(project.Tasks[6].PercentComplete));
+                Assert.Contains("percentComplete=\"45\"", File.ReadAllText(project.FullName));
+                Assert.True(SchedulerFocusIpcServer.TryParseFocusCommand("FOCUS_TASK|Site-A/other-plan.xml|6|", out file, out id, out w));
+                Assert.False((await OnUi(() => Field<Func<string, string, string, Tuple<bool, string>>>("_focusTaskHandler")(file, id, w))).Item1);
+                Assert.Equal(4, Convert.ToInt32(addIn.Application.ActiveCell.Task.ID));
 
                 PullFieldProgressDialog opened = null;
                 Ui.WhenModal(dialog => { opened = dialog as PullFieldProgressDialog; dialog.Close(); return true; });
