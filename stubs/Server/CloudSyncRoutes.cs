@@ -1,8 +1,7 @@
 /*
  * Stand-in for the maker's backend: the cloud-sync routes of CloudSyncApiClient (projects, hash
  * lookup, publish, history, revision download, sync status, task discussion, team, calls,
- * transmittals, stored files). Where CloudSyncApiClient's files call one job under two route
- * families (.cs and the .2/.4 bodies), both paths are served by the same handler. Keys are
+ * transmittals, stored files), each under the route its built caller uses. Keys are
  * camelCase, which JavaScriptSerializer matches to the PascalCase DTO properties; where a reader
  * looks up snake_case keys by name (CloudHistoryParser, the status fields of .cs), those are sent
  * too.
@@ -205,7 +204,6 @@ public static class CloudSyncRoutes
                 });
             }
         }
-        api.MapGet("/api/cloud-sync/history/{folder}", (string folder) => History(folder));
         api.MapGet("/api/integration/projects/{folder}/history", (string folder) => History(folder));
 
         // A revision is named by its id (history's revision tab) or its backup file (backups tab).
@@ -219,8 +217,6 @@ public static class CloudSyncRoutes
                 return Results.File(store.FilePath(revision.FileId), "application/octet-stream", revision.BackupFilename);
             }
         }
-        api.MapGet("/api/cloud-sync/revision/download", (HttpContext http) =>
-            Download(Http.Query(http, "folder"), Http.Query(http, "rev_id")));
         api.MapGet("/api/sync/projects/{folder}/pull-revision/{rev}/file", (string folder, string rev) => Download(folder, rev));
 
         api.MapGet("/api/cloud-sync/check-status/{folder}", (HttpContext http, string folder) =>
@@ -296,9 +292,9 @@ public static class CloudSyncRoutes
             }
         });
 
-        api.MapGet("/api/cloud-sync/team-members", (HttpContext http) =>
+        api.MapGet("/api/integration/team-members", (HttpContext http) =>
         {
-            string folder = Http.Query(http, "project_folder");
+            string folder = Http.Query(http, "projectFolder");
             string self = Http.User(http);
             lock (store.Gate)
             {
@@ -369,7 +365,6 @@ public static class CloudSyncRoutes
                 return Http.Ok(new { success = true, messageId = m.Id });
             }
         }
-        api.MapPost("/api/cloud-sync/telegram/broadcast", (Delegate)Transmittal);
         api.MapPost("/api/v1/chat/broadcast_transmittal", (Delegate)Transmittal);
 
         // Photos and other uploads, named by the url the progress items and task photos carry.

@@ -84,7 +84,6 @@ public static class FieldProgressRoutes
                 });
             }
         }
-        api.MapGet("/api/cloud-sync/field-progress/{folder}", (HttpContext http, string folder) => Pull(http, folder));
         api.MapGet("/api/integration/projects/{folder}/field-progress", (HttpContext http, string folder) => Pull(http, folder));
 
         // Merged reports become "applied". The count covers each id once, as the .2 client checks.
@@ -106,11 +105,6 @@ public static class FieldProgressRoutes
                 return Http.Ok(new { success = true, acknowledged_count = found.Count });
             }
         }
-        api.MapPost("/api/cloud-sync/field-progress/acknowledge", async (HttpContext http) =>
-        {
-            var body = await Http.Body(http);
-            return Acknowledge(http, Http.Str(body, "project_folder"), body);
-        });
         api.MapPost("/api/sync/projects/{folder}/acknowledge-field-progress", async (HttpContext http, string folder) =>
             Acknowledge(http, folder, await Http.Body(http)));
 
@@ -136,7 +130,6 @@ public static class FieldProgressRoutes
                 return Http.Ok(new { success = true, rejected_count = found.Count });
             }
         }
-        api.MapPost("/api/cloud-sync/field-progress/reject", (Delegate)Reject);
         api.MapPost("/field-progress/reject", (Delegate)Reject);
 
         // Discuss: a field-progress report for one task. Percents come whole (new_percent) or as

@@ -79,6 +79,8 @@ namespace EVTAREL.Scheduler.UI
 
             // The menu later opens just under the button that matches the call type.
             Control anchorControl = isVideo ? btnVideoCall : btnVoiceCall;
+            // Members and live group calls are kept per cloud folder, not per schedule file.
+            string projectFolder = ResolveEffectiveCloudProjectFolder();
 
             // Fetch team members and active group calls in parallel, then pop-up selection menu
             System.Threading.Tasks.Task.Run(async () =>
@@ -87,14 +89,14 @@ namespace EVTAREL.Scheduler.UI
                 CloudSyncApiClient.ActiveGroupCallDto activeGroupCall = null;
                 try
                 {
-                    // Passing false and two nulls asks for the project's members. The same project
-                    // key is used for both requests.
+                    // Passing false and two nulls asks for the project's members. The same cloud
+                    // folder is used for both requests.
                     var membersTask = CloudSyncApiClient.GetTeamMembersAsync(
-                        projectFile,
+                        projectFolder,
                         null,
                         null,
                         false);
-                    var groupTask = CloudSyncApiClient.GetActiveGroupCallsAsync(projectFile, null, null);
+                    var groupTask = CloudSyncApiClient.GetActiveGroupCallsAsync(projectFolder, null, null);
                     await System.Threading.Tasks.Task.WhenAll(membersTask, groupTask);
                     members = membersTask.Result;
                     var nGroups = groupTask.Result;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -112,15 +113,17 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-30: a call from a task and an answered incoming call (its banner shown, as a call event from the realtime
-        /// channel raises it) each start Screencast with 003's arguments, signed in as the account, the token on stdin.
-        /// An installed Screencast is stood in for by a script beside the add-in that writes down what it was given.
+        /// SCH-30: the call button of a selected task lists the members of the project's cloud folder (the site engineer
+        /// who reported on it); calling one, and answering an incoming call (its banner shown, as a call event from the
+        /// realtime channel raises it), each start Screencast with 003's arguments, signed in as the account, the token on
+        /// stdin. An installed Screencast is stood in for by a script beside the add-in that writes down what it was given.
         /// </summary>
         [Fact]
         public void Calls_StartScreencastWithTheCallArguments() => Ui.Pump(async () =>
         {
-            var project = TestProjects.TwoPackages();
+            var project = (await FieldProgressTests.PublishedWithReports(_server, "Crew")).Item1;
             Ui.AddIn(project);
+            ((Microsoft.Office.Interop.MSProject.Application)project.Application).SelectRow(Convert.ToInt32(project.Tasks[6].ID), false);
             string helper = Path.Combine(Path.GetDirectoryName(typeof(EVTARELTaskPaneControl).Assembly.Location), "EVTAREL.Screencast.exe");
             string log = TestProjects.TempFile(".txt");
             File.WriteAllText(helper, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$EVTAREL_TEST_CALL_LOG.tmp\"\nread token\necho \"token=$token\" >> \"$EVTAREL_TEST_CALL_LOG.tmp\"\nmv \"$EVTAREL_TEST_CALL_LOG.tmp\" \"$EVTAREL_TEST_CALL_LOG\"\n");
@@ -139,7 +142,16 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 using (var pane = new EVTARELTaskPaneControl())
                 {
                     pane.CreateControl();
-                    await Ui.Run(pane, "ExecuteCall", "site-engineer", "Site Engineer", "Engineer", "6", "Lay pipes", "1.2.1", project.FullName, false);
+                    Ui.Click(Ui.Get<Control>(pane, "btnVoiceCall"));
+                    // The menu the button opened (Mono's ToolStripManager keeps the tool strips made).
+                    ContextMenuStrip menu = null;
+                    await Ui.Until(() => (menu = ((System.Collections.Generic.List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+                        .Select(r => r.Target).OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible && m.Items.Count > 0 && m.Items[0].Text.Contains("Voice Call"))) != null);
+                    var members = menu.Items.OfType<ToolStripMenuItem>().Where(i => i.ToolTipText != null && i.ToolTipText.StartsWith("Call @")).ToList();
+                    Assert.Equal(new[] { "🟢 site-engineer" }, members.Select(i => i.Text));
+                    members[0].PerformClick();
+                    menu.Close();
+                    menu.Dispose();
                     var call = await Started();
                     Assert.Matches("^--call-id=call_[0-9a-f]{11}$", call[0]);
                     Assert.Contains("--username=" + CloudServer.Username, call);
