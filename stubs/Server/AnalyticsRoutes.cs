@@ -243,15 +243,15 @@ public static class AnalyticsRoutes
                     success = true,
                     projectFolder = folder,
                     totalDelayedTasks = behind.Count,
-                    totalDelayVariance = behind.Sum(s => s.NewPercent - s.PlannedPercent),
+                    // The slippage as a positive sum: DelayParetoAnalysisDialog puts the minus sign before it.
+                    totalDelayVariance = behind.Sum(s => s.PlannedPercent - s.NewPercent),
                     vitalFew,
                     categories
                 });
             }
         }
         // CloudSyncApiClient.GetDelayAnalyticsAsync hands "/projects/{folder}/delay-analytics" to
-        // HttpClientProvider.MakeApiRequestAsync: both a bare and a cloud-sync base are served.
+        // HttpClientProvider.MakeApiRequestAsync, which puts the server's address before it.
         api.MapGet("/projects/{folder}/delay-analytics", (HttpContext http, string folder) => Delays(http, folder));
-        api.MapGet("/api/cloud-sync/projects/{folder}/delay-analytics", (HttpContext http, string folder) => Delays(http, folder));
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using EVTAREL.Scheduler.Services;
 using EVTAREL.Scheduler.UI;
 using Microsoft.Office.Interop.MSProject;
@@ -46,7 +47,10 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.True((await DrawingApiClient.AiScanDrawingAsync(drawing.Id)).Success);
         });
 
-        /// <summary>SCH-24: the delay Pareto groups the reports behind plan by their delay category.</summary>
+        /// <summary>
+        /// SCH-24: the delay Pareto groups the reports behind plan by their delay category; opened from the pull dialog,
+        /// its badge shows the slippage (60 - 35 and 100 - 70 points) once signed.
+        /// </summary>
         [Fact]
         public void DelayPareto_GroupsTheReportsBehindPlan() => Ui.Pump(async () =>
         {
@@ -57,6 +61,21 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             var material = pareto.Categories.Single(c => c.Code == "material");
             Assert.Equal(-60 + 35, material.VarianceSum);
             Assert.Equal("Lay pipes", material.Tasks.Single().TaskName);
+
+            using (var pull = await FieldProgressTests.OpenPull(setup.Item1))
+            {
+                string slippage = null;
+                Ui.WhenModal(dialog =>
+                {
+                    var badge = Ui.Get<Label>(dialog, "lblTotalVarianceBadge");
+                    if (badge.Text == "Slippage: 0.0%") return false;
+                    slippage = badge.Text;
+                    dialog.Close();
+                    return true;
+                });
+                Ui.Click(Ui.Get<Control>(pull, "btnPareto"));
+                Assert.Equal("Slippage: -55.0%", slippage);
+            }
         });
 
         /// <summary>SCH-34: a handled error is reported to the server by the error telemetry.</summary>
