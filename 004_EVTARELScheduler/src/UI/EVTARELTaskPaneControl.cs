@@ -2,9 +2,9 @@
  * Keeps the header, footer and cloud card in step with the add-in's real-time sync connection and
  * the signed-in user. The constructor builds the controls first and then attaches handlers to the
  * add-in's WebSocketSync events. State changes recolor the footer and the avatar status dot.
- * Incoming messages are sorted by type into footer text, a color and an optional cloud card
- * refresh, and call events are handed to HandleCallEvent. Work raised from another thread is
- * marshalled onto the control's thread with Invoke. UpdateUserAvatarBadge picks a display name
+ * Incoming messages are sorted by type into footer text, a color, an optional cloud card refresh
+ * and, for the recognised types, a tray notification; call events are handed to HandleCallEvent.
+ * Work raised from another thread is marshalled onto the control's thread with Invoke. UpdateUserAvatarBadge picks a display name
  * from the suite session or the license, then sizes and right-aligns the badge, and
  * HandleDpiChanged reruns it after a scale change.
  */
@@ -281,6 +281,8 @@ namespace EVTAREL.Scheduler.UI
                         string statusText = $"● Real-Time Active  •  {ev.Type} at {DateTime.Now:HH:mm:ss}";
                         Color statusColor = Color.FromArgb(34, 197, 94);
                         bool shouldRefreshCloudCard = false;
+                        // Each recognised type also names a tray notification; other types show none.
+                        string notificationTitle = null;
 
                         // For example, a payload of submitted_by "Site lead" and count "3" gives
                         // "⚡ Site lead submitted 3 field update(s)!". A count that does not parse
@@ -304,12 +306,14 @@ namespace EVTAREL.Scheduler.UI
                             statusText = $"⚡ {sender} submitted {count} field update(s)!";
                             statusColor = Color.FromArgb(245, 158, 11); // Amber attention color
                             shouldRefreshCloudCard = true;
+                            notificationTitle = "Field Progress Submitted";
                         }
                         else if (ev.Type == "progress_reviewed")
                         {
                             statusText = $"● Field progress reviewed at {DateTime.Now:HH:mm:ss}";
                             statusColor = Color.FromArgb(59, 130, 246); // Blue success color
                             shouldRefreshCloudCard = true;
+                            notificationTitle = "Field Progress Reviewed";
                         }
                         else if (ev.Type == "discussion_message_new")
                         {
@@ -335,6 +339,7 @@ namespace EVTAREL.Scheduler.UI
 
                             statusText = $"💬 Discussion from {sender} at {DateTime.Now:HH:mm:ss}";
                             statusColor = Color.FromArgb(99, 102, 241); // indigo
+                            notificationTitle = "New Discussion Message";
                         }
                         else if (ev.Type == "schedule_published" || ev.Type == "schedule_file_written" || ev.Type == "full_sync")
                         {
@@ -350,6 +355,7 @@ namespace EVTAREL.Scheduler.UI
                             statusText = $"🔄 {username} published {revCode} at {DateTime.Now:HH:mm:ss}";
                             statusColor = Color.FromArgb(16, 185, 129); // vibrant green/teal
                             shouldRefreshCloudCard = true;
+                            notificationTitle = "Schedule Published";
                         }
 
                         // The closure captures the text, color and refresh flag chosen above, so
@@ -383,6 +389,14 @@ namespace EVTAREL.Scheduler.UI
                         else
                         {
                             statusAction();
+                        }
+
+                        // After the footer, so a notification that fails leaves the footer set; a
+                        // click on the balloon brings the task pane up.
+                        if (notificationTitle != null)
+                        {
+                            WindowsNotificationService.Instance.ShowNotification(notificationTitle, statusText,
+                                onClick: () => Globals.ThisAddIn?.ShowTaskPaneAndRefresh(null));
                         }
                     }
                     catch { }
