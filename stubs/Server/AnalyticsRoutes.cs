@@ -107,7 +107,6 @@ public static class AnalyticsRoutes
                 return Http.Ok(new { success = true, projectId = p.Id, projectName = p.DisplayName, projectFolder = p.Folder, totalCutoffs = points.Count, cutoffs = points });
             }
         }
-        api.MapGet("/api/cloud-sync/s-curve-cutoffs", (HttpContext http) => Cutoffs(Http.Query(http, "folder")));
         api.MapGet("/api/integration/projects/{folder}/cutoffs", (string folder) => Cutoffs(folder));
 
         api.MapGet("/api/analytics/revisions/compare", (HttpContext http) =>
@@ -243,15 +242,15 @@ public static class AnalyticsRoutes
                     success = true,
                     projectFolder = folder,
                     totalDelayedTasks = behind.Count,
-                    totalDelayVariance = behind.Sum(s => s.NewPercent - s.PlannedPercent),
+                    // The slippage as a positive sum: DelayParetoAnalysisDialog puts the minus sign before it.
+                    totalDelayVariance = behind.Sum(s => s.PlannedPercent - s.NewPercent),
                     vitalFew,
                     categories
                 });
             }
         }
         // CloudSyncApiClient.GetDelayAnalyticsAsync hands "/projects/{folder}/delay-analytics" to
-        // HttpClientProvider.MakeApiRequestAsync: both a bare and a cloud-sync base are served.
+        // HttpClientProvider.MakeApiRequestAsync, which puts the server's address before it.
         api.MapGet("/projects/{folder}/delay-analytics", (HttpContext http, string folder) => Delays(http, folder));
-        api.MapGet("/api/cloud-sync/projects/{folder}/delay-analytics", (HttpContext http, string folder) => Delays(http, folder));
     }
 }
