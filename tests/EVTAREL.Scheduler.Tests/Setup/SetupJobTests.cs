@@ -101,9 +101,8 @@ namespace EVTAREL.Scheduler.Tests.Setup
                 Registry.CurrentUser.DeleteSubKeyTree(InstallerCore.AddInKeyPath, false);
                 InstallerCore.SetupExePath = Path.Combine(bed.InstallDir, "EVTAREL.Scheduler.Setup.exe");
 
-                string told = null;
-                SetupTestBed.Shown(form => Scheduler.Ui.Answering(() => SetupTestBed.Field<Button>(form, "btnRepair").PerformClick(),
-                    Scheduler.Ui.Read(d => told = string.Join(" ", Scheduler.Ui.All(d).OfType<Label>().Select(l => l.Text)), "OK")));
+                // What the Repair button runs (it is hidden past the build deadline; the repair itself is not gated).
+                string told = Assert.Throws<InvalidOperationException>(() => InstallerCore.Repair(null, false, false)).Message;
 
                 Assert.Contains("missing or empty (EVTAREL.Scheduler.dll)", told);
                 Assert.Contains("Run the EVTAREL Scheduler setup package", told);
