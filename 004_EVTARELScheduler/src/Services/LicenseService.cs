@@ -436,9 +436,7 @@ namespace EVTAREL.Scheduler.Services
 
             if (suiteSession != null && !suiteSession.SignedIn)
             {
-                // A record read with no vault or shadow file behind it (the vault stamps a generation on it
-                // all the same) is a machine with no sign-in history: it goes on to the deadline and the trial.
-                if (suiteSession.SoftReauthRequired
+                if (suiteSession.SoftReauthRequired || suiteSession.Generation > 0L
                     || File.Exists(SuiteSessionVault.VaultFilePath) || File.Exists(SuiteSessionVault.AuthStateShadowPath))
                 {
                     string signedOutServerUrl = SuiteAuthCoordinator.SanitizeTrustedServerUrl(suiteSession.ServerUrl);

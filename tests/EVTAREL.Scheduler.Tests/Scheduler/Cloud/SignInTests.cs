@@ -51,14 +51,10 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(LicenseState.SignedInNoDesktopSeat, LicenseService.Instance.ValidateLicense(true).State);
         }
 
-        /// <summary>
-        /// SCH-15: a machine with no sign-in history (no vault, no trial markers) gets the code's own trial before the build
-        /// deadline and "Build Expired" after it, as Settings shows; a sign-out there leaves it signed out.
-        /// </summary>
+        /// <summary>SCH-15: a profile that never signed in (empty vault, no trial markers) is signed out on any date, as Settings shows.</summary>
         [Fact]
-        public void FreshMachine_TrialBeforeTheDeadline_BuildExpiredAfter_SignedOutAfterASignOut() => Ui.Pump(() =>
+        public void FreshProfile_IsSignedOut() => Ui.Pump(() =>
         {
-            bool beforeDeadline = DateTime.UtcNow <= LicenseConstants.HardDeadline;
             string dir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "vault-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\EVTAREL.Scheduler\License", false);
@@ -67,12 +63,8 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 using (SuiteSessionVault.BeginDirOverrideForTests(dir))
                 {
                     using (var settings = new SettingsForm())
-                        Assert.Contains("License: " + (beforeDeadline ? "Trial (3 days): 3 days left" : LicenseConstants.HardDeadlinePassedStatus),
-                            Ui.All<Label>(settings).Select(l => l.Text));
-                    Assert.Equal(beforeDeadline ? LicenseState.ValidTrial : LicenseState.HardDeadlinePassed, LicenseService.Instance.CurrentLicense.State);
-
-                    LicenseService.ClearLicenseToken(notifyPeer: false);
-                    Assert.Equal(LicenseState.SignedOut, LicenseService.Instance.ValidateLicense(true).State);
+                        Assert.Contains("License: " + LicenseConstants.SignedOut, Ui.All<Label>(settings).Select(l => l.Text));
+                    Assert.Equal(LicenseState.SignedOut, LicenseService.Instance.CurrentLicense.State);
                 }
             }
             finally
