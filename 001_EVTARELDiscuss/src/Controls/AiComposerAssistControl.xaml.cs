@@ -674,6 +674,7 @@ namespace EVTAREL.Discuss.Controls
             // request is made.
             if (mode == "custom" && string.IsNullOrWhiteSpace(customInstruction))
             {
+                CancelPendingRequest();
                 ShowErrorState("Enter a short editing instruction first.", false);
                 TxtCustomInstruction?.Focus();
                 return;
