@@ -51,9 +51,17 @@ public sealed class ColorEmojiVectorGlyph : FrameworkElement
         // The glyph is decoration only, so the mouse reaches whatever lies beneath it.
         IsHitTestVisible = false;
         Unloaded += OnGlyphUnloaded;
+        Loaded += OnGlyphLoaded;
     }
 
     private void OnGlyphUnloaded(object sender, RoutedEventArgs e) => DetachPendingFontLoaded();
+
+    private void OnGlyphLoaded(object sender, RoutedEventArgs e)
+    {
+        string emoji = Emoji;
+        if (_pendingFontLoadedHandler == null && SourceImage == null && !string.IsNullOrEmpty(emoji))
+            OnEmojiChanged(this, new DependencyPropertyChangedEventArgs(EmojiProperty, emoji, emoji));
+    }
 
     private void DetachPendingFontLoaded()
     {
