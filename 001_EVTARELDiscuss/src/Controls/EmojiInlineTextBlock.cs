@@ -271,9 +271,9 @@ public class EmojiInlineTextBlock : TextBlock
                 return;
             }
 
-            // During an interactive resize, a cached total that still needs a new layout is parked
+            // During an interactive resize, a cached total that still needs clipping is parked
             // without tokenizing or measuring.
-            if (InteractiveResizeSession.IsActive)
+            if (InteractiveResizeSession.IsActive && cache.TotalW > availW + 0.5)
             {
                 _deferredSingleLineAvailW = availW;
                 return;
