@@ -289,6 +289,9 @@ public sealed class FrostedBackdropLayer : Grid
         // the new pad even if the panel has not moved.
         f._lastAppliedPad = -1;
         f._lastViewbox = Rect.Empty;
+        // Clearing the static slice makes that SyncBounds capture again instead of reslicing a
+        // bitmap blurred at the old radius.
+        f._snapshotBrush = null;
         f.RefreshAttachmentAndSync();
     }
 
