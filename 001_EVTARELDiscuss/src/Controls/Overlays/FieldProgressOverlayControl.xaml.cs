@@ -409,7 +409,10 @@ namespace EVTAREL.Discuss.Controls.Overlays
         {
             // Preset buttons carry their percent in Tag, and a non-numeric tag does nothing.
             if (sender is FrameworkElement fe && fe.Tag is string tag && int.TryParse(tag, out var pct))
+            {
+                _userEditedProgress = true;
                 SetPercentValue(pct);
+            }
         }
 
         private void BtnDateThuCutoff_Click(object sender, RoutedEventArgs e)
