@@ -80,7 +80,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
         /// <summary>
         /// Server template catalog. MergedTemplateRefBadges prefers it when it is present;
-        /// BuildCreatorCheckpointDefinitions and closing the detail view set it back to null.
+        /// BuildCreatorCheckpointDefinitions (when stale) and closing the detail view set it back to null.
         /// </summary>
         private ChecklistBootstrapDto? _serverBootstrap;
         /// <summary>
@@ -813,7 +813,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
             UpdateDetailHeaderStats();
             if (!string.Equals(_detailFilter, "all", StringComparison.OrdinalIgnoreCase))
                 RenderDetailView();
-            RenderSwitcherBar();
+            if (PnlDetailMode.Visibility != Visibility.Visible)
+                RenderSwitcherBar();
 
             // Fire-and-forget server update; on failure the section is put back to pending.
             _ = Task.Run(async () =>
@@ -850,7 +851,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         UpdateDetailHeaderStats();
                         if (!string.Equals(_detailFilter, "all", StringComparison.OrdinalIgnoreCase))
                             RenderDetailView();
-                        RenderSwitcherBar();
+                        if (PnlDetailMode.Visibility != Visibility.Visible)
+                            RenderSwitcherBar();
 
                         ToastRequested?.Invoke("Some server updates failed - pull to refresh to resync.", true);
                     }));
@@ -970,11 +972,14 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
         private void BuildCreatorCheckpointDefinitions()
         {
-            // Drops the server bootstrap and catalog and clears the definitions and WMS rows,
-            // leaving the creator empty until new data loads.
-            _serverBootstrap = null;
-            _catalogTemplates = new();
-            _schedulePrefixes = new();
+            // Drops a stale server bootstrap and catalog and clears the definitions and WMS rows
+            // before the creator is rendered.
+            if (ShouldRefreshServerTemplates())
+            {
+                _serverBootstrap = null;
+                _catalogTemplates = new();
+                _schedulePrefixes = new();
+            }
             ReplaceCreatorCheckpointDefinitions(new List<InspectionCheckpointDefinition>());
             _rawPrimaryRows = new List<WmsScheduleRowDto>();
             _selectedSchedules = new List<WmsScheduleRowDto>();
