@@ -133,11 +133,13 @@ namespace EVTAREL.Discuss.Controls.Overlays
             AddField("Tacticstand Insp Licence Ref *", tbTio);
             AddField("WIR Or RFI Run Ref *", tbWir);
 
-            var spGlobal = new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Stretch };
+            var spGlobal = new Grid { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Stretch };
+            spGlobal.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            spGlobal.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            // The form sits in a fixed 628 by 700 scroll viewer that scrolls vertically when
-            // needed.
-            var svScr = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Width = 628, Height = 700, Content = panel };
+            // The form sits in a scroll viewer that fills the space above the footer and scrolls
+            // vertically when needed.
+            var svScr = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
 
             spGlobal.Children.Add(svScr);
 
@@ -191,6 +193,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             bCancl.Click += (_, _) => win.Close();
 
             spGlobal.Children.Add(grdBottom);
+            Grid.SetRow(grdBottom, 1);
             grdBottom.Children.Add(bCancl);
             Grid.SetColumn(bCancl, 3);
 
@@ -271,6 +274,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 }
 
                 _activeChecklist = detail;
+                chk = detail;
                 ToastRequested?.Invoke("Saved MLMUPC dossier specifications", false);
                 RenderDetailView();
             }
