@@ -337,7 +337,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         ex,
                         "subthread:send",
                         isFatal: false,
-                        isCrash: true);
+                        isCrash: false);
                 }
                 catch { }
                 if (ReferenceEquals(_rootMessage, root) &&
