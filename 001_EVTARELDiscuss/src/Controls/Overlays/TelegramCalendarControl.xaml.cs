@@ -134,6 +134,11 @@ namespace EVTAREL.Discuss.Controls.Overlays
             {
                 RebuildThemeBrushes();
             }
+            // Restart the month load that Unloaded cancelled.
+            if (_loadCts == null && _session != null)
+            {
+                _ = LoadMonthAsync(_displayYear, _displayMonth);
+            }
         }
 
         private void TelegramCalendarControl_Unloaded(object sender, RoutedEventArgs e)
@@ -346,7 +351,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
             }
 
             // The progress bar stays up across both phases. In finally, only the load that still
-            // owns the current generation hides it, so a newer load's bar is not hidden early.
+            // owns the current generation, or one cancelled with no newer load started, hides it,
+            // so a newer load's bar is not hidden early.
             PrgCalendarSync.Visibility = Visibility.Visible;
             try
             {
@@ -389,12 +395,13 @@ namespace EVTAREL.Discuss.Controls.Overlays
             catch (OperationCanceledException)
             {
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DiscussDiagnosticLogger.TraceSwallowed("TelegramCalendarControl", "LoadMonthAsync", ex);
             }
             finally
             {
-                if (gen == Volatile.Read(ref _renderGeneration))
+                if (gen == Volatile.Read(ref _renderGeneration) || _loadCts == null)
                 {
                     PrgCalendarSync.Visibility = Visibility.Collapsed;
                 }
@@ -831,6 +838,16 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 if (_currentData != null) RenderMonthPickerGrid(_currentData);
             }
             UpdateHeaderModeUi();
+            if (!_isMonthYearMode) ReloadDisplayedMonthIfStale();
+        }
+
+        private void ReloadDisplayedMonthIfStale()
+        {
+            // A picker-year load since the last month load may have replaced _currentData.
+            if (_pickerYearCts != null)
+            {
+                _ = LoadMonthAsync(_displayYear, _displayMonth);
+            }
         }
 
         private void BtnPrevMonth_Click(object sender, RoutedEventArgs e) => StepMonth(-1);
@@ -1016,6 +1033,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 {
                     _isMonthYearMode = false;
                     UpdateHeaderModeUi();
+                    ReloadDisplayedMonthIfStale();
                 }
                 else
                 {
