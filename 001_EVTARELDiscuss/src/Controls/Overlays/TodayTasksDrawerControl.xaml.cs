@@ -311,6 +311,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 }
             }
 
+            UpdateDailyPlanSummaryStrip();
             UpdateExportDockState();
         }
 
