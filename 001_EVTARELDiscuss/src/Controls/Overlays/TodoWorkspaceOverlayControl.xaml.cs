@@ -316,6 +316,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             }
 
             SyncTodoTabIndicator(false);
+            UpdateWorkspaceCountsAndClearButton();
             ApplyFilters();
         }
 
