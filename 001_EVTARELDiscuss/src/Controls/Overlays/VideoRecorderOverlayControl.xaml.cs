@@ -323,7 +323,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         return;
                     settings.StreamingCaptureMode = StreamingCaptureMode.Video;
                     capture = new MediaCapture();
-                    await capture.InitializeAsync(settings).AsTask();
+                    try { await capture.InitializeAsync(settings).AsTask(); }
+                    catch { capture.Dispose(); throw; }
                 }
 
                 // Until it is stored in _capture, only this method owns the capture, so it must
@@ -394,7 +395,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
                     // newest frame rather than a backlog.
                     reader.AcquisitionMode = Windows.Media.Capture.Frames.MediaFrameReaderAcquisitionMode.Realtime;
                     reader.FrameArrived += PreviewReader_FrameArrived;
-                    await reader.StartAsync().AsTask();
+                    try { await reader.StartAsync().AsTask(); }
+                    catch { reader.FrameArrived -= PreviewReader_FrameArrived; reader.Dispose(); throw; }
 
                     // If the session ended while the reader was starting, it is unsubscribed and
                     // stopped before disposal.
