@@ -329,6 +329,8 @@ public partial class WeeklyProgressDrawerControl : UserControl
         // download a (potentially empty) PDF/Excel when the live pipeline is broken.
         BtnQuickExportPdf.Visibility = _canExport ? Visibility.Visible : Visibility.Collapsed;
         BtnQuickExportExcel.Visibility = _canExport ? Visibility.Visible : Visibility.Collapsed;
+        BtnQuickExportPdf.IsEnabled = _canExport;
+        BtnQuickExportExcel.IsEnabled = _canExport;
     }
 
     /// <summary>Reset to empty-state skeleton (no project loaded yet).</summary>
