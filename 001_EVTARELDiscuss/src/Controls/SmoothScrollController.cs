@@ -127,6 +127,11 @@ internal sealed class SmoothScrollController : IDisposable
     private double _lastAppliedOffset = double.NaN;
     private double _prevAppliedOffset = double.NaN;
     /// <summary>
+    /// The last offset the controller scrolled to by any path, kept across Stop so a deferred
+    /// ScrollChanged event arriving while idle is not counted again; NaN when none is pending.
+    /// </summary>
+    private double _lastControllerOffset = double.NaN;
+    /// <summary>
     /// MinValue means no rendering frame has been seen yet in the current animation.
     /// </summary>
     private TimeSpan _lastRenderingTime = TimeSpan.MinValue;
@@ -384,6 +389,7 @@ internal sealed class SmoothScrollController : IDisposable
             var directOffsetBefore = scrollViewer.VerticalOffset;
             var directTarget = Math.Clamp(directOffsetBefore + rawDelta, 0, scrollViewer.ScrollableHeight);
             scrollViewer.ScrollToVerticalOffset(directTarget);
+            _lastControllerOffset = directTarget;
             if (DiscussPerfTracer.IsEnabled)
                 RecordDirectScrollSample(Math.Abs(directTarget - directOffsetBefore));
             _onScrollActivity?.Invoke();
@@ -755,6 +761,7 @@ internal sealed class SmoothScrollController : IDisposable
     {
         _prevAppliedOffset = double.IsNaN(_lastAppliedOffset) ? sv.VerticalOffset : _lastAppliedOffset;
         _lastAppliedOffset = offset;
+        _lastControllerOffset = offset;
         _isApplyingOffset = true;
         try
         {
@@ -783,8 +790,11 @@ internal sealed class SmoothScrollController : IDisposable
         // when tracing is enabled.
         if (!_isActive || _isApplyingOffset)
         {
-            if (!_isActive && !_isApplyingOffset && Math.Abs(e.VerticalChange) > 0.5 && DiscussPerfTracer.IsEnabled)
+            var isOwnEcho = Math.Abs(e.VerticalOffset - _lastControllerOffset) <= 0.5;
+            if (!_isActive && !_isApplyingOffset && !isOwnEcho && Math.Abs(e.VerticalChange) > 0.5 && DiscussPerfTracer.IsEnabled)
                 RecordDirectScrollSample(Math.Abs(e.VerticalChange));
+            if (!_isApplyingOffset)
+                _lastControllerOffset = double.NaN;
             return;
         }
         // A change in content or viewport size shifts the segment and the target by the same
