@@ -16,9 +16,9 @@ using System.Windows.Media;
 namespace EVTAREL.Discuss.Controls;
 
 /// <summary>
-/// All layout knobs below are dependency properties registered with AffectsParentMeasure and
-/// AffectsArrange. The only other state is the reused plan, the last plan and the internal width
-/// floor.
+/// All layout knobs below are dependency properties registered with AffectsArrange and with
+/// AffectsMeasure, or AffectsParentMeasure for the attached child properties. The only other state
+/// is the reused plan, the last plan and the internal width floor.
 /// </summary>
 public sealed class TelegramBubbleFooterPanel : Panel
 {
@@ -48,7 +48,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 0d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Gap between the end of a row and the meta element. The row can be the last text line, the
@@ -62,7 +62,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 10d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Read only when forwarding it to the inline text calculator; the panel's own stacked and
@@ -75,7 +75,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 2d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Vertical gap inserted whenever meta cannot dock beside a row and is dropped below the
@@ -88,7 +88,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 3d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Gap above the reactions row. It is applied only when something sits above the reactions, and
@@ -101,7 +101,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 4d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Gap between the body and the translation. It is applied only when the translation does not
@@ -114,7 +114,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 5d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// When a translation is shown, the content width is raised to at least this value, then capped
@@ -127,7 +127,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 190d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>Marks the row as "translation micro footer" so meta may dock into its reserved vertical band (same panel as body + reactions).</summary>
     public static readonly DependencyProperty IsTranslationMicroFooterProperty =
@@ -150,7 +150,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 6d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// When a link preview is shown, the content width is raised to at least this value. NaN falls
@@ -163,7 +163,7 @@ public sealed class TelegramBubbleFooterPanel : Panel
             typeof(TelegramBubbleFooterPanel),
             new FrameworkPropertyMetadata(
                 220d,
-                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
     /// <summary>
     /// Reused by every measure pass so layout allocates nothing. It is reset at the start of each
