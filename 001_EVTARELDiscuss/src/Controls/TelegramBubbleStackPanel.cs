@@ -15,8 +15,8 @@ namespace EVTAREL.Discuss.Controls;
 public sealed class TelegramBubbleStackPanel : Panel
 {
     /// <summary>
-    /// Role is registered to affect measure and arrange, so changing a child's role reflows the
-    /// panel.
+    /// Role is registered to affect the parent's measure and arrange, so changing a child's role
+    /// reflows the panel.
     /// </summary>
     public static readonly DependencyProperty RoleProperty =
         DependencyProperty.RegisterAttached(
@@ -25,7 +25,7 @@ public sealed class TelegramBubbleStackPanel : Panel
             typeof(TelegramBubbleStackPanel),
             new FrameworkPropertyMetadata(
                 TelegramBubbleChildRole.Normal,
-                FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
+                FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsParentArrange));
 
     public static TelegramBubbleChildRole GetRole(DependencyObject element)
     {
