@@ -615,6 +615,7 @@ public class TelegramRichComposer : RichTextBox
                             para.Inlines.InsertAfter(hyperlinkRun, runAfter);
                             currentLogicalOffset += lines[0].Length;
                             ptr = runAfter.ContentEnd;
+                            lines[0] = string.Empty;
                         }
                         else
                         {
