@@ -771,7 +771,7 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
         var ecdTextModel = model.EstimatedCompletion;
         // When the slice ends in appended forecast weeks, the right end of the span shows the
         // estimated completion date text rather than the forecast week's own date.
-        if (ecdTextModel != null && ecdTextModel.HasDate && _chartRange == SCurveChartRange.FullProject &&
+        if (ecdTextModel != null && ecdTextModel.HasDate && activeRange == SCurveChartRange.FullProject &&
             model.EcdPlotIndex.HasValue && string.Equals(lastPt.Source, "forecast", StringComparison.OrdinalIgnoreCase))
         {
             ActiveSpanText = $"{firstPt.DisplayLabel} ({firstDateDisp}) → Est. {lastPt.DisplayLabel} ({ecdTextModel.DisplayDateText})";
@@ -1113,11 +1113,11 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
             }
 
             // Forecast line from the status point to the estimated completion at 100%
-            if (model.EcdPlotIndex.HasValue && model.StatusPlotIndex >= 0 && model.StatusPlotIndex < actualPts.Count)
+            if (model.EcdPlotIndex.HasValue && model.StatusPlotIndex >= 0 && model.StatusPlotIndex < n && model.PlotPoints[model.StatusPlotIndex].ActualPct.HasValue)
             {
                 // The forecast starts at the actual vertex at the status position. The guard above
-                // keeps that position within the actual list.
-                var ecdPt = actualPts[model.StatusPlotIndex];
+                // requires an actual value at that week.
+                var ecdPt = new Point(X(model.StatusPlotIndex), CumY(model.PlotPoints[model.StatusPlotIndex].ActualPct!.Value));
                 double ecdX = X(model.EcdPlotIndex.Value);
                 
                 double targetTop = CumY(100.0);
@@ -1367,12 +1367,12 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
 
             // Selected / status point marker
             int currentIdx = System.Math.Clamp(model.SelectedPlotIndex >= 0 ? model.SelectedPlotIndex : model.StatusPlotIndex, 0, n - 1);
-            if (currentIdx < actualPts.Count)
+            if (model.PlotPoints[currentIdx].ActualPct.HasValue)
             {
                 // Recorded so TryAddLabel does not draw a second small vertex dot under an actual
                 // label at this week.
                 focusDotIdx = currentIdx;
-                var curPt = actualPts[currentIdx];
+                var curPt = new Point(X(currentIdx), CumY(model.PlotPoints[currentIdx].ActualPct!.Value));
                 
                 var curGlow = new Ellipse
                 {
