@@ -862,9 +862,13 @@ public sealed partial class DiscussSession : IDisposable
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Queue rows stay on disk for retry.
+            DiscussDiagnosticLogger.TraceSwallowed(
+                "session",
+                "drain_field_progress_outbox_async",
+                ex);
         }
         finally
         {
