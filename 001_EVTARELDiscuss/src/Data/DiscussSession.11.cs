@@ -647,8 +647,9 @@ public sealed partial class DiscussSession : IDisposable
                 // reconcile.
                 if (IsSessionGenerationValid(sessionGen)) RaiseRemindersChangedOnUi();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DiscussDiagnosticLogger.TraceSwallowed("session", "realtime_reminder_synced_handle", ex);
             }
         });
     }
@@ -672,11 +673,13 @@ public sealed partial class DiscussSession : IDisposable
                 // treated like one from a stale session.
                 if (stillValid && e.Reminder!.ProjectFile is { Length: > 0 } f && !IsAuthorizedProject(f))
                     stillValid = false;
-                // Both paths mark the reminder as processed locally, but this one returns without
-                // raising RemindersChanged.
+                // This path marks the reminder as processed locally only while the captured session
+                // and account still hold, and returns without raising RemindersChanged.
                 if (!stillValid)
                 {
-                    await _storage.MarkCloudReminderProcessedLocalOnlyAsync(e.Reminder).ConfigureAwait(false);
+                    if (IsSessionGenerationValid(sessionGen) &&
+                        string.Equals(acctKey, _storage.AccountKey, StringComparison.Ordinal))
+                        await _storage.MarkCloudReminderProcessedLocalOnlyAsync(e.Reminder).ConfigureAwait(false);
                     return;
                 }
                 await _storage.MarkCloudReminderProcessedLocalOnlyAsync(e.Reminder).ConfigureAwait(false);
