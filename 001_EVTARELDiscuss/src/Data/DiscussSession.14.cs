@@ -362,6 +362,8 @@ namespace EVTAREL.Discuss.Data
                 return;
             }
 
+            ClearTypingStateOnSend(dialog);
+
             // File checks run on a pool thread and return a tuple of the staged result, message
             // type, original name and error text, where a null staged value means failure.
             var local = await Task.Run<((string OutboxFilePath, string OriginalFileName, long FileSize)?, string, string, string?)>(() =>
@@ -614,10 +616,10 @@ namespace EVTAREL.Discuss.Data
                     continue;
                 }
 
-                // The caption and reply target go with the first item of the snapshot only, so a
+                // The caption and reply target go with the first item that is queued only, so a
                 // multi-file batch shows them once rather than on every file.
-                var messageCaption = i == 0 ? trimmedCaption : string.Empty;
-                var messageReplyTo = i == 0 ? replyTo : null;
+                var messageCaption = sentCount == 0 ? trimmedCaption : string.Empty;
+                var messageReplyTo = sentCount == 0 ? replyTo : null;
                 await EnqueueOptimisticMessageAsync(
                     dialog,
                     msgType,
