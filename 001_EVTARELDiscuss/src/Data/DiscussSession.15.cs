@@ -62,11 +62,9 @@ namespace EVTAREL.Discuss.Data
                 if (_isCurrentlyTyping)
                 {
                     _isCurrentlyTyping = false;
-                    // Sends "idle" if either 900 ms have passed since the last idle or 900 ms
-                    // since the last typing event. Example: typing sent at 0, idle at 200, text
-                    // cleared at 500 gives 300 and 500, both under 900, so nothing is sent, yet
-                    // the flag above is already false.
-                    if ((now - _lastIdleSentMs) >= 900 || (now - _lastTypingSentMs) >= 900)
+                    // Sends "idle" if a typing event went out after the last idle, or if either
+                    // 900 ms have passed since the last idle or 900 ms since the last typing event.
+                    if (_lastTypingSentMs >= _lastIdleSentMs || (now - _lastIdleSentMs) >= 900 || (now - _lastTypingSentMs) >= 900)
                     {
                         _lastIdleSentMs = now;
                         _ = _realtime.SendDiscussionActivityAsync(dialog.ThreadId, dialog.ProjectFile, dialog.TaskId, "idle", peerUser);
@@ -235,8 +233,9 @@ namespace EVTAREL.Discuss.Data
                     }
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DiscussDiagnosticLogger.TraceSwallowed("session", "retry_transient_failed_outbox_on_reconnect_async", ex);
             }
         }
 
@@ -250,6 +249,7 @@ namespace EVTAREL.Discuss.Data
             {
                 return;
             }
+            int gen = Volatile.Read(ref _sessionGeneration);
 
             // For the self "saved messages" thread, a message stored under another thread id is
             // rebound to the selected thread, and to its task when one is set.
@@ -321,9 +321,17 @@ namespace EVTAREL.Discuss.Data
             // The record is written to the log before it goes into the queue, so a crash after
             // this point still leaves it in the outbox.
             await AppendWalSafeAsync(rec);
+            if (_disposed || _authRejected || gen != Volatile.Read(ref _sessionGeneration))
+            {
+                return;
+            }
 
             lock (_outboxSync)
             {
+                if (_disposed || _authRejected || gen != Volatile.Read(ref _sessionGeneration))
+                {
+                    return;
+                }
                 // Skips adding a second queue entry with the same id, but still ensures the worker
                 // runs and releases the signal.
                 if (!_outboxQueue.Any(r => string.Equals(r.LocalTempId, rec.LocalTempId, StringComparison.Ordinal)))
