@@ -847,16 +847,20 @@ public sealed partial class DiscussSession : IDisposable
         if (!TryParsePinnedTargetId(quickTag, out var referencedId))
             return new SyncedPinResolution(false, false, 0, null);
 
-        // The first non-deleted match in list order becomes the target; without one the target is
-        // null and the id still stands.
+        // The first non-deleted message with that id becomes the target, else the first whose
+        // CreatedAt matches, since a message without a server id is pinned by its CreatedAt;
+        // without one the target is null and the id still stands.
         EVTAREL.Discuss.Models.DiscussMessageItem? target = null;
         for (int i = 0; i < messages.Count; i++)
         {
             var m = messages[i];
             if (m is null || m.IsDeleted) continue;
-            if (m.Id != referencedId && m.CreatedAt != referencedId) continue;
-            target = m;
-            break;
+            if (m.Id == referencedId)
+            {
+                target = m;
+                break;
+            }
+            if (m.CreatedAt == referencedId) target ??= m;
         }
 
         return new SyncedPinResolution(
