@@ -179,9 +179,9 @@ public sealed partial class DiscussSession : IDisposable
                     // The ReferenceEquals check lets only the latest scheduled write commit. An
                     // older timer that wakes after being replaced finds a different token source
                     // and does nothing.
-                    if (ReferenceEquals(pendingCts, cts))
+                    if (ReferenceEquals(pendingCts, cts)
+                        && _draftLocalPersistDebounce.TryRemove(KeyValuePair.Create(key, pending)))
                     {
-                        _draftLocalPersistDebounce.TryRemove(key, out _);
                         await _storage.SetThreadDraftAsync(pendingThreadId, pendingText, pendingAtMs).ConfigureAwait(false);
                     }
                 }
