@@ -353,7 +353,7 @@ namespace EVTAREL.Discuss.Data
                     if (clearedCutoff > 0 && hit.Message.CreatedAt > 0 && hit.Message.CreatedAt <= clearedCutoff) continue;
                     // A message already listed as a bookmark, under the same "bm:" id, is not
                     // listed a second time as a plain message hit.
-                    string msgIdKey = $"bm:{hit.ThreadId}:{hit.Message.Id}";
+                    string msgIdKey = $"bm:{hitTh}:{hit.Message.Id}";
                     if (items.Any(x => string.Equals(x.Id, msgIdKey, StringComparison.OrdinalIgnoreCase))) continue;
                     // When the match was found in a translation, the title shows the original
                     // text, an arrow and the translated text.
@@ -363,7 +363,7 @@ namespace EVTAREL.Discuss.Data
                     var dSearchHit = new DiscussSearchMessageHit { Message = hit.Message, ProjectFile = hit.Message.ProjectFile, TaskId = hit.Message.TaskId, TaskName = hit.Message.TaskId, MatchedTranslatedText = hit.MatchedTranslatedText };
                     items.Add(new CommandPaletteItem
                     {
-                        Id = $"msg:{hit.ThreadId}:{hit.Message.Id}",
+                        Id = $"msg:{hitTh}:{hit.Message.Id}",
                         Kind = CommandPaletteItemKind.Message,
                         Title = string.IsNullOrWhiteSpace(txt) ? "Message match" : txt,
                         Subtitle = $"{hit.Message.Sender} · {hit.Message.DisplayTimeText}",
