@@ -267,7 +267,7 @@ public sealed partial class DiscussSession : IDisposable
 
         // Timestamp / state-only server echoes can carry an empty body for message types whose
         // UI does not depend on Content. Never let that wipe the rendered text row.
-        if ((!string.IsNullOrWhiteSpace(src.Content) || !string.Equals(cur.Content, src.Content, StringComparison.Ordinal))
+        if (!string.IsNullOrWhiteSpace(src.Content)
             && !string.Equals(cur.Content, src.Content, StringComparison.Ordinal))
         {
             // A changed body also clears any translation or link preview tied to the old text.
