@@ -401,6 +401,7 @@ namespace EVTAREL.Discuss.Data
 
         private async Task HydrateSecondaryDiskCachesAsync(int gen, long scopeSeq, DiscussProjectItem initialProject, string scope)
         {
+            bool syncsStarted = false;
             try
             {
                 // All five stores start loading before any await, so they run concurrently.
@@ -520,17 +521,27 @@ namespace EVTAREL.Discuss.Data
                         RefreshAttachmentDownloadStates(ActiveMessages);
                 });
 
-                // Draft and mute syncs start only after the disk caches have been applied.
+                // Draft and mute syncs start after the disk caches have been applied, or after a
+                // failed load.
+                syncsStarted = true;
                 SyncRemoteDraftsInBackgroundAsync(gen);
                 SyncCloudMutesInBackgroundAsync(gen, false);
             }
             catch (OperationCanceledException cancelEx)
             {
-                // Cancellation is traced; any other failure is swallowed, so the session simply
-                // keeps whatever was already cached.
+                // Cancellation is traced; any other failure is traced too, the session keeps
+                // whatever was already cached and the background syncs still start.
                 DiscussDiagnosticLogger.TraceSwallowed("session", "hydrate_secondary_disk_caches_async_dispatch", cancelEx);
             }
-            catch (Exception) { /* Ignore failure for caching task */ }
+            catch (Exception ex)
+            {
+                DiscussDiagnosticLogger.TraceSwallowed("session", "hydrate_secondary_disk_caches_async", ex);
+                if (!syncsStarted && gen == Volatile.Read(ref _sessionGeneration) && scopeSeq == Volatile.Read(ref _scopeSequence) && !_disposed)
+                {
+                    SyncRemoteDraftsInBackgroundAsync(gen);
+                    SyncCloudMutesInBackgroundAsync(gen, false);
+                }
+            }
         }
 
         // ==================================================================
