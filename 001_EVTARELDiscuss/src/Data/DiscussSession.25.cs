@@ -437,6 +437,10 @@ public sealed partial class DiscussSession : IDisposable
             // A storage failure falls back to live dialogs only.
             persistedSnap = await _storage.LoadAllCachedDialogsAsync(ct).ConfigureAwait(false);
         }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
         catch
         {
             persistedSnap = [];
