@@ -330,10 +330,9 @@ namespace EVTAREL.Discuss.Data
                     }
 
                     var isDirect = dlg?.EffectiveIsDirectMessage ?? IsDirectThreadIdentifier(tid);
-                    // Here the scope uses only the dialog's project, so a thread with no known
-                    // dialog is treated as project-less and is dropped when a specific project is
-                    // selected.
-                    var projectFileForScope = dlg?.ProjectFile ?? string.Empty;
+                    // The scope uses the dialog's project, falling back to the first message's
+                    // project when no dialog is known, as in the snapshot pass.
+                    var projectFileForScope = dlg?.ProjectFile ?? pair.Value[0].ProjectFile ?? string.Empty;
                     if (!IsInSearchScope(projectFileForScope, isDirect))
                     {
                         continue;
