@@ -347,6 +347,9 @@ public sealed partial class DiscussSession : IDisposable
                 if (activeProjSnapshot == null || !activeProjSnapshot.IsNonProjectScope)
                 {
                     var allDialogsResult = await SafeSyncStepAsync(() => _api.GetDialogsAsync("NON_PROJECT"), new List<DiscussDialogItem>());
+                    if (_authRejected || IsReauthPaused || !_auth.HasAnyToken || _disposed || gen != Volatile.Read(ref _sessionGeneration) ||
+                        scopeSeq != Volatile.Read(ref _scopeSequence) || !AreProjectKeysEquivalent(scope, _activeProjectKey))
+                        return;
                     foreach (var d in allDialogsResult)
                     {
                         if (ShouldSuppressDeletedDialog(d, out _))
