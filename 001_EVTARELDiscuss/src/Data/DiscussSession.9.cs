@@ -558,7 +558,7 @@ namespace EVTAREL.Discuss.Data
             var dialogsForUi = uniqueThreads.ToList();
             PostUi(() =>
             {
-                if (_disposed || _authRejected)
+                if (_disposed || _authRejected || !IsSessionGenerationValid(sessionGen))
                 {
                     return;
                 }
