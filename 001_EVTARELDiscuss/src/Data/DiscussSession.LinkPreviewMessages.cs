@@ -274,8 +274,9 @@ public sealed partial class DiscussSession
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DiscussDiagnosticLogger.TraceSwallowed("session", "ensure_link_previews_for_messages_async_fetch", ex);
             }
             finally
             {
