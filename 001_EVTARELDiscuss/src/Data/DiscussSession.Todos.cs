@@ -235,6 +235,12 @@ namespace EVTAREL.Discuss.Data
                             var secondUpd = await _api
                                 .UpdateTodoAsync(pendingTodo.ServerId!.Value, pendingTodo, ct)
                                 .ConfigureAwait(false);
+                            if (!IsSessionGenerationValid(sessionGen) ||
+                                !string.Equals(acctKey, _storage.AccountKey, StringComparison.Ordinal))
+                            {
+                                return false;
+                            }
+
                             // On success the in-memory pendingTodo is written back as it stands,
                             // without rereading storage first.
                             if (secondUpd.ok)
@@ -305,9 +311,11 @@ namespace EVTAREL.Discuss.Data
                         if (localByServerId.TryGetValue(sid, out var localMatch))
                         {
                             // 本地记录已同步，进行高版本覆盖
-                            if (!localMatch.IsPendingDelete && localMatch.IsSynced &&
-                                remoteTodo.UpdatedAtUtcMs >= localMatch.UpdatedAtUtcMs)
+                            var freshMatch = await _storage.GetUserTodoByLocalIdAsync(localMatch.LocalId).ConfigureAwait(false);
+                            if (freshMatch != null && !freshMatch.IsPendingDelete && freshMatch.IsSynced &&
+                                remoteTodo.UpdatedAtUtcMs >= freshMatch.UpdatedAtUtcMs)
                             {
+                                localMatch = freshMatch;
                                 // The notified marker survives only when the reminder time is
                                 // unchanged. For example, a local reminder of 5000 and a remote
                                 // one of 8000 reset it to 0, so the moved reminder can fire again.
@@ -498,6 +506,12 @@ namespace EVTAREL.Discuss.Data
                             {
                                 if (res.todo.ServerId.HasValue && res.todo.ServerId.Value > 0)
                                 {
+                                    if (latest != null)
+                                    {
+                                        latest.ServerId = res.todo.ServerId;
+                                        await _storage.UpsertUserTodoAsync(latest).ConfigureAwait(false);
+                                    }
+
                                     var del = await _api.DeleteTodoAsync(res.todo.ServerId.Value).ConfigureAwait(false);
                                     if (del.ok && latest != null)
                                     {
