@@ -76,9 +76,10 @@ public sealed partial class DiscussSession
                 }
             }
 
-            // Dropping the running markers lets a new batch for the same thread claim its slot at
-            // once, even while the cancelled one is still winding down.
+            // Dropping the running markers and claimed ids lets a new batch for the same thread
+            // claim its slot and messages at once, even while the cancelled one is still winding down.
             _autoTranslatingThreads.Clear();
+            _autoInFlightMessageIds.Clear();
         }
 
         var allCached = new List<DiscussMessageItem>();
@@ -443,15 +444,22 @@ public sealed partial class DiscussSession
         }
         finally
         {
-            // Claimed ids and the thread slot are always released, so later batches can pick these
-            // messages up again.
-            foreach (var id in claimedIds)
-                _autoInFlightMessageIds.TryRemove(id, out _);
-            _autoTranslatingThreads.TryRemove(normKey, out _);
-            // The entry is removed only if it is still this call's source. A settings change may
-            // already have removed it, or a newer batch may have registered its own.
-            if (_autoTranslateCtsByThread.TryGetValue(normKey, out var cur) && ReferenceEquals(cur, linkedCts))
+            // Claimed ids are released unless a newer batch has registered for the thread, so
+            // later batches can pick these messages up again.
+            // The slot and the entry are removed only if it is still this call's source. A
+            // settings change may already have removed it, or a newer batch may have registered
+            // its own.
+            var ownsThread = _autoTranslateCtsByThread.TryGetValue(normKey, out var cur) && ReferenceEquals(cur, linkedCts);
+            if (ownsThread || cur == null)
+            {
+                foreach (var id in claimedIds)
+                    _autoInFlightMessageIds.TryRemove(id, out _);
+            }
+            if (ownsThread)
+            {
+                _autoTranslatingThreads.TryRemove(normKey, out _);
                 _autoTranslateCtsByThread.TryRemove(normKey, out _);
+            }
             try
             {
                 linkedCts.Dispose();
