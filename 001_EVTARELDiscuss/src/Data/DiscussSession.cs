@@ -387,6 +387,26 @@ namespace EVTAREL.Discuss.Data
 
                             return null;
                         }
+                        catch (Exception)
+                        {
+                            // Other errors still post a final state before propagating, so no
+                            // message is left showing an in-progress download.
+                            newJob.IsFinished = true;
+                            var failedTargets = FindMessagesForAttachmentKey(canonicalKey, msg);
+
+                            PostUi(() =>
+                            {
+                                foreach (var target in failedTargets)
+                                {
+                                    var savedPath = TryGetValidSavedAttachmentPath(canonicalKey);
+                                    target.AttachmentDownloadState = !string.IsNullOrWhiteSpace(savedPath)
+                                        ? Models.AttachmentDownloadState.Downloaded
+                                        : Models.AttachmentDownloadState.Failed;
+                                }
+                            });
+
+                            throw;
+                        }
                         finally
                         {
                             // Set again here so that exceptions other than cancellation, which
