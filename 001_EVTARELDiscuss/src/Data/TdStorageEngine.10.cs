@@ -205,9 +205,13 @@ public sealed partial class TdStorageEngine : IDisposable
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             /* Swallow discovery-time migration errors */
+            DiscussDiagnosticLogger.TraceSwallowed(
+                "storage",
+                "migrate_any_legacy_files_unsafe",
+                ex);
         }
     }
 
@@ -617,14 +621,14 @@ public sealed partial class TdStorageEngine : IDisposable
                 }
                 tx.Commit();
             }
+            // Reached only when reading and committing succeeded, so a logged failure keeps the
+            // file for a later pass.
+            TryDeleteFile(path);
         }
         catch (Exception ex)
         {
             DiscussDiagnosticLogger.Error("storage", "Legacy outbox WAL migration commit failed", ex);
         }
-        // Runs after the catch, so the file is removed both after a successful commit and after a
-        // logged failure.
-        TryDeleteFile(path);
     }
 
 
