@@ -576,8 +576,9 @@ public sealed partial class TdStorageEngine : IDisposable
             cmd.Parameters.AddWithValue("$ts", clearedAtMs);
             await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.Warn("storage", $"Saving cleared cutoff failed: {ex.GetType().Name}: {ex.Message}");
         }
         finally
         {
@@ -673,8 +674,9 @@ public sealed partial class TdStorageEngine : IDisposable
             }
             txn.Commit();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.Warn("storage", $"Saving deleted dialog cutoffs failed: {ex.GetType().Name}: {ex.Message}");
         }
         finally
         {
@@ -717,8 +719,9 @@ public sealed partial class TdStorageEngine : IDisposable
 
             txn.Commit();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.Warn("storage", $"Removing deleted dialog cutoffs failed: {ex.GetType().Name}: {ex.Message}");
         }
         finally
         {
