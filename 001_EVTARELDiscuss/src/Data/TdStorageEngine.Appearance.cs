@@ -105,9 +105,9 @@ ON CONFLICT(cache_key) DO UPDATE SET
             SyncFtsTranslationsForMessageIdsUnsafe(conn, tx, touchedMessageIds);
             tx.Commit();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // swallow silently
+            System.Diagnostics.Debug.WriteLine($"TdStorageEngine SaveTranslations failed: {ex.Message}");
         }
         finally
         {
