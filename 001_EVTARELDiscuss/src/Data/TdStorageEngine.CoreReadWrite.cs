@@ -326,8 +326,9 @@ public sealed partial class TdStorageEngine : IDisposable
             cmd.Parameters.AddWithValue("$json", JsonSerializer.Serialize(record, JsonOpts));
             await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.TraceSwallowed("storage", "append_wal_record_async", ex);
         }
         finally
         {
@@ -754,9 +755,10 @@ public sealed partial class TdStorageEngine : IDisposable
                     Interlocked.Decrement(ref _activeReadLeases);
                     lock (_readPoolSync)
                     {
-                        if (_readPoolDraining)
+                        if (_readPoolDraining && Volatile.Read(ref _activeReadLeases) == 0)
                         {
                             _readDrainTcs?.TrySetResult();
+                            _readDrainTcs = null;
                         }
                     }
                 }
