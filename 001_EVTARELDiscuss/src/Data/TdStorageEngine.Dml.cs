@@ -358,17 +358,20 @@ ON CONFLICT(thread_id, message_key) DO UPDATE SET
         var pReply = ins.Parameters.Add("$reply", SqliteType.Text);
         var pJson = ins.Parameters.Add("$json", SqliteType.Text);
 
-        // Gives the rowid of the latest insert. It is read only for rows without a positive
-        // MessageId.
+        // Gives the rowid of the row stored under the thread and key, whether it was just
+        // inserted or updated.
         using var rowidCmd = conn.CreateCommand();
         rowidCmd.Transaction = tx;
-        rowidCmd.CommandText = "SELECT last_insert_rowid()";
+        rowidCmd.CommandText = "SELECT rowid FROM messages WHERE thread_id = $tid AND message_key = $mkey";
+        var pRidTid = rowidCmd.Parameters.Add("$tid", SqliteType.Text);
+        var pRidMKey = rowidCmd.Parameters.Add("$mkey", SqliteType.Text);
 
         using var updOrd = conn.CreateCommand();
         updOrd.Transaction = tx;
-        updOrd.CommandText = "UPDATE messages SET sort_order = $ord WHERE rowid = $rid";
+        updOrd.CommandText = "UPDATE messages SET sort_order = $ord WHERE thread_id = $tid AND message_key = $mkey";
         var pUOrd = updOrd.Parameters.Add("$ord", SqliteType.Integer);
-        var pURid = updOrd.Parameters.Add("$rid", SqliteType.Integer);
+        var pUTid = updOrd.Parameters.Add("$tid", SqliteType.Text);
+        var pUMKey = updOrd.Parameters.Add("$mkey", SqliteType.Text);
 
         using var delFts = conn.CreateCommand();
         delFts.Transaction = tx;
@@ -411,12 +414,13 @@ VALUES ($rid, $tid, $mkey, $mid, $plain, $trans, $sender, $fname, $reply)";
         foreach (var row in toUpsert)
         {
             // For a row that needs no reindexing and has a positive MessageId, only sort_order
-            // changes, on the row whose rowid equals MessageId. Its other columns and its FTS
+            // changes, on the row stored under its thread and key. Its other columns and its FTS
             // entries stay as they are.
             if (!row.NeedsFtsIndex && row.MessageId > 0)
             {
                 pUOrd.Value = row.SortOrd;
-                pURid.Value = row.MessageId;
+                pUTid.Value = cleanTid;
+                pUMKey.Value = row.Key;
                 updOrd.ExecuteNonQuery();
                 continue;
             }
@@ -455,23 +459,17 @@ VALUES ($rid, $tid, $mkey, $mid, $plain, $trans, $sender, $fname, $reply)";
 
             ins.ExecuteNonQuery();
 
-            long rid;
-            // A positive MessageId is used directly as the rowid for the FTS writes. Otherwise the
-            // value comes from last_insert_rowid.
-            if (row.MessageId > 0)
-            {
-                rid = row.MessageId;
-            }
-            else
-            {
-                rid = Convert.ToInt64(rowidCmd.ExecuteScalar());
-            }
+            // The rowid for the FTS writes is looked up by thread and key, so it is the row just
+            // inserted or updated.
+            pRidTid.Value = cleanTid;
+            pRidMKey.Value = row.Key;
+            long rid = Convert.ToInt64(rowidCmd.ExecuteScalar());
 
             if (row.NeedsFtsIndex)
             {
                 // Old entries are removed before inserting, so each rowid keeps at most one entry
                 // in each FTS table.
-                if (row.MessageId > 0)
+                if (rid > 0)
                 {
                     pDelFtsRid.Value = rid;
                     delFts.ExecuteNonQuery();
