@@ -406,7 +406,8 @@ namespace EVTAREL.Discuss.Data {
                 cmd.Parameters.AddWithValue("$v", value ?? string.Empty);
                 await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                DiscussDiagnosticLogger.TraceSwallowed("storage", "set_meta_async", ex);
             }
             finally {
                 _ioLock.Release();
@@ -492,6 +493,7 @@ namespace EVTAREL.Discuss.Data {
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -750,14 +752,15 @@ namespace EVTAREL.Discuss.Data {
             }
             catch (Exception)
             {
+                maxUpdatedMs = 0L;
             }
             finally
             {
                 _ioLock.Release();
             }
 
-            // Returned even when the merge failed, so the value reflects the items examined, not
-            // the items committed.
+            // When the merge fails this is 0, so the value only reflects items from a committed
+            // merge.
             return maxUpdatedMs;
         }
 
