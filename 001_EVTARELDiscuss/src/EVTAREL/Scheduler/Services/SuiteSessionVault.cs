@@ -111,6 +111,12 @@ namespace EVTAREL.Scheduler.Services
         private static readonly object _ioLock = new object();
 
         /// <summary>
+        /// True while an action runs after the named mutex wait timed out; guarded by _ioLock.
+        /// Reads then return their result without persisting it.
+        /// </summary>
+        private static bool _vaultLockMissed;
+
+        /// <summary>
         /// Built once, at type initialization, from the two pinned key constants.
         /// IsPinnedServerKeyXml accepts any XML whose parsed modulus and exponent hash to one of
         /// these fingerprints.
@@ -417,8 +423,8 @@ namespace EVTAREL.Scheduler.Services
 
         /// <summary>
         /// Does not throw if the lock is not acquired within five seconds; the read then runs
-        /// holding only _ioLock. It can also write, because ReadOrMigrateLocked may persist a
-        /// signed-out record or a migrated legacy session.
+        /// holding only _ioLock and persists nothing. With the lock it can also write, because
+        /// ReadOrMigrateLocked may persist a signed-out record or a migrated legacy session.
         /// </summary>
         public static SuiteSessionRecord Read()
         {
@@ -1018,11 +1024,14 @@ namespace EVTAREL.Scheduler.Services
             WithCrossProcessMutex(() =>
             {
                 var vaultOnly = ReadVaultFileOnlyLocked();
-                // Does nothing when the vault is signed out or when ownerUsername is not the
-                // vault's user; no event is raised in that case. It reads the vault file directly,
-                // skipping migration and invariant checks, and does not throw on lock timeout.
-                if (vaultOnly == null || !vaultOnly.SignedIn || string.IsNullOrWhiteSpace(vaultOnly.Username) ||
-                    !string.Equals(vaultOnly.Username.Trim(), cleanOwner, StringComparison.OrdinalIgnoreCase))
+                var shadow = ReadShadowAuthStateLocked();
+                // Does nothing when the vault is signed out, when a newer shadow records a sign-out
+                // or when ownerUsername is not the vault's user; no event is raised in that case.
+                // It reads the vault file directly, skipping migration and invariant checks, and on
+                // lock timeout does nothing rather than throw.
+                if (_vaultLockMissed || vaultOnly == null || !vaultOnly.SignedIn || string.IsNullOrWhiteSpace(vaultOnly.Username) ||
+                    !string.Equals(vaultOnly.Username.Trim(), cleanOwner, StringComparison.OrdinalIgnoreCase) ||
+                    (shadow != null && !shadow.SignedIn && shadow.Generation > vaultOnly.Generation))
                 {
                     return false;
                 }
@@ -1125,7 +1134,7 @@ namespace EVTAREL.Scheduler.Services
 
         /// <summary>
         /// Prefers the vault. A signed-out shadow with a higher generation overrides it, and that
-        /// signed-out state is written back into the vault. Otherwise the vault is cleaned by
+        /// signed-out state is written back into the vault when the vault lock is held. Otherwise the vault is cleaned by
         /// SanitizeRecordInvariants and returned without being rewritten, so the cleanup runs again
         /// on every read. With no readable vault, the session is rebuilt from legacy files.
         /// </summary>
@@ -1148,7 +1157,10 @@ namespace EVTAREL.Scheduler.Services
                         Source = shadow.Source,
                         UpdatedUtcMs = shadow.UpdatedUtcMs
                     };
-                    PersistVaultLocked(pausedRec, deleteLegacyFiles: true);
+                    if (!_vaultLockMissed)
+                    {
+                        PersistVaultLocked(pausedRec, deleteLegacyFiles: true);
+                    }
                     return pausedRec;
                 }
                 SanitizeRecordInvariants(vault);
@@ -1160,8 +1172,8 @@ namespace EVTAREL.Scheduler.Services
         /// <summary>
         /// Builds a record from up to three legacy DPAPI files (session token, refresh token and
         /// desktop licence) plus the legacy settings file. When a shadow exists, it decides
-        /// identity and URL. The result is persisted only when signed in and outside a test
-        /// directory override.
+        /// identity and URL. The result is persisted only when signed in, outside a test
+        /// directory override and with the vault lock held.
         /// </summary>
         private static SuiteSessionRecord ReadFromLegacyFilesLocked(SuiteSessionRecord shadow)
         {
@@ -1390,7 +1402,7 @@ namespace EVTAREL.Scheduler.Services
                 DesktopSeatMessage = desktopAuthorized ? "Authorized active server license." : (signedIn ? "No active EVTAREL Scheduler desktop seat on this PC." : string.Empty),
                 DesktopCompanyName = desktopAuthorized && desktopVerify.Claims != null ? desktopVerify.Claims.CompanyName : string.Empty
             };
-            if (_testDirOverride == null && signedIn)
+            if (_testDirOverride == null && signedIn && !_vaultLockMissed)
             {
                 // Only a signed-in result is saved, and a failed save is ignored so the read still
                 // returns the record. A signed-out result leaves the legacy files for the next
@@ -2361,10 +2373,12 @@ namespace EVTAREL.Scheduler.Services
                     {
                         throw new TimeoutException("Timed out waiting for the EVTAREL suite credential vault lock.");
                     }
+                    _vaultLockMissed = mutex != null && !acquired;
                     return action();
                 }
                 finally
                 {
+                    _vaultLockMissed = false;
                     if (mutex != null)
                     {
                         // Release only when owned, because releasing a mutex this thread does not
