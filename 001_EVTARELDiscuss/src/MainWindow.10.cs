@@ -221,8 +221,13 @@ public partial class MainWindow : Window
         {
             return;
         }
-        catch
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.TraceSwallowed("MainWindow", nameof(RefreshCommandPaletteResultsAsync), ex);
+            if (!token.IsCancellationRequested && generation == _session.SessionGeneration && IsCommandPaletteOverlayOpen)
+            {
+                ShowChatToast("Could not load command palette results", true);
+            }
             return;
         }
         // Rechecked after the awaits, because the user may have typed again, switched session or
