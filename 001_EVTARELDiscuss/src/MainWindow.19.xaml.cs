@@ -451,7 +451,8 @@ namespace EVTAREL.Discuss
             if (parts.Length >= 2) return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[1][0])}";
             // Single-part names use their first two characters ("alice" gives "AL"); a
             // one-character name is returned uppercased ("a" gives "A").
-            return name.Length < 2 ? name.ToUpperInvariant() : name[..2].ToUpperInvariant();
+            var single = parts.Length == 1 ? parts[0] : name.Trim();
+            return single.Length < 2 ? single.ToUpperInvariant() : single[..2].ToUpperInvariant();
         }
     }
 }
