@@ -336,6 +336,7 @@ public partial class MainWindow
         }
         finally
         {
+            fe.IsEnabled = true;
             await RefreshDownloadCacheUsageAsync();
         }
     }
