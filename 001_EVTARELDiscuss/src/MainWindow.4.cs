@@ -871,6 +871,7 @@ namespace EVTAREL.Discuss
             RunUiAsync(async () =>
             {
                 await overlay.RevealDeferredSectionsAsync(() => IsDownloadSettingsOverlayOpen && _preferencesOpenVersion == openVersion);
+                if (!IsDownloadSettingsOverlayOpen || _preferencesOpenVersion != openVersion) return;
                 action(overlay);
             }, nameof(RunAfterPreferencesLayout));
         }
