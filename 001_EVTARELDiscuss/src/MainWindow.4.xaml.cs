@@ -572,9 +572,9 @@ public partial class MainWindow : Window
                 UpdateComposerPrimaryActionUi();
 
                 var (editSucceeded, editError) = await _session.EditMessageAsync(editTarget, editedText);
-                if (!editSucceeded && !string.IsNullOrWhiteSpace(editError))
+                if (!editSucceeded)
                 {
-                    ShowChatToast(editError, isError: true);
+                    ShowChatToast(string.IsNullOrWhiteSpace(editError) ? "Could not edit message." : editError, isError: true);
                 }
                 else
                 {
