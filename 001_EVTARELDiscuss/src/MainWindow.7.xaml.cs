@@ -693,12 +693,19 @@ namespace EVTAREL.Discuss
                     {
                         DiscussClipboardHelper.SetFormattedText(message.EffectiveContent);
                         // The selection is cleared and the toast shown only if setting the
-                        // clipboard did not throw; a failure is swallowed silently.
+                        // clipboard did not throw; a failure is logged and shown as an error toast.
                         if (clearSelectionAfterCopy)
                             _session.ClearMessageSelection();
                         ShowChatToast("Text copied to clipboard");
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        DiscussDiagnosticLogger.TraceSwallowed(
+                            nameof(MainWindow) + ".ContextMenuAndPins",
+                            nameof(CopySelectedMessagesAsync),
+                            ex);
+                        ShowChatToast("Could not copy to clipboard", isError: true);
+                    }
                     return;
                 }
 
@@ -730,7 +737,14 @@ namespace EVTAREL.Discuss
                     _session.ClearMessageSelection();
                 ShowChatToast(texts.Count == 1 ? "Message copied to clipboard" : $"Copied {texts.Count} messages to clipboard");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                DiscussDiagnosticLogger.TraceSwallowed(
+                    nameof(MainWindow) + ".ContextMenuAndPins",
+                    nameof(CopySelectedMessagesAsync),
+                    ex);
+                ShowChatToast("Could not copy to clipboard", isError: true);
+            }
         }
 
         private void MsgCtxForward_Click(object sender, RoutedEventArgs e)
