@@ -107,7 +107,12 @@ namespace EVTAREL.Discuss
                         // The local stamp is set before the session save, so this reminder stays
                         // out of later passes even if that save throws.
                         rem.NotifiedUtcMs = nowMs;
-                        await _session.MarkReminderNotifiedAsync(rem.Id, nowMs).ConfigureAwait(true);
+                        // A failed save still lets this alert show and the rest of the batch run.
+                        try
+                        {
+                            await _session.MarkReminderNotifiedAsync(rem.Id, nowMs).ConfigureAwait(true);
+                        }
+                        catch { }
                         PresentDueReminderAlertOnce(rem);
                     }
                 }
