@@ -279,8 +279,8 @@ namespace EVTAREL.Discuss
                 // culture; null entries are skipped, and the filter may match the label, the
                 // username or the subtitle.
                 foreach (var member in _session.ProjectMembers
-                    .OrderByDescending(m => m.IsOnlineNow)
-                    .ThenBy(m => m.DisplayLabel, StringComparer.CurrentCultureIgnoreCase))
+                    .OrderByDescending(m => m?.IsOnlineNow)
+                    .ThenBy(m => m?.DisplayLabel, StringComparer.CurrentCultureIgnoreCase))
                 {
                     if (member == null)
                     {
