@@ -908,7 +908,7 @@ public partial class MainWindow
             return;
         }
 
-        if (dx < UnfocusedPresenceIdleTimeoutSeconds && _isSlideCancelArmed)
+        if (dx < 80 && _isSlideCancelArmed)
         {
             _isSlideCancelArmed = false;
             UpdateVoiceHoldHintUi();
