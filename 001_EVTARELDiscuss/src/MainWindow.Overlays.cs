@@ -246,6 +246,8 @@ public partial class MainWindow
         catch (OperationCanceledException) { }
         catch (Exception)
         {
+            if (!ct.IsCancellationRequested && PnlThreadSearch.Visibility == Visibility.Visible)
+                TxtThreadSearchCount.Text = "Search failed";
         }
     }
 
@@ -310,6 +312,11 @@ public partial class MainWindow
         }
         catch (Exception)
         {
+            if (ReferenceEquals(expectedCts, _threadSearchCts))
+            {
+                _threadSearchHasMore = false;
+                TxtThreadSearchCount.Text = "Search failed";
+            }
         }
         finally
         {
