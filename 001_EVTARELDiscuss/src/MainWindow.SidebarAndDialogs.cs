@@ -785,13 +785,20 @@ namespace EVTAREL.Discuss
                 ApplyGlobalSearchItemsOnUi(serverPage.Items, query, tab, isSearchingRemote: false);
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                DiscussDiagnosticLogger.TraceSwallowed("MainWindow.SidebarAndDialogs", "RefreshGlobalSearchResultsAsync", ex);
+                if (!ct.IsCancellationRequested && _isGlobalSearchOpen)
+                {
+                    ShowChatToast(ex.Message, isError: true);
+                }
+            }
             finally
             {
-                // Errors are swallowed and the list already shown stays. The indicator is hidden
-                // only when this run is still current or the drawer is closed; a run replaced by a
-                // newer one leaves the indicator to that run. The source is not disposed here; the
-                // next call or CloseGlobalSearchPanel disposes it.
+                // Errors are logged and shown as a toast, and the list already shown stays. The
+                // indicator is hidden only when this run is still current or the drawer is closed; a
+                // run replaced by a newer one leaves the indicator to that run. The source is not
+                // disposed here; the next call or CloseGlobalSearchPanel disposes it.
                 if (ReferenceEquals(_globalSearchCts, cts) || !_isGlobalSearchOpen)
                 {
                     SetGlobalSearchLoadingIndicator(false);
