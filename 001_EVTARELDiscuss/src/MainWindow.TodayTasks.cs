@@ -492,7 +492,7 @@ namespace EVTAREL.Discuss
             // kept.
             if (!_todayUserPickedPhase)
             {
-                _todayPlanPhase = targetDate < DateTime.Today || DateTime.Now.Hour >= 13
+                _todayPlanPhase = targetDate < DateTime.Today || (targetDate == DateTime.Today && DateTime.Now.Hour >= 13)
                     ? DailyPlanReportPhase.Evening
                     : DailyPlanReportPhase.Morning;
             }
