@@ -22,7 +22,7 @@ public partial class MainWindow
 {
     /// <summary>
     /// Quick progress submit from a card: sends the new percent, patches the cached raw tasks,
-    /// updates the pending-submission map by outcome, moves the plan item's target if the task is
+    /// updates the pending-submission map by outcome, sets the plan item's actual if the task is
     /// planned, then refreshes the drawer. Returns silently when the item is null or already busy,
     /// when there is no token, or while the window is closing.
     /// </summary>
@@ -131,13 +131,14 @@ public partial class MainWindow
                     .FirstOrDefault(c => string.Equals(c.Task.Id, req.TaskId, StringComparison.OrdinalIgnoreCase));
 
                 // The card is found in the evaluation from before this refresh. Only a card
-                // already planned for the day has its plan item rewritten, and here the submitted
-                // percent becomes the item's target. For example, a plan of 20→60 followed by a
-                // submit of 70 gives a target of 70. A null result leaves the previous
+                // already planned for the day has its plan item rewritten, and here the item keeps
+                // its target while the submitted percent becomes its current actual. For example,
+                // a plan of 20→60 followed by a submit of 70 keeps target 60 with a current actual
+                // of 70. A null result leaves the previous
                 // `_todayDailyPlan` in place.
                 if (existingCard != null && existingCard.IsPlannedForDay)
                 {
-                    var upsertRequest = BuildDailyPlanUpsertRequest(existingCard, targetPctOverride: clampedPct);
+                    var upsertRequest = BuildDailyPlanUpsertRequest(existingCard, currentActualOverride: clampedPct);
                     var updatedPlan = await _session.Api.UpsertDailyWorkPlanItemsAsync(
                         req.ProjectFile,
                         _todaySelectedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
@@ -300,7 +301,7 @@ public partial class MainWindow
         var existingCard = _todayTasksDrawerControl.GetAllEvaluatedItems()
             .FirstOrDefault(c => string.Equals(c.Task.Id, req.TaskId, StringComparison.OrdinalIgnoreCase));
 
-        // Unlike the quick submit, the plan item keeps its target and the new percent goes into
+        // As with the quick submit, the plan item keeps its target and the new percent goes into
         // CurrentActualPct. For example, a plan of 20→60 followed by an external submit of 45
         // stays at target 60 with a current actual of 45.
         if (existingCard != null && existingCard.IsPlannedForDay)
