@@ -214,8 +214,10 @@ public partial class MainWindow
             UpdateHeaderFromSession();
             _session.Auth.TriggerRefreshBootstrapIfNeeded();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DiscussDiagnosticLogger.TraceSwallowed("AuthAndMenu", nameof(HandleExternalAuthChangedAsync), ex);
+            ShowChatToast($"Could not sync sign-in state: {ex.Message}", true);
         }
         finally
         {
