@@ -211,8 +211,9 @@ namespace EVTAREL.Discuss
 				await CheckDueTodoRemindersAsync().ConfigureAwait(false);
 				await Dispatcher.InvokeAsync(SyncReminderCheckTimerState);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				DiscussDiagnosticLogger.Error("TodoUI", "InitializeTodosForSessionAsync failed.", ex);
 			}
 			finally
 			{
@@ -349,8 +350,9 @@ namespace EVTAREL.Discuss
 
 				await CheckDueTodoRemindersAsync().ConfigureAwait(false);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				DiscussDiagnosticLogger.Error("TodoUI", "RunBackgroundTodoCloudSyncAsync failed.", ex);
 			}
 			finally
 			{
@@ -423,8 +425,9 @@ namespace EVTAREL.Discuss
 				// scan.
 				await ReloadLocalTodosAndRefreshUiAsync().ConfigureAwait(false);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				DiscussDiagnosticLogger.Error("TodoUI", "CheckDueTodoRemindersAsync failed.", ex);
 			}
 			finally
 			{
