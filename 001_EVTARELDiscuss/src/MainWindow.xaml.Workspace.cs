@@ -72,8 +72,8 @@ public partial class MainWindow
       var result = await _session.GetSubThreadRepliesAsync(startThreadId, rootMsg, cts.Token);
       if (cts.IsCancellationRequested || startGen != _session.SessionGeneration || !ReferenceEquals(_activeSubThreadRoot, rootMsg))
       {
-        // If another root was opened meanwhile, that newer load owns the drawer and it stays open.
-        if (ReferenceEquals(_activeSubThreadRoot, rootMsg)) CloseSubThreadDrawer();
+        // If another load was started meanwhile, that newer load owns the drawer and it stays open.
+        if (ReferenceEquals(_subThreadLoadCts, cts)) CloseSubThreadDrawer();
         return;
       }
 
@@ -145,7 +145,8 @@ public partial class MainWindow
   private async Task SubThreadDrawer_SendReplyRequested(DiscussMessageItem rootMessage, string text)
   {
     // A reply to a root outside the selected conversation is not sent; the drawer closes instead.
-    if (rootMessage == null || !string.Equals(rootMessage.ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
+    var rootThreadId = string.IsNullOrWhiteSpace(rootMessage?.ThreadId) ? (_session.SelectedDialog?.ThreadId ?? string.Empty) : rootMessage.ThreadId;
+    if (rootMessage == null || !string.Equals(rootThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
     {
         CloseSubThreadDrawer();
         return;
@@ -160,7 +161,7 @@ public partial class MainWindow
 
     if (_subThreadDrawerControl is not null && IsSubThreadDrawerOpen && ReferenceEquals(_activeSubThreadRoot, rootMessage))
     {
-        if (!string.Equals(rootMessage.ThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(rootThreadId, _session.SelectedDialog?.ThreadId, StringComparison.OrdinalIgnoreCase))
         {
           return;
         }
