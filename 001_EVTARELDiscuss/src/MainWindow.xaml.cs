@@ -685,8 +685,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Sets both flags, so neither a passcode attempt nor a second Hello prompt can start, and
     /// disables all three inputs. On failure, the result's message is shown, with a default text
-    /// when it is null, but only for manual attempts. The finally block always clears the flags; it
-    /// re-enables the inputs only while the overlay is still open.
+    /// when it is null, but only for manual attempts. The finally block always clears the flags and
+    /// re-enables the inputs, so a reused overlay starts usable.
     /// </summary>
     private async Task TryUnlockWithWindowsHelloUiAsync(bool showFailureBanner)
     {
@@ -738,7 +738,7 @@ public partial class MainWindow : Window
         {
             _appLockHelloPromptInFlight = false;
             _isAppLockVerifying = false;
-            if (IsAppLockOverlayOpen && ov != null)
+            if (ov != null)
             {
                 if (ov.BtnAppLockWindowsHello != null)
                 {
