@@ -60,6 +60,10 @@ namespace EVTAREL.Discuss
         /// only once, in OpenInlineMediaForwardOverlay.
         /// </summary>
         private ForwardMessageOverlayControl? _mediaForwardOverlay;
+        /// <summary>
+        /// Item most recently opened in the inline forward overlay.
+        /// </summary>
+        private DiscussMessageItem? _mediaForwardItem;
         public event EventHandler<DiscussMessageItem>? GoToMessageRequested;
         public event EventHandler<DiscussMessageItem>? ReplyMediaRequested;
         public event EventHandler<DiscussMessageItem>? ForwardMediaRequested;
@@ -1327,6 +1331,8 @@ namespace EVTAREL.Discuss
 
             if (e.ClickCount == 2)
             {
+                // The first click of the pair has already toggled playback; that toggle is undone.
+                if (_isVideoPlaying) PauseVideoPlayback(); else StartVideoPlayback();
                 ApplyZoom(VideoScale.ScaleX > 1.05 ? 1.0 : 2.25);
                 return;
             }
@@ -2127,7 +2133,7 @@ namespace EVTAREL.Discuss
                         // If the window closes during the download, the copy ends without a
                         // notice.
                         if (_isClosing) return;
-                        if (!string.IsNullOrWhiteSpace(diskPath))
+                        if (!string.IsNullOrWhiteSpace(diskPath) && ReferenceEquals(GetCurrentItem(), item))
                             _activeCachedFilePath = diskPath;
                     }
                     catch { }
@@ -2430,8 +2436,8 @@ namespace EVTAREL.Discuss
                     {
                         if (StageForwardToMainRequested != null)
                             StageForwardToMainRequested(this, args);
-                        else
-                            ForwardMediaRequested?.Invoke(this, item);
+                        else if (_mediaForwardItem != null)
+                            ForwardMediaRequested?.Invoke(this, _mediaForwardItem);
                         return;
                     }
 
@@ -2444,6 +2450,7 @@ namespace EVTAREL.Discuss
                 HostMediaForwardOverlay.Content = _mediaForwardOverlay;
             }
 
+            _mediaForwardItem = item;
             HostMediaForwardOverlay.Visibility = System.Windows.Visibility.Visible;
             _mediaForwardOverlay.Open(_session, new[] { item }, false);
         }
