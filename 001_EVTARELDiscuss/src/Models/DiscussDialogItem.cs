@@ -154,7 +154,7 @@ public class DiscussDialogItem : INotifyPropertyChanged
     public long DeletedAtMs { get; set; }
 
     /// <summary>
-    /// Only the subtitle cache is dropped here. The next read of the subtitle recomputes labels
+    /// The subtitle cache is dropped and the display is re-raised here. The next read of the subtitle recomputes labels
     /// such as "Voice (12s)" from the new duration.
     /// </summary>
     public int LastMessageAudioDuration
@@ -166,6 +166,8 @@ public class DiscussDialogItem : INotifyPropertyChanged
             {
                 _lastMessageAudioDuration = value;
                 _cachedSubtitleParts = null;
+                OnPropertyChanged();
+                NotifyLastMessageDisplayChanged();
             }
         }
     }
@@ -1846,9 +1848,10 @@ public class DiscussDialogItem : INotifyPropertyChanged
                 if (parts.Length >= 2)
                     return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[1][0])}";
 
-                return source.Length < 2
-                    ? source.ToUpperInvariant()
-                    : source[..2].ToUpperInvariant();
+                var word = parts.Length > 0 ? parts[0] : source.Trim();
+                return word.Length < 2
+                    ? word.ToUpperInvariant()
+                    : word[..2].ToUpperInvariant();
             }
 
             if (!string.IsNullOrWhiteSpace(Wbs))
