@@ -500,7 +500,7 @@ public sealed class ThreadSearchMatch : System.ComponentModel.INotifyPropertyCha
         // same sender gets the same gradient throughout one process run; .NET string hashes differ
         // between processes.
         AvatarBackgroundBrush = AvatarPaletteHelper.GetGradientBrush(
-            Math.Abs(Sender.GetHashCode()) & int.MaxValue,
+            Sender.GetHashCode() & int.MaxValue,
             Sender);
 
         var descriptor = DiscussSearchSnippetBuilder.ResolveMessageDescriptor(message, preferLinkBadge);
@@ -592,9 +592,10 @@ public sealed class ThreadSearchMatch : System.ComponentModel.INotifyPropertyCha
         if (parts.Length >= 2)
             return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[1][0])}";
 
-        return text.Length >= 2
-            ? text[..2].ToUpperInvariant()
-            : text.ToUpperInvariant();
+        var word = parts.Length > 0 ? parts[0] : text;
+        return word.Length >= 2
+            ? word[..2].ToUpperInvariant()
+            : word.ToUpperInvariant();
     }
 
     /// <summary>
