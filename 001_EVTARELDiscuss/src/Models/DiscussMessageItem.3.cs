@@ -113,12 +113,13 @@ namespace EVTAREL.Discuss.Models
                     return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[1][0])}";
                 }
 
-                if (Sender.Length < 2)
+                string word = parts.Length > 0 ? parts[0] : Sender.Trim();
+                if (word.Length < 2)
                 {
-                    return Sender.ToUpperInvariant();
+                    return word.ToUpperInvariant();
                 }
 
-                return Sender.Substring(0, 2).ToUpperInvariant();
+                return word.Substring(0, 2).ToUpperInvariant();
             }
         }
 
