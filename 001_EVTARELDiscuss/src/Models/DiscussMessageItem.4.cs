@@ -132,6 +132,7 @@ public partial class DiscussMessageItem : INotifyPropertyChanged
                 // result is dropped.
                 WpfApplication.Current?.Dispatcher?.BeginInvoke(() =>
                 {
+                    if (_hasCustomRecordedWaveform) return;
                     if (!ReferenceEquals(_voiceWaveformBars, bars))
                     {
                         _voiceWaveformBars = bars;
