@@ -103,6 +103,12 @@ public partial class DiscussMessageItem : INotifyPropertyChanged
                 }
 
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(IsScheduledPending));
+                OnPropertyChanged(nameof(CanReplyToMessage));
+                OnPropertyChanged(nameof(ShowHoverActionsBar));
+                OnPropertyChanged(nameof(DisplayTimeText));
+                OnPropertyChanged(nameof(FullTimestampTooltip));
+                OnPropertyChanged(nameof(DeliveryStatusIcon));
             }
         }
     }
