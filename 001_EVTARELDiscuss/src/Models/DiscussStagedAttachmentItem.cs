@@ -30,7 +30,7 @@ namespace EVTAREL.Discuss.Models
         private int _pixelWidth;
         private int _pixelHeight;
         /// <summary>
-        /// Null until HydratePreviewMetadataAsync reads a positive sheet count. Only
+        /// Null until HydratePreviewMetadataAsync or FromFile reads a positive sheet count. Only
         /// RefreshModeSummary reads it.
         /// </summary>
         private int? _xlsxSheetCount;
@@ -466,10 +466,10 @@ namespace EVTAREL.Discuss.Models
             item.RefreshModeSummary(compressImages: compressible || animated);
 
             // The spreadsheet line is written straight into ModeSummaryText, and _xlsxSheetCount
-            // is not set. A later RefreshModeSummary therefore produces the document wording
-            // unless hydration stores a count.
+            // is set too. A later RefreshModeSummary therefore keeps the spreadsheet wording.
             if (xlxSheets.HasValue && xlxSheets.Value > 0)
             {
+                item._xlsxSheetCount = xlxSheets;
                 var sheetText = xlxSheets.Value == 1 ? "1 sheet" : $"{xlxSheets} sheets";
                 item.ModeSummaryText = item.ExtensionBadgeText + " spreadsheet (" + sheetText + ") • " + item.FileSizeText;
             }
