@@ -183,10 +183,12 @@ namespace EVTAREL.Discuss.Models
 
                 // A single-part label takes its first two characters in upper case, so "bob" gives
                 // "BO" and "a" gives "A".
-                if (source.Length < 2)
-                    return source.ToUpperInvariant();
+                if (parts.Length == 0)
+                    return "?";
+                if (parts[0].Length < 2)
+                    return parts[0].ToUpperInvariant();
 
-                return source[..2].ToUpperInvariant();
+                return parts[0][..2].ToUpperInvariant();
             }
         }
     }
