@@ -239,6 +239,7 @@ public sealed class DiscussTodoItem : INotifyPropertyChanged
             _reminderCacheValid = false;
             OnPropertyChanged();
             OnPropertyChanged(nameof(HasReminder));
+            OnPropertyChanged(nameof(ReminderBadgeText));
             OnPropertyChanged(nameof(IsUrgentPriority));
             OnPropertyChanged(nameof(IsHighPriority));
             OnPropertyChanged(nameof(ShowPriorityAccentBar));
