@@ -147,7 +147,7 @@ public sealed class DiscussMessageReminder : INotifyPropertyChanged
     public string Status
     {
         get => _status;
-        set { if (SetField(ref _status, value)) OnPropertyChanged(nameof(StatusBadgeText)); }
+        set { if (SetField(ref _status, value)) { OnPropertyChanged(nameof(IsOverdue)); OnPropertyChanged(nameof(StatusBadgeText)); } }
     }
 
     public long CreatedUtcMs { get => _createdUtcMs; set => SetField(ref _createdUtcMs, value); }
@@ -321,7 +321,7 @@ public static class FieldProgressHelpers
     /// "percent" rejects words such as "percentage", and IgnoreCase accepts "Percent".
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex PercentHintRegex = new(
-        @"(?<!\d)(100|[1-9]?\d)\s*(?:%|percent\b)",
+        @"(?<!\d\.?)(100|[1-9]?\d)(?:\.\d+)?\s*(?:%|percent\b)",
         System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>
