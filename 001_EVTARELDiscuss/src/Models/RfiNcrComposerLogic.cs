@@ -127,7 +127,7 @@ namespace EVTAREL.Discuss.Models
             new(@"\b(tile|plaster|paint|brick|block|wall|ceiling|door|window|facade|arch|finish|glass|gypsum|waterproof|joinery|cladding)\b",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex GeoKeywords =
-            new(@"\b(pile|bored|excavat|shoring|soil|geotech|dewater|retaining|Sheetpile)\b",
+            new(@"\b(pile|bored|excavat\w*|shoring|soil|geotech|dewater\w*|retaining|Sheetpile)\b",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex CivilKeywords =
             new(@"\b(road|drain|paving|earthwork|civil|asphalt|culvert|kerb|manhole|sewer|grading)\b",
