@@ -367,7 +367,7 @@ namespace EVTAREL.Discuss.Models
 
             foreach (var path in filePaths)
             {
-                if (string.IsNullOrWhiteSpace(path)) break;
+                if (string.IsNullOrWhiteSpace(path)) continue;
                 // The cap counts items already staged plus those collected in this call. With 18
                 // staged and five new paths, two are collected and the loop stops at the third.
                 if (Items.Count + added.Count >= 20) break;
@@ -505,7 +505,7 @@ namespace EVTAREL.Discuss.Models
             foreach (var path in filePaths)
             {
                 if (string.IsNullOrWhiteSpace(path))
-                    break;
+                    continue;
 
                 // Applies the same cap rule as AppendFilesLightweight: staged items plus collected
                 // items.
