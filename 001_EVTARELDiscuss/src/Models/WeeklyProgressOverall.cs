@@ -86,9 +86,9 @@ public sealed class WeeklyProgressOverall
     }
 
     /// <summary>
-    /// Formats the rounded ActualPct to one decimal, not ActualPctExact.
+    /// Formats ActualPctExact when present, otherwise the rounded ActualPct, to one decimal.
     /// </summary>
-    public string ActualPctText => ActualPct.ToString("0.0", CultureInfo.InvariantCulture) + "%";
+    public string ActualPctText => (ActualPctExact ?? ActualPct).ToString("0.0", CultureInfo.InvariantCulture) + "%";
     public string PlannedPctText => PlannedPct.ToString("0.0", CultureInfo.InvariantCulture) + "%";
 
     /// <summary>Task counts rendered under the bars.</summary>
