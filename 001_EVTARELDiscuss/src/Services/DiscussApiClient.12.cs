@@ -132,9 +132,9 @@ public sealed partial class DiscussApiClient : IDisposable
             {
                 string raw = (v.GetString() ?? string.Empty).Trim();
                 if (string.IsNullOrEmpty(raw)) continue;
-                // The pattern has no sign and takes the first run of digits, with an optional
+                // The pattern takes an optional sign and the first run of digits, with an optional
                 // decimal part, from the text, so "12.5 h" gives 12.5.
-                var m = Regex.Match(raw, @"[\d]+(?:\.\d+)?");
+                var m = Regex.Match(raw, @"[-+]?[\d]+(?:\.\d+)?");
                 if (m.Success
                     && double.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double p)
                     && !double.IsNaN(p) && p > 0) return p;
