@@ -38,7 +38,16 @@ namespace EVTAREL.Discuss.Services
             // work.
             if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
                 return (false, null, "Selected WMS file was not found.");
-            var bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
+            byte[] bytes;
+            try
+            {
+                bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                DiscussDiagnosticLogger.TraceSwallowed("checklists", nameof(CreateChecklistFromWmsUploadAsync), ex);
+                return (false, null, SanitizeAndTruncateError(ex.Message, 300));
+            }
             // The limit is checked after reading, so a 20 MB file is fully loaded and then
             // rejected. 15 * 1024 * 1024 is 15,728,640 bytes, and a file of exactly that size is
             // still accepted.
@@ -190,7 +199,16 @@ namespace EVTAREL.Discuss.Services
         {
             if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
                 return (false, null, "Selected image file was not found.");
-            var bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
+            byte[] bytes;
+            try
+            {
+                bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                DiscussDiagnosticLogger.TraceSwallowed("checklists", nameof(UploadInspectionPhotoAsync), ex);
+                return (false, null, SanitizeAndTruncateError(ex.Message, 300));
+            }
             // The limit is 10,485,760 bytes and, as with the WMS upload, it is checked only after
             // the file has been read.
             if (bytes.Length > 10 * 1024 * 1024)
