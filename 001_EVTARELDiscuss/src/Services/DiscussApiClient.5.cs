@@ -678,8 +678,8 @@ public sealed partial class DiscussApiClient : IDisposable
         }
     }
 
-    private System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendMediaGetWithRedirectsAsync(string url, long cappedMax, CancellationToken ct) =>
-        SendMediaGetWithRedirectsAsync(url, cappedMax, ct, null).ContinueWith(t => t.Result.Item1, TaskScheduler.Default);
+    private async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendMediaGetWithRedirectsAsync(string url, long cappedMax, CancellationToken ct) =>
+        (await SendMediaGetWithRedirectsAsync(url, cappedMax, ct, null).ConfigureAwait(false)).Item1;
 
     internal static async Task<byte[]?> ReadBoundedBytesAsync(HttpContent content, long maxBytes, CancellationToken ct, IProgress<(long Read, long? Total)>? progress = null)
     {
