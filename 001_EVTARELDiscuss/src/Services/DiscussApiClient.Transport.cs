@@ -168,7 +168,7 @@ public sealed partial class DiscussApiClient
                             // enforced again on the bytes actually received.
                             if (totalRead > safeMaxBytes)
                             {
-                                try { File.Delete(tempPath); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("api", "download_authenticated_to_file_async_delete_file_3", ex); }
+                                try { await fileStream.DisposeAsync().ConfigureAwait(false); File.Delete(tempPath); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("api", "download_authenticated_to_file_async_delete_file_3", ex); }
                                 return (false, Array.Empty<byte>());
                             }
 
