@@ -121,9 +121,9 @@ namespace EVTAREL.Discuss.Services
             }
 
             var value = pathOrExt.Trim();
-            // Cuts at the first ? or # so a query or fragment does not end up in the extension:
-            // report.PDF?v=2 becomes report.PDF and then .pdf.
-            var queryIndex = value.IndexOfAny(new[] { '?', '#' });
+            // Cuts at the first ?, or in a URL at the first ? or #, so a query or fragment does not
+            // end up in the extension: report.PDF?v=2 becomes report.PDF and then .pdf.
+            var queryIndex = value.Contains("://") ? value.IndexOfAny(new[] { '?', '#' }) : value.IndexOf('?');
             if (queryIndex >= 0)
             {
                 value = value.Substring(0, queryIndex);
