@@ -1175,8 +1175,16 @@ public sealed class DiscussAudioDeviceService : IDisposable
                 // loop runs about 24 polls, covering 950 ms, against a 650 ms chime.
                 while (waitMs < 950)
                 {
-                    if (linkedCts.Token.WaitHandle.WaitOne(40))
+                    try
                     {
+                        if (linkedCts.Token.WaitHandle.WaitOne(40))
+                        {
+                            break;
+                        }
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The source is disposed only after it was cancelled, so this also ends the wait.
                         break;
                     }
 
