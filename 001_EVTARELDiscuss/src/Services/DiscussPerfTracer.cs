@@ -275,7 +275,7 @@ public static class DiscussPerfTracer
             var delta = Math.Max(0, frameDeltasMs[i]);
             sorted[i] = delta;
             total += delta;
-            if (delta > 18.0) gt17++;
+            if (delta > 17.0) gt17++;
             if (delta > 33.4) gt33++;
             if (delta > 50.0) gt50++;
         }
