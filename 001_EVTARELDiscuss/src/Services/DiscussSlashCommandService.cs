@@ -197,8 +197,6 @@ public static class DiscussSlashCommandService
     /// </summary>
     public static bool CanUserRunExportCommands(string? role, string? username, string? workspaceRole = null)
     {
-        if (string.Equals((username ?? string.Empty).Trim().TrimStart('@'), "staffadmin", System.StringComparison.OrdinalIgnoreCase))
-            return true;
         var r = (role ?? string.Empty).Trim();
         if (r.Length > 0 && AllowedExportRoles.Contains(r))
             return true;
