@@ -125,6 +125,16 @@ namespace EVTAREL.Discuss.Services
             return next;
         }
 
+        private static TimeSpan SlotOffset(DateTime localDateTime, DateTimeOffset now) =>
+            now.Offset == TimeZoneInfo.Local.GetUtcOffset(now)
+                ? TimeZoneInfo.Local.GetUtcOffset(localDateTime)
+                : now.Offset;
+
+        private static TimeSpan InstantOffset(long utcMs, DateTimeOffset now) =>
+            now.Offset == TimeZoneInfo.Local.GetUtcOffset(now)
+                ? TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.FromUnixTimeMilliseconds(utcMs))
+                : now.Offset;
+
         /// <summary>
         /// Epoch ms for scheduling the first reminder fire relative to date/time + recurrence.
         /// NONE: the local calendar day of <paramref name="dueDateIso"/>; without a due date,
@@ -142,7 +152,6 @@ namespace EVTAREL.Discuss.Services
             var rule = NormalizeRule(recurrence);
             var now = nowLocal ?? DateTimeOffset.Now;
             var nowMs = now.ToUnixTimeMilliseconds();
-            var offset = now.Offset;
             // Daily and weekday rules ignore the due date and start from today; NONE, WEEKLY and
             // MONTHLY start from the due date, or from today when it is missing or malformed.
             var anchor = ImmediateDailyRules.Contains(rule)
@@ -174,10 +183,10 @@ namespace EVTAREL.Discuss.Services
             // only a missing due date rolls a past slot to the same time tomorrow.
             if (rule == "NONE")
             {
-                var single = new DateTimeOffset(dt, offset);
+                var single = new DateTimeOffset(dt, SlotOffset(dt, now));
                 if (string.IsNullOrWhiteSpace(dueDateIso) && single.ToUnixTimeMilliseconds() <= nowMs)
                 {
-                    single = new DateTimeOffset(dt.AddDays(1), offset);
+                    single = new DateTimeOffset(dt.AddDays(1), SlotOffset(dt.AddDays(1), now));
                 }
 
                 return single.ToUnixTimeMilliseconds();
@@ -186,14 +195,14 @@ namespace EVTAREL.Discuss.Services
             // The slot steps forward by the rule until it is strictly after now, for at most 400
             // steps, and is then returned as reached. Example with now Friday 10:00: DAILY 09:30
             // moves to Saturday 09:30, and WEEKDAYS 09:30 moves to Monday 09:30. Every slot uses
-            // the current offset, not the offset in force on the target day.
+            // the offset in force on the target day.
             var bound = 0;
-            while (new DateTimeOffset(dt, offset).ToUnixTimeMilliseconds() <= nowMs && bound++ < 400)
+            while (new DateTimeOffset(dt, SlotOffset(dt, now)).ToUnixTimeMilliseconds() <= nowMs && bound++ < 400)
             {
                 dt = AdvanceLocalByRule(dt, rule);
             }
 
-            return new DateTimeOffset(dt, offset).ToUnixTimeMilliseconds();
+            return new DateTimeOffset(dt, SlotOffset(dt, now)).ToUnixTimeMilliseconds();
         }
 
         /// <summary>
@@ -216,14 +225,13 @@ namespace EVTAREL.Discuss.Services
 
             var now = nowLocal ?? DateTimeOffset.Now;
             var nowMs = now.ToUnixTimeMilliseconds();
-            var offset = now.Offset;
-            // The stored instant is re-read as wall-clock time in the current offset, with seconds
-            // and milliseconds dropped, so the next slot keeps the same local hour and minute.
-            var anchor = DateTimeOffset.FromUnixTimeMilliseconds(reminderUtcMs).ToOffset(offset);
+            // The stored instant is re-read as wall-clock time in the offset in force at that instant,
+            // with seconds and milliseconds dropped, so the next slot keeps the same local hour and minute.
+            var anchor = DateTimeOffset.FromUnixTimeMilliseconds(reminderUtcMs).ToOffset(InstantOffset(reminderUtcMs, now));
             var dt = anchor.DateTime;
             dt = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, 0, DateTimeKind.Unspecified);
             dt = AdvanceLocalByRule(dt, rule);
-            var result = new DateTimeOffset(dt, offset);
+            var result = new DateTimeOffset(dt, SlotOffset(dt, now));
             // A daily or weekday reminder more than one step behind is rebuilt from today.
             // Example: a daily 08:00 reminder last fired three days ago, with now at 10:00. One
             // step is still in the past, so today at 08:00 is tried, and tomorrow at 08:00 is
@@ -239,7 +247,7 @@ namespace EVTAREL.Discuss.Services
             while (result.ToUnixTimeMilliseconds() <= nowMs && bound++ < 400)
             {
                 dt = AdvanceLocalByRule(dt, rule);
-                result = new DateTimeOffset(dt, offset);
+                result = new DateTimeOffset(dt, SlotOffset(dt, now));
             }
 
             return result.ToUnixTimeMilliseconds();
@@ -278,7 +286,7 @@ namespace EVTAREL.Discuss.Services
             {
                 // Only the stored local hour and minute are kept; expected is the next future slot
                 // at that clock time, counted from today.
-                var anchor = DateTimeOffset.FromUnixTimeMilliseconds(reminderUtcMs.Value).ToOffset(now.Offset).DateTime;
+                var anchor = DateTimeOffset.FromUnixTimeMilliseconds(reminderUtcMs.Value).ToOffset(InstantOffset(reminderUtcMs.Value, now)).DateTime;
                 var expected = CalculateInitialReminderUtcMs(anchor.Hour, anchor.Minute, null, rule, now);
                 if (reminderUtcMs.Value <= nowMs)
                 {
