@@ -617,15 +617,18 @@ public sealed class DiscussVoicePlayerService : System.ComponentModel.INotifyPro
             }
 
             // Play is issued again after opening, together with the speed, so playback runs even
-            // if the earlier call had no effect.
-            try
+            // if the earlier call had no effect, unless playback was paused in the meantime.
+            if (_isPlaying)
             {
-                player.SpeedRatio = _playbackSpeed;
-                player.Play();
-                _isPlaying = true;
-                _progressTimer.Start();
+                try
+                {
+                    player.SpeedRatio = _playbackSpeed;
+                    player.Play();
+                    _isPlaying = true;
+                    _progressTimer.Start();
+                }
+                catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("voice", "start_track_async_3", ex); }
             }
-            catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("voice", "start_track_async_3", ex); }
 
             SyncStateToActiveItem();
             NotifyAllDockProperties();
