@@ -2233,6 +2233,20 @@ namespace EVTAREL.Discuss.Services
             }
             finally
             {
+                // On a requested stop the device is still open here, so the last completed buffers
+                // are taken before the exit below closes it.
+                lock (session.Sync)
+                {
+                    if (session.StopRequested && !session.HandlesClosed && session.HWaveIn != IntPtr.Zero)
+                    {
+                        try
+                        {
+                            waveInStop(session.HWaveIn);
+                            DrainCompletedBuffersBatchLocked(session, requeueBuffers: false, ref sampleScratch);
+                        }
+                        catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("voice", "capture_thread_loop_final_drain", ex); }
+                    }
+                }
                 CompleteCaptureSessionLoopExit(session);
             }
         }
