@@ -73,9 +73,9 @@ namespace EVTAREL.Discuss.Services
 
                         CryptographicOperations.ZeroMemory(unprotected);
                     }
-                    catch
+                    catch (CryptographicException)
                     {
-                        // Treat unreadable or corrupt key bytes as missing — regenerate below.
+                        // Treat key bytes that cannot be unwrapped as missing — regenerate below.
                     }
                 }
 
