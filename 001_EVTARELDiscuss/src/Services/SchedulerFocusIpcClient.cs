@@ -485,7 +485,7 @@ namespace EVTAREL.Discuss.Services
             {
                 return (false, string.Empty, offlineMessage);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 return (false, string.Empty, $"Could not reach MS Project: {ex.Message}");
             }
