@@ -209,7 +209,7 @@ public static class SlashTemplateService
         lock (StoreLock)
         {
             // The matching entry is removed first so that each command is stored at most once.
-            var items = LoadCustomOverridesLocked(pathOverride)
+            var items = ReadCustomOverridesStrictLocked(pathOverride)
                 .Where(c => !string.Equals(NormalizeCommand(c.Command), cmd, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
@@ -243,7 +243,7 @@ public static class SlashTemplateService
 
         lock (StoreLock)
         {
-            var items = LoadCustomOverridesLocked(pathOverride);
+            var items = ReadCustomOverridesStrictLocked(pathOverride);
             // Only stored custom entries can be removed. Deleting a built-in command returns
             // false. Deleting a custom override brings back the built-in it replaced.
             var removed = items.RemoveAll(c =>
@@ -357,6 +357,20 @@ public static class SlashTemplateService
         {
             return [];
         }
+    }
+
+    /// <summary>
+    /// Callers must already hold StoreLock. Read and parse errors reach the caller, so an
+    /// unreadable store is never replaced by a save.
+    /// </summary>
+    private static List<SlashReplyTemplate> ReadCustomOverridesStrictLocked(string? pathOverride)
+    {
+        var storePath = ResolveStorePath(pathOverride);
+        if (!File.Exists(storePath))
+            return [];
+
+        var json = File.ReadAllText(storePath, Encoding.UTF8);
+        return JsonSerializer.Deserialize<List<SlashReplyTemplate>>(json, JsonOpts) ?? [];
     }
 
     private static void SaveCustomOverridesLocked(List<SlashReplyTemplate> items, string? pathOverride)
