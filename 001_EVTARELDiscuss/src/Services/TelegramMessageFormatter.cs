@@ -1145,10 +1145,10 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                // Only a -1 result, meaning no closer before the line or range ends, marks the
-                // family exhausted; a closer found too early leaves later positions free to try
-                // again.
-                if (closeFence == -1)
+                // Only a -1 result on the range's last line, meaning no closer before the range
+                // ends, marks the family exhausted; a later quoted line, or a closer found too
+                // early, leaves later positions free to try again.
+                if (closeFence == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedTripleBacktick;
             }
 
@@ -1169,7 +1169,7 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                if (close == -1)
+                if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedSingleBacktick;
             }
 
@@ -1225,7 +1225,7 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                if (close == -1)
+                if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedBold;
             }
 
@@ -1248,7 +1248,7 @@ public static class TelegramMessageFormatter
                         continue;
                     }
 
-                    if (close == -1)
+                    if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                         exhausted |= ExhaustedItalic;
                 }
             }
@@ -1273,7 +1273,7 @@ public static class TelegramMessageFormatter
                         continue;
                     }
 
-                    if (close == -1)
+                    if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                         exhausted |= ExhaustedSingleUnderscoreItalic;
                 }
             }
@@ -1298,7 +1298,7 @@ public static class TelegramMessageFormatter
                         continue;
                     }
 
-                    if (close == -1)
+                    if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                         exhausted |= ExhaustedSingleAsteriskItalic;
                 }
             }
@@ -1322,7 +1322,7 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                if (close == -1)
+                if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedUnderline;
             }
 
@@ -1343,7 +1343,7 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                if (close == -1)
+                if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedStrike;
             }
 
@@ -1367,7 +1367,7 @@ public static class TelegramMessageFormatter
                     continue;
                 }
 
-                if (close == -1)
+                if (close == -1 && source.IndexOf('\n', i, end - i) < 0)
                     exhausted |= ExhaustedSpoiler;
             }
 
