@@ -31,7 +31,7 @@ public sealed class TelegramToastCardItem : INotifyPropertyChanged
     public ToastActivationTarget ActivationTarget { get; init; } = new("activate", string.Empty, string.Empty, string.Empty, "", "", "", "");
     /// <summary>
     /// Settable, unlike the other data properties, because the controller moves it forward after
-    /// pauses and on enqueue.
+    /// pauses and adjusts it on enqueue.
     /// </summary>
     public DateTimeOffset ExpiresAtUtc { get; set; }
     public bool CanQuickReply { get; init; }
@@ -261,10 +261,11 @@ public sealed class TelegramToastStackController : INotifyPropertyChanged
             card.ExpiresAtUtc = nowUtc + DefaultCardLifetime;
 
         var earliestPauseUtc = GetEarliestActivePauseUtc();
-        // When a pause is active, the time already elapsed since its earliest start is added:
-        // pause at 10:00:00 and enqueue at 10:00:04 with a 6 s lifetime gives 10:00:14.
+        // When a pause is active, the time already elapsed since its earliest start is subtracted,
+        // because the resume shift adds it back: pause at 10:00:00 and enqueue at 10:00:04 with a
+        // 6 s lifetime gives 10:00:06, and resuming at 10:00:06 moves it to 10:00:12.
         if (earliestPauseUtc.HasValue && nowUtc > earliestPauseUtc.Value)
-            card.ExpiresAtUtc += nowUtc - earliestPauseUtc.Value;
+            card.ExpiresAtUtc -= nowUtc - earliestPauseUtc.Value;
 
         // Eviction removes the oldest card unless it is being replied to, in which case the first
         // other card goes: [A replying, B, C] plus D leaves [A, C, D].
