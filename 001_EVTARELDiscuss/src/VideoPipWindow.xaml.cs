@@ -906,8 +906,9 @@ namespace EVTAREL.Discuss
 
         private void DragSurface_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // A double-click opens the full viewer instead of dragging.
-            if (e.ClickCount == 2) { ExpandBackToOverlay(); return; }
+            // A double-click opens the full viewer instead of dragging; the first click of it has
+            // already toggled playback, so that toggle is undone before the state is passed on.
+            if (e.ClickCount == 2) { _isPlaying = !_isPlaying; ExpandBackToOverlay(); return; }
 
             _mousePressedOnVideo = true;
             _mouseDownScreen = PointToScreen(e.GetPosition(this));
