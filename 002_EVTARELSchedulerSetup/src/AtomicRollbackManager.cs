@@ -723,7 +723,25 @@ namespace EVTAREL.Scheduler.Setup
                 if (Directory.Exists(TargetDirectory)
                     && !AtomicRollbackManager.HasReparsePointInPath(TargetDirectory))
                 {
-                    AtomicRollbackManager.DeleteDirectoryNoFollow(TargetDirectory, skipDelete);
+                    if (_existedBeforeUpgrade)
+                    {
+                        try
+                        {
+                            foreach (var file in Directory.GetFiles(TargetDirectory))
+                            {
+                                var full = Path.GetFullPath(file);
+                                if (!skipDelete.Contains(full))
+                                    AtomicRollbackManager.DeleteFileWithRetry(full);
+                            }
+                            foreach (var sub in Directory.GetDirectories(TargetDirectory))
+                                AtomicRollbackManager.DeleteDirectoryNoFollow(sub, skipDelete);
+                        }
+                        catch { }
+                    }
+                    else
+                    {
+                        AtomicRollbackManager.DeleteDirectoryNoFollow(TargetDirectory, skipDelete);
+                    }
                     if (!_existedBeforeUpgrade)
                     {
                         try
