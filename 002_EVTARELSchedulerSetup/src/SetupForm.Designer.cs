@@ -429,7 +429,7 @@ namespace EVTAREL.Scheduler.Setup
                 }
                 using (Stream sPng = asm.GetManifestResourceStream("EVTAREL.Scheduler.Setup.logo.png"))
                 {
-                    if (sPng != null) picLogo.Image = Image.FromStream(sPng);
+                    if (sPng != null) using (Image img = Image.FromStream(sPng)) picLogo.Image = new Bitmap(img);
                 }
             }
             catch (Exception) { }
