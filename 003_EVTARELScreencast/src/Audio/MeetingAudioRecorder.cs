@@ -152,9 +152,12 @@ public sealed class MeetingAudioRecorder : IDisposable
         }
         string safeCore = core.Length > 0 ? core.ToString() : "call";
         // Local time at one-second resolution, so two starts in the same second with the same call
-        // id share a name.
+        // id share a stamp; a numeric suffix keeps their names apart.
         string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        return Path.Combine(dir, $"EVTAREL_Meeting_{stamp}_{safeCore}.wav");
+        string path = Path.Combine(dir, $"EVTAREL_Meeting_{stamp}_{safeCore}.wav");
+        for (int n = 1; File.Exists(path); n++)
+            path = Path.Combine(dir, $"EVTAREL_Meeting_{stamp}_{safeCore}_{n}.wav");
+        return path;
     }
 
     public string Start(string? outputPath = null, string? callId = null)
