@@ -211,6 +211,9 @@ namespace EVTAREL.Screencast.Capture
 		    .AsTask(ct)
 		    .ConfigureAwait(false);
 
+	    MediaCapture?     capture = null;
+	    MediaFrameReader? reader  = null;
+
 	    try
 	    {
 		if (devices == null || devices.Count == 0)
@@ -268,7 +271,7 @@ namespace EVTAREL.Screencast.Capture
 			SharingMode          = MediaCaptureSharingMode.SharedReadOnly
 		    };
 
-		var capture = new MediaCapture();
+		capture = new MediaCapture();
 
 		await capture.InitializeAsync(settings)
 		    .AsTask(ct)
@@ -315,7 +318,7 @@ namespace EVTAREL.Screencast.Capture
 
 		// Asks the reader for Bgra8, but the handler still checks each bitmap and converts when
 		// needed.
-		var reader =
+		reader =
 		    await capture.CreateFrameReaderAsync(
 			    source,
 			    MediaEncodingSubtypes.Bgra8)
@@ -371,6 +374,8 @@ namespace EVTAREL.Screencast.Capture
 		    _capture            = capture;
 		    _frameReader        = reader;
 		    _isRunning          = true;
+		    capture             = null;
+		    reader              = null;
 		}
 
 		Screencast.Logging.ScreencastLogger.Info(
@@ -381,6 +386,13 @@ namespace EVTAREL.Screencast.Capture
 	    }
 	    catch (Exception ex)
 	    {
+		if (reader != null)
+		{
+		    try { reader.FrameArrived -= Reader_FrameArrived; } catch { }
+		    try { reader.Dispose(); } catch { }
+		}
+		try { capture?.Dispose(); } catch { }
+
 		Screencast.Logging.ScreencastLogger.Warn(
 		    $"[WebcamCapturer] Failed to initialize webcam: {ex.Message}");
 
