@@ -98,6 +98,12 @@ namespace EVTAREL.Screencast.Logging
         private static readonly Task _writerTask;
 
         /// <summary>
+        /// True while the writer loop holds lines it has taken from the channel but not yet
+        /// written to disk.
+        /// </summary>
+        private static volatile bool _batchInFlight;
+
+        /// <summary>
         /// Runs once before first use of the class, so the log path, the writer task and the exit
         /// hook all exist before the first line is queued.
         /// </summary>
@@ -252,7 +258,7 @@ namespace EVTAREL.Screencast.Logging
         }
 
         /// <summary>
-        /// Polls the queued count every 5 ms until it reaches zero or timeoutMs passes; with 500 ms
+        /// Polls the queued count and the in-flight batch every 5 ms until both are done or timeoutMs passes; with 500 ms
         /// the loop sleeps at most about 100 times.
         /// </summary>
         internal static void Flush(int timeoutMs = 500)
@@ -260,7 +266,7 @@ namespace EVTAREL.Screencast.Logging
             try
             {
                 var sw = Stopwatch.StartNew();
-                while (_logChannel.Reader.Count > 0 && sw.ElapsedMilliseconds < timeoutMs)
+                while ((_logChannel.Reader.Count > 0 || _batchInFlight) && sw.ElapsedMilliseconds < timeoutMs)
                 {
                     Thread.Sleep(5);
                 }
@@ -283,6 +289,7 @@ namespace EVTAREL.Screencast.Logging
                 {
                     batch.Clear();
                     int count = 0;
+                    _batchInFlight = true;
 
                     // At most 64 lines per disk write, so a steady stream of lines is split into
                     // batches instead of one unbounded string.
@@ -296,6 +303,7 @@ namespace EVTAREL.Screencast.Logging
                     {
                         WriteBatchToDisk(batch.ToString());
                     }
+                    _batchInFlight = false;
                 }
             }
             catch { }
