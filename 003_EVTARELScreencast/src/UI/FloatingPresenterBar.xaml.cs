@@ -456,7 +456,18 @@ public partial class FloatingPresenterBar : Window
                 Close();
                 System.Windows.Application.Current?.Shutdown();
             }
-        } catch { /* ignored */ } finally { _isStopping = false; }
+        }
+        catch
+        {
+            // On failure the bar stays open with its live state restored, so the presenter can
+            // retry.
+            TxtStatus.Text = "Stopping presentation failed, try again";
+            SyncPulseStoryboardState();
+            SyncAnnotationOverlayVisibility();
+            RefreshRecordButtonVisual();
+            if (_engine.IsRecordingMeeting) _recordClockTimer.Start();
+        }
+        finally { _isStopping = false; }
     }
 
     /// <summary>
