@@ -160,9 +160,12 @@ public partial class ScreenAnnotationOverlayWindow : Window
     /// </summary>
     public void UpdateTarget(nint targetHwnd, System.Drawing.Rectangle? screenBounds)
     {
-        _targetHwnd = targetHwnd;
-        _screenBounds = screenBounds;
-        RunOnUi(SyncTargetBounds);
+        RunOnUi(() =>
+        {
+            _targetHwnd = targetHwnd;
+            _screenBounds = screenBounds;
+            SyncTargetBounds();
+        });
     }
 
     public void AllowCloseAndClose()
