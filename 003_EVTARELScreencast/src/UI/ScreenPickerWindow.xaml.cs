@@ -373,7 +373,7 @@ namespace EVTAREL.Screencast.UI
                     // Buffer length is stride × height: a 240 × 135 thumbnail has a 960-byte
                     // stride and 129,600 bytes. Freezing lets the UI thread use an image built on
                     // a thread-pool thread.
-                    var src = BitmapSource.Create(safeBitmap.Width, safeBitmap.Height, 96, 96, PixelFormats.Bgra32, null, bmpData.Scan0, bmpData.Stride * safeBitmap.Height, bmpData.Stride);
+                    var src = BitmapSource.Create(safeBitmap.Width, safeBitmap.Height, 96, 96, PixelFormats.Pbgra32, null, bmpData.Scan0, bmpData.Stride * safeBitmap.Height, bmpData.Stride);
                     src.Freeze();
                     return src;
                 }
