@@ -57,6 +57,10 @@ internal sealed class PeerAbrCoordinator
     /// empty.
     /// </summary>
     private bool _isWebcam;
+    /// <summary>
+    /// True while the primary controller exists only because ResetAll seeded it.
+    /// </summary>
+    private bool _primaryIsSeed;
 
     /// <summary>
     /// Runs without the lock and returns no evaluation; GetOrAdd leaves an existing controller
@@ -88,6 +92,7 @@ internal sealed class PeerAbrCoordinator
                 var c = new AdaptiveBitrateController();
                 c.Reset(isWebcam);
                 _controllers[PrimaryPeerKey] = c;
+                _primaryIsSeed = true;
             }
             else
             {
@@ -137,6 +142,12 @@ internal sealed class PeerAbrCoordinator
         lock (_evalLock)
         {
             _isWebcam = isWebcam;
+            if (_primaryIsSeed)
+            {
+                _primaryIsSeed = false;
+                if (!string.Equals(key, PrimaryPeerKey, StringComparison.OrdinalIgnoreCase))
+                    _controllers.TryRemove(PrimaryPeerKey, out _);
+            }
             var controller = _controllers.GetOrAdd(key, _ =>
             {
                 var c = new AdaptiveBitrateController();
