@@ -1162,7 +1162,7 @@ namespace EVTAREL.Screencast.WebRtc
             // frames are ignored until the share is fully set up.
             _isStreaming = true;
             OnNetworkQualityChanged?.Invoke(startHighSnap);
-            OnLocalWebcamStateChanged?.Invoke(false, _webcamCapturer?.CameraCount ?? 0);
+            OnLocalWebcamStateChanged?.Invoke(false, _webcamCapturer?.CameraCount ?? _knownCameraCount);
 
             // Group calls address the toggle to "GROUP"; a null target is used for the 1:1 peer.
             if (_signaling != null && _signaling.IsConnected)
@@ -3618,10 +3618,10 @@ namespace EVTAREL.Screencast.WebRtc
                     screenMode = vpx_codec_control_int(ctx.__Instance, 31, forWebcam ? 0 : 2);
                     // Control 16: sharpness (off for camera)
                     sharpness = vpx_codec_control_int(ctx.__Instance, 16, forWebcam ? 0 : 7);
-                    // Control 18: auto alt-ref
-                    vpx_codec_control_int(ctx.__Instance, 18, 2);
-                    // Control 17: noise sensitivity
-                    vpx_codec_control_int(ctx.__Instance, 17, 1);
+                    // Control 14: auto alt-ref
+                    vpx_codec_control_int(ctx.__Instance, 14, 1);
+                    // Control 15: noise sensitivity
+                    vpx_codec_control_int(ctx.__Instance, 15, 1);
                 }
 
                 _configuredWidth = width;
@@ -4423,6 +4423,9 @@ namespace EVTAREL.Screencast.WebRtc
                 _lowTierVpxEncoder = null;
             }
             catch { }
+
+            try { _audioEncoder?.Dispose(); } catch { }
+            _audioEncoder = null;
 
             OnStreamStopped?.Invoke();
             OnStatusChanged?.Invoke("Stopped");
