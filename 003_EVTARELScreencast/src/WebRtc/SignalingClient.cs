@@ -315,6 +315,7 @@ namespace EVTAREL.Screencast.WebRtc
             // Clearing the close flag lets an instance whose call was ended connect again with a
             // fresh session token.
             _explicitlyClosed = false;
+            try { _cts?.Cancel(); } catch { }
             _cts?.Dispose();
             _cts = new CancellationTokenSource();
 
@@ -1170,7 +1171,7 @@ namespace EVTAREL.Screencast.WebRtc
                     case "call_ice_candidate":
                         // The candidate may be nested under "candidate" or sit at the top level of
                         // the frame itself.
-                        var candNode = root["candidate"] ?? root;
+                        var candNode = root["candidate"] is JsonObject candNested ? candNested : root;
                         if (candNode is JsonObject candObj)
                         {
                             var cand = candObj["candidate"]?.GetValue<string>();
@@ -1261,8 +1262,9 @@ namespace EVTAREL.Screencast.WebRtc
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ScreencastLogger.Warn($"[SignalingClient] Failed to handle inbound signaling frame: {ex.Message}");
             }
         }
 
