@@ -418,13 +418,14 @@ namespace EVTAREL.Scheduler.Calculations
             // 判断是否存在 Number1 权重（用于 IsValidDetailLeaf 选择 Number1 或工时/工期口径）
             bool isMEP = false;
             // The weighting mode is decided once for the whole project. A single active,
-            // unflagged, dated detail task with Number1 above 0 switches IsValidDetailLeaf to
+            // unflagged, dated, non-milestone detail task with Number1 above 0 switches IsValidDetailLeaf to
             // Number1 for every task, so tasks with work but no Number1 then stop counting.
             foreach (TaskData td in snapshot.Tasks)
             {
                 if (td != null && !td.IsSummary && td.IsActive && !td.Flag1
                     && td.Start.HasValue && td.Finish.HasValue
                     && td.Finish.Value >= td.Start.Value
+                    && !td.IsMilestone
                     && td.Number1 > 0)
                 {
                     isMEP = true;
