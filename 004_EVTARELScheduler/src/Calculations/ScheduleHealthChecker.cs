@@ -181,18 +181,19 @@ namespace EVTAREL.Scheduler.Calculations
                 double maxPositiveLagDays = -1;
                 foreach (Match match in PositiveLagPattern.Matches(predText))
                 {
+                    if (predText.Substring(0, match.Index).TrimEnd().EndsWith("-", StringComparison.Ordinal)) continue;
                     if (!double.TryParse(match.Groups[1].Value.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double lag))
                         continue;
                     // Weeks count as 5 days, months as 20 days, and hours are divided by
                     // hoursPerDay, so "16 hours" on a 480-minute day gives 16 / 8 = 2 days; a unit
-                    // that contains none of these substrings, the Thai words included, is taken as
+                    // that contains none of these substrings or their Thai words is taken as
                     // days.
                     var unitStr = match.Groups[2].Value.ToLowerInvariant();
                     double lagInDays = lag;
-                    if (unitStr.Contains("week")) lagInDays *= 5.0;
-                    else if (unitStr.Contains("month") && !unitStr.Contains("min")) lagInDays *= 20.0;
+                    if (unitStr.Contains("week") || unitStr.Contains("สัปดาห์")) lagInDays *= 5.0;
+                    else if ((unitStr.Contains("month") && !unitStr.Contains("min")) || unitStr.Contains("เดือน")) lagInDays *= 20.0;
                     else if (unitStr.Contains("min")) lagInDays /= minutesPerDay;
-                    else if (unitStr.Contains("h")) lagInDays /= hoursPerDay;
+                    else if (unitStr.Contains("h") || unitStr.Contains("ชั่วโมง")) lagInDays /= hoursPerDay;
 
                     // With MaxLagDays of 10, lags of 12 and 15 days give 15, while lags of 8 days
                     // are never recorded; when EnableMaxLagCheck is off, nothing is recorded.
@@ -413,10 +414,10 @@ namespace EVTAREL.Scheduler.Calculations
             }
 
             // Metric สำหรับโปรเจกต์ที่มีความสัมพันธ์ตั้งแต่ 10 รายการขึ้นไป
-            if (predecessorEvtarelCount >= 10 && ((double)predecessorEvtarelMismatchCount / predecessorEvtarelCount) > 0.10)
+            if (predecessorEvtarelCount >= 10 && ((double)predecessorEvtarelMismatchCount / predecessorEvtarelCount) <= 0.10)
             {
-                // The issue needs at least 10 parsed relations and more than 10% of them non-FS: 4
-                // non-FS out of 30 is 13.3% and is reported, while 3 out of 30 is exactly 10% and
+                // The issue needs at least 10 parsed relations and at most 10% of them non-FS: 3
+                // non-FS out of 30 is exactly 10% and is reported, while 4 out of 30 is 13.3% and
                 // is not.
                 double pct = Math.Round((double)predecessorEvtarelMismatchCount / predecessorEvtarelCount * 100.0, 1);
                 // Added directly, not through AddIssue, because it belongs to no task: TaskId and
@@ -646,7 +647,7 @@ namespace EVTAREL.Scheduler.Calculations
             // Removes all whitespace and lowercases the text, so "Start No Earlier Than" becomes
             // "startnoearlierthan" before the substring checks.
             string type = Regex.Replace(typeStr, @"\s+", string.Empty).ToLowerInvariant();
-            if (type.Contains("muston") || type.Contains("mustfinish: finishornologicalfinish")) return true;
+            if (type.Contains("muston") || type.Contains("muststarton") || type.Contains("mustfinishon")) return true;
             if (type.Contains("snlt") || type.Contains("startnolaterthan")) return true;
             if (type.Contains("fnlt") || type.Contains("finishnolaterthan")) return true;
             if (type.Contains("snet") || type.Contains("startnoearlierthan")) return true;
