@@ -2044,12 +2044,6 @@ namespace EVTAREL.Scheduler.Services
                     double lagParsed;
                     if (m.Groups["lag"].Success && double.TryParse(m.Groups["lag"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out lagParsed))
                     {
-                        string lagUnit = m.Groups["unit"].Value;
-                        if (lagUnit == "d")
-                        {
-                            lagParsed = -lagParsed;
-                        }
-
                         lag = lagParsed;
                     }
 
