@@ -356,6 +356,9 @@ namespace Microsoft.Office.Interop.MSProject
             }
         }
 
+        /// <summary>The tasks by unique ID: UniqueID[uid].</summary>
+        public TasksByUniqueId UniqueID => new TasksByUniqueId(Items);
+
         /// <summary>Adds a task at the end, or before the given row number.</summary>
         public Task Add(object Name = null, object Before = null)
         {
@@ -365,6 +368,23 @@ namespace Microsoft.Office.Interop.MSProject
         }
 
         public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
+    }
+
+    /// <summary>The UniqueID indexer of Tasks.</summary>
+    public class TasksByUniqueId
+    {
+        private readonly List<Task> _items;
+
+        internal TasksByUniqueId(List<Task> items) => _items = items;
+
+        public Task this[object Index]
+        {
+            get
+            {
+                int uid = Convert.ToInt32(Index, CultureInfo.InvariantCulture);
+                return _items.FirstOrDefault(t => t.UniqueID == uid) ?? throw new ArgumentException("No task with unique ID " + uid + ".");
+            }
+        }
     }
 
     /// <summary>One link: From is the predecessor, To the successor; Lag is in minutes.</summary>

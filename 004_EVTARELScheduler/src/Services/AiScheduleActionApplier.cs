@@ -2398,7 +2398,7 @@ namespace EVTAREL.Scheduler.Services
             {
                 // Any exception from the indexer becomes a not-found result instead of aborting
                 // the row.
-                found = tasks[uid];
+                found = tasks.UniqueID[uid];
             }
             catch
             {
@@ -2493,9 +2493,42 @@ namespace EVTAREL.Scheduler.Services
             MSProject.Task parent = null;
             try
             {
-                // With Before passed as Type.Missing, the optional argument is omitted and the
-                // task is added at the end of the list.
-                newTask = tasks.Add(taskName, Type.Missing);
+                int parentUid = 0;
+                // An existing parent UID takes priority. Otherwise a placeholder parent resolves
+                // through tasks created earlier in this run. An unmapped one leaves parentUid at
+                // 0, so no nesting happens.
+                if (item.SanitizedFields.ContainsKey("ParentUid") && item.SanitizedFields["ParentUid"] != null)
+                {
+                    parentUid = Convert.ToInt32(item.SanitizedFields["ParentUid"], CultureInfo.InvariantCulture);
+                }
+                else if (item.SanitizedFields.ContainsKey("ParentPlaceholderId"))
+                {
+                    string ph = Convert.ToString(item.SanitizedFields["ParentPlaceholderId"], CultureInfo.InvariantCulture);
+                    if (!string.IsNullOrWhiteSpace(ph))
+                    {
+                        result.CreatedUidMap.TryGetValue(ph, out parentUid);
+                    }
+                }
+
+                // With a parent, the task is inserted at the row after the parent's last
+                // descendant. Otherwise Before stays Type.Missing, the optional argument is
+                // omitted and the task is added at the end of the list.
+                object before = Type.Missing;
+                if (parentUid > 0)
+                {
+                    try
+                    {
+                        parent = tasks.UniqueID[parentUid];
+                        if (parent != null)
+                        {
+                            before = GetRowAfterSubtree(tasks, parent);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+                newTask = tasks.Add(taskName, before);
                 if (newTask == null)
                 {
                     result.FailedCount++;
@@ -2573,42 +2606,27 @@ namespace EVTAREL.Scheduler.Services
                     result.CreatedUidMap[item.PlaceholderId] = newUid;
                 }
 
-                int parentUid = 0;
-                // An existing parent UID takes priority. Otherwise a placeholder parent resolves
-                // through tasks created earlier in this run. An unmapped one leaves parentUid at
-                // 0, so no nesting happens.
-                if (item.SanitizedFields.ContainsKey("ParentUid") && item.SanitizedFields["ParentUid"] != null)
-                {
-                    parentUid = Convert.ToInt32(item.SanitizedFields["ParentUid"], CultureInfo.InvariantCulture);
-                }
-                else if (item.SanitizedFields.ContainsKey("ParentPlaceholderId"))
-                {
-                    string ph = Convert.ToString(item.SanitizedFields["ParentPlaceholderId"], CultureInfo.InvariantCulture);
-                    if (!string.IsNullOrWhiteSpace(ph))
-                    {
-                        result.CreatedUidMap.TryGetValue(ph, out parentUid);
-                    }
-                }
-
-                if (parentUid > 0)
+                if (parent != null)
                 {
                     try
                     {
-                        parent = tasks[parentUid];
-                        if (parent != null)
+                        // The goal is one level below the parent, and indenting or outdenting is
+                        // limited to 8 attempts each. For example, with the parent at level 2 the
+                        // goal is 3, so a new task at level 1 is indented twice. Failures here
+                        // are ignored and the task still counts as applied.
+                        int parentLevel = Convert.ToInt32(parent.OutlineLevel, CultureInfo.InvariantCulture) + 1;
+                        int newLevel = Convert.ToInt32(newTask.OutlineLevel, CultureInfo.InvariantCulture);
+                        int attempts = 0;
+                        while (newLevel < parentLevel && attempts++ < 8)
                         {
-                            // The goal is one level below the parent, and indenting is limited to
-                            // 8 attempts. For example, with the parent at level 2 the goal is 3,
-                            // so a new task at level 1 is indented twice. Failures here are
-                            // ignored and the task still counts as applied.
-                            int parentLevel = Convert.ToInt32(parent.OutlineLevel, CultureInfo.InvariantCulture) + 1;
-                            int newLevel = Convert.ToInt32(newTask.OutlineLevel, CultureInfo.InvariantCulture);
-                            int attempts = 0;
-                            while (newLevel < parentLevel && attempts++ < 8)
-                            {
-                                newTask.OutlineIndent();
-                                newLevel = Convert.ToInt32(newTask.OutlineLevel, CultureInfo.InvariantCulture);
-                            }
+                            newTask.OutlineIndent();
+                            newLevel = Convert.ToInt32(newTask.OutlineLevel, CultureInfo.InvariantCulture);
+                        }
+                        attempts = 0;
+                        while (newLevel > parentLevel && attempts++ < 8)
+                        {
+                            newTask.OutlineOutdent();
+                            newLevel = Convert.ToInt32(newTask.OutlineLevel, CultureInfo.InvariantCulture);
                         }
                     }
                     catch
@@ -2714,19 +2732,25 @@ namespace EVTAREL.Scheduler.Services
                             try { target.PercentComplete = 0; } catch { }
                             try { target.ActualStart = "NA"; } catch { }
                         }
-                        target.Calendar = newCal;
-                        modified = true;
-                        if (pctForCal > 0 && !isSummary)
+                        try
                         {
-                            if (savedDurationForCal != null)
+                            target.Calendar = newCal;
+                            modified = true;
+                        }
+                        finally
+                        {
+                            if (pctForCal > 0 && !isSummary)
                             {
-                                try { target.Duration = savedDurationForCal; } catch { }
+                                if (savedDurationForCal != null)
+                                {
+                                    try { target.Duration = savedDurationForCal; } catch { }
+                                }
+                                if (savedAstForCal != null)
+                                {
+                                    try { target.ActualStart = savedAstForCal; } catch { }
+                                }
+                                try { target.PercentComplete = (short)pctForCal; } catch { }
                             }
-                            if (savedAstForCal != null)
-                            {
-                                try { target.ActualStart = savedAstForCal; } catch { }
-                            }
-                            try { target.PercentComplete = (short)pctForCal; } catch { }
                         }
                     }
                 }
@@ -3258,6 +3282,34 @@ namespace EVTAREL.Scheduler.Services
         #endregion
 
         #region 辅助方法
+
+        /// <summary>
+        /// Returns the row ID just after the parent's last descendant, or Type.Missing when the
+        /// parent's subtree runs to the end of the project.
+        /// </summary>
+        private static object GetRowAfterSubtree(MSProject.Tasks tasks, MSProject.Task parent)
+        {
+            int parentId = Convert.ToInt32(parent.ID, CultureInfo.InvariantCulture);
+            int parentLevel = Convert.ToInt32(parent.OutlineLevel, CultureInfo.InvariantCulture);
+            int count = tasks.Count;
+            for (int i = parentId + 1; i <= count; i++)
+            {
+                MSProject.Task t = null;
+                try
+                {
+                    t = tasks[i];
+                    if (t != null && Convert.ToInt32(t.OutlineLevel, CultureInfo.InvariantCulture) <= parentLevel)
+                    {
+                        return i;
+                    }
+                }
+                finally
+                {
+                    ComReleaseHelper.ReleaseComObject(t);
+                }
+            }
+            return Type.Missing;
+        }
 
         /// <summary>
         /// Returns a positive UID from uidKey, otherwise the UID created for the placeholder under
