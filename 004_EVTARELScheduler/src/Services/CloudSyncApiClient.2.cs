@@ -312,7 +312,9 @@ namespace EVTAREL.Scheduler.Services
                     // end and find no data.
                     memStream.Position = 0;
 
-                    return Image.FromStream(memStream);
+                    // The image keeps its own copy of the bytes, since GDI+ reads from the source
+                    // stream for the image's whole lifetime.
+                    return Image.FromStream(new MemoryStream(memStream.ToArray()));
                 }
             }
         }
