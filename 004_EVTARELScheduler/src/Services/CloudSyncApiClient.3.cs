@@ -86,8 +86,8 @@ namespace EVTAREL.Scheduler.Services
                 catch { }
             }
 
-            // If the URL from the DB already starts with /api/files/, use it directly.
-            // Only prepend the server URL for legacy relative paths like "uploads/...".
+            // If the URL from the DB already starts with /api/files/, append it to the server URL as-is.
+            // Legacy relative paths like "uploads/..." get a separating slash added.
             if (string.IsNullOrWhiteSpace(photo.Url)) return null;
 
             try
@@ -97,8 +97,8 @@ namespace EVTAREL.Scheduler.Services
                 // result is the base URL + "/uploads/a.jpg" with exactly one separator.
                 if (photo.Url.StartsWith("/api/files/", StringComparison.OrdinalIgnoreCase))
                 {
-                    // New format — URL from DB is already the correct target
-                    fullUrl = photo.Url;
+                    // New format — path from DB is already the correct target on the server
+                    fullUrl = baseUrl + photo.Url;
                 }
                 else
                 {
@@ -206,8 +206,8 @@ namespace EVTAREL.Scheduler.Services
                 // timeouts used for photos and reports.
                 HttpClient sharedHttp = Utilities.HttpClientFactory.Get(TimeSpan.FromSeconds(5));
                 using (var req = Utilities.HttpClientFactory.CreateRequest(HttpMethod.Get, url, authToken))
+                using (var resp = await sharedHttp.SendAsync(req))
                 {
-                    var resp = await sharedHttp.SendAsync(req);
                     if (!resp.IsSuccessStatusCode) return calls;
 
                     string json = await resp.Content.ReadAsStringAsync();
@@ -408,6 +408,7 @@ namespace EVTAREL.Scheduler.Services
             // that response replaces the first.
             if (ShouldUseProjectScopedFallback(response))
             {
+                response.Dispose();
                 string fallbackUrl = baseUrl + "/api/field-progress?project=" + Uri.EscapeDataString(projectFolder) + "&" + query;
                 using (var fallbackRequest = Utilities.HttpClientFactory.CreateRequest(HttpMethod.Get, fallbackUrl, authToken))
                 {
