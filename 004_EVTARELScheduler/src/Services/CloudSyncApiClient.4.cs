@@ -73,7 +73,7 @@ namespace EVTAREL.Scheduler.Services
                 string txt = await SafeReadText(resp);
                 // JavaScriptSerializer turns JSON objects into Dictionary<string, object> and
                 // arrays into ArrayList, which is why the type checks below test for those shapes.
-                var json = _serializer.Deserialize<Dictionary<string, object>>(txt);
+                var json = _serializer.Deserialize<Dictionary<string, object>>(txt) ?? new Dictionary<string, object>();
 
                 // A key that is missing gets the default, but a key present with a null value
                 // gives null. For example, "projectCode": null leaves ProjectCode null rather than
