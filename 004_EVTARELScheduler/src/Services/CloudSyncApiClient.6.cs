@@ -282,9 +282,8 @@ namespace EVTAREL.Scheduler.Services
             try
             {
                 using (var request = Utilities.HttpClientFactory.CreateRequest(HttpMethod.Get, url, effToken))
+                using (var response = await httpClient.SendAsync(request))
                 {
-                    var response = await httpClient.SendAsync(request);
-
                     if (response.IsSuccessStatusCode)
                     {
                         var content = await response.Content.ReadAsStringAsync();
