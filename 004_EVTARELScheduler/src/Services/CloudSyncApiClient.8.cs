@@ -205,16 +205,6 @@ namespace EVTAREL.Scheduler.Services
                         // 2b ─ registry first (fastest; covers every previously transferred file)
                         var allProjects = await GetProjectsAsync(null, null, false, allowInteractivePrompt: allowInteractivePrompt);
 
-                        // Without heuristics the registry is matched by suggested file name, not
-                        // by hash. A folder is returned only when exactly one project matches;
-                        // zero or several matches give null. The backend hash lookup is skipped in
-                        // this mode.
-                        if (!allowHeuristicMatch)
-                        {
-                            var matches = allProjects?.FindAll(p => string.Equals(p.suggestedFileName, System.IO.Path.GetFileName(fileNameOrPath), StringComparison.OrdinalIgnoreCase));
-                            return matches?.Count == 1 ? matches[0].FolderName : null;
-                        }
-
                         if (allProjects != null)
                         {
                             foreach (var proj in allProjects)
