@@ -321,6 +321,7 @@ namespace EVTAREL.Scheduler.Services
             ClearSyncBackoffCache();
             lock (_photoCacheLock)
             {
+                foreach (var old in _photoCache.Values) old.Dispose();
                 _photoCache.Clear();
             }
         }
@@ -772,7 +773,7 @@ namespace EVTAREL.Scheduler.Services
                 {
                     client.Timeout = TimeSpan.FromSeconds(20);
                     // The folder name becomes the last path segment of the history URL.
-                    return await client.GetAsync($"{serverUrl}/api/cloud-sync/history/{projectFolder}");
+                    return await client.GetAsync($"{serverUrl}/api/cloud-sync/history/{Uri.EscapeDataString(projectFolder)}");
                 }, allowRetry).ConfigureAwait(false);
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) return null;
@@ -1121,7 +1122,7 @@ namespace EVTAREL.Scheduler.Services
             {
                 // local_filename is always present in the query, and it is sent empty when
                 // localFileName is null.
-                string url = $"{serverUrl}/api/cloud-sync/check-status/{projectFolder}?local_filename="
+                string url = $"{serverUrl}/api/cloud-sync/check-status/{Uri.EscapeDataString(projectFolder)}?local_filename="
                            + Uri.EscapeDataString(localFileName ?? "");
 
                 var response = await HttpClientProvider.MakeRequestWithRetryAsync(async client =>
@@ -1199,7 +1200,11 @@ namespace EVTAREL.Scheduler.Services
                 var bmp = new Bitmap(img);
                 lock (_photoCacheLock)
                 {
-                    if (_photoCache.Count >= 200) _photoCache.Clear();
+                    if (_photoCache.Count >= 200)
+                    {
+                        foreach (var old in _photoCache.Values) old.Dispose();
+                        _photoCache.Clear();
+                    }
                     _photoCache[key] = bmp;
                     return new Bitmap(bmp); // Return an independent copy
                 }
