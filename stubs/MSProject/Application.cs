@@ -44,6 +44,7 @@ namespace Microsoft.Office.Interop.MSProject
         void Activate();
 
         bool SelectAll();
+        bool EditGoTo(object ID = null, object Date = null);
         bool SelectRow(object Row = null, object RowRelative = null, object Height = null, object Add = null, object Extend = null);
         bool SelectTaskField(object Row, object Column, object RowRelative = null, object Width = null, object Height = null, object Add = null, object Extend = null);
         bool SelectTaskColumn(object Column = null, object Additional = null, object Add = null, object Extend = null);
@@ -272,6 +273,13 @@ namespace Microsoft.Office.Interop.MSProject
         {
             var p = RequireProject();
             return Select(p.TaskList.ToList(), p.TableFieldNames());
+        }
+
+        /// <summary>Selects the task with the given ID (the Date is not scrolled to here).</summary>
+        public bool EditGoTo(object ID = null, object Date = null)
+        {
+            var p = RequireProject();
+            return Select(new List<Task> { new Tasks(p)[ID] }, p.TableFieldNames());
         }
 
         /// <summary>Selects the row with the given ID (or, with RowRelative true, that many rows below the current one).</summary>

@@ -421,7 +421,16 @@ namespace EVTAREL.Scheduler.Services
         {
             // Both view and table names come from EvtarelMondayExcelContract.ReadVal under the
             // keys ProgressTab and ChartTable; this file does not hold the values.
-            if (app == null || app.ActiveProject == null)
+            MSP.Project project = null;
+            try
+            {
+                project = app != null ? app.ActiveProject : null;
+            }
+            catch
+            {
+            }
+
+            if (app == null || project == null)
             {
                 return false;
             }
@@ -453,6 +462,10 @@ namespace EVTAREL.Scheduler.Services
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                ComReleaseHelper.ReleaseComObject(project);
             }
         }
 
@@ -1259,13 +1272,13 @@ namespace EVTAREL.Scheduler.Services
             }
             finally
             {
-                // Reselects the row given by the saved task ID as an absolute row; skipped when no
-                // task was selected at the start.
+                // Reselects the task with the saved task ID; skipped when no task was selected at
+                // the start.
                 if (savedSelectedTaskId.HasValue)
                 {
                     try
                     {
-                        ((MSP._MSProject)msp).SelectRow(savedSelectedTaskId.Value, false, Type.Missing, Type.Missing, Type.Missing);
+                        ((MSP._MSProject)msp).EditGoTo(savedSelectedTaskId.Value, Type.Missing);
                     }
                     catch
                     {
@@ -1357,10 +1370,15 @@ namespace EVTAREL.Scheduler.Services
 
             try
             {
+                if (!((MSP._MSProject)msp).EditGoTo(startTaskId, Type.Missing))
+                {
+                    return false;
+                }
+
                 ((MSP._MSProject)msp).SelectTaskField(
-                    startTaskId,
+                    0,
                     fieldName,
-                    false,
+                    true,
                     startColumnOffset > 0 ? (object)startColumnOffset : Type.Missing,
                     additionalTaskRows > 0 ? (object)additionalTaskRows : Type.Missing,
                     Type.Missing,
@@ -1412,10 +1430,11 @@ namespace EVTAREL.Scheduler.Services
             // the caller restores the user's selection later.
             try
             {
+                ((MSP._MSProject)msp).EditGoTo(taskId, Type.Missing);
                 ((MSP._MSProject)msp).SelectTaskField(
-                    taskId,
+                    0,
                     preferred,
-                    false,
+                    true,
                     Type.Missing,
                     Type.Missing,
                     Type.Missing,
@@ -1433,10 +1452,11 @@ namespace EVTAREL.Scheduler.Services
             {
                 try
                 {
+                    ((MSP._MSProject)msp).EditGoTo(taskId, Type.Missing);
                     ((MSP._MSProject)msp).SelectTaskField(
-                        taskId,
+                        0,
                         alias,
-                        false,
+                        true,
                         Type.Missing,
                         Type.Missing,
                         Type.Missing,
