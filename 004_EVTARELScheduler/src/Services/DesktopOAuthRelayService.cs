@@ -241,7 +241,9 @@ namespace EVTAREL.Scheduler.Services
                         {
                             // Decodes with the encoding the request reports, or UTF-8 if none is
                             // given.
-                            var encoding = request.ContentEncoding ?? Encoding.UTF8;
+                            var encoding = (request.ContentType ?? string.Empty).IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0
+                                ? request.ContentEncoding
+                                : Encoding.UTF8;
                             body = encoding.GetString(bodyBuffer.ToArray());
                         }
                     }
