@@ -315,7 +315,7 @@ namespace EVTAREL.Scheduler.Services
                 // The merge on the line above spans at least 9 columns, so the title covers the
                 // header block (columns A to I) even for tasks shorter than 8 days.
                 var titleCell = ws.Cell(1, 1);
-                titleCell.Value = "TASK: " + task.Name.ToUpperInvariant();
+                titleCell.Value = "TASK: " + (task.Name ?? string.Empty).ToUpperInvariant();
                 titleCell.Style.Font.FontName = "Times New Roman";
                 titleCell.Style.Font.FontSize = 16;
                 titleCell.Style.Font.Bold = true;
@@ -1985,6 +1985,7 @@ namespace EVTAREL.Scheduler.Services
         {
             // The sheet name is wrapped in single quotes so names with spaces work in the
             // reference.
+            sheetName = EscapeXml(sheetName.Replace("'", "''"));
             string catRef = "<c:cat><c:strRef><c:f>'" + sheetName + "'!$B$9:$" + lastColLetter + "$9</c:f></c:strRef></c:cat>";
             // Example for sheet "Slab", row 13, last column K: 'Slab'!$B$13:$K$13.
             string valRefFormat = "<c:val><c:numRef><c:f>'{0}'!$B${1}:${2}${3}</c:f></c:numRef></c:val>";
