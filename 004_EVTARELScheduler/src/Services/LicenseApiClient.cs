@@ -212,6 +212,7 @@ namespace EVTAREL.Scheduler.Services
 
                 // For other HTTP errors the body is not read. The message is the logout-failed
                 // text plus the exception message.
+                response?.Close();
                 return new DeactivateResult { Success = false, Message = SchedulerText.SchedulerSuiteLogoutFailed + webEx.Message };
             }
             catch (Exception ex)
