@@ -148,10 +148,13 @@ namespace EVTAREL.Scheduler.Services
                         // Text30 is the summary task's custom text field, read as the backup copy
                         // of the tags.
                         string notes = summaryTask.Text30;
-                        if (!string.IsNullOrWhiteSpace(notes) && notes.StartsWith("EVTAREL:", StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(notes) && (notes.StartsWith("EVTAREL:", StringComparison.OrdinalIgnoreCase)
+                            || notes.StartsWith(LocalProjectMapping.EmbeddedFallbackPrefix, StringComparison.OrdinalIgnoreCase)))
                         {
-                            // Format: "EVTAREL:Folder=P123;ProjectId=123;Code=101;RevCode=AA;"
-                            string[] parts = notes.Substring(4).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                            // Format: "EVTAREL:Folder=P123;ProjectId=123;Code=101;RevCode=AA;", or
+                            // "EVTAREL_Folder=P123;..." as StampProjectMetadata writes it; both
+                            // prefixes before "Folder=" are eight characters long.
+                            string[] parts = notes.Substring("EVTAREL:".Length).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                             // Pairs without exactly one '=' are skipped, so "Code=A=B" or a bare
                             // word changes nothing.
                             foreach (var part in parts)
