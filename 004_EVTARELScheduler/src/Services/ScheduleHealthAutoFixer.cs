@@ -383,14 +383,15 @@ namespace EVTAREL.Scheduler.Services
                     AutomationEventService.Instance.EndBatchMutation();
                 }
 
-                // Held tasks and the Tasks collection are released last, after every call that
-                // might use them.
+                // Held tasks, the Tasks collection and the project are released last, after every
+                // call that might use them.
                 for (var i = 0; i < heldTasks.Count; i++)
                 {
                     ComReleaseHelper.ReleaseComObject(heldTasks[i]);
                 }
 
                 ComReleaseHelper.ReleaseComObject(tasks);
+                ComReleaseHelper.ReleaseComObject(proj);
             }
 
             return summary;
