@@ -271,21 +271,27 @@ namespace EVTAREL.Scheduler.Services
             // tasks without a UID.
             Dictionary<string, PublishedTaskSnapshotItem> lookup = new Dictionary<string, PublishedTaskSnapshotItem>(StringComparer.OrdinalIgnoreCase);
             if (tasks == null) return lookup;
-            // The counter advances for every non-summary item, UID-keyed ones included, so the
-            // fallback key embeds position: a task without a UID matches only when it sits at the
-            // same index in both lists, otherwise it shows as one removal plus one addition.
-            int counter = 0;
+            // The fallback key embeds the occurrence count of that WBS+name among tasks without a
+            // UID, so repeated WBS+name pairs stay distinct while insertions or removals of other
+            // tasks do not change the key.
+            Dictionary<string, int> fallbackCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (PublishedTaskSnapshotItem item in tasks)
             {
                 if (item == null || item.IsSummary) continue;
+                string fallbackBase = (item.Wbs ?? string.Empty).Trim() + "|" + (item.Name ?? string.Empty).Trim();
+                int counter = 0;
+                if (item.Uid <= 0)
+                {
+                    fallbackCounts.TryGetValue(fallbackBase, out counter);
+                    fallbackCounts[fallbackBase] = counter + 1;
+                }
                 string key = item.Uid > 0
                     ? "uid:" + item.Uid.ToString(CultureInfo.InvariantCulture)
-                    : "wbsName:" + (item.Wbs ?? string.Empty).Trim() + "|" + (item.Name ?? string.Empty).Trim() + "|" + counter.ToString();
+                    : "wbsName:" + fallbackBase + "|" + counter.ToString();
                 if (!lookup.ContainsKey(key))
                 {
                     lookup[key] = item;
                 }
-                counter++;
             }
             return lookup;
         }
