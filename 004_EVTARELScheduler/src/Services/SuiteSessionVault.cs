@@ -885,7 +885,9 @@ namespace EVTAREL.Scheduler.Services
             bool ok = WithVaultLock(() =>
             {
                 SuiteSessionRecord current = TryReadEncryptedVaultFile();
-                if (current == null || !current.SignedIn)
+                SuiteSessionRecord shadow = TryReadAuthStateShadowFile();
+                if (current == null || !current.SignedIn
+                    || (shadow != null && !shadow.SignedIn && shadow.Generation > current.Generation))
                 {
                     return false;
                 }
