@@ -54,7 +54,7 @@ namespace EVTAREL.Scheduler.Services
         /// </summary>
         private static readonly JavaScriptSerializer _json = new JavaScriptSerializer();
         /// <summary>
-        /// Shared by all instances; ConnectLoop draws jitter from it inside _connLock.
+        /// Shared by all instances; ConnectLoop draws jitter from it under a lock on the Random itself.
         /// </summary>
         private static readonly Random _jitterRandom = new Random();
 
@@ -522,7 +522,7 @@ namespace EVTAREL.Scheduler.Services
                     // then clamped to 30.
                     int delaySeconds = Math.Min(BASE_BACKOFF_SECONDS * (1 << Math.Min(_reconnectAttempt - 1, 4)), MAX_BACKOFF_SECONDS);
                     int jitter;
-                    lock (_connLock)
+                    lock (_jitterRandom)
                     {
                         jitter = _jitterRandom.Next(0, 1000);
                     }
@@ -541,9 +541,15 @@ namespace EVTAREL.Scheduler.Services
                     }
                 }
 
-                // Reached on every non-throwing exit of the loop, including cancellation by a
-                // newer Connect.
-                SetState(WebSocketSyncState.Disconnected, zl.aox.ww());
+                // Reached on every non-throwing exit of the loop, but reported only when no
+                // newer Connect has installed its own source.
+                bool isCurrentLoop;
+                lock (_connLock)
+                {
+                    isCurrentLoop = _cts == null || ReferenceEquals(_cts, loopCts);
+                }
+                if (isCurrentLoop)
+                    SetState(WebSocketSyncState.Disconnected, zl.aox.ww());
             }
             finally
             {
@@ -641,7 +647,20 @@ namespace EVTAREL.Scheduler.Services
                 _ws = ws;
             }
 
-            await ws.ConnectAsync(new Uri(wsUrl), ct);
+            try
+            {
+                await ws.ConnectAsync(new Uri(wsUrl), ct);
+            }
+            catch
+            {
+                lock (_connLock)
+                {
+                    if (ReferenceEquals(_ws, ws))
+                        _ws = null;
+                }
+                try { ws.Dispose(); } catch { }
+                throw;
+            }
 
             // Only a completed handshake resets the backoff counter.
             _reconnectAttempt = 0;
