@@ -303,7 +303,8 @@ namespace EVTAREL.Scheduler.UI
             {
                 if (e.KeyCode == Keys.Return)
                 {
-                    BtnActivate_Click(this, EventArgs.Empty);
+                    if (btnActivate.Enabled)
+                        BtnActivate_Click(this, EventArgs.Empty);
                     e.Handled = true;
                     e.SuppressKeyPress = true;
                 }
@@ -995,7 +996,10 @@ namespace EVTAREL.Scheduler.UI
                 byte[] bytes = Convert.FromBase64String(base64);
                 using (MemoryStream ms = new MemoryStream(bytes))
                 {
-                    _cachedGoogleIcon = Image.FromStream(ms);
+                    using (Image decoded = Image.FromStream(ms))
+                    {
+                        _cachedGoogleIcon = new Bitmap(decoded);
+                    }
                 }
             }
             catch
