@@ -483,6 +483,7 @@ namespace EVTAREL.Scheduler.UI
                 // Selecting the top row makes the drill-down show the largest category's tasks
                 // straight away.
                 gridCategories.Rows[0].Selected = true;
+                GridCategories_SelectionChanged(gridCategories, EventArgs.Empty);
             }
         }
 
@@ -499,7 +500,8 @@ namespace EVTAREL.Scheduler.UI
 
             gridCategories.Rows.Clear();
             int idx = gridCategories.Rows.Add(
-                category.Icon + " " + category.Label,
+                category.Icon,
+                category.Label,
                 category.Count,
                 $"{category.Percentage:F1}%",
                 $"{category.CumulativePercentage:F1}%",
