@@ -33,6 +33,10 @@ namespace EVTAREL.Scheduler.UI
         // ==========================================
         private sealed partial class AiCopilotDrawerDialog : Form
         {
+            private static readonly Font _transcriptRoleFont9Bold = new Font("Segoe UI", 9F, FontStyle.Bold);
+            private static readonly Font _transcriptThinkingFont8Regular = new Font("Segoe UI", 8F, FontStyle.Regular);
+            private static readonly Font _transcriptTextFont925Regular = new Font("Segoe UI", 9.25f, FontStyle.Regular);
+
             private void InitializeDrawerUi(int initialPendingCount)
             {
                 // Layout is held off while the controls are built and docked, and resumes at
@@ -586,7 +590,7 @@ namespace EVTAREL.Scheduler.UI
                     if (i > 0) rtbDrawerTranscript.AppendText(Environment.NewLine + Environment.NewLine);
 
                     rtbDrawerTranscript.SelectionColor = isUser ? EvtarelDesignTokens.BluePrimary : EvtarelDesignTokens.GreenPrimary;
-                    rtbDrawerTranscript.SelectionFont = new Font("Segoe UI", 9F, FontStyle.Bold);
+                    rtbDrawerTranscript.SelectionFont = _transcriptRoleFont9Bold;
                     rtbDrawerTranscript.AppendText(isUser ? "You" : "Gemini 4");
 
                     // Thinking time is shown only for assistant messages with a positive value,
@@ -595,13 +599,13 @@ namespace EVTAREL.Scheduler.UI
                     if (!isUser && msg.ThinkingMs.HasValue && msg.ThinkingMs.Value > 0)
                     {
                         rtbDrawerTranscript.SelectionColor = EvtarelDesignTokens.GreyMuted;
-                        rtbDrawerTranscript.SelectionFont = new Font("Segoe UI", 8F, FontStyle.Regular);
+                        rtbDrawerTranscript.SelectionFont = _transcriptThinkingFont8Regular;
                         rtbDrawerTranscript.AppendText(string.Format(System.Globalization.CultureInfo.InvariantCulture, " ({0:0.0}s)", msg.ThinkingMs.Value / 1000.0));
                     }
                     rtbDrawerTranscript.AppendText(":" + Environment.NewLine);
 
                     rtbDrawerTranscript.SelectionColor = EvtarelDesignTokens.GreyPrimary;
-                    rtbDrawerTranscript.SelectionFont = new Font("Segoe UI", 9.25f, FontStyle.Regular);
+                    rtbDrawerTranscript.SelectionFont = _transcriptTextFont925Regular;
                     rtbDrawerTranscript.AppendText((msg.Text ?? string.Empty).Trim());
                 }
 
@@ -617,7 +621,9 @@ namespace EVTAREL.Scheduler.UI
             private void RefreshDrawerSuggestions()
             {
                 if (flpDrawerSuggestions == null || flpDrawerSuggestions.IsDisposed) return;
+                var oldPills = flpDrawerSuggestions.Controls.Cast<Control>().ToList();
                 flpDrawerSuggestions.Controls.Clear();
+                foreach (Control old in oldPills) { Font oldFont = old.Font; old.Dispose(); oldFont.Dispose(); }
                 foreach (string suggestion in _suggestions.Take(3))
                 {
                     string captured = suggestion;
