@@ -128,6 +128,9 @@ namespace EVTAREL.Scheduler.UI
 
                 SafeInvoke(() =>
                 {
+                    // A result for a task that is no longer the pane's selected task is dropped.
+                    if (!string.Equals(projectFile, _selectedProjectFile) ||
+                        !string.Equals(taskWbs, _selectedTaskWbs, StringComparison.OrdinalIgnoreCase)) return;
                     RenderStorageGauge(quota);
                     RenderDrawingsList(drawings);
                     // Task fields are written only when at least one drawing came back; an empty
@@ -392,7 +395,12 @@ namespace EVTAREL.Scheduler.UI
                     {
                         await DrawingApiClient.DownloadAndOpenDrawingAsync(drawingId, filename, null, null);
                     }
-                    catch (Exception) { }
+                    catch (Exception ex)
+                    {
+                        SafeInvoke(() => EvtarelCornerToast.ShowInfo("Open Drawing",
+                            "Could not open drawing: " + ex.Message,
+                            WindowWrapper.GetProjectWindow() ?? (IWin32Window)this, 3200));
+                    }
                 });
             };
         }
@@ -637,7 +645,7 @@ namespace EVTAREL.Scheduler.UI
             // ── First 12 members ──────────────────────────────
             btnSelFirst.Click += (s, ev) =>
             {
-                for (int i = 0; i < shown.Count; i++)
+                for (int i = shown.Count - 1; i >= 0; i--)
                     chkList.SetItemChecked(i, i < 12);
                 updateInfo();
             };
