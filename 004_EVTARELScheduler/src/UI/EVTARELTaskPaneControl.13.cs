@@ -422,6 +422,7 @@ namespace EVTAREL.Scheduler.UI
                 int preferredOutlineLevel = _selectedOutlineLevel;
 
                 // Run S-Curve and Package tables calculations in a single background thread pass to avoid UI thread stall
+                string? sCurveError = null;
                 var curveResult = await Task.Run(() =>
                 {
                     // Available levels come from the snapshot's outline, and the preferred level is
@@ -448,7 +449,7 @@ namespace EVTAREL.Scheduler.UI
                     }
                     catch (Exception ex)
                     {
-                        err = ex.Message;
+                        err = sCurveError = ex.Message;
                     }
 
                     try
@@ -503,7 +504,7 @@ namespace EVTAREL.Scheduler.UI
                     _selectedOutlineLevel = curveResult.ResolvedOutlineLevel;
                 }
 
-                LogDashboardStage("S-Curve calculation", refreshWatch, ref lastStageMs, _currentSCurve != null ? $"{_currentSCurve.Points?.Count ?? 0} points" : "result null");
+                LogDashboardStage("S-Curve calculation", refreshWatch, ref lastStageMs, _currentSCurve != null ? $"{_currentSCurve.Points?.Count ?? 0} points" : (sCurveError != null ? $"S-Curve error: {sCurveError}" : "result null"));
 
                 this.SuspendLayout();
                 try
@@ -558,6 +559,17 @@ namespace EVTAREL.Scheduler.UI
 
                         _hasOverallProgressData = true;
                         UpdateVarianceBadge(variance, _aheadDelayDays);
+                        UpdateOverallCopyButtonState();
+                        pnlProgressBarContainer.Invalidate();
+                    }
+                    else if (sCurveError != null)
+                    {
+                        _hasOverallProgressData = false;
+                        _plannedPercent = 0;
+                        _actualPercent = 0;
+                        lblPlannedHeader.Text = "Planned: —";
+                        lblActualHeader.Text = "Actual: —";
+                        lblVarianceBadge.Text = "—";
                         UpdateOverallCopyButtonState();
                         pnlProgressBarContainer.Invalidate();
                     }
