@@ -122,12 +122,12 @@ namespace EVTAREL.Scheduler.UI
                 // end of this method repaints the badge panel after it changes.
                 _varianceBadgeBorderColor = Color.FromArgb(167, 243, 208);
             }
-            else if (variance > 0 || roundedCal > 0.1)
+            else if (variance > 0)
             {
                 // Ahead: emerald/green
                 string daySuffix = days > 0 ? $" (+{days} {dayName})" : " (Ahead of Plan)";
-                // Reached when the rounded variance is positive or the rounded days are +1 or
-                // more. With zero whole days the suffix becomes a phrase. Example: variance 2.34
+                // Reached when the rounded variance is positive. With zero whole days the suffix
+                // becomes a phrase. Example: variance 2.34
                 // becomes 2.3 and days 3.2 become 3, giving "▲ Ahead: +2.3% (+3 days)".
                 lblVarianceBadge.Text = $"▲ Ahead: +{variance:F1}%{daySuffix}";
                 lblVarianceBadge.Font = _badgeFont85Bold;
@@ -149,8 +149,8 @@ namespace EVTAREL.Scheduler.UI
                 _varianceBadgeBorderColor = Color.FromArgb(254, 202, 202);
             }
 
-            // The short tooltip status depends only on the sign of the variance. It does not use
-            // the rounded-days test that the badge branch also applies.
+            // The short tooltip status depends only on the sign of the variance, like the badge
+            // branch above.
             string badgeStatus;
             if (Math.Abs(variance) < 0.05)
                 badgeStatus = "On Track (0 days delay)";
@@ -676,6 +676,14 @@ namespace EVTAREL.Scheduler.UI
             }
             catch (Exception)
             {
+                // A failed load for the view that is still showing clears the card and tells the
+                // user, so the card does not keep packages from another view.
+                if (!IsDisposed && !Disposing && switchGen == System.Threading.Interlocked.Read(ref _packageSwitchGenId) && snap == _currentSnapshot
+                    && _workPackageViewMode == mode && (mode != WorkPackageViewMode.Outline || _selectedOutlineLevel == outlineLevel))
+                {
+                    UpdateWorkPackagesCardUI(null);
+                    EvtarelCornerToast.ShowWarning("Work Packages Unavailable", "Could not calculate work package progress for this view.", WindowWrapper.GetProjectWindow() ?? (IWin32Window)this, 2600);
+                }
             }
         }
     }
