@@ -523,6 +523,7 @@ namespace EVTAREL.Scheduler.UI
                 var menu = new ContextMenuStrip();
                 menu.ShowImageMargin = false;
                 menu.Font = new Font("Segoe UI", 9f);
+                var menuFonts = new System.Collections.Generic.List<Font> { menu.Font };
 
                 var app = Globals.ThisAddIn?.Application;
                 var proj = app?.ActiveProject;
@@ -559,6 +560,7 @@ namespace EVTAREL.Scheduler.UI
                 {
                     var headerProj = new ToolStripMenuItem("🏢 ENTERPRISE PROJECTS") { Enabled = false };
                     headerProj.Font = new Font("Segoe UI", 7.5f, FontStyle.Bold);
+                    menuFonts.Add(headerProj.Font);
                     headerProj.ForeColor = Color.FromArgb(100, 116, 139);
                     menu.Items.Add(headerProj);
 
@@ -585,6 +587,7 @@ namespace EVTAREL.Scheduler.UI
                 // Always append Individual
                 var headerInd = new ToolStripMenuItem("👤 NON-PROJECT SCOPE") { Enabled = false };
                 headerInd.Font = new Font("Segoe UI", 7.5f, FontStyle.Bold);
+                menuFonts.Add(headerInd.Font);
                 headerInd.ForeColor = Color.FromArgb(100, 116, 139);
                 menu.Items.Add(headerInd);
 
@@ -596,6 +599,11 @@ namespace EVTAREL.Scheduler.UI
                 menu.Items.Add(individualItem);
 
                 // Show cleanly beneath the button
+                menu.Closed += (s, args) => BeginInvoke((Action)(() =>
+                {
+                    menu.Dispose();
+                    foreach (var f in menuFonts) f.Dispose();
+                }));
                 menu.Show(btnProjectSelector, new Point(0, btnProjectSelector.Height + 2));
             }
             catch (Exception)
