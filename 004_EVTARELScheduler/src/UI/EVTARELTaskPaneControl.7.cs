@@ -266,6 +266,12 @@ namespace EVTAREL.Scheduler.UI
             // Opens the menu 2 pixels below the anchor button's bottom-left corner, or at the
             // mouse pointer when there is no anchor.
             Point menuLoc = anchorControl != null ? anchorControl.PointToScreen(new Point(0, anchorControl.Height + 2)) : Cursor.Position;
+            var menuFonts = new[] { callMenu.Font, headerItem.Font, groupCallItem.Font };
+            callMenu.Closed += (s, e) => BeginInvoke((Action)(() =>
+            {
+                callMenu.Dispose();
+                foreach (var f in menuFonts) f.Dispose();
+            }));
             callMenu.Show(menuLoc);
         }
 
