@@ -538,6 +538,8 @@ namespace EVTAREL.Scheduler.UI
                     tile.Click += doClick;
                     pic.Click += doClick;
                     badge.Click += doClick;
+                    var badgeFont = badge.Font;
+                    badge.Disposed += (s, e) => badgeFont.Dispose();
                     tile.MouseEnter += doEnter;
                     pic.MouseEnter += doEnter;
                     tile.MouseLeave += doLeave;
