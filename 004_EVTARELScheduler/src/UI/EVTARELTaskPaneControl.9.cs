@@ -47,6 +47,8 @@ namespace EVTAREL.Scheduler.UI
         private static readonly Font _outlineCaptionFont75Bold = new Font("Segoe UI", 7.5f, FontStyle.Bold);
         private static readonly Font _outlineCountFont725Regular = new Font("Segoe UI", 7.25f, FontStyle.Regular);
         private static readonly Font _wbsTagFont725Bold = new Font("Segoe UI", 7.25f, FontStyle.Bold);
+        private static readonly Font _copilotSuggestionFont725Regular = new Font("Segoe UI", 7.25f, FontStyle.Regular);
+        private static readonly Font _transcriptBodyFont825Regular = new Font("Segoe UI", 8.25f, FontStyle.Regular);
 
         /// <summary>
         /// Serves as the lock for the static caches below; `Dictionary` is not thread-safe, so any
@@ -167,8 +169,8 @@ namespace EVTAREL.Scheduler.UI
                 RenderCopilotTranscript();
             });
 
-            // Set just before the try block, so the finally block always clears it, whichever
-            // branch returns.
+            // Set just before the try block, so the finally block clears it whichever branch
+            // returns, unless a newer request has taken over.
             SetCopilotBusy(true, "Sending active schedule context to Gemini 4...");
 
             try
@@ -259,9 +261,9 @@ namespace EVTAREL.Scheduler.UI
             }
             catch (OperationCanceledException)
             {
-                // Cancellation adds no transcript entry; only the status line changes, and null is
-                // returned.
-                SetCopilotStatus("Cancelled.");
+                // Cancellation adds no transcript entry and returns null; the status line changes
+                // only when no newer request has replaced this one.
+                if (ReferenceEquals(_copilotCts, cts)) SetCopilotStatus("Cancelled.");
                 return null;
             }
             catch (Exception ex)
@@ -282,8 +284,9 @@ namespace EVTAREL.Scheduler.UI
             }
             finally
             {
-                // Runs on every path, including the early returns above.
-                SetCopilotBusy(false, null);
+                // Runs on every path, including the early returns above; a request replaced by a
+                // newer one leaves the busy state to that one.
+                if (ReferenceEquals(_copilotCts, cts)) SetCopilotBusy(false, null);
             }
         }
 
@@ -478,7 +481,9 @@ namespace EVTAREL.Scheduler.UI
             _copilotSuggestions.Clear();
             if (flpCopilotSuggestions == null) return;
 
+            var oldSuggestionControls = flpCopilotSuggestions.Controls.Cast<Control>().ToList();
             flpCopilotSuggestions.Controls.Clear();
+            foreach (var oldCtl in oldSuggestionControls) oldCtl.Dispose();
             if (suggestions != null)
             {
                 // `Take(3)` runs before the blank check, so blank items still use up slots: ["",
@@ -491,7 +496,7 @@ namespace EVTAREL.Scheduler.UI
                         _copilotSuggestions.Add(clean);
                         // Width is the measured text plus 16, capped at 190: text measuring 120
                         // gives 136, and text measuring 200 gives 190.
-                        System.Drawing.Font sugFont = new System.Drawing.Font("Segoe UI", 7.25f, System.Drawing.FontStyle.Regular);
+                        System.Drawing.Font sugFont = _copilotSuggestionFont725Regular;
                         PillButton btnSug = new PillButton
                         {
                             Text = clean,
@@ -593,11 +598,11 @@ namespace EVTAREL.Scheduler.UI
                     rtbCopilotTranscript.SelectionColor = isUser
                         ? EVTAREL.Scheduler.UI.Theming.EvtarelDesignTokens.BluePrimary
                         : EVTAREL.Scheduler.UI.Theming.EvtarelDesignTokens.GreenPrimary;
-                    rtbCopilotTranscript.SelectionFont = new System.Drawing.Font("Segoe UI", 8.0f, System.Drawing.FontStyle.Bold);
+                    rtbCopilotTranscript.SelectionFont = _badgeFont80Bold;
                     rtbCopilotTranscript.AppendText(isUser ? "You: " : "Gemini 4: ");
 
                     rtbCopilotTranscript.SelectionColor = EVTAREL.Scheduler.UI.Theming.EvtarelDesignTokens.GreyPrimary;
-                    rtbCopilotTranscript.SelectionFont = new System.Drawing.Font("Segoe UI", 8.25f, System.Drawing.FontStyle.Regular);
+                    rtbCopilotTranscript.SelectionFont = _transcriptBodyFont825Regular;
                     rtbCopilotTranscript.AppendText((msg.Text ?? string.Empty).Trim());
                 }
 
