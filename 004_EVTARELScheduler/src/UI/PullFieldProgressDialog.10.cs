@@ -80,7 +80,7 @@ namespace EVTAREL.Scheduler.UI
                 bool anyRejectFailed = false;
                 // Submissions without a status date fall into a group keyed by today's date in
                 // yyyy-MM-dd form.
-                var rejectGroups = selectedRejectRows.GroupBy(r => r.Submission.StatusDate?.Trim() ?? DateTime.Today.ToString("yyyy-MM-dd"));
+                var rejectGroups = selectedRejectRows.GroupBy(r => string.IsNullOrWhiteSpace(r.Submission.StatusDate) ? DateTime.Today.ToString("yyyy-MM-dd") : r.Submission.StatusDate.Trim());
 
                 foreach (var group in rejectGroups)
                 {
