@@ -4,9 +4,9 @@
  * strip, the merge option checkboxes, a status line with a marquee bar, and the bottom action bar.
  * A checkbox edit in the grid is committed as soon as it turns dirty, so CellValueChanged fires at
  * once and gridProgress_CellValueChanged selects the row and recounts. The select buttons set colChk
- * directly (Select Changed Only ticks the rows the changed-only filter shows), which raises the same
- * event, then call RefreshEdit and UpdateButtonStates. LayoutToolbarRow repositions the toolbar on
- * Load, Resize and DpiChanged.
+ * directly (Select Changed Only ticks the rows the changed-only filter shows and unticks the rest),
+ * which raises the same event, then call RefreshEdit and UpdateButtonStates. LayoutToolbarRow
+ * repositions the toolbar, and the grid top below it, on Load, Resize and DpiChanged.
  */
 using System;
 using System.Drawing;
@@ -157,6 +157,10 @@ namespace EVTAREL.Scheduler.UI
                     if (r.Tag is MergedTaskRow row && (Math.Abs(row.Variance) > 0.001 || row.HasBOQDiff))
                     {
                         r.Cells["colChk"].Value = true;
+                    }
+                    else
+                    {
+                        r.Cells["colChk"].Value = false;
                     }
                 }
                 gridProgress.RefreshEdit();
@@ -383,6 +387,7 @@ namespace EVTAREL.Scheduler.UI
             {
                 using (var p = new Pen(EvtarelDesignTokens.GreyBorder))
                     e.Graphics.DrawRectangle(p, 0, 0, pnlDetails.Width - 1, pnlDetails.Height - 1);
+                detailsDivider = (txtDetailNotes.Right + pnlPhotoStrip.Left) / 2;
                 using (var pB = new Pen(EvtarelDesignTokens.GreyDivider))
                     e.Graphics.DrawLine(pB, detailsDivider, 0, detailsDivider, pnlDetails.Height);
             };
@@ -436,8 +441,7 @@ namespace EVTAREL.Scheduler.UI
             chkSyncAttachments = new CheckBox { Text = "Sync Cloud Drawing Attachments (Notes + Hyperlink)", AutoSize = true, Margin = new Padding(0, 2, 14, 2), Checked = true, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = EvtarelDesignTokens.BlueHover };
             chkSyncAttachments.CheckedChanged += (s, e) =>
             {
-                btnApply.Enabled = true;
-                btnReject.Enabled = true;
+                UpdateButtonStates();
             };
 
             chkUpdateBOQ = new CheckBox { Text = "Update EVTAREL BOQ Fields (Number5 Total, Number6 Done, Number7 Rem, Text7)", AutoSize = true, Margin = new Padding(0, 2, 0, 2), Checked = true, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = Color.FromArgb(5, 150, 105) };
@@ -621,6 +625,11 @@ namespace EVTAREL.Scheduler.UI
                 // The panel grows to fit. With topY 2, h 30 and gap 8, one row gives 34 and a
                 // wrapped layout gives 72.
                 pnlToolbar.Height = actionsY + h + topY;
+                if (gridProgress != null)
+                {
+                    int gridTop = pnlToolbar.Bottom + gap;
+                    gridProgress.SetBounds(gridProgress.Left, gridTop, gridProgress.Width, gridProgress.Bottom - gridTop);
+                }
                 btnAiPhotoScan.Location = new Point(rightX, actionsY);
                 btnPareto.Location = new Point(btnAiPhotoScan.Right + gap, actionsY);
 
