@@ -36,7 +36,8 @@ namespace EVTAREL.Scheduler.UI
 
             // Checked before the file dialog so the user is not asked for photos that cannot be
             // scanned.
-            if (_project == null || _project.Tasks == null)
+            var tasksProbe = _project == null ? null : _project.Tasks;
+            if (tasksProbe == null)
             {
                 EvtarelLuxuryDialog.Show(this,
                     "Open a Microsoft Project schedule before running AI Photo Scan.",
@@ -44,6 +45,8 @@ namespace EVTAREL.Scheduler.UI
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
             }
+
+            ComReleaseHelper.ReleaseComObject(tasksProbe);
 
             List<string> selectedPaths = null;
             using (var ofd = new OpenFileDialog())
