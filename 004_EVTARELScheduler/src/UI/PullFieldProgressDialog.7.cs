@@ -418,7 +418,9 @@ namespace EVTAREL.Scheduler.UI
             // Suspended layout is resumed on both exit paths below, including the early return for
             // no photos.
             pnlPhotoStrip.SuspendLayout();
+            var oldCards = pnlPhotoStrip.Controls.Cast<Control>().Where(c => c != lblNoPhotos).ToList();
             pnlPhotoStrip.Controls.Clear();
+            DisposePhotoStripCards(oldCards);
 
             if (sub == null || sub.Photos == null || sub.Photos.Count == 0)
             {
@@ -479,7 +481,11 @@ namespace EVTAREL.Scheduler.UI
                         var thumb = await CloudSyncApiClient.FetchPhotoAsync(photo, null, null);
                         if (thumb != null && !this.IsDisposed && !pic.IsDisposed)
                         {
-                            pic.BeginInvoke(new Action(() => { pic.Image = thumb; }));
+                            pic.BeginInvoke(new Action(() =>
+                            {
+                                if (pic.IsDisposed) thumb.Dispose();
+                                else pic.Image = thumb;
+                            }));
                         }
                     }
                     catch { }
@@ -507,6 +513,20 @@ namespace EVTAREL.Scheduler.UI
                 currentX += cardW + gap;
             }
             pnlPhotoStrip.ResumeLayout(true);
+        }
+
+        private static void DisposePhotoStripCards(System.Collections.Generic.List<Control> cards)
+        {
+            foreach (var c in cards)
+            {
+                foreach (var pb in c.Controls.OfType<PictureBox>())
+                {
+                    var img = pb.Image;
+                    pb.Image = null;
+                    img?.Dispose();
+                }
+                c.Dispose();
+            }
         }
 
         private void OpenPhotoViewer(FieldProgressItemDto sub, int initialIndex = 0)
@@ -601,7 +621,12 @@ namespace EVTAREL.Scheduler.UI
                 // Confirming returns the trimmed text, which is empty if the user cleared the box.
                 // Cancel, Escape or closing the window returns null, so callers must tell empty
                 // apart from null.
-                return prompt.ShowDialog(this) == DialogResult.OK ? (txtMsg.Text ?? string.Empty).Trim() : null;
+                string result = prompt.ShowDialog(this) == DialogResult.OK ? (txtMsg.Text ?? string.Empty).Trim() : null;
+                lblInstr.Font.Dispose();
+                txtMsg.Font.Dispose();
+                btnCancel.Font.Dispose();
+                btnConfirm.Font.Dispose();
+                return result;
             }
         }
 
