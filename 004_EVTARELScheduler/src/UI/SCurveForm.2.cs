@@ -218,7 +218,7 @@ namespace EVTAREL.Scheduler.UI
 
             // Tooltips are set only after every row exists, because SetGridToolTips copies each
             // cell's text into its tooltip for all rows from index 2 down.
-            SetGridToolTips(grid, points);
+            SetGridToolTips(grid, points, 3);
 
             // DPI scaling runs only once the grid has a window handle; before that this step is
             // skipped.
@@ -234,11 +234,14 @@ namespace EVTAREL.Scheduler.UI
         /// <summary>
         /// Sets tooltips per column for every row, and marks overdue periods in the period row with
         /// red bold text. It assumes rows 0 and 1 exist whenever points is non-empty, as
-        /// PopulateMultiScopeProgressGrid guarantees.
+        /// PopulateMultiScopeProgressGrid guarantees. Only delayRowIndex can get the two-line
+        /// delay tooltip: the Ahead/Delay row of the single-scope grid, or the first scope's actual
+        /// row of the multi-scope grid.
         /// </summary>
         private void SetGridToolTips(
             System.Windows.Forms.DataGridView grid,
-            System.Collections.Generic.List<EVTAREL.Scheduler.Models.SCurvePoint> points)
+            System.Collections.Generic.List<EVTAREL.Scheduler.Models.SCurvePoint> points,
+            int delayRowIndex)
         {
             if (grid == null || points == null)
             {
@@ -280,9 +283,9 @@ namespace EVTAREL.Scheduler.UI
                 for (int r = 2; r < grid.Rows.Count; r++)
                 {
                     string baseTooltip = System.Convert.ToString(grid.Rows[r].Cells[index].Value);
-                    // Only the row at index 7 can get the two-line delay tooltip, and it reads
-                    // values from the shared timeline point, not from any scope's own points.
-                    if (r == 7)
+                    // The delay tooltip reads values from the shared timeline point, not from any
+                    // scope's own points.
+                    if (r == delayRowIndex && !"OVERLAY_ROW".Equals(grid.Rows[r].Tag))
                     {
                         if (point.ActualCumulativePercent.HasValue)
                         {

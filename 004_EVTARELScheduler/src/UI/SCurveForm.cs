@@ -855,7 +855,7 @@ namespace EVTAREL.Scheduler.UI
             }
 
             // Tooltips are built from the same filtered points, so they line up with the columns.
-            SetGridToolTips(grid, points);
+            SetGridToolTips(grid, points, 7);
 
             // Skipped on the first build inside CreateProgressGrid, because the grid has no handle
             // yet at that point.
