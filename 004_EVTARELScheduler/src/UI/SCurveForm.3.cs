@@ -374,36 +374,18 @@ namespace EVTAREL.Scheduler.UI
             using (var saveDialog = new SaveFileDialog())
             {
                 // The default file name is the project name, falling back to the snapshot name.
-                // For a single scope, the name is first passed through SanitizeFileName.
-                saveDialog.FileName = result.ProjectName ?? snapshot.Name;
+                // The name is passed through SanitizeFileName.
+                saveDialog.FileName = EVTARELSchedulerRibbon.SanitizeFileName(result.ProjectName ?? snapshot.Name);
                 saveDialog.Filter = "PowerPoint Presentation (*.pptx)|*.pptx|All Files (*.*)|*.*";
                 saveDialog.DefaultExt = "pptx";
                 saveDialog.AddExtension = true;
                 saveDialog.Title = "Export S-Curve to PowerPoint";
-                if (!isAllScopesMode)
-                {
-                    saveDialog.FileName = EVTARELSchedulerRibbon.SanitizeFileName(result.ProjectName ?? snapshot.Name);
-                }
 
                 if (saveDialog.ShowDialog(this) != DialogResult.OK)
                 {
                     return;
                 }
 
-                // The outline request is built on the UI thread, before the task starts, using
-                // period boundaries from the screen result's frequency and anchors so every scope
-                // shares the displayed dates. It is null when no outline deck was requested or
-                // when the file on disk no longer matches the snapshot. A null request sends the
-                // export down the local path below.
-                var outlineRequest = outlineScopes == null
-                    ? null
-                    : BuildOutlinePptxRequest(
-                        snapshot.FilePath,
-                        options.OutlineExportLevel,
-                        false,
-                        chartedScopes,
-                        result,
-                        new SCurveCalculator().GetPeriodBoundaries(snapshot, result.StatusDate, result.Frequency, result.WeeklyAnchorDay, result.MonthlyAnchorDay));
                 // The shared busy flag is raised here too, so an Excel export clicked during a
                 // PowerPoint export returns immediately.
                 _isExportingExcel = true;
@@ -416,8 +398,26 @@ namespace EVTAREL.Scheduler.UI
                     pptxButton.Enabled = false;
                 }
 
+                SCurveFrequency selectedFrequency = GetSelectedFrequency();
+                DayOfWeek selectedWeeklyAnchor = GetSelectedWeeklyAnchor();
+
                 try
                 {
+                    List<DateTime> sharedBoundaries = GetSharedPeriodBoundaries(false);
+                    // The outline request is built on the UI thread, before the task starts, using
+                    // period boundaries from the screen result's frequency and anchors so every scope
+                    // shares the displayed dates. It is null when no outline deck was requested or
+                    // when the file on disk no longer matches the snapshot. A null request sends the
+                    // export down the local path below.
+                    var outlineRequest = outlineScopes == null
+                        ? null
+                        : BuildOutlinePptxRequest(
+                            snapshot.FilePath,
+                            options.OutlineExportLevel,
+                            false,
+                            chartedScopes,
+                            result,
+                            new SCurveCalculator().GetPeriodBoundaries(snapshot, result.StatusDate, result.Frequency, result.WeeklyAnchorDay, result.MonthlyAnchorDay));
                     await Task.Run(() =>
                     {
                         if (outlineRequest != null)
@@ -446,10 +446,10 @@ namespace EVTAREL.Scheduler.UI
                             snapshot,
                             isAllScopesMode ? null : result.Scope,
                             result.StatusDate,
-                            GetSelectedFrequency(),
-                            GetSelectedWeeklyAnchor(),
+                            selectedFrequency,
+                            selectedWeeklyAnchor,
                             monthlyAnchor,
-                            GetSharedPeriodBoundaries(false));
+                            sharedBoundaries);
                         // Look-ahead data is calculated only when Delivery Insights is ticked,
                         // with the filter's start and end dates normalized first. Otherwise, null
                         // is passed to the exporter.
