@@ -813,7 +813,7 @@ namespace EVTAREL.Scheduler.UI
             // relabel.
             if (chart == null || chart.Series.Count < 2) return;
 
-            if (isAllScopesMode)
+            if (isAllScopesMode && chart.Series.FindByName("Planned") == null)
             {
                 foreach (Series s in chart.Series)
                 {
