@@ -376,6 +376,7 @@ namespace EVTAREL.Scheduler.UI
 
             lblCaption.Text = captionPrefix;
             prgLoading.Visible = true;
+            int requestedIndex = _currentIndex;
 
             try
             {
@@ -385,6 +386,13 @@ namespace EVTAREL.Scheduler.UI
                 if (this.IsDisposed) 
                 {
                     img?.Dispose();
+                    return;
+                }
+
+                // A newer navigation has moved on; this image belongs to an earlier index.
+                if (requestedIndex != _currentIndex)
+                {
+                    if (img != picMain.Image) img?.Dispose();
                     return;
                 }
 
@@ -400,11 +408,18 @@ namespace EVTAREL.Scheduler.UI
             catch (Exception)
             {
                 // Failed to load photo image
+                if (!this.IsDisposed && requestedIndex == _currentIndex)
+                {
+                    Image oldImg = picMain.Image;
+                    picMain.Image = null;
+                    oldImg?.Dispose();
+                    lblCaption.Text = captionPrefix + "  •  Photo could not be loaded";
+                }
             }
             finally
             {
                 // Runs even when the fetch throws, so the marquee never stays visible on failure.
-                if (!this.IsDisposed)
+                if (!this.IsDisposed && requestedIndex == _currentIndex)
                 {
                     prgLoading.Visible = false;
                 }
