@@ -968,8 +968,8 @@ namespace EVTAREL.Discuss
             if (tag.Contains('T'))
             {
                 var newH = Math.Clamp(Height - dv, MinHeight, MaxHeight);
-                var dthis = Height - newH;
-                Top += dthis;
+                var heightChange = Height - newH;
+                Top += heightChange;
                 Height = newH;
             }
             else if (tag.Contains('B'))
