@@ -342,8 +342,7 @@ public sealed class InverseBoolToVisConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        bool flag = value is bool b && b;
-        return flag ? Visibility.Collapsed : Visibility.Visible;
+        return value is bool b && b ? Visibility.Collapsed : Visibility.Visible;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
