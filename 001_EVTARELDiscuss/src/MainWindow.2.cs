@@ -380,9 +380,10 @@ namespace EVTAREL.Discuss
                     DiscussClipboardHelper.SetFormattedText(msg.EffectiveContent);
                     ShowChatToast("Text copied to clipboard");
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // non-fatal
+                    DiscussDiagnosticLogger.TraceSwallowed("MainWindow", nameof(CopySingleMediaOrTextMessageAsync), ex);
+                    ShowChatToast("Could not copy to clipboard", isError: true);
                 }
             }
         }
