@@ -561,7 +561,7 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
         double? newEcd = null;
         if (showCumulative && ecdWeek.HasValue)
         {
-            double adj = (double)ecdWeek.Value - start;
+            double adj = ecdWeek.Value - start;
             if (adj is >= 0.0 && adj <= (double)(filtered.Count - 1))
             {
                 newEcd = adj;
@@ -909,7 +909,7 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
             double endTop = _plotTop + _plotHeight + 6.0;
 
             // Reserved Right Bound
-            double rightBound = (double)endLeft;
+            double rightBound = endLeft;
 
             // Render strided interior x-axis labels with left-to-right strict non-overlap separation from right bound
             double lastLabelEndX = double.NegativeInfinity;
@@ -921,13 +921,13 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
                 var tb = MakeXLabel(model.PlotPoints[i].DisplayLabel);
                 double thisW = tb.DesiredSize.Width;
 
-                double labelLeft = System.Math.Clamp(X(i) - thisW / 2.0, (double)_plotLeft, System.Math.Max((double)_plotLeft, (double)_plotLeft + (double)_plotWidth - (double)thisW));
+                double labelLeft = System.Math.Clamp(X(i) - thisW / 2.0, _plotLeft, System.Math.Max(_plotLeft, _plotLeft + _plotWidth - thisW));
                 
                 // Skip placement if intersection with earlier rendered label or right label
-                if (labelLeft >= (double)lastLabelEndX + minGap && labelLeft + thisW + minGap <= rightBound)
+                if (labelLeft >= lastLabelEndX + minGap && labelLeft + thisW + minGap <= rightBound)
                 {
                     Canvas.SetLeft(tb, labelLeft);
-                    Canvas.SetTop(tb, (double)endTop);
+                    Canvas.SetTop(tb, endTop);
                     _chartCanvas.Children.Add(tb);
                     lastLabelEndX = labelLeft + thisW;
                 }
@@ -1182,8 +1182,8 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
                 {
                     X1 = sacX,
                     X2 = sacX,
-                    Y1 = (double)_plotTop,
-                    Y2 = (double)_plotTop + (double)_plotHeight,
+                    Y1 = _plotTop,
+                    Y2 = _plotTop + _plotHeight,
                     Stroke = blueBrush,
                     StrokeThickness = 1.0,
                     Opacity = 0.35,
@@ -1498,7 +1498,7 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
                     // The actual label goes above when the actual leads the plan or sits below 6%,
                     // so it moves away from the planned curve or off the baseline. It goes below
                     // at 93% or more to keep clear of the top.
-                    bool preferAbove = ((double)pt.ActualPct > (double)pt.PlannedPct || (double)pt.ActualPct < 6.0) && (double)pt.ActualPct < 93.0;
+                    bool preferAbove = ((double)pt.ActualPct > pt.PlannedPct || (double)pt.ActualPct < 6.0) && (double)pt.ActualPct < 93.0;
                     TryAddLabel(i, true, pt.ActualPct.Value, emphasize: false, allowSideFallback: false, preferAbove);
                 }
 
@@ -1510,7 +1510,7 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
                     {
                         continue;
                     }
-                    bool preferAbove = (pt.ActualPct == null || (double)pt.PlannedPct >= (double)pt.ActualPct || (double)pt.PlannedPct < 6.0) && (double)pt.PlannedPct < 93.0;
+                    bool preferAbove = (pt.ActualPct == null || pt.PlannedPct >= (double)pt.ActualPct || pt.PlannedPct < 6.0) && pt.PlannedPct < 93.0;
                     TryAddLabel(i, false, pt.PlannedPct, emphasize: false, allowSideFallback: false, preferAbove);
                 }
             }
@@ -1603,13 +1603,13 @@ public sealed class WeeklyProgressSCurveChartControl : UserControl
 
             if (pt.ActualPct.HasValue)
             {
-                bool preferAbove = ((double)pt.ActualPct > (double)pt.PlannedPct || (double)pt.ActualPct < 6.0) && (double)pt.ActualPct < 93.0;
+                bool preferAbove = ((double)pt.ActualPct > pt.PlannedPct || (double)pt.ActualPct < 6.0) && (double)pt.ActualPct < 93.0;
                 TryAddLabel(idx, true, pt.ActualPct.Value, emphasize: true, allowSideFallback: true, preferAbove);
             }
 
             if (allowSac100 || first100Idx < 0 || idx <= first100Idx || pt.PlannedPct < 99.95)
             {
-                bool preferAbove = (pt.ActualPct == null || (double)pt.PlannedPct >= (double)pt.ActualPct || (double)pt.PlannedPct < 6.0) && (double)pt.PlannedPct < 93.0;
+                bool preferAbove = (pt.ActualPct == null || pt.PlannedPct >= (double)pt.ActualPct || pt.PlannedPct < 6.0) && pt.PlannedPct < 93.0;
                 TryAddLabel(idx, false, pt.PlannedPct, emphasize: true, allowSideFallback: true, preferAbove);
             }
         }
