@@ -133,15 +133,15 @@ namespace EVTAREL.Discuss.Controls.Overlays
             AddField("Tacticstand Insp Licence Ref *", tbTio);
             AddField("WIR Or RFI Run Ref *", tbWir);
 
-            var spGlobal = new Grid { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Stretch };
-            spGlobal.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            spGlobal.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var grdGlobal = new Grid { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Stretch };
+            grdGlobal.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grdGlobal.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             // The form sits in a scroll viewer that fills the space above the footer and scrolls
             // vertically when needed.
             var svScr = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
 
-            spGlobal.Children.Add(svScr);
+            grdGlobal.Children.Add(svScr);
 
             // Footer grid. After all the width changes below, columns 0 to 2 are star-sized, with
             // columns 0 and 2 at least 120 wide and column 1 at most 385; column 3 is auto-sized
@@ -192,7 +192,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             var bCancl = new Button { Content = "Cancel", MinWidth = 100, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 8, 0) };
             bCancl.Click += (_, _) => win.Close();
 
-            spGlobal.Children.Add(grdBottom);
+            grdGlobal.Children.Add(grdBottom);
             Grid.SetRow(grdBottom, 1);
             grdBottom.Children.Add(bCancl);
             Grid.SetColumn(bCancl, 3);
@@ -309,7 +309,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
             // Added last so it sits below all the fields.
             panel.Children.Add(btnSaveMeta);
 
-            win.Content = spGlobal;
+            win.Content = grdGlobal;
             // ShowDialog blocks this handler until the window closes.
             win.ShowDialog();
         }
