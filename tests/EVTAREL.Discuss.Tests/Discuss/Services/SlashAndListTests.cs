@@ -75,6 +75,23 @@ public class CannedReplyTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void Saving_a_template_leaves_an_unreadable_store_in_place()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "evtarel-canned-" + Guid.NewGuid().ToString("N") + ".json");
+        const string handEdited = "[ { \"Command\": \"site-walk\", \"Title\": \"Site walk\", \"Body\": \"Walk at 9.\" }";
+        File.WriteAllText(path, handEdited);
+        try
+        {
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => SlashTemplateService.UpsertTemplate("/pour", "Pour", "Pour at 7.", pathOverride: path));
+            Assert.Equal(handEdited, File.ReadAllText(path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }
 
 public class SmartListTests
