@@ -35,6 +35,10 @@ public class MediaFileRulesTests
     }
 
     [Fact]
+    public void A_hash_sign_in_a_local_file_name_keeps_its_extension()
+        => Assert.True(DiscussAttachmentPolicy.IsAllowedUploadExtension(@"C:\Invoices\Invoice #12.pdf"));
+
+    [Fact]
     public void A_saved_copy_without_its_zone_mark_may_only_be_opened_after_asking()
     {
         var dir = Directory.CreateTempSubdirectory("evtarel-saved-");
