@@ -65,7 +65,7 @@ public sealed class WeeklyProgressOverall
     public string IncrementBasisTooltip { get; init; } = string.Empty;
 
     /// <summary>True when this week gained ≥0.005% actual progress.</summary>
-    public bool HasWeeklyIncrement => WeeklyIncrementPct >= 0.005;
+    public bool HasWeeklyIncrement => WeeklyIncrementPct >= WeeklyIncrementBasis.VisibleIncrementThreshold;
 
     /// <summary>
     /// Compact new-% pill: "+0.25% this wk" or "+0.25% / 2 wk". The period suffix distinguishes weekly
@@ -75,9 +75,6 @@ public sealed class WeeklyProgressOverall
     {
         get
         {
-            // The 0.005 cutoff in HasWeeklyIncrement equals
-            // WeeklyIncrementBasis.VisibleIncrementThreshold but is written as a literal, so
-            // changing one does not change the other.
             if (!HasWeeklyIncrement) return string.Empty;
             // Example: WeeklyIncrementPct 0.42 with IncrementPeriodWeeks 1 gives "+0.4% this wk".
             // With 2 weeks the suffix is replaced, giving "+0.4% / 2 wk".
