@@ -435,7 +435,7 @@ namespace EVTAREL.Discuss.Models
             var video = DiscussDragDropHelper.IsVideoExtension(ext);
             // Unlike the lightweight factory, this reads the sheet count and decodes the preview
             // synchronously on the calling thread.
-            var xlxSheets = DiscussAttachmentPolicy.TryReadXlsxSheetCount(validatedPath);
+            var xlsxSheets = DiscussAttachmentPolicy.TryReadXlsxSheetCount(validatedPath);
 
             int w = 0, h = 0;
             BitmapSource? preview = null;
@@ -467,10 +467,10 @@ namespace EVTAREL.Discuss.Models
 
             // The spreadsheet line is written straight into ModeSummaryText, and _xlsxSheetCount
             // is set too. A later RefreshModeSummary therefore keeps the spreadsheet wording.
-            if (xlxSheets.HasValue && xlxSheets.Value > 0)
+            if (xlsxSheets.HasValue && xlsxSheets.Value > 0)
             {
-                item._xlsxSheetCount = xlxSheets;
-                var sheetText = xlxSheets.Value == 1 ? "1 sheet" : $"{xlxSheets} sheets";
+                item._xlsxSheetCount = xlsxSheets;
+                var sheetText = xlsxSheets.Value == 1 ? "1 sheet" : $"{xlsxSheets} sheets";
                 item.ModeSummaryText = item.ExtensionBadgeText + " spreadsheet (" + sheetText + ") • " + item.FileSizeText;
             }
 
