@@ -544,8 +544,8 @@ public sealed partial class TdStorageEngine : IDisposable
 				var pTid = existingCmd.Parameters.Add("$tid", SqliteType.Text);
 				var pKey = existingCmd.Parameters.Add("$k", SqliteType.Text);
 
-				// changed[] is newest-first (getMessageList); walk backward so oldest gets the
-				// lowest fresh sort_order — stops the chat UI from reversing batched sends.
+				// The walk runs backward and the batch is reversed after it, so fresh rows take
+				// sort_order in the order of changed[], which callers give oldest first.
 				for (var i = changed.Count - 1; i >= 0; i--)
 				{
 					var m = changed[i];
