@@ -698,9 +698,9 @@ public sealed partial class DiscussSession : IDisposable
         {
             if (_autoTranslateCtsByThread.TryRemove(kvp.Key, out var cts))
             {
-                // |$: cancel+dispose on a token source can throw if already
-                //     disposed by a racing flow — harmless on both sides; swallow
-                //     so the remaining threads can still cancel.
+                // Cancel+dispose on a token source can throw if already
+                // disposed by a racing flow — harmless on both sides; swallow
+                // so the remaining threads can still cancel.
                 try { cts.Cancel(); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("session", "cancel_all_auto_translate_jobs", ex); }
                 try { cts.Dispose(); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("session", "cancel_all_auto_translate_jobs_dispose", ex); }
             }
@@ -751,8 +751,8 @@ public sealed partial class DiscussSession : IDisposable
         // The running job's token is cancelled and disposed before the messages are reset below.
         if (_autoTranslateCtsByThread.TryRemove(normKey, out var cts))
         {
-            // |$: same rationale as CancelAllAutoTranslateJobs — racing Cancel
-            //     paths can legitimately throw on an already-disposed source.
+            // Same rationale as CancelAllAutoTranslateJobs — racing Cancel
+            // paths can legitimately throw on an already-disposed source.
             try { cts.Cancel(); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("session", "disable_and_show_original_for_thread_cancel", ex); }
             try { cts.Dispose(); } catch (Exception ex) { DiscussDiagnosticLogger.TraceSwallowed("session", "disable_and_show_original_for_thread_dispose", ex); }
         }
@@ -763,8 +763,8 @@ public sealed partial class DiscussSession : IDisposable
 
         DiscussAuthService.SetThreadAutoTranslate(threadId, false);
 
-        // |$: collect cached target messages under a short lock, then
-        //     reset them on the UI thread.
+        // Collect cached target messages under a short lock, then
+        // reset them on the UI thread.
         List<DiscussMessageItem>? cachedList = null;
         // History keys are normalized the same way as thread ids, and only the first matching list
         // is copied. Copying under the lock lets the UI work run without holding it.
@@ -833,8 +833,8 @@ public sealed partial class DiscussSession : IDisposable
         DiscussAuthService.ClearAllAutoTranslateThreads();
         CancelAllAutoTranslateJobs();
 
-        // |$: collect every cached dialog's messages under lock,
-        //     then reset them on the UI thread.
+        // Collect every cached dialog's messages under lock,
+        // then reset them on the UI thread.
         List<DiscussMessageItem> allCached = new();
         lock (_historySync)
         {

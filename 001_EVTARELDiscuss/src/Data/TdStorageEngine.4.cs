@@ -394,7 +394,7 @@ namespace EVTAREL.Discuss.Data
         }
 
         /// <summary>
-        /// Part D #13: scan every scope's member list, merge by id or username, prefer online+FullName.
+        /// Scans every scope's member list, merges by id or username and prefers online+FullName.
         /// </summary>
         public async Task<List<DiscussTeamMember>> LoadAllCachedMembersAsync(CancellationToken ct = default)
         {
