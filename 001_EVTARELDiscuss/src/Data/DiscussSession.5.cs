@@ -280,7 +280,7 @@ public sealed partial class DiscussSession : IDisposable
 
         // Collects keys that ShouldSuppressDeletedDialog reports through its out hint, for removal
         // from the deleted-dialog cutoffs after the loop.
-        var pruneAoT = new List<string>();
+        var deletedKeysToPrune = new List<string>();
         var freshDialogs = new List<DiscussDialogItem>(fresh.Count);
         foreach (var d in fresh)
         {
@@ -298,18 +298,18 @@ public sealed partial class DiscussSession : IDisposable
                 continue;
 
             if (pruneHint is { Count: > 0 })
-                pruneAoT.AddRange(pruneHint);
+                deletedKeysToPrune.AddRange(pruneHint);
 
             freshDialogs.Add(d);
         }
 
         // The collected keys leave the in-memory deleted map right away, while removal from
         // storage runs in the background.
-        if (pruneAoT.Count > 0)
+        if (deletedKeysToPrune.Count > 0)
         {
-            foreach (var k in pruneAoT)
+            foreach (var k in deletedKeysToPrune)
                 _deletedDialogs.TryRemove(k, out _);
-            _ = _storage.RemoveDeletedDialogCutoffsAsync(pruneAoT);
+            _ = _storage.RemoveDeletedDialogCutoffsAsync(deletedKeysToPrune);
         }
 
         // A blank scope is stored under "NON_PROJECT", the same key the member saves use.
