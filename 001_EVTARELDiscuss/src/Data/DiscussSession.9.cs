@@ -121,7 +121,7 @@ namespace EVTAREL.Discuss.Data
                 _storage.UpsertMessagesAsync(threadId, dirty);
             }
 
-            PostUi((Action)(() =>
+            PostUi(() =>
             {
                 // A generation change between the cache update and this callback means another
                 // session owns the view, so nothing is touched.
@@ -182,7 +182,7 @@ namespace EVTAREL.Discuss.Data
                         }
                     }
                 }
-            }));
+            });
         }
 
         /// <summary>
