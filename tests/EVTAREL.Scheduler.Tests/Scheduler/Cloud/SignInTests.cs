@@ -51,6 +51,23 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(LicenseState.SignedInNoDesktopSeat, LicenseService.Instance.ValidateLicense(true).State);
         }
 
+        /// <summary>A workspace change after another app recorded a sign-out in the shadow file leaves the session signed out.</summary>
+        [Fact]
+        public void WorkspaceChange_AfterShadowSignOut_StaysSignedOut()
+        {
+            string token = _server.Token;
+            string dir = Path.Combine(Path.GetTempPath(), "evtarel-sched-tests", "vault-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using (SuiteSessionVault.BeginDirOverrideForTests(dir))
+            {
+                SuiteSessionVault.WriteSignedIn(_server.Url, CloudServer.Username, "scheduler", accessToken: token);
+                Assert.True(SuiteSessionVault.Read().SignedIn);
+                SuiteSessionVault.WriteShadowAuthStateOnly(false, string.Empty, _server.Url, "discuss");
+                SuiteSessionVault.UpdateActiveWorkspace("7", "Site A", CloudServer.Username);
+                Assert.False(SuiteSessionVault.Read().SignedIn);
+            }
+        }
+
         /// <summary>SCH-15: a profile that never signed in (empty vault, no trial markers) is signed out on any date, as Settings shows.</summary>
         [Fact]
         public void FreshProfile_IsSignedOut() => Ui.Pump(() =>
