@@ -145,6 +145,25 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
+        public void ApprovedAiPlan_UpdatesTheTaskWithTheGivenUniqueId_WhenRowIdsDiffer()
+        {
+            var project = TestProjects.Open(@"
+    <Task uid=""1"" name=""Plan"" level=""1""/>
+    <Task uid=""3"" name=""Dig"" level=""2"" duration=""5d""/>
+    <Task uid=""2"" name=""Pour"" level=""2"" duration=""5d""/>");
+            var snapshot = new ProjectDataService().ExtractSnapshot(project);
+            AiScheduleActionApplier.BuildSnapshotInfos(snapshot, out var taskInfos, out var linkInfos);
+            var plan = AiCopilotApiClient.ParseExecuteResponse("{\"success\":true,\"data\":{\"summary\":\"Rename\",\"actions\":["
+                + "{\"action\":\"update_task\",\"data\":{\"id\":2,\"wbs\":\"" + project.Tasks[3].WBS + "\",\"name\":\"Pour slab\"}}]}}");
+            var preview = AiScheduleActionApplier.BuildPreviewPlan(plan.Actions, taskInfos, linkInfos, snapshot.StatusDate);
+
+            var result = AiScheduleActionApplier.ApplyApprovedActions(project, preview.Items, snapshot);
+            Assert.Equal(1, result.AppliedCount);
+            Assert.Equal("Dig", (string)project.Tasks[2].Name);
+            Assert.Equal("Pour slab", (string)project.Tasks[3].Name);
+        }
+
+        [Fact]
         public void CustomFieldFormulas_AreWrittenIntoTheProject()
         {
             var project = TestProjects.TwoPackages();
