@@ -112,6 +112,21 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
+        public void Lead_IsOneNegativeLagIssue_NotAlsoALongPositiveLag()
+        {
+            var project = TestProjects.Open(@"
+    <Task uid=""1"" name=""Plan"" level=""1""/>
+    <Task uid=""2"" name=""Start works"" level=""2"" duration=""5d""/>
+    <Task uid=""3"" name=""Second works"" level=""2"" duration=""30d"" predecessors=""2""/>");
+            var snapshot = new ProjectDataService().ExtractSnapshot(project);
+            snapshot.Tasks.Single(t => t.Name == "Second works").Predecessors = "2FS-15 days";
+            var report = new ScheduleHealthService().RunHealthCheck(snapshot, new HealthAuditSettings());
+
+            var lag = Assert.Single(report.Issues, i => i.Category == IssueCategory.LeadsAndLags);
+            Assert.Equal(IssueAutoFix.FixNegativeLagKey, lag.AutoFixActionKey);
+        }
+
+        [Fact]
         public void CleanSchedule_GetsGradeA()
         {
             var project = TestProjects.Open(@"
