@@ -416,7 +416,7 @@ namespace EVTAREL.Scheduler.Calculations
             }
 
             // 判断是否存在 Number1 权重（用于 IsValidDetailLeaf 选择 Number1 或工时/工期口径）
-            bool isMEP = false;
+            bool hasNumber1Weights = false;
             // The weighting mode is decided once for the whole project. A single active,
             // unflagged, dated, non-milestone detail task with Number1 above 0 switches IsValidDetailLeaf to
             // Number1 for every task, so tasks with work but no Number1 then stop counting.
@@ -428,7 +428,7 @@ namespace EVTAREL.Scheduler.Calculations
                     && !td.IsMilestone
                     && td.Number1 > 0)
                 {
-                    isMEP = true;
+                    hasNumber1Weights = true;
                     break;
                 }
             }
@@ -514,7 +514,7 @@ namespace EVTAREL.Scheduler.Calculations
                 {
                     // A weighted detail lists itself as its only leaf, which lets it pass the
                     // leaf-count test in IsValidWorkPackage.
-                    if (IsValidDetailLeaf(task, isMEP))
+                    if (IsValidDetailLeaf(task, hasNumber1Weights))
                     {
                         node.HasPositiveWeightLeaf = true;
                         node.DescendantLeafIds.Add(task.Id);
@@ -534,7 +534,7 @@ namespace EVTAREL.Scheduler.Calculations
                         break;
                     }
                     if (!child.IsExcluded && !child.Task.IsSummary
-                        && IsValidDetailLeaf(child.Task, isMEP))
+                        && IsValidDetailLeaf(child.Task, hasNumber1Weights))
                     {
                         node.DescendantLeafIds.Add(child.Task.Id);
                     }
@@ -547,11 +547,11 @@ namespace EVTAREL.Scheduler.Calculations
         }
 
         /// <summary>
-        /// requireM6 is the project-wide flag from BuildOutlineNodes. When it is true, only a
+        /// requireNumber1 is the project-wide flag from BuildOutlineNodes. When it is true, only a
         /// finite Number1 above 0 counts. Otherwise finite positive WorkHours, or failing that
         /// finite positive DurationMinutes, make a leaf weighted, and milestones never qualify.
         /// </summary>
-        private static bool IsValidDetailLeaf(TaskData task, bool requireM6)
+        private static bool IsValidDetailLeaf(TaskData task, bool requireNumber1)
         {
             if (task == null || task.IsSummary || task.IsMilestone
                 || !task.IsActive || task.Flag1)
@@ -565,7 +565,7 @@ namespace EVTAREL.Scheduler.Calculations
                 return false;
             }
 
-            if (requireM6)
+            if (requireNumber1)
             {
                 return task.Number1 > 0 && !double.IsNaN(task.Number1) && !double.IsInfinity(task.Number1);
             }
