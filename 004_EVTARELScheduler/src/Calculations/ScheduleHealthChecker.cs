@@ -38,7 +38,7 @@ namespace EVTAREL.Scheduler.Calculations
         /// "SS", such as "12SS" in "12SS+2d"; an "SS" inside a longer word does not match because
         /// of the word boundaries.
         /// </summary>
-        private static readonly Regex StartToFinishPattern = new Regex(@"\b\d*[a-z]*SS\b", RegexOptions.Compiled);
+        private static readonly Regex StartToStartPattern = new Regex(@"\b\d*[a-z]*SS\b", RegexOptions.Compiled);
         /// <summary>
         /// Parses one predecessor token into a task Id (group 1), an optional two-letter uppercase
         /// type (group 2) and an optional signed lag with a unit (group 3), such as "7FS+2 days";
@@ -214,7 +214,7 @@ namespace EVTAREL.Scheduler.Calculations
 
                 // Flags any predecessor text that contains an SS relation token, whatever the
                 // task's progress.
-                if (StartToFinishPattern.IsMatch(predText))
+                if (StartToStartPattern.IsMatch(predText))
                 {
                     AddIssue(
                         report,
