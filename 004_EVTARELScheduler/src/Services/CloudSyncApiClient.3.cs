@@ -111,11 +111,10 @@ namespace EVTAREL.Scheduler.Services
                 if (!IsSafeServerUrl(fullUrl, baseUrl))
                     return null;
 
-                string token2 = authToken;
                 HttpClient sharedHttp = Utilities.HttpClientFactory.Get(TimeSpan.FromSeconds(15));
                 // ResponseHeadersRead returns as soon as the headers arrive, so the length check
                 // below can reject a large body before any of it is read.
-                using (var req = Utilities.HttpClientFactory.CreateRequest(HttpMethod.Get, fullUrl, token2))
+                using (var req = Utilities.HttpClientFactory.CreateRequest(HttpMethod.Get, fullUrl, authToken))
                 using (var resp = await sharedHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead))
                 {
                     resp.EnsureSuccessStatusCode();
