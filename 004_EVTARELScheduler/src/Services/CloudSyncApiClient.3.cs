@@ -122,7 +122,7 @@ namespace EVTAREL.Scheduler.Services
                     long? contentLength = resp.Content.Headers.ContentLength;
                     // Content-Length may be missing or may not match the body, so this early
                     // rejection is backed by the running count in the read loop.
-                    if (contentLength.HasValue && contentLength.Value > 20971520L)
+                    if (contentLength.HasValue && contentLength.Value > AiCopilotApiClient.MaxPhotoBytes)
                         return null;
 
                     using (var stream = await resp.Content.ReadAsStreamAsync())
@@ -138,7 +138,7 @@ namespace EVTAREL.Scheduler.Services
                         while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                         {
                             totalRead += read;
-                            if (totalRead > 20971520L)
+                            if (totalRead > AiCopilotApiClient.MaxPhotoBytes)
                                 return null;
 
                             ms.Write(buffer, 0, read);
