@@ -47,6 +47,20 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
+        public void FailedInstallIntoAnEmptyChosenFolderKeepsTheFolder()
+        {
+            using (var bed = new SetupTestBed(fullPayload: false))
+            {
+                Directory.CreateDirectory(bed.InstallDir);
+
+                Assert.Throws<InvalidOperationException>(() => InstallerCore.Install(null, false, false, false, bed.InstallDir));
+
+                Assert.True(Directory.Exists(bed.InstallDir));
+                Assert.Empty(Directory.GetFileSystemEntries(bed.InstallDir));
+            }
+        }
+
+        [Fact]
         public void BadInstallFoldersAreRefused()
         {
             using (var bed = new SetupTestBed())
