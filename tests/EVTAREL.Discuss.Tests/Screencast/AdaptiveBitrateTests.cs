@@ -150,6 +150,18 @@ public class AdaptiveBitrateTests
     }
 
     [Fact]
+    public void PeerCoordinator_FirstNamedReportReplacesTheSeededPrimary()
+    {
+        var abr = new PeerAbrCoordinator();
+        abr.ResetAll(isWebcam: false);
+
+        var r = abr.IngestReport("alice", Loss25Pct, 0, 40, 10_000, isWebcam: false);
+        Assert.False(r.HasSplitEncoding);
+        Assert.Equal(new[] { "alice" }, r.HighTierPeers);
+        Assert.Equal(2000, abr.GetCurrentSummarySnapshot().TargetBitrateKbps);
+    }
+
+    [Fact]
     public void PeerCoordinator_SinglePeerNeverSplits_AndUiSummaryIsTheBestPeer()
     {
         var abr = new PeerAbrCoordinator();
