@@ -4055,7 +4055,7 @@ namespace EVTAREL.Screencast.WebRtc
                 if (_i420Buffer == null || _i420Buffer.Length != neededI420)
                     _i420Buffer = new byte[neededI420];
 
-                long fp_callNowTicks = Environment.TickCount64;
+                long nowTickMs = Environment.TickCount64;
 
                 // Picture-in-Picture composite onto the same BGRA frame. The latest camera frame is
                 // copied to a scratch buffer under the lock so the webcam thread can keep writing.
@@ -4086,7 +4086,7 @@ namespace EVTAREL.Screencast.WebRtc
 
                 // Annotations are drawn before the static test, so a new pen stroke makes the
                 // frame differ and get sent.
-                AnnotationFrameCompositor.CompositeInPlace(frameBgra, width, height, stride, AnnotationModel, fp_callNowTicks);
+                AnnotationFrameCompositor.CompositeInPlace(frameBgra, width, height, stride, AnnotationModel, nowTickMs);
 
                 int currentFrameIdx = Interlocked.Increment(ref _frameCounter);
 
@@ -4094,7 +4094,7 @@ namespace EVTAREL.Screencast.WebRtc
 
                 bool prevFrameAllocated = _prevBgraBuffer != null && _prevBgraBuffer.Length >= neededBgra;
                 bool shapeMatches = prevFrameAllocated && _prevBgraWidth == width && _prevBgraHeight == height && _prevBgraStride == stride;
-                bool periodicKeyFrameDue = ShouldForcePeriodicKeyFrame(Interlocked.Read(ref _lastKeyFrameSentTickMs), fp_callNowTicks);
+                bool periodicKeyFrameDue = ShouldForcePeriodicKeyFrame(Interlocked.Read(ref _lastKeyFrameSentTickMs), nowTickMs);
 
                 // Compares full BGRA buffers byte by byte, but only after the first four frames
                 // and only when size and stride match the previous frame, so each new source
@@ -4125,7 +4125,7 @@ namespace EVTAREL.Screencast.WebRtc
                     // An unchanged frame reuses the I420 data from the last changed frame, which
                     // is identical, so it can still be encoded as a keep-alive or keyframe.
                     _staticFrameStreak++;
-                    if (ShouldThrottleStaticFrame(resolutionChanged, currentFrameIdx, _staticFrameStreak, _forceKeyFramePending, periodicKeyFrameDue, fp_callNowTicks - _lastFrameSentTickMs))
+                    if (ShouldThrottleStaticFrame(resolutionChanged, currentFrameIdx, _staticFrameStreak, _forceKeyFramePending, periodicKeyFrameDue, nowTickMs - _lastFrameSentTickMs))
                     {
                         return;
                     }
@@ -4147,12 +4147,12 @@ namespace EVTAREL.Screencast.WebRtc
                 if (currentFrameIdx <= 2 || _forceKeyFramePending || periodicKeyFrameDue)
                 {
                     _forceKeyFramePending = false;
-                    Interlocked.Exchange(ref _lastKeyFrameSentTickMs, fp_callNowTicks);
+                    Interlocked.Exchange(ref _lastKeyFrameSentTickMs, nowTickMs);
                     _vpxEncoder.ForceKeyFrame();
                 }
 
-                _lastFrameSentTickMs = fp_callNowTicks;
-                var fp_encoded = _vpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
+                _lastFrameSentTickMs = nowTickMs;
+                var encoded = _vpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
 
                 // If tuning could not be applied before the first encode (the codec is created by
                 // that encode), apply it now and re-encode a keyframe after a geometry change.
@@ -4163,9 +4163,9 @@ namespace EVTAREL.Screencast.WebRtc
                         EnsureVp8ScreenTuningApplied(width, height, forWebcam);
                         if (resolutionChangedSinceApply)
                         {
-                            Interlocked.Exchange(ref _lastKeyFrameSentTickMs, fp_callNowTicks);
+                            Interlocked.Exchange(ref _lastKeyFrameSentTickMs, nowTickMs);
                             _vpxEncoder.ForceKeyFrame();
-                            fp_encoded = _vpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
+                            encoded = _vpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
                         }
                     }
                 }
@@ -4184,13 +4184,13 @@ namespace EVTAREL.Screencast.WebRtc
                     }
                 }
 
-                if (fp_encoded != null && fp_encoded.Length > 0)
+                if (encoded != null && encoded.Length > 0)
                 {
                     // The primary connection is sent to in every state except failed or closed, so
                     // frames can already flow while it is connecting.
                     if (_peerConnection != null && _peerConnection.connectionState != RTCPeerConnectionState.failed && _peerConnection.connectionState != RTCPeerConnectionState.closed)
                     {
-                        _peerConnection.SendVideo(_rtpTimestampDuration, fp_encoded);
+                        _peerConnection.SendVideo(_rtpTimestampDuration, encoded);
                     }
 
                     // Low-tier peers are skipped here and receive the second stream below. Mesh
@@ -4205,7 +4205,7 @@ namespace EVTAREL.Screencast.WebRtc
                         var extraPc = extraPeer.Value;
                         if (extraPc.connectionState == RTCPeerConnectionState.connected)
                         {
-                            extraPc.SendVideo(_rtpTimestampDuration, fp_encoded);
+                            extraPc.SendVideo(_rtpTimestampDuration, encoded);
                         }
                     }
                 }
@@ -4216,9 +4216,9 @@ namespace EVTAREL.Screencast.WebRtc
                 {
                     // The low tier encodes at its own rate, so with a 15 fps target and 30 fps
                     // capture roughly every other frame is encoded for it.
-                    if (PeerAbrCoordinator.ShouldSendLowTierFrame(_lastLowTierFrameSentTickMs, fp_callNowTicks, _lowTierTargetFps))
+                    if (PeerAbrCoordinator.ShouldSendLowTierFrame(_lastLowTierFrameSentTickMs, nowTickMs, _lowTierTargetFps))
                     {
-                        _lastLowTierFrameSentTickMs = fp_callNowTicks;
+                        _lastLowTierFrameSentTickMs = nowTickMs;
                         try
                         {
                             if (_lowTierVpxEncoder == null)
@@ -4234,7 +4234,7 @@ namespace EVTAREL.Screencast.WebRtc
                             bool lowTierTunedOk = EnsureLowTierVp8TuningApplied(width, height);
                             if (lowResChanged) _lowTierVpxEncoder.ForceKeyFrame();
 
-                            var fp_encodedLow = _lowTierVpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
+                            var encodedLow = _lowTierVpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
 
                             // Same apply-and-re-encode retry on the low tier.
                             if (!lowTierTunedOk)
@@ -4245,12 +4245,12 @@ namespace EVTAREL.Screencast.WebRtc
                                     if (_lowTierConfiguredWidth == width && _lowTierConfiguredHeight == height && !_lowTierReconfigPending)
                                     {
                                         _lowTierVpxEncoder.ForceKeyFrame();
-                                        fp_encodedLow = _lowTierVpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
+                                        encodedLow = _lowTierVpxEncoder.EncodeVideo(width, height, _i420Buffer, VideoPixelFormatsEnum.I420, VideoCodecsEnum.VP8);
                                     }
                                 }
                             }
 
-                            if (fp_encodedLow != null && fp_encodedLow.Length > 0)
+                            if (encodedLow != null && encodedLow.Length > 0)
                             {
                                 // The low tier stamps a duration from its fps, clamped to 5–30, so
                                 // 15 fps gives 6000 ticks per frame.
@@ -4261,7 +4261,7 @@ namespace EVTAREL.Screencast.WebRtc
                                     {
                                         if (lowPC.connectionState == RTCPeerConnectionState.connected)
                                         {
-                                            lowPC.SendVideo(lowFrameDuration, fp_encodedLow);
+                                            lowPC.SendVideo(lowFrameDuration, encodedLow);
                                         }
                                     }
                                 }
