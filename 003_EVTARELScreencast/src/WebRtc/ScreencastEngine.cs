@@ -1390,7 +1390,7 @@ namespace EVTAREL.Screencast.WebRtc
             {
                 if (_meetingRecorder == null)
                 {
-                    _meetingRecorder = new MeetingAudioRecorder(24L * 1024 * 1024);
+                    _meetingRecorder = new MeetingAudioRecorder(MeetingAudioRecorder.DefaultMaxFileBytes);
                 }
 
                 // Start local meeting audio recording
