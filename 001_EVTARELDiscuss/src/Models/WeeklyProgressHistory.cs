@@ -118,7 +118,7 @@ public sealed class WeeklyProgressHistoryPoint
     /// Increments under 0.005 would show as 0.00, so they count as no change; zero and negative
     /// increments also hide the delta text and the tooltip.
     /// </summary>
-    public bool HasPositiveDelta => WeeklyIncrementPct >= 0.005;
+    public bool HasPositiveDelta => WeeklyIncrementPct >= WeeklyIncrementBasis.VisibleIncrementThreshold;
 
     public string? DelayTooltip => WeeklyProgressDelayTooltip.Build(
         IsDelay,
@@ -368,7 +368,7 @@ public sealed class WeeklyProgressScopeItem
     /// <summary>
     /// Same 0.005 cut-off as history points, so tiny or negative increments show no delta.
     /// </summary>
-    public bool HasPositiveDelta => WeeklyIncrementPct >= 0.005;
+    public bool HasPositiveDelta => WeeklyIncrementPct >= WeeklyIncrementBasis.VisibleIncrementThreshold;
 
     public string WeeklyDeltaText
     {
