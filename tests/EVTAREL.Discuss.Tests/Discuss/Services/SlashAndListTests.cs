@@ -44,7 +44,7 @@ public class SlashCommandTests
     }
 
     [Fact]
-    public void Export_commands_only_for_manager_roles_or_fixed_accounts()
+    public void Export_commands_only_for_manager_roles()
     {
         Assert.True(DiscussSlashCommandService.CanUserRunExportCommands(" PM ", "someone"));
         Assert.False(DiscussSlashCommandService.CanUserRunExportCommands("viewer", "someone"));
