@@ -114,6 +114,26 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(new[] { 4 }, pending.Items.Select(i => i.TaskId));
         });
 
+        /// <summary>SCH-20: Select Changed Only after Select All leaves only the changed report ticked.</summary>
+        [Fact]
+        public void SelectChangedOnly_UnticksTheUnchangedReports() => Ui.Pump(async () =>
+        {
+            string folder = "Changed-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var project = TestProjects.TwoPackages();
+            (await PublishAndHistoryTests.Publish(project, folder, "issue")).Dispose();
+            await SubmitAsDiscuss(_server, folder, 6, "Lay pipes", 35, 0, 60, "material", "pipes on site late");
+            await SubmitAsDiscuss(_server, folder, 3, "Excavate", 100, 100, 100, null, "done");
+            using (var dialog = await OpenPull(project))
+            {
+                var grid = Ui.Get<DataGridView>(dialog, "gridProgress");
+                Ui.Click(Ui.Get<Control>(dialog, "btnSelectAll"));
+                Ui.Click(Ui.Get<Control>(dialog, "btnSelectChanged"));
+                var ticked = grid.Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells["colChk"].Value, true))
+                    .Select(r => ((PullFieldProgressDialog.MergedTaskRow)r.Tag).Submission.TaskId);
+                Assert.Equal(new[] { 6 }, ticked);
+            }
+        });
+
         /// <summary>
         /// SCH-20/22: the ticks are what the dialog acts on. Deselect All unticks every report; Select Changed Only ticks
         /// those whose percent differs from their task's, a downward one too but not the unchanged one; a report
