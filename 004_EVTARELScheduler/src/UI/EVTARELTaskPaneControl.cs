@@ -154,7 +154,7 @@ namespace EVTAREL.Scheduler.UI
         private ScheduleHealthReport? _currentReport;
         private SCurveResult? _currentSCurve;
 
-        // Phase 1: Overall Progress & Status Date Schedule Dashboard Members
+        // Overall progress and status date members of the dashboard
         private double _plannedPercent = 0.0;
         private double _actualPercent = 0.0;
         private double? _aheadDelayDays = null;
