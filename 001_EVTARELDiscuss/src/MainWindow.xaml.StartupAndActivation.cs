@@ -48,7 +48,7 @@ namespace EVTAREL.Discuss
         private List<DiscussMessageReminder> _activeReminders = new();
         private HashSet<string> _shownDueReminderToastKeys = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Created in MainWindow.8 on the UI dispatcher, at background priority.
+        /// Created in MainWindow.WorkflowBridgeAndFieldProgress on the UI dispatcher, at background priority.
         /// </summary>
         private System.Windows.Threading.DispatcherTimer? _reminderCheckTimer;
         private readonly CallRingtoneService _ringtoneService = new();

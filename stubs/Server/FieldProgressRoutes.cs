@@ -2,7 +2,7 @@
  * Stand-in for the maker's backend: field progress. Discuss posts reports (with a photo uploaded
  * first, as its field-progress overlay does) and discussion messages; the Scheduler pulls the
  * pending reports of a cloud folder, acknowledges the ones it merged and sends others back for
- * revision. Report items use the camelCase keys CloudSyncApiClient.4 reads; their photo urls point
+ * revision. Report items use the camelCase keys CloudSyncApiClient.ProgressIceAndHistory reads; their photo urls point
  * at /api/files/{id}.
  */
 using System.Globalization;
@@ -109,7 +109,7 @@ public static class FieldProgressRoutes
             Acknowledge(http, folder, await Http.Body(http)));
 
         // Sent back for revision: the reports leave the pending list with the reviewer's reason.
-        // CloudSyncApiClient.7 posts the rejection to {server}/field-progress/reject.
+        // CloudSyncApiClient.HashLookupPublishAndReject posts the rejection to {server}/field-progress/reject.
         async Task<IResult> Reject(HttpContext http)
         {
             var body = await Http.Body(http);

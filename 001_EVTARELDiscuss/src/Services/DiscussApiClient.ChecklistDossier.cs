@@ -500,7 +500,7 @@ namespace EVTAREL.Discuss.Services
             return sb.ToString();
         }
 
-#if STALE_REPEAT // Stale repeat of DiscussApiClient.18 GetWeeklyProgressResultAsync (uses WeeklyProgressWeek and fields the model lacks); kept out of the build.
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.WeeklyProgressAndGroupCall GetWeeklyProgressResultAsync (uses WeeklyProgressWeek and fields the model lacks); kept out of the build.
         /// <summary>
         /// Fetches a weekly progress snapshot, with its weekly series, overall summary, document
         /// header fields and revision list, and maps the JSON into a WeeklyProgressFetchResult.

@@ -315,7 +315,7 @@ public sealed partial class DiscussApiClient : IDisposable
         };
     }
 
-#if STALE_REPEAT // Stale repeat of DiscussApiClient.19 FetchProjectDrawingsAsync (uses the missing DiscussionProjectDrawingResult); kept out of the build.
+#if STALE_REPEAT // Stale repeat of DiscussApiClient.ProjectThreadsContactsDrawings FetchProjectDrawingsAsync (uses the missing DiscussionProjectDrawingResult); kept out of the build.
     /// <summary>
     /// Sends a GET through the helper's default client. A zero or negative project id and a blank
     /// project file are left out of the query, so with neither the request has no query string.

@@ -513,7 +513,7 @@ namespace EVTAREL.Scheduler.Services
             return exactMatch;
         }
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.8 ResolveProjectFolderAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.ProjectFolderResolution ResolveProjectFolderAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Finds the cloud folder name for a local schedule, stopping at the first hit. It tries
         /// the stable matcher (summary name plus stable project id), then, if heuristics are
@@ -749,7 +749,7 @@ namespace EVTAREL.Scheduler.Services
             }
         }
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetProjectHistoryAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.ProgressIceAndHistory GetProjectHistoryAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Fetches the revision history of one project folder. Returns null on a missing folder or
         /// token, on 401, on any exception, or when the body is JSON "null". Other failed statuses
@@ -791,7 +791,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 DownloadRevisionAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.AcknowledgeAndDownloads DownloadRevisionAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Downloads a server-stored revision to a local destination path.
         /// Pass the revId (numeric or "real_<n>") and the destination file path.
@@ -855,7 +855,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.ProgressIceAndHistory GetFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Returns site progress for a folder, optionally filtered by status date and file name,
         /// and including already applied records when includeApplied is set. Returns null on
@@ -945,7 +945,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 AcknowledgeFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.AcknowledgeAndDownloads AcknowledgeFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Marks submissions as accepted on the server by posting the folder, the ids and the notes
         /// as JSON. Returns true only for a non-null success response; any exception is swallowed
@@ -985,7 +985,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.7 RejectFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.HashLookupPublishAndReject RejectFieldProgressAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Project'te "Reject" tıklandığında saha ilerleme kayıtlarını reddeder.
         /// </summary>
@@ -1028,7 +1028,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.6 GetSCurveCutoffsAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.SCurveCutoffsAndTeamMembers GetSCurveCutoffsAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// S-Curve cutoff endpoint. Compare dialog'undaki "S-Curve Cutoff"
         /// bölümü bu cevapla beslenir.
@@ -1535,7 +1535,7 @@ namespace EVTAREL.Scheduler.Services
             catch (Exception) { return null; }
         }
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.6 GetTeamMembersAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.SCurveCutoffsAndTeamMembers GetTeamMembersAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Returns team members for a folder, or for all projects when projectFolder is null or
         /// empty, cached for under 300 seconds per folder. A failed status or an exception clears
@@ -1702,7 +1702,7 @@ namespace EVTAREL.Scheduler.Services
             catch { return null; }
         }
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.2 BroadcastTelegramTransmittalAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.AcknowledgeAndDownloads BroadcastTelegramTransmittalAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// Asks the server to post a transmittal summary to a Telegram channel. The folder, name,
         /// revision code, task counts, notes and an optional target channel id are sent as JSON.
@@ -1754,7 +1754,7 @@ namespace EVTAREL.Scheduler.Services
         }
 #endif
 
-#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.4 GetIceConfigAsync (an older body on the missing HttpClientProvider); kept out of the build.
+#if STALE_REPEAT // Stale repeat of CloudSyncApiClient.ProgressIceAndHistory GetIceConfigAsync (an older body on the missing HttpClientProvider); kept out of the build.
         /// <summary>
         /// ICE configuration for peer connections.
         /// </summary>

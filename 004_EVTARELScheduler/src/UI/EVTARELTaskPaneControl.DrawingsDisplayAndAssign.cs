@@ -107,7 +107,7 @@ namespace EVTAREL.Scheduler.UI
             pnlDrawingsList.Controls.Add(lblDrawingsEmpty);
         }
 
-#if STALE_REPEAT // Stale repeat of EVTARELTaskPaneControl.6 UpdateDrawingsCardAsync (a shorter variant on DrawingApiClient.GetQuotaAsync/GetTaskDrawingsAsync); kept out of the build.
+#if STALE_REPEAT // Stale repeat of EVTARELTaskPaneControl.DrawingsCard UpdateDrawingsCardAsync (a shorter variant on DrawingApiClient.GetQuotaAsync/GetTaskDrawingsAsync); kept out of the build.
         /// <summary>
         /// Loads quota and drawings for one project file and task key, renders both, and then syncs
         /// the matching Project task's Text8, hyperlink and Notes with the result.
