@@ -422,12 +422,10 @@ public partial class CreateTodoOverlayControl : UserControl
                 return DiscussTodoRecurrenceHelper.CalculateInitialReminderUtcMs(17, 0, ResolveSelectedDueDateIso(), _recurrence, nowUtcOffset);
             case "TOMORROW_17":
                 var tom17 = DateTime.Today.AddDays(1).AddHours(17);
-                var val17 = new DateTimeOffset(tom17);
-                return val17.ToUnixTimeMilliseconds();
+                return new DateTimeOffset(tom17).ToUnixTimeMilliseconds();
             case "TOMORROW_8":
                 var tom8 = DateTime.Today.AddDays(1).AddHours(8);
-                var val8 = new DateTimeOffset(tom8);
-                return val8.ToUnixTimeMilliseconds();
+                return new DateTimeOffset(tom8).ToUnixTimeMilliseconds();
             case "CUSTOM":
                 var targetDate = _customReminderDate.Date;
                 // SelectedItem is a string such as "09". With no selection, TryParse fails and the
