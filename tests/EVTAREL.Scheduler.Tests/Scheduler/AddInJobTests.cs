@@ -1,5 +1,5 @@
 /*
- * One test a job of the Scheduler add-in (SCH-1 .. SCH-14), through the add-in as the host joins it:
+ * One test a job of the Scheduler add-in, through the add-in as the host joins it:
  * ThisAddIn started over the MS Project stand-in (AddInBed), a project opened in the host, then the
  * ribbon button or pane control, then what the job leaves behind. Jobs closed by the licence check
  * start just behind it. Needs an X display (xvfb-run).
@@ -29,7 +29,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         private EVTARELTaskPaneControl Pane => _bed.AddIn.TaskPaneForm.TaskPaneControl;
 
         [Fact]
-        public void Sch1_StartupShowsTheRibbonAndThePaneOnTheOpenProject()
+        public void StartupShowsTheRibbonAndThePaneOnTheOpenProject()
         {
             _bed.Run(() =>
             {
@@ -42,7 +42,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch2_PaneRefreshShowsHealthProgressAndPackagesOfTheProject()
+        public void PaneRefreshShowsHealthProgressAndPackagesOfTheProject()
         {
             _bed.Run(() =>
             {
@@ -70,7 +70,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch3_CopyOverallProgressPutsTheRowOnTheClipboard()
+        public void CopyOverallProgressPutsTheRowOnTheClipboard()
         {
             _bed.Run(() =>
             {
@@ -90,7 +90,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
     <Task uid=""8"" name=""Loose end"" level=""3"" duration=""3d""/>";
 
         [Fact]
-        public void Sch7_HealthAuditFromTheRibbonFiltersJumpsToTheTaskAndExports()
+        public void HealthAuditFromTheRibbonFiltersJumpsToTheTaskAndExports()
         {
             _bed.Run(() =>
             {
@@ -128,7 +128,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch12_LookaheadFromTheRibbonWritesTheForecastIntoTheProjectAndSavesTheReport()
+        public void LookaheadFromTheRibbonWritesTheForecastIntoTheProjectAndSavesTheReport()
         {
             _bed.Run(() =>
             {
@@ -159,7 +159,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch13_TaskWorkbookOfTheSelectedTaskHasOneColumnADayAndItsChart()
+        public void TaskWorkbookOfTheSelectedTaskHasOneColumnADayAndItsChart()
         {
             _bed.Run(() =>
             {
@@ -194,7 +194,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
             Ui.Field<System.Windows.Forms.DataVisualization.Charting.Chart>(form, "chart").Series.FindByName(series)?.Points.Select(p => p.YValues[0]).ToArray();
 
         [Fact]
-        public void Sch4_SCurveFormPlotsTheProjectMonthlyAndWithItsBaseline()
+        public void SCurveFormPlotsTheProjectMonthlyAndWithItsBaseline()
         {
             _bed.Run(() =>
             {
@@ -223,7 +223,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch5_SCurveExportsSaveTheWorkbookAndTheLocalDeck()
+        public void SCurveExportsSaveTheWorkbookAndTheLocalDeck()
         {
             _bed.Run(() =>
             {
@@ -247,7 +247,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch6_RiskForecastShowsTheP50ToP90FinishesOfTheOpenWork()
+        public void RiskForecastShowsTheP50ToP90FinishesOfTheOpenWork()
         {
             _bed.Run(() =>
             {
@@ -282,7 +282,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         private static Action<Form> Press(string text) => form => Assert.True(Ui.Press(text)(form), "no button " + text);
 
         [Fact]
-        public void Sch10_SetupFormulasFromSettingsConfigureTheActiveProject()
+        public void SetupFormulasFromSettingsConfigureTheActiveProject()
         {
             _bed.Run(() =>
             {
@@ -298,7 +298,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch11_ProgressViewVarianceColoursAndResetToTheStandardGantt()
+        public void ProgressViewVarianceColoursAndResetToTheStandardGantt()
         {
             _bed.Run(() =>
             {
@@ -329,7 +329,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch14_SettingsAreSavedExportedResetAndImported()
+        public void SettingsAreSavedExportedResetAndImported()
         {
             _bed.Run(() =>
             {
@@ -358,7 +358,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
-        public void Sch9_HostSavePassesTheAddInsBeforeSaveCheckAndWritesTheFile()
+        public void HostSavePassesTheAddInsBeforeSaveCheckAndWritesTheFile()
         {
             _bed.Run(() =>
             {

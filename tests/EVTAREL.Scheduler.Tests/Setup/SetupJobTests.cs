@@ -1,5 +1,5 @@
 /*
- * One test a job of the setup wizard (SET-1 .. SET-7), through SetupForm and InstallerCore as the
+ * One test a job of the setup wizard, through SetupForm and InstallerCore as the
  * program joins them. The form tests need an X display (xvfb-run).
  */
 extern alias setup;
@@ -18,7 +18,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
     public class SetupJobTests
     {
         [Fact]
-        public void Set1_FreshMachine_ShowsPackageVersionDefaultFolderAndOptionsOn()
+        public void FreshMachine_ShowsPackageVersionDefaultFolderAndOptionsOn()
         {
             using (new SetupTestBed())
             SetupTestBed.Shown(form =>
@@ -33,7 +33,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set2_ChosenFolderIsNormalizedAndBecomesTheInstallDir()
+        public void ChosenFolderIsNormalizedAndBecomesTheInstallDir()
         {
             using (var bed = new SetupTestBed())
             {
@@ -46,7 +46,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set3_InstallPlacesFilesAndEntries_AndSecondStartShowsInstalled()
+        public void InstallPlacesFilesAndEntries_AndSecondStartShowsInstalled()
         {
             using (var bed = new SetupTestBed())
             {
@@ -74,7 +74,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set4_RepairRestoresDamagedFilesInTheInstalledFolder()
+        public void RepairRestoresDamagedFilesInTheInstalledFolder()
         {
             using (var bed = new SetupTestBed())
             {
@@ -92,7 +92,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set4_RepairFromTheInstalledCopyReRegistersAndNamesWhatOnlyThePackageRestores()
+        public void RepairFromTheInstalledCopyReRegistersAndNamesWhatOnlyThePackageRestores()
         {
             using (var bed = new SetupTestBed())
             {
@@ -111,7 +111,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set2_Set3_UpdateIntoAnotherFolderRemovesThePreviousOne()
+        public void UpdateIntoAnotherFolderRemovesThePreviousOne()
         {
             using (var bed = new SetupTestBed())
             {
@@ -127,7 +127,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set5_UninstallFromTheInstalledCopyAsksOnce_InTheTempCopyItHandsOverTo()
+        public void UninstallFromTheInstalledCopyAsksOnce_InTheTempCopyItHandsOverTo()
         {
             using (var bed = new SetupTestBed())
             {
@@ -157,7 +157,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set5_UninstallRemovesFolderEntriesAndShortcut_AndKnowsWhenItRunsFromTheInstallFolder()
+        public void UninstallRemovesFolderEntriesAndShortcut_AndKnowsWhenItRunsFromTheInstallFolder()
         {
             using (var bed = new SetupTestBed())
             {
@@ -180,7 +180,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set6_GatesSeeProjectAndScreencast_AndInstallClosesTheCall()
+        public void GatesSeeProjectAndScreencast_AndInstallClosesTheCall()
         {
             using (var bed = new SetupTestBed())
             {
@@ -204,7 +204,7 @@ namespace EVTAREL.Scheduler.Tests.Setup
         }
 
         [Fact]
-        public void Set7_LicenceGateFollowsTheBuildDeadline_AndRefusalKeepsOnlyUninstall()
+        public void LicenceGateFollowsTheBuildDeadline_AndRefusalKeepsOnlyUninstall()
         {
             using (var bed = new SetupTestBed())
             {

@@ -1,6 +1,6 @@
 /*
  * The rules the setup's jobs rest on: the atomic upgrade rolls back when the artifact check
- * fails, bad install folders are refused, and SET-8's building blocks (delta-plan signature V3,
+ * fails, bad install folders are refused, and the delta update's building blocks (delta-plan signature V3,
  * confined and bounded zip extraction) refuse what they must.
  */
 extern alias setup;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EVTAREL.Discuss.Tests.Discuss.App;
 
-/// <summary>DIS-8: files dropped on the chat or picked for it, as MainWindow's drag-drop and send-files paths inspect them.</summary>
+/// <summary>Files dropped on the chat or picked for it, as MainWindow's drag-drop and send-files paths inspect them.</summary>
 public sealed class DropAndAttachTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("discuss-drop-").FullName;

@@ -4,7 +4,7 @@ using Xunit;
 namespace EVTAREL.Discuss.Tests.Discuss.Controls;
 
 /// <summary>
-/// DIS-6: the send button's "Schedule message" presets carry the tags MainWindow's
+/// The send button's "Schedule message" presets carry the tags MainWindow's
 /// ComputeScheduledSendUnixMs reads (minutes, or "tomorrow_8"); an item without one is sent 30
 /// minutes later. That method sits in the WPF window, so the menu's tags are checked here.
 /// </summary>

@@ -73,7 +73,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         }
 
         /// <summary>
-        /// SCH-28: the discussion card hands the selected task to Discuss in its OPEN_TASK form: in the background while
+        /// The discussion card hands the selected task to Discuss in its OPEN_TASK form: in the background while
         /// following the selection, to the front on "Open", with a site update request as the draft on "Ask Site
         /// Update"; with following off a selection is not sent.
         /// </summary>
@@ -113,7 +113,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-30: the call button of a selected task lists the members of the project's cloud folder (the site engineer
+        /// The call button of a selected task lists the members of the project's cloud folder (the site engineer
         /// who reported on it); calling one, and answering an incoming call (its banner shown, as a call event from the
         /// realtime channel raises it), each start Screencast with 003's arguments, signed in as the account, the token on
         /// stdin. An installed Screencast is stood in for by a script beside the add-in that writes down what it was given.
@@ -182,7 +182,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-30: Hang up asks the running helper to end the call over its call pipe (as Screencast's App listens on
+        /// Hang up asks the running helper to end the call over its call pipe (as Screencast's App listens on
         /// it), and ends the helper only when it has not gone by itself.
         /// </summary>
         [Fact]

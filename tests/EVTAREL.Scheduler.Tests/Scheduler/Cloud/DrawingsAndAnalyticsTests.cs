@@ -17,7 +17,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         private readonly CloudServer _server;
         public DrawingsAndAnalyticsTests(CloudServer server) { _server = server; }
 
-        /// <summary>SCH-25: a drawing uploaded to a task is listed on the pane's card, which writes Text8, the hyperlink and the notes block into the task.</summary>
+        /// <summary>A drawing uploaded to a task is listed on the pane's card, which writes Text8, the hyperlink and the notes block into the task.</summary>
         [Fact]
         public void Drawings_UploadedDrawingIsListedAndWrittenIntoTheTask() => Ui.Pump(async () =>
         {
@@ -48,7 +48,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.True((await DrawingApiClient.AiScanDrawingAsync(drawing.Id)).Success);
         });
 
-        /// <summary>SCH-6: the S-curve's cloud cut-off overlay finds the published project by its mapping and shows the server's cut-offs.</summary>
+        /// <summary>The S-curve's cloud cut-off overlay finds the published project by its mapping and shows the server's cut-offs.</summary>
         [Fact]
         public void SCurveCloudCutoffs_ShowTheCutoffsOfThePublishedProject() => Ui.Pump(async () =>
         {
@@ -69,7 +69,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-24: the delay Pareto groups the reports behind plan by their delay category; opened from the pull dialog,
+        /// The delay Pareto groups the reports behind plan by their delay category; opened from the pull dialog,
         /// its badge shows the slippage (60 - 35 and 100 - 70 points) once signed.
         /// </summary>
         [Fact]
@@ -99,7 +99,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
         });
 
-        /// <summary>SCH-34: a handled error is reported to the server by the error telemetry.</summary>
+        /// <summary>A handled error is reported to the server by the error telemetry.</summary>
         [Fact]
         public async Task Telemetry_HandledErrorIsStoredByTheServer()
         {

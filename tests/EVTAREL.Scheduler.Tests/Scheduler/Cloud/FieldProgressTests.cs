@@ -74,7 +74,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             return dialog;
         }
 
-        /// <summary>SCH-20: the reports are listed, each matched to its task by unique id, with its photo.</summary>
+        /// <summary>The reports are listed, each matched to its task by unique id, with its photo.</summary>
         [Fact]
         public void Review_MatchesEachReportToItsTask() => Ui.Pump(async () =>
         {
@@ -92,7 +92,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
         });
 
-        /// <summary>SCH-21: the selected report is merged into its task, the file saved and the report acknowledged.</summary>
+        /// <summary>The selected report is merged into its task, the file saved and the report acknowledged.</summary>
         [Fact]
         public void Merge_WritesThePercentSavesAndAcknowledges() => Ui.Pump(async () =>
         {
@@ -114,7 +114,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(new[] { 4 }, pending.Items.Select(i => i.TaskId));
         });
 
-        /// <summary>SCH-20: Select Changed Only after Select All leaves only the changed report ticked.</summary>
+        /// <summary>Select Changed Only after Select All leaves only the changed report ticked.</summary>
         [Fact]
         public void SelectChangedOnly_UnticksTheUnchangedReports() => Ui.Pump(async () =>
         {
@@ -135,7 +135,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-20/22: the ticks are what the dialog acts on. Deselect All unticks every report; Select Changed Only ticks
+        /// The ticks are what the dialog acts on. Deselect All unticks every report; Select Changed Only ticks
         /// those whose percent differs from their task's, a downward one too but not the unchanged one; a report
         /// unticked in the grid stays; Request Revision sends back the ticked ones with the reason posted to their tasks.
         /// </summary>

@@ -28,7 +28,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
                 Handler<Func<string, string, Tuple<bool, string>>>(addIn, "OpenPullProgress"));
 
         /// <summary>
-        /// SCH-29: Discuss's commands, written as its SchedulerFocusIpcClient writes them, are read by the server's
+        /// Discuss's commands, written as its SchedulerFocusIpcClient writes them, are read by the server's
         /// parsers and run through its UI-thread dispatch on the add-in's handlers against the open project; each reply,
         /// with the status the server's loop puts before it, is in the form the client parses; a command naming another
         /// schedule than the open one is refused (the loop answers "ERR|" and the message). (The loop itself reads
@@ -95,7 +95,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             addIn.TaskPaneForm?.Dispose();
         });
 
-        /// <summary>SCH-29 over the pipe itself (Windows): Discuss's client line in, the reply line out.</summary>
+        /// <summary>The focus commands over the pipe itself (Windows): Discuss's client line in, the reply line out.</summary>
         [Fact]
         public void FocusIpc_AnswersAPingOverThePipe() => Ui.Pump(async () =>
         {

@@ -17,7 +17,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         public PhotosAndCopilotTests(CloudServer server) { _server = server; }
 
         /// <summary>
-        /// SCH-23: the AI site-photo scan sends the chosen photo with the schedule's leaf tasks and reports the server's
+        /// The AI site-photo scan sends the chosen photo with the schedule's leaf tasks and reports the server's
         /// answer (the stand-in matches nothing, so no rows are added); the site photo viewer shows a report's photo.
         /// </summary>
         [Fact]
@@ -50,7 +50,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
         });
 
-        /// <summary>SCH-26: the site photos of the selected task are listed on the pane, and a tile opens the full photo in the lightbox, which saves it.</summary>
+        /// <summary>The site photos of the selected task are listed on the pane, and a tile opens the full photo in the lightbox, which saves it.</summary>
         [Fact]
         public void TaskPhotos_ListsTheTaskPhotos_AndTheLightboxShowsAndSavesOne() => Ui.Pump(async () =>
         {
@@ -85,7 +85,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         });
 
         /// <summary>
-        /// SCH-27: the copilot sends the prompt with the schedule and shows the server's answer, the chat history comes
+        /// The copilot sends the prompt with the schedule and shows the server's answer, the chat history comes
         /// back from the server and undo reports that there is nothing to undo; an action plan, as the copilot client
         /// reads it from an answer, is previewed, approved and applied to the project.
         /// </summary>

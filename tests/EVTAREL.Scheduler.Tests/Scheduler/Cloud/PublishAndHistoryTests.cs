@@ -35,7 +35,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             return dialog;
         }
 
-        /// <summary>SCH-17: publish uploads the saved file, the revision is listed, the diff and discussion message follow.</summary>
+        /// <summary>Publish uploads the saved file, the revision is listed, the diff and discussion message follow.</summary>
         [Fact]
         public void Publish_ListsTheRevision_DiffsAgainstTheLastPublish_PostsTheDiscussionMessage() => Ui.Pump(async () =>
         {
@@ -59,7 +59,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Contains(thread.Messages, m => m.Content.Contains(history.Revisions[0].RevisionCode));
         });
 
-        /// <summary>SCH-16: the published folder is listed, resolved from the stamp in the file and reported synced; the switcher stamps another.</summary>
+        /// <summary>The published folder is listed, resolved from the stamp in the file and reported synced; the switcher stamps another.</summary>
         [Fact]
         public void SyncCard_ResolvesTheStampedFolder_AndTheSwitcherRestampsIt() => Ui.Pump(async () =>
         {
@@ -85,7 +85,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(folder, await CloudSyncApiClient.ResolveProjectFolderAsync(other.FullName, other, false, true));
         });
 
-        /// <summary>SCH-16: published from the pane's Publish button, the card shows the published revision at once.</summary>
+        /// <summary>Published from the pane's Publish button, the card shows the published revision at once.</summary>
         [Fact]
         public void SyncCard_ShowsThePublishedRevisionRightAfterPublish() => Ui.Pump(async () =>
         {
@@ -121,7 +121,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
         });
 
-        /// <summary>SCH-18: the history dialog lists the revisions, opens one in Project and saves one as a file.</summary>
+        /// <summary>The history dialog lists the revisions, opens one in Project and saves one as a file.</summary>
         [Fact]
         public void History_OpensARevisionInProject_AndSavesItAsAFile() => Ui.Pump(async () =>
         {
@@ -150,7 +150,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             Assert.Equal(File.ReadAllBytes(opened), File.ReadAllBytes(saved));
         });
 
-        /// <summary>SCH-19: two revisions compared in the compare dialog: KPIs, diff rows, CSV.</summary>
+        /// <summary>Two revisions compared in the compare dialog: KPIs, diff rows, CSV.</summary>
         [Fact]
         public void Compare_TwoRevisions_FillsTheKpisAndTheDiffGrid() => Ui.Pump(async () =>
         {

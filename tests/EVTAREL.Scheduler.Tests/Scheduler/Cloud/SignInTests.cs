@@ -17,7 +17,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
         private readonly CloudServer _server;
         public SignInTests(CloudServer server) { _server = server; }
 
-        /// <summary>SCH-15: the sign-in gives a session without a desktop seat; licence, voucher and key routes refuse; sign-out ends the session.</summary>
+        /// <summary>The sign-in gives a session without a desktop seat; licence, voucher and key routes refuse; sign-out ends the session.</summary>
         [Fact]
         public async Task SignIn_WithoutSeat_LicenceRefused_VoucherRefused_SignOutEndsTheSession()
         {
@@ -68,7 +68,7 @@ namespace EVTAREL.Scheduler.Tests.Scheduler.Cloud
             }
         }
 
-        /// <summary>SCH-15: a profile that never signed in (empty vault, no trial markers) is signed out on any date, as Settings shows.</summary>
+        /// <summary>A profile that never signed in (empty vault, no trial markers) is signed out on any date, as Settings shows.</summary>
         [Fact]
         public void FreshProfile_IsSignedOut() => Ui.Pump(() =>
         {
