@@ -749,7 +749,7 @@ namespace EVTAREL.Discuss.Data
                 long scheduledTriggerBase = firedTriggerUtcMs <= 0
                     ? (existing.ReminderTimeUtcMs ?? nowMs)
                     : firedTriggerUtcMs;
-                long nextReminderMs = DiscussTodoRecurrenceHelper.CalculateNextRecurringTriggerAfterFireUtcMs(scheduledTriggerBase, existing.Recurrence);
+                long nextReminderMs = DiscussTodoRecurrenceHelper.CalculateNextRecurringTriggerAfterFireUtcMs(scheduledTriggerBase, existing.Recurrence, existing.DueDate);
 
                 // One storage call records now as the notified time and stores the next reminder.
                 // The row is then reread so that the pushed copy carries what storage actually

@@ -95,17 +95,18 @@ namespace EVTAREL.Discuss.Services
             return now.LocalDateTime.Date;
         }
 
-        private static DateTime AdvanceLocalByRule(DateTime localDateTime, string rule)
+        private static DateTime AdvanceLocalByRule(DateTime localDateTime, string rule, int dayOfMonth)
         {
-            // NONE and any rule not already normalised return the input unchanged. AddMonths
-            // clamps the day to the end of a shorter month, and later steps continue from that
-            // clamped day.
+            // NONE and any rule not already normalised return the input unchanged. A monthly step
+            // lands on dayOfMonth, clamped to the end of a shorter month for that month only, so
+            // the 31st gives Jan 31, Feb 28, Mar 31.
+            var nextMonth = localDateTime.AddMonths(1);
             return rule switch
             {
                 "DAILY" => localDateTime.AddDays(1),
                 "WEEKDAYS" => AdvanceNextWeekday(localDateTime),
                 "WEEKLY" => localDateTime.AddDays(7),
-                "MONTHLY" => localDateTime.AddMonths(1),
+                "MONTHLY" => nextMonth.AddDays(Math.Min(dayOfMonth, DateTime.DaysInMonth(nextMonth.Year, nextMonth.Month)) - nextMonth.Day),
                 _ => localDateTime
             };
         }
@@ -199,7 +200,7 @@ namespace EVTAREL.Discuss.Services
             var bound = 0;
             while (new DateTimeOffset(dt, SlotOffset(dt, now)).ToUnixTimeMilliseconds() <= nowMs && bound++ < 400)
             {
-                dt = AdvanceLocalByRule(dt, rule);
+                dt = AdvanceLocalByRule(dt, rule, anchor.Day);
             }
 
             return new DateTimeOffset(dt, SlotOffset(dt, now)).ToUnixTimeMilliseconds();
@@ -209,10 +210,13 @@ namespace EVTAREL.Discuss.Services
         /// Next trigger for a recurring reminder after the queue has returned a due row.
         /// For daily/weekdays, if the next slot is still not strictly in the future, returns the same slot as
         /// <see cref="CalculateInitialReminderUtcMs"/> for now (e.g. same clock time tomorrow).
+        /// A monthly reminder on the due day, or on its end-of-month clamp, keeps the due day of
+        /// <paramref name="dueDateIso"/>; any other keeps its own day.
         /// </summary>
         public static long CalculateNextRecurringTriggerAfterFireUtcMs(
             long reminderUtcMs,
             string? recurrence,
+            string? dueDateIso,
             DateTimeOffset? nowLocal = null)
         {
             var rule = NormalizeRule(recurrence);
@@ -230,7 +234,9 @@ namespace EVTAREL.Discuss.Services
             var anchor = DateTimeOffset.FromUnixTimeMilliseconds(reminderUtcMs).ToOffset(InstantOffset(reminderUtcMs, now));
             var dt = anchor.DateTime;
             dt = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, 0, DateTimeKind.Unspecified);
-            dt = AdvanceLocalByRule(dt, rule);
+            var dayOfMonth = DateTime.TryParseExact(dueDateIso?.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var due)
+                && dt.Day == Math.Min(due.Day, DateTime.DaysInMonth(dt.Year, dt.Month)) ? due.Day : dt.Day;
+            dt = AdvanceLocalByRule(dt, rule, dayOfMonth);
             var result = new DateTimeOffset(dt, SlotOffset(dt, now));
             // A daily or weekday reminder more than one step behind is rebuilt from today.
             // Example: a daily 08:00 reminder last fired three days ago, with now at 10:00. One
@@ -246,7 +252,7 @@ namespace EVTAREL.Discuss.Services
             var bound = 0;
             while (result.ToUnixTimeMilliseconds() <= nowMs && bound++ < 400)
             {
-                dt = AdvanceLocalByRule(dt, rule);
+                dt = AdvanceLocalByRule(dt, rule, dayOfMonth);
                 result = new DateTimeOffset(dt, SlotOffset(dt, now));
             }
 
@@ -263,8 +269,6 @@ namespace EVTAREL.Discuss.Services
             string? dueDateIso,
             DateTimeOffset? nowLocal = null)
         {
-            // The due date is accepted but plays no part in the result.
-            _ = dueDateIso;
             // A missing, zero or negative stored time means there is nothing to schedule.
             if (!reminderUtcMs.HasValue || reminderUtcMs.Value <= 0)
             {
@@ -314,7 +318,7 @@ namespace EVTAREL.Discuss.Services
                 return reminderUtcMs.Value;
             }
 
-            return CalculateNextRecurringTriggerAfterFireUtcMs(reminderUtcMs.Value, rule, now);
+            return CalculateNextRecurringTriggerAfterFireUtcMs(reminderUtcMs.Value, rule, dueDateIso, now);
         }
 
         /// <summary>Working days from tomorrow through <paramref name="toDate"/> inclusive (Mon–Fri).</summary>
