@@ -494,7 +494,8 @@ namespace EVTAREL.Discuss.Models
 
         /// <summary>
         /// Returns how many items this call added. Paths are only checked for existence and turned
-        /// into full paths, and any path that fails or throws there is skipped.
+        /// into full paths, and any path that fails or throws there, or that the full factory
+        /// rejects or cannot read, is skipped.
         /// </summary>
         public int AppendFiles(IEnumerable<string?>? filePaths, bool markAsTemporary = false)
         {
@@ -533,10 +534,17 @@ namespace EVTAREL.Discuss.Models
                 if (existsInBatch)
                     continue;
 
-                // The full FromFile factory runs here, one file at a time on the calling thread.
-                var item = DiscussStagedAttachmentItem.FromFile(full, markAsTemporary, null, false);
-                item.RefreshModeSummary(_compressImages);
-                added.Add(item);
+                // The full FromFile factory runs here, one file at a time on the calling thread. An
+                // exception for one file drops only that file.
+                try
+                {
+                    var item = DiscussStagedAttachmentItem.FromFile(full, markAsTemporary, null, false);
+                    item.RefreshModeSummary(_compressImages);
+                    added.Add(item);
+                }
+                catch
+                {
+                }
             }
 
             if (added.Count > 0)
