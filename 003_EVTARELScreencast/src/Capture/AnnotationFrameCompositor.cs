@@ -163,7 +163,7 @@ namespace EVTAREL.Screencast.Capture
         /// <summary>
         /// Per-thread store of reusable GDI+ objects; the path and the three-point array are
         /// overwritten on every use, so they are only valid until the next draw call on the same
-        /// thread.
+        /// thread, and a pen or brush only until the next GetPen or GetBrush call of its kind.
         /// </summary>
         private sealed class AnnotationDrawCache
         {
@@ -412,14 +412,15 @@ namespace EVTAREL.Screencast.Capture
                 float thickness = (float)Math.Max(2.0, 6.5 * p * scaleFactor);
 
                 var glow = cache.GetPen(Color.FromArgb(glowAlpha, 239, 68, 68), thickness * 2.2f, true);
-                var core = cache.GetPen(Color.FromArgb(alpha, 239, 68, 68), thickness, true);
 
                 PointF a = new PointF((float)(prev.X * (width - 1)), (float)(prev.Y * (height - 1)));
                 PointF b = new PointF((float)(curr.X * (width - 1)), (float)(curr.Y * (height - 1)));
 
                 // The wider, fainter glow is drawn first and the core over it, giving a soft edge
-                // around a stronger centre line.
+                // around a stronger centre line. The core pen is fetched only after the glow is
+                // drawn, as the fetch that fills the cache disposes every pen it held.
                 g.DrawLine(glow, a, b);
+                var core = cache.GetPen(Color.FromArgb(alpha, 239, 68, 68), thickness, true);
                 g.DrawLine(core, a, b);
             }
 
@@ -442,12 +443,12 @@ namespace EVTAREL.Screencast.Capture
                     byte innerAlpha = (byte)(Math.Clamp((byte)Math.Round(245.0 * p) + 2 & ~3, 4, 255));
 
                     var halo = cache.GetBrush(Color.FromArgb(outerAlpha, 239, 68, 68));
-                    var dot = cache.GetBrush(Color.FromArgb(innerAlpha, 255, 255, 255));
                     var ring = cache.GetPen(Color.FromArgb(innerAlpha, 239, 68, 68), (float)(2.4 * scaleFactor), false);
 
                     // Drawn from the outside in: the red halo, then the white dot, then a red ring
-                    // around the dot.
+                    // around the dot; the dot brush is fetched after the halo is filled, as above.
                     g.FillEllipse(halo, cx - outerR, cy - outerR, outerR * 2f, outerR * 2f);
+                    var dot = cache.GetBrush(Color.FromArgb(innerAlpha, 255, 255, 255));
                     g.FillEllipse(dot, cx - innerR, cy - innerR, innerR * 2f, innerR * 2f);
                     g.DrawEllipse(ring, cx - innerR, cy - innerR, innerR * 2f, innerR * 2f);
                 }

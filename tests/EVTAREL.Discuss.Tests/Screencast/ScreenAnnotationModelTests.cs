@@ -86,4 +86,33 @@ public class ScreenAnnotationModelTests
         model.Clear();
         Assert.False(model.HasActiveVisuals());
     }
+
+    [Fact]
+    public void Compositor_DrawsALaserFadeOverManyFrames_WhileItsPenAndBrushCachesFlush()
+    {
+        // A fresh thread starts with empty per-thread pen and brush caches.
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                var model = new ScreenAnnotationModel();
+                model.SetTool(AnnotationTool.Laser);
+                byte[] frame = new byte[640 * 64 * 4];
+                for (long t = 10_000; t < 11_500; t += 20)
+                {
+                    if (t < 10_500)
+                        model.AddLaserPoint((t - 10_000) / 500.0, 0.5, nowTickMs: t);
+                    AnnotationFrameCompositor.CompositeInPlace(frame, 640, 64, 640 * 4, model, t);
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+        });
+        thread.Start();
+        thread.Join();
+        Assert.Null(error);
+    }
 }
