@@ -178,10 +178,9 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
                 var btnPdf = new Button { Height = 24, Padding = new System.Windows.Thickness(8, 0, 8, 0), Margin = new System.Windows.Thickness(0, 0, 5, 0), Style = (Style)FindResource("PillButtonStyle") };
                 btnPdf.Content = new TextBlock { Text = "📄 NCR PDF", FontSize = 10.5, FontWeight = FontWeights.SemiBold };
-                // The export reuses a PDF already saved in the temp exports folder under this NCR
-                // code and checklist id, if that file exists and is non-empty. Otherwise it
-                // downloads from the server, writes the file, and opens it. The button stays
-                // disabled until the flow ends.
+                // The export always downloads the NCR's current PDF from the server into the temp
+                // exports folder, under this NCR code and checklist id, and opens it. The button
+                // stays disabled until the flow ends.
                 btnPdf.Click += async (s, e) =>
                 {
                     if (_activeChecklist == null) return;
@@ -199,24 +198,13 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         var ncrPath = Path.Combine(docsDir, ncrFileName);
                         
                         byte[]? pdfBytes = null;
-                        if (File.Exists(ncrPath))
-                        {
-                            // A read error is ignored, leaving pdfBytes null so the server
-                            // download below runs instead.
-                            try { pdfBytes = File.ReadAllBytes(ncrPath); } catch { }
-                        }
-                        
-                        if (pdfBytes == null || pdfBytes.Length == 0)
-                        {
-                            var res = await _api.DownloadStandaloneNcrPdfAsync(_activeChecklist.Id, capturedNcrId, ncrPath);
-                            if (res.Success && File.Exists(ncrPath)) pdfBytes = File.ReadAllBytes(ncrPath);
-                        }
+                        var res = await _api.DownloadStandaloneNcrPdfAsync(_activeChecklist.Id, capturedNcrId, ncrPath);
+                        if (res.Success && File.Exists(ncrPath)) pdfBytes = File.ReadAllBytes(ncrPath);
 
                         if (pdfBytes != null && pdfBytes.Length > 0)
                         {
-                            // The bytes are written back even when they came from the existing
-                            // file, then handed to OpenLocalExportedDocument.
-                            await File.WriteAllBytesAsync(ncrPath, pdfBytes);
+                            // The download has written the file, so it is only handed to
+                            // OpenLocalExportedDocument.
                             OpenLocalExportedDocument(ncrPath);
                         }
                         else ToastRequested?.Invoke("Failed to fetch NCR PDF from server", true);
