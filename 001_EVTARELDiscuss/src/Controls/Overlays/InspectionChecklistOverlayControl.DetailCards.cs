@@ -411,6 +411,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
             var seq = ++vm.RemarkSaveSeq;
             var prev = vm.SavedRemark;
             vm.IsSavingRemark = true;
+            // An earlier save's marker is hidden, so it never stands for this save if it fails.
+            vm.NoteSavedVisible = false;
             vm.SavedRemark = next;
             vm.Item.Remarks = next;
 
@@ -430,9 +432,9 @@ namespace EVTAREL.Discuss.Controls.Overlays
                     return;
                 }
 
-                // The "saved" marker stays up for 1.4 seconds. Because the finally block runs only
-                // after this delay, IsSavingRemark stays true for that time, and another remark
-                // commit during it returns at the guard.
+                // The "saved" marker stays up for 1.4 seconds. IsSavingRemark is cleared before this
+                // delay, so another remark commit during it is saved.
+                vm.IsSavingRemark = false;
                 vm.NoteSavedVisible = true;
                 await Task.Delay(1400);
                 // The marker is hidden only while the dispatcher is running and no newer save has
@@ -454,7 +456,8 @@ namespace EVTAREL.Discuss.Controls.Overlays
             }
             finally
             {
-                vm.IsSavingRemark = false;
+                // A newer save that started during the delay keeps its own flag.
+                if (vm.RemarkSaveSeq == seq) vm.IsSavingRemark = false;
             }
         }
 
