@@ -227,12 +227,12 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 // Holds at most one entry, the current room with its floor timestamp. It stays
                 // empty when the room is unset or the floor is not above 1e-9, so a zero floor
                 // sends no room.
-                var admitted = new List<(string W, string D, float Uts)>();
+                var admitted = new List<(string W, string D, double Uts)>();
                 if (!string.IsNullOrWhiteSpace(_project) && !string.IsNullOrWhiteSpace(_division))
                 {
                     var uts = InspectionLiveChecklistUts.EffectiveFloorUnixSeconds();
                     if (uts > 1e-9)
-                        admitted.Add((_project.Trim(), _division.Trim(), (float)uts));
+                        admitted.Add((_project.Trim(), _division.Trim(), uts));
                 }
 
                 // ConfigureAwait(true) resumes on the UI thread, which the shutdown check and the
@@ -253,7 +253,7 @@ namespace EVTAREL.Discuss.Controls.Overlays
                 {
                     // The live loop gets the floor timestamp read again at this point, which may
                     // differ from the one sent with the trigger.
-                    await TryConnectInspectionLiveLoopAsync(cookie ?? "", uname, (float)InspectionLiveChecklistUts.EffectiveFloorUnixSeconds()).ConfigureAwait(true);
+                    await TryConnectInspectionLiveLoopAsync(cookie ?? "", uname, InspectionLiveChecklistUts.EffectiveFloorUnixSeconds()).ConfigureAwait(true);
                 }
                 else
                 {
