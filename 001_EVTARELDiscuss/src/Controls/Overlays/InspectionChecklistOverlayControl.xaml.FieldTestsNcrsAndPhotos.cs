@@ -178,9 +178,10 @@ namespace EVTAREL.Discuss.Controls.Overlays
 
                 var btnPdf = new Button { Height = 24, Padding = new System.Windows.Thickness(8, 0, 8, 0), Margin = new System.Windows.Thickness(0, 0, 5, 0), Style = (Style)FindResource("PillButtonStyle") };
                 btnPdf.Content = new TextBlock { Text = "📄 NCR PDF", FontSize = 10.5, FontWeight = FontWeights.SemiBold };
-                // The export always downloads the NCR's current PDF from the server into the temp
-                // exports folder, under this NCR code and checklist id, and opens it. The button
-                // stays disabled until the flow ends.
+                // The export downloads the NCR's current PDF from the server into the temp exports
+                // folder, under this NCR code and checklist id, and opens it. When the download
+                // fails, a PDF already saved there by an earlier export is opened instead, if that
+                // file exists and is non-empty. The button stays disabled until the flow ends.
                 btnPdf.Click += async (s, e) =>
                 {
                     if (_activeChecklist == null) return;
@@ -201,10 +202,17 @@ namespace EVTAREL.Discuss.Controls.Overlays
                         var res = await _api.DownloadStandaloneNcrPdfAsync(_activeChecklist.Id, capturedNcrId, ncrPath);
                         if (res.Success && File.Exists(ncrPath)) pdfBytes = File.ReadAllBytes(ncrPath);
 
+                        if ((pdfBytes == null || pdfBytes.Length == 0) && File.Exists(ncrPath))
+                        {
+                            // A read error is ignored, leaving pdfBytes null so the failure toast
+                            // below is shown instead.
+                            try { pdfBytes = File.ReadAllBytes(ncrPath); } catch { }
+                        }
+
                         if (pdfBytes != null && pdfBytes.Length > 0)
                         {
-                            // The download has written the file, so it is only handed to
-                            // OpenLocalExportedDocument.
+                            // The file is already on disk, from this download or an earlier
+                            // one, so it is only handed to OpenLocalExportedDocument.
                             OpenLocalExportedDocument(ncrPath);
                         }
                         else ToastRequested?.Invoke("Failed to fetch NCR PDF from server", true);
