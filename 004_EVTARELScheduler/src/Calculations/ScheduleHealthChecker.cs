@@ -46,8 +46,8 @@ namespace EVTAREL.Scheduler.Calculations
         /// </summary>
         private static readonly Regex PredecessorTokenPattern = new Regex(@"^\s*(\d+)\s*([A-Z]{2})?\s*([+\-]\s*\d+(?:[\.,]\d+)?\s*[a-zA-Zวันชั่วโมงสัปดาห์เดือน]*)?\s*$", RegexOptions.Compiled);
         /// <summary>
-        /// Lists the exact Thai terms that NormalizeEvtarelTaskName replaces; matching ignores
-        /// case for the Latin parts such as "Open Air" and "premium".
+        /// Lists the exact Thai terms whose misspelt 'เมซ' NormalizeEvtarelTaskName replaces;
+        /// matching ignores case for the Latin parts such as "Open Air" and "premium".
         /// </summary>
         private static readonly Regex MezWrongPattern = new Regex(@"เมซเมอะอาคาร|เมซช่องบันได|เมซซอย|เมซOpen\s*Air|เมซpremium|เมซหน้ากาก|เมซใต้สะพาน", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         /// <summary>
@@ -657,7 +657,7 @@ namespace EVTAREL.Scheduler.Calculations
         }
 
         /// <summary>
-        /// Collapses whitespace, replaces the listed terms, rewrites levels as "LV n" and then
+        /// Collapses whitespace, corrects the listed terms, rewrites levels as "LV n" and then
         /// collapses spaces again; null or blank input gives an empty string.
         /// </summary>
         public static string NormalizeEvtarelTaskName(string rawName)
@@ -669,8 +669,8 @@ namespace EVTAREL.Scheduler.Calculations
 
             // 1. Spacing / Double space collapse
             normalized = DoubleSpacePattern.Replace(normalized, " ");
-            // 2. Misspelled 'เมซ...' terms replaced by 'เมศ'
-            normalized = MezWrongPattern.Replace(normalized, "เมศ");
+            // 2. Misspelled 'เมซ...' terms get 'เมศ' in place of 'เมซ', keeping the word after it
+            normalized = MezWrongPattern.Replace(normalized, m => "เมศ" + m.Value.Substring("เมซ".Length));
             // 3. Normalize level standards 'Lv01 / LV1' to 'LV n'
             normalized = LevelPattern.Replace(normalized, "LV $1");
             // 4. Remove redundant double-spaces

@@ -127,6 +127,18 @@ namespace EVTAREL.Scheduler.Tests.Scheduler
         }
 
         [Fact]
+        public void NamingIssue_SuggestsTheCorrectedSpelling_KeepingTheLocationWord()
+        {
+            var project = TestProjects.Open(@"
+    <Task uid=""1"" name=""Plan"" level=""1""/>
+    <Task uid=""2"" name=""ทาสีเมซช่องบันได Lv02"" level=""2"" duration=""5d""/>");
+            var report = new ScheduleHealthService().RunHealthCheck(new ProjectDataService().ExtractSnapshot(project), new HealthAuditSettings());
+
+            var naming = Assert.Single(report.Issues, i => i.Category == IssueCategory.NamingStandard);
+            Assert.Equal("ทาสีเมศช่องบันได LV 2", naming.SuggestedFixValue);
+        }
+
+        [Fact]
         public void CleanSchedule_GetsGradeA()
         {
             var project = TestProjects.Open(@"
