@@ -38,9 +38,10 @@ namespace EVTAREL.Scheduler.Services
     {
         /// <summary>
         /// Component names that a delta update may carry, compared ignoring case. ParseManifestJson
-        /// drops components with other names, PlanDeltaUpdate rejects the whole plan if one
-        /// appears, and the download and pre-launch checks test each name again. A component
-        /// missing from this set can therefore only reach users through the full setup.
+        /// keeps components with other names, because the V3 signature covers them, PlanDeltaUpdate
+        /// rejects the whole plan if one appears, and the download and pre-launch checks test each
+        /// name again. A component missing from this set can therefore only reach users through the
+        /// full setup.
         /// </summary>
         private static readonly HashSet<string> AllowedComponentNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -2798,11 +2799,10 @@ namespace EVTAREL.Scheduler.Services
                         if (string.IsNullOrWhiteSpace(item.Key) || item.Value == null)
                             continue;
 
-                        // Component keys are trimmed and lower-cased, and unknown names are
-                        // skipped rather than failing the manifest.
+                        // Component keys are trimmed and lower-cased. Unknown names are kept,
+                        // since the server's V3 signature covers every component, and
+                        // PlanDeltaUpdate sends such a manifest to the full setup.
                         var name = item.Key.Trim().ToLowerInvariant();
-                        if (!AllowedComponentNames.Contains(name))
-                            continue;
 
                         var compSha256 = (item.Value.Sha256 ?? string.Empty).Trim().ToLowerInvariant();
                         var compSize = item.Value.SizeBytes;
